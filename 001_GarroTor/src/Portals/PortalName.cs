@@ -1,0 +1,26 @@
+namespace GarroTor.Portals
+{
+    /// <summary>
+    /// Portals recognized for export; PrintDefault is what unknown names fall back to.
+    /// </summary>
+    public enum PortalName
+    {
+        Galronex,
+        DraraFen,
+        ZenmeRia,
+        Valritix,
+        Candid,
+        DOC,
+        PrintDefault, // Default
+        Dalnerex,
+        PridaLin,
+        Ixmerio,
+        JalreNors,
+        Weltera,
+        SolbebexCo,
+        SolbebexUSA,
+        ZalvoTor,
+        Alrovan,
+        Specialty
+    }
+}

@@ -1,0 +1,40 @@
+namespace GarroLix.Tools
+{
+	/// <summary>
+	/// Explicit values; numbering is part of the contract.
+	/// </summary>
+	public enum Arches
+	{
+		Upper = 0,
+		Lower = 1,
+		Both = 2,
+		None = 3
+	}
+
+	public enum ModelTypes
+	{
+		Bracket,
+		Tooth,
+		Base,
+		Jig,
+		Root,
+		TemporaryRoot,
+		Wire,
+		WirePlane,
+		Gum,
+		Alb,
+		Print,
+		PostTreatmentSetup,
+		CustomJig,
+		ToothBox,
+		CbctBone,
+		CbctRoot
+	}
+
+	public enum ModelStatuses
+	{
+		DSM,
+		Pre,
+		Post
+	}
+}

@@ -1,0 +1,10 @@
+namespace TorviLio
+{
+    /// <summary>
+    /// Regions as named values.
+    /// </summary>
+    public enum Regions
+    {
+        America, Europe, Australia
+    }
+}

@@ -55,5 +55,14 @@ namespace DalreMex.Properties {
                 return ResourceManager.GetString("MainWindow_SaveToothAxis_Finished_Saving", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Not enough teeth.
+        /// </summary>
+        internal static string Not_enough_teeth {
+            get {
+                return ResourceManager.GetString("Not_enough_teeth", resourceCulture);
+            }
+        }
     }
 }

@@ -43,7 +43,7 @@ namespace GarroLix
                             // The offset points away from the occlusal side: down (-Y) for the
                             // upper arch and up (+Y) for the lower arch, so the fill bulges toward
                             // the gum side.
-                            var fillDirection = tooth.Value.Arch == Arch.Upper ? down : up;
+                            var fillDirection = tooth.Value.Arch == Tools.Arches.Upper ? down : up;
 
 
                             // The loop is bound to the freshly copied mesh but reuses vertex and
@@ -98,7 +98,7 @@ namespace GarroLix
                         #region Basic fill without gestures
 
                         var tc = Teeth[objectId].Center;
-                        var fillDirection = Teeth[objectId].Arch == Arch.Upper ? tc - Vector3d.AxisY : tc + Vector3d.AxisY;
+                        var fillDirection = Teeth[objectId].Arch == Tools.Arches.Upper ? tc - Vector3d.AxisY : tc + Vector3d.AxisY;
 
                         DMesh3Splitteable model = Bases.FirstOrDefault(p => p.Value.Arch == Teeth[objectId].Arch).Value.ModifiedModel;
                         var boundary = new EdgeLoop(model);

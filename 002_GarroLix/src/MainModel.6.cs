@@ -105,7 +105,7 @@ namespace GarroLix
                         {
                             // This must run before AddQR3Dbase, because it is handed the
                             // per-aligner code that the QR code is built from.
-                            ComputeGebissRequirementBaseForAligners(codeUsefull);
+                            ComputeGebissRequirementBaseForAligners(codeUsefull, barType);
                             mesh = AddQR3Dbase(mesh, textPosition, alignerToPrint.Arch, moveMesh);
                         }
                     }

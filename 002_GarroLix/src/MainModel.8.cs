@@ -119,9 +119,9 @@ namespace GarroLix {
                     // from 0, so each base is paired with its own arch.
                     if (i % 2 != 0) auxArchInt = 0; else auxArchInt = 1; //avoid upper linking to lower teeth
                     Arches arc = (Arches)auxArchInt;
-                    // The returned mesh is not stored; any effect comes from createText3Dbase
-                    // changing BaseAligners[i] itself.
-                    var finalMesh = createText3Dbase(BaseAligners[i], text, textPosition, arc);
+                    // createText3Dbase returns a new mesh (the aligner plus its label), which
+                    // takes the aligner's place.
+                    BaseAligners[i] = createText3Dbase(BaseAligners[i], text, textPosition, arc);
                 }
             } else {
                 RecordCompleteAligners();
@@ -138,7 +138,7 @@ namespace GarroLix {
         void ComputeGebissRequirementBaseForAligners(string text, int textType) {
             WriteOptions wo = new WriteOptions() { bWriteBinary = true };
             AutomationBar auto = new AutomationBar();
-            auto.LoadBestSmileBar();
+            auto.LoadDraraFenBar();
             Qr3DBar qr;
             DMesh3 textMesh = new DMesh3(true);
             SolidTextGenerator gen = new SolidTextGenerator();

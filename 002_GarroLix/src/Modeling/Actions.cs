@@ -17,7 +17,15 @@ namespace GarroLix.Modeling
 		Tip_Distal,
 		Tip_Mesial,
 		Torque_Out,
-		Torque_In
+		Torque_In,
+		In,
+		Out,
+		Left,
+		Right,
+		RotateClockwise,
+		RotateAntiClockwise,
+		Out_Torque,
+		In_Torque
 	}
 
 	public enum Actions
@@ -31,6 +39,13 @@ namespace GarroLix.Modeling
 		Lingualize,
 		Extract,
 		RemoveAttachments,
-		Message
+		Message,
+		Next,
+		Previous,
+		Simulate,
+		Split,
+		FindAttachment,
+		Save,
+		Press_Key
 	}
 }

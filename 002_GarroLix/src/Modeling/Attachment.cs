@@ -44,7 +44,7 @@ namespace GarroLix.Modeling
                 LoadBracketPoints(BracketPointsFromApi);
             }
             else
-                _utils.Log("BreacketPointsFromAPI is null.", LoggingLevel.Warning, false);
+                _utils.Log("BreacketPointsFromAPI is null.", LoggingLevel.WARNING, false);
         }
 
         private void LoadBracketPoints(Bracket b)

@@ -163,7 +163,7 @@ namespace GarroLix.Modeling
 						}
 						else
 						{
-							_logger.Log("Attachment " + attachment.File + " is missing", LoggingLevel.Warning, true);
+							_logger.Log("Attachment " + attachment.File + " is missing", LoggingLevel.WARNING, true);
 						}
 
 					}

@@ -55,9 +55,9 @@ namespace GarroLix.Tools
         }
         public void DownloadFilesFromCloud()
         {
-            // Always lists the Prod region. A null result means the listing failed and was already
+            // Always lists the America region. A null result means the listing failed and was already
             // logged.
-            var files = GetCloudFiles(Regions.Prod);
+            var files = GetCloudFiles(Regions.America);
             files.Wait();
             if (files.Result == null)
                 return;
@@ -113,7 +113,7 @@ namespace GarroLix.Tools
                     switch (region)
                     {
                         case Regions.Europe:
-                            // Europe and Australia paths start with a slash, while Prod and
+                            // Europe and Australia paths start with a slash, while America and
                             // default do not. How each resolves depends on the client's base
                             // address.
                             container = $"/api/Verify/ListContainer?containerName={ContainerName}&europe=true";
@@ -121,7 +121,7 @@ namespace GarroLix.Tools
                         case Regions.Australia:
                             container = $"/api/Verify/ListContainer?containerName={ContainerName}&australia=true";
                             break;
-                        case Regions.Prod:
+                        case Regions.America:
                             container = $"api/Verify/ListContainer?containerName={ContainerName}";
                             break;
                         default:
@@ -135,7 +135,7 @@ namespace GarroLix.Tools
                         jsonResponse = JsonConvert.DeserializeObject<List<CloudData>>(content);
                     }
                 }
-                _logger.Log("Finished Listing Cloud Files", LoggingLevel.Informational);
+                _logger.Log("Finished Listing Cloud Files", LoggingLevel.INFO);
                 return jsonResponse;
             }
             catch (Exception e)
@@ -147,7 +147,7 @@ namespace GarroLix.Tools
 
         public async Task<bool> DownloadFile(CloudData file)
         {
-            _logger.Log("Downloading File: " + file.Name, LoggingLevel.Informational);
+            _logger.Log("Downloading File: " + file.Name, LoggingLevel.INFO);
             var directory = Path.GetTempPath() + "AViewer" + "\\" + ContainerName + "\\";
             var tempFile = directory + file.Name + "Temp";
             // Cloud names come from the listing response, so a name containing ".." or a rooted
@@ -155,7 +155,7 @@ namespace GarroLix.Tools
             // written.
             if (!IsWithinFolder(directory, tempFile))
             {
-                _logger.Log("Invalid cloud file name: " + file.Name, LoggingLevel.Error);
+                _logger.Log("Invalid cloud file name: " + file.Name, LoggingLevel.ERROR);
                 return false;
             }
             if (!Directory.Exists(directory))
@@ -194,7 +194,7 @@ namespace GarroLix.Tools
             }
             catch (Exception e)
             {
-                _logger.Log("Failed to download case files", LoggingLevel.Error);
+                _logger.Log("Failed to download case files", LoggingLevel.ERROR);
                 _logger.LogException("CloudHelper2 => DownloadFile", e);
                 return false;
             }
@@ -227,7 +227,7 @@ namespace GarroLix.Tools
                             // so an entry cannot escape the extraction folder.
                             if (!IsWithinFolder(tempFolder, Path.Combine(tempFolder, archiveItem.FileName)))
                             {
-                                _logger.Log("Skipping archive entry with invalid name: " + archiveItem.FileName, LoggingLevel.Error);
+                                _logger.Log("Skipping archive entry with invalid name: " + archiveItem.FileName, LoggingLevel.ERROR);
                                 continue;
                             }
                             Directory.CreateDirectory(tempFolder);
@@ -278,7 +278,7 @@ namespace GarroLix.Tools
             var caseFile = Path.Combine(directory, "1 A U 0.ver1.arc");
             var aCase = ReadAlb(caseFile);
 
-            _logger.Log($"Read Elapsed0 {DateTime.Now-startTime:g}", LoggingLevel.Diagnostic);
+            _logger.Log($"Read Elapsed0 {DateTime.Now-startTime:g}", LoggingLevel.DEBUG);
             var no = 0;
             foreach (var albModel in aCase.Files)
             {
@@ -338,10 +338,10 @@ namespace GarroLix.Tools
                     TexturesCoordinates = albModel.Geometries.TextureCoordinates,
                     Arch = albModel.ParentTheModel.Arch
                 };
-                _logger.Log($"Read File Elapsed {DateTime.Now-startReadFile:g}", LoggingLevel.Diagnostic);
+                _logger.Log($"Read File Elapsed {DateTime.Now-startReadFile:g}", LoggingLevel.DEBUG);
                 yield return am;
             }
-            _logger.Log($"Read Elapsed1 {DateTime.Now-startTime:g}", LoggingLevel.Diagnostic);
+            _logger.Log($"Read Elapsed1 {DateTime.Now-startTime:g}", LoggingLevel.DEBUG);
         }
 
         /// <summary>

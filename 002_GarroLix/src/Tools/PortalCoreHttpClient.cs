@@ -1,3 +1,4 @@
+using System.Configuration;
 using System.Net.Http;
 
 namespace GarroLix.Tools
@@ -7,8 +8,8 @@ namespace GarroLix.Tools
         public PortalCoreHttpClient()
         {
             // Trailing slash lets relative request paths append rather than replace the last
-            // segment.
-            BaseAddress = new System.Uri("https://theportal.example/");
+            // segment. The program's configuration file may point it elsewhere.
+            BaseAddress = new System.Uri(ConfigurationManager.AppSettings["PortalCoreBaseAddress"] ?? "https://theportal.example/");
         }
     }
 }

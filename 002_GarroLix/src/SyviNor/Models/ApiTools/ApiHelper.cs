@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Configuration;
 using System.IO;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -126,7 +127,7 @@ namespace SyviNor.Models.ApiTools
         public GalronexApiHttpClient()
         {
 
-            this.BaseAddress = new Uri(@"https://bigdata-api.example/");
+            this.BaseAddress = new Uri(ConfigurationManager.AppSettings["GalronexApiBaseAddress"] ?? @"https://bigdata-api.example/");
             
             
         }

@@ -174,7 +174,7 @@ namespace GarroTor
             double distance = 0.0;
             double degX, degY, degZ;
 
-            if (arch == Arches.UpperArch)
+            if (arch == Arches.Upper)
             {
                 // Distance is the jaw box's top z (Min.z + Depth) minus |barBox.Max.y|, plus 3.5.
                 // With Min.z -10, Depth 20 and bar Max.y 4, that is 10 - 4 + 3.5 = 9.5.
@@ -247,7 +247,7 @@ namespace GarroTor
             double distance = 0.0;
             double degX, degY, degZ;
 
-            if (arch == Arches.UpperArch)
+            if (arch == Arches.Upper)
             {
                 // This uses the same distance rule as ComputeTransform3D, so supports and bars
                 // land at the same depth for equal inputs.
@@ -308,7 +308,7 @@ namespace GarroTor
             var translation = Vector3d.Zero;
             double degX, degY, degZ;
 
-            if (arch == Arches.UpperArch)
+            if (arch == Arches.Upper)
             {
                 // The vertical part is placed 0.1 below the jaw box's minimum Z.
                 translation.z = jawBox.Min.z - 0.1;
@@ -440,7 +440,7 @@ namespace GarroTor
             var tasks = new List<Task>();
             foreach (var ba in data.Bases.Values)
             {
-                var currentAlignerArch = ba.Arch == Arches.LowerArch ? alignerArches.LowerArch : alignerArches.UpperArch;
+                var currentAlignerArch = ba.Arch == Arches.Lower ? alignerArches.LowerArch : alignerArches.UpperArch;
 
                 Dictionary<int, AlignerSection> simpleAlignerArch = new Dictionary<int, AlignerSection>();
 
@@ -480,7 +480,7 @@ namespace GarroTor
                 var tasks = new List<Task>();
                 foreach (var ba in data.Bases.Values)//Seleciona cada arco
                 {
-                    var alignerArch = ba.Arch == Arches.LowerArch ? alignerArches.LowerArch : alignerArches.UpperArch;
+                    var alignerArch = ba.Arch == Arches.Lower ? alignerArches.LowerArch : alignerArches.UpperArch;
 
                     if (alignerArch.Count > 0)//Se tienen secciones?
                     {
@@ -519,7 +519,7 @@ namespace GarroTor
             // not the original ones.
             foreach (var ba in data.Bases.Values.Where(p => p.Arch == arch))
             {
-                var alignerArch = ba.Arch == Arches.LowerArch ? alignerArches.LowerArch : alignerArches.UpperArch;
+                var alignerArch = ba.Arch == Arches.Lower ? alignerArches.LowerArch : alignerArches.UpperArch;
 
                 if (alignerArch.Count > 0)
                 {

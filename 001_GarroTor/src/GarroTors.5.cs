@@ -242,7 +242,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 pos = new Vector3d(center.x + off_x, cut_point_y, center.z + off_z);
                 // The upper and lower arch differ only in the sign of the X rotation; the Y
@@ -299,7 +299,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 pos = new Vector3d(center.x + off_x, cut_point_y , center.z + off_z);
                 sAngle = -PI/2;
@@ -347,7 +347,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 // z is off_z plus that lift and does not include the center z.
                 pos = new Vector3d(center.x + off_x, cut_point_y , off_z + extra_h );
@@ -388,7 +388,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if(arch == Arches.Superior)
+            if(arch == Arches.Upper)
             {
                 pos = new Vector3d(center.x  + off_x, cut_point_y, off_z + extra_h );
                 sAngle = -PI / 2;
@@ -435,7 +435,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 pos = new Vector3d(center.x + off_x, cut_point_y, off_z + pillar_h);
                 sAngle = -PI / 2;
@@ -477,7 +477,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 // Unlike the lifted makes, z here is the slot center plus off_z with no bar-height
                 // term.
@@ -524,7 +524,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 // The bar's top y is subtracted so its upper face, after the turn, lands on
                 // center.z plus off_z.
@@ -571,7 +571,7 @@ namespace GarroTor
             double mAngle = 0;
             double fAngle = 0;
 
-            if (arch == Arches.Superior)
+            if (arch == Arches.Upper)
             {
                 // The same as the LanreNor placement, with a further 11 added along z.
                 pos = new Vector3d(center.x + off_x, cut_point_y , center.z + off_z - bar_box.Max.y + 11);

@@ -246,26 +246,26 @@ namespace GarroTor
         }
         /// <summary>
         /// Same contract as the Weltera loader, but it loads bars 0 to 3 through
-        /// LoadNewAliwelAlignersBar.
+        /// LoadNewRenlatroAlignersBar.
         /// </summary>
         public static DMesh3 ComputeNewPridedorAlignersBaseForAligners(List<DMesh3> auxAlignersBar)
         {
             WriteOptions options = new WriteOptions();
             options.bWriteBinary = true;
             AutomationBar refBarAutomatition = new AutomationBar();
-            refBarAutomatition.LoadNewAliwelAlignersBar(0);
+            refBarAutomatition.LoadNewRenlatroAlignersBar(0);
             DMesh3 result = new DMesh3((DMesh3)refBarAutomatition.Model, false, true, true, true);
 
             AutomationBar auxLeftRefBarAutomatition = new AutomationBar();
-            auxLeftRefBarAutomatition.LoadNewAliwelAlignersBar(1);
+            auxLeftRefBarAutomatition.LoadNewRenlatroAlignersBar(1);
             auxAlignersBar.Add(new DMesh3((DMesh3)auxLeftRefBarAutomatition.Model, false, true, true, true));
 
             AutomationBar auxRightRefBarAutomatition = new AutomationBar();
-            auxRightRefBarAutomatition.LoadNewAliwelAlignersBar(2);
+            auxRightRefBarAutomatition.LoadNewRenlatroAlignersBar(2);
             auxAlignersBar.Add(new DMesh3((DMesh3)auxRightRefBarAutomatition.Model, false, true, true, true));
 
             AutomationBar leftRefBarAutomatition = new AutomationBar();
-            leftRefBarAutomatition.LoadNewAliwelAlignersBar(3);
+            leftRefBarAutomatition.LoadNewRenlatroAlignersBar(3);
             auxAlignersBar.Add(new DMesh3((DMesh3)leftRefBarAutomatition.Model, false, true, true, true));
 
 

@@ -1,6 +1,5 @@
 using HelixToolkit.Wpf;
 using System.Windows.Media.Media3D;
-using GarroLix.Jaws;
 
 /// <summary>
 /// Holds one named jaw measure; the length is kept as given.

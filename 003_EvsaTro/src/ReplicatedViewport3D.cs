@@ -18,6 +18,22 @@ namespace EvsaTro
         {
             Models = new Dictionary<string, ModelVisual3D>();
         }
+
+        /// <summary>
+        /// A replica of source's view: it starts from a copy of source's camera; the caller adds
+        /// the replicated visuals and lights.
+        /// </summary>
+        public ReplicatedViewport3D(HelixViewport3D source) : this()
+        {
+            Source = source;
+            if (source.Camera != null)
+                Camera = source.Camera.Clone();
+        }
+
+        /// <summary>
+        /// The viewport this one replicates.
+        /// </summary>
+        public HelixViewport3D Source { get; private set; }
         /// <summary>
         /// Each call adds six more lights and re-adds every key, so a second call throws if any
         /// name is already present.

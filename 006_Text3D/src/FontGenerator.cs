@@ -100,6 +100,9 @@ namespace Text3D
             }
         }
 
+        // Fonts taken from a PrivateFontCollection are valid only while the collection lives.
+        private System.Drawing.Text.PrivateFontCollection privateFonts;
+
         public FontGenerator()
         {
             // Defaults used until the caller sets Family, Style or Size.
@@ -115,7 +118,7 @@ namespace Text3D
         public void UseOCRBFontFamily()
         {
             string fontFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Font", "OcrB2.ttf");
-            System.Drawing.Text.PrivateFontCollection privateFonts = new System.Drawing.Text.PrivateFontCollection();
+            privateFonts = new System.Drawing.Text.PrivateFontCollection();
             privateFonts.AddFontFile(fontFileName);
             // The family name must match the face name stored in the font file, or the FontFamily
             // constructor throws.
@@ -128,7 +131,7 @@ namespace Text3D
         public void UseOCRAExtendedRegularFontFamily()
         {
             string fontFileName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"Font", "OCRAExtendedRegular.ttf");
-            System.Drawing.Text.PrivateFontCollection privateFonts = new System.Drawing.Text.PrivateFontCollection();
+            privateFonts = new System.Drawing.Text.PrivateFontCollection();
             privateFonts.AddFontFile(fontFileName);
             this.family = new FontFamily("OCR A Extended", privateFonts);
         }

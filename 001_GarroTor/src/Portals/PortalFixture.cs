@@ -18,6 +18,10 @@ namespace GarroTor.Portals
         ParaSolidFixture,
         LacFixture,
         PridedorFixture,
-        SelsaNoFixture
+        SelsaNoFixture,
+        // Fixtures the application's bar code names that no fixture string maps to yet.
+        Gebiss, Clear_Forward, Star_Aligners, MaxFlex, AlignerDTX, ParaSolid_As_Galronex, ALWS, WelteraImpresa,
+        WelteraSuprema_Other, WelteraSuprema_NLS, WelteraSuprema_Carbo, OM_Scan, New_Aliwell, Yrio, OOT, Pelrevan,
+        Big, DigitalmachineSQF, CM, AlveraPlus, CyraTra, IxsaVan, ParaSolidAsStandard, WelteraAligners, RalneNo, CM17_CM18
     }
 }

@@ -21,6 +21,11 @@ namespace GarroTor.Portals
         SolbebexUSA,
         ZalvoTor,
         Alrovan,
-        Specialty
+        Specialty,
+        // Portals the application's start-up and export code names.
+        Softsmile,
+        Cloudadvertising,
+        Align,
+        BlueSky
     }
 }

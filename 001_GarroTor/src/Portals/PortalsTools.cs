@@ -308,7 +308,7 @@ namespace GarroTor.Portals
                     response.EnsureSuccessStatusCode();
                     var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                    _logger.Log($"MessageProcessor => GetCompanyConfig response ({result})", LoggingLevel.Verbose);
+                    _logger.Log($"MessageProcessor => GetCompanyConfig response ({result})", LoggingLevel.DEBUG);
 
                     return result;
                 }
@@ -338,7 +338,7 @@ namespace GarroTor.Portals
                     response.EnsureSuccessStatusCode();
                     var result = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                    _logger.Log($"MessageProcessor => GetCompanyConfig response ({result})", LoggingLevel.Verbose);
+                    _logger.Log($"MessageProcessor => GetCompanyConfig response ({result})", LoggingLevel.DEBUG);
 
                     return result;
                 }

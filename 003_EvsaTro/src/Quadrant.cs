@@ -1,0 +1,4 @@
+namespace EvsaTro
+{
+    public enum Quadrant { Right, Left, UpperRight, UpperLeft, LowerRight, LowerLeft }
+}

@@ -3,6 +3,7 @@ using GarroLix.Tools;
 using TorviLio;
 using Newtonsoft.Json;
 using System;
+using System.Configuration;
 using System.Threading.Tasks;
 
 namespace GarroTor.Portals
@@ -322,7 +323,8 @@ namespace GarroTor.Portals
         }
 
         /// <summary>
-        /// Unlike GetCompanyConfig, this uses a fixed host rather than the client's base address.
+        /// Unlike GetCompanyConfig, this uses the portal's own host rather than the client's base
+        /// address; the program's configuration may point it elsewhere.
         /// </summary>
         private static async Task<string> GetAlrovanId(int caseNumber)
         {
@@ -332,7 +334,7 @@ namespace GarroTor.Portals
                 using (var httpClient = new PortalCoreHttpClient())
                 {
                     httpClient.DefaultRequestHeaders.Accept.Clear();
-                    var _portalApiUri = "https://portal.example/";
+                    var _portalApiUri = ConfigurationManager.AppSettings["PortalBaseAddress"] ?? "https://portal.example/";
                     var portalApiUri = $"{_portalApiUri}api/public/GetAlrovanOrderData?orderPublicId={orderPublicId}";
                     var response = await httpClient.GetAsync(new Uri(portalApiUri)).ConfigureAwait(false);
                     response.EnsureSuccessStatusCode();

@@ -1,25 +1,31 @@
-using g3;
 using GarroLix.Common;
+using g3;
 using QRCoder;
 
 namespace GarroLix.Modeling
 {
-    /// <summary>
-    /// A QR code of the text as a solid relief, one module per mesh unit and Depth deep.
-    /// </summary>
     public class Qr3DBar
     {
-        private readonly string _text;
+        private string _text;
         public double Depth { get; set; }
 
         public DMesh3 QrMesh { get; internal set; }
 
-        public Qr3DBar(string text, double depth)
+        public Qr3DBar(string text)
         {
             _text = text;
-            Depth = depth;
         }
 
+        public Qr3DBar(string text, double d)
+        {
+            _text = text;
+            Depth = d;
+        }
+
+        /// <summary>
+        /// Depth is read at generation time, so set it before calling; QrMesh stays null until this
+        /// runs.
+        /// </summary>
         public void Generate3DQrCode()
         {
             // ECC level L gives the smallest grid for a given text.
@@ -27,7 +33,9 @@ namespace GarroLix.Modeling
             using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(_text, QRCodeGenerator.ECCLevel.L))
             using (QRCode qrCode = new QRCode(qrCodeData))
             {
-                QrMesh = qrCode.GetMesh(1, Colors.Black, Depth);
+                // GetMesh is not part of QRCoder's own QRCode; it is an extension in
+                // GarroLix.Common, called with a module size of 1 and the current Depth.
+                QrMesh = qrCode.GetMesh(1, GarroLix.Common.Colors.Black, Depth);
             }
         }
     }

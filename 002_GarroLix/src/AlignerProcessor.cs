@@ -27,7 +27,7 @@ namespace GarroLix
             }
             else
             {
-                _exportPath = Path.Combine(Path.GetTempPath(), "Aviewer", _caseNumber.ToString(), "Aligners");
+                _exportPath = Path.Combine(Path.GetTempPath(), "AViewer", _caseNumber.ToString(), "Aligners");
             }
             // Creates any missing parent folders and does nothing if the folder already exists.
             Directory.CreateDirectory(_exportPath);

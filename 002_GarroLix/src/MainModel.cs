@@ -211,7 +211,7 @@ namespace GarroLix
             if (_jobId > 0)
                 _exportPath = Path.Combine(Path.GetTempPath(), "AViewer", "Jobs", $"{_jobId}");
             else
-                _exportPath = Path.Combine(Path.GetTempPath(), "Aviewer", $"{"00000000"}", "AlignExport");
+                _exportPath = Path.Combine(Path.GetTempPath(), "AViewer", $"{"00000000"}", "AlignExport");
             Directory.CreateDirectory(_exportPath);
             GumPoints = new Dictionary<Base, IDictionary<int, List<GumPoint>>>();
             CloudRevisions = new Dictionary<string, CloudRevision>();
@@ -296,7 +296,7 @@ namespace GarroLix
             if (_jobId > 0)
                 _exportPath = Path.Combine(Path.GetTempPath(), "AViewer", "Jobs", $"{_jobId}");
             else
-                _exportPath = Path.Combine(Path.GetTempPath(), "Aviewer", $"{CaseInfo.CaseNumber}", "AlignExport");
+                _exportPath = Path.Combine(Path.GetTempPath(), "AViewer", $"{CaseInfo.CaseNumber}", "AlignExport");
             Directory.CreateDirectory(_exportPath);
             Attachments = new Dictionary<string, List<AttachmentModel>>();
             AllDataComputed = false;

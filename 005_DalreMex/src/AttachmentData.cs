@@ -1,4 +1,3 @@
-using DalreMex.Models;
 using DalreMex.Modeling;
 using System.Collections.Generic;
 using System.Windows.Media.Media3D;
@@ -21,7 +20,7 @@ namespace DalreMex
         public List<BaseMorph> Bases { get; set; }
         public AlignersData AlignerData { get; internal set; }
         public string SetupName { get; set; }
-        public AzureAttachmentData TreatmentData { get; set; }
+        public EvsaTro.AzureAttachmentData TreatmentData { get; set; }
     }
 
     public class BaseMorph

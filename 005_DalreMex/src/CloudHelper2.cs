@@ -32,7 +32,7 @@ namespace DalreMex
 
         public async Task<List<CloudData>> GetCloudFiles()
         {
-            GalronexLog.Instance.Log("Listing Cloud Files", LoggingLevel.Debug);
+            GalronexLog.Instance.Log("Listing Cloud Files", LoggingLevel.DEBUG);
             try
             {
                 using (var client = new PortalCoreHttpClient())
@@ -54,7 +54,7 @@ namespace DalreMex
                         response.EnsureSuccessStatusCode();
                         var responseBody = await response.Content.ReadAsStringAsync();
                         var list = JsonConvert.DeserializeObject<List<CloudData>>(responseBody);
-                        GalronexLog.Instance.Log("Finished Listing Cloud Files", LoggingLevel.Debug);
+                        GalronexLog.Instance.Log("Finished Listing Cloud Files", LoggingLevel.DEBUG);
                         return list;
                     }
                 }
@@ -67,14 +67,14 @@ namespace DalreMex
     
         public async Task<bool> DownloadFile(CloudData file)
         { 
-            GalronexLog.Instance.Log("Downloading File: " + file.Name, LoggingLevel.Debug);
+            GalronexLog.Instance.Log("Downloading File: " + file.Name, LoggingLevel.DEBUG);
             var t = Path.GetTempPath() + "AViewer\\" + ContainerName + "\\";
             var tempS = t + file.Name + "Temp";
             // Stops a file name containing path parts from leading the temp file outside the case
             // folder.
             if (!IsWithinFolder(t, tempS))
             {
-                _logger.Log("Invalid case file name: " + file.Name, LoggingLevel.Error);
+                _logger.Log("Invalid case file name: " + file.Name, LoggingLevel.ERROR);
                 return false;
             }
             if (!Directory.Exists(t))
@@ -137,7 +137,7 @@ namespace DalreMex
             }
             catch (Exception e)
             {
-                _logger.Log("Failed to download case files", LoggingLevel.Error);
+                _logger.Log("Failed to download case files", LoggingLevel.ERROR);
                 _logger.LogException("CloudHelper2 => DownloadFile", e);
                 return false;
             }

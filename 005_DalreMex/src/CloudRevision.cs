@@ -36,5 +36,16 @@ namespace DalreMex
 
         public int RevisionNumber { get; set; }
 
+        public bool Latest { get; set; }
+        public string SessionId { get; set; }
+        public Note Notes { get; set; }
+
+    }
+
+    /// <summary>A setup's notes for each arch.</summary>
+    public class Note
+    {
+        public string upperarch { get; set; }
+        public string lowerarch { get; set; }
     }
 }

@@ -2,7 +2,9 @@ using HelixToolkit.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -20,6 +22,8 @@ namespace DalreMex
         public List<ToothWidth> Teeth { get; set; }
         public bool DrawingMessure { get => _drawingMessure; set => _drawingMessure = value; }
         public double CurveLenght { get => _curve != null ? _curve.Length : 0; }
+        // Set when a dragged curve point is committed; the window clears it once a case has loaded.
+        public bool CurveChanged { get; set; }
 
         public MainWindow Window { get; set; }
         public TeethMeassuresWindow Tmeasures { get; set; }
@@ -81,6 +85,7 @@ namespace DalreMex
                     if (!move)
                     {
                         _curve.StopPointMove();
+                        CurveChanged = true;
                         // The jaw is taken from the control's Name, which must contain "Upper" or
                         // "Lower". Otherwise the drag is not saved.
                         if (Name.Contains("Upper"))
@@ -160,6 +165,25 @@ namespace DalreMex
             }
         }
    
+
+        /// <summary>
+        /// Starts this arch's spaces curve from the given gum points: they become the curve's
+        /// saved points (scene X and Z) in the case folder, and the curve is drawn again from them.
+        /// </summary>
+        public Task InitializeFromPoints(List<Point3D> points)
+        {
+            var folder = Path.GetTempPath() + "\\AViewer\\" + Window.caseid + "\\";
+            Directory.CreateDirectory(folder);
+            var file = folder + (Name.Contains("Upper") ? "pointsUpper.xml" : "pointsLower.xml");
+            using (var writer = new FileStream(file, FileMode.Create))
+            {
+                new System.Xml.Serialization.XmlSerializer(typeof(List<Point>)).Serialize(writer, points.Select(p => new Point(p.X, p.Z)).ToList());
+            }
+            _curve?.Remove();
+            _curve = null;
+            DrawCurve();
+            return Task.CompletedTask;
+        }
 
         public void DrawCurve(bool show = true)
         {

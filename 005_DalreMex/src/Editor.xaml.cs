@@ -161,16 +161,16 @@ namespace DalreMex
                     dist += distance;
                 }
                 int totalDistance = (int)dist;
-                var newBracket = new Modifications.Bracket
+                var newBracket = new GarroLix.Revision.Bracket
                 {
                     TotalPositions = MeshGeometry3D.Positions.Count,
                     DistinctPositions = MeshGeometry3D.Positions.Distinct().Count(),
                     TotalDistance = totalDistance,
-                    MarkerPoints = new List<Modifications.MarkerPoint>()
+                    MarkerPoints = new List<GarroLix.Revision.MarkerPoint>()
                 };
                 for (int i = 0; i < PointsList.Count; i++)
                 {
-                    newBracket.MarkerPoints.Add(new Modifications.MarkerPoint
+                    newBracket.MarkerPoints.Add(new GarroLix.Revision.MarkerPoint
                     {
                         Index = i,
                         GeometryPosition = PointsList[i].Index,
@@ -178,11 +178,12 @@ namespace DalreMex
                     });
                 }
 
-                using (var apiClient = new GalronexApiHttpClient(Properties.Settings.Default.GalronexApiBaseAddress))
+                // The client is left open: the post runs on after this method returns.
+                var apiClient = new GalronexApiHttpClient(Properties.Settings.Default.GalronexApiBaseAddress);
                 {
                     try
                     {
-                        await apiClient.PostJsonAsync("/api/BigData/BigData", newBracket);
+                        apiClient.PostJsonAsync("/api/BigData/BigData", newBracket);
                     }
                     catch (Exception)
                     {
@@ -219,7 +220,7 @@ namespace DalreMex
             {
                 // The barycentric weights and vertex indices of the hit are kept so the point can
                 // be rebuilt on the mesh later.
-                PointsList.Add(new PointData(nearestIndex.Value, nearestPoint, MeshGeometry3D, new Extensions.BracketHit
+                PointsList.Add(new PointData(nearestIndex.Value, nearestPoint, MeshGeometry3D, new GarroLix.Revision.BracketHit
                 {
                     VertexIndex1 = hitResult.VertexIndex1,
                     VertexIndex2 = hitResult.VertexIndex2,
@@ -239,6 +240,13 @@ namespace DalreMex
         public Point3D MarkerEnd { get; set; }
         public int MarkerType { get; set; }
 
+        // MarkerType values: the markers are kept in the order bottom, left, right (Extensions.ToDPointMarkers).
+        public static class Type
+        {
+            public const int Bottom = 0;
+            public const int Left = 1;
+            public const int Right = 2;
+        }
     }
 
     public class PointData
@@ -252,7 +260,7 @@ namespace DalreMex
         public int PointMeshIndex { get; set; }
         [Newtonsoft.Json.JsonIgnoreAttribute()]
         public MeshGeometry3D Geometry3D { get; set; }
-        public Extensions.BracketHit Hit { get; set; }
+        public GarroLix.Revision.BracketHit Hit { get; set; }
 
         [Newtonsoft.Json.JsonIgnoreAttribute()] 
         public GalronexVisual3D GalronexVisual3D { get; set; }
@@ -273,7 +281,7 @@ namespace DalreMex
         }
 
 
-        public PointData(int index, Point3D point3D, MeshGeometry3D geometry3D, Extensions.BracketHit hit,string objId=null, int idxmesh=-1, GalronexVisual3D galronexVisual3D=null, Vector3D? vector=null)
+        public PointData(int index, Point3D point3D, MeshGeometry3D geometry3D, GarroLix.Revision.BracketHit hit,string objId=null, int idxmesh=-1, GalronexVisual3D galronexVisual3D=null, Vector3D? vector=null)
         {
             Index = index;
             Point3D = point3D;
@@ -305,7 +313,7 @@ namespace DalreMex
         /// attached.
         /// </summary>
         [Newtonsoft.Json.JsonConstructorAttribute()]
-        public PointData(int index, Point3D point3D, Extensions.BracketHit hit, string objName, int idxmesh, Vector3D? vector = null)
+        public PointData(int index, Point3D point3D, GarroLix.Revision.BracketHit hit, string objName, int idxmesh, Vector3D? vector = null)
         {
             Index = index;
             Point3D = point3D;

@@ -681,7 +681,7 @@ namespace DalreMex
                         this.MainViewModel.ActualSplitAligners(tooth, false);
                     }
 
-                    this.MainViewModel.AddUndoAction(arch == Arches.Upper ? ActionType.UpperSplitToothAligner : ActionType.LowerSplitToothAligner);
+                    this.MainViewModel.AddUndoAction(SeqMode.none);
 
                     this.MainViewModel.mainWindow.CheckPointBn.Source = new BitmapImage(new Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Images/flat20r.png"), UriKind.Absolute));
                     this.MainViewModel.mainWindow.CheckPointActive = true;
@@ -1462,7 +1462,7 @@ namespace DalreMex
                     var qespo = new TranslateTransform3D(bracketHover.MyTooth.SimulatedPreTreatmenTransform3D(100).Transform(hitPoint) - bracketHover.MyTooth.SimulatedPreTreatmenTransform3D(100).Transform(bracketHover.GetFinalTransform3D().Transform(bracketHover.BracketPoints.BasePointCenter)));
 
                     bracketHover.Transform = Transform3DHelper.CombineTransform(bracketHover.GetFinalTransform3D(), bepo);
-                    bracketHover.MyTooth.AddRevision(qespo.Inverse);
+                    bracketHover.MyTooth.AddRevision((Transform3D)qespo.Inverse);
                     bracketHover.AddBracketRevision();
 
                     bracketHover.Transform = bracketHover.GetFinalTransform3D();
@@ -1895,6 +1895,18 @@ namespace DalreMex
                 vis.IsSelected = true;
                 vis.Show();
             }
+        }
+
+        /// <summary>
+        /// The points of the arch wires on screen for the arch: each wire's left and then right
+        /// manipulator centres.
+        /// </summary>
+        public Point3D[] GetVisibleArchWire(Arches arch)
+        {
+            return MainViewModel.AllVisuals.OfType<WireGalronexVisual3D>()
+                .Where(w => w.ParentTheModel.Arch == arch && w.ShouldBeOnScreen)
+                .SelectMany(w => w.LeftManipulators.Concat(w.RightManipulators))
+                .Select(m => m.OriginalTransformCenter).ToArray();
         }
     }
 }

@@ -15,7 +15,6 @@ using System.Windows.Media.Media3D;
 using DalreMex.Modifications;
 using DalreMex.Modeling;
 using DalreMex.Pathway;
-using Penetration = DalreMex.Aligners.Penetration;
 
 namespace DalreMex
 {
@@ -113,7 +112,7 @@ namespace DalreMex
             {
                 URCanineVsi = BuildMeasurementMarkPoint(ur3T, ToothArea.IncisalEdge);
                 ULCanineVsi = BuildMeasurementMarkPoint(ul3T, ToothArea.IncisalEdge);
-                UpperCanineArrowVisual = BuildArrowBetweenTeeth(URCanineVsi, ULCanineVsi, MeasurementType.CanineToCanine, GarroLix.Tools.Arches.UpperArch);
+                UpperCanineArrowVisual = BuildArrowBetweenTeeth(URCanineVsi, ULCanineVsi, MeasurementType.CanineToCanine, GarroLix.Tools.Arches.Upper);
                 // Both markers get a reference to the shared arrow, so either tooth can reach the
                 // arrow that joins them.
                 URCanineVsi.ArrowVisual = UpperCanineArrowVisual;
@@ -126,7 +125,7 @@ namespace DalreMex
             {
                 LRCanineVsi = BuildMeasurementMarkPoint(lr3T, ToothArea.IncisalEdge);
                 LLCanineVsi = BuildMeasurementMarkPoint(ll3T, ToothArea.IncisalEdge);
-                LowerCanineArrowVisual = BuildArrowBetweenTeeth(LRCanineVsi, LLCanineVsi, MeasurementType.CanineToCanine, GarroLix.Tools.Arches.LowerArch);
+                LowerCanineArrowVisual = BuildArrowBetweenTeeth(LRCanineVsi, LLCanineVsi, MeasurementType.CanineToCanine, GarroLix.Tools.Arches.Lower);
                 LRCanineVsi.ArrowVisual = LowerCanineArrowVisual;
                 LLCanineVsi.ArrowVisual = LowerCanineArrowVisual;
             }
@@ -139,7 +138,7 @@ namespace DalreMex
                 // the opposite arch, the same as for canines.
                 URMolarVsi = BuildMeasurementMarkPoint(ur6T, ToothArea.IncisalEdge);
                 ULMolarVsi = BuildMeasurementMarkPoint(ul6T, ToothArea.IncisalEdge);
-                UpperMolarArrowVisual = BuildArrowBetweenTeeth(URMolarVsi, ULMolarVsi, MeasurementType.MolarToMolar, GarroLix.Tools.Arches.UpperArch);
+                UpperMolarArrowVisual = BuildArrowBetweenTeeth(URMolarVsi, ULMolarVsi, MeasurementType.MolarToMolar, GarroLix.Tools.Arches.Upper);
                 URMolarVsi.ArrowVisual = UpperMolarArrowVisual;
                 ULMolarVsi.ArrowVisual = UpperMolarArrowVisual;
             }
@@ -150,7 +149,7 @@ namespace DalreMex
             {
                 LRMolarVsi = BuildMeasurementMarkPoint(lr6T, ToothArea.IncisalEdge);
                 LLMolarVsi = BuildMeasurementMarkPoint(ll6T, ToothArea.IncisalEdge);
-                LowerMolarArrowVisual = BuildArrowBetweenTeeth(LRMolarVsi, LLMolarVsi, MeasurementType.MolarToMolar, GarroLix.Tools.Arches.LowerArch);
+                LowerMolarArrowVisual = BuildArrowBetweenTeeth(LRMolarVsi, LLMolarVsi, MeasurementType.MolarToMolar, GarroLix.Tools.Arches.Lower);
                 LRMolarVsi.ArrowVisual = LowerMolarArrowVisual;
                 LLMolarVsi.ArrowVisual = LowerMolarArrowVisual;
             }
@@ -186,7 +185,7 @@ namespace DalreMex
             // Only IncisalEdge picks a point; any other area leaves the marker at the local origin
             // (0,0,0).
             if (toothArea == ToothArea.IncisalEdge)
-                if (tooth.ParentTheModel.Arch == GarroLix.Tools.Arches.UpperArch)
+                if (tooth.ParentTheModel.Arch == GarroLix.Tools.Arches.Upper)
                     point3d = tooth.Transform.Inverse.Transform(tooth.Geometry.Positions.Select(p => tooth.Transform.Transform(p)).OrderBy(p => p.Y).First());
                     
                 else

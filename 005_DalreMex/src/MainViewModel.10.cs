@@ -31,8 +31,8 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
 
                 // This can be null when no visual belongs to the lower arch. The bar constructor
                 // then gets null, and the BarTagBaseID read below would throw.
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 // The transform is reset after the cloud load. Placement is carried by
                 // FinalTransform3D, which the exclusion area reuses.
@@ -45,7 +45,7 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 // The area is copied into a new DMesh3, so the visual does not share the mesh held
                 // in ExclusionArea.
                 var curve_excluArea = new DMesh3(this.ExclusionArea);
-                this.mainWindow.lowerExclusionArea = new GenericContentVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(curve_excluArea));
+                this.mainWindow.lowerExclusionArea = new GenericContentVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(curve_excluArea));
                 this.mainWindow.lowerExclusionArea.Transform = Transform3D.Identity;
                 // The exclusion area copies the bar's final transform, taken after the cloud load,
                 // so both sit in the same place. It must run after LoadBestSmileFromCloud.
@@ -70,10 +70,10 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 break;
             // Clear_Forward
             case GarroTor.Portals.PortalFixture.Clear_Forward:
-                ComputeClearForwardRequirementBase(Arches.LowerArch, true);
+                ComputeClearForwardRequirementBase(Arches.Lower, true);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 this.mainWindow.lowerBar.Transform = Transform3D.Identity;
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
@@ -84,17 +84,17 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 break;
             // Star_Aligners
             case GarroTor.Portals.PortalFixture.Star_Aligners:
-                ComputeJalreNorsRequirementBase(arch2, false, Arches.LowerArch);
+                ComputeJalreNorsRequirementBase(arch2, false, Arches.Lower);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 // Only BarId 1 has a variant here, and it is applied only when slot 0 is filled.
                 // The manipulator is re-centred on the new content bounds so it pivots around the
                 // variant shape rather than the base bar.
                 if (this.mainWindow.lowerBar.BarId == 1 && this.AuxLowerBarRequirement[0] != null)
                 {
-                    this.mainWindow.lowerBar.Content = this.CreateContent(this.AuxLowerBarRequirement[0]);
+                    this.mainWindow.lowerBar.Content = CreateContent(this.AuxLowerBarRequirement[0]);
                     // Z translation is enabled only for this variant. The other bars keep the
                     // manipulator settings the constructor gives them.
                     this.mainWindow.lowerBar.Manipulator.CanTranslateZ = true;
@@ -110,35 +110,35 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
 
                 break;
             // ParaSolid
-            case GarroTor.Portals.PortalFixture.ParaSolid:
-                ComputeParaSolidRequirementBase(arch2, false, Arches.LowerArch);
+            case GarroTor.Portals.PortalFixture.ParaSolidFixture:
+                ComputeParaSolidRequirementBase(arch2, false, Arches.Lower);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
                 break;
             // OrthoAutomation
-            case GarroTor.Portals.PortalFixture.Ortho_Automation:
+            case GarroTor.Portals.PortalFixture.OrthoFixture:
                 // The numeric arguments are passed as they stand.
                 ComputeOrthoAutomationRequirementBase(arch2, 0, 1);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
                 break;
             // Weltera
-            case GarroTor.Portals.PortalFixture.Weltera:
+            case GarroTor.Portals.PortalFixture.WelteraFixture:
                 ComputeWelteraAlignersRequirementBase(arch2, false, 1);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 var tempGeom = this.LowerBarRequirement;
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(tempGeom));
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(tempGeom));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
 
                 // BarId is only known after LoadBestSmileFromCloud, so the variant shape is picked
@@ -182,19 +182,19 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                         break;
                 }
 
-                this.mainWindow.lowerBar.Content = this.CreateContent(tempGeom);
+                this.mainWindow.lowerBar.Content = CreateContent(tempGeom);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
 
                 break;
             // NewPridedor
-            case GarroTor.Portals.PortalFixture.NewPridedor:
+            case GarroTor.Portals.PortalFixture.PridedorFixture:
                 ComputeNewPridedorAlignersRequirementBase(arch2, 0, 1);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 var tempGeom1 = this.LowerBarRequirement;
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(tempGeom1));
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(tempGeom1));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
 
                 // Same BarId-to-slot mapping as the Weltera branch: 1, 2 and 3 read slots 0, 1
@@ -236,7 +236,7 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                         break;
                 }
 
-                this.mainWindow.lowerBar.Content = this.CreateContent(tempGeom1);
+                this.mainWindow.lowerBar.Content = CreateContent(tempGeom1);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
@@ -248,8 +248,8 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 // take them from _portalConfig.
                 ComputeMaxFlexRequirementBase(this.mainWindow._modelExport.TextSize, this.mainWindow._modelExport.SpacingText, arch2, 0, 1);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
@@ -259,14 +259,14 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
             case GarroTor.Portals.PortalFixture.AlignerDTX:
                 ComputeLanreNorAlignersRequirementBase(arch2, this.mainWindow._portalConfig.TextSize, this.mainWindow._portalConfig.SpacingText, false);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 var tempGeom3 = this.LowerBarRequirement;
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(tempGeom3));
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(tempGeom3));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 // The content is rebuilt from the same base geometry after the cloud load. This
                 // replaces whatever content LoadBestSmileFromCloud may have set with
                 // LowerBarRequirement.
-                this.mainWindow.lowerBar.Content = this.CreateContent(tempGeom3);
+                this.mainWindow.lowerBar.Content = CreateContent(tempGeom3);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
@@ -274,17 +274,17 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
 
                 break;
             // Candid
-            case GarroTor.Portals.PortalFixture.Candid:
-                ComputeCandidAlignersRequirementBase(Arches.LowerArch, CaseID, arch2, this.mainWindow._portalConfig.TextSize, this.mainWindow._portalConfig.SpacingText, false);
+            case GarroTor.Portals.PortalFixture.CandidFixture:
+                ComputeCandidAlignersRequirementBase(Arches.Lower, CaseID, arch2, this.mainWindow._portalConfig.TextSize, this.mainWindow._portalConfig.SpacingText, false);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 var tempGeom4 = this.LowerBarRequirement;
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(tempGeom4));
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(tempGeom4));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
 
                 // As in the AlignerDTX branch, the content is reset to LowerBarRequirement after
                 // the cloud load.
-                this.mainWindow.lowerBar.Content = this.CreateContent(tempGeom4);
+                this.mainWindow.lowerBar.Content = CreateContent(tempGeom4);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
@@ -293,23 +293,23 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
             case GarroTor.Portals.PortalFixture.ParaSolid_As_Galronex:
                 ComputeParaSolidAsGalronexRequirementBase(arch2, false, 1, 0);
 
-                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
                 this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";
                 this.mainWindow.lowerBar.IsHidden = true;
                 this.mainWindow.lowerBar.Show();
                 break;
             // Standard
-            case GarroTor.Portals.PortalFixture.Standard:
+            case GarroTor.Portals.PortalFixture.DefaultFixture:
                 // Standard only builds a bar when AllVisuals2 holds no lower-arch
                 // SmileBarVsiVisual, so loading twice does not add a second lower bar.
-                if (!this.AllVisuals2.OfType<SmileBarVsiVisual>().Any(p => p.Arch == Arches.LowerArch))
+                if (!this.AllVisuals2.OfType<SmileBarVsiVisual>().Any(p => p.Arch == Arches.Lower))
                 {
                     ComputeStandardRequirementBase(arch2, true, 0, 0);
 
-                    x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                    this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, this.CreateContent(this.LowerBarRequirement));
+                    x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                    this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                     this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
 
                     this.mainWindow.lowerBar.ObjectId = "LowerBestSmileBar";

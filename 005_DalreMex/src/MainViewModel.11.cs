@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using DalreMex.Aligners;
 using DalreMex.Extensions;
-using DalreMex.Model;
 using DalreMex.Modeling;
 using Newtonsoft.Json;
 using GarroTor;
@@ -234,7 +233,7 @@ namespace DalreMex
                     mainWindow.upperBar.Show();
                     break;
                 case PortalFixture.Yrio:
-                    ComputeALSDentalAlignersRequirementBase(totalMaxInter, mainWindow._portalConfig.TextSize, mainWindow._portalConfig.SpacingText, false);
+                    ComputeLanreNorAlignersRequirementBase(totalMaxInter, mainWindow._portalConfig.TextSize, mainWindow._portalConfig.SpacingText, false);
                     refmodel = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => (p.ParentTheModel.Arch == Arches.Upper));
                     UpperBarRequirementMesh = UpperBarRequirement;
                     mainWindow.upperBar = new SmileBarVsiVisual(refmodel, mainWindow.ViewPort1, UpperModel, CreateContent(UpperBarRequirementMesh));
@@ -246,7 +245,7 @@ namespace DalreMex
                     mainWindow.upperBar.IsHidden = true;
                     mainWindow.upperBar.Show();
                     break;
-                case PortalFixture.Candid:
+                case PortalFixture.CandidFixture:
                     ComputeCandidAlignersRequirementBase(Arches.Upper, CaseID, totalMaxInter, mainWindow._portalConfig.TextSize, mainWindow._portalConfig.SpacingText, false);
                     refmodel = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => (p.ParentTheModel.Arch == Arches.Upper));
                     UpperBarRequirementMesh = UpperBarRequirement;
@@ -258,7 +257,7 @@ namespace DalreMex
                     mainWindow.upperBar.Show();
                     break;
                 case PortalFixture.WelteraSuprema_Carbo:
-                    ComputeParaSolidAsArcadRequirementBase(totalMaxInter, false, 2, 0);
+                    ComputeParaSolidAsGalronexRequirementBase(totalMaxInter, false, 2, 0);
                     refmodel = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => (p.ParentTheModel.Arch == Arches.Upper));
                     mainWindow.upperBar = new SmileBarVsiVisual(refmodel, mainWindow.ViewPort1, UpperModel, CreateContent(UpperBarRequirement));
                     mainWindow.upperBar.LoadBestSmileFromCloud(revision);
@@ -266,7 +265,7 @@ namespace DalreMex
                     mainWindow.upperBar.IsHidden = true;
                     mainWindow.upperBar.Show();
                     break;
-                case PortalFixture.Standard:
+                case PortalFixture.DefaultFixture:
                     // The Standard fixture builds a bar only when no upper SmileBarVsiVisual
                     // exists yet, so calling this again does not add a second one. When one
                     // exists, refmodel stays null and the tag-base marker below is skipped too.

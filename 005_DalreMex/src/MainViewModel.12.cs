@@ -18,6 +18,8 @@ using System.IO;
 using System.Diagnostics;
 using ModelsTools;
 using System.Windows.Controls;
+using Microsoft.WindowsAzure.Storage.Blob;
+using TorviLio;
 
 namespace DalreMex
 {
@@ -54,7 +56,7 @@ namespace DalreMex
         {
             mainWindow.ViewPort1.ShowWire.IsChecked = true;
             // Any wire whose name does not contain "Upper" is placed on the lower arch.
-            var arch = wireData.Name.Contains("Upper") ? Arches.UpperArch : Arches.LowerArch;
+            var arch = wireData.Name.Contains("Upper") ? Arches.Upper : Arches.Lower;
             var tm = new TheModelBuilder(arch + "Wire", arch, ModelTypes.Wire);
             var wire = new WireArcadVisual3D(0, tm.TheModel, mainWindow.ViewPort1, null, arch);
 
@@ -68,8 +70,8 @@ namespace DalreMex
             // Both edit modes are turned off after the visual is added, so the new wire opens in
             // view mode.
             AddArcadVisual(tm.AddVisualGetFinalTheModel(wire));
-            wire.ArcadViewPort.WirePlaneEditMode.IsChecked = false;
-            wire.ArcadViewPort.ArchWireEditMode.IsChecked = false;
+            wire.GalronexViewPort.WirePlaneEditMode.IsChecked = false;
+            wire.GalronexViewPort.ArchWireEditMode.IsChecked = false;
             mainWindow.ViewPort1.ShowWire.IsChecked = true;
             mainWindow.ViewPort1.ShowWire_Checked(null, null);
         }
@@ -145,7 +147,7 @@ namespace DalreMex
         /// </summary>
         public void RemoveWires(Arches arch)
         {
-            var oArch = arch == Arches.UpperArch ? UpperModel : LowerModel;
+            var oArch = arch == Arches.Upper ? UpperModel : LowerModel;
             // Teeth and brackets are never in this list unless they are ArcadVisual3D. Children
             // that belong to the other arch stay in the group.
             var removelist =
@@ -176,7 +178,7 @@ namespace DalreMex
             // This second pass covers wire visuals that are not children of the arch group. It
             // disposes wire visuals of both arches, but only drops the model of the requested
             // arch.
-            var removalList = AllVisuals.Where(p => p is ArcadVisual3D && p.ParentTheModel.Type == ModelTypes.Wire).ToList();
+            var removalList = AllVisuals.Where(p => p is ArcadVisual3D && p.ParentTheModel.ModelType == ModelTypes.Wire).ToList();
             foreach (var t in removalList)
             {
                 if (t is WireArcadVisual3D && oldPlaneTransform == null)
@@ -238,174 +240,6 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Rebuilds the aligner wire files from the current bracket wire points. Returns false if
-        /// required files are missing or any step throws. Exceptions are logged, not rethrown.
-        /// </summary>
-        public async Task<bool> SaveWires(bool toFile = false, bool showSuccessMessage = true)
-        {
-            FileList files = mainWindow.FileGenerator.Result;
-            if (files == null)
-                throw new Exception("files are null");
-            var uw = files.FindFileByWildCard("UpperAligner", 0);
-            var lw = files.FindFileByWildCard("LowerAligner", 0);
-            string oldWireTempName = null;
-            foreach (var file in files.Files)
-            {
-                if (file.FileRole == FileRole.Wire)
-                {
-                    oldWireTempName = file.FileName;
-                    break;
-                }
-            }
-            // The method can only go on if there is either an aligner file or a wire file to start
-            // from.
-            if (uw == null && lw == null)
-            {
-                if (oldWireTempName == null)
-                {
-                    System.Windows.MessageBox.Show("U/LAligner.txt And Files Wire is not found !");
-                    this.mainWindow.BtnSaveProcessedFiles.Background.Opacity = 1;
-                    Debug.WriteLine("Upper and Lower aligner ARC file is null");
-                    return false;
-                }
-            }
-
-            try
-            {
-                var upperArchDatFiles = files.FindFilesByRole(FileRole.UpperArchDat);
-                var upperArchDatFile = upperArchDatFiles.First();
-
-                // Both new names are the first file's name without its first six characters, with
-                // "UpperW" or "LowerW" put in front. Substring throws if that name is shorter than
-                // six characters.
-                var upperWireArchFileName = "UpperW" + files.Files.First()?.FileName.Substring(6);
-                var lowerWireArchFileName = "LowerW" + files.Files.First()?.FileName.Substring(6);
-                // Existing aligner files are deleted only when a wire file exists to rebuild from.
-                if (uw != null && oldWireTempName != null)
-                    files.DeleteFile(uw);
-                if (lw != null && oldWireTempName != null)
-                    files.DeleteFile(lw);
-
-                // With no aligner files, both wire entries are copied from the same old wire file
-                // in the case folder. The lower one is then byte-patched.
-                if (uw == null && lw == null)
-                {
-                    if (oldWireTempName != null && files.Files.FirstOrDefault(p => p.FileName.StartsWith("UpperW")) == null)
-                    {
-                        var file = new FileItem { FileName = upperWireArchFileName, FileRole = FileRole.Wire };
-                        file.FileContent = File.ReadAllBytes(Path.GetTempPath() + "\\AViewer\\" + mainWindow.caseid + "\\" + oldWireTempName);
-                        files.Files.Add(file);
-                    }
-                    if (oldWireTempName != null)
-                    {
-                        var file = new FileItem { FileName = lowerWireArchFileName, FileRole = FileRole.Wire };
-                        file.FileContent = File.ReadAllBytes(Path.GetTempPath() + "\\AViewer\\" + mainWindow.caseid + "\\" + oldWireTempName);
-                        files.Files.Add(file);
-
-                        HexEditor.HexEditor he = new HexEditor.HexEditor();
-                        he.Data = file.FileContent;
-                        he.ApplyHexModifications(upperWireArchFileName, "0c:0f=ff;0x1e=01;0x20=01;0x22=01;");
-                        he.ApplyHexModifications(lowerWireArchFileName, "0c:0f=ff;0x1e=01;0x20=01");
-                    }
-                    else
-                    {
-                        System.Windows.MessageBox.Show("U/LAligner.txt And ReadArcadFiles Wire is not found !");
-                        mainWindow.BtnSaveProcessedFiles.Background.Opacity = 1;
-                        Debug.WriteLine("Upper and Lower aligner Wire ARC... file is null");
-                        return false;
-                    }
-                }
-
-                // Aligner files are chosen by name. The first name containing "U" is used as upper
-                // and the first containing "L" as lower, and the match is case-sensitive.
-                var archFiles = files.FindFilesByWildCard("Aligner", 0);
-                if (archFiles == null)
-                {
-                    System.Windows.MessageBox.Show("Ufile fileitem is not found !");
-                    Debug.WriteLine("Upper and Lower aligner ARC file is null");
-                    return false;
-                }
-
-                var archUFile = archFiles.FirstOrDefault(item => item.FileName.Contains("U"));
-                var archLFile = archFiles.FirstOrDefault(item => item.FileName.Contains("L"));
-                var newWireRouteAtpList = new List<string>();
-                var newWireRouteAtpList2 = new List<string>();
-                // Each bracket's wire point goes into one route line "id;x;y;z". The numbers are
-                // written in the current culture's number format.
-                foreach (var bracket in AllVisuals.OfType<BracketArcadVisual3D>())
-                {
-                    double angle = 0.0;
-                    var point = bracket.GetFinalTransform3D(null)
-                                .Transform(bracket.BracketPoints.WirePoint);
-                    // InitialTransform returns the converted point and, through angle, a sign that
-                    // picks which axes get mirrored.
-                    var newPoint = ArcadFile.InitialTransform(point, bracket.ParentTheModel.Arch, out angle);
-
-                    // The id is the arch digit (2 for upper, 1 for lower) followed by the bracket
-                    // index. Example: upper bracket 6 becomes "26".
-                    var idString = (bracket.ParentTheModel.Arch == Arches.UpperArch ? 2 : 1).ToString() + bracket.BracketIdIndex.ToString();
-                    if (angle > 0)
-                    {
-                        newPoint.X *= -1;
-                        newPoint.Z *= -1;
-                    }
-                    else
-                    {
-                        newPoint.Y *= -1;
-                    }
-                    // Worked example with angle <= 0: (3, -5, 10) is mirrored to (3, 5, 10), then
-                    // offset to (3, 77, 82).
-                    newPoint.Y += 72;
-                    newPoint.Z += 72;
-                    newWireRouteAtpList.Add(idString + ";" + newPoint.X + ";" + newPoint.Y + ";" + newPoint.Z);
-                }
-                // Checked only after the route is built. If either aligner file is missing,
-                // nothing is generated.
-                if (archUFile == null || archLFile == null)
-                    return false;
-                // The route of all brackets, from both arches, is stored on the upper aligner file
-                // only.
-                archUFile.WireRouteList = newWireRouteAtpList;
-
-                var awm = new ArcFile();
-                FileList wireFiles;
-                awm.GenerateArc(archUFile, archLFile, out wireFiles, true, null);
-                awm.GenerateAtp(upperArchDatFile, newWireRouteAtpList, newWireRouteAtpList2);
-                // Atp is generated twice from the same route, the second time with the extra flag
-                // set.
-                awm.GenerateAtp(upperArchDatFile, newWireRouteAtpList, newWireRouteAtpList2, true);
-
-                if (toFile)
-                {
-                    // Old wire files are deleted from the case folder before the list is written
-                    // out, so no stale wire file is left beside the new ones.
-                    var foldername = Path.GetTempPath() + "\\AViewer\\" + mainWindow.caseid;
-                    var oldwire = FileList.FindFilesByWildCard("Wire");
-                    foreach (var wire in oldwire)
-                    {
-                        File.Delete(foldername + "\\" + wire.FileName);
-                    }
-                    files.SaveFilesToDisk(Path.GetTempPath() + "\\AViewer\\" + mainWindow.caseid + "\\");
-                }
-
-                if (showSuccessMessage)
-                {
-                    mainWindow.SystemMessage($"Saving Aligner Process Success");
-                    mainWindow.BtnSaveProcessedFiles.Background.Opacity = 1;
-                    this.mainWindow.BtnSaveProcessedFiles.Foreground = new SolidColorBrush(Colors.Black);
-                }
-
-                return true;
-            }
-            catch (Exception Err)
-            {
-                Line.Info(Err.ToString());
-                Debug.WriteLine(Err.StackTrace);
-                return false;
-            }
-        }
-
-        /// <summary>
         /// Links both sides so each object can reach the other. Does nothing if either one is null.
         /// </summary>
         public void CoupleToothAndBracket(ToothArcadVisual3D tooth, BracketArcadVisual3D bracket)
@@ -419,156 +253,147 @@ namespace DalreMex
             bracket.Coupled = true;
         }
 
+        /// <summary>
+        /// Writes the case's models back as the case file the load reads ("1 A U 0.ver1.arc": the GalronexCase JSON,
+        /// one AlbFile per visual with its mesh, texture coordinates, ids and links), zipped as the entry
+        /// "1 A U 0.alb" into the case blob at the root of the case container; the case listing downloads and
+        /// unpacks it back to that file. Returns false (logged) on failure.
+        /// </summary>
         public async Task<bool> SaveAlbFile()
         {
-            var files = mainWindow.FileGenerator.Result;
-            var bracketsTxtFiles = files.FindFilesByRole(FileRole.BracketsTxt);
-            var bracketsTxtFile = bracketsTxtFiles.First();
-            var filePath = mainWindow.TextureToken.bracketurl + "/" + bracketsTxtFile?.FileName + ".txt";
-            var bracketsList = LantevanApi.GetLantevanJson(
-                mainWindow.TextureToken.brackettxturl + "/" + bracketsTxtFile?.FileName +
-                ".txt");
-            var currentBracketList = BracketManager.ReadFromArcad(bracketsList);
-            BracketManager.WriteToArcad(currentBracketList);
-            var savedFile = files.FindFileByWildCard("B", 0);
-            var currentALBFile = savedFile.FileName;
-            FileList result = new FileList();
-            AggregateWireManager aggregateWireManager = new AggregateWireManager();
-            if (savedFile != null)
+            try
             {
-                await aggregateWireManager.Save(savedFile, ArcadFile.currentArcadFiles, result);
+                var files = new List<AlbFile>();
+                // Only the model types LoadChilds builds visuals for, so the file loads back.
+                var types = new[] { ModelTypes.Base, ModelTypes.Bracket, ModelTypes.Tooth, ModelTypes.Jig, ModelTypes.Root,
+                    ModelTypes.TemporaryRoot, ModelTypes.Print, ModelTypes.PostTreatmentSetup };
+                foreach (var visual in FileList.Models.Where(m => m.Models != null && types.Contains(m.ModelType))
+                             .SelectMany(m => m.Models.Childrens).Select(c => c.Visual3D).Where(v => v != null).Distinct())
+                {
+                    var mesh = FirstMesh(visual.Content);
+                    if (mesh == null)
+                        continue;
+                    var saved = visual.ParentTheModel.ALBFile;
+                    files.Add(new AlbFile
+                    {
+                        ParentTheModel = visual.ParentTheModel,
+                        Index = visual.Index,
+                        ObjectId = visual.ObjectId,
+                        ObjectName = saved?.ObjectName ?? visual.ObjectName,
+                        CatalogId = (visual as BracketGalronexVisual3D)?.CatalogId ?? saved?.CatalogId,
+                        // Tooth -> its bracket, bracket -> its tooth, jig -> its bracket, as UpdateMyObject links them back.
+                        MyObject = ((visual as ToothGalronexVisual3D)?._myBracket ?? (visual as BracketGalronexVisual3D)?._myTooth
+                                    ?? (GalronexVisual3D)(visual as JigGalronexVisual3D)?._myBracket)?.ObjectId ?? saved?.MyObject,
+                        Geometry = ToCaseGeometry(mesh)
+                    });
+                }
+                if (files.Count == 0)
+                {
+                    _logger.Log("SaveAlbFile: no models to save", LoggingLevel.WARNING);
+                    return false;
+                }
+                // Marks a file written by the program, so the load skips the treatment-plan check of untouched files.
+                var albCase = new GalronexCase { CaseId = mainWindow.caseid, Files = files, HasModification = true };
+                return await SaveCaseFileToCloud(albCase, "1 A U 0", name => Path.GetFileNameWithoutExtension(name) == "1 A U 0");
             }
-            string FileName = currentALBFile.Substring(0, currentALBFile.Length - 4);
-            string ALBfilePath = mainWindow.TextureToken.alburl + "/" + FileName + ".alb";
-            return false;
+            catch (Exception ex)
+            {
+                _logger.LogException("MainViewModel => SaveAlbFile", ex);
+                return false;
+            }
         }
 
         /// <summary>
-        /// Rebuilds the CT case files from the current teeth and swaps in the updated aligner
-        /// files. In complete mode without completed models, it returns true without doing
-        /// anything.
+        /// Writes the CBCT bone and root meshes with their placement (fine-tuned by TranslateCbct/RotateCbct) as the
+        /// CBCT case file "1 C U 0.ver1.arc" the CBCT load reads, and uploads it as the case's "1 C U" blob.
         /// </summary>
         public async Task<bool> SaveCBCTModels()
         {
-            string caseid = mainWindow.teethManager.CaseID;
-
-            var CTModels = mainWindow.FileGenerator.Result.Files.FirstOrDefault(p => p.FileRole == FileRole.Alb && p.FileName.Contains(".CT"));
-
-            if (mainWindow.UsedCompleteMode == true)
-                if (mainWindow.CompletedModels == null)
-                    return true;
-
-            DicomSpace.TCONV o = new DicomSpace.TCONV();
-            AWModels Data;
-            // Outside complete mode, the models are rebuilt from the case id alone. In complete
-            // mode, the completed models are also passed in.
-            if (mainWindow.UsedCompleteMode == false)
-                Data = o.UpdateDCtoAWModels(caseid);
-            else
-                Data = o.UpdateDCtoAWModels(caseid, mainWindow.CompletedModels);
-            var usingBrackets = mainWindow.teethManager.UsingBrackets;
-            var includeOnlyBrackets = mainWindow.teethManager.BracketsOnly;
-            var textureFiles = mainWindow.FileGenerator.Result.FindFilesByRole(FileRole.BracketsTxt);
-            var ctModelsSlm = mainWindow.FileGenerator.Result.FindFilesByWildCard(".CT.slm");
-            var ctModelsAlb = mainWindow.FileGenerator.Result.FindFilesByWildCard(".CT.alb");
-
-            TextureToken token = new TextureToken();
-            token.etifileurl = mainWindow.TextureToken.etifileurl;
-            token.albtxtfileurl = mainWindow.TextureToken.albtxtfileurl;
-            var writtenFiles = await mainWindow.teethManager.SaveNewCTFiles(caseid, usingBrackets, includeOnlyBrackets, textureFiles, ctModelsSlm, ctModelsAlb, Data.CompressedArchivesDictionary, token);
-
-            var files = mainWindow.FileGenerator.Result;
-            var archFiles = files.FindFilesByWildCard("Aligner", 0).ToList();
-            if (archFiles == null)
+            try
             {
-                mainWindow.SystemMessage($"Dosyalar hazırlanamadı (1010)");
-                System.Windows.MessageBox.Show("Ufile fileitem is not found !");
-                return false;
-            }
-            var uw = archFiles.FirstOrDefault(item => item.FileName.Contains("U"));
-            var lw = archFiles.FirstOrDefault(item => item.FileName.Contains("L"));
-
-            if (uw == null || lw == null)
-            {
-                mainWindow.SystemMessage("Dosyalar Hazırlanamadı(1020)");
-                System.Windows.MessageBox.Show("U/L is not found !");
-                return false;
-            }
-
-            // The old U/L aligner entries are removed before the updated ones are added, so the
-            // list never holds two of either.
-            files.Files.Remove(uw);
-            files.Files.Remove(lw);
-            archFiles.Clear();
-
-            var updatedArchFiles = mainWindow.teethManager.UpdateAlignerFiles(Data.CompressedArchivesFiles);
-
-            var UArchFile = updatedArchFiles.FirstOrDefault(p => p.FileName.Contains("Up"));
-            var LArchFile = updatedArchFiles.FirstOrDefault(p => p.FileName.Contains("Lo"));
-
-            // The updated names use "Up"/"Lo"; they are renamed to "U"/"L" so later name lookups
-            // still find them. Both files must exist, or the rename throws.
-            UArchFile.FileName = UArchFile.FileName.Replace("Up", "U");
-            LArchFile.FileName = LArchFile.FileName.Replace("Lo", "L");
-
-            files.Files.Add(UArchFile);
-            files.Files.Add(LArchFile);
-            // Only the first wire file takes over the old upper aligner route and gets the same
-            // rename.
-            foreach (FileItem fileItem in updatedArchFiles)
-            {
-                if (fileItem.FileRole == FileRole.Wire)
+                var files = new List<AlbFileCbct2>();
+                foreach (var visual in AllVisuals2.Where(p => p is CbctBoneVsiVisual || p is CbctRootVsiVisual))
                 {
-                    fileItem.WireRouteList = uw.WireRouteList;
-                    fileItem.FileName = fileItem.FileName.Replace("Up", "U");
-                    fileItem.FileName = fileItem.FileName.Replace("Lo", "L");
-                    break;
+                    var mesh = FirstMesh(visual.Content);
+                    if (mesh == null)
+                        continue;
+                    files.Add(new AlbFileCbct2
+                    {
+                        Geometry = ToCaseGeometry(mesh),
+                        ObjectType = visual.GetType().ToString(),
+                        Arch = visual.Arch,
+                        MyToothObjectId = (visual as CbctRootVsiVisual)?.MyTooth?.ObjectId,
+                        Tranformation = ((ITransformable)visual).PreTreatmentTransform3D?.Value ?? Matrix3D.Identity
+                    });
                 }
+                if (files.Count == 0)
+                {
+                    _logger.Log("SaveCBCTModels: no CBCT models to save", LoggingLevel.WARNING);
+                    return false;
+                }
+                return await SaveCaseFileToCloud(new GalronexCbctCase2 { Files = files }, "1 C U 0", name => name.Contains("1 C U"));
             }
-
-            // Bracket-only cases run the ALB-only process. All other cases regenerate the new CT
-            // files.
-            if (usingBrackets == true && includeOnlyBrackets == true)
+            catch (Exception ex)
             {
-                mainWindow.FileGenerator.Result = await mainWindow.FileGenerator.StartTeethCBCTProcessAlbOnly(updatedArchFiles);
+                _logger.LogException("MainViewModel => SaveCBCTModels", ex);
+                return false;
             }
-            else
-            {
-                mainWindow.FileGenerator.Result = await mainWindow.FileGenerator.StartTeethCBCTProcessNewCtFilesOnly(updatedArchFiles);
-            }
-
-            return true;
-
         }
 
-        public async void SaveAlbFileBk()
+        private static MeshGeometry3D FirstMesh(Model3D model)
         {
-            var files = mainWindow.FileGenerator.Result;
-            var bracketsTxtFiles = files.FindFilesByRole(FileRole.BracketsTxt);
-            var bracketsTxtFile = bracketsTxtFiles.First();
-            var filePath = mainWindow.TextureToken.bracketurl + "/" + bracketsTxtFile?.FileName + ".txt";
-            var bracketsList = LantevanApi.GetLantevanJson(
-                mainWindow.TextureToken.brackettxturl + "/" + bracketsTxtFile?.FileName +
-                ".txt");
-            var currentBracketList = BracketManager.ReadFromArcad(bracketsList);
-            BracketManager.WriteToArcad(currentBracketList);
-            var savedFile = files.FindFileByWildCard("B", 0);
+            if (model is Model3DGroup group)
+                return group.Children.Select(FirstMesh).FirstOrDefault(m => m != null);
+            return (model as GeometryModel3D)?.Geometry as MeshGeometry3D;
+        }
 
-            var currentALBFile = savedFile.FileName;
+        /// <summary>Frozen copies, so the file can be written off the UI thread.</summary>
+        private static MainWindow.GalronexGeometry ToCaseGeometry(MeshGeometry3D mesh)
+        {
+            return new MainWindow.GalronexGeometry
+            {
+                Positions = (Point3DCollection)mesh.Positions.GetAsFrozen(),
+                Normals = (Vector3DCollection)mesh.Normals?.GetAsFrozen(),
+                TextureCoordinates = (PointCollection)mesh.TextureCoordinates?.GetAsFrozen(),
+                Triangles = (Int32Collection)mesh.TriangleIndices.GetAsFrozen()
+            };
+        }
 
-            FileList result = new FileList();
-            AggregateWireManager aggregateWireManager = new AggregateWireManager();
-            if (savedFile != null)
+        /// <summary>
+        /// Writes caseFile as JSON to "&lt;stem&gt;.ver1.arc" in the case folder, zips it as the entry "&lt;stem&gt;.alb" and
+        /// uploads the zip to the root of the case container, over the case blob isCaseBlob finds there (else
+        /// "&lt;stem&gt;.zip"). The blob's MD5 is written beside the file as the unzip does, so the next load keeps it.
+        /// </summary>
+        private async Task<bool> SaveCaseFileToCloud(object caseFile, string stem, Func<string, bool> isCaseBlob)
+        {
+            var folder = CaseFolder;
+            var containerName = mainWindow.caseid.ToString().ToLower();
+            return await Task.Run(() =>
             {
-                await aggregateWireManager.Save(savedFile, ArcadFile.currentArcadFiles, result);
-            }
-            string FileName = currentALBFile.Substring(0, currentALBFile.Length - 4);
-            string ALBfilePath = mainWindow.TextureToken.alburl + "/" + FileName + ".alb";
-            if (mainWindow.TextureToken != null)
-            {
-                if (currentALBFile != "")
-                    AggregateWireManager.CompressArchive(ALBfilePath, ".tmp", currentALBFile);
-            }
+                Directory.CreateDirectory(folder);
+                var arcPath = Path.Combine(folder, stem + ".ver1.arc");
+                var zipPath = Path.Combine(folder, stem + ".zip");
+                using (var writer = new StreamWriter(arcPath))
+                    new JsonSerializer().Serialize(writer, caseFile);
+                using (var zip = new Ionic.Zip.ZipFile())
+                {
+                    zip.AddFile(arcPath, "").FileName = stem + ".alb";
+                    zip.Save(zipPath);
+                }
+
+                var container = cloudHelper.Client.GetContainerReference(containerName);
+                container.CreateIfNotExists();
+                var blobName = container.ListBlobs().OfType<CloudBlockBlob>().Select(b => b.Name).FirstOrDefault(isCaseBlob)
+                               ?? stem + ".zip";
+                var blob = container.GetBlockBlobReference(blobName);
+                blob.UploadFromFile(zipPath);
+                File.Delete(zipPath);
+                blob.FetchAttributes();
+                if (blob.Properties.ContentMD5 != null)
+                    File.WriteAllText(Path.Combine(folder, stem + ".ver1.MD5"), blob.Properties.ContentMD5);
+                _logger.Log($"Saved {stem} to {containerName}/{blobName}", LoggingLevel.INFO);
+                return true;
+            });
         }
 
         /// <summary>
@@ -783,7 +608,7 @@ namespace DalreMex
             }
             else
             {
-                var fileItem = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.UpperArch);
+                var fileItem = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
                 if (fileItem != null)
                     UpperPrintModel = fileItem.Content as Model3DGroup;
             }
@@ -795,7 +620,7 @@ namespace DalreMex
             }
             else
             {
-                var fileItem = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                var fileItem = AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 if (fileItem != null)
                     LowerPrintModel = fileItem.Content as Model3DGroup;
             }

@@ -2,9 +2,7 @@ using GarroLix;
 using GarroLix.Extensions;
 using GarroLix.Tools;
 using TorviLio;
-using TorviLio.Extensions;
 using DalreMex.Aligners;
-using DalreMex.Export;
 using DalreMex.Extensions;
 using DalreMex.FileMan;
 using DalreMex.Modeling;
@@ -36,10 +34,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using Ac = GarroLix.Tools.GalronexConstants;
-using RM = GarroLix.Tools.RemovablesConstants;
-using MP = GarroLix.Tools.MiniPlateConstants;
-using SB = GarroLix.Tools.ScrewBaseConstants;
 using DalreMex.Split;
 using Path = System.IO.Path;
 using Vector3 = RP.MathSlim.Math3.Vector3;
@@ -289,10 +283,10 @@ namespace DalreMex
             {
                 var message = "File name " + s + " does not match arch type " + ((arches == Arches.Upper) ? "\"Upper\"" : "\"Lower\"") + " from import button.";
                 var res = MessageBox.Show(message+ " \r\nImport this file anyways?", "Warning", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                _logger.Log(message, LoggingLevel.Verbose);
+                _logger.Log(message, LoggingLevel.DEBUG);
                 if (res == MessageBoxResult.No)
                 {
-                    _logger.Log("Skipping import of file " + s + ". Arch from name does not match Import button Arch.", LoggingLevel.Normal);
+                    _logger.Log("Skipping import of file " + s + ". Arch from name does not match Import button Arch.", LoggingLevel.INFO);
                     return;
                 }
                 filearch = arches;
@@ -303,7 +297,7 @@ namespace DalreMex
             {
                 _closestTooth = AllVisuals.OfType<ToothGalronexVisual3D>().First(p => p.ParentTheModel.Arch == filearch);
             }
-            AddGalronexVisual(file, filearch, ModelTypes.Shell, mainWindow.ViewPort1, model.Children[0], _closestTooth);
+            AddGalronexVisual(file, filearch, ModelTypes.CbctRoot, mainWindow.ViewPort1, model.Children[0], _closestTooth);
             mainWindow.control.ShowCbctRoot.IsChecked = true;
             mainWindow.control.ShowCbctRoot.Visibility = Visibility.Visible;
             Update(false);
@@ -363,7 +357,7 @@ namespace DalreMex
             // Any name without "maxi" is taken as Lower.
             Arches filearch = Path.GetFileNameWithoutExtension(file).ToLower().Contains("maxi")? Arches.Upper : Arches.Lower;
 
-            AddGalronexVisual(file, filearch, ModelTypes.Bone, mainWindow.ViewPort1, model.Children[0], null);
+            AddGalronexVisual(file, filearch, ModelTypes.CbctBone, mainWindow.ViewPort1, model.Children[0], null);
             mainWindow.control.ShowCbctBone.IsChecked = true;
             mainWindow.control.ShowCbctBone.Visibility = Visibility.Visible;
             Update(false);

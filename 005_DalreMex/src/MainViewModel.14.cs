@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
@@ -55,7 +56,7 @@ namespace DalreMex
 
             var visibleTeeth = AllVisuals.OfType<ToothGalronexVisual3D>().Where((p) => p.OnScreen);
 
-            GarroLix.Tools.Arches arch = GarroLix.Tools.Arches.Unknown;
+            GarroLix.Tools.Arches arch = GarroLix.Tools.Arches.None;
 
             // All() is true for an empty sequence, so with no tooth on screen the arch resolves to
             // Lower and only lower CBCT visuals move. Mixed upper and lower teeth leave it
@@ -79,7 +80,7 @@ namespace DalreMex
                 ITransformable v = visual as ITransformable;
                 if (v != null)
                 {
-                    if (arch == GarroLix.Tools.Arches.Unknown || visual.Arch == arch)
+                    if (arch == GarroLix.Tools.Arches.None || visual.Arch == arch)
                     {
                         // The nudge is appended to the existing pre-treatment transform, so
                         // repeated calls add up: five presses of 0 give 0.5 along up.
@@ -124,7 +125,7 @@ namespace DalreMex
             object visual = null;
             switch (modelType)
             {
-                case GarroLix.Tools.ModelTypes.Jaw:
+                case GarroLix.Tools.ModelTypes.Base:
                     {
                         int st = nextString(null, ref i).Value;
 
@@ -135,14 +136,14 @@ namespace DalreMex
                         }
                         break;
                     }
-                case GarroLix.Tools.ModelTypes.MkB:
+                case GarroLix.Tools.ModelTypes.Bracket:
                     {
                         int st = nextString(null, ref i).Value;
 
                         visual = new BracketGalronexVisual3D(st, builder.TheModel, viewPort, content);
                         break;
                     }
-                case GarroLix.Tools.ModelTypes.Crown:
+                case GarroLix.Tools.ModelTypes.Tooth:
                     {
                         int st = nextString(null, ref i).Value;
 
@@ -178,21 +179,21 @@ namespace DalreMex
                         visual = new TemporaryRootGalronexVisual3D(st, builder.TheModel, viewPort, content);
                         break;
                     }
-                case ModelTypes.FinalPrint:
+                case ModelTypes.Print:
                     {
                         int st = nextString(null, ref i).Value;
 
                         visual = new PrintGalronexVisual3D(st, builder.TheModel, viewPort, content);
                         break;
                     }
-                case ModelTypes.PatientAfterRaProfileAfterCutRealTeeth:
+                case ModelTypes.PostTreatmentSetup:
                     {
                         int st = nextString(null, ref i).Value;
 
                         visual = new PostTreatmentGalronexVisual3D(st, builder.TheModel, viewPort, content);
                         break;
                     }
-                case ModelTypes.CbctBoneStl:
+                case ModelTypes.CbctBone:
                     {
                         var group = new Model3DGroup();
                         group.Children.Add(content);
@@ -201,7 +202,7 @@ namespace DalreMex
                         visual = new CbctBoneVsiVisual(viewPort, arch == GarroLix.Tools.Arches.Upper ? UpperModel : LowerModel, group, arch);
                         break;
                     }
-                case ModelTypes.CbctRootStl:
+                case ModelTypes.CbctRoot:
                     {
                         var group = new Model3DGroup();
                         group.Children.Add(content);
@@ -227,7 +228,7 @@ namespace DalreMex
             string name = Path.GetFileNameWithoutExtension(file);
             // A file name containing "jaw" in any case imports as a jaw. Anything else imports as
             // a crown.
-            var modelType = (name != null && name.ToLower().Contains("jaw")) ? ModelTypes.Jaw : ModelTypes.Crown;
+            var modelType = (name != null && name.ToLower().Contains("jaw")) ? ModelTypes.Base : ModelTypes.Tooth;
             var content = new StLReader().Read(file);
             var group = new Model3DGroup();
             var mg = new MeshGeometry3D();
@@ -283,219 +284,35 @@ namespace DalreMex
                 }
             });
         }
-        public async Task<bool> SaveBracketPositions(bool showSuccessMessage = true)
-        {
-            // No positions to save still counts as success, and the message appears only when
-            // showSuccessMessage is set.
-            if (BracketPositions == null)
-            {
-                if (showSuccessMessage)
-                {
-                    MessageBox.Show("There isn't any Bracket Positions to save. ");
-                }
-                return true;
-            }
 
-            foreach (BracketPositionData bracketPosition in BracketPositions)
-            {
-                // Each bracket is stored as its translation minus the position of one of four
-                // reference parts. For example, OffsetX 12.5 with part X 10.0 stores 2.5. All four
-                // parts must exist in Teeth.Parts, or the indexer throws.
-                bracketPosition.LowerLeftX = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetX - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_1"].Position.X;
-                bracketPosition.LowerLeftY = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetY - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_1"].Position.Y;
-                bracketPosition.LowerLeftZ = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetZ - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_1"].Position.Z;
-                bracketPosition.LowerRightX = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetX - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_1"].Position.X;
-                bracketPosition.LowerRightY = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetY - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_1"].Position.Y;
-                bracketPosition.LowerRightZ = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetZ - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_1"].Position.Z;
-                bracketPosition.UpperLeftX = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetX - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_2"].Position.X;
-                bracketPosition.UpperLeftY = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetY - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_2"].Position.Y;
-                bracketPosition.UpperLeftZ = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetZ - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIL_2"].Position.Z;
-                bracketPosition.UpperRightX = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetX - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_2"].Position.X;
-                bracketPosition.UpperRightY = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetY - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_2"].Position.Y;
-                bracketPosition.UpperRightZ = bracketPosition.ParentTheModel.Models.Childrens[0].Visual3D.Transform3D.Value.OffsetZ - mainWindow.CurrentCase.Teeth.Parts["TE_NTG43_FDIR_2"].Position.Z;
-
-
-                var teete = ScreenShotHelper.GetScreenShot(mainWindow.ViewPort1, mainWindow, new string[] { bracketPosition.ParentTheModel.Path });
-                // for the preview
-                var source = new string(ModelTypeInfo.GetPreviewImageProfile(bracketPosition.ModelType).ToCharArray());
-
-                Random rnd = new Random();
-
-                // Random.Next excludes the upper bound, so the suffix runs from 1 to 9999998.
-                var source2 = source + "_" + rnd.Next(1, 9999999);
-                // File.Copy does not overwrite, so it throws if either target already exists.
-                File.Copy(teete, source);
-                File.Copy(teete, source2);
-                var viewportCenterX = ((mainWindow.ViewPort1.ActualWidth) / 2);
-                var viewportCenterY = ((mainWindow.ViewPort1.ActualHeight) / 2);
-
-                // Only the first mesh whose centroid-moved positions include a point with Z
-                // exactly 1.0 is uploaded. The loop stops after that upload, and if no mesh
-                // qualifies nothing is uploaded for this bracket.
-                for (int i = 0; i < bracketPosition.MeshGeometry3Ds.Count; i++)
-                {
-                // first we need the orgin transform 
-                var transform = Transform3DHelper.CombineTransform(bracketPosition.ParentTheModel.Models.Model3DVisual[0].OriginalTransform3D, Transform3DHelper.CombineTransform(mainWindow.ViewPort1.Camera.GetViewMatrix(), RenderExtensions.GetTotalTransform(mainWindow.ViewPort1.Viewport, viewportCenterX, viewportCenterY)));
-
-                var meshGeometryFor2DImage = bracketPosition.MeshGeometry3Ds[i];
-                // The Z test uses exact floating-point equality, so 0.9999999 does not match.
-                bool flag = meshGeometryFor2DImage.ToCentroid(
-                        bracketPosition.ParentTheModel.Models.Model3DVisual[0].OriginalTransform3D
-                    ).Positions.ToList().Exists((p) => p.Z == 1.0);
-
-                if (flag)
-                {
-                    await AddModelImage(mainWindow.CurrentCase.Id, meshGeometryFor2DImage, transform);
-                    break;
-                }
-            }
-
-            }
-            return true;
-        }
-
+        /// <summary>
+        /// Replaces the case's saved bracket positions (the BracketPositions table that
+        /// LoadBracketPositionFromCloudAsync reads) with the brackets placed now: each one's shape key and three
+        /// placement points, its mesh kept in the local bracket library.
+        /// </summary>
         public async void ClearBracketPositions()
         {
-            // ConfigureAwait(false) lets the rest of this method, including
-            // LoadBracketsFromLocalLibrary, continue on a thread-pool thread.
-            var data = await HttpRequestManager.httpCaseService.ClearModelPositionAsync(mainWindow.CurrentCase.Id)
-                .ConfigureAwait(false);
-
-            // A non-zero code ends the method without touching any brackets. So does a success
-            // with null data.
-            if (data.Code == 0)
+            try
             {
-                if (data.Data == null)
+                BracketPositions = AllVisuals.OfType<BracketGalronexVisual3D>().Select(p => new BracketPositionData(p)).ToList();
+                var packet = new DynamicObject<List<BracketPositionData>>
                 {
-                    return;
-                }
-
-                var bracketItems = data.Data;
-
-                foreach (var bracketItem in bracketItems)
+                    tablename = "BracketPositions",
+                    uniqueid = mainWindow.caseid.ToString(),
+                    data = BracketPositions
+                };
+                using (var client = new GalronexApiHttpClient(Properties.Settings.Default.GalronexApiBaseAddress))
                 {
-                    var bracketPosition = new BracketPositionData
-                    {
-                        ParentTheModel = new TheModel()
-                        {
-                            Arch = (GarroLix.Tools.Arches)Enum.Parse(typeof(GarroLix.Tools.Arches),
-                                ((bracketItem.Value.Arch == string.Empty || bracketItem.Value.Arch == null) ? "upper" : bracketItem.Value.Arch)),
-                            ModelType = ModelTypes.MkB
-                        },
-                        LowerLeftX = bracketItem.Value.LowerLeftX,
-                        LowerLeftY = bracketItem.Value.LowerLeftY,
-                        LowerLeftZ = bracketItem.Value.LowerLeftZ,
-                        LowerRightX = bracketItem.Value.LowerRightX,
-                        LowerRightY = bracketItem.Value.LowerRightY,
-                        LowerRightZ = bracketItem.Value.LowerRightZ,
-                        UpperLeftX = bracketItem.Value.UpperLeftX,
-                        UpperLeftY = bracketItem.Value.UpperLeftY,
-                        UpperLeftZ = bracketItem.Value.UpperLeftZ,
-                        UpperRightX = bracketItem.Value.UpperRightX,
-                        UpperRightY = bracketItem.Value.UpperRightY,
-                        UpperRightZ = bracketItem.Value.UpperRightZ,
-                    };
-                    // The bracket is attached to the crown of the same arch and tooth position
-                    // that has exactly one child model. If none matches, it keeps the placeholder
-                    // model built above.
-                    foreach (TheModel model in FileList.Models)
-                    {
-                        if (model.ModelType == ModelTypes.Crown)
-                        {
-                            if (model.Arch == bracketPosition.ParentTheModel.Arch)
-                            {
-                                if (model.ToothPositionId == bracketItem.Value.ToothPositionId)
-                                {
-                                    if (model.Models.Childrens.Count == 1)
-                                    {
-                                        bracketPosition.ParentTheModel = model;
-                                        break;
-                                    }
-                                }
-                            }
-                        }
-                    }
+                    var content = new StringContent(JsonConvert.SerializeObject(packet), Encoding.Unicode, "application/json");
+                    var result = await client.PostAsync("/api/BigData/DynamicBigData", content);
+                    result.EnsureSuccessStatusCode();
                 }
-                LoadBracketsFromLocalLibrary();
-                
-                return;
+                MessageBox.Show($"{BracketPositions.Count} bracket positions saved.");
             }
-        }
-        public void LoadBracketsFromLocalLibrary()
-        {
-            if (BracketPositions != null)
+            catch (Exception ex)
             {
-                foreach (BracketPositionData bracketPosition in BracketPositions)
-                {
-                    // Looks for a still-empty entry (no child models) with the same URI as this
-                    // bracket's model.
-                    TheModel theModel =
-                        (from p in FileList.Models
-                         where p.URI == bracketPosition.ParentTheModel.URI && p.Models.Childrens.Count == 0
-                         select p).FirstOrDefault();
-
-                    // Geometry is loaded from the bracket's local JSON file when no empty entry
-                    // exists or that entry is already downloaded. Otherwise the bracket is left
-                    // alone here.
-                    if (theModel == null
-                        || theModel.Downloaded
-                        )
-                    {
-                        var fs = new StreamReader(bracketPosition.FilePath);
-                        var fileData = fs.ReadToEnd();
-                        fs.Close();
-                        fs.Dispose();
-                        GalronexGeometry geometry = JsonConvert.DeserializeObject<GalronexGeometry>(fileData);
-
-                        // Three anchor points, first, last and the one at Count/2 - 1, are matched
-                        // to GeometryPoints to build the placement. With 10 positions the anchors
-                        // are indices 0, 9 and 4. The geometry needs at least two positions.
-                        var transform3D = new List<Point3D>()
-                        {
-                            geometry.Positions[0],
-                            geometry.Positions[geometry.Positions.Count - 1],
-                            geometry.Positions[geometry.Positions.Count / 2 - 1]
-                        }.GetTransform3D2(bracketPosition.GeometryPoints);
-
-                        GeometryModel3D G = new GeometryModel3D()
-                        {
-                            Geometry = new MeshGeometry3D()
-                            {
-                                Normals = geometry.Normals,
-                                Positions = geometry.Positions,
-                                TriangleIndices = geometry.Triangles
-                            },
-                            Material = Materials.White
-                        };
-                        var bracketVisual = new BracketGalronexVisual3D(0, bracketPosition.ParentTheModel, mainWindow.ViewPort1, G);
-                        // The bracket's model is added and the empty entry with the same URI is
-                        // removed, so the list holds one entry per URI.
-                        FileList.Models.Add(bracketPosition.ParentTheModel);
-                        FileList.Models.Remove(theModel);
-
-                        string name = Path.GetFileName(bracketPosition.ParentTheModel.Path);
-
-                        bracketPosition.ParentTheModel.Models.Childrens.Add(new Model()
-                        {
-                            Visual3D = bracketVisual,
-                            Name = name
-                        });
-
-                        bracketPosition.ParentTheModel.Models.Model3DVisual =
-                            new List<GalronexVisual3D>() { bracketVisual };
-                        // A clone is stored, so later edits to transform3D do not reach the
-                        // visual.
-                        bracketVisual.OriginalTransform3D = transform3D.Clone();
-                    }
-                }
-
-                // Clearing each jig's bracket link makes jigs stop pointing at brackets from
-                // before this reload.
-                foreach (JigGalronexVisual3D jigGalronexVisual3D in AllVisuals.OfType<JigGalronexVisual3D>())
-                {
-                    jigGalronexVisual3D._myBracket = null;
-                }
-
+                _logger.LogException("MainViewModel => ClearBracketPositions", ex);
+                MessageBox.Show(ex.Message);
             }
         }
         public void ShowSuperImpose()
@@ -593,7 +410,7 @@ namespace DalreMex
             foreach (ToothGalronexVisual3D toothGalronexVisual3D in AllVisuals.OfType<ToothGalronexVisual3D>())
             {
                 double speed = 0.0;
-                foreach (KeyValuePair<int, Aligner> keyValuePair in toothGalronexVisual3D.Aligners)
+                foreach (KeyValuePair<int, Aligner> keyValuePair in toothGalronexVisual3D.Aligners.Select(a => new KeyValuePair<int, Aligner>(a.Key, a)))
                 {
                     // A stage counts for an arch when some tooth moves in it or it is an empty
                     // delay. A tooth's speed is the sum over its counted stages: 0.25 + 0.25 + 0
@@ -795,7 +612,7 @@ namespace DalreMex
                 }
                 catch (Exception ex)
                 {
-                    App.logger.LogException(ex);
+                    App.logger.LogException("MainViewModel => LoadRevisionsFromCloud", ex);
                     return false;
                 }
             }
@@ -838,8 +655,8 @@ namespace DalreMex
                                     result.IsActiveSetup = 1;
                                     result.NotUpper = revisions[key].Notes.upperarch;
                                     result.NotLower = revisions[key].Notes.lowerarch;
-                                    result.SetUpUpper = revisions[key].CloudItemRevisions?[0]?.Data;
-                                    result.SetUpLower = revisions[key].CloudItemRevisions?[0]?.Data;
+                                    result.SetUpUpper = revisions[key].CloudItemRevisions?[0]?.Revision;
+                                    result.SetUpLower = revisions[key].CloudItemRevisions?[0]?.Revision;
                                     // A setup result is added only when the list already has
                                     // entries and none has this name. The new result gets default
                                     // empty notes on page 1. A known name instead replaces the
@@ -865,7 +682,7 @@ namespace DalreMex
                             }
                         }
                         // Revisions go to the window's view model when it is a MainViewModel.
-                        // Otherwise they go to the view model of a newly created tabbed view.
+                        // Otherwise they go to this view model (the window's MainViewModel).
                         if(mainWindow != null)
                         {
                             var mainVm = mainWindow.DataContext as MainViewModel;
@@ -875,8 +692,7 @@ namespace DalreMex
                             }
                             else
                             {
-                                var vms = new DalreMex.Views.Tabbed.TabbedView();
-                                vms.vmm.CloudRevisions = allRevisions;
+                                CloudRevisions = allRevisions;
                             }
                         }
                         // Guest mode returns true only when the profiles folder exists, even if it
@@ -886,7 +702,7 @@ namespace DalreMex
                 }
                 catch (Exception ex)
                 {
-                    App.logger.LogException(ex);
+                    App.logger.LogException("MainViewModel => LoadRevisionsFromCloud", ex);
                     return false;
                 }
             }

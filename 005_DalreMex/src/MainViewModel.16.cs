@@ -35,10 +35,13 @@ namespace DalreMex
         /// <summary>
         /// Gets the Material to Apply to the Teeth.
         /// </summary>
+        private MaterialGroup _ToothMaterial;
         public MaterialGroup ToothMaterial
         {
+            set { _ToothMaterial = value; }
             get
             {
+                if (_ToothMaterial != null) return _ToothMaterial;
                 var materialGroup = new MaterialGroup();
                 materialGroup.Children.Add(new DiffuseMaterial(System.Windows.Media.Brushes.AntiqueWhite));
                 materialGroup.Children.Add(new SpecularMaterial(System.Windows.Media.Brushes.WhiteSmoke, 70));
@@ -46,10 +49,13 @@ namespace DalreMex
             }
         }
 
+        private MaterialGroup _ToothHoverMaterial;
         public MaterialGroup ToothHoverMaterial
         {
+            set { _ToothHoverMaterial = value; }
             get
             {
+                if (_ToothHoverMaterial != null) return _ToothHoverMaterial;
                 var materialGroup = new MaterialGroup();
                 materialGroup.Children.Add(new DiffuseMaterial(System.Windows.Media.Brushes.AntiqueWhite) { AmbientColor = System.Windows.Media.Colors.White });
                 materialGroup.Children.Add(new SpecularMaterial(System.Windows.Media.Brushes.WhiteSmoke, 70));
@@ -61,11 +67,11 @@ namespace DalreMex
 
         public MaterialGroup ToothSelectedMaterial { get; set; }
 
-        public bool ShowTrimLine { get; set; } = Settings.Default.ShowTrimLine;
+        public bool ShowTrimLine { get; set; } = Properties.Settings.Default.ShowTrimLine;
 
-        public bool ShowReferencePoints { get; set; } = Settings.Default.ShowRefPoints;
+        public bool ShowReferencePoints { get; set; } = Properties.Settings.Default.ShowRefPoints;
 
-        public bool TrimLineSurface { get; set; } = Settings.Default.DisplayTrimLineHistory;
+        public bool TrimLineSurface { get; set; } = Properties.Settings.Default.DisplayTrimLineHistory;
         #endregion
 
 
@@ -112,17 +118,17 @@ namespace DalreMex
 
         private bool HasBases()
         {
-            return AllVisuals.OfType<Modeling.BaseArcadVisual3D>().Any();
+            return AllVisuals.OfType<Modeling.BaseGalronexVisual3D>().Any();
         }
 
         private bool HasBrackets()
         {
-            return AllVisuals.OfType<Modeling.BracketArcadVisual3D>().Any();
+            return AllVisuals.OfType<Modeling.BracketGalronexVisual3D>().Any();
         }
 
         private bool HasCalculatedPoints()
         {
-            Modeling.BaseArcadVisual3D first = AllVisuals.OfType<Modeling.BaseArcadVisual3D>().FirstOrDefault();
+            Modeling.BaseGalronexVisual3D first = AllVisuals.OfType<Modeling.BaseGalronexVisual3D>().FirstOrDefault();
 
             // Points count as calculated only when the first base's gum disk file exists on disk.
             if (first != null && System.IO.File.Exists(first.GumDiskPath)) return true;
@@ -172,7 +178,7 @@ namespace DalreMex
         {
             // First throws if no tooth visual is loaded. That tooth's aligner keys are taken as
             // the stages for the whole arch.
-            var lastProcessedObjectiveTooth = AllVisuals.OfType<Modeling.ToothArcadVisual3D>().First();
+            var lastProcessedObjectiveTooth = AllVisuals.OfType<Modeling.ToothGalronexVisual3D>().First();
             var initialAligner = lastProcessedObjectiveTooth.Aligners;
             if (initialAligner == null) return;
             List<Modeling.Aligner> aligners = new List<Modeling.Aligner>();
@@ -200,7 +206,7 @@ namespace DalreMex
             mainWindow.IPRPanel.Visibility = aligners.Any() ? Visibility.Visible : Visibility.Collapsed;
         }
 
-        public void SplitAligners(Modeling.ToothArcadVisual3D tooth, bool redoAll = false, bool doNotOverride = false, bool executeInmediately = false)
+        public void SplitAligners(Modeling.ToothGalronexVisual3D tooth, bool redoAll = false, bool doNotOverride = false, bool executeInmediately = false)
         {
             if (executeInmediately)
             {
@@ -216,11 +222,11 @@ namespace DalreMex
             var toSplit = new ToothSplitModel { Tooth = tooth, RedoAll = redoAll, DoNotOverrideAligners = doNotOverride };
             TeethToSplit.Add(toSplit);
         }
-        public void ActualSplitAligners(Modeling.ToothArcadVisual3D tooth, bool redoAll = false, bool doNotOverride = false)
+        public void ActualSplitAligners(Modeling.ToothGalronexVisual3D tooth, bool redoAll = false, bool doNotOverride = false)
         {
             if (tooth == null) return;
 
-            TorviLio.ArcadLog.Instance.Log("Splitting Tooth: " + tooth.ToothId, TorviLio.LoggingLevel.Loading);
+            TorviLio.GalronexLog.Instance.Log("Splitting Tooth: " + tooth.ToothId, TorviLio.LoggingLevel.INFO);
 
             if (!mainWindow.control.AutoAlignerGeneration.IsChecked.GetValueOrDefault())
             {
@@ -247,11 +253,11 @@ namespace DalreMex
             // When objectives exist, the start becomes the last aligner before the first
             // objective. This requires such a lower-keyed aligner to exist, or First throws.
             if (firstAligner.Objectives.Count > 0)
-                prevSetup = tooth.Aligners.Where(p => p.Key < firstAligner.Objectives.First().Key).OrderByDescending(p => p.Key).First();
+                prevSetup = tooth.Aligners.Where(p => p.Key < tooth.Aligners.First(a => a.Objective == firstAligner.Objectives.First()).Key).OrderByDescending(p => p.Key).First();
             // The stages to process are later setups, objectives, or stages whose transformation
             // differs from the start. With redoAll set, it is every setup or objective above stage
             // 0.
-            var selectedSetups = tooth.Aligners.Where(p => p.Key > prevSetup.Key && (p.IsSetup || (p.Objective != null) || p.Transformation.Hash != prevSetup.Transformation.Hash));
+            var selectedSetups = tooth.Aligners.Where(p => p.Key > prevSetup.Key && (p.IsSetup || (p.Objective != null) || p.Transformation.Value != prevSetup.Transformation.Value));
             if (redoAll)
             {
                 selectedSetups = tooth.Aligners.Where(p => (p.IsSetup || (p.Objective != null)) && p.Key > 0);
@@ -291,7 +297,7 @@ namespace DalreMex
             // Aligners are rebuilt only after all segments are done. Every tooth is then returned
             // to the start stage, so the view shows a consistent pose.
             Aligners = GetAlignersForSections();
-            foreach (Modeling.ToothArcadVisual3D aVisual in AllVisuals.OfType<Modeling.ToothArcadVisual3D>())
+            foreach (Modeling.ToothGalronexVisual3D aVisual in AllVisuals.OfType<Modeling.ToothGalronexVisual3D>())
             {
                 MoveToothAndSectionTo(aVisual, firstAligner.Key, true);
                 aVisual.UpdateTransform();
@@ -311,7 +317,7 @@ namespace DalreMex
 
         private void CloneAlignersDifferentThanLast(Modeling.Aligner prevAligner, Modeling.Aligner lastAligner)
         {
-            foreach (Modeling.ToothArcadVisual3D aVisual in AllVisuals.OfType<Modeling.ToothArcadVisual3D>())
+            foreach (Modeling.ToothGalronexVisual3D aVisual in AllVisuals.OfType<Modeling.ToothGalronexVisual3D>())
             {
                 aVisual.FixNewAligners(prevAligner, lastAligner);
             }
@@ -320,14 +326,14 @@ namespace DalreMex
         private void CleanEmptyAligners(Modeling.Aligner prevAligner, Modeling.Aligner lastAligner)
         {
             List<int> setupToRemove = new List<int>();
-            List<Modeling.ToothArcadVisual3D> toothsClone = AllVisuals.OfType<Modeling.ToothArcadVisual3D>().ToList();
+            List<Modeling.ToothGalronexVisual3D> toothsClone = AllVisuals.OfType<Modeling.ToothGalronexVisual3D>().ToList();
             // The candidate stages come from the first tooth, and every tooth is then checked for
             // them. A stage strictly between the two aligners is kept if any tooth that has it
             // moves, holds an empty delay or carries an objective there.
             foreach (Modeling.Aligner nextSetup in toothsClone.First().Aligners.Where(p => p.Key > prevAligner.Key && p.Key < lastAligner.Key).ToList())
             {
                 bool canBeRemoved = true;
-                foreach (Modeling.ToothArcadVisual3D extractedTooth in toothsClone)
+                foreach (Modeling.ToothGalronexVisual3D extractedTooth in toothsClone)
                 {
                     if (extractedTooth.Aligners.ContainsKey(nextSetup.Key))
                     {
@@ -358,7 +364,7 @@ namespace DalreMex
         public void CleanEmptySetups(Modeling.Aligner prevAligner, Modeling.Aligner lastAligner)
         {
             List<int> setupToRemove = new List<int>();
-            List<Modeling.Aligner> setups = AllVisuals.OfType<Modeling.ToothArcadVisual3D>().First().Aligners.Where(p => p.IsSetup && !(p.Key < prevAligner.Key)).OrderBy(p => p.Key).ToList();
+            List<Modeling.Aligner> setups = AllVisuals.OfType<Modeling.ToothGalronexVisual3D>().First().Aligners.Where(p => p.IsSetup && !(p.Key < prevAligner.Key)).OrderBy(p => p.Key).ToList();
 
             // Each pair of adjacent setups is checked. The later setup of the pair is dropped when
             // no tooth moves (Speed > 0) in any stage after the earlier setup up to and including
@@ -366,9 +372,9 @@ namespace DalreMex
             for (int i = 0; i < setups.Count() - 1; i++)
             {
                 bool canBeRemoved = true;
-                foreach (Modeling.Aligner nextSetup in AllVisuals.OfType<Modeling.ToothArcadVisual3D>().First().Aligners.Where(p => p.Key > setups[i].Key && !(p.Key > setups[i + 1].Key)))
+                foreach (Modeling.Aligner nextSetup in AllVisuals.OfType<Modeling.ToothGalronexVisual3D>().First().Aligners.Where(p => p.Key > setups[i].Key && !(p.Key > setups[i + 1].Key)))
                 {
-                    foreach (Modeling.ToothArcadVisual3D extractedTooth in AllVisuals.OfType<Modeling.ToothArcadVisual3D>())
+                    foreach (Modeling.ToothGalronexVisual3D extractedTooth in AllVisuals.OfType<Modeling.ToothGalronexVisual3D>())
                     {
                         if (extractedTooth.Aligners.ContainsKey(nextSetup.Key) && extractedTooth.Aligners[nextSetup.Key].Speed > 0)
                         {
@@ -410,8 +416,8 @@ namespace DalreMex
 
             // This is a lazy query. It is evaluated again when the flags are reset at the end, so
             // it reflects AllVisuals at that time.
-            IEnumerable<Modeling.ArcadVisual3D> originalShowItems = AllVisuals.Where(p => p.Aligners.Count > 0);
-            foreach (Modeling.ArcadVisual3D pt in originalShowItems)
+            IEnumerable<Modeling.GalronexVisual3D> originalShowItems = AllVisuals.OfType<Modeling.ToothGalronexVisual3D>().Where(p => p.Aligners.Count > 0);
+            foreach (Modeling.GalronexVisual3D pt in originalShowItems)
             {
                 pt.SectionSimulationMode = true;
             }
@@ -419,40 +425,39 @@ namespace DalreMex
             Update();
             MoveTo((int)section);
             ModelVisual3D result = new ModelVisual3D();
-            List<Modeling.ArcadVisual3D> aviList = AllVisuals.Where(p => p.Arches == arch).ToList();
+            List<Modeling.GalronexVisual3D> aviList = AllVisuals.Where(p => p.ParentTheModel.Arch == arch).ToList();
 
-            foreach (Modeling.ArcadVisual3D item in aviList.Where(p => p.IsVisible))
+            foreach (Modeling.GalronexVisual3D item in aviList.Where(p => p.OnScreen))
             {
-                if (item is Modeling.BaseArcadVisual3D bt)
+                if (item is Modeling.BaseGalronexVisual3D bt)
                 {
                     if (bt.CutPoint.HasValue && CutBase)
                     {
                         bt.CutBase(bt.CutPoint, CutBase);
                     }
                     // A trim line is exported only for bases with more than three points. It is
-                    // matched to a preview through the setup index taken from the last
-                    // space-separated token of the attachment file name.
+                    // the line RefreshTrimLine draws beside the base in the arch's container.
                     if (bt.TrimLinePoints != null && bt.TrimLinePoints.Count > 3)
                     {
-                        Visual3D trimLine = mainWindow.ViewPort1.CuttingPlaneChildrens.FirstOrDefault(p => p is Modeling.TrimLinePreview plane && plane.SetupIndex == (bt.AttachmentFileName?.Split(' ').Last().Replace(".stl", "cfg") ?? ""));
+                        Visual3D trimLine = bt.MyContainer.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == bt.ParentTheModel.Arch.ToString() + "TrimLine");
                         if (trimLine != null)
                         {
-                            result.Children.Add(new ModelVisual3D() { Content = trimLine.ToModelVisual3D().Content, Transform = item.Transform });
+                            result.Children.Add(new ModelVisual3D() { Content = trimLine.ToModelVisual3D().Content, Transform = trimLine.Transform });
                         }
                     }
                 }
                 // Extracted teeth are left out of the print. Other teeth take their final
                 // transform, which is computed while simulation mode is briefly on.
-                if (!(item is Modeling.ToothArcadVisual3D toothArcadVisual3D && toothArcadVisual3D.Extracted))
+                if (!(item is Modeling.ToothGalronexVisual3D toothArcadVisual3D && toothArcadVisual3D.Extracted))
                 {
-                    if (item is Modeling.ToothArcadVisual3D toothArcadVisual3D1)
+                    if (item is Modeling.ToothGalronexVisual3D toothArcadVisual3D1)
                     {
                         toothArcadVisual3D1.SectionSimulationMode = true;
                         item.Transform = toothArcadVisual3D1?.GetFinalTransform3D();
                         toothArcadVisual3D1.SectionSimulationMode = false;
                     }
                     result.Children.Add(new ModelVisual3D() { Content = item.Content, Transform = item.Transform });
-                    if (item is Modeling.ToothArcadVisual3D toothArcadVisual3D2 && toothArcadVisual3D2?.TagVisual != null)
+                    if (item is Modeling.ToothGalronexVisual3D toothArcadVisual3D2 && toothArcadVisual3D2?.TagVisual != null)
                     {
                         result.Children.Add(new ModelVisual3D() { Content = toothArcadVisual3D2?.TagVisual.Content, Transform = toothArcadVisual3D2?.TagVisual.Transform });
                     }
@@ -460,12 +465,12 @@ namespace DalreMex
             }
             if (addJigs)
             {
-                foreach (Modeling.ArcadVisual3D item in aviList.Where(p => p is Modeling.AttachmentArcadVisual3D || p is Modeling.BracketArcadVisual3D))
+                foreach (Modeling.GalronexVisual3D item in aviList.Where(p => p is Modeling.JigGalronexVisual3D || p is Modeling.BracketGalronexVisual3D))
                 {
                     result.Children.Add(new ModelVisual3D() { Content = item.Content, Transform = item.Transform });
                 }
             }
-            foreach (Modeling.VsiVisual item in AllVisuals2.Where(p => p.OwnerArches == arch).ToList().Where(p => p is Aligners.AttachmentVsiVisual))
+            foreach (Modeling.VsiVisual item in AllVisuals2.Where(p => p.Arch == arch).ToList().Where(p => p is Aligners.AttachmentVsiVisual))
             {
                 // Attachments are included from their start stage on, where stage times 100 is
                 // compared to the section key. For example, StartStage 3 appears from section 300.
@@ -474,21 +479,21 @@ namespace DalreMex
                     result.Children.Add(new ModelVisual3D() { Content = item.Content, Transform = item.Transform });
                 }
             }
-            Visual3D upperGum = mainWindow.ViewPort1.Children.FirstOrDefault(p => p is Modeling.GumArcadVisual3D gum && gum.Arches == arch);
-            if (upperGum != null)
+            Visual3D archTag = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
+            if (archTag != null)
             {
-                // The gum is looked up again after UpdateTags, because the tag refresh may replace
-                // the gum visual in the viewport.
+                // The arch tag is rebuilt for this section's aligner number and looked up again,
+                // because UpdateTags replaces the tag visual in the viewport.
                 UpdateTags(true);
-                upperGum = mainWindow.ViewPort1.Children.FirstOrDefault(p => p is Modeling.GumArcadVisual3D gum && gum.Arches == arch);
-                if (upperGum != null)
+                archTag = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
+                if (archTag != null)
                 {
-                    result.Children.Add(new ModelVisual3D() { Content = upperGum.ToModelVisual3D().Content, Transform = upperGum.Transform });
+                    result.Children.Add(new ModelVisual3D() { Content = archTag.ToModelVisual3D().Content, Transform = archTag.Transform });
                 }
 
             }
 
-            foreach (Modeling.ArcadVisual3D rbv in originalShowItems)
+            foreach (Modeling.GalronexVisual3D rbv in originalShowItems)
             {
                 rbv.SectionSimulationMode = true;
             }

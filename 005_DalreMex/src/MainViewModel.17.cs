@@ -6,7 +6,7 @@ using DalreMex.Extensions;
 using DalreMex.Modeling;
 using DalreMex.Transparent_Window.Waiting_Dialog.Waiting_Dialog_Manager;
 using TorviLio;
-using Extensions;
+using GarroLix.Tools;
 using HelixToolkit.Wpf;
 using Text3D;
 using g3;
@@ -94,7 +94,7 @@ namespace DalreMex
                         if (!tagdone)
                         {
                             Point3D CenterPoint = tooth.GetTranslationInTag(alignerNum);
-                            DMesh3 mesh = tooth.GetDMesh3FromVisual3D();
+                            DMesh3 mesh = GarroTors.GetDMesh3FromVisual3D(tooth);
                             int centerPointID = new DMeshAABBTree3(mesh).FindNearestVertex(
                                     new Vector3d(CenterPoint.X, CenterPoint.Y, CenterPoint.Z));
 
@@ -360,7 +360,7 @@ namespace DalreMex
                         mtag = GetTag(pTag);
                         mtag.SetName("TAG LOWER");
                     }
-                    _logger.Log("Applying Tag: " + pTag + " to " + mtag.GetName() + ". Aligner number: " + thestageInArch, LoggingLevel.Normal);
+                    _logger.Log("Applying Tag: " + pTag + " to " + mtag.GetName() + ". Aligner number: " + thestageInArch, LoggingLevel.INFO);
                     // The default tag sits 2 units below the cut for the upper arch and 2 units
                     // above it for the lower arch.
                     var tagoffest = thebase.ParentTheModel.Arch == Arches.Upper ?
@@ -370,7 +370,7 @@ namespace DalreMex
                     // default position.
                     if (thebase.TagMatrixTransform != null && thebase.TagMatrixTransform.Value != Matrix3D.Identity)
                     {
-                        _logger.Log("Applying TagMatrixTransform", LoggingLevel.Normal);
+                        _logger.Log("Applying TagMatrixTransform", LoggingLevel.INFO);
                         mtag.Transform = thebase.TagMatrixTransform;
                     }
                     else

@@ -5,7 +5,6 @@ using DalreMex.Modeling;
 using DalreMex.Modifications;
 using DalreMex.Peripherals;
 using DalreMex.PortalExport;
-using DalreMex.Viewport;
 using DalreMex.Visualization;
 using GarroTor;
 using GarroTor.Analytics;
@@ -361,13 +360,13 @@ namespace DalreMex
                 Model3D content;
                 if (arch == Arches.Lower)
                 {
-                    ComputeLowerGebissRequirementBase(i, alignerIndex, false, vsiConnector, length);
+                    ComputeLowerGebissRequirementBase(i, alignerIndex, false, vsiConnector ? 1 : 0, length);
                     bm = this.LowerBarRequirement;
                     content = CreateContent(this.LowerBarRequirement);
                 }
                 else
                 {
-                    ComputeUpperGebissRequirementBase(i, alignerIndex, false, vsiConnector, length);
+                    ComputeUpperGebissRequirementBase(i, alignerIndex, false, vsiConnector ? 1 : 0, length);
                     bm = this.UpperBarRequirement;
                     content = CreateContent(this.UpperBarRequirement);
                 }

@@ -17,7 +17,6 @@ using System.Net.Cache;
 using System.Security.Cryptography;
 using System.Windows;
 using ImplicitHoleFiller;
-using static MathUtilEx;
 
 namespace DalreMex
 {
@@ -294,7 +293,7 @@ namespace DalreMex
         /// This follows the same labelling as the standard bars, but hands the text to the
         /// ParaSolid-style builder.
         /// </summary>
-        public void ComputeParaSolidAsArcadRequirementBase(int textType, bool centered = true, int alignerIndex = 0, int arch = 0)
+        public void ComputeParaSolidAsGalronexRequirementBase(int textType, bool centered = true, int alignerIndex = 0, int arch = 0)
         {
             string id = mainWindow.caseid.ToString();
             if (mainWindow.caseid.ToString().StartsWith("20"))

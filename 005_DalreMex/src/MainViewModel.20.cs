@@ -44,7 +44,7 @@ namespace DalreMex
             List<Vector3d> vertexes = new List<Vector3d>();
 
             Polygon2dHalf two = new Polygon2dHalf();
-            foreach (var baseVisual in (arch == Arches.Aligner
+            foreach (var baseVisual in (arch == Arches.Both
                     ? AllVisuals.OfType<BaseGalronexVisual3D>()
                              : AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == arch)))
             {
@@ -221,9 +221,85 @@ namespace DalreMex
             }
         }
 
+        /// <summary>
+        /// Splits each tooth's loop in the gum into runs of vertices on the outer (buccal) and
+        /// inner (lingual) side of the tooth, seen from the arch centre in the horizontal plane
+        /// (Y is up). Each run keeps its begin and end positions in the loop and its angles to the
+        /// outer (Item3) and inner (Item4) axis, which FillingTrimlineCandidate picks from.
+        /// </summary>
+        public void ClassifyingTeethLoops(Arches arch)
+        {
+            foreach (var baseVisual in (arch == Arches.Both
+                    ? AllVisuals.OfType<BaseGalronexVisual3D>()
+                    : AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == arch)).ToList())
+            {
+                var baseArch = baseVisual.ParentTheModel.Arch;
+                if (!MainModelManager.Bases.TryGetValue(baseVisual.ObjectId, out var gum))
+                    continue;
+                DMesh3 mesh = gum.Model;
+                teeth_loops[baseArch] = new Dictionary<int, IDictionary<int, int>>();
+                classifying_teeth_loops[baseArch] = new Dictionary<int, List<Tuple<int, int, double, double>>>();
+                if (!trimline_candidate.ContainsKey(baseArch))
+                    trimline_candidate[baseArch] = new LinkedList<Tuple<int, int>>();
+                if (!result_trimline_candidate.ContainsKey(baseArch))
+                    result_trimline_candidate[baseArch] = new LinkedList<Tuple<int, int>>();
+
+                var loops = AllVisuals.OfType<ToothGalronexVisual3D>()
+                    .Where(p => p.ParentTheModel.Arch == baseArch && !p.Extracted && gum.LoopTeethPairsInGum.ContainsKey(p.ObjectId))
+                    .ToDictionary(p => p.ADAToothIdIndex, p => gum.LoopTeethPairsInGum[p.ObjectId].Vertices.ToList());
+                if (loops.Count == 0)
+                    continue;
+                Func<List<int>, Vector3D> centre = ids =>
+                {
+                    var sum = Vector3d.Zero;
+                    ids.ForEach(id => sum += mesh.GetVertex(id));
+                    sum /= ids.Count;
+                    return new Vector3D(sum.x, sum.y, sum.z);
+                };
+                var archCentre = new Vector3D();
+                foreach (var loop in loops.Values)
+                    archCentre += centre(loop);
+                archCentre /= loops.Count;
+
+                foreach (var loop in loops)
+                {
+                    var ordered = loop.Value.Distinct().ToList();
+                    var toothCentre = centre(ordered);
+                    var outer = toothCentre - archCentre;
+                    outer.Y = 0;
+                    outer.Normalize();
+                    teeth_loops[baseArch][loop.Key] = ordered.Select((id, position) => new { id, position })
+                        .ToDictionary(p => p.id, p => p.position);
+
+                    // A vertex is on the outer side when it lies ahead of the tooth centre along
+                    // the outer axis. Runs start where the side changes, wrapping round the loop.
+                    var side = ordered.Select(id =>
+                    {
+                        var v = mesh.GetVertex(id);
+                        return Vector3D.DotProduct(new Vector3D(v.x, v.y, v.z) - toothCentre, outer) >= 0;
+                    }).ToList();
+                    int n = ordered.Count, start = Enumerable.Range(0, n).FirstOrDefault(i => side[i] != side[(i + n - 1) % n]);
+                    var runs = new List<Tuple<int, int, double, double>>();
+                    for (int i = 0, begin = start; i < n; i++)
+                    {
+                        int at = (start + i) % n, next = (at + 1) % n;
+                        if (i == n - 1 || side[next] != side[at])
+                        {
+                            runs.Add(new Tuple<int, int, double, double>(begin, at,
+                                MashingAxis(mesh, ordered, begin, at, outer, toothCentre),
+                                MashingAxis(mesh, ordered, begin, at, -outer, toothCentre)));
+                            begin = next;
+                        }
+                    }
+                    classifying_teeth_loops[baseArch][loop.Key] = runs;
+                }
+            }
+            first_time_computed = true;
+        }
+
         public void MovingTrimline(Arches arch)
         {
-            foreach (var baseVisual in (arch == Arches.Aligner
+            foreach (var baseVisual in (arch == Arches.Both
                     ? AllVisuals.OfType<BaseGalronexVisual3D>()
                      : AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == arch)))
             {
@@ -233,7 +309,7 @@ namespace DalreMex
                     DMesh3Splitteable mesh = MainModelManager.Bases[baseVisual.ObjectId].Model;
                     // The target direction depends on the arch: the lower arch points to +Y, the
                     // others to -Y.
-                    var n = baseVisual.ParentTheModel.Arch == Arches.LowerArch ? Vector3d.AxisY : -Vector3d.AxisY;
+                    var n = baseVisual.ParentTheModel.Arch == Arches.Lower ? Vector3d.AxisY : -Vector3d.AxisY;
                     // The shift works from trimline_candidate and writes into
                     // result_trimline_candidate, so the candidate itself stays as it was.
                     result_trimline_candidate[baseVisual.ParentTheModel.Arch] = MovingToWard(mesh, trimline_candidate[baseVisual.ParentTheModel.Arch], n, threshold_gum_distance[arch]);

@@ -169,7 +169,7 @@ namespace DalreMex
                 ModelingRevisions = new LinkedList<UndoCloudRevision>();
                 // The undo history starts with a single active entry holding the revision just
                 // opened.
-                ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = ModelingSeqMode.EVERYTHING_CHANGED, CloudRevision = GetCurrentRevision(null, block: true) });
+                ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = SeqMode.none, CloudRevision = GetCurrentRevision(null, block: true) });
                 var show = ShowBaseControls();
                 // Blocks until the base controls are shown before penetration is enabled.
                 Task.WaitAll(show);
@@ -206,63 +206,6 @@ namespace DalreMex
                 System.Environment.Exit(-1);
             }
             return false;
-        }
-        /// <summary>
-        /// async void: callers cannot await or observe failures, so every error after the request
-        /// is handled here.
-        /// </summary>
-        public async void LoadToothAxisFromCloudAsync()
-        {
-            var GalronexApiBaseAddress = DalreMex.Properties.Settings.Default.GalronexApiBaseAddress;
-            var client = new GarroTor.GalronexApiHttpClient(GalronexApiBaseAddress);
-            DownloadingStatus = "Loading Setup.";
-            mainWindow.StatusTb.Text = DownloadingStatus;
-
-            // The request sits outside the try, so a failure to connect is not caught by the
-            // handler below.
-            var response = await client.GetAsync($"/api/BigData/DynamicBigData?tablename={"ToothAxis"}&uniqueid={mainWindow.caseid}");
-            try
-            {
-                response.EnsureSuccessStatusCode();
-                string content = await response.Content.ReadAsStringAsync();
-                List<ToothAxisData> toothAxisData;
-                try
-                {
-                    toothAxisData = JsonConvert.DeserializeObject<List<ToothAxisData>>(content);
-                }
-                catch (Exception ex)
-                {
-                    // Fallback parser for content Json.NET rejects; if it also fails, the outer
-                    // handler shows the error.
-                    DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<ToothAxisData>));
-                    MemoryStream stream1 = new MemoryStream(System.Text.UTF8Encoding.Default.GetBytes(content));
-                    toothAxisData = (List<ToothAxisData>)ser.ReadObject(stream1);
-                }
-
-
-                mainWindow.Dispatcher.Invoke(new Action(() =>
-            {
-                // Entries without a name are skipped; names with no matching setup tooth are
-                // ignored, and a duplicate name overwrites the earlier axis.
-                foreach (var axis in toothAxisData.Where(p=>p.Name!=null))
-                {
-                    var found = CurrentSetup.Teeth.SetupTeeth.Where(p => p.Name == axis.Name).FirstOrDefault();
-                    if (found != null)
-                    {
-                        found.ToothAxis = axis;
-                    }
-                }
-            }));
-            }
-            catch (Exception ex)
-            {
-                DownloadingStatus = mainWindow.FindResource("Ready").ToString();
-                mainWindow.StatusTb.Text = DownloadingStatus;
-                // A missing axis record (404) is expected and shown to no one.
-                if (!ex.Message.Contains("404"))
-                    MessageBox.Show(ex.Message);
-            }
-
         }
 
 

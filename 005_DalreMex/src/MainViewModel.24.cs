@@ -35,8 +35,8 @@ namespace DalreMex
             {
                 // File mode writes each arch locally and returns before the web post, so no setup
                 // name is used or kept in this path.
-                SaveWire(Arches.MANDIBULAR);
-                SaveWire(Arches.MAXILLARY);
+                SaveWire(Arches.Lower);
+                SaveWire(Arches.Upper);
 
                 return true;
             }

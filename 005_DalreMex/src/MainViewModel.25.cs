@@ -13,8 +13,6 @@ using DalreMex.Helpers;
 using DalreMex.Interfaces;
 using DalreMex.Interfaces.IPC;
 using DalreMex.Listeners;
-using DalreMex.Manager;
-using DalreMex.Manipulators;
 using DalreMex.Measurements;
 using DalreMex.Modeling;
 using DalreMex.Models;
@@ -68,7 +66,7 @@ namespace DalreMex
                 this._lowerModel = new ModelVisual3D();
             var viewport = this.mainWindow.ViewPort1;
 
-            ControlsVisibility.ShowFrontViewControls();
+            mainWindow.ControlsVisibility.ShowFrontViewControls(Visibility.Visible);
 
             // Cutting is switched off while transforms change and restored to its earlier state
             // near the end. The early returns when an arch visual is missing skip that restore.
@@ -345,7 +343,7 @@ namespace DalreMex
                         {
                             // FirstOrDefault yields null when no aligner has this stage's
                             // internal_key, and reading Matrix3D then throws.
-                            if (!tooth_visual.Aligners.FirstOrDefault(p => p.internal_key == x).Matrix3D.MatrixEquals(this.CurrentTeeth[visual.ParentTheModel.Arch][x][tooth_visual.ADAToothIdIndex].Item2))
+                            if (!tooth_visual.Aligners.FirstOrDefault(p => p.internal_key == x).Matrix3D.MatrixEquals(this.CurrentTeeth[visual.ParentTheModel.Arch][x][tooth_visual.ADAToothIdIndex].Item2, 0.01))
                             {
                                 var model = this.MainModelManager.Teeth.FirstOrDefault(p => p.Key == tooth_visual.ObjectId);
                                 var src_model = model.Value;
@@ -386,7 +384,7 @@ namespace DalreMex
             return true;
         }
 
-        public async Task UploadMorphFile(Models.AlignersDataJson alignerData, string fileName)
+        public async Task UploadMorphFile(AlignersData alignerData, string fileName)
         {
             string json = JsonConvert.SerializeObject(alignerData);
             // GetTempFileName creates a zero-byte file; appending ".mor" makes a second, different
@@ -424,7 +422,7 @@ namespace DalreMex
 
 
         /// <summary>
-        /// Same upload flow as the AlignersDataJson overload, serializing a MorphFile instead.
+        /// Same upload flow as the AlignersData overload, serializing a MorphFile instead.
         /// </summary>
         public async Task UploadMorphFile(MorphFile morphfile, string fileName)
         {

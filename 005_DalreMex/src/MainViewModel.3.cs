@@ -22,7 +22,6 @@ using DalreMex.Windows;
 using TorviLio;
 using System.Dynamic;
 using TorviLio.Extension;
-using GarroTors;
 
 namespace DalreMex
 {

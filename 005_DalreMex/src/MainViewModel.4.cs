@@ -66,7 +66,7 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
         {
             PenetrationCancellationTokenSource = new CancellationTokenSource();
             PenetrationCancellationToken = PenetrationCancellationTokenSource.Token;
-            AttachmentPoints = new Dictionary<string, Modifications.Bracket>();
+            AttachmentPoints = new Dictionary<string, Bracket>();
             AttachmentGeometry = new Dictionary<string, Model3DGroup>();
 
             mainWindow = mw;
@@ -190,7 +190,7 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
             mainWindow.MainViewModel = this;
             this.FileList = new FileList();
 
-            SelectedArch = Arches.BOTH;
+            SelectedArch = Arches.Both;
 
             ShowBrackets = true;
 
@@ -335,15 +335,15 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
             threshold_gum_distance = new Dictionary<Arches, double> { };
             threshold_tooth_distance = new Dictionary<Arches, double> { };
             threshold_point_distance = new Dictionary<Arches, double> { };
-            threshold_gum_distance.Add(Arches.UPPER, 0);
-            threshold_gum_distance.Add(Arches.LOWER, 0);
-            threshold_gum_distance.Add(Arches.BOTH, 0);
-            threshold_tooth_distance.Add(Arches.UPPER, 2);
-            threshold_tooth_distance.Add(Arches.LOWER, 2);
-            threshold_tooth_distance.Add(Arches.BOTH, 2);
-            threshold_point_distance.Add(Arches.UPPER, 3);
-            threshold_point_distance.Add(Arches.LOWER, 3);
-            threshold_point_distance.Add(Arches.BOTH, 3);
+            threshold_gum_distance.Add(Arches.Upper, 0);
+            threshold_gum_distance.Add(Arches.Lower, 0);
+            threshold_gum_distance.Add(Arches.Both, 0);
+            threshold_tooth_distance.Add(Arches.Upper, 2);
+            threshold_tooth_distance.Add(Arches.Lower, 2);
+            threshold_tooth_distance.Add(Arches.Both, 2);
+            threshold_point_distance.Add(Arches.Upper, 3);
+            threshold_point_distance.Add(Arches.Lower, 3);
+            threshold_point_distance.Add(Arches.Both, 3);
 
         }
 
@@ -534,6 +534,11 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
         }
         private void DownloadFinished()
         {
+            // Every listed model is on disk: the ones not loaded yet are loaded and their controls shown.
+            LoadAllModels();
+            ShowBracketControls();
+            var showBases = ShowBaseControls();
+            mainWindow.LoadingBar.Visibility = Visibility.Collapsed;
         }
 
 

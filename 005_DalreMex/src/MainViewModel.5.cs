@@ -354,7 +354,7 @@ namespace DalreMex
                 }
                 modelReader.DefaultMaterial = MaterialHelper.CreateMaterial(Colors.White);
                 // ALB case files bypass the reader created above and are parsed as JSON.
-                if (model.ModelType == ModelTypes.OriginalAlbFile)
+                if (model.ModelType == ModelTypes.Alb)
                 {
                     return LoadAlbModel(model, viewPort, mainWindow);
                 }
@@ -450,96 +450,12 @@ namespace DalreMex
                     return models;
                 }
             }
-            models = LoadAlbModels(mainWindow, viewPort, alb);
+            models = LoadAlbModels(alb, viewPort);
             return models;
-        }
-        public static IEnumerable<TheModel> LoadAlbModels(MainWindow mainWindow, GalronexViewPort viewPort, GalronexCase alb)
-        {
-            try
-            {
-                _logger.Log("Loading Alb Models", LoggingLevel.Debug);
-                List<TheModel> list = new List<TheModel>();
-                bool modelLoaded = false;
-                foreach (AlbFile file in alb.Files)
-                {
-                    // Only files with a lower-case ".ply" extension are parsed; the comparison is
-                    // case sensitive.
-                    if (System.IO.Path.GetExtension(file.FileName) == ".ply")
-                    {
-                        var points = new List<ModelParser.PointNormal>();
-                        var mtrl = HelixToolkit.Wpf.Materials.ToothNormal;
-                        ModelParser.ReadPLYFile(file.FileName, out points);
-                        var mesh = new MeshBuilder();
-                        foreach (var c in points)
-                        {
-                            mesh.Positions.Add(new Point3D(c.x, c.y, c.z));
-                            mesh.Normals.Add(new Vector3D(c.nx, c.ny, c.nz));
-                        }
-                        points.Clear();
-
-                        GeometryModel3D gm2 = new GeometryModel3D()
-                        {
-                            Geometry = mesh.ToMesh(),
-                            Material = mtrl,
-                            BackMaterial = mtrl
-                        };
-                        // The frozen model is not added to the list; only attachment designer
-                        // files add anything to the viewport.
-                        gm2.Freeze();
-                        _logger.Log("Model Loaded", LoggingLevel.Debug);
-
-                        switch (file.ModelType)
-                        {
-                            case ModelTypes.AttachmentDesigner:
-                                {
-                                    // The attachment designer visual is created hidden.
-                                    bool alignerhidden = true;
-                                    AttachmentDesignerVisual3D auxModelVisual3D = new AttachmentDesignerVisual3D(viewPort, new GalronexOld.GeometryModel3D { Geometry = mesh.ToMesh(), Material = mtrl }, TorviLio.LoggingLevel.Debug)
-                                    {
-                                        IsVisible = !alignerhidden
-                                    };
-                                    // Any conversion error is returned in exc and not examined
-                                    // here.
-                                    GarroLix.Tools.ToViewer(System.IO.Path.GetExtension(file.FileName), (AttachmentsModel)file.AttachmendDesignerModels, auxModelVisual3D.AttachmentsPositioner, var => auxModelVisual3D.DifficultyFactor = var, out Exception exc);
-                                    mainWindow.AttachmentDesigner = auxModelVisual3D;
-                                    if (auxModelVisual3D.AttachmentsPositioner != null)
-                                    {
-                                        mainWindow.AttachmentDesigner.AttachmentsPositioner = auxModelVisual3D.AttachmentsPositioner;
-                                        mainWindow.AttachmentDesigner.Transform3D = Extensions.Extensions.ToTransform3D(auxModelVisual3D.AttachmentsPositioner.RootTransformation.Matrix);
-                                    }
-                                    mainWindow.ViewPort1.Children.Add(mainWindow.AttachmentDesigner);
-                                    modelLoaded = true;
-                                    break;
-                                }
-                            default:
-                                break;
-                        }
-                    }
-                    // modelLoaded becomes true for every file, so the result is null only when
-                    // alb.Files is empty.
-                    modelLoaded = true;
-                }
-                // The returned list is always empty when not null.
-                return modelLoaded ? list : null;
-            }
-            catch (Exception ex)
-            {
-                if (mainWindow.AutomaticProces)
-                {
-                    _logger.LogException("MainViewModel=>LoadAlbModels:", ex);
-                    mainWindow.ReportToQueue(ex.Message);
-                }
-                else
-                {
-                    MessageBox.Show(ex.Message + "\n");
-                }
-                Environment.Exit(1);
-                return null;
-            }
         }
         public void LoadCBCTAlbModels(GalronexViewPort viewPort, GalronexCbctCase2 alb)
         {
-            _logger.Log("Loading CBCT ALB File", LoggingLevel.Debug);
+            _logger.Log("Loading CBCT ALB File", LoggingLevel.DEBUG);
             foreach (AlbFileCbct2 file in alb.Files)
             {
                 GeometryModel3D gm2 = new GeometryModel3D
@@ -558,16 +474,16 @@ namespace DalreMex
                     // bone type is treated as a tooth root.
                     if (file.ObjectType == typeof(CbctBoneVsiVisual).ToString())
                     {
-                        _logger.Log("Loading CBCT Bone", LoggingLevel.Debug);
+                        _logger.Log("Loading CBCT Bone", LoggingLevel.DEBUG);
                         ((CbctBoneVsiVisual)AddGalronexVisual("testing", file.Arch, ModelTypes.CbctBone, viewPort, gm2, null)).PreTreatmentTransform3D = new MatrixTransform3D(file.Tranformation);
                     }
                     else
                     {
-                        _logger.Log("Loading CBCT Tooth", LoggingLevel.Debug);
+                        _logger.Log("Loading CBCT Tooth", LoggingLevel.DEBUG);
                         // The root is attached to the tooth visual with the matching object id, or
                         // to null when no tooth matches.
                         var foundToothVisual = AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ObjectId == file.MyToothObjectId);
-                        ((CbctRootVsiVisual)AddGalronexVisual("testing", file.Arch, ModelTypes.CbctDamagedTooth, viewPort, gm2, foundToothVisual)).PreTreatmentTransform3D = new MatrixTransform3D(file.Tranformation);
+                        ((CbctRootVsiVisual)AddGalronexVisual("testing", file.Arch, ModelTypes.CbctRoot, viewPort, gm2, foundToothVisual)).PreTreatmentTransform3D = new MatrixTransform3D(file.Tranformation);
                     }
                 }
                 catch (Exception ex) { _logger.LogException("MainViewModel => LoadCBCTAlbModels", ex); }
@@ -599,8 +515,8 @@ namespace DalreMex
                         LoadModel(tm, mainWindow.ViewPort1, mainWindow);
                     }
                 }
-                List<Model> t = FileList.Models
-                    .Where(p => p.Url != null)
+                List<DalreMex.Modeling.Model> t = FileList.Models
+                    .Where(p => p.URI != null)
                     .SelectMany(p => p.Models.Childrens).ToList();
                 int itemNo = 0;
                 for (int i = 0; i < t.Count(); i++)
@@ -609,7 +525,7 @@ namespace DalreMex
                     {
                         // Each child is paired with every child, so n children produce n squared
                         // numbered items starting at Item1.
-                        foreach (Model item2 in FileList.Models.Where(p => p.Url != null).SelectMany(p => p.Models.Childrens).Where(p => p != null))
+                        foreach (DalreMex.Modeling.Model item2 in FileList.Models.Where(p => p.URI != null).SelectMany(p => p.Models.Childrens).Where(p => p != null))
                         {
                             itemNo++;
                             sp["Transformations"].ExtendedProperties["Item" + itemNo].ExtendedProperties["Filename"].Value = item1.Name;

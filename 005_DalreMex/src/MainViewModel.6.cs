@@ -18,7 +18,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using static TorviLio.AtachmentItem;
 
 namespace DalreMex
 {
@@ -160,7 +159,7 @@ namespace DalreMex
         public async Task<List<BracketPositionData>> ReadBracketPositions()
         {
             // Brackets are read from BracketsAxis.bax in the current model folder.
-            var result = await ParseBracketsAsync(ModelStatus.ModelTest.CurrenFolder + "\\BracketsAxis.bax");
+            var result = await ParseBracketsAsync(System.IO.Path.Combine(CaseFolder, "BracketsAxis.bax"));
             return result;
         }
 
@@ -203,7 +202,7 @@ namespace DalreMex
 
         public async void LoadToothAxis()
         {
-            string currentModelFolder = ModelStatus.ModelTest.CurrenFolder;
+            string currentModelFolder = CaseFolder;
             var relativeResult = new List<ToothAxisData>();
             var originalResult = new List<ToothAxisData>();
 

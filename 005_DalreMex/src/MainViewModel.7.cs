@@ -73,7 +73,7 @@ namespace DalreMex
             tb.Margin = new Thickness(10, 5, 0, 5);
             // The tooth number follows the portal setting: the id is shown as is for American
             // numbering, otherwise it is converted.
-            tb.Text = mainWindow._portalConfig.RxNumerationType == RxNumerationType.American ? data.ToothGalronexVisual.ToothId : GetEuropeanToothId(data.ToothGalronexVisual.ToothId);
+            tb.Text = mainWindow._portalConfig.RxNumerationType == RxNumerationType.Normal ? data.ToothGalronexVisual.ToothId : GetEuropeanToothId(data.ToothGalronexVisual.ToothId);
             tb.Tag = data;
             // Clicking the number toggles selection. Entering it with Shift and the left button
             // held selects it, so a drag can select several teeth.

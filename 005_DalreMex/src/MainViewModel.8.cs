@@ -373,7 +373,7 @@ namespace DalreMex
                 // are gathered first and drawn in a second pass, so drawing does not change the
                 // contacts seen by later teeth.
                 if (this.ModelStatus.Section == 0 || this.ModelStatus.Section >= 100)
-                    foreach (var tooth in this.mainWindow.ViewPort1.ArcadScreenVisuals().OfType<ToothArcadVisual3D>())
+                    foreach (var tooth in this.mainWindow.ViewPort1.GalronexScreenVisuals().OfType<ToothArcadVisual3D>())
                     {
                         var lst = tooth.GetIntersectingOpositArchVisual3Ds().ToList();
                         tooth.GetExistingOcclussogram(lst);

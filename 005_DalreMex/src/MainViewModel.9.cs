@@ -400,8 +400,8 @@ namespace DalreMex
 
             AddArcadVisual(generator.AddVisualGetFinalTheModel(wireVisual));
 
-            wireVisual.ArcadViewPort.WirePlaneEditMode.IsChecked = false;
-            wireVisual.ArcadViewPort.ArchWireEditMode.IsChecked = false;
+            wireVisual.GalronexViewPort.WirePlaneEditMode.IsChecked = false;
+            wireVisual.GalronexViewPort.ArchWireEditMode.IsChecked = false;
         }
     }
 }

@@ -5,7 +5,6 @@ using DalreMex.Controls;
 using DalreMex.MeshSplitter;
 using DalreMex.Modeling;
 using DalreMex.NoteService;
-using DalreMex.Utils;
 using HelixToolkit.Wpf;
 using Microsoft.WindowsAzure.Storage.Blob;
 using Newtonsoft.Json;
@@ -128,8 +127,8 @@ namespace DalreMex
                 CloudPonticRevisionData cloudPonticRevisionData = itm.Revision as CloudPonticRevisionData ?? JsonConvert.DeserializeObject<CloudPonticRevisionData>(itm.Revision.ToString());
                 var ponticVsiVisual = AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ObjectId == cloudPonticRevisionData.MyTooth).First().CreatePontic(false);
                 ponticVsiVisual.Id = new Guid(itm.UniqueId);
-                // Ovate needs no change, so ChangeShape is only called for other shapes.
-                if (cloudPonticRevisionData.Shape != PonticVsiVisual.PonticShapes.Ovate)
+                // The default tooth shape needs no change, so ChangeShape is only called for other shapes.
+                if (cloudPonticRevisionData.Shape != PonticShape.Tooth)
                     ponticVsiVisual.ChangeShape(cloudPonticRevisionData.Shape);
                 ponticVsiVisual.IsStatic = cloudPonticRevisionData.IsStatic;
                 ponticVsiVisual.IsSelected = false;

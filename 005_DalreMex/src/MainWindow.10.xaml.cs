@@ -38,14 +38,14 @@ namespace DalreMex {
                     // sender or event args.
                     ViewOnlySectionsSlider_PreviewMouseUp(null, null);
                     foreach (var baseGalronexVisual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>()) {
-                        MainViewModel.RefreshGum(force: true);
+                        MainViewModel.RefreshGum(null, true);
                     }
                 }
             }
             else {
                 // Without the view-only slider, the last section is the highest tick of
                 // SectionsSlider.
-                MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max(), force: true);
+                MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max());
             }
 
             UpdatePlayButtons();
@@ -91,12 +91,12 @@ namespace DalreMex {
                     ViewOnlySectionsSlider.Value = value;
                     ViewOnlySectionsSlider_PreviewMouseUp(null, null);
                     foreach (var baseGalronexVisual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>()) {
-                        MainViewModel.RefreshGum(force: true);
+                        MainViewModel.RefreshGum(null, true);
                     }
                 }
             }
             else {
-                MainViewModel.MoveTo(value, force: true);
+                MainViewModel.MoveTo(value);
             }
 
             UpdatePlayButtons();
@@ -116,11 +116,6 @@ namespace DalreMex {
             }
         }
 
-
-        internal async void SaveAlb_OnClick(object sender, RoutedEventArgs e)
-        {
-                await MainViewModel.SaveCaseAsync(false, false, false, true);
-        }
 
         private void UnextractTeethBn_OnClick(object sender, RoutedEventArgs e)
         {
@@ -147,7 +142,7 @@ namespace DalreMex {
                 if (MainViewModel != null)
                 {
                     MainViewModel.something_change = true;
-                    MainViewModel.MoveTo(revision: (int)VersionSlider.Value, force: false);
+                    MainViewModel.MoveTo(null, (int)VersionSlider.Value);
                     SelectedVersionTB.Text = "Selected Revision: "+CurrVersion;
                 }
             }
@@ -156,7 +151,7 @@ namespace DalreMex {
                 if (MainViewModel != null)
                 {
                     MainViewModel.something_change = true;
-                    MainViewModel.MoveTo(section: (int)SectionsSlider.Value, force: false);
+                    MainViewModel.MoveTo((int)SectionsSlider.Value);
                     MainViewModel.UpdateTags(true);
                 }
             }
@@ -236,7 +231,7 @@ namespace DalreMex {
 
             // The view moves onto the newly added section, which is 100 above the one the user was
             // on.
-            MainViewModel.MoveTo(MainViewModel.ModelStatus.Section + 100, force: false);
+            MainViewModel.MoveTo(MainViewModel.ModelStatus.Section + 100);
             MainViewModel.UncheckCheckPoint();
 
             if (BarTableOfMovementsBorder.Visibility == Visibility.Visible)
@@ -348,13 +343,13 @@ namespace DalreMex {
 
                     
                     // After deletion the view jumps to the last remaining section tick.
-                    MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max(), force: false);
+                    MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max());
                     MainViewModel.UncheckCheckPoint();
                     if (BarTableOfMovementsBorder.Visibility == Visibility.Visible)
                         this.Actual_update_bar_tableofmovements();
                     // Gums are cleared and then rebuilt because the section geometry has changed.
                     MainViewModel.ClearGums(true);
-                    MainViewModel.RefreshGum(force: true);
+                    MainViewModel.RefreshGum(null, true);
                 }
             }
 
@@ -370,7 +365,7 @@ namespace DalreMex {
                     ViewOnlySectionsSlider_PreviewMouseUp(null, null);
                     foreach (var baseGalronexVisual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                     {
-                        MainViewModel.RefreshGum(force: true);
+                        MainViewModel.RefreshGum(null, true);
                     }
 
 
@@ -382,7 +377,7 @@ namespace DalreMex {
                 // FirstOrDefault yields 0, so the view moves to section 0.
                 var lowestSection = SectionsSlider.Ticks.OrderByDescending(p => p).FirstOrDefault(p => p < MainViewModel.ModelStatus.Section);
                 MainViewModel.something_change = true;
-                MainViewModel.MoveTo((int)lowestSection, force: true);
+                MainViewModel.MoveTo((int)lowestSection);
             }
             UpdatePlayButtons();
             if (ViewPort1.SelectedTooth != null)
@@ -402,7 +397,7 @@ namespace DalreMex {
                     
                         foreach (var baseGalronexVisual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                         {
-                            MainViewModel.RefreshGum(force: true);
+                            MainViewModel.RefreshGum(null, true);
                         }
                     
                     
@@ -416,7 +411,7 @@ namespace DalreMex {
                 if (lowestSection > MainViewModel.ModelStatus.Section)
                 {
                     MainViewModel.something_change = true;
-                    MainViewModel.MoveTo((int)lowestSection, force: true);
+                    MainViewModel.MoveTo((int)lowestSection);
                 }
             }
             UpdatePlayButtons();
@@ -561,7 +556,7 @@ namespace DalreMex {
                 // Up maps to Inwards on the upper arch and Outwards on the lower one, so the
                 // on-screen direction matches for both arches.
                 ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    ViewPort1.SelectedBracket.ParentTheModel.Arch == Arches.Upper ? TransformationOption.Inwards : TransformationOption.Outwards));
+                    ViewPort1.SelectedBracket.ParentTheModel.Arch == Arches.Upper ? TransformationOption.Inwards : TransformationOption.Outwards, ModelTypes.Bracket));
             }
 
             var attachment = ViewPort1.SelectedVisual3 as AttachmentVsiVisual;
@@ -569,7 +564,7 @@ namespace DalreMex {
             {
                 // For a shifted attachment, the up button moves it sideways instead of inwards.
                 attachment.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    attachment.IsShifted ? TransformationOption.Left : TransformationOption.Inwards));
+                    attachment.IsShifted ? TransformationOption.Left : TransformationOption.Inwards, ModelTypes.Bracket));
             }
         }
 
@@ -578,14 +573,14 @@ namespace DalreMex {
             if (ViewPort1.SelectedBracket != null)
             {
                 ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    ViewPort1.SelectedBracket.ParentTheModel.Arch == Arches.Upper ? TransformationOption.Outwards : TransformationOption.Inwards));
+                    ViewPort1.SelectedBracket.ParentTheModel.Arch == Arches.Upper ? TransformationOption.Outwards : TransformationOption.Inwards, ModelTypes.Bracket));
             }
 
             var attachment = ViewPort1.SelectedVisual3 as AttachmentVsiVisual;
             if (attachment != null)
             {
                 attachment.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    attachment.IsShifted ? TransformationOption.Right : TransformationOption.Outwards));
+                    attachment.IsShifted ? TransformationOption.Right : TransformationOption.Outwards, ModelTypes.Bracket));
             }
         }
 
@@ -597,7 +592,7 @@ namespace DalreMex {
                 // mirrored option. ViewPort1.SelectedTooth is read here, so a tooth must be
                 // selected whenever a bracket is selected.
                 ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.UpperRight ? TransformationOption.Right : TransformationOption.Left));
+                    ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.UpperRight ? TransformationOption.Right : TransformationOption.Left, ModelTypes.Bracket));
 
             }
 
@@ -605,7 +600,7 @@ namespace DalreMex {
             if (attachment != null)
             {
                 attachment.TransformBracket(new TransformEventArgs(Direction.Right, TransformType.Translate, ViewPort1.Viewport,
-                    attachment.IsShifted ? TransformationOption.Inwards : TransformationOption.Right));
+                    attachment.IsShifted ? TransformationOption.Inwards : TransformationOption.Right, ModelTypes.Bracket));
             }
         }
 
@@ -614,14 +609,14 @@ namespace DalreMex {
             if (ViewPort1.SelectedBracket != null)
             {
                 ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Translate, ViewPort1.Viewport,
-                    ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.UpperRight ?TransformationOption.Left:TransformationOption.Right));
+                    ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.UpperRight ?TransformationOption.Left:TransformationOption.Right, ModelTypes.Bracket));
             }
 
             var attachment = ViewPort1.SelectedVisual3 as AttachmentVsiVisual;
             if (attachment != null)
             {
                 attachment.TransformBracket(new TransformEventArgs(Direction.Left, TransformType.Translate, ViewPort1.Viewport,
-                    attachment.IsShifted ? TransformationOption.Outwards : TransformationOption.Left));
+                    attachment.IsShifted ? TransformationOption.Outwards : TransformationOption.Left, ModelTypes.Bracket));
             }
         }
 
@@ -629,7 +624,7 @@ namespace DalreMex {
         {
             if (ViewPort1.SelectedBracket != null)
             {
-                ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateRight));
+                ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateRight, ModelTypes.Bracket));
             }
 
             var attachment = ViewPort1.SelectedVisual3 as AttachmentVsiVisual;
@@ -638,7 +633,7 @@ namespace DalreMex {
                 // The attachment's ExtraAngulation is decremented by one in addition to the rotate
                 // transform.
                 attachment.ExtraAngulation--;
-                attachment.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateRight));
+                attachment.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateRight, ModelTypes.Bracket));
             }
         }
     }

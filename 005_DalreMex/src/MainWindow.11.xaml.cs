@@ -17,7 +17,6 @@ using DalreMex.Occlusogram;
 using DalreMex;
 using DalreMex.CustomUIs;
 using DalreMex.UserControls;
-using DalreMex.Utils;
 using System.Windows.Controls.Primitives;
 using DigitalRune.Geometry;
 using HelixToolkit.Wpf;
@@ -29,7 +28,6 @@ using Color = System.Windows.Media.Color;
 using Size = System.Windows.Size;
 using TorviLio.Tools;
 using DalreMex.Analysis.Arch;
-using TabItem = DalreMex.ArcadUserControl.TabItem;
 using System.Net.Http.Headers;
 using DalreMex.ApproveWizard.ApproveSubWizard;
 using System.Net.Http;
@@ -58,7 +56,7 @@ namespace DalreMex
             // The old checked state is read before HideAllShowHideWindows runs, because that call
             // may clear this button as well. Clicking an open panel therefore closes it, and
             // clicking a closed one opens it alone.
-            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
 
             HideAllShowHideWindows();
 
@@ -73,13 +71,13 @@ namespace DalreMex
         }
         private void ShowGridButton_Click(object sender, RoutedEventArgs e)
         {
-            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
             ShowGridButton.IsChecked = !oldState;
             control.CbShowGrid.IsChecked = ShowGridButton.IsChecked;
         }
         private void ShowBoltonButton_Click(object sender, RoutedEventArgs e)
         {
-            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
 
             // Only one show/hide panel is open at a time, so every panel is hidden first.
             HideAllShowHideWindows();

@@ -20,6 +20,7 @@ using GarroLix.Tools;
 using HelixToolkit.Wpf;
 using Microsoft.Win32;
 using Exception = System.Exception;
+using ReplicatedViewport3D = EvsaTro.ReplicatedViewport3D;
 
 namespace DalreMex
 {
@@ -120,7 +121,7 @@ namespace DalreMex
             // same arch.
             var albcBracket2 = new AlbFile
             {
-                ParentTheModel = new TheModel { ModelType = ModelTypes.BracketJig },
+                ParentTheModel = new TheModel { ModelType = ModelTypes.Jig },
                 Index = 1
             };
             var galronexVisual3Ds2 = albcBracket2.ParentTheModel.Models.LoadChilds(igViewport2.VisualToModel3DGroup(), albcBracket2.ParentTheModel, ViewPort1, albcBracket2.Index);
@@ -298,7 +299,7 @@ namespace DalreMex
             {
                 if (SideBySideButton.IsChecked)
                 {
-                    SideBySideButton_Click(sender, e);
+                    SideBySideBn_Click(sender, e);
                 }
                 ViewPort1.Visibility = Visibility.Hidden;
                 Wheel.Visibility = Visibility.Hidden;

@@ -29,7 +29,6 @@ using DynamicProperty;
 using HelixToolkit;
 using HelixToolkit.Wpf;
 using FontAwesome;
-using Component = DalreMex.Aligners.Component;
 using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
@@ -217,7 +216,7 @@ namespace DalreMex
             //get all positionigs points
             var allPoints = new List<OrientationPoint>();
 
-            var arch = Arches.Down;
+            var arch = Arches.None;
 
             foreach (var visual in MainViewModel.AllVisuals2.OfType<CbctRootVsiVisual>())
             {
@@ -328,8 +327,8 @@ namespace DalreMex
 
         private void SaveAxisConfig()
         {
-            ViewPort1.ArcadContextMenu.GetMenuItem("Show Tooth Axis").IsChecked =
-                    !ViewPort1.ArcadContextMenu.GetMenuItem("Show Tooth Axis").IsChecked;
+            ViewPort1.GalronexContextMenu.GetMenuItem("Show Tooth Axis").IsChecked =
+                    !ViewPort1.GalronexContextMenu.GetMenuItem("Show Tooth Axis").IsChecked;
 
             // The axis display is toggled and events are pumped for about five seconds, so the
             // axis transforms exist before they are read below.
@@ -378,35 +377,6 @@ namespace DalreMex
         }
 
         #region Luis
-
-        private string SmartChatKey = "YOUR_LUIS_SUBSCRIPTION_KEY";
-        public async Task SendToLuis()
-        {
-            // Only the last line of the chat box is sent, cut at the carriage return and
-            // URL-escaped.
-            var question = HttpWebRequest.Create(@"https://eastus2.api.cognitive.microsoft.com/luis/v2.0/apps/YOUR_LUIS_APP_ID?subscription-key="+SmartChatKey+"&verbose=true&timezoneOffset=360&q=" + Uri.EscapeDataString(SmartChatTbAll.Text.Split('\n').Last().Split('\r').First())) as HttpWebRequest;
-
-            question.ServicePoint.Expect100Continue = false;
-
-            var httpResponse = (HttpWebResponse)question.GetResponse();
-
-            string output;
-
-            using (StreamReader sr = new StreamReader(httpResponse.GetResponseStream()))
-            {
-                output = sr.ReadToEnd();
-            }
-
-            try
-            {
-                // Any error while parsing or acting on the prediction is swallowed, and the chat
-                // is left as it was.
-                ProcessSmartChatPrediction(JsonConvert.DeserializeObject<SmileStudioActions>(output));
-            }
-            catch (Exception) {
-            }
-            
-        }
 
         private void ProcessSmartChatPrediction(SmileStudioActions prediction) {
 
@@ -485,7 +455,7 @@ namespace DalreMex
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.In:
+                case Directions.Lingual:
                     MovementsSpeed = speed;
                     InBorder_MouseDown(InBorder, null);
                     if (aux_dir != Directions.None)
@@ -503,13 +473,13 @@ namespace DalreMex
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.Out:
+                case Directions.Buccal:
                     MovementsSpeed = speed;
                     OutBorder_MouseDown(OutBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.RotateAntiClockwise:
+                case Directions.Rot_Distal:
                     // Rotation, angulation and torque use a tenth of the given amount, while
                     // translations use it as given. For example, a speed of 5 becomes 0.5 here,
                     // but stays 5 for Mesial.
@@ -518,31 +488,31 @@ namespace DalreMex
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.RotateClockwise:
+                case Directions.Rot_Mesial:
                     MovementsSpeed = (double)speed / 10;
                     RotateMesialBorder_MouseDown(RotateMesialBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.Right:
+                case Directions.Tip_Distal:
                     MovementsSpeed = (double)speed / 10;
                     AngulationRightBorder_MouseDown(AngulationRightBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.Left:
+                case Directions.Tip_Mesial:
                     MovementsSpeed = (double)speed / 10;
                     AngulationLeftBorder_MouseDown(AngulationLeftBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.Out_Torque:
+                case Directions.Torque_Out:
                     MovementsSpeed = (double)speed / 10;
                     TorqueOutBorder_MouseDown(TorqueOutBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
-                case Directions.In_Torque:
+                case Directions.Torque_In:
                     MovementsSpeed = (double)speed / 10;
                     TorqueInBorder_MouseDown(TorqueInBorder, null);
                     if (aux_dir != Directions.None)

@@ -3,7 +3,6 @@ using DalreMex.ControlThemes;
 using DalreMex.Controls;
 using DalreMex.CustomUIs;
 using DalreMex.Modeling;
-using DalreMex.Utils;
 using GarroTor;
 using GarroTor.PortalConfig;
 using GarroTor.Portals;
@@ -85,7 +84,7 @@ namespace DalreMex
 			// the same column layout.
 			var steps = BarTableOfMovementsInternalGrid.Children.OfType<DelaysAlignerBar>().First().AlignerSteps.Content;
 
-			var totalAligners = arch != Arches.UPPER ? MainViewModel.Aligners.LowerArch : MainViewModel.Aligners.UpperArch;
+			var totalAligners = arch != Arches.Upper ? MainViewModel.Aligners.LowerArch : MainViewModel.Aligners.UpperArch;
 			foreach (AlignerMovementInfo movement in steps)
 			{
 				// A "*" aligner number shows as blank, and so do filler cells (StepId -1).
@@ -132,7 +131,7 @@ namespace DalreMex
 			{
 				Name = tooth.ToothId,
 				Tooth = tooth,
-				ToothName = _portalConfig.RxNumerationType == RxNumerationType.Universal ? tooth.ToothId : MainViewModel.GetEuropeanToothId(tooth.ToothId),
+				ToothName = _portalConfig.RxNumerationType == RxNumerationType.Normal ? tooth.ToothId : MainViewModel.GetEuropeanToothId(tooth.ToothId),
 				ToothControlPointsVisible = tooth.Aligners.Any(p => p.Objectives.Any()) && tooth.Aligners.All(p => p.SequenceData == null) ? Visibility.Visible : Visibility.Collapsed
 			};
 
@@ -271,7 +270,7 @@ namespace DalreMex
 		internal void UpdateBarTableOfMovementActiveStep()
 		{
 			// The arch is taken from whichever arch button is marked as default.
-			Arches arch = BarTableOfMovementsUpperBn.IsDefault ? Arches.UPPER : Arches.LOWER;
+			Arches arch = BarTableOfMovementsUpperBn.IsDefault ? Arches.Upper : Arches.Lower;
 			BaseGalronexVisual3D visual = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == arch);
 			if (visual == null)
 				return;
@@ -321,9 +320,13 @@ namespace DalreMex
 			Actual_update_bar_tableofmovements();
 		}
 
+		/// <summary>
+		/// Rebuilds the bar table of movements after a change on an arch, when the table shows that arch.
+		/// </summary>
 		public void update_bar_tableofmovements(Arches arch)
 		{
-			
+			if (arch == Arches.Both || (BarTableOfMovementsUpperBn.IsDefault ? Arches.Upper : Arches.Lower) == arch)
+				Actual_update_bar_tableofmovements();
 		}
 
 		/// <summary>
@@ -333,7 +336,7 @@ namespace DalreMex
 		{
 			if (BarTableOfMovementsBorder.Visibility == Visibility.Visible)
 			{
-				Arches arch = BarTableOfMovementsUpperBn.IsDefault ? Arches.UPPER : Arches.LOWER;
+				Arches arch = BarTableOfMovementsUpperBn.IsDefault ? Arches.Upper : Arches.Lower;
 				// Clear runs before fill because fill only appends rows. Highlighting and values
 				// follow, once the bars exist.
 				ClearBarTableofMovements();
@@ -366,21 +369,21 @@ namespace DalreMex
 			if (SequencingProtocolToggle.IsChecked)
 			{
 				clearTeethContainer();
-				fillSelectedTeeth(Arches.UPPER, 1);
+				fillSelectedTeeth(Arches.Upper, 1);
 				MovCollectionGrid.Children.Clear();
 				fillSelectedMov();
 				// The order container is cleared before it is refilled, so old entries do not
 				// remain.
-				clearMovementsOrderContainer(Arches.UPPER);
-				fillProtocolTeethGridByMovements(Arches.UPPER);
+				clearMovementsOrderContainer(Arches.Upper);
+				fillProtocolTeethGridByMovements(Arches.Upper);
 				fillDataFromActiveTeeth(true);
 			}
 			else
 			{
 				clearTeethContainer();
-				fillSelectedTeeth(Arches.UPPER, 0);
+				fillSelectedTeeth(Arches.Upper, 0);
 				clearTeethOrderContainer();
-				fillTeethOrderContainer(Arches.UPPER);
+				fillTeethOrderContainer(Arches.Upper);
 				update_protocol_data();
 			}
 			update_visibility_sequencingProtocolButton();
@@ -393,19 +396,19 @@ namespace DalreMex
 			if (SequencingProtocolToggle.IsChecked)
 			{
 				clearTeethContainer();
-				fillSelectedTeeth(Arches.LOWER, 1);
+				fillSelectedTeeth(Arches.Lower, 1);
 				MovCollectionGrid.Children.Clear();
 				fillSelectedMov();
-				clearMovementsOrderContainer(Arches.LOWER);
-				fillProtocolTeethGridByMovements(Arches.LOWER);
+				clearMovementsOrderContainer(Arches.Lower);
+				fillProtocolTeethGridByMovements(Arches.Lower);
 				fillDataFromActiveTeeth(true);
 			}
 			else
 			{
 				clearTeethContainer();
-				fillSelectedTeeth(Arches.LOWER, 0);
+				fillSelectedTeeth(Arches.Lower, 0);
 				clearTeethOrderContainer();
-				fillTeethOrderContainer(Arches.LOWER);
+				fillTeethOrderContainer(Arches.Lower);
 				update_protocol_data();
 			}
 			update_visibility_sequencingProtocolButton();
@@ -415,52 +418,52 @@ namespace DalreMex
 		{
 			// Right teeth fill columns 0–7 from 8 down to 1. Left teeth mirror them in columns
 			// 15–8, so both central incisors meet at columns 7 and 8.
-			string toothName = arch == Arches.UPPER ? "UR8" : "LR8";
+			string toothName = arch == Arches.Upper ? "UR8" : "LR8";
 			addToothButton(toothName, arch, 0, 0, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR7" : "LR7";
+			toothName = arch == Arches.Upper ? "UR7" : "LR7";
 			addToothButton(toothName, arch, 0, 1, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR6" : "LR6";
+			toothName = arch == Arches.Upper ? "UR6" : "LR6";
 			addToothButton(toothName, arch, 0, 2, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR5" : "LR5";
+			toothName = arch == Arches.Upper ? "UR5" : "LR5";
 			addToothButton(toothName, arch, 0, 3, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR4" : "LR4";
+			toothName = arch == Arches.Upper ? "UR4" : "LR4";
 			addToothButton(toothName, arch, 0, 4, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR3" : "LR3";
+			toothName = arch == Arches.Upper ? "UR3" : "LR3";
 			addToothButton(toothName, arch, 0, 5, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR2" : "LR2";
+			toothName = arch == Arches.Upper ? "UR2" : "LR2";
 			addToothButton(toothName, arch, 0, 6, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UR1" : "LR1";
+			toothName = arch == Arches.Upper ? "UR1" : "LR1";
 			addToothButton(toothName, arch, 0, 7, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL8" : "LL8";
+			toothName = arch == Arches.Upper ? "UL8" : "LL8";
 			addToothButton(toothName, arch, 0, 15, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL7" : "LL7";
+			toothName = arch == Arches.Upper ? "UL7" : "LL7";
 			addToothButton(toothName, arch, 0, 14, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL6" : "LL6";
+			toothName = arch == Arches.Upper ? "UL6" : "LL6";
 			addToothButton(toothName, arch, 0, 13, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL5" : "LL5";
+			toothName = arch == Arches.Upper ? "UL5" : "LL5";
 			addToothButton(toothName, arch, 0, 12, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL4" : "LL4";
+			toothName = arch == Arches.Upper ? "UL4" : "LL4";
 			addToothButton(toothName, arch, 0, 11, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL3" : "LL3";
+			toothName = arch == Arches.Upper ? "UL3" : "LL3";
 			addToothButton(toothName, arch, 0, 10, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL2" : "LL2";
+			toothName = arch == Arches.Upper ? "UL2" : "LL2";
 			addToothButton(toothName, arch, 0, 9, protocolType);
 
-			toothName = arch == Arches.UPPER ? "UL1" : "LL1";
+			toothName = arch == Arches.Upper ? "UL1" : "LL1";
 			addToothButton(toothName, arch, 0, 8, protocolType);
 		}
 

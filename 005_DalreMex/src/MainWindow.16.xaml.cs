@@ -217,7 +217,7 @@ namespace DalreMex
 
         /// <summary>
         /// This uses the same keys as _getTipFromName, so adding a movement means adding a case to
-        /// both; unknown names give Directions.NONE.
+        /// both; unknown names give Directions.None.
         /// </summary>
         Directions _getMovementTypeFromName(string name)
         {
@@ -232,23 +232,23 @@ namespace DalreMex
                 case "SeqintrudeExtrudeNormalActive2":
                     return Directions.Extrude;
                 case "SeqinOutNormalActive1":
-                    return Directions.In;
+                    return Directions.Lingual;
                 case "SeqinOutNormalActive2":
-                    return Directions.Out;
+                    return Directions.Buccal;
                 case "SeqrotateDistalMesialNormalActive1":
-                    return Directions.Clockwise;
+                    return Directions.Rot_Distal;
                 case "SeqrotateDistalMesialNormalActive2":
-                    return Directions.Counterclockwise;
+                    return Directions.Rot_Mesial;
                 case "SeqangulationLeftRightNormalActive1":
-                    return Directions.CrownMesialRotation;
+                    return Directions.Tip_Mesial;
                 case "SeqangulationLeftRightNormalActive2":
-                    return Directions.CrownDistalRotation;
+                    return Directions.Tip_Distal;
                 case "SeqtorqueInOutNormalActive1":
-                    return Directions.IncreaseTorque;
+                    return Directions.Torque_Out;
                 case "SeqtorqueInOutNormalActive2":
-                    return Directions.DecreaseTorque;
+                    return Directions.Torque_In;
                 default:
-                    return Directions.NONE;
+                    return Directions.None;
             }
         }
 

@@ -128,7 +128,7 @@ namespace DalreMex
                         // string order, "9" sorts above "10".
                         List<ToothGalronexVisual3D> topTeeth = filteredVisuals.OrderByDescending(p => p.ToothId).Take(2).ToList();
 
-                        string excluder = item.ParentTheModel.Arch == Arches.LowerArch ? "L" : "LL";
+                        string excluder = item.ParentTheModel.Arch == Arches.Lower ? "L" : "LL";
 
                         topTeeth.AddRange(filteredVisuals.Where(p => p.ToothId.Contains(excluder)).OrderByDescending(p => p.ToothId).Take(2).ToList());
 

@@ -39,7 +39,6 @@ using DalreMex.Converters;
 
 using GarroTor.DataOps;
 
-using static GarroLix.Tools.Arcades;
 using GarroLix.Dental;
 using static System.Net.WebRequestMethods;
 using System.Net;
@@ -61,7 +60,6 @@ using System.Drawing.Printing;
 using System.Drawing.Imaging;
 using TooltipAssist;
 using System.Net;
-using ValueType = GarroLix.Tools.ValueType;
 using Microsoft.WindowsAzure.Storage;
 using Accord.Video;
 using System.Drawing.Printing;
@@ -69,11 +67,9 @@ using System.Drawing;
 using System.Drawing.Drawing2D;
 using GarroTor.DataOps;
 using DalreMex.Modeling;
-using ColorConverter = DalreMex.Converters.ColorConverter;
 using System.Net.Mail;
 using Size = System.Windows.Size;
 using Ionic.Zip;
-using DalreMex.Attachments;
 
 
 namespace DalreMex
@@ -143,7 +139,7 @@ namespace DalreMex
             if (ViewPort1.SelectedPontic != null)
             {
                 // The true argument is passed the same way for all three shape buttons.
-                ViewPort1.SelectedPontic.ChangeShape(DalreMex.Aligners.PonticShape.Tooth, true);
+                ViewPort1.SelectedPontic.ChangeShape(PonticShape.Tooth, true);
             }
         }
 
@@ -151,7 +147,7 @@ namespace DalreMex
         {
             if (ViewPort1.SelectedPontic != null)
             {
-                ViewPort1.SelectedPontic.ChangeShape(DalreMex.Aligners.PonticShape.Bar, true);
+                ViewPort1.SelectedPontic.ChangeShape(PonticShape.Bar, true);
             }
         }
 
@@ -159,7 +155,7 @@ namespace DalreMex
         {
             if (ViewPort1.SelectedPontic != null)
             {
-                ViewPort1.SelectedPontic.ChangeShape(DalreMex.Aligners.PonticShape.Cylinder, true);
+                ViewPort1.SelectedPontic.ChangeShape(PonticShape.Cylinder, true);
             }
         }
 
@@ -250,9 +246,9 @@ namespace DalreMex
         {
             // IsChecked is toggled by hand here. Hiding happens only on uncheck, then every tooth
             // is reshown with the new state.
-            bool status = (sender as ArcadToolBarCanvasButton).IsChecked;
-            (sender as ArcadToolBarCanvasButton).IsChecked = !status;
-            if (!(sender as ArcadToolBarCanvasButton).IsChecked)
+            bool status = (sender as GalronexToolBarCanvasButton).IsChecked;
+            (sender as GalronexToolBarCanvasButton).IsChecked = !status;
+            if (!(sender as GalronexToolBarCanvasButton).IsChecked)
             {
                 AttachmentOptionsBorder.Visibility = System.Windows.Visibility.Collapsed;
             }
@@ -342,7 +338,7 @@ namespace DalreMex
             // neighbour, except in the UL quadrant, where it is the mesial neighbour.
             ToothArcadVisual3D tooth = ViewPort1.SelectedTooth.DistalTooth;
 
-            if (ViewPort1.SelectedTooth.ToothQuadrant == ArcadQuadrants.UL)
+            if (ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.Left)
                 tooth = ViewPort1.SelectedTooth.MesialTooth;
 
             // On the lower arch the selected tooth itself owns its distal gap. This replaces
@@ -441,7 +437,7 @@ namespace DalreMex
                 tooth = ViewPort1.SelectedTooth.MesialTooth;
             }
 
-            if ((ViewPort1.SelectedTooth.ParentTheModel.Arch == Arches.Lower) && (ViewPort1.SelectedTooth.ToothQuadrant == ArcadQuadrants.UL))
+            if ((ViewPort1.SelectedTooth.ParentTheModel.Arch == Arches.Lower) && (ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.Left))
                 tooth = ViewPort1.SelectedTooth.DistalTooth;
 
             var penetration = tooth.MesialPenetrationIndicator;
@@ -500,7 +496,7 @@ namespace DalreMex
 
         private void RotationsBarTableOfMovementsBn_Click(object sender, RoutedEventArgs e)
         {
-            var actualSender = sender as ArcadToolBarCanvasButton;
+            var actualSender = sender as GalronexToolBarCanvasButton;
             // Read before the reset below, so clicking the already active button turns it off
             // instead of leaving it on.
             bool previousStatus = actualSender.IsActive;
@@ -582,7 +578,7 @@ namespace DalreMex
 
             // Tags must match these exact strings. Any other tag changes no flag but still
             // redraws.
-            string tag = (sender as ArcadToolBarCanvasButton).Tag.ToString();
+            string tag = (sender as GalronexToolBarCanvasButton).Tag.ToString();
             switch (tag)
             {
                 case "Translations":
@@ -620,7 +616,7 @@ namespace DalreMex
         {
             // Clearing does not depend on edit mode, so a flag set before leaving edit mode is
             // still reset.
-            string tag = (sender as ArcadToolBarCanvasButton).Tag.ToString();
+            string tag = (sender as GalronexToolBarCanvasButton).Tag.ToString();
             switch (tag)
             {
                 case "Translations":

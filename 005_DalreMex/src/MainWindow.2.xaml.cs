@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -20,11 +21,9 @@ using Accord.Video.FFMPEG;
 using DalreMex.CustomUIs;
 using DalreMex.Helpers;
 using DalreMex.ManualAligners;
-using DalreMex.Math;
 using DalreMex.Modeling;
 using DalreMex.Networks;
 using DalreMex.Prospects;
-using DalreMex.Public;
 using DalreMex.Tools;
 using DalreMex.Toolset;
 using GarroTor.Portals;
@@ -51,6 +50,7 @@ using Point = System.Windows.Point;
 using ThreadState = System.Threading.ThreadState;
 using VideoCodec = Accord.Video.FFMPEG.VideoCodec;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
+using Colors = System.Windows.Media.Colors;
 
 namespace DalreMex
 {
@@ -81,7 +81,7 @@ namespace DalreMex
         bool update_protocol = true;
 
         public List<CloudData> FilesToDownload { get; set; } = new List<CloudData>();
-        private readonly ArcadLog _logger = ArcadLog.Instance;
+        private readonly GalronexLog _logger = GalronexLog.Instance;
         public string LogoFileName = "";
         /// <summary>
         /// -1 means that no view-only section is selected.
@@ -104,7 +104,7 @@ namespace DalreMex
 
         public MainWindow()
         {
-            _logger.Log($"starting Viewer", LoggingLevel.Fatal);
+            _logger.Log($"starting Viewer", LoggingLevel.FATAL);
             edit_mode = false;
             tag_visibility = false;
             _cbctCloudData = null;
@@ -116,13 +116,13 @@ namespace DalreMex
             // A zero interval makes the timer tick as often as the dispatcher allows, on the UI
             // thread.
             dispatcherTimer.Interval = new TimeSpan(0, 0, 0, 0);
-            _logger.Log($"Configuring Language", LoggingLevel.Fatal);
+            _logger.Log($"Configuring Language", LoggingLevel.FATAL);
             SetLanguageDictionary();
-            _logger.Log($"Starting Dispatcher Timer", LoggingLevel.Fatal);
+            _logger.Log($"Starting Dispatcher Timer", LoggingLevel.FATAL);
             dispatcherTimer.Start();
             try
             {
-                _logger.Log($"Initialize Components", LoggingLevel.Fatal);
+                _logger.Log($"Initialize Components", LoggingLevel.FATAL);
                 InitializeComponent();
                 VersionNumberTb.Text = "Version: (" + GetCurrentVersion() + ")";
                 // Each arch gets an entry in both dictionaries here. Code that indexes by
@@ -148,7 +148,7 @@ namespace DalreMex
                 // The exporter and the portal config both depend on the portal name chosen above,
                 // so they must be built after it.
                 _modelExport = PortalsTools.GetPortalExporter(portalName,meta, false, App.UserId);
-                _portalConfig = PortalsTools.GetArcadClientPortal(portalName, caseid, App.UserId);
+                _portalConfig = PortalsTools.GetGalronexClientPortal(portalName, caseid, App.UserId);
                 LoadAttachments();
                 if(App.OldUI)
                     DisplayOldUI();
@@ -159,7 +159,7 @@ namespace DalreMex
                 RevisionNotesWn.NoteTitle = this.FindResource("RevisionNotes").ToString();
                 LabNotesWn.NoteTitle = this.FindResource("LaboratoryNotes").ToString();
                 DoctorNotesWn.NoteTitle = this.FindResource("DoctorNotes").ToString();
-                _logger.Log($"Load Attachements", LoggingLevel.Fatal);
+                _logger.Log($"Load Attachements", LoggingLevel.FATAL);
                 // OverrideMetadata applies to every DependencyObject in the AppDomain and can only
                 // be done once per type. Building a second MainWindow in the same process would
                 // throw here. Int32.MaxValue keeps tooltips open until the mouse leaves.
@@ -211,18 +211,18 @@ namespace DalreMex
                 // Controls stay disabled until a case has loaded.
                 EnableControls(false);
                 string arcedConnectionString = Tools.Tools.ArcadStorageConnectionString;
-                _logger.Log($"Reading Command Line Arguments", LoggingLevel.Fatal);
+                _logger.Log($"Reading Command Line Arguments", LoggingLevel.FATAL);
                 if (Environment.GetCommandLineArgs().Length > 1)
                 {
                     _logger.Log($@"There are {Environment.GetCommandLineArgs().Length} command line arguments",
-                        LoggingLevel.Fatal);
+                        LoggingLevel.FATAL);
                     // Skip(1) drops the executable path. Each remaining argument is tested against
                     // every flag with a substring match, so one argument can switch on several
                     // modes at once.
                     foreach (string arg in Environment.GetCommandLineArgs().Skip(1))
                     {
-                        _logger.Log(arg, LoggingLevel.Fatal);
-                        _logger.Log("Checking for approvallevel", LoggingLevel.Fatal);
+                        _logger.Log(arg, LoggingLevel.FATAL);
+                        _logger.Log("Checking for approvallevel", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("approvallevel="))
                         {
                             // The offset 14 is the length of "ApprovalLevel=", so the remove keeps
@@ -244,7 +244,7 @@ namespace DalreMex
                             // exits with code 1.
                             approvalLevel = int.Parse(remove);
                         }
-                        _logger.Log("Checking for spcialty role", LoggingLevel.Fatal);
+                        _logger.Log("Checking for spcialty role", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("usertype="))
                         {
                             // The offset 9 is the length of "UserType=". For
@@ -259,7 +259,7 @@ namespace DalreMex
                             SpecialtyRole = remove.Trim();
                         }
 
-                        _logger.Log("Checking for export video", LoggingLevel.Fatal);
+                        _logger.Log("Checking for export video", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("exportvideo"))
                         {
                             // Video export requires bases on all sections.
@@ -268,14 +268,14 @@ namespace DalreMex
                             // Each batch mode deletes the previous crash marker before it starts.
                             DeleteCrash();
                         }
-                        _logger.Log("Checking for export aligners", LoggingLevel.Fatal);
+                        _logger.Log("Checking for export aligners", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("exportaligners"))
                         {
                             _alignExporter = new AlignExporter(this);
                             DeleteCrash();
                         }
 
-                        _logger.Log("Checking for failed aligners repair", LoggingLevel.Fatal);
+                        _logger.Log("Checking for failed aligners repair", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("failedrepair"))
                         {
                             // This only sets the flag. The repair itself is driven elsewhere.
@@ -284,17 +284,17 @@ namespace DalreMex
 
 
 
-                        _logger.Log("Checking for calc Gums", LoggingLevel.Fatal);
+                        _logger.Log("Checking for calc Gums", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("calcgums"))
                         {
                             _gumCalculator = new GumCalculator(this);
                             DeleteCrash();
                         }
 
-                        _logger.Log("Checking for 3Shape Import", LoggingLevel.Fatal);
+                        _logger.Log("Checking for 3Shape Import", LoggingLevel.FATAL);
                         if (arg.ToLower().Contains("threeshapeimport"))
                         {
-                            _logger.Log("starting 3Shape Import ", LoggingLevel.Fatal);
+                            _logger.Log("starting 3Shape Import ", LoggingLevel.FATAL);
                             // The import receives the case id as it stood when the argument was
                             // read. Later assignments to caseid do not change what was passed
                             // here.
@@ -303,7 +303,7 @@ namespace DalreMex
                             DeleteCrash();
                         }
                     }
-                    _logger.Log("Just finished processing Command Line Args", LoggingLevel.Fatal);
+                    _logger.Log("Just finished processing Command Line Args", LoggingLevel.FATAL);
                 }
                 BackToOld.Visibility = Visibility.Collapsed;
                 // The portal checks run independently of the marker-file branding further down.
@@ -432,11 +432,11 @@ namespace DalreMex
                 {
                     // The update check runs on its own thread with a snapshot of the case id and
                     // patient name, so it does not delay start-up.
-                    Thread newThread = new Thread(SoftwareUpdate2);
+                    Thread newThread = new Thread(DoCheckForUpdate);
                     newThread.Start(new RegistryData {CaseId = caseid, PatientName = PatientName});
                 }
-                _logger.Log($"Opening case {caseid}", LoggingLevel.Fatal);
-                _logger.Log($"Load Cache", LoggingLevel.Fatal);
+                _logger.Log($"Opening case {caseid}", LoggingLevel.FATAL);
+                _logger.Log($"Load Cache", LoggingLevel.FATAL);
                 LoadCached();
                 // The view model needs the storage connection string and the final case id. It
                 // must exist before patient images, revisions and event hookups below.
@@ -482,7 +482,7 @@ namespace DalreMex
                 {
                     Test = true;
                 }
-                _logger.Log($"Check for Company's Personalization", LoggingLevel.Fatal);
+                _logger.Log($"Check for Company's Personalization", LoggingLevel.FATAL);
                 Arcad = false;
                 // Marker files next to the executable select optional behaviour. Their contents
                 // are not read, except for RGB.log and CustomUI.inf.
@@ -911,7 +911,7 @@ namespace DalreMex
                 // before building the measurement window or the title.
                 if (caseid == -1)
                 {
-                    _logger.Log($"No Case provided. Exiting the application", LoggingLevel.Critical);
+                    _logger.Log($"No Case provided. Exiting the application", LoggingLevel.FATAL);
                     Environment.Exit(0);
                 }
 
@@ -1153,7 +1153,7 @@ namespace DalreMex
                 // The lock file is removed before the forced exit because Environment.Exit skips
                 // normal window shutdown.
                 this.RemoveLockFile();
-                _logger.Log($"Closing Viewer.", LoggingLevel.Fatal);
+                _logger.Log($"Closing Viewer.", LoggingLevel.FATAL);
                 Environment.Exit(1);
             }
         }

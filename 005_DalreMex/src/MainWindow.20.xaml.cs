@@ -32,7 +32,7 @@ namespace DalreMex
             // The arch follows whichever movement-table tab is the default button: upper when it
             // is set, otherwise lower.
             var uper = this.BarTableOfMovementsUpperBn.IsDefault;
-            var arch = uper ? Arches.UpperArch : Arches.LowerArch;
+            var arch = uper ? Arches.Upper : Arches.Lower;
 
 
             var toothVisuals =
@@ -476,8 +476,8 @@ namespace DalreMex
             // Both buttons default means Both, one means that arch, and neither means no trimline
             // work is done.
             var arch = this.TrimlineUpperBn.IsDefault && this.TrimlineLowerBn.IsDefault ? Arches.Both :
-                this.TrimlineUpperBn.IsDefault ? Arches.UpperArch :
-                this.TrimlineLowerBn.IsDefault ? Arches.LowerArch :
+                this.TrimlineUpperBn.IsDefault ? Arches.Upper :
+                this.TrimlineLowerBn.IsDefault ? Arches.Lower :
                 Arches.None;
 
             if (arch != Arches.None)
@@ -488,8 +488,8 @@ namespace DalreMex
 
                 if (arch == Arches.Both)
                 {
-                    MainViewModel.threshold_gum_distance[Arches.UpperArch] = TrimlineSeparationSlider.Value;
-                    MainViewModel.threshold_gum_distance[Arches.LowerArch] = TrimlineSeparationSlider.Value;
+                    MainViewModel.threshold_gum_distance[Arches.Upper] = TrimlineSeparationSlider.Value;
+                    MainViewModel.threshold_gum_distance[Arches.Lower] = TrimlineSeparationSlider.Value;
                 }
 
                 // Separation only moves the existing candidate line. Curve and scallop changes
@@ -535,8 +535,8 @@ namespace DalreMex
         private void UpdateTrimlineValues_Click(object sender, RoutedEventArgs e)
         {
             var arch = this.TrimlineUpperBn.IsDefault && this.TrimlineLowerBn.IsDefault ? Arches.Both :
-                this.TrimlineUpperBn.IsDefault ? Arches.UpperArch :
-                this.TrimlineLowerBn.IsDefault ? Arches.LowerArch :
+                this.TrimlineUpperBn.IsDefault ? Arches.Upper :
+                this.TrimlineLowerBn.IsDefault ? Arches.Lower :
                 Arches.None;
 
 
@@ -606,8 +606,8 @@ namespace DalreMex
             // is clicked, which is why that button is enabled.
             UpdateTrimlineValues.IsEnabled = true;
             var arch = this.TrimlineUpperBn.IsDefault && this.TrimlineLowerBn.IsDefault ? Arches.Both :
-                this.TrimlineUpperBn.IsDefault ? Arches.UpperArch :
-                this.TrimlineLowerBn.IsDefault ? Arches.LowerArch :
+                this.TrimlineUpperBn.IsDefault ? Arches.Upper :
+                this.TrimlineLowerBn.IsDefault ? Arches.Lower :
                 Arches.None;
             if (arch != Arches.None)
             {
@@ -615,8 +615,8 @@ namespace DalreMex
 
                 if (arch == Arches.Both)
                 {
-                    MainViewModel.threshold_tooth_distance[Arches.UpperArch] = TrimlineCurveSlider.Value;
-                    MainViewModel.threshold_tooth_distance[Arches.LowerArch] = TrimlineCurveSlider.Value;
+                    MainViewModel.threshold_tooth_distance[Arches.Upper] = TrimlineCurveSlider.Value;
+                    MainViewModel.threshold_tooth_distance[Arches.Lower] = TrimlineCurveSlider.Value;
                 }
             }
         }
@@ -637,8 +637,8 @@ namespace DalreMex
             }
 
             var arch = this.TrimlineUpperBn.IsDefault && this.TrimlineLowerBn.IsDefault ? Arches.Both :
-                this.TrimlineUpperBn.IsDefault ? Arches.UpperArch :
-                this.TrimlineLowerBn.IsDefault ? Arches.LowerArch :
+                this.TrimlineUpperBn.IsDefault ? Arches.Upper :
+                this.TrimlineLowerBn.IsDefault ? Arches.Lower :
                 Arches.None;
 
 
@@ -648,8 +648,8 @@ namespace DalreMex
 
                 if (arch == Arches.Both)
                 {
-                    MainViewModel.threshold_point_distance[Arches.UpperArch] = TrimlineScalopSlider.Value;
-                    MainViewModel.threshold_point_distance[Arches.LowerArch] = TrimlineScalopSlider.Value;
+                    MainViewModel.threshold_point_distance[Arches.Upper] = TrimlineScalopSlider.Value;
+                    MainViewModel.threshold_point_distance[Arches.Lower] = TrimlineScalopSlider.Value;
                 }
 
                 // A scallop change refills the candidates without reclassifying teeth loops, then

@@ -39,10 +39,10 @@ namespace DalreMex
 
             // IsDefault is used as a toggle flag, so both arch buttons can be on at once; both on
             // selects the shared "both" settings, and neither on selects nothing.
-            Arches buttonType = TrimlineUpperBn.IsDefault && TrimlineLowerBn.IsDefault ? Arches.both : TrimlineUpperBn.IsDefault ? Arches.UpperArch : TrimlineLowerBn.IsDefault ? Arches.LowerArch : Arches.none;
+            Arches buttonType = TrimlineUpperBn.IsDefault && TrimlineLowerBn.IsDefault ? Arches.Both : TrimlineUpperBn.IsDefault ? Arches.Upper : TrimlineLowerBn.IsDefault ? Arches.Lower : Arches.None;
             // With no arch selected the sliders keep their current values, because there is no
             // dictionary entry to read from.
-            if (buttonType != Arches.none)
+            if (buttonType != Arches.None)
             {
                 // This is cleared before the sliders are set, so the value changes below are not
                 // treated as new trim-line edits for the chosen arch.
@@ -151,7 +151,7 @@ namespace DalreMex
             // The rotation centre is set before Update so the table is recomputed with it. The bar
             // values are refreshed last, from the updated state.
             MainViewModel.TableOfMovementsRotationCenter = RotationCenterOptions.Crown;
-            MainViewModel.Update(showSmileWarning: false);
+            MainViewModel.Update();
             MainViewModel.UpdateBarMovementsValues();
         }
 
@@ -165,7 +165,7 @@ namespace DalreMex
             BarTableOfMovementsRootBn.IsDefault = true;
             BarTableOfMovementsCrownBn.IsDefault = false;
             MainViewModel.TableOfMovementsRotationCenter = RotationCenterOptions.Root;
-            MainViewModel.Update(showSmileWarning: false);
+            MainViewModel.Update();
             MainViewModel.UpdateBarMovementsValues();
         }
 
@@ -250,11 +250,11 @@ namespace DalreMex
 
                     ModelVisual3D NewMesh2Point = newMesh2Point.ToModelVisual3D(Materials.Blue);
 
-                    if (bestsmilebarvsivisual.Arch == Arches.LowerArch)
+                    if (bestsmilebarvsivisual.Arch == Arches.Lower)
                     {
                         // The first lower-arch base visual supplies the cut point and tag base. If
                         // the lower arch has no base visual, dy is null and the next lines throw.
-                        var dy = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
+                        var dy = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
 
                         lowerBar.Content = visualId == 1 || visualId == -1 ? NewMesh2Point.Content : MainViewModel.CreateContent(LowerBarMesh);
 
@@ -283,7 +283,7 @@ namespace DalreMex
                     }
                     else
                     {
-                        var dy = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.UpperArch);
+                        var dy = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
                         upperBar.Content = visualId == 1 || visualId == -1 ? NewMesh2Point.Content : MainViewModel.CreateContent(UpperBarMesh);
 
                         dy.BarTagBaseID = visualId;
@@ -306,8 +306,8 @@ namespace DalreMex
                 // This call runs before the bar meshes are read, and LowerBarRequirement and
                 // UpperBarRequirement are used right after it.
                 MainViewModel.ComputeGebissRequirementBase(0, false);
-                var bsd = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.LowerArch);
-                var bsd4 = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.UpperArch);
+                var bsd = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                var bsd4 = MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
 
                 // Each bar is tied to its jaw's base visual and model. If either base visual is
                 // missing, the CutPoint reads below fail.

@@ -10,7 +10,6 @@ using GarroLix.Tools;
 using DalreMex.Aligners;
 using DalreMex.Aligners.Visuals2;
 using DalreMex.Extensions;
-using DalreMex.Handlers;
 using DalreMex.Modeling;
 using DalreMex.Permissions;
 using GarroTor;

@@ -433,7 +433,7 @@ namespace DalreMex
                 // The manipulator's target gets the inverse of the bar's placement. This maps its
                 // moves back into the bar's unplaced frame, so the bar's own placement is not
                 // applied twice.
-                lowerBar.Manipulator.TargetTransform = lowerBar.FinalTransform3D.Inverse;
+                lowerBar.Manipulator.TargetTransform = (Transform3D)lowerBar.FinalTransform3D.Inverse;
 
                 //upperBar
                 upperBar.Transform = Transform3D.Identity;
@@ -457,7 +457,7 @@ namespace DalreMex
 
                 upperBar.FinalTransform3D = new MatrixTransform3D(matrix3D);
 
-                upperBar.Manipulator.TargetTransform = upperBar.FinalTransform3D.Inverse;
+                upperBar.Manipulator.TargetTransform = (Transform3D)upperBar.FinalTransform3D.Inverse;
 
                 // On first creation, visualId 1 or -1 creates the bars hidden rather than swapping
                 // in the sphere. Show is still called on both.
@@ -589,7 +589,7 @@ namespace DalreMex
                             lowerBar.OffSetBarTransform.X,
                             arch2DView.CutPoint.Value.Y,
                             lowerBar.OffSetBarTransform.Z,
-                            ref mx);
+                            out mx);
 
                         var matrix3D = new Matrix3D(
                             mx[0, 0], mx[0, 1], mx[0, 2], mx[0, 3],
@@ -616,7 +616,7 @@ namespace DalreMex
                        upperBar.OffSetBarTransform.X,
                        arch2DView.CutPoint.Value.Y,
                        upperBar.OffSetBarTransform.Z,
-                       ref mx);
+                       out mx);
 
                         var matrix3D = new Matrix3D(
                             mx[0, 0], mx[0, 1], mx[0, 2], mx[0, 3],
@@ -761,7 +761,7 @@ namespace DalreMex
                     0.0,
                     arch2DViewLower.CutPoint.Value.Y,
                     0.0,
-                     ref mx);
+                     out mx);
 
                 var matrix3D = new Matrix3D(
                     mx[0, 0], mx[0, 1], mx[0, 2], mx[0, 3],
@@ -785,7 +785,7 @@ namespace DalreMex
                     0.0,
                     arch2DViewUpper.CutPoint.Value.Y,
                     0.0,
-                    ref mx);
+                    out mx);
 
                 matrix3D = new Matrix3D(
                     mx[0, 0], mx[0, 1], mx[0, 2], mx[0, 3],

@@ -150,7 +150,7 @@ namespace DalreMex
                             _portalConfig.GumTagPatern, "Aligner", "00", galronexBase.ParentTheModel.Arch, "stl",
                             _portalConfig.DoctorName, PatientName).FileName;
                     }
-                    galronexBase.TagBasePointManipulator.Update(idToPrint, _portalConfig.GumTextSize);
+                    galronexBase.TagBasePointManipulator.Update(idToPrint, _portalConfig.GumTextSize, _portalConfig.SpacingText);
                     galronexBase.TagBasePointManipulator.Show();
                 }
             }

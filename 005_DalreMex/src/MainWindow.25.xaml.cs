@@ -152,10 +152,8 @@ namespace DalreMex
             }
             else
             {
-                // Create path: the requirements are computed with zero Z distances and a zero crop
-                // line, and text size and spacing come from the export settings.
-                this.MainViewModel.ComputeMaxFlexRequirementBase(this._modelExport.TextSize, this._modelExport.SpacingText, lowerBarZDist: 0,
-                    upperBarZDist: 0, cropLine: 0);
+                // Create path: text size and spacing come from the export settings.
+                this.MainViewModel.ComputeMaxFlexRequirementBase(this._modelExport.TextSize, this._modelExport.SpacingText, 0);
                 var lowerBarToDis = this.MainViewModel.LowerBarRequirement;
                 var upperBarToDis = this.MainViewModel.UpperBarRequirement;
 
@@ -310,7 +308,7 @@ namespace DalreMex
             {
                 // The requirements are computed with index 0 and the last argument false, using
                 // the textSize and spacingText passed in rather than the export settings.
-                this.MainViewModel.ComputeALSDentalAlignersRequirementBase(index, textSize, spacingText, false);
+                this.MainViewModel.ComputeLanreNorAlignersRequirementBase(index, textSize, spacingText, false);
                 var lowerBarToDis = this.MainViewModel.LowerBarRequirement;
                 var upperBarToDis = this.MainViewModel.UpperBarRequirement;
 

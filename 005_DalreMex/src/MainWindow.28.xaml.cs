@@ -25,7 +25,6 @@ using DalreMex.Extensions;
 using DalreMex.Models;
 using FontAwesome.WPF;
 using GalronexBusinessClasses.ArchformClasses;
-using DalreMex.Classes;
 using DalreMex.Figures;
 using System.Runtime.Serialization.Formatters.Binary;
 using DalreMex.Modeling;
@@ -41,11 +40,8 @@ using System.Windows.Forms;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
 using OpenFileDialog = System.Windows.Forms.OpenFileDialog;
-using static DalreMex.Figures.Robot2016_upperscheme;
 using MenuItem = System.Windows.Controls.MenuItem;
-using Measure = DalreMex.UserControls.Measure;
 using Mindscape.Raygun4Net;
-using static DalreMex.CommandVM;
 using TorviLio.Classes;
 using DalreMex.UserControls.Extensions.Models;
 
@@ -90,7 +86,9 @@ namespace DalreMex
 
                        // Automatic cases skip the approval manager and always count as fully
                        // approved.
-                       var allapproved = App.CaseInfo.IsAutomatic ? true : ApprovePanel.SendToApproveManager();
+                       var allapproved = App.CaseInfo.IsAutomatic ? true : ApprovePanel1.SendToApproveManager();
+                       var o = new { Order_id = MainViewModel.ModelStatus.Order };
+                       var chosenTreatmentPlan = o.Order_id;
 
                        GarroTor.GalronexApiHttpClient client = new GarroTor.GalronexApiHttpClient(DalreMex.Properties.Settings.Default.GalronexApiBaseAddress);
 
@@ -115,7 +113,7 @@ namespace DalreMex
                        // The revision is saved before the signature is written so both end up in
                        // the same revision folder.
                        Button_SaveAdvanced_Click_10(null, null);
-                       var signature = saveInfo.SaveRevPath + @"\" + Caseid + @"\" + RevNumber + @"\signature.bin";
+                       var signature = MainViewModel.saveInfo.SaveRevPath + @"\" + Caseid + @"\" + RevNumber + @"\signature.bin";
                        using (var stream = new MemoryStream())
                        {
                            // The signature is serialized once; the same bytes are written locally
@@ -184,6 +182,8 @@ namespace DalreMex
                            App.Signature = JsonConvert.DeserializeObject<List<Coordinate>>(so.Signature.ToString());
 
                            var allapproved = App.CaseInfo.IsAutomatic ? true : ApprovePanel1.SendToApproveManager();
+                           var o = new { Order_id = MainViewModel.ModelStatus.Order };
+                           var other = new ApprovalMessages(caseid);
 
                            GarroTor.GalronexApiHttpClient client = new GarroTor.GalronexApiHttpClient(DalreMex.Properties.Settings.Default.GalronexApiBaseAddress);
 
@@ -198,7 +198,7 @@ namespace DalreMex
                                Directory.CreateDirectory(MainViewModel.saveInfo.SaveRevPath + @"\" + Caseid + @"\" + RevNumber); //cloud\arcaddata\personal\1\1
 
                            Button_SaveAdvanced_Click_10(null, null);
-                           var signature = saveInfo.SaveRevPath + @"\" + Caseid + @"\" + RevNumber + @"\signature.bin";
+                           var signature = MainViewModel.saveInfo.SaveRevPath + @"\" + Caseid + @"\" + RevNumber + @"\signature.bin";
                            using (var stream = new MemoryStream())
                            {
                                new BinaryFormatter().Serialize(stream, App.Signature);
@@ -361,7 +361,7 @@ namespace DalreMex
             // independently for the same tick.
             foreach (var item in SectionsSlider.Ticks.ToList())
             {
-                Arches arch = Arches.UpperArch;
+                Arches arch = Arches.Upper;
 
                 if (AllAligners.UpperArch.ContainsKey((int)item))
                 {
@@ -390,7 +390,7 @@ namespace DalreMex
                         }
                     }
                 }
-                arch = Arches.LowerArch;
+                arch = Arches.Lower;
                 if (AllAligners.LowerArch.ContainsKey((int)item))
                 {
                     if (AllAligners.LowerArch[(int)item].Speed > 0 || (int)item == 0)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -150,10 +151,10 @@ namespace DalreMex
                         var arcadCase2 = await MainViewModel.ReadAlbAsync(filePath2);
                         // A case with no bracket models is treated as an aligner case, and this
                         // decides AdjustUIToAligners or AdjustUIToIDb further down.
-                        if (!arcadCase2.Files.Any(p => p.ParentTheModel.ModelType == ModelTypes.bracket)) Aligner = true;                        
+                        if (!arcadCase2.Files.Any(p => p.ParentTheModel.ModelType == ModelTypes.Bracket)) Aligner = true;                        
 
                         arcadCase2.CaseId = caseid;
-                        var arcadCase = new ArcadCase
+                        var arcadCase = new GalronexCase
                         {
                             CaseId = arcadCase2.CaseId,
                             Files = new List<AlbFile>()
@@ -167,7 +168,7 @@ namespace DalreMex
                             var newFile = new AlbFile
                             {
                                 CatalogId = p.CatalogId,
-                                Geometry = new ArcadGeometry()
+                                Geometry = new GalronexGeometry()
                                 {
                                     Normals = new Vector3DCollection(p.Geometry.Normals),
                                     Positions = new Point3DCollection(p.Geometry.Positions),
@@ -189,15 +190,15 @@ namespace DalreMex
                             // otherwise. Other model types keep an empty name.
                             if (string.IsNullOrWhiteSpace(newFile.ObjectName))
                             {
-                                if (p.ParentTheModel.ModelType == ModelTypes.tooth)
+                                if (p.ParentTheModel.ModelType == ModelTypes.Tooth)
                                 {
                                     newFile.ObjectName = $"Tooth_{count}";
                                     p.ObjectName = $"Tooth_{count}";
                                     count++;
                                 }
-                                else if (p.ParentTheModel.ModelType == ModelTypes.jaw)
+                                else if (p.ParentTheModel.ModelType == ModelTypes.Base)
                                 {
-                                    if (p.ParentTheModel.Arch == Arches.lower)
+                                    if (p.ParentTheModel.Arch == Arches.Lower)
                                     {
                                         newFile.ObjectName = "Tooth_LowerJaw";
                                         p.ObjectName = "Tooth_LowerJaw";
@@ -216,22 +217,23 @@ namespace DalreMex
                         var timer = DateTime.Now;
 
                         // The visuals built for the case are added to the shared FileList.
-                        var newModels = MainViewModel.LoadAlbModels(this, ViewPort1, arcadCase);
+                        var newModels = MainViewModel.LoadAlbModels(arcadCase, ViewPort1);
                         MainViewModel.FileList.Models.AddRange(newModels);
 
                         if (_threeShapeImport == null)
                         {
                             TaskEx.Run(new Action(() =>
                             {
+                                BuildMainModelManager(filePath2);
                             }));
                             // The timings logged here and below measure from the timer set before
                             // LoadAlbModels.
-                            _logger.Log($@"Task2 {(DateTime.Now - timer):g}", LoggingLevel.Info);
+                            _logger.Log($@"Task2 {(DateTime.Now - timer):g}", LoggingLevel.INFO);
                             Console.WriteLine($@"Visuals Created in {(DateTime.Now - timer):g}");
                         }
 
                         MainViewModel.TagGenerationTimer.Start();
-                        _logger.Log($@"Task3 {(DateTime.Now - timer):g}", LoggingLevel.Info);
+                        _logger.Log($@"Task3 {(DateTime.Now - timer):g}", LoggingLevel.INFO);
                         Console.WriteLine($@"Visuals Added in {(DateTime.Now - timer):g}");
 
 
@@ -360,12 +362,12 @@ namespace DalreMex
                                 // The starting stage is 0 when pre-treatment display is
                                 // configured, and the highest slider tick otherwise. Ticks.Max()
                                 // throws when the slider has no ticks.
-                                MainViewModel.MoveTo(0, showStage:false);
+                                MainViewModel.MoveTo(0);
                                 ViewOnlySectionsSlider.Value = 0;
                             }
                             else
                             {
-                                MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max(), showStage: false);
+                                MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max());
                                 ViewOnlySectionsSlider.Value = (int)SectionsSlider.Ticks.Max();
                             }
                             ViewOnlySectionsSlider.Visibility = Visibility.Visible;
@@ -376,28 +378,32 @@ namespace DalreMex
                         }
                         else
                         {
-                            // Without aligners the model is moved to the last stage with the stage
-                            // shown, and movements stay enabled.
+                            // Without aligners the model is moved to the last stage, and movements
+                            // stay enabled.
                             MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max());
                             CanMakeMovements = true;
                         }
 
-                        // This applies the configured starting stage again on both paths, without
-                        // showing the stage. For the non-aligner path it replaces the last-stage
-                        // move above when pre-treatment display is set.
+                        // This applies the configured starting stage again on both paths. For the
+                        // non-aligner path it replaces the last-stage move above when
+                        // pre-treatment display is set.
                         if (_portalConfig.PreTreatmentDisplay)
                         {
-                            MainViewModel.MoveTo(0, showStage: false);
+                            MainViewModel.MoveTo(0);
                             ViewOnlySectionsSlider.Value = 0;
                         }
                         else
                         {
-                            MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max(), showStage: false);
+                            MainViewModel.MoveTo((int)SectionsSlider.Ticks.Max());
                             ViewOnlySectionsSlider.Value = (int)SectionsSlider.Ticks.Max();
                         }
                         // The morph state is backed up only after the final stage has been
                         // applied.
                         BackupMorph();
+                        // A batch job starts once the case is loaded and (see RunAutomationAsync)
+                        // its model data is computed.
+                        _caseLoaded = true;
+                        RunAutomationAsync();
                     }
                 }
             }

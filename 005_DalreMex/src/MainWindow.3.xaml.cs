@@ -18,12 +18,10 @@ using GarroLix.Tools;
 using Newtonsoft.Json;
 using DalreMex.Tools;
 using GarroLix.Data;
-using DalreMex.Undo;
 using Point = System.Windows.Point;
 using Vector3 = System.Windows.Media.Media3D.Vector3D;
 using System.Dynamic;
 using System.Diagnostics;
-using DalreMex.Model;
 using System.Windows.Forms;
 using GarroLix.Activation;
 using DalreMex.Modeling;
@@ -31,7 +29,6 @@ using DalreMex.CustomUIs;
 using HelixToolkit.Wpf.SharpDX;
 using Application = System.Windows.Application;
 using MessageBox = System.Windows.MessageBox;
-using GalronexMenus;
 using Label = System.Windows.Controls.Label;
 using SharpDX.Direct3D9;
 using Button = System.Windows.Controls.Button;
@@ -66,7 +63,7 @@ namespace DalreMex
                 // IsSelected is set before the per-tooth handler runs, so the handler sees the
                 // tooth as already selected.
                 toothGalronexVisual3D.IsSelected = true;
-                toothGalronexVisual3D.GalronexViewPort_VisualSelected(toothGalronexVisual3D, new VisualSelectedEventArgs(toothGalronexVisual3D, null));
+                toothGalronexVisual3D.GalronexViewPort_VisualSelected(toothGalronexVisual3D, new VisualSelectedEventArgs(toothGalronexVisual3D, null, new Vector3D(), null, null, null));
             }
 
             // The rectangle-selection button handler is reused after the teeth are marked; it
@@ -374,7 +371,7 @@ namespace DalreMex
             // The marker file records the case that failed. Path.GetTempPath()\AViewer must
             // already exist, or WriteAllText throws before the log and lock-file cleanup.
             File.WriteAllText(Path.Combine(Path.GetTempPath(), "AViewer", "not.completed"), $"caseId: {caseid}");
-            _logger.Log($"something went wrong. {message}", LoggingLevel.Info, false);
+            _logger.Log($"something went wrong. {message}", LoggingLevel.INFO, false);
 
             RemoveLockFile();
 
@@ -401,7 +398,7 @@ namespace DalreMex
 
         private void GenerateVideo()
         {
-            _logger.Log("Starting Video Generation", LoggingLevel.Info, false);
+            _logger.Log("Starting Video Generation", LoggingLevel.INFO, false);
             try
             {
                 // This flips the export flag rather than setting it, so a second call turns
@@ -435,7 +432,7 @@ namespace DalreMex
 
                 DateTime end = DateTime.Now;
                 // The duration is logged in the general short format, for example 0:01:23.45.
-                _logger.Log("Creating Video took: " + (end - start).ToString("g"), LoggingLevel.Info, false);
+                _logger.Log("Creating Video took: " + (end - start).ToString("g"), LoggingLevel.INFO, false);
 
             }
             catch (Exception e)
@@ -449,22 +446,22 @@ namespace DalreMex
 
             if (!string.IsNullOrWhiteSpace(LogoFileName))
             {
-                _logger.Log("Removing configuration file " + LogoFileName + ".", LoggingLevel.Info, false);
+                _logger.Log("Removing configuration file " + LogoFileName + ".", LoggingLevel.INFO, false);
                 if (File.Exists(LogoFileName))
                 {
                     // LogoFileName is deleted after the export because it is needed during it.
                     File.Delete(LogoFileName);
 
-                    _logger.Log("Configuration file " + LogoFileName + " removed.", LoggingLevel.Info, false);
+                    _logger.Log("Configuration file " + LogoFileName + " removed.", LoggingLevel.INFO, false);
                 }
                 else
                 {
-                    _logger.Log("Could NOT find configuration file: " + LogoFileName, LoggingLevel.Warning, false);
+                    _logger.Log("Could NOT find configuration file: " + LogoFileName, LoggingLevel.WARNING, false);
                 }
             }
             if (VideoExporter.CloseWhenFinished)
             {
-                _logger.Log("Video Generation Finished. Closing Application.", LoggingLevel.Info, false);
+                _logger.Log("Video Generation Finished. Closing Application.", LoggingLevel.INFO, false);
                 // Kill ends the process at once, without window closing handlers or normal
                 // shutdown.
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
@@ -482,7 +479,7 @@ namespace DalreMex
             MainViewModel.CutBase = true;
 
             var task = control.ShowBase();
-            _logger.Log("Waiting for Task ShowBase to Complete!", LoggingLevel.Info, false);
+            _logger.Log("Waiting for Task ShowBase to Complete!", LoggingLevel.INFO, false);
             // DoEvents keeps queued UI messages running while ShowBase is pending, so work the
             // task needs on this thread can still finish.
             while (!task.IsCompleted)
@@ -490,7 +487,7 @@ namespace DalreMex
                 Tools.Tools.DoEvents();
                 Thread.Sleep(500);
             }
-            _logger.Log("Task ShowBase has Finished!", LoggingLevel.Info, false);
+            _logger.Log("Task ShowBase has Finished!", LoggingLevel.INFO, false);
 
             // Tags and the cut base must be ready before the revision tag teeth load and the
             // aligners export.
@@ -502,127 +499,11 @@ namespace DalreMex
             // The lock file is removed before the possible Kill, because nothing after Kill runs.
             if (_alignExporter.CloseWhenFinished)
             {
-                _logger.Log("Aligners Export Finished. Closing Application.", LoggingLevel.Info, false);
+                _logger.Log("Aligners Export Finished. Closing Application.", LoggingLevel.INFO, false);
                 System.Diagnostics.Process.GetCurrentProcess().Kill();
             }
         }
 
-        private async Task<Boolean> ProcessGumCalculator()
-        {
-            // The first message stays until the loop posts its per-stage text.
-            MainViewModel.StepBarMessage = "Calculating Gum Renders - Please Wait....";
-            CurrentWizard = GumWizardType.Default;
-            // The base is shown before any gum stage renders.
-            show_Base_button.RaiseClickEvent();
-            await Task.Factory.StartNew(() =>
-            {
-                // GumParts.Count is read again on every pass, so a change to the list during
-                // rendering changes how many stages run.
-                for (Int32 i = 0; i < this.MainViewModel.GumParts.Count; i++)
-                {
-                    //store stage here, because the setstage call doesn't happen while we wait for main thread on FireUndoCommand()
-                    int fromStageToProcess = i;
-
-                    MainViewModel.StepBarMessage = $"STEP {fromStageToProcess} - Gums Rendering ...";
-                    it.UIContext.Post((ex) =>
-                    {
-                        _logger.Log("Changing stage to " + fromStageToProcess.ToString(),
-                            LoggingLevel.Debug);
-                        MainViewModel.LastSelectedGumRenderIndex = fromStageToProcess;
-                    }, null);
-                    
-                    // Spin until the posted action has run on the UI thread. fromStageToProcess is
-                    // a fresh copy on each pass, so both posted lambdas see this pass's stage, not
-                    // a later value of i.
-                    while (MainViewModel.LastSelectedGumRenderIndex != fromStageToProcess)
-                    {
-                        Thread.Sleep(100);
-                    }
-                    // The render is posted to the UI thread. The loop below then waits on
-                    // MainViewModel.Wheel, so stages render one after another and never overlap.
-                    it.UIContext.Post((ex) =>
-                    {
-                        _logger.Log("Starting render for stage " + fromStageToProcess.ToString(),
-                            LoggingLevel.Debug);
-                        GumsCalculator.RenderGums(false, Window.GetWindow(this));
-                    }, null);
-
-                    // wait until the Render is done, then continue with the next one;
-                    while (MainViewModel.Wheel)
-                    {
-                        Thread.Sleep(100);
-                    }
-
-                }
-                return true;
-            }).ContinueWith(_ =>
-            {
-                // This continuation runs on the captured UI context. The outer await waits for it,
-                // so the completion flags are set before this method returns.
-                MainViewModel.DisableTransparency = false;
-                MainViewModel.PreloadETResult.Completed = true;
-                MainViewModel.ExportDesignTemplateResult.Completed = true;
-            }, TaskScheduler.FromCurrentSynchronizationContext());
-            return true;
-        }
-        private async Task<Boolean> ImportFromThreeShapeAsync()
-        {
-            await Task.Run(() =>
-            {
-              
-
-                // This runs on a pool thread and reads Taxfile.json from the tool temp folder.
-                // Teeth and brackets are written into the case folder under the "TAXBlue" name.
-                var TAX = new GalronexMenus.ThreeShape.TAXmodel(
-                                JsonConvert.DeserializeObject<GalronexMenus.ThreeShape.TAXroot>(File.ReadAllText(Path.Combine(DalreMex.Tools.Tools.PathTemp, "Taxfile.json"))),
-                                Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString()), "TAXBlue");
-
-                TAX.WriteoutTeeth();
-                TAX.WriteoutBrackets();
-
-                // These paths assume the writes above produce TAXUD.stl and TAXLD.stl in the case
-                // folder.
-                MainViewModel.LoadedStl1 = Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString(), "TAXUD.stl");
-                MainViewModel.LoadedStl2 = Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString(), "TAXLD.stl");
-
-                MainViewModel.setups1 = new List<string>();
-                MainViewModel.setups2 = new List<string>();
-                // Each stage adds one upper and one lower path, named by StageNumber, so setups1
-                // and setups2 stay the same length. Stage 3, for example, gives stage3UD.stl and
-                // stage3LD.stl.
-                foreach (RestStage stage in TAX.Stages)
-                {
-                    MainViewModel.setups1.Add(Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString(), $"stage{stage.StageNumber}UD.stl"));
-                    MainViewModel.setups2.Add(Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString(), $"stage{stage.StageNumber}LD.stl"));
-                }
-            }).ContinueWith((t) =>
-            {
-            }, TaskScheduler.FromCurrentSynchronizationContext());
-
-
-            SimpleLog.Log("setups1.count = " + this.MainViewModel.setups1.Count);
-            // With no stages the user is warned, but loading still goes on below.
-            if (this.MainViewModel.setups1.Count < 1)
-            {
-                System.Windows.MessageBox.Show("No setups returned from the Lab. Cannot continue.", "Error", MessageBoxButton.OK);
-                SimpleLog.Log("return <- CreateViewPortBegin because No setups returned from the Lab.");
-            }
-
-            SimpleLog.Log("LOADING TEETH");
-            try
-            {
-               
-                ViewPort1.LoadTeeth(PatientState.Stage0Nr);
-            }
-            catch (Exception e)
-            {
-                SimpleLog.Log(e);
-                // The error is logged here and then rethrown unchanged to the caller.
-                throw;
-            }
-
-            return true;
-        }
         private void UpdateUI(CustomUIModel customUi)
         {
             if (customUi.TitleBarLogo != null)

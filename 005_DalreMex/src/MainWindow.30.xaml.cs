@@ -17,7 +17,6 @@ using System.Threading;
 using DalreMex.Extensions;
 using System.IO;
 using System.Linq;
-using DalreMex.Cloud;
 using Microsoft.Win32;
 using Mindscape.Raygun4Net;
 using System.Collections.Generic;
@@ -30,7 +29,6 @@ using System.Net.Http;
 using System.Windows.Documents;
 using DalreMex.OrthoPlanRest;
 using DalreMex.OrthoPlanRest;
-using DalreMex.Cloud;
 using DalreMex.Forms;
 using DalreMex.Tools;
 using System.ComponentModel;
@@ -65,11 +63,11 @@ namespace DalreMex
                 bool filesUploaded = await _gumCalculator.Process();
                 if (!filesUploaded)
                 {
-                    _logger.Log("GumCalculator Process failed.", LoggingLevel.Error, false);
+                    _logger.Log("GumCalculator Process failed.", LoggingLevel.ERROR, false);
                 }
                 else
                 {
-                    _logger.Log("GumCalculator Has finished uploading files to Cloud", LoggingLevel.Always, false);
+                    _logger.Log("GumCalculator Has finished uploading files to Cloud", LoggingLevel.INFO, false);
                 }
 
                 // The lock file is removed before the optional Kill because a killed process runs
@@ -78,7 +76,7 @@ namespace DalreMex
 
                 if (_gumCalculator.CloseWhenFinished)
                 {
-                    _logger.Log("Gum Calculation Finished. Closing Application.", LoggingLevel.Always, false);
+                    _logger.Log("Gum Calculation Finished. Closing Application.", LoggingLevel.INFO, false);
                     // Kill ends the process at once, so no finally blocks, window closing handlers
                     // or pending log flushes run after this point.
                     Process.GetCurrentProcess().Kill();
@@ -95,7 +93,7 @@ namespace DalreMex
 
         private async Task CaseAlignersTasks()
         {
-            _logger.Log("Checking for any Automation object", LoggingLevel.Always, false);
+            _logger.Log("Checking for any Automation object", LoggingLevel.INFO, false);
 
 
             if (VideoExporter != null)
@@ -140,12 +138,18 @@ namespace DalreMex
                     Thread.Sleep(100);
                 }
 
-                await ImportFromThreeShapeAsync();
+                await _threeShapeImport.Process();
+                RemoveLockFile();
+                if (_threeShapeImport.CloseWhenFinished)
+                {
+                    _logger.Log("3Shape Import Finished. Closing Application.", LoggingLevel.INFO, false);
+                    Process.GetCurrentProcess().Kill();
+                }
                 return;
             }
         }
 
-        private async void SaveAlb_OnClick(object sender, RoutedEventArgs e)
+        internal async void SaveAlb_OnClick(object sender, RoutedEventArgs e)
         {
             if (ApprovePanel1.RevisionCommentsTb.Text.Length > 0)
             {
@@ -166,7 +170,6 @@ namespace DalreMex
             }
         }
 
-        private bool _cbctFineTunning = false;
         private async void SaveCBCTModels()
         {
             _cbctFineTunning = true;
@@ -238,8 +241,8 @@ namespace DalreMex
             
         }
 
-        private async Task SaveRevision(string originalSetupName, string newSetupName, string alias,
-            bool isNewSetup, bool isInternal, int revisionNumber = 0)
+        internal async Task SaveRevision(string originalSetupName, string newSetupName, string alias,
+            bool isNewSetup = false, bool isInternal = false, int revisionNumber = 0)
         {
             CloudRevision theRevision = null;
             if (isNewSetup)
@@ -414,7 +417,7 @@ namespace DalreMex
 
         private async void SaveWires_OnClick(object sender, RoutedEventArgs e)
         {
-            await MainViewModel.SaveWires(true, true);
+            await MainViewModel.SaveWireData(true, true);
         }
     }
 }

@@ -71,7 +71,7 @@ namespace DalreMex
             // non-empty file list. The percent is only logged; the bar itself takes raw bytes
             // against Maximum, e.g. 3,000 of 12,000 bytes shows a quarter full.
             long percent = (bytesDownloaded * 100 / TotalBites);
-            TorviLio.GalronexLog.Instance.Log(string.Format("Download Percentage= {0}", percent), LoggingLevel.Debug,false);
+            TorviLio.GalronexLog.Instance.Log(string.Format("Download Percentage= {0}", percent), LoggingLevel.DEBUG,false);
 
             MainViewModel.ProgressBarValue = bytesDownloaded;
 
@@ -170,7 +170,7 @@ namespace DalreMex
             FrontView(ViewPort1);
         }
 
-        private async Task<bool> NotifyValriTixApi(ValritixApiRequest valritixApiRequest)
+        internal async Task<bool> UpdateValritixStoreStatus(ValritixApiRequest valritixApiRequest)
         {
             var apiNotifier = new ApiNotifier();
 
@@ -182,7 +182,7 @@ namespace DalreMex
 
         }
 
-        private async Task<bool> UpdateQueueMessageStatus(QueueMessageRequest queueMessage)
+        internal async Task<bool> UpdateQueueMessageAsync(QueueMessageRequest queueMessage)
         {
             _logger.Log("Updating status of  " +
                 (queueMessage.OrderNumber > 0 ? "order " + queueMessage.OrderNumber : "print job " + queueMessage.PrintJobNumber) +

@@ -144,7 +144,7 @@ namespace DalreMex
             if (_modelExport.Portal == PortalName.BlueSky)
                 UpdateBestSmileBar(true);
             else if ((!_modelExport.ExportBaseTag || (_alignExporter != null && _alignExporter.PrintVertical)) && ExportBar)
-                UpdateStandardBar(0, toExport: true);
+                UpdateStandardBar(0, true);
 
             var sectionsExport = SectionsSlider.Ticks.ToList();
             // The last stage with a positive speed is the final aligner for that arch. The
@@ -296,7 +296,7 @@ namespace DalreMex
                                                 // When several smile bars exist, each iteration
                                                 // overwrites mb, so only the last one's content and
                                                 // transform survive.
-                                                MainViewModel.ComputeUpperGebissRequirementBase(_modelExport.BarType, zAligmentNumber, false, b, 0);
+                                                MainViewModel.ComputeUpperGebissRequirementBase(_modelExport.BarType, zAligmentNumber, false, b ? 1 : 0, 0);
                                                 Model3D m = MainViewModel.CreateContent(MainViewModel.UpperBarRequirement);
                                                 mb.Content = m;
                                                 mb.Transform = smileBar.Transform;
@@ -359,7 +359,7 @@ namespace DalreMex
                                     // BlueSky exports carry the inverse of the bar's final
                                     // transform in both forms.
                                     _modelExport.Transform3D1 = this.upperBar.FinalTransform3D.Inverse;
-                                    _modelExport.Transform3D = GarroTor.GarroTors.GeneralTransform3DToMatrix4f(this.upperBar.FinalTransform3D.Inverse);
+                                    _modelExport.Transform3D = GarroTor.GarroTors.GeneralTransform3DToMatrix4f((Transform3D)this.upperBar.FinalTransform3D.Inverse);
                                 }
                                 _modelExport.Model = toExport;
                                 // ModelRetain is cleared on every non-final stage, so a retainer
@@ -493,7 +493,7 @@ namespace DalreMex
                                         {
                                             if (archToExport == Arches.Lower)
                                             {
-                                                MainViewModel.ComputeLowerGebissRequirementBase(_modelExport.BarType, z1AligmentNumber, false, b, 0);
+                                                MainViewModel.ComputeLowerGebissRequirementBase(_modelExport.BarType, z1AligmentNumber, false, b ? 1 : 0, 0);
                                                 Model3D m = MainViewModel.CreateContent(MainViewModel.LowerBarRequirement);
                                                 mb.Content = m;
                                                 mb.Transform = smileBar.Transform;
@@ -521,7 +521,7 @@ namespace DalreMex
                                             // recomputed from the lower bar requirement bounds,
                                             // replacing the transform set just above. The upper
                                             // arch has no equivalent step.
-                                            bar.Transform = this.ComputeVerticalTransform3D(1, toExport.CachedBounds, BoundsUtil.Bounds(MainViewModel.LowerBarRequirement), MainViewModel.MainModelManager.LowerCuttedPoint.y, shift: true, shiftVal: 0.0);
+                                            bar.Transform = this.ComputeVerticalTransform3D(1, toExport.CachedBounds, BoundsUtil.Bounds(MainViewModel.LowerBarRequirement), MainViewModel.MainModelManager.LowerCuttedPoint.y, true, 0.0);
 
                                             if (_modelExport.VerticalSupport)
                                             {
@@ -554,7 +554,7 @@ namespace DalreMex
                                 if (this.lowerBar != null && _modelExport.Portal == PortalName.BlueSky)
                                 {
                                     _modelExport.Transform3D1 = this.lowerBar.FinalTransform3D.Inverse;
-                                    _modelExport.Transform3D = GarroTor.GarroTors.GeneralTransform3DToMatrix4f(this.lowerBar.FinalTransform3D.Inverse);
+                                    _modelExport.Transform3D = GarroTor.GarroTors.GeneralTransform3DToMatrix4f((Transform3D)this.lowerBar.FinalTransform3D.Inverse);
                                 }
                                 _modelExport.Model = toExport;
                                 if (tick == lowlast.Key && _modelExport.ExportRetainer)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading.Tasks;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
@@ -18,8 +19,8 @@ namespace DalreMex
         #region 4 Views
         private async void Show5ViewsButton_Checked(object sender, RoutedEventArgs e)
         {
-            // Called with show5views false before the layout switch.
-            MainViewModel.MoveTo(0, show5views: false);
+            // Moves to section 0 before the layout switch.
+            MainViewModel.MoveTo(0);
 
             Show5Views();
 

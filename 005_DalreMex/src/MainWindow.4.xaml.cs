@@ -32,7 +32,6 @@ namespace DalreMex
     using System.Windows.Media.Media3D;
     using System.Windows.Resources;
     using Ionic.Zip;
-    using static GarroLix.Enums;
     using System.Windows.Controls.Primitives;
     using System.Windows.Media.Effects;
     using System.Xml.XPath;

@@ -27,7 +27,6 @@ namespace DalreMex
     using DalreMex.Properties;
     using GarroLix.CollisionDetectionSAT;
     using System.Collections.Generic;
-    using DalreMex.Camera;
     using System.Windows.Media.TextFormatting;
     using DalreMex.Modeling.Ipr;
     using System.Windows.Documents;
@@ -381,6 +380,8 @@ namespace DalreMex
 
                 var tempColor1 = ((SolidColorBrush)ReferenceFrame1.Material).Color;
 
+                var color = Colors.White;
+
                 // Recolors the reference frame and turns the Save and Print buttons white for the
                 // capture. All three are restored afterwards, and the restore happens after the
                 // awaited write.
@@ -389,7 +390,7 @@ namespace DalreMex
 
                 // The bitmap uses the View3D size at 96 DPI. A viewport that is not laid out yet
                 // has a size of 0, and the constructor throws.
-                RenderTargetBitmap bmp = new RenderTargetBitmap((int)((FrameworkElement)ViewPort1.View3D).ActualWidth, (int)((FrameworkElement)ViewPort1.View3D).ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+                RenderTargetBitmap bmp = new RenderTargetBitmap((int)((FrameworkElement)ViewPort1.Viewport).ActualWidth, (int)((FrameworkElement)ViewPort1.Viewport).ActualHeight, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
                 {
                     bmp.Render(ViewPort1);
                     PngBitmapEncoder png = new PngBitmapEncoder();
@@ -418,13 +419,13 @@ namespace DalreMex
             // marshalled through _asyncTry.
             if (_asyncTry.IsUIThread)//Boolean to evaluate if we are in the UI thread.
             {
-                labelStatus.Content = MainViewModel.AppStatus;
+                labelStatus.Content = MainViewModel.DownloadingStatus;
             }
             else
             {
                 _asyncTry.Invoke(() =>
                 {
-                    labelStatus.Content = MainViewModel.AppStatus;
+                    labelStatus.Content = MainViewModel.DownloadingStatus;
                 });
             }
         }
@@ -440,7 +441,7 @@ namespace DalreMex
 
         private void ExportAligners()
         {
-            _logger.Log("Starting Align Export", LoggingLevel.Information);
+            _logger.Log("Starting Align Export", LoggingLevel.INFO);
             SectionsSlider.UpdateLayout();
             try
             {
@@ -448,7 +449,7 @@ namespace DalreMex
 
                 _alignExporter.Export();
                 var end = System.DateTime.Now;
-                _logger.Log("Exporting Aligners took: " + (end - start).ToString("g"), LoggingLevel.Information);
+                _logger.Log("Exporting Aligners took: " + (end - start).ToString("g"), LoggingLevel.INFO);
 
                 //Bug 5125
                 RemoveLockFile();
@@ -469,14 +470,14 @@ namespace DalreMex
                 // unconditionally, after logging.
                 if (_alignExporter.CloseWhenFinished)
                 {
-                    _logger.Log("Exporting Aligners Finished. Closing Application.", LoggingLevel.Information);
+                    _logger.Log("Exporting Aligners Finished. Closing Application.", LoggingLevel.INFO);
                     Process.GetCurrentProcess().Kill();
                 }
             }
             catch (Exception e2)
             {
                 _logger.LogException("Export Aligners", e2);
-                _logger.Log("Exporting Aligners Finished with exception. Closing Application.", LoggingLevel.Information);
+                _logger.Log("Exporting Aligners Finished with exception. Closing Application.", LoggingLevel.INFO);
                 Process.GetCurrentProcess().Kill();
             }
 
@@ -485,7 +486,7 @@ namespace DalreMex
         private void RemoveLockFile()
         {
             var directory = Path.Combine(Path.GetTempPath(), "AViewer");
-            _logger.Log("Removing settings file.", LoggingLevel.Information, true);
+            _logger.Log("Removing settings file.", LoggingLevel.INFO, true);
             string settingsFile = Path.Combine(directory, "export.settings");
             if (File.Exists(settingsFile))
             {
@@ -507,7 +508,7 @@ namespace DalreMex
                     retries += 1;
                     if (retries % 100 == 0)
                     {
-                        _logger.Log("export.settings file imposiible to remove. Other process may be using it.", LoggingLevel.Information, true);
+                        _logger.Log("export.settings file imposiible to remove. Other process may be using it.", LoggingLevel.INFO, true);
                     }
 
                     if (retries > 1000)
@@ -519,24 +520,24 @@ namespace DalreMex
                 // apart.
                 if (retries > 1000)
                 {
-                    this._logger.Log("export.settings file NOT removed.", LoggingLevel.Information);
+                    this._logger.Log("export.settings file NOT removed.", LoggingLevel.INFO);
                 }
                 else
                 {
-                    this._logger.Log("export.settings file removed.", LoggingLevel.Information);
+                    this._logger.Log("export.settings file removed.", LoggingLevel.INFO);
                 }
             }
-            _logger.Log("Removing lock file.", LoggingLevel.Information);
+            _logger.Log("Removing lock file.", LoggingLevel.INFO);
             if (!Directory.Exists(directory)) Directory.CreateDirectory(directory);
             var lockFile = Path.Combine(directory, "viewer.lock");
             if (File.Exists(lockFile))
             {
                 File.Delete(lockFile);
-                _logger.Log("Lock file removed.", LoggingLevel.Information);
+                _logger.Log("Lock file removed.", LoggingLevel.INFO);
             }
 
             else
-                _logger.Log("Could NOT find lock file: " + lockFile, LoggingLevel.Warning);
+                _logger.Log("Could NOT find lock file: " + lockFile, LoggingLevel.WARNING);
         }
 
         public bool CloudRevisions { get; set; }
@@ -554,6 +555,7 @@ namespace DalreMex
                 fiveViewsButton.Visibility = Visibility.Collapsed;
                 ModelAvailable = true;
                 
+                var modelPath = Path.Combine(Path.GetTempPath(), "AViewer", caseid.ToString());
                 Load3DModel(modelPath);
                 
                 // Polls every 500 ms until loading reports 98 percent. If progress never gets

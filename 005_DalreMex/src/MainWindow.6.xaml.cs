@@ -23,14 +23,11 @@ using System.Windows.Threading;
 using DalreMex.Modeling;
 using TorviLio;
 using DigitalRune.Geometry;
-using BasicTypes = GarroLix.Tools.BasicTypes;
 using System.Windows.Shapes;
 using Microsoft.Win32;
 using CameraHelper = HelixToolkit.Wpf.CameraHelper;
 using MessageBox = System.Windows.MessageBox;
 using Visual3DHelper = HelixToolkit.Wpf.Visual3DHelper;
-using ViewXControl = DalreMex.ViewXControl;
-using XControl = DalreMex.XControl;
 using WPF = FontAwesome.WPF;
 using Galronex_WebDraw;
 
@@ -320,8 +317,6 @@ namespace DalreMex
         }
 
 
-        private bool _centered;
-
         /// <summary>
         /// Zoom to both models if are visible in the viewport when the first blob download ends.
         /// </summary>
@@ -352,7 +347,7 @@ namespace DalreMex
 
             // The models excluded here do not count toward deciding whether both arches are
             // loaded.
-            visibleModels = visibleModels.Where(p => p.ModelType != BasicTypes.ModelTypes.Cbct);
+            visibleModels = visibleModels.Where(p => p.ModelType != GarroLix.Tools.ModelTypes.Cbct).ToList();
 
             if (visibleModels.Any(p => p.Arch == GarroLix.Tools.Arches.Upper))
             {
@@ -456,7 +451,7 @@ namespace DalreMex
             }
 
             // LoadCbct is shown when every listed model is of type Stl.
-            if (!list.Models.Any(p => p.ModelType != GarroLix.Tools.BasicTypes.ModelTypes.Stl))
+            if (!list.Models.Any(p => p.ModelType != GarroLix.Tools.ModelTypes.Stl))
             {
                 Dispatcher.Invoke(() =>
                 {
@@ -516,7 +511,7 @@ namespace DalreMex
                     // BaseGalronexVisual3D with the same arguments.
                     foreach (var visual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                     {
-                        MainViewModel.RefreshGum(full: true);
+                        MainViewModel.RefreshGum(true);
                     }
                 }
             }
@@ -561,7 +556,7 @@ namespace DalreMex
                         ViewOnlySectionsSlider_PreviewMouseUp(null, null);
                         foreach (var visual3D in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                         {
-                            MainViewModel.RefreshGum(full: true);
+                            MainViewModel.RefreshGum(true);
                         }
                     }
                 }

@@ -17,11 +17,8 @@ using GarroLix.Tools;
 using TorviLio;
 using DalreMex.Menu;
 using DalreMex.Modifications;
-using DalreMex.Source.Modifications;
-using DalreMex.Source;
 using DalreMex.Export_Tools;
 using DalreMex.Menu.ToothSides;
-using DalreMex.Source.Modeling.DTO;
 using DalreMex.Modifications.DTO;
 using MessageBox = System.Windows.MessageBox;
 using Window = System.Windows.Window;
@@ -124,7 +121,7 @@ namespace DalreMex
 
         private void CenterCameraViewBN_Click(object sender, RoutedEventArgs e)
         {
-
+            Center3D(ViewPort1);
         }
 
 
@@ -206,7 +203,7 @@ namespace DalreMex
                         var Cls_Savehelper = new Cls_Savehelper();
                         await Cls_Savehelper.LockOrUnlock(0);
 
-                        Process.Start(string.Format("https://portal.example?ApproveOrder={0}&Username={1}", this.MainViewModel.ModelStatus.Order, doctorLogin.Txt_username));
+                        Process.Start(string.Format("{0}?ApproveOrder={1}&Username={2}", Properties.Settings.Default.PortalAddress.TrimEnd('/'), this.MainViewModel.ModelStatus.Order, doctorLogin.Txt_username));
                         FinalizeMsg finalize = new FinalizeMsg();
 
                         var url = new Models.Tools.UrlObject(MainViewModel.PortalHost).GetNatPortalIP("/api/");

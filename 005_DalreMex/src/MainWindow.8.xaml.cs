@@ -11,7 +11,6 @@ using Microsoft.WindowsAzure.Storage.Blob;
 using Microsoft.WindowsAzure.Storage.Auth;
 using Newtonsoft.Json;
 using DalreMex.Extensions;
-using DalreMex.Geometry;
 using DalreMex.Modeling;
 using DalreMex.Properties;
 using Ionic.Zlib;
@@ -27,6 +26,7 @@ using DalreMex.CustomUIs;
 using Microsoft.Win32;
 using DalreMex.Ribbon;
 using GarroLix;
+using ReplicatedViewport3D = EvsaTro.ReplicatedViewport3D;
 
 namespace DalreMex
 {

@@ -197,7 +197,7 @@ namespace DalreMex
                     string fail;
                     http.DefaultRequestHeaders.Add("Authorization",
                         $"application/json: {{refreshtoken = \"{MainViewModel.ApiRefresh}\", accesstoken = \"{MainViewModel.ApiAuth}\", id=\"{fakeId}\", \"piece\": \"dataplane\"}}");
-                    var res = await http.PostAsync(@"http://localhost:4247/Data/v1/galronex/piece/vault", new StringContent(arrayString));
+                    var res = await http.PostAsync(new Uri(new Uri(DalreMex.Properties.Settings.Default.VaultBaseAddress), "Data/v1/galronex/piece/vault"), new StringContent(arrayString));
                     // Any non-success status ends with the connectivity message. Exceptions thrown
                     // by PostAsync are not caught here.
                     if (!res.IsSuccessStatusCode){ 
@@ -252,13 +252,13 @@ namespace DalreMex
                     {
                         foreach (var galronexBase in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                         {
-                            var edges = galronexBase.ToMeshGeometry3D().GetOpenMeshEdges().ToList();
+                            var edges = GarroTor.GarroTors.GetOpenMeshEdges(galronexBase.ToMeshGeometry3D()).ToList();
 
                             // When the original STL is present its open edges replace those of the
                             // current mesh.
                             if (galronexBase.OriginalStl != null)
                             {
-                                edges = galronexBase.OriginalStl.ToGeometryModel3D().Geometry.ToMeshGeometry3D().GetOpenMeshEdges().ToList(); ;
+                                edges = GarroTor.GarroTors.GetOpenMeshEdges(galronexBase.OriginalStl.ToGeometryModel3D().Geometry.ToMeshGeometry3D()).ToList(); ;
                             }
                             var edgeRemoved = edges.Distinct();
                             var meshBuilderTest = new MeshBuilder();

@@ -71,7 +71,7 @@ namespace DalreMex
                     foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                     {
                         var arch = baseVisual.ParentTheModel.Arch;
-                        MainViewModel.MainModelManager.CalcTexturesCoords(arch);
+                        MainViewModel.MainModelManager.CalcTexturesCoords(arch, false);
 
                         baseVisual.Content.ToGeometryModel3D().Geometry = MainViewModel.MainModelManager.GetBase(arch).CuttedModel.DMesh3ToGeometry3D();
                         // Each arch keeps its own cut point, so lower bases get LowerCuttedPoint
@@ -150,7 +150,7 @@ namespace DalreMex
                             }
                             break;
 
-                        case PortalFixture.ParaSolid:
+                        case PortalFixture.ParaSolidFixture:
                             UpdateParaSolidBar(0, false, barTagBaseID);
                             lowerBar.CanMakeMovement = true;
                             upperBar.CanMakeMovement = true;
@@ -174,7 +174,7 @@ namespace DalreMex
                             upperBar.Manipulator.CanTranslateZ = true;
                             break;
 
-                        case PortalFixture.SelsaNo:
+                        case PortalFixture.SelsaNoFixture:
                             UpdateSelsaNoAlignersBar(0, false, barTagBaseID);
                             lowerBar.CanMakeMovement = true;
                             upperBar.CanMakeMovement = true;
@@ -186,7 +186,7 @@ namespace DalreMex
                             upperBar.Manipulator.CanTranslateZ = true;
                             break;
 
-                        case PortalFixture.PrideDor:
+                        case PortalFixture.PridedorFixture:
                             UpdateNewPridedorAlignersBar(0, false, barTagBaseID);
                             lowerBar.CanMakeMovement = true;
                             upperBar.CanMakeMovement = true;
@@ -210,7 +210,7 @@ namespace DalreMex
                             upperBar.Manipulator.CanTranslateZ = true;
                             break;
 
-                        case PortalFixture.LanreNor:
+                        case PortalFixture.LanreNorFixture:
                             UpdateLanreNorAlignersBar(_portalConfig.TextSize, _portalConfig.SpacingText, false, barTagBaseID);
                             lowerBar.CanMakeMovement = true;
                             upperBar.CanMakeMovement = true;
@@ -222,7 +222,7 @@ namespace DalreMex
                             upperBar.Manipulator.CanTranslateZ = true;
                             break;
 
-                        case PortalFixture.Candid:
+                        case PortalFixture.CandidFixture:
                             UpdateCandidAlignersBar(_portalConfig.TextSize, _portalConfig.SpacingText, false, barTagBaseID);
                             lowerBar.CanMakeMovement = true;
                             upperBar.CanMakeMovement = true;
@@ -410,7 +410,7 @@ namespace DalreMex
                 foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                 {
                     var arch = baseVisual.ParentTheModel.Arch;
-                    MainViewModel.MainModelManager.CalcTexturesCoords(arch);
+                    MainViewModel.MainModelManager.CalcTexturesCoords(arch, false);
 
                     baseVisual.Content.ToGeometryModel3D().Geometry = MainViewModel.MainModelManager.GetBase(arch).CuttedModel.DMesh3ToGeometry3D();
                     // Every base, upper included, gets the lower cut point here, unlike the bar

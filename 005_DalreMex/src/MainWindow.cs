@@ -48,14 +48,14 @@ namespace DalreMex
         {
             if (ViewPort1.SelectedBracket != null)
             {
-                ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateLeft));
+                ViewPort1.SelectedBracket.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateLeft, ModelTypes.Bracket));
             }
 
             var attachmentVsiVisual3D = ViewPort1.SelectedVisual3 as AttachmentVsiVisual;
             if (attachmentVsiVisual3D != null)
             {
                 attachmentVsiVisual3D.ExtraAngulation++;
-                attachmentVsiVisual3D.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateLeft));
+                attachmentVsiVisual3D.TransformBracket(new TransformEventArgs(Direction.Up, TransformType.Rotate, ViewPort1.Viewport, TransformationOption.RotateLeft, ModelTypes.Bracket));
             }
         }
 
@@ -470,7 +470,7 @@ namespace DalreMex
                 {
                     // Every base visual is cut right away when cutting is turned on. Turning it
                     // off only clears the flag and does not cut or restore anything.
-                    visual.CutBase();
+                    visual.CutBase(null, true);
                 }
                 CutBasesBn.Content = "Disable Base Cutting";
                 return;

@@ -35,6 +35,7 @@ using DalreMex.Curves;
 using Mindscape.Raygun4Net;
 using GarroLix.Geometries;
 using GarroLix.Cases;
+using ZipFile = Ionic.Zip.ZipFile;
 
 namespace DalreMex
 {
@@ -170,7 +171,7 @@ namespace DalreMex
                 var setupNumber = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().First().Aligners.Where(k => k.IsSetup).Count();
                 // Delay steps for that setup are removed before the values are copied from the
                 // previous aligner, so no stale delay survives the reset.
-                var delayStepsToRemove = ViewPort1.SelectedTooth.DelaySteps.Where(k => k.Setup == setupNumber).ToList();
+                var delayStepsToRemove = ViewPort1.SelectedTooth.DelaySteps.Where(k => k.SetupNumber == setupNumber).ToList();
                 foreach (var item in delayStepsToRemove)
                 {
                     ViewPort1.SelectedTooth.DelaySteps.Remove(item);

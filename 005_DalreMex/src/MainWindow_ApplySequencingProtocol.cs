@@ -11,6 +11,7 @@ using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
+using Aligner = DalreMex.Modeling.Aligner;
 
 namespace DalreMex
 {
@@ -41,80 +42,80 @@ namespace DalreMex
                 switch (isolatedMovementType)
                 {
                     case "Intrude":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.INTRUDE;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Intrude;
                         break;
                     case "Extrude":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.EXTRUDE;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Extrude;
                         break;
                     case "Distal":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.DISTAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Distal;
                         break;
                     case "Mesial":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.MESIAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Mesial;
                         break;
                     case "Lingual":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.LINGUAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Lingual;
                         break;
                     case "Buccal":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.BUCCAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Buccal;
                         break;
                     case "Rot-Distal":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.ROTDISTAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Rot_Distal;
                         break;
                     case "Rot-Mesial":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.ROTMESIAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Rot_Mesial;
                         break;
                     case "Tip-Distal":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.TIPDISTAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Tip_Distal;
                         break;
                     case "Tip-Mesial":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.TIPMESIAL;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Tip_Mesial;
                         break;
                     case "Torque-Out":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.TORQUEOUT;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Torque_Out;
                         break;
                     case "Torque-In":
-                        this.sequencingProtocol[arch].MovementDirection = Directions.TORQUEIN;
+                        this.sequencingProtocol[arch].MovementDirection = Directions.Torque_In;
                         break;
                 }
 
                 switch (combinedMovementType)
                 {
                     case "Intrude":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.INTRUDE;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Intrude;
                         break;
                     case "Extrude":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.EXTRUDE;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Extrude;
                         break;
                     case "Distal":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.DISTAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Distal;
                         break;
                     case "Mesial":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.MESIAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Mesial;
                         break;
                     case "Lingual":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.LINGUAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Lingual;
                         break;
                     case "Buccal":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.BUCCAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Buccal;
                         break;
                     case "Rot-Distal":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.ROTDISTAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Rot_Distal;
                         break;
                     case "Rot-Mesial":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.ROTMESIAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Rot_Mesial;
                         break;
                     case "Tip-Distal":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.TIPDISTAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Tip_Distal;
                         break;
                     case "Tip-Mesial":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.TIPMESIAL;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Tip_Mesial;
                         break;
                     case "Torque-Out":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.TORQUEOUT;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Torque_Out;
                         break;
                     case "Torque-In":
-                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.TORQUEIN;
+                        this.sequencingProtocol[arch].CombineMovementDirection = Directions.Torque_In;
                         break;
                 }
 

@@ -30,6 +30,20 @@ namespace DalreMex
             }
         }
 
+        /// <summary>The public order id of the open case (the order the doctor approves or revises).</summary>
+        public string Order
+        {
+            get
+            {
+                var window = System.Windows.Application.Current?.MainWindow as MainWindow;
+                return window == null ? null : TorviLio.Utils.GetOrderPublicId(window.caseid).ToString();
+            }
+        }
+
+        /// <summary>Properties of the open case by name; its reports are kept under its order ("IOTreatmentid").</summary>
+        public System.Collections.Generic.IDictionary<string, object> CaseProperties =>
+            new System.Collections.Generic.Dictionary<string, object> { ["IOTreatmentid"] = Order };
+
         public event ShowBaseChangedHandler ShowBaseChanged;
         public event SectionChangedHandler SectionChanged;
 
@@ -240,7 +254,7 @@ namespace DalreMex
             }
 
             //Upper Bracket
-            var upperBrackets = FileList.Models.Where(p => p.ModelType == GarroLix.Tools.ModelTypes.Brackets && p.Arch == GarroLix.Tools.Arches.Upper && p.Section == Section).Select(p => p.Version);
+            var upperBrackets = FileList.Models.Where(p => p.ModelType == GarroLix.Tools.ModelTypes.Bracket && p.Arch == GarroLix.Tools.Arches.Upper && p.Section == Section).Select(p => p.Version);
 
             if (upperBrackets.Count() > 0)
             {
@@ -253,7 +267,7 @@ namespace DalreMex
             }
 
             //Lower Bracket
-            var lowerBrackets = FileList.Models.Where(p => p.ModelType == GarroLix.Tools.ModelTypes.Brackets && p.Arch == GarroLix.Tools.Arches.Lower && p.Section == Section).Select(p => p.Version);
+            var lowerBrackets = FileList.Models.Where(p => p.ModelType == GarroLix.Tools.ModelTypes.Bracket && p.Arch == GarroLix.Tools.Arches.Lower && p.Section == Section).Select(p => p.Version);
 
             if (lowerBrackets.Count() > 0)
             {
@@ -291,14 +305,14 @@ namespace DalreMex
                     Section = FileList.Models.Min(p => p.Section);
                 }
 
-                ShowBrackets = FileList.Models.Any(p => p.ModelType == GarroLix.Tools.ModelTypes.Brackets);
+                ShowBrackets = FileList.Models.Any(p => p.ModelType == GarroLix.Tools.ModelTypes.Bracket);
             }
             else
             {
                 // An empty or null list ends the process, so members that read FileList can assume
                 // it holds at least one model.
                 MessageBox.Show("No Files Found.");
-                GalronexLog.Instance.Log("No Files Found.", LoggingLevel.Error, false);
+                GalronexLog.Instance.Log("No Files Found.", LoggingLevel.ERROR, false);
                 Environment.Exit(1);
             }
         }

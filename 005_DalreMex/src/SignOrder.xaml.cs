@@ -16,6 +16,17 @@ namespace DalreMex
     {
         public MainWindow MainWindow { get; internal set; }
 
+        /// <summary>
+        /// True once the order was signed and the dialog accepted.
+        /// </summary>
+        public bool Result => DialogResult == true;
+
+        /// <summary>
+        /// The drawn signature: its stroke points as a JSON list of coordinates.
+        /// </summary>
+        public string Signature => Newtonsoft.Json.JsonConvert.SerializeObject(
+            SignatureCanvas.Strokes.SelectMany(stroke => stroke.StylusPoints).Select(p => new Coordinate { X = p.X, Y = p.Y }).ToList());
+
         public SignOrder()
         {
             InitializeComponent();

@@ -155,6 +155,14 @@ namespace HelixToolkit.Wpf
             return hits.Count > 0 ? hits[0].Position : (Point3D?)null;
         }
 
+        public Point3D? FindNearestPoint<T>(Point pt) where T : Visual3D
+        {
+            foreach (var h in Viewport3DHelper.FindHits(Viewport, pt))
+                if (h.Visual is T)
+                    return h.Position;
+            return null;
+        }
+
         protected override int VisualChildrenCount => 1;
 
         protected override Visual GetVisualChild(int index)

@@ -18,14 +18,8 @@ namespace GarroLix.Modeling
 		Tip_Mesial,
 		Torque_Out,
 		Torque_In,
-		In,
-		Out,
-		Left,
-		Right,
 		RotateClockwise,
-		RotateAntiClockwise,
-		Out_Torque,
-		In_Torque
+		RotateAntiClockwise
 	}
 
 	public enum Actions

@@ -28,7 +28,14 @@ namespace GarroLix.Tools
 		CustomJig,
 		ToothBox,
 		CbctBone,
-		CbctRoot
+		CbctRoot,
+		// Model kinds the application names when it builds or filters models.
+		Occlusal,
+		Final,
+		Initial,
+		TeethRigid,
+		Stl,
+		Cbct
 	}
 
 	public enum ModelStatuses

@@ -31,7 +31,7 @@ namespace DalreMex.Aligners
         [DoNotNotify]
         public override Arches Arch => MyTooth.ParentTheModel.Arch;
 
-        public ToothArcadVisual3D MyTooth { get; set; }
+        public ToothGalronexVisual3D MyTooth { get; set; }
 
         public CombinedManipulator RotateManipulator { get; set; }
 
@@ -49,7 +49,7 @@ namespace DalreMex.Aligners
         public bool FreeMode { get; set; }
 
         [DoNotNotify]
-        private bool ManipulatorShouldBeOnScreen => IsSelected && ArcadViewPort.MainWindow.CanMakeMovements;
+        private bool ManipulatorShouldBeOnScreen => IsSelected && GalronexViewPort.MainWindow.CanMakeMovements;
 
         /// <summary>
         /// Hides this attachment while single-object view is on, unless it or its tooth is
@@ -94,7 +94,7 @@ namespace DalreMex.Aligners
             }
         }
 
-        public void ArcadViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
+        public void GalronexViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
         {
             if (Equals(e.SelectedVisual, this))
             {
@@ -128,17 +128,17 @@ namespace DalreMex.Aligners
             ScaleZManipulator.TargetTransform = new MatrixTransform3D(GetFinalTransform().Value);
         }
 
-        public void ArcadViewPort_AllDeselected(object sender, MouseEventArgs e)
+        public void GalronexViewPort_AllDeselected(object sender, MouseEventArgs e)
         {
             IsSelected = false;
             HideOptions();
-            ArcadViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Hidden;
+            GalronexViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Hidden;
             Show();
         }
 
         public void HideOptions()
         {
-            ArcadViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Hidden;
+            GalronexViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Hidden;
         }
 
         /// <summary>
@@ -167,21 +167,21 @@ namespace DalreMex.Aligners
             }
         }
 
-        public AttachmentVsiVisual(string file, ToothArcadVisual3D myTooth, ArcadViewPort arcadViewPort, ModelVisual3D parentVisual3D, Model3D content) :
-            base(arcadViewPort, parentVisual3D, content)
+        public AttachmentVsiVisual(string file, ToothGalronexVisual3D myTooth, GalronexViewPort galronexViewPort, ModelVisual3D parentVisual3D, Model3D content) :
+            base(galronexViewPort, parentVisual3D, content)
         {
             File = file;
             MyTooth = myTooth;
 
             BuildManipulator();
 
-            StartStage = arcadViewPort.MainWindow.DefaultStartStage;
-            EndStage = arcadViewPort.MainWindow.DefaultEndStage;
+            StartStage = galronexViewPort.MainWindow.DefaultStartStage;
+            EndStage = galronexViewPort.MainWindow.DefaultEndStage;
             Penetration = 0.2;
             PreTreatmentTransform3D = Transform3D.Identity;
         }
 
-        public DalreMex.Modifications.ArcadContextMenu ArcadContextMenu { get; set; }
+        public DalreMex.Modifications.GalronexContextMenu GalronexContextMenu { get; set; }
 
         public void BuildManipulator()
         {
@@ -229,7 +229,7 @@ namespace DalreMex.Aligners
         private void ScaleZManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var zDifference = ScaleZManipulator.translateZManipulator.Value - OriginalScaleZ;
-            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(zDifference/4), "Z");
+            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(zDifference/4), "Z");
             OriginalScaleZ = ScaleZManipulator.translateZManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -265,7 +265,7 @@ namespace DalreMex.Aligners
         private void ScaleYManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var yDifference = ScaleYManipulator.translateYManipulator.Value - OriginalScaleY;
-            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(yDifference/4), "Y");
+            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(yDifference/4), "Y");
             OriginalScaleY = ScaleYManipulator.translateYManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -312,7 +312,7 @@ namespace DalreMex.Aligners
         private void ScaleXManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var xDifference = ScaleXManipulator.translateXManipulator.Value - OriginalScaleX;
-            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(xDifference/4), "X");
+            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(xDifference/4), "X");
             OriginalScaleX = ScaleXManipulator.translateXManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -337,9 +337,9 @@ namespace DalreMex.Aligners
             FreeManipulator.Position = center;
             // Translate handles are pushed out by half the inner ring diameter (3.1), towards -Y
             // on the maxillary arch and +Y otherwise, so they sit outside the 6.2 ring.
-            FreeManipulator.translateXManipulator.Position = new Point3D(center.X + FreeManipulator.InnerDiameter / 2, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Maxillary ? -1 : 1)), center.Z);
-            FreeManipulator.translateYManipulator.Position = new Point3D(center.X, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Maxillary ? -1 : 1)), center.Z);
-            FreeManipulator.translateZManipulator.Position = new Point3D(center.X, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Maxillary ? -1 : 1)), center.Z + (FreeManipulator.InnerDiameter / 2));
+            FreeManipulator.translateXManipulator.Position = new Point3D(center.X + FreeManipulator.InnerDiameter / 2, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Upper ? -1 : 1)), center.Z);
+            FreeManipulator.translateYManipulator.Position = new Point3D(center.X, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Upper ? -1 : 1)), center.Z);
+            FreeManipulator.translateZManipulator.Position = new Point3D(center.X, center.Y + ((FreeManipulator.InnerDiameter / 2) * (Arch == Arches.Upper ? -1 : 1)), center.Z + (FreeManipulator.InnerDiameter / 2));
             FreeManipulator.Bind(this);
             FreeManipulator.Pivot = Content.Bounds.GetCenter();
 
@@ -372,7 +372,7 @@ namespace DalreMex.Aligners
 
             // On the maxillary arch the Y handle points down so that it still moves away from the
             // tooth.
-            if (MyTooth.ParentTheModel.Arch == Arches.Maxillary)
+            if (MyTooth.ParentTheModel.Arch == Arches.Upper)
             {
                 FreeManipulator.translateYManipulator.Direction = new Vector3D(0, -1, 0);
             }
@@ -439,7 +439,7 @@ namespace DalreMex.Aligners
         {
             get
             {
-                if(ArcadViewPort.MainWindow.Test && BracketPoints == null)
+                if(GalronexViewPort.MainWindow.Test && BracketPoints == null)
                 {
                     return Colors.Gray;
                 }
@@ -454,7 +454,7 @@ namespace DalreMex.Aligners
                 if (IsHover && MyTooth.MainWindow.edit_mode)
                     return ToothHover;
 
-                if(ArcadViewPort.MainWindow.Title.Contains("EvdaNo Smile Studio")) {
+                if(GalronexViewPort.MainWindow.Title.Contains("EvdaNo Smile Studio")) {
                     if(File == "A30.stl") {
                         return Color.FromRgb(194, 195, 198);
                     }
@@ -466,7 +466,7 @@ namespace DalreMex.Aligners
                     return Color.FromRgb(19, 209, 220);
                 }
 
-                if(ArcadViewPort.MainWindow.Title.Contains("Weltera Smile Studio")) {
+                if(GalronexViewPort.MainWindow.Title.Contains("Weltera Smile Studio")) {
                     
                     if(PrecisionCut) {
                         return Colors.IndianRed;
@@ -479,7 +479,7 @@ namespace DalreMex.Aligners
                     return Color.FromRgb(20, 210, 208);
                 
                 }
-                if(ArcadViewPort.MainWindow.Title.Contains("Ixnenex by Pridedor")) {
+                if(GalronexViewPort.MainWindow.Title.Contains("Ixnenex by Pridedor")) {
                     return Color.FromRgb(13, 86, 94);
                 }
 
@@ -510,7 +510,7 @@ namespace DalreMex.Aligners
             {
                 double newValue = ShouldPrint ? MyTooth.Opacity -  0.2: MyTooth.Opacity -  0.8;
 
-                newValue -= 0.8 - (this.ArcadViewPort.MainViewModel.AttachmentsOpacity / 100.0);
+                newValue -= 0.8 - (this.GalronexViewPort.MainViewModel.AttachmentsOpacity / 100.0);
 
                 if (newValue < 0)
                     return 0;
@@ -542,11 +542,11 @@ namespace DalreMex.Aligners
         {
             get
             {
-                if (ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Visibility == Visibility.Visible)
+                if (GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Visibility == Visibility.Visible)
                 {
-                    return ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Value >= StartStage && (!EndStage.HasValue || ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Value <= EndStage.Value);
+                    return GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value >= StartStage && (!EndStage.HasValue || GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value <= EndStage.Value);
                 }
-                string serie = MyTooth.GetAlignerNumber(ArcadViewPort.MainViewModel.ModelStatus.Section, true);
+                string serie = MyTooth.GetAlignerNumber(GalronexViewPort.MainViewModel.ModelStatus.Section, true);
                 int integerSerie = 0;
                 int.TryParse(serie, out integerSerie);
 
@@ -612,12 +612,12 @@ namespace DalreMex.Aligners
         /// </summary>
         public Transform3D SimulatedPreTreatmenTransform3D(int section)
         {
-            int curSection = this.ArcadViewPort.MainViewModel.ModelStatus.Section;
-            this.ArcadViewPort.MainViewModel.ModelStatus.Section = section;
+            int curSection = this.GalronexViewPort.MainViewModel.ModelStatus.Section;
+            this.GalronexViewPort.MainViewModel.ModelStatus.Section = section;
             
             Transform3D t = GetFinalTransform();
             
-            this.ArcadViewPort.MainViewModel.ModelStatus.Section = curSection;
+            this.GalronexViewPort.MainViewModel.ModelStatus.Section = curSection;
             return t;
         }
 
@@ -661,7 +661,7 @@ namespace DalreMex.Aligners
             //Up of the tooth
             
             Vector3D myToothUpWithRotation = MyTooth.AxisToothVisual.SimulatedPreTreatmenTransform3D(100).Transform(new Vector3D(0, 1, 0));
-            if (Arch == Arches.Mandibular)
+            if (Arch == Arches.Lower)
             {
                 myToothUpWithRotation = MyTooth.AxisToothVisual.SimulatedPreTreatmenTransform3D(100).Transform(new Vector3D(0, -1, 0));
             }
@@ -833,7 +833,7 @@ namespace DalreMex.Aligners
             ScaleXManipulator.Transform3DTransformed -= ScaleXManipulator_Transform3DTransformed;
             ScaleYManipulator.Transform3DTransformed -= ScaleYManipulator_Transform3DTransformed;
             ScaleZManipulator.Transform3DTransformed -= ScaleZManipulator_Transform3DTransformed;
-            this.ArcadViewPort.MainViewModel.UncheckCheckPoint();
+            this.GalronexViewPort.MainViewModel.UncheckCheckPoint();
         }
         
         /// <summary>
@@ -992,7 +992,7 @@ namespace DalreMex.Aligners
         /// </summary>
         public bool ApplyTransformToVisual(DependencyObject _visual, Point3D _point)
         {
-            var toothVisual = _visual as ToothArcadVisual3D;
+            var toothVisual = _visual as ToothGalronexVisual3D;
 
             if (toothVisual != null && Equals(toothVisual, MyTooth))
             {
@@ -1051,10 +1051,10 @@ namespace DalreMex.Aligners
 
             // Snapping is done with the tooth at section 0. The current section is restored at the
             // end, so the caller's view is unchanged.
-            int section = ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section;
+            int section = GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section;
             if(section != 0)
             {
-                ArcadViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, 0, false);
+                GalronexViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, 0, false);
                 UpdateTransform();
             }
 
@@ -1062,7 +1062,7 @@ namespace DalreMex.Aligners
             // MoveToBracket. That way the snap changes only this attachment's pre-treatment
             // placement, not the tooth's staging.
             Transform3D myAligner =
-                MyTooth.Aligners[ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation.Clone();
+                MyTooth.Aligners[GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation.Clone();
             // SimulatePost, MoveToBracket, AddBracketRevision, SimulatePre must stay in this
             // order. The bracket is placed in post-treatment coordinates, converted back to a
             // pre-treatment transform, and only then is the tooth returned to pre mode.
@@ -1071,18 +1071,18 @@ namespace DalreMex.Aligners
             AddBracketRevision();
             SimulatePre();
 
-            MyTooth.Aligners[ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation = myAligner;
+            MyTooth.Aligners[GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation = myAligner;
             MyTooth.Transform = MyTooth.GetFinalTransform3D();
             UpdateTransform();
 
             if (section != 0)
             {
-                ArcadViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, section, false);
+                GalronexViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, section, false);
                 UpdateTransform();
                 
             }
             UpdateScaleManipulatos();
-            this.ArcadViewPort.MainViewModel.UncheckCheckPoint();
+            this.GalronexViewPort.MainViewModel.UncheckCheckPoint();
         }
 
         public double Penetration { get; set; }
@@ -1227,22 +1227,22 @@ namespace DalreMex.Aligners
             RemoveManipulatorFromScreen();
             RemoveFromScreen();
 
-            HelixViewport3D optionArcadView = null;
-            ArcadToolBarCanvasButton acceptOptionBn = null;
+            HelixViewport3D optionGalronexView = null;
+            GalronexToolBarCanvasButton acceptOptionBn = null;
 
             switch (Option)
             {
                 case AttachmentOptions.A:
-                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsAViewport;
-                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionABn;
+                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsAViewport;
+                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionABn;
                     break;
                 case AttachmentOptions.B:
-                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsBViewport;
-                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionBBn;
+                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsBViewport;
+                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionBBn;
                     break;
                 case AttachmentOptions.C:
-                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsCViewport;
-                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionCBn;
+                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsCViewport;
+                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionCBn;
                     break;
                 default:
                     break;
@@ -1250,24 +1250,24 @@ namespace DalreMex.Aligners
 
             // Dispose runs after this visual is added to the options viewport's cutting plane
             // group, so it unhooks the manipulators but stays visible there.
-            optionArcadView.Children.OfType<CuttingPlaneGroup>().First().Children.Add(this);
+            optionGalronexView.Children.OfType<CuttingPlaneGroup>().First().Children.Add(this);
 
             Dispose();
 
-            optionArcadView.Visibility = Visibility.Visible;
+            optionGalronexView.Visibility = Visibility.Visible;
             acceptOptionBn.Visibility = Visibility.Visible;
 
             // Camera looks along the tooth's -X axis for Left and +X for Right, from distance 190.
             // Any other quadrant keeps the current camera.
             if(MyTooth.ToothQuadrant == Quadrant.Left)
             {
-                CameraHelper.ChangeDirection(optionArcadView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(-1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionArcadView.Viewport, MyTooth.Center, 190);
+                CameraHelper.ChangeDirection(optionGalronexView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(-1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionGalronexView.Viewport, MyTooth.Center, 190);
             }
 
             if (MyTooth.ToothQuadrant == Quadrant.Right)
             {
                 
-                CameraHelper.ChangeDirection(optionArcadView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionArcadView.Viewport, MyTooth.Center, 190);
+                CameraHelper.ChangeDirection(optionGalronexView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionGalronexView.Viewport, MyTooth.Center, 190);
             }
         }
 

@@ -129,11 +129,11 @@ namespace DalreMex.Aligners
                     // Name pattern for base point marker
                     var alignerNumber = string.Format("{0}-{1}00", TorviLio.Utils.GetOrderPublicId(BaseGalronex.MainWindow.caseid), BaseGalronex.ParentTheModel.Arch.ToString()[0]);
 
-                    if (BaseGalronex.MainWindow._portalConfig.Fixture == PortalFixture.Lupine)
+                    if (BaseGalronex.MainWindow._portalConfig.Fixture == PortalFixture.AlrovanFixture)
                     {
                         string alrovanId = BaseGalronex.MainWindow._portalConfig.AlrovanId;
                     }
-                    else if (BaseGalronex.MainWindow._portalConfig.Fixture == PortalFixture.Weltera)
+                    else if (BaseGalronex.MainWindow._portalConfig.Fixture == PortalFixture.WelteraFixture)
                     {
                         string nuvolaid = BaseGalronex.MainWindow._portalConfig.WelteraId;
                     }
@@ -612,7 +612,7 @@ namespace DalreMex.Aligners
                 // direction; the angle between them turns the glyph to face outward.
                 Vector3d planeRot = n.Normalized.Cross(newNormal.Normalized);
                 planeRot.Normalize();
-                var rotationA = MatrixTransform.rotate((float)(-angleRadians2), new Vector3f(planeRot.x, planeRot.y, planeRot.z));
+                var rotationA = geometry3Sharp.math.MatrixTransform.rotate((float)(-angleRadians2), new Vector3f(planeRot.x, planeRot.y, planeRot.z));
                 var rotTrans3D = new MatrixTransform3D(new Matrix3D(
                     rotationA[0, 0], rotationA[0, 1], rotationA[0, 2], rotationA[0, 3],
                     rotationA[1, 0], rotationA[1, 1], rotationA[1, 2], rotationA[1, 3],

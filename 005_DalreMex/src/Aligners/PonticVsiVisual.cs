@@ -31,6 +31,8 @@ namespace DalreMex.Aligners
         /// Id of the Pontic
         /// </summary>
         public Guid Id { get; set; } = Guid.NewGuid();
+        public string ObjectId { get; set; }
+        public string ObjectName { get; set; }
 
         /// <summary>
         /// Indicates if the Pontic is static or moves over all the stages.

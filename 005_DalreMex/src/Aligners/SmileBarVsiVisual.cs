@@ -15,6 +15,7 @@ namespace DalreMex.Aligners
     using GarroTor;
     using GarroLix.Tools;
     using System;
+    using g3;
 
     public sealed class SmileBarVsiVisual : VsiVisual, ISelectable, IClickable, IListable, IPaintable, IShowable, ICloudSaveable, ILocatorKey
     {
@@ -118,7 +119,7 @@ namespace DalreMex.Aligners
                 // directions relative to each base. Example: with CutUpperBaseThickness 5 and an
                 // offset Y of 1.5, the upper cut value is 6.5; with CutLowerBaseThickness 5 the
                 // lower value is 3.5.
-                var value = arch == Arches.UPPER
+                var value = arch == Arches.Upper
                     ? this.GalronexViewPort.MainWindow._portalConfig.CutUpperBaseThickness + OffSetBarTransform.Y
                     : this.GalronexViewPort.MainWindow._portalConfig.CutLowerBaseThickness - OffSetBarTransform.Y;
                 var model_done = this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(arch, value);
@@ -129,7 +130,7 @@ namespace DalreMex.Aligners
                     var base_visual = this.GalronexViewPort.MainWindow.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arch);
                     // Texture coordinates are recalculated before the new mesh is read, so the
                     // geometry and getTextures below come from the same cut.
-                    this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.CalcTexturesCoords(arch);
+                    this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.CalcTexturesCoords(arch, false);
                     base_visual.Content.ToGeometryModel3D().Geometry = this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.GetBase(arch).CuttedModel.DMesh3ToGeometry3D();
                     var textures = new PointCollection();
 
@@ -137,7 +138,7 @@ namespace DalreMex.Aligners
                     // The texture points are copied into a new PointCollection and assigned after
                     // the geometry, so they line up with the vertices of the cut mesh.
                     base_visual.ToMeshGeometry3D().TextureCoordinates = textures;
-                    base_visual.CutPoint = Arch == Arches.LOWER ?
+                    base_visual.CutPoint = Arch == Arches.Lower ?
                         new Point3D(this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.LowerCuttedPoint.x,
                          this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.LowerCuttedPoint.y,
                          this.GalronexViewPort.MainWindow.MainViewModel.MainModelManager.LowerCuttedPoint.z) :
@@ -223,11 +224,11 @@ namespace DalreMex.Aligners
             {
                 if (IsHidden) return false;
                 var t = true;
-                if (Arch == Arches.LOWER && this.GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0)
+                if (Arch == Arches.Lower && this.GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0)
                 {
                     t = false;
                 }
-                if (Arch == Arches.UPPER && this.GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0)
+                if (Arch == Arches.Upper && this.GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0)
                 {
                     t = false;
                 }
@@ -525,11 +526,11 @@ namespace DalreMex.Aligners
             {
                 if (IsHidden) return false;
                 var t = true;
-                if (Arch == Arches.LOWER && this.GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0)
+                if (Arch == Arches.Lower && this.GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0)
                 {
                     t = false;
                 }
-                if (Arch == Arches.UPPER && this.GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0)
+                if (Arch == Arches.Upper && this.GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0)
                 {
                     t = false;
                 }

@@ -55,8 +55,8 @@ namespace DalreMex.Aligners {
                 // tied to its arch is zero or below.
                 if (IsHidden || !GalronexViewPort.MainWindow.TeethMeasurementBn.IsChecked) return false;
                 var upperShouldBeOnViewer = true;
-                if (Arch == Arches.Arch1 && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
-                if (Arch == Arches.Arch0 && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Lower && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Upper && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
                 return upperShouldBeOnViewer;
             }
         }
@@ -286,8 +286,8 @@ namespace DalreMex.Aligners {
                 var upperShouldBeOnViewer = true;
                 // Arch1 is tied to LowerOpacity and Arch0 to UpperOpacity. A zero or negative
                 // opacity hides the visual.
-                if (Arch == Arches.Arch1 && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
-                if (Arch == Arches.Arch0 && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Lower && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Upper && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
                 return upperShouldBeOnViewer;
             }
         }
@@ -487,8 +487,8 @@ namespace DalreMex.Aligners {
             get
             {
                 var upperShouldBeOnViewer = true;
-                if (Arch == Arches.Arch1 && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
-                if (Arch == Arches.Arch0 && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Lower && GalronexViewPort.MainWindow.MainViewModel.LowerOpacity <= 0) upperShouldBeOnViewer = false;
+                if (Arch == Arches.Upper && GalronexViewPort.MainWindow.MainViewModel.UpperOpacity <= 0) upperShouldBeOnViewer = false;
                 return upperShouldBeOnViewer;
             }
         }

@@ -17,7 +17,7 @@ namespace DalreMex.Controls
         private const bool DefaultBool = false;
 
         private static readonly RoutedEvent ValueChangedEvent = EventManager.RegisterRoutedEvent(
-        "ValueChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<decimal>), typeof(NumericSpinnerControl));
+        "ValueChanged", RoutingStrategy.Bubble, typeof(RoutedPropertyChangedEventHandler<decimal>), typeof(AlignerBarControl));
 
         public event RoutedPropertyChangedEventHandler<decimal> ValueChanged
         {

@@ -592,7 +592,17 @@ namespace DalreMex.Controls
         }
 
 
-        public void buildDelayGridFromObject() { }
+        /// <summary>
+        /// One delay row per delay step of the tooth, as saved.
+        /// </summary>
+        public void buildDelayGridFromObject()
+        {
+            clearDelayGrid();
+            if (Tooth?.DelaySteps == null)
+                return;
+            foreach (var step in Tooth.DelaySteps)
+                addDelayRow(step.isActive, step.AlignerStart, step.AlignerEnd, step.SpeedMDValue, step.SpeedBLValue);
+        }
 
         private void AddDelaySpeedButton_Click(object sender, RoutedEventArgs e)
         {
@@ -613,7 +623,42 @@ namespace DalreMex.Controls
             }
         }
 
-        private void addDelayRow(bool status = false, int aligner_number = 1, int step_delay = 0, float speed_md = 0f, float speed_bl = 0f) { 
+        /// <summary>
+        /// Appends delay row N (N = 1, 2, ...): the five children clearDelayGrid and RemoveDelaySpeedButton_Click
+        /// remove per row, named as the tooth reads them (DelayStatus_N, DelayAligner_N, DelayValue_N,
+        /// DelaySpeedMD_N, DelaySpeedBL_N).
+        /// </summary>
+        private void addDelayRow(bool status = false, int aligner_number = 1, int step_delay = 0, float speed_md = 0f, float speed_bl = 0f) {
+            DelayGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            var row = DelayGrid.RowDefinitions.Count - 1;
+
+            var statusCb = new CheckBox { Name = "DelayStatus_" + row, IsChecked = status, VerticalAlignment = VerticalAlignment.Center };
+            statusCb.Checked += checkbox_DelayTypeChanged;
+            statusCb.Unchecked += checkbox_DelayTypeChanged;
+            Grid.SetRow(statusCb, row);
+            Grid.SetColumn(statusCb, 0);
+            DelayGrid.Children.Add(statusCb);
+
+            var values = new[]
+            {
+                ("DelayAligner_", aligner_number.ToString(), false),
+                ("DelayValue_", step_delay.ToString(), false),
+                ("DelaySpeedMD_", speed_md.ToString(System.Globalization.CultureInfo.InvariantCulture), true),
+                ("DelaySpeedBL_", speed_bl.ToString(System.Globalization.CultureInfo.InvariantCulture), true)
+            };
+            for (var i = 0; i < values.Length; i++)
+            {
+                var (prefix, text, isFloat) = values[i];
+                var textBox = new TextBox { Name = prefix + row, Text = text, MinWidth = 32, Margin = new Thickness(2, 0, 0, 0) };
+                if (isFloat)
+                    textBox.PreviewTextInput += floatNumberValidation_TextBox;
+                else
+                    textBox.PreviewTextInput += intNumberValidation_TextBox;
+                textBox.TextChanged += textBox_TextChanged;
+                Grid.SetRow(textBox, row);
+                Grid.SetColumn(textBox, i + 1);
+                DelayGrid.Children.Add(textBox);
+            }
         }
         
         protected void checkbox_DelayTypeChanged(object sender, RoutedEventArgs e)
@@ -665,7 +710,7 @@ namespace DalreMex.Controls
                         {
                             // The arch to refresh is chosen by which arch button is currently the
                             // default.
-                            var arc = (Tooth.MainWindow.BarTableOfMovementsUpperBn.IsDefault) ? GarroLix.Tools.Arches.UPPER : GarroLix.Tools.Arches.LOWER;
+                            var arc = (Tooth.MainWindow.BarTableOfMovementsUpperBn.IsDefault) ? GarroLix.Tools.Arches.Upper : GarroLix.Tools.Arches.Lower;
                             Tooth.MainWindow.update_bar_tableofmovements(arc);
                         }
                         Tooth.MainViewModel.MoveTo((int)Tooth.MainWindow.SectionsSlider.Ticks.Max());
@@ -713,7 +758,7 @@ namespace DalreMex.Controls
                     Tooth.MainViewModel.something2update = true;
                     if (Tooth.MainWindow.BarTableOfMovementsBorder.Visibility == Visibility.Visible)
                     {
-                        var arc = (Tooth.MainWindow.BarTableOfMovementsUpperBn.IsDefault) ? GarroLix.Tools.Arches.UPPER : GarroLix.Tools.Arches.LOWER;
+                        var arc = (Tooth.MainWindow.BarTableOfMovementsUpperBn.IsDefault) ? GarroLix.Tools.Arches.Upper : GarroLix.Tools.Arches.Lower;
                         Tooth.MainWindow.update_bar_tableofmovements(arc);
                     }
                     Tooth.MainViewModel.MoveTo((int)Tooth.MainWindow.SectionsSlider.Ticks.Max());

@@ -106,7 +106,7 @@ namespace DalreMex.CustomUIs
 		{
 			// If the maxilla base is a dummy, the click does nothing: the view, the jaw flags and
 			// the canvases all stay as they were.
-			if(((MainWindow)Application.Current.MainWindow).MainViewModel.Bases.Where(p=>p.ParentTheModel.Arch == Arches.Maxilla).FirstOrDefault().IsDummy)
+			if(((MainWindow)Application.Current.MainWindow).MainViewModel.Bases.Where(p=>p.ParentTheModel.Arch == Arches.Upper).FirstOrDefault().IsDummy)
 			{
 				return;
 			}
@@ -131,7 +131,7 @@ namespace DalreMex.CustomUIs
 
 			// This is the mandible counterpart of the upper occlusal check. A dummy lower base
 			// leaves everything unchanged.
-			if (((MainWindow)Application.Current.MainWindow).MainViewModel.Bases.Where(p => p.ParentTheModel.Arch == Arches.Mandible).FirstOrDefault().IsDummy)
+			if (((MainWindow)Application.Current.MainWindow).MainViewModel.Bases.Where(p => p.ParentTheModel.Arch == Arches.Lower).FirstOrDefault().IsDummy)
 			{
 				return;
 			}

@@ -270,7 +270,7 @@ namespace DalreMex.Extensions
         /// strict &lt;. A tolerance of 0 or less therefore accepts only exactly equal matrices.
         /// This is not an extension method.
         /// </summary>
-        public static bool MatrixEquals(System.Windows.Media.Media3D.Matrix3D matrix3D, System.Windows.Media.Media3D.Matrix3D compareToMatrix3D, double tolerance)
+        public static bool MatrixEquals(this System.Windows.Media.Media3D.Matrix3D matrix3D, System.Windows.Media.Media3D.Matrix3D compareToMatrix3D, double tolerance)
         {
             if (matrix3D.Equals(compareToMatrix3D))
             {
@@ -638,12 +638,12 @@ namespace DalreMex.Extensions
             return transform3D.Transform(point3D);
         }
 
-        public static System.Windows.Media.Media3D.Point3D GetCenterPoint3D(System.Windows.Media.Media3D.Point3D p1, System.Windows.Media.Media3D.Point3D p2)
+        public static System.Windows.Media.Media3D.Point3D GetCenterPoint3D(this System.Windows.Media.Media3D.Point3D p1, System.Windows.Media.Media3D.Point3D p2)
         {
             return new System.Windows.Media.Media3D.Point3D((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2, (p1.Z + p2.Z) / 2);
         }
 
-        public static System.Windows.Media.Media3D.Point3D GetMidPoint3D(System.Windows.Media.Media3D.Point3D p1, System.Windows.Media.Media3D.Point3D p2)
+        public static System.Windows.Media.Media3D.Point3D GetMidPoint3D(this System.Windows.Media.Media3D.Point3D p1, System.Windows.Media.Media3D.Point3D p2)
         {
             return new System.Windows.Media.Media3D.Point3D((p1.X + p2.X) / 2, (p1.Y + p2.Y) / 2, (p1.Z + p2.Z) / 2);
         }
@@ -808,7 +808,7 @@ namespace DalreMex.Extensions
         /// <param name="vectorpoint2"></param>
         /// <returns></returns>
         public static HelixToolkit.Wpf.Viewport3DHelper.HitResult GetNearestHitPoint(
-            System.Windows.Media.Media3D.Visual3D sceneVisual3D,
+            this System.Windows.Media.Media3D.Visual3D sceneVisual3D,
             System.Windows.Media.Media3D.Visual3D hitVisual3D, 
             System.Windows.Media.Media3D.Point3D originPoint3D,
             System.Windows.Media.Media3D.Point3D vectorpoint1,

@@ -153,7 +153,7 @@ namespace DalreMex.Modeling
                 // A successful load switches the base display on and moves the view to show it.
                 MainWindow.control.ShowBaseCb.IsChecked = true;
                 MainWindow.control.ShowBaseCb.Visibility = Visibility.Visible;
-                MainViewModel.MoveTo(showBase: true);
+                MainViewModel.MoveTo(showbase: true);
             }
         }
 
@@ -1461,7 +1461,7 @@ namespace DalreMex.Modeling
             }
             catch (Exception)
             {
-                GalronexLog.Instance.Log("BaseGalronexVisual3D => UpdateGumPosition Exception", backup: true);
+                GalronexLog.Instance.Log("BaseGalronexVisual3D => UpdateGumPosition Exception");
             }
         }
 
@@ -1946,7 +1946,7 @@ namespace DalreMex.Modeling
             // on its own side of the plane.
             var side = ParentTheModel.Arch == Arches.Upper ? 2 : 1;
 
-            var triangulated = this.Visual3DToDMesh3V1();
+            var triangulated = GarroTors.Visual3DToDMesh3V1(this);
             var splitable = new DMesh3Splitteable(triangulated);
             var a = CutPoint.Value.X + 0d;
             var b = (CutPoint.Value.Y + 0d);

@@ -8,7 +8,7 @@ namespace DalreMex.Modeling {
     /// Pairs a tooth visual with the transform recorded for it at the last gum refresh.
     /// </summary>
     public class GumLastRefreshData {
-        public ToothArcadVisual3D ToothArcadVisual3D { get; set; }
+        public ToothGalronexVisual3D ToothGalronexVisual3D { get; set; }
         public Transform3D Transform3D { get; set; }
     }
 

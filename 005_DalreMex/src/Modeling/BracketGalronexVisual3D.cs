@@ -1099,7 +1099,7 @@ namespace DalreMex.Modeling
 
             if (CustomJig != null)
             {
-                BracketPointsFromApi.CustomJig = new CustomJigData
+                BracketPointsFromApi.CustomJig = new GarroLix.Revision.CustomJigData
                 {
                     Slot = "022",
                     OriginalTransform = CustomJig.OriginalTransform3D.Value
@@ -1172,7 +1172,7 @@ namespace DalreMex.Modeling
             caat.OriginalTransform3D = movementBase.Clone() as Transform3D;
 
             if(BracketPointsFromApi.CustomJig != null)
-                caat.OriginalTransform3D = BracketPointsFromApi.CustomJig.OriginalTransformMatrix;
+                caat.OriginalTransform3D = GarroTors.matrix4fToTransform3D(BracketPointsFromApi.CustomJig.OriginalTransformMatrix);
 
             CustomJig = caat;
 

@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static DalreMex.Tools.CreateWire;
 
 namespace DalreMex.Modeling
 {

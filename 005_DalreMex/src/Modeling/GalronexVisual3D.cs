@@ -731,7 +731,7 @@ namespace DalreMex.Modeling
         {
             GalronexViewPort.SelectedVisual = this;
             GalronexViewPort.ContextMenu = GalronexViewPort.SelectedVisual.GalronexContextMenu;
-            GalronexViewPort.OnVisualSelected(this, null, GalronexViewPort.Camera.LookDirection);
+            GalronexViewPort.OnVisualSelected(this, null, GalronexViewPort.Camera.LookDirection, null, null, null);
         }
 
         public void AddRevision(Transform3D transform)

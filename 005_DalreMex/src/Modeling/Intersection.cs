@@ -18,7 +18,7 @@ namespace DalreMex.Modeling {
     /// Links one visual to a transform applied to it.
     /// </summary>
     public class VisualTransformation {
-        public ArcadVisual3D ArcadVisual3D { get; set; }
+        public GalronexVisual3D GalronexVisual3D { get; set; }
         public Transform3D Transform3D { get; set; }
     }
 }

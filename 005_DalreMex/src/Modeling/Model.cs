@@ -61,7 +61,7 @@ namespace DalreMex.Modeling
                     case ModelTypes.Print:
                         newVisual = new PrintGalronexVisual3D(index ?? i++, parentTheModel, viewPort, visual3D);
                         break;
-                    case ModelTypes.PostTreatment:
+                    case ModelTypes.PostTreatmentSetup:
                         newVisual = new PostTreatmentGalronexVisual3D(index ?? i++, parentTheModel, viewPort, visual3D);
                         break;
 

@@ -28,7 +28,7 @@ namespace DalreMex.Modeling
             // The normal points down for the lower arch and up for the upper arch, so the cut acts
             // on the matching side of each model.
             var normal = new Vector3D(0, -1, 0);
-            if(ParentTheModel.Arch == Arches.UpperAbv)
+            if(ParentTheModel.Arch == Arches.Upper)
             {
                 normal = new Vector3D(0, 1, 0);
             }

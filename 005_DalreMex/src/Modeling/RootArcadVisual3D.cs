@@ -9,11 +9,11 @@ namespace DalreMex.Modeling {
     /// <summary>
     /// Root visual that shows only while both the base rules and the Visible flag allow it.
     /// </summary>
-    public sealed class TemporaryRootArcadVisual3D : ArcadVisual3D {
+    public sealed class TemporaryRootGalronexVisual3D : GalronexVisual3D {
         public bool Visible = true;
 
-        public TemporaryRootArcadVisual3D(int index, TheModel parentTheModel, ArcadViewPort arcadViewPort, Model3D content)
-            : base(index, parentTheModel, arcadViewPort, content) {
+        public TemporaryRootGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content)
+            : base(index, parentTheModel, galronexViewPort, content) {
             // Paints at construction so the visual has its look before it is first shown.
             Paint();
         }
@@ -23,14 +23,14 @@ namespace DalreMex.Modeling {
         }
     }
 
-    public sealed class RootArcadVisual3D : ArcadVisual3D {
+    public sealed class RootGalronexVisual3D : GalronexVisual3D {
         public bool Visible=true;
 
-        public RootArcadVisual3D(int             index
+        public RootGalronexVisual3D(int             index
                                 , TheModel       parentTheModel
-                                , ArcadViewPort arcadViewPort
+                                , GalronexViewPort galronexViewPort
                                 , Model3D        content)
-            : base(index, parentTheModel, arcadViewPort, content) {
+            : base(index, parentTheModel, galronexViewPort, content) {
             Paint();
         }
 
@@ -54,14 +54,14 @@ namespace DalreMex.Modeling {
             }
         }
 
-        public ToothArcadVisual3D MyTooth {
+        public ToothGalronexVisual3D MyTooth {
             get;
             set;
         }
 
         protected override void CreateContextMenu() {
             base.CreateContextMenu();
-            _arcadContextMenu.CreateItem("Cut").Click += cut_Click; ;
+            _galronexContextMenu.CreateItem("Cut").Click += cut_Click; ;
         }
 
         void cut_Click(object sender, RoutedEventArgs e) {

@@ -13,7 +13,7 @@ using Point = System.Windows.Point;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
         #region Public Methods
 
@@ -177,7 +177,7 @@ namespace DalreMex.Modeling
             // The sign flips make a positive value mean the same clinical direction on every arch
             // and side. Lower teeth point the other way, so vertical movement and angulation flip
             // on the mandibular arch.
-            if (ParentTheModel.Arch == Arches.Mandibular)
+            if (ParentTheModel.Arch == Arches.Lower)
             {
                 translationExtrudeIrtude *= -1;
                 angle3toF *= -1;
@@ -193,12 +193,12 @@ namespace DalreMex.Modeling
             }
 
             // Torque flips only for upper-left and lower-right teeth.
-            if (ParentTheModel.Arch == Arches.Maxillary && ToothQuadrant == Quadrant.Left)
+            if (ParentTheModel.Arch == Arches.Upper && ToothQuadrant == Quadrant.Left)
             {
                 angle2toF *= -1;
             }
 
-            if (ParentTheModel.Arch == Arches.Mandibular && ToothQuadrant == Quadrant.Right)
+            if (ParentTheModel.Arch == Arches.Lower && ToothQuadrant == Quadrant.Right)
             {
                 angle2toF *= -1;
             }
@@ -309,12 +309,12 @@ namespace DalreMex.Modeling
             double rotation = Vector3D.AngleBetween(new Vector3D(0, rotationBefore.Y, rotationBefore.Z), new Vector3D(0, rotationAfter.Y, rotationAfter.Z));
             double torque = Vector3D.AngleBetween(new Vector3D(torqueBefore.X, torqueBefore.Y, 0), new Vector3D(torqueAfter.X, torqueAfter.Y, 0));
 
-            if (ParentTheModel.Arch == Arches.Maxillary && ToothQuadrant == Quadrant.Left)
+            if (ParentTheModel.Arch == Arches.Upper && ToothQuadrant == Quadrant.Left)
             {
                 torque *= -1;
             }
 
-            if (ParentTheModel.Arch == Arches.Mandibular && ToothQuadrant == Quadrant.Right)
+            if (ParentTheModel.Arch == Arches.Lower && ToothQuadrant == Quadrant.Right)
             {
                 torque *= -1;
             }
@@ -524,7 +524,7 @@ namespace DalreMex.Modeling
             {
                 var fullToothDimensions = HelixToolkit.Wpf.Visual3DHelper.FindBounds2(this, GetFinalTransform3D(), Geometry.ToMeshGeometry3D().Positions.ToList());
                 var toothHeight = fullToothDimensions.Y;
-                if (ParentTheModel.Arch == Arches.Mandibular)
+                if (ParentTheModel.Arch == Arches.Lower)
                 {
                     toothHeight += fullToothDimensions.SizeY;
                 }
@@ -542,7 +542,7 @@ namespace DalreMex.Modeling
             {
                 var fullToothDimensions = HelixToolkit.Wpf.Visual3DHelper.FindBounds2(this, GetFinalTransform3D(), Geometry.ToMeshGeometry3D().Positions.ToList());
                 var toothHeight = fullToothDimensions.Y;
-                if (ParentTheModel.Arch == Arches.Maxillary)
+                if (ParentTheModel.Arch == Arches.Upper)
                 {
                     toothHeight += fullToothDimensions.SizeY;
                     if (EdgePoints != null && EdgePoints.Any())

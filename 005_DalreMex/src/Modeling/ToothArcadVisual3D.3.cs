@@ -30,7 +30,7 @@ using DigitalRune.Mathematics.Algebra;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D,IWireScrollable,ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D,IWireScrollable,ISuperImposable, ICloudSaveable
     {
         private ModelVisual3D SimetryPlane { get; set; }
 
@@ -53,10 +53,10 @@ namespace DalreMex.Modeling
             // Otherwise they would stay on screen with no remaining reference.
             foreach (var pVisual in OrientationPointVisuals)
             {
-                var childVisual = ArcadViewPort.CuttingPlaneChildrens.FirstOrDefault(p => p.Equals(pVisual));
+                var childVisual = GalronexViewPort.CuttingPlaneChildrens.FirstOrDefault(p => p.Equals(pVisual));
                 if (childVisual != null)
                 {
-                    this.ArcadViewPort.CuttingPlaneChildrens.Remove(childVisual);
+                    this.GalronexViewPort.CuttingPlaneChildrens.Remove(childVisual);
                 }
             }
 
@@ -74,7 +74,7 @@ namespace DalreMex.Modeling
 
             foreach (var pVisual in OrientationPointVisuals)
             {
-                this.ArcadViewPort.CuttingPlaneChildrens.Add(pVisual);
+                this.GalronexViewPort.CuttingPlaneChildrens.Add(pVisual);
             }
         }
 
@@ -87,126 +87,18 @@ namespace DalreMex.Modeling
         }
 
         /// <summary>
-        /// Show 3Views
+        /// Shows this tooth (selected itself, or through its bracket, attachment or pontic) in the front, side and
+        /// occlusal views. Each view holds the one clipping group FaceToothMovement fills.
         /// </summary>
-        public async void Show3Views()
+        public void Show3Views()
         {
-            // A previous axis visual is dropped and the viewport emptied, so the 3 views start
-            // from a fresh state.
-            if (AxisToothVisual != null)
+            foreach (var view in new[] { this.MainWindow.FrontViewViewPort, this.MainWindow.SideViewViewPort, this.MainWindow.OclussalViewViewPort })
             {
-                MyContainer.Children.Remove(AxisToothVisual);
-                this.AxisToothVisual = null;
-
-                Viewport.Children.Clear();
+                if (!view.Children.OfType<CuttingPlaneGroup>().Any())
+                    view.Children.Add(new CuttingPlaneGroup { Clipping = true });
             }
 
-            double maxDeep = 300;
-
-            DoubleAnimationUsingKeyFrames doubleAnimationUsingKeyFrames = new DoubleAnimationUsingKeyFrames();
-            doubleAnimationUsingKeyFrames.KeyFrames.Add(new EasingDoubleKeyFrame(maxDeep, KeyTime.FromPercent(0))
-            {
-                EasingFunction = new ExponentialEase { EasingMode = EasingMode.EaseIn }
-            });
-
-            // The key-frame animation's clock is passed to the main camera move below.
-            System.Windows.Media.Animation.Clock myClock = doubleAnimationUsingKeyFrames.CreateClock();
-
-            // The tooth is marked selected only for the duration of the camera move, then
-            // unmarked.
-            IsSelected = true;
-
-            this.MainWindow.FrontViewViewPort.Children.Clear();
-            this.MainWindow.SideViewViewPort.Children.Clear();
-            this.MainWindow.OclussalViewViewPort.Children.Clear();
-
-            // Every visual is cloned once, and that single clone is added to three separate
-            // clipping groups, one per view.
-            foreach (var model in MainViewModel.AllVisuals)
-            {
-                var arcadModel = model.ParentTheModel.Clone(false);
-                var arcadVisual = model.CloneThisModel(arcadModel);
-
-                CuttingPlaneGroup currentWindow = new CuttingPlaneGroup();
-                currentWindow.Children.Add(arcadVisual);
-                currentWindow.Clipping = true;
-                this.MainWindow.FrontViewViewPort.Children.Add(currentWindow);
-
-                CuttingPlaneGroup currentWindowSide = new CuttingPlaneGroup();
-                currentWindowSide.Children.Add(arcadVisual);
-
-                currentWindowSide.Clipping = true;
-                this.MainWindow.SideViewViewPort.Children.Add(currentWindowSide);
-
-                CuttingPlaneGroup currentWindowOclusso = new CuttingPlaneGroup();
-                currentWindowOclusso.Children.Add(arcadVisual);
-                currentWindowOclusso.Clipping = true;
-
-                this.MainWindow.OclussalViewViewPort.Children.Add(currentWindowOclusso);
-            }
-
-
-            int? maxTestimonyWidth = GetMaxTestimonyWidth();
-
-            if (AxisToothVisual == null)
-            {
-                CameraHelper.ChangeDirection(this.MainWindow.ModelView.Camera, this.GetInAxis(this.Transform), new Vector3D(0, 1, 0), 200, NotTransformedCenter, myClock, true, maxTestimonyWidth);
-            }
-            else
-            {
-                CameraHelper.ChangeDirection(this.MainWindow.ModelView.Camera, AxisToothVisual.GetFinalTransform3D().Transform(this.GetInAxis(this.Transform)), new Vector3D(0, 1, 0), 200, NotTransformedCenter, myClock, true,maxTestimonyWidth);
-            }
-
-            // In Drts work this replaces the tooth-axis camera move with one aimed along the
-            // dental model's axis.
-            if(App.WorkType == WorkType.Drts)
-            {
-                CameraHelper.ChangeDirection(this.MainWindow.ModelView.Camera, this.GetInAxis(this.DentalModelArcadVisual3D.Transform), new Vector3D(0, 1, 0), 200, NotTransformedCenter, myClock, true, maxTestimonyWidth);
-            }
-
-            IsSelected = false;
-
-            
-            // Waits 300 ms before aiming the three view cameras. Any exception from this point on
-            // is swallowed.
-            await Task.Delay(300);
-
-            try
-            {
-                // In semi-pyramid mode the front and side view directions are mirrored along the X
-                // and Z axes.
-                if (SemiPyramidMode())
-                {
-                    CameraHelper.ChangeDirection(this.MainWindow.FrontViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(-1, 0, 0)), new Vector3D(0, 1, 0), 200, NotTransformedCenter);
-                    CameraHelper.ChangeDirection(this.MainWindow.SideViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(0, 0, 1)), new Vector3D(0, 1, 0), 200, NotTransformedCenter);
-                    CameraHelper.ChangeDirection(this.MainWindow.OclussalViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(0, 1, 0)), new Vector3D(0, 0, 1), 200, NotTransformedCenter);
-                }
-                else
-                {
-                    CameraHelper.ChangeDirection(this.MainWindow.FrontViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 200, NotTransformedCenter);
-                    CameraHelper.ChangeDirection(this.MainWindow.SideViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(0, 0, -1)), new Vector3D(0, 1, 0), 200, NotTransformedCenter);
-                    CameraHelper.ChangeDirection(this.MainWindow.OclussalViewViewPort.Camera, this.TransformToParent.Transform(new Vector3D(0, 1, 0)), new Vector3D(0, 0, 1), 200, NotTransformedCenter);
-                }
-
-
-                // The front and side camera widths are set to the horizontal extent of the
-                // projected positions. This is skipped for an empty mesh.
-                if (Geometry.Positions.Count > 0)
-                {
-                    var frontProjectedPosition = MeasureAllTooth ? this.FrontProjectedPosition(this.DentalModelArcadVisual3D, this.MainWindow.FrontViewViewPort, this.Geometry.Positions) : this.FrontProjectedPosition(this, this.MainWindow.FrontViewViewPort, this.Geometry.Positions);
-                    var sideProjectedPosition = MeasureAllTooth ? this.SideProjectedPosition(this.DentalModelArcadVisual3D, this.MainWindow.SideViewViewPort, this.Geometry.Positions) : this.SideProjectedPosition(this, this.MainWindow.SideViewViewPort, this.Geometry.Positions);
-
-                    ((PerspectiveCamera)this.MainWindow.FrontViewViewPort.Camera).Width = frontProjectedPosition.Item2.MaxHorizontalOffset - frontProjectedPosition.Item2.MinHorizontalOffset;
-                    ((PerspectiveCamera)this.MainWindow.SideViewViewPort.Camera).Width = sideProjectedPosition.Item2.MaxHorizontalOffset - sideProjectedPosition.Item2.MinHorizontalOffset;
-                }
-
-                if (this.ArcadViewPort.ShowNormals && (App.GlobalSettings.Email.Contains("nova") || App.GlobalSettings.Email.Contains("dental") || App.GlobalSettings.Email.Contains("gmail")))
-                {
-                    MainViewModel.TheModel.DrawNormalVectors(this.MainWindow.FrontViewViewPort);
-                    MainViewModel.TheModel.DrawNormalVectors(this.MainWindow.SideViewViewPort);
-                }
-            }
-            catch { }
+            FaceToothMovement();
         }
 
         public void UpdateOclussogramInThreeView()
@@ -231,7 +123,7 @@ namespace DalreMex.Modeling
 
             foreach (WindowedVisual child in window.Children)
             {
-                var visual = child.ArcadVisual3D as ToothArcadVisual3D;
+                var visual = child.GalronexVisual3D as ToothGalronexVisual3D;
                 if (visual != null)
                 {
                     visual.DrawOcclussogram(null);
@@ -274,8 +166,8 @@ namespace DalreMex.Modeling
         private void CalculateOverbiteOverjet(bool updateMeasurementPoints)
         {
             // Selected tooth
-            ToothArcadVisual3D upperTooth = (ToothId == "UR1" || ToothId == "UL1") ? this : (ToothId == "LR1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "UR1") : (ToothId == "LL1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "UL1") : null;
-            ToothArcadVisual3D lowerTooth = (ToothId == "LR1" || ToothId == "LL1") ? this : (ToothId == "UR1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "LR1") : (ToothId == "UL1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "LL1") : null;
+            ToothGalronexVisual3D upperTooth = (ToothId == "UR1" || ToothId == "UL1") ? this : (ToothId == "LR1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "UR1") : (ToothId == "LL1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "UL1") : null;
+            ToothGalronexVisual3D lowerTooth = (ToothId == "LR1" || ToothId == "LL1") ? this : (ToothId == "UR1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "LR1") : (ToothId == "UL1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "LL1") : null;
 
             // Without both incisors loaded no measurement is possible, so the text boxes keep
             // their previous contents.
@@ -325,7 +217,7 @@ namespace DalreMex.Modeling
         /// order decides, and its direction is reversed between the right and left quadrants.
         /// Across quadrants, only a left-quadrant tooth counts as right of the other tooth.
         /// </summary>
-        public bool IsRightSideOf(ToothArcadVisual3D tooth)
+        public bool IsRightSideOf(ToothGalronexVisual3D tooth)
         {
             if (this.ParentTheModel.Arch != tooth.ParentTheModel.Arch)
                 return false;
@@ -391,15 +283,15 @@ namespace DalreMex.Modeling
                 MyContainer.Children.Remove(this.SimetryPlane);
             }
 
-            if (this.ArcadViewPort.ShowToothSymmetry && this.IsSelected)
+            if (this.GalronexViewPort.ShowToothSymmetry && this.IsSelected)
             {
                 // The plane is centred on the base of this tooth's arch, at tooth height. A second
                 // plane is drawn at gingival height only when that height is finite.
-                var center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper).Center;
+                var center = this.AllVisuals.OfType<BaseGalronexVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper).Center;
 
                 if (ParentTheModel.Arch == Arches.Lower)
                 {
-                    center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Lower).Center;
+                    center = this.AllVisuals.OfType<BaseGalronexVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Lower).Center;
                 }
 
                 var builder = new MeshBuilder();
@@ -440,7 +332,7 @@ namespace DalreMex.Modeling
 
         private void SetAxis(Vector3D vector)
         {
-            if (this.ArcadViewPort.ToothAxisMode && AxisToothVisual == null)
+            if (this.GalronexViewPort.ToothAxisMode && AxisToothVisual == null)
             {
                 ShowToothAxis();
             }
@@ -457,7 +349,7 @@ namespace DalreMex.Modeling
             // The normal material path is used when occlusogram mode is off, when the tooth is
             // selected, or while a section between 0 and 100 is active. Otherwise the occlusion
             // texture is drawn instead.
-            if (!this.ArcadViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > 0 && MainViewModel.ModelStatus.Section < 100))
+            if (!this.GalronexViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > 0 && MainViewModel.ModelStatus.Section < 100))
             {
                 DrawTexture();
 

@@ -27,7 +27,7 @@ using Newtonsoft.Json;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D,IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D,IWireScrollable, ISuperImposable, ICloudSaveable
     {
         private void BuildRotateZManipulator()
         {
@@ -122,7 +122,7 @@ namespace DalreMex.Modeling
             // The movement values before the change are read only when other teeth are selected.
             // The block that takes the differences below runs under the same condition, so
             // movementDataBefore is never null there.
-            if (ArcadViewPort.SelectedTeeth.Any(p => p != this))
+            if (GalronexViewPort.SelectedTeeth.Any(p => p != this))
             {
                 movementDataBefore = this.GetToothMovements();
             }
@@ -134,7 +134,7 @@ namespace DalreMex.Modeling
             // transform. What is left is the tooth's own movement, which is stored in the aligner
             // of the current section.
             Aligners[MainViewModel.ModelStatus.Section].Transformation = rootTransform;
-            if (ArcadViewPort.SelectedTeeth.Any(p => p != this))
+            if (GalronexViewPort.SelectedTeeth.Any(p => p != this))
             {
                 ToothMovementData movementData = this.GetToothMovements();
                 // Each difference is the change caused by this delta alone. For example, in/out
@@ -144,7 +144,7 @@ namespace DalreMex.Modeling
                 double translationMesialDistal = movementData.TranslationMesialDistalValue - movementDataBefore.TranslationMesialDistalValue;
                 double intrudeExtrud = movementData.IntrudeExtrudeValue - movementDataBefore.IntrudeExtrudeValue;
                 double torque = movementData.TorqueValue - movementDataBefore.TorqueValue;
-                foreach (var item in ArcadViewPort.SelectedTeeth.Where(p => p != this))
+                foreach (var item in GalronexViewPort.SelectedTeeth.Where(p => p != this))
                 {
                     if (translationInOut != 0)
                     {
@@ -262,7 +262,7 @@ namespace DalreMex.Modeling
         }
 
 
-        private void MoveToothByMovement(ToothArcadVisual3D tooth, TransformationOption option, double value)
+        private void MoveToothByMovement(ToothGalronexVisual3D tooth, TransformationOption option, double value)
         {
             // The aligner transformation for the section is updated first. The tooth transform is
             // then built from that updated value combined with trans, so the order of these two
@@ -305,7 +305,7 @@ namespace DalreMex.Modeling
             AddBox(false, true, false, false, false, true);
             if (MyBracket != null)
             {
-                MyBracket.AlignToWire(suppressMessages: false, readResultFromDB: false, force: false, supressRotation: true);
+                MyBracket.AlignToWire(onlyBrackets: true);
             }
         }
 
@@ -422,15 +422,15 @@ namespace DalreMex.Modeling
             {
                 // This line assumes a smile bar exists for the arch. If there is none, reading
                 // OffSetBarTransform throws.
-                var lowerDepthSmilebar = ArcadViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
-                var depth = ParentTheModel.Arch != Arches.Upper ? ArcadViewPort.MainWindow._portalConfig.CutLowerBaseThickness - lowerDepthSmilebar.OffSetBarTransform.Y :
-                    ArcadViewPort.MainWindow._portalConfig.CutUpperBaseThickness + lowerDepthSmilebar.OffSetBarTransform.Y;
+                var lowerDepthSmilebar = GalronexViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
+                var depth = ParentTheModel.Arch != Arches.Upper ? GalronexViewPort.MainWindow._portalConfig.CutLowerBaseThickness - lowerDepthSmilebar.OffSetBarTransform.Y :
+                    GalronexViewPort.MainWindow._portalConfig.CutUpperBaseThickness + lowerDepthSmilebar.OffSetBarTransform.Y;
 
-                ArcadViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(ParentTheModel.Arch, depth);
-                MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch);
-                MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch);
+                GalronexViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(ParentTheModel.Arch, depth);
+                MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
+                MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch, false);
 
-                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
                 {
                     bvisual.Content.ToGeometryModel3D().Geometry = ((DMesh3)MainViewModel.MainModelManager.GetBase(bvisual.ParentTheModel.Arch).CuttedModel).DMesh3ToGeometry3D();
                     var textures = new PointCollection();
@@ -440,9 +440,9 @@ namespace DalreMex.Modeling
             }
             else
             {
-                MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch);
-                MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch);
-                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+                MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
+                MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch, false);
+                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
                 {
                     bvisual.Content.ToGeometryModel3D().Geometry = ((DMesh3)MainViewModel.MainModelManager.GetBase(bvisual.ParentTheModel.Arch).ModifiedModel).DMesh3ToGeometry3D();
                     var textures = new PointCollection();
@@ -451,7 +451,7 @@ namespace DalreMex.Modeling
                 }
             }
 
-            foreach (var teeth in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+            foreach (var teeth in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
             {
 
                 // Setting the refresh index to -1 and clearing the cached gum data forces every

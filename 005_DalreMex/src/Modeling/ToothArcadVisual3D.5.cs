@@ -7,7 +7,6 @@ using DalreMex.Extensions;
 using DalreMex.Managers;
 using DalreMex.ParentSelection;
 using DalreMex.Utilities;
-using DalreMex.Viewport;
 using DalreMex.ViewportLayers;
 using DigitalRune.Geometry.Meshes;
 using DigitalRune.Geometry.Shapes;
@@ -25,7 +24,7 @@ using System.Windows.Media.TextFormatting;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
         #region Bracket
 
@@ -36,14 +35,14 @@ namespace DalreMex.Modeling
             // transform, so it works in the tooth's own frame.
             Transform3D manualTransform = new TranslateTransform3D(centerPoint - MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
 
-            Transform3D FinalTransform = new TranslateTransform3D(MyBracket.MyTooth.SimulatedPreTreatmenTransform3D().Transform(centerPoint) - MyBracket.MyTooth.SimulatedPreTreatmenTransform3D().Transform(MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter)));
+            Transform3D FinalTransform = new TranslateTransform3D(MyBracket.MyTooth.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(centerPoint) - MyBracket.MyTooth.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter)));
 
             MyBracket.Transform = Transform3DHelper.CombineTransform(MyBracket.GetFinalTransform3D(), manualTransform);
 
             // The tooth receives the inverse offset, so it moves against the bracket's shift in
             // the pre-treatment frame. The bracket revision is added after the tooth revision, and
             // the transform is rebuilt from the revision list.
-            MyBracket.MyTooth.AddRevision(FinalTransform.Inverse);
+            MyBracket.MyTooth.AddRevision((Transform3D)FinalTransform.Inverse);
             MyBracket.AddBracketRevision();
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -78,16 +77,16 @@ namespace DalreMex.Modeling
             // view. RotateAxisFinal is the matching rotation about the pre-treatment long axis,
             // which is applied inverted to the tooth.
             RotateTransform3D RotateAngleFinal = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIntrude(), AngleFinal + MyBracket.ExtraAngulation), MyBracket.Transform.Transform(MyBracket.BracketPoints.BasePointCenter));
-            Transform3DHelper.CombineTransform(SimulatedPreTreatmenTransform3D(), AxisToothVisual.OriginalTransform3D);
-            Vector3D newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(0, 1, 0));
+            Transform3DHelper.CombineTransform(SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section), AxisToothVisual.OriginalTransform3D);
+            Vector3D newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(0, 1, 0));
             // On the lower arch the long-axis reference points down, (0, -1, 0), instead of up.
             if (ParentTheModel.Arch == Arches.Lower)
             {
-                newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(0, -1, 0));
+                newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(0, -1, 0));
             }
             newAxis.Normalize();
 
-            RotateTransform3D RotateAxisFinal = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisFinal = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleFinal);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -99,7 +98,7 @@ namespace DalreMex.Modeling
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
             RotateTransform3D RotateAngleFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIntrude(), AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
-            RotateTransform3D RotateAxisFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleFinalMinus);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -117,7 +116,7 @@ namespace DalreMex.Modeling
                 // The bracket is moved in the current view, while the tooth gets the inverse of
                 // the matching rotation about the pre-treatment axis and pivot. The tooth revision
                 // is recorded before AddBracketRevision, the same order CenterBracket uses.
-                MyBracket.MyTooth.AddRevision(RotateAxisFinalMinus.Inverse);
+                MyBracket.MyTooth.AddRevision((Transform3D)RotateAxisFinalMinus.Inverse);
                 MyBracket.AddBracketRevision();
                 MyBracket.Transform = MyBracket.GetFinalTransform3D();
                 // LastRevision is renewed on both the bracket and the tooth after every committed
@@ -128,7 +127,7 @@ namespace DalreMex.Modeling
             else
             {
                 MyBracket.Transform = Transform3DHelper.CombineTransform(MyBracket.GetFinalTransform3D(), RotateAngleFinal);
-                MyBracket.MyTooth.AddRevision(RotateAxisFinal.Inverse);
+                MyBracket.MyTooth.AddRevision((Transform3D)RotateAxisFinal.Inverse);
                 MyBracket.AddBracketRevision();
                 MyBracket.Transform = MyBracket.GetFinalTransform3D();
                 MyBracket.LastRevision = GarroTor.GarroTors.ReNew(MyBracket.LastRevision);
@@ -145,9 +144,9 @@ namespace DalreMex.Modeling
             RotateTransform3D RotateAngle = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIn(), Angle + MyBracket.ExtraAngulation), MyBracket.Transform.Transform(MyBracket.BracketPoints.BasePointCenter));
             // The pre-treatment X axis is normalized before use as a rotation axis, since the
             // transform may scale it.
-            Vector3D FinalAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(1, 0, 0));
+            Vector3D FinalAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(1, 0, 0));
             FinalAxis.Normalize();
-            RotateTransform3D RotateFinalAxis = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateFinalAxis = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngle);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -157,7 +156,7 @@ namespace DalreMex.Modeling
 
             // Unlike the plus trial, this minus rotation leaves out ExtraAngulation.
             RotateTransform3D RotateAngleMinus = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIn(), Angle * -1), MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
-            RotateTransform3D RotateAxisMinus = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle * -1), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisMinus = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle * -1), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleMinus);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -176,7 +175,7 @@ namespace DalreMex.Modeling
             if (Angle3 < Angle2)
             {
                 MyBracket.Transform = Transform3DHelper.CombineTransform(MyBracket.GetFinalTransform3D(), RotateAngleMinus);
-                MyBracket.MyTooth.AddRevision(RotateAxisMinus.Inverse);
+                MyBracket.MyTooth.AddRevision((Transform3D)RotateAxisMinus.Inverse);
                 MyBracket.AddBracketRevision();
                 MyBracket.Transform = MyBracket.GetFinalTransform3D();
                 MyBracket.LastRevision = GarroTor.GarroTors.ReNew(MyBracket.LastRevision);
@@ -185,7 +184,7 @@ namespace DalreMex.Modeling
             else
             {
                 MyBracket.Transform = Transform3DHelper.CombineTransform(MyBracket.GetFinalTransform3D(), RotateAngle);
-                MyBracket.MyTooth.AddRevision(RotateFinalAxis.Inverse);
+                MyBracket.MyTooth.AddRevision((Transform3D)RotateFinalAxis.Inverse);
                 MyBracket.AddBracketRevision();
                 MyBracket.Transform = MyBracket.GetFinalTransform3D();
                 MyBracket.LastRevision = GarroTor.GarroTors.ReNew(MyBracket.LastRevision);
@@ -235,7 +234,7 @@ namespace DalreMex.Modeling
 
         #endregion
 
-        public ToothBoxArcadVisual AxisVisualBox { get; set; }
+        public ToothBoxGalronexVisual AxisVisualBox { get; set; }
 
         private void AddBoxBk()
         {
@@ -259,7 +258,7 @@ namespace DalreMex.Modeling
             tG.Children.Add(rotL);
 
 
-            Vector3D Mesial2 = rotL.Inverse.Transform(new Vector3D(0, 0, 1));
+            Vector3D Mesial2 = ((Transform3D)rotL.Inverse).Transform(new Vector3D(0, 0, 1));
 
             Angle = Vector3D.AngleBetween(new Vector3D(AxisToothVisual.GetOut().X, 0, AxisToothVisual.GetOut().Z), Mesial2);
             Angle = 0;
@@ -278,7 +277,7 @@ namespace DalreMex.Modeling
             builder3.AddBoundingBox(tempRect, 0.05);
             look = builder3.ToModelVisual3D(Materials.Red);
             look.Transform = AxisToothVisual.OriginalTransform3D;
-            ArcadViewPort.Children.Add(look);
+            GalronexViewPort.Children.Add(look);
         }
 
 
@@ -349,28 +348,28 @@ namespace DalreMex.Modeling
         {
             // This default is never applied, because TransformTooth runs only when a key
             // combination below sets flag.
-            var arg = new TransformEventArgs(Direction.Up, TransformType.Translate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+            var arg = new TransformEventArgs(Direction.Up, TransformType.Translate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
             bool flag = false;
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.Down))
             {
-                arg = new TransformEventArgs(Direction.Down, TransformType.Translate, ArcadViewPort.Viewport, TransformationOption.Extrude);
+                arg = new TransformEventArgs(Direction.Down, TransformType.Translate, GalronexViewPort.Viewport, TransformationOption.Extrude, ModelTypes.Tooth);
                 flag = true;
             }
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.Up))
             {
-                arg = new TransformEventArgs(Direction.Up, TransformType.Translate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Up, TransformType.Translate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
             }
 
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.Left))
             {
-                arg = new TransformEventArgs(Direction.Left, TransformType.Translate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Left, TransformType.Translate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
 
             }
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.Right))
             {
-                arg = new TransformEventArgs(Direction.Right, TransformType.Translate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Right, TransformType.Translate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
 
             }
@@ -379,22 +378,22 @@ namespace DalreMex.Modeling
             // the translation that the same arrow key has already set.
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.LeftShift) && Keyboard.IsKeyDown(Key.Right))
             {
-                arg = new TransformEventArgs(Direction.Right, TransformType.Rotate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Right, TransformType.Rotate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
             }
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.LeftShift) && Keyboard.IsKeyDown(Key.Left))
             {
-                arg = new TransformEventArgs(Direction.Left, TransformType.Rotate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Left, TransformType.Rotate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
             }
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.LeftShift) && Keyboard.IsKeyDown(Key.Down))
             {
-                arg = new TransformEventArgs(Direction.Down, TransformType.Rotate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Down, TransformType.Rotate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
             }
             if (Keyboard.IsKeyDown(Key.LeftAlt) && Keyboard.IsKeyDown(Key.LeftShift) && Keyboard.IsKeyDown(Key.Up))
             {
-                arg = new TransformEventArgs(Direction.Up, TransformType.Rotate, ArcadViewPort.Viewport, TransformationOption.Intrude);
+                arg = new TransformEventArgs(Direction.Up, TransformType.Rotate, GalronexViewPort.Viewport, TransformationOption.Intrude, ModelTypes.Tooth);
                 flag = true;
             }
 
@@ -458,12 +457,12 @@ namespace DalreMex.Modeling
         /// The neighbour is the nearest non-extracted tooth on the same arch with a higher ADA
         /// index. It returns null at the end of the arch.
         /// </summary>
-        public ToothArcadVisual3D NextTooth => ((IEnumerable)AllVisuals).OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex > ADAToothIdIndex && !p.Extracted).OrderBy(p => p.ADAToothIdIndex).FirstOrDefault();
+        public ToothGalronexVisual3D NextTooth => ((IEnumerable)AllVisuals).OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex > ADAToothIdIndex && !p.Extracted).OrderBy(p => p.ADAToothIdIndex).FirstOrDefault();
 
         /// <summary>
         /// This mirrors NextTooth: the nearest non-extracted tooth with a lower ADA index, or null.
         /// </summary>
-        public ToothArcadVisual3D PreviousTooth => ((IEnumerable)AllVisuals).OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex < ADAToothIdIndex && !p.Extracted).OrderByDescending(p => p.ADAToothIdIndex).FirstOrDefault();
+        public ToothGalronexVisual3D PreviousTooth => ((IEnumerable)AllVisuals).OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex < ADAToothIdIndex && !p.Extracted).OrderByDescending(p => p.ADAToothIdIndex).FirstOrDefault();
     }
 
 }

@@ -24,7 +24,7 @@ using geometry3Sharp.math;
 namespace DalreMex.Modeling
 {
     #region Tooth part
-    public partial class ToothArcadVisual3D : ArcadVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
         /// <summary>
         /// Places this tooth's aligner-number tag on the tooth surface. When position is true the
@@ -40,7 +40,7 @@ namespace DalreMex.Modeling
                 var box = CalculateBox(null, position);
                 // Picks other teeth of the same arch that still carry a placed tag; an identity or
                 // null TagTransform counts as no tag.
-                var tag = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch
+                var tag = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch
                                                                                             && p.TagTransform != null
                                                                                             && p.TagTransform != Transform3D.Identity
                                                                                             && p.ObjectId != ObjectId);
@@ -149,7 +149,7 @@ namespace DalreMex.Modeling
                     n_sum = n_sum + MathUtil.Normal(vIndx_1, vIndx_2, vIndx_3);
             }
             // Both arches use +Z as the tag's up axis.
-            var iin1 = ParentTheModel.Arch == Arches.Maxilla?new Vector3D(0, 0, 1):new Vector3D(0, 0, 1);
+            var iin1 = ParentTheModel.Arch == Arches.Upper?new Vector3D(0, 0, 1):new Vector3D(0, 0, 1);
             var soos_iin1 = new Vector3d(iin1.X, iin1.Y, iin1.Z);
             // The angle between the surface normal and +Z, together with their cross product as
             // the axis, gives the rotation that carries the tag's +Z onto the surface normal. If
@@ -175,7 +175,7 @@ namespace DalreMex.Modeling
 
             // The tag is added to the container of the visual whose ToothId matches the model
             // tooth. First() throws if no such visual exists.
-            MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagVisual);
+            MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagVisual);
 
             // The displayed transform adds the tooth's final transform on top of the stored local
             // placement.
@@ -184,7 +184,7 @@ namespace DalreMex.Modeling
             // is the selected one.
             if (TagVisual != null && MainViewModel.ModelStatus.Section == 0 && MainWindow.edit_mode)
             {
-                var selected = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).FirstOrDefault();
+                var selected = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).FirstOrDefault();
                 if (selected != null && selected.ToothId == ToothId)
                 {
                     // The manipulator is bound to the tag and started at the tag's bounds center,
@@ -195,7 +195,7 @@ namespace DalreMex.Modeling
                     TagManipulator.TargetTransform = TagVisual.Transform;
                     TagManipulator.Bind(TagVisual);
                     TagManipulator.Transform3DTransformed += TagManipulator_Transform3DTransformed;
-                    MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagManipulator);
+                    MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagManipulator);
                 }
             }
         }

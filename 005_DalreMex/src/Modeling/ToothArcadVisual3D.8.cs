@@ -15,7 +15,7 @@ using Newtonsoft.Json;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
         /// <summary>
         /// Maps tooth codes to the 1–32 universal (ADA) numbers. Counting runs from UR8 across the
@@ -520,7 +520,7 @@ namespace DalreMex.Modeling
                 MainWindow.CamerasPanelGrid.Height = new GridLength(1, GridUnitType.Star);
                 // The bracket movement grid is shown outside aligner mode, or whenever a bracket
                 // is selected.
-                if (!MainWindow.Aligner || (object)ArcadViewPort.SelectedBracket != null)
+                if (!MainWindow.Aligner || (object)GalronexViewPort.SelectedBracket != null)
                 {
                     MainWindow.BracketMovementsGrid.Visibility = Visibility.Visible;
                 }

@@ -18,6 +18,7 @@ using HelixToolkit.Wpf;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
@@ -26,7 +27,7 @@ using System.Windows.Media.Media3D;
 
 namespace DalreMex.Modeling
 {
-    public partial class ToothArcadVisual3D : ArcadVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
+    public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
         /// <summary>
         /// Opens the selected tooth in the front, side and occlusal cutaway views. Works only
@@ -129,7 +130,7 @@ namespace DalreMex.Modeling
                             {
                                 MainWindow.CamerasPanel.Visibility = Visibility.Visible;
                                 MainWindow.CamerasPanelGrid.Height = new GridLength(1, GridUnitType.Star);
-                                if (!MainWindow.Aligner || ArcadViewPort.SelectedBracket != null)
+                                if (!MainWindow.Aligner || GalronexViewPort.SelectedBracket != null)
                                     MainWindow.BracketMovementsGrid.Visibility = Visibility.Visible;
                             }));
                         });
@@ -183,7 +184,7 @@ namespace DalreMex.Modeling
                             // on the maxillary arch and mesial otherwise, so the cut faces the
                             // same way on both arches.
                             s.CuttingPlanes.First().Position = Center;
-                            if (ParentTheModel.Arch == Arches.Maxillary)
+                            if (ParentTheModel.Arch == Arches.Upper)
                             {
                                 s.CuttingPlanes.First().Normal = AxisToothVisual.GetDistal(null);
                             }

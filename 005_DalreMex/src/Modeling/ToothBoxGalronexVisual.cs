@@ -67,7 +67,7 @@ namespace DalreMex.Modeling
         /// </summary>
         public override Transform3D GetFinalTransform3D(Transform3D toothTransform = null)
         {
-            if (this.MainViewModel.ModelStatus.Section == (int)Section.PlannedTreatment)
+            if (this.MainViewModel.ModelStatus.Section == ModelSections.PlannedTreatment)
             {
                 return OriginalTransform3D;
             }

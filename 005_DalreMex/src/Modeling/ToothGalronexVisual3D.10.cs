@@ -7,7 +7,6 @@ using DalreMex.Modeling;
 using DalreMex.Aligners;
 using DalreMex.ControlThemes;
 using DalreMex.Controls;
-using DalreMex.Views;
 using DalreMex.Helpers;
 using DalreMex.CloudHelpers;
 

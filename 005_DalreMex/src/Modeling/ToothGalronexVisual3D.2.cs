@@ -4,7 +4,6 @@ using GarroTor.Portals;
 using DalreMex.Aligners;
 using DalreMex.Controls;
 using DalreMex.Extensions;
-using DalreMex.Models;
 using DalreMex.Modifications;
 using DalreMex.Tools;
 using GarroLix.Modeling;
@@ -25,7 +24,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
-using static DalreMex.Aligners.GalronexAligner;
 
 namespace DalreMex.Modeling
 {
@@ -60,7 +58,7 @@ namespace DalreMex.Modeling
 
                 // Attachment suggestions are computed only when suggestions are switched on and
                 // edit mode is active.
-                if (this.IsSelected && this.MainWindow.showSuggestions.IsChecked.Value && this.MainWindow.edit_mode)
+                if (this.IsSelected && this.MainWindow.showSuggestions.IsChecked == true && this.MainWindow.edit_mode)
                 {
                     this.ProcessAttachmentOptions(expand:true);
                 }
@@ -678,7 +676,7 @@ namespace DalreMex.Modeling
         /// </summary>
         public void UpdateTableOfMovements()
         {
-            if (this.MainWindow.ShowTableOfMovementsButton.IsChecked.Value == false)
+            if (this.MainWindow.ShowTableOfMovementsButton.IsChecked != true)
             {
                 return;
             }

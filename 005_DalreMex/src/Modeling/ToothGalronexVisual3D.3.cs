@@ -14,7 +14,6 @@ using DalreMex.Aligners;
 using System.Windows;
 using HelixToolkit.Wpf;
 using GarroTor.Portals;
-using static GarroLix.Tools.ComparisonTools;
 using Newtonsoft.Json;
 
 namespace DalreMex.Modeling
@@ -128,7 +127,7 @@ namespace DalreMex.Modeling
             // they already exist, so a second call is a no-op until the coordinates are cleared.
             if (Geometry == null || Geometry.TextureCoordinates == null || Geometry.TextureCoordinates.Count > 0) return;
             if (!MainWindow.GenerateTextures) return;
-            GalronexLog.Instance.Log($"Generating Texture for Tooth ID: {ToothId}", LoggingLevel.Debug);
+            GalronexLog.Instance.Log($"Generating Texture for Tooth ID: {ToothId}", LoggingLevel.DEBUG);
             var trasnform = GetFinalTransform3D().Clone();
             if (Geometry.TextureCoordinates.Count == 0)
             {
@@ -192,7 +191,7 @@ namespace DalreMex.Modeling
             // collection.
             var transform = MyContainer.Transform.CombineTransform(Transform);
             //Find exact intersection
-            foreach (var intersection in Intersections.Where(p => p.VisualTransform == transform))
+            foreach (var intersection in Intersections.Where(p => p.Transform3D.Value == transform.Value))
             {
                 if (CompareIntersectionsGroup(intersection.OpositVisualTransformation, intersections))
                 {
@@ -229,7 +228,7 @@ namespace DalreMex.Modeling
             // The axis is attached to a clone of the parent model, and the clone is the one its
             // model entry is added to.
             var parentModel = (TheModel)ParentTheModel.Clone();
-            if (parentModel.Arch == Arches.Maxilary) { direction = new Vector3D(0, 1, 0); }
+            if (parentModel.Arch == Arches.Upper) { direction = new Vector3D(0, 1, 0); }
             AxisToothVisual = new AxisToothGalronexVisual3D(Index, parentModel, GalronexViewPort, mb.ToModelVisual3D(HelixToolkit.Wpf.Materials.ToothNormal).Content, this, Center);
             parentModel.Models.Childrens.Add(new Model { Visual3D = AxisToothVisual });
             if (!GalronexViewPort.GalronexScreenVisuals().Contains(AxisToothVisual))
@@ -342,7 +341,7 @@ namespace DalreMex.Modeling
         private void Manipulator_Transform3DFinished(object sender, Transform3DTransformedEventArgs e)
         {
             // A single undo entry is recorded when a drag ends, not on each transform step.
-            MainViewModel.AddUndoAction(AddUndoActionTypesEnum.Add);
+            MainViewModel.AddUndoAction(SeqMode.none);
         }
 
         private void BuildTranslateXManipulator()
@@ -373,7 +372,7 @@ namespace DalreMex.Modeling
             var offsetY = (-1 * (box.SizeY / 2)) - 1;
             // Upper teeth put the handle below the tooth and lower teeth above it. A box 10 tall
             // gives an offset of -6 or +6.
-            if (ParentTheModel.Arch == Arches.Mandibular)
+            if (ParentTheModel.Arch == Arches.Lower)
             {
                 offsetY *= -1;
             }  
@@ -414,13 +413,13 @@ namespace DalreMex.Modeling
             TranslateYManipulator.translateYManipulator.Length = 5;
             TranslateYManipulator.translateYManipulator.Diameter = 0.5;
             // Upper-arch teeth point the Y arrow toward -Y, matching the flipped axis direction.
-            if (ParentTheModel.Arch == Arches.Maxilary) TranslateYManipulator.translateYManipulator.Direction = new Vector3D(0, -1, 0);
+            if (ParentTheModel.Arch == Arches.Upper) TranslateYManipulator.translateYManipulator.Direction = new Vector3D(0, -1, 0);
             var box = CalculateBox();
             var offsetX = (box.SizeX / 2) + 1;
             if (ToothQuadrant == Quadrant.Right) offsetX *= -1;
 
             var offsetY = (-1 * (box.SizeY / 2)) - 1;
-            if (ParentTheModel.Arch == Arches.Mandibular)
+            if (ParentTheModel.Arch == Arches.Lower)
             {
                 offsetY *= -1;
             }
@@ -487,7 +486,7 @@ namespace DalreMex.Modeling
                     // lower edge while the box top is above Center; otherwise Center itself is the
                     // pivot.
                     double x = Center.Y, y = box.GetCenter().Y;
-                    if (ParentTheModel.Arch == Arches.Maxilary)
+                    if (ParentTheModel.Arch == Arches.Upper)
                     {
                         if (box.Y + box.SizeY > Center.Y)
                         {
@@ -508,7 +507,7 @@ namespace DalreMex.Modeling
                     // The incisal pivot is the box corner nearest the midline at the incisal edge,
                     // which is the box bottom for upper teeth and the box top for lower teeth, at
                     // the box's Z midpoint.
-                    if (ParentTheModel.Arch == Arches.Maxilary) {
+                    if (ParentTheModel.Arch == Arches.Upper) {
                         if (ToothQuadrant == Quadrant.Right)
                         {
                             var pivot = new Point3D(box.X, box.Y, box.Z + box.SizeZ / 2);
@@ -572,7 +571,7 @@ namespace DalreMex.Modeling
             if (ToothQuadrant == Quadrant.Right) offsetX *= -1;
 
             var offsetY = (-1 * (box.SizeY / 2)) - 1;
-            if (ParentTheModel.Arch == Arches.Mandibular)
+            if (ParentTheModel.Arch == Arches.Lower)
             {
                 offsetY *= -1;
             }

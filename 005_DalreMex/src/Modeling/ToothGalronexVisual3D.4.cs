@@ -11,11 +11,9 @@ using GarroLix;
 using Galronex.Shared.Enums;
 using DalreMex.Aligners;
 using DalreMex.Communication;
-using DalreMex.ReviseSetup;
 using DalreMex.Ribbon;
 using DalreMex.Ribbon.Command;
 using DalreMex.Subdivisions;
-using DalreMex.Transformations;
 using GarroTor;
 using GarroLix.Shared.Interfaces;
 using GarroLix.Tools;
@@ -24,13 +22,11 @@ using HelixToolkit.Wpf;
 using Ionic.Zip;
 using Microsoft.WindowsAzure;
 using TorviLio.UserControls;
-using DalreMex.Export;
 using DalreMex.Extensions;
 using Colors = System.Windows.Media.Colors;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using DalreMex.Modeling.AxisFunctions;
 using DalreMex.Aligners.UserControls;
-using DalreMex.ReviseSetup.UserControls;
 using Microsoft.WindowsAzure.Storage.Auth;
 using System.Security.Cryptography;
 using GarroLix.Model.Utils.Interfaces;
@@ -74,7 +70,7 @@ namespace DalreMex.Modeling
 				{
 					AxisVisualBox = null;
 					// create new TheModel
-					var modelBuilder = new TheModelBuilder("ToothBox", ParentTheModel.Arch, ModelTypes.AxisBox);
+					var modelBuilder = new TheModelBuilder("ToothBox", ParentTheModel.Arch, ModelTypes.ToothBox);
 					// create new AxisGalronexVisual
 					AxisVisualBox = new ToothBoxGalronexVisual(0, modelBuilder.TheModel, this.GalronexViewPort, finalModel.Content, this, box, finalModel) { OriginalTransform3D = transform.Clone() };
 					this.MainViewModel.AddGalronexVisual(modelBuilder.AddVisualGetFinalTheModel(AxisVisualBox));

@@ -16,7 +16,6 @@ using DalreMex.Properties;
 using System.Reflection;
 using System.Dynamic;
 using System.Windows.Media;
-using static Galronex.AWS.API.Model.BackEndModel;
 using System.Xml.Serialization;
 using System.IO;
 using System.Linq.Expressions;
@@ -209,7 +208,7 @@ namespace DalreMex.Modeling
                             {
                                 if (this.MainWindow.AutomaticProces)
                                 {
-								GalronexLog.Instance.Log("Missing Attachment File: " + Path.GetFileNameWithoutExtension(filePath), LoggingLevel.Process, false);
+								GalronexLog.Instance.Log("Missing Attachment File: " + Path.GetFileNameWithoutExtension(filePath), LoggingLevel.INFO, false);
 								}
                                 else
                                 {
@@ -263,7 +262,7 @@ namespace DalreMex.Modeling
 
                                 GarroLix.Revision.AttachmentModel newAttachment = new GarroLix.Revision.AttachmentModel()
                                 {
-                                    Transform = item.Transform.GeneralTransform3DToMatrix4f(),
+                                    Transform = GarroTors.GeneralTransform3DToMatrix4f(item.Transform),
                                     StartStage = item.StartStage,
                                     Penetration = item.Penetration,
                                     File = item.File

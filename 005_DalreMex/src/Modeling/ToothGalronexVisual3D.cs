@@ -135,7 +135,7 @@ namespace DalreMex.Modeling
                             position2.Y += 100;
                         else
                             position2.Y -= 100;
-                        hit = rayVisual.FindRayHitsFast(position2, opsitArchDirection, this)
+                        hit = rayVisual.FindRayHitsFast<Visual3D>(position2, opsitArchDirection, this)
 
                                                 .OrderBy(p => Math.Abs(p.Distance)).FirstOrDefault();
                         hitTestCach[position] = hit;
@@ -295,7 +295,7 @@ namespace DalreMex.Modeling
                 // and 100. The method returns before any revision or refresh.
                 if (MainWindow.ReviseSetupControl.MoveToothAlongTheArchWire.IsChecked == true)
                 {
-                    Scroll(-100);
+                    Scroll(-100, false);
                     return;
                 }
             }
@@ -304,7 +304,7 @@ namespace DalreMex.Modeling
             {
                 if (MainWindow.ReviseSetupControl.MoveToothAlongTheArchWire.IsChecked == true)
                 {
-                    Scroll(100);
+                    Scroll(100, false);
                     return;
                 }
             }
@@ -545,42 +545,42 @@ namespace DalreMex.Modeling
                         return double.Parse(dist.Remove(dist.Length - 4));
                     else
                         return 0.0;
-                case Directions.In:
+                case Directions.Lingual:
                     if (lat.Last() == 'L')
                         return double.Parse(lat.Remove(lat.Length - 4));
                     else
                         return 0.0;
-                case Directions.Out:
+                case Directions.Buccal:
                     if (lat.Last() == 'B')
                         return double.Parse(lat.Remove(lat.Length - 4));
                     else
                         return 0.0;
-                case Directions.RotateLeft:
+                case Directions.Rot_Distal:
                     if (rot.Last() == 'D')
                         return double.Parse(rot.Remove(rot.Length - 3));
                     else
                         return 0.0;
-                case Directions.RotateRight:
+                case Directions.Rot_Mesial:
                     if (rot.Last() == 'M')
                         return double.Parse(rot.Remove(rot.Length - 3));
                     else
                         return 0.0;
-                case Directions.CrownTipRight:
+                case Directions.Tip_Distal:
                     if (up.Last() == 'D')
                         return double.Parse(up.Remove(up.Length - 3));
                     else
                         return 0.0;
-                case Directions.CrownTipLeft:
+                case Directions.Tip_Mesial:
                     if (up.Last() == 'M')
                         return double.Parse(up.Remove(up.Length - 3));
                     else
                         return 0.0;
-                case Directions.TorqueIn:
+                case Directions.Torque_In:
                     if (tor.Last() == 'B')
                         return double.Parse(tor.Remove(tor.Length - 3));
                     else
                         return 0.0;
-                case Directions.TorqueOut:
+                case Directions.Torque_Out:
                     if (tor.Last() == 'L')
                         return double.Parse(tor.Remove(tor.Length - 3));
                     else

@@ -17,7 +17,7 @@ namespace DalreMex.Modeling
     /// (ISelectable, IListable, IPaintable), which are checked at construction and again in
     /// Dispose.
     /// </summary>
-    public abstract class VsiVisual : ModelVisual3D, IDisposable, IArcadVisual, IOpacityControl
+    public abstract class VsiVisual : ModelVisual3D, IDisposable, IGalronexVisual, IOpacityControl
     {
         public abstract Arches Arch { get; }
 
@@ -26,7 +26,7 @@ namespace DalreMex.Modeling
         protected static readonly Color ToothHover = Color.FromRgb(202, 255, 248);
 
 
-        public ArcadViewPort ArcadViewPort { get; set; }
+        public GalronexViewPort GalronexViewPort { get; set; }
 
         /// <summary>
         /// Throws if ParentVisual is null. Being on screen means being a direct child of
@@ -81,10 +81,10 @@ namespace DalreMex.Modeling
         /// Content and the viewport must be set before RunBehaviours, because the subscriptions it
         /// makes read ArcadViewPort.
         /// </summary>
-        protected VsiVisual(ArcadViewPort arcadViewPort, ModelVisual3D parentVisual, Model3D content)
+        protected VsiVisual(GalronexViewPort galronexViewPort, ModelVisual3D parentVisual, Model3D content)
         {
             Content = content;
-            ArcadViewPort = arcadViewPort;
+            GalronexViewPort = galronexViewPort;
             ParentVisual = parentVisual;
             RunBehaviours();
         }
@@ -97,24 +97,24 @@ namespace DalreMex.Modeling
         {
             if (this is ISelectable)
             {
-                ArcadViewPort.SingleObject.Checked += ((ISelectable)this).SingleObject_Checked;
-                ArcadViewPort.SingleObject.Unchecked += ((ISelectable)this).SingleObject_Unchecked;
+                GalronexViewPort.SingleObject.Checked += ((ISelectable)this).SingleObject_Checked;
+                GalronexViewPort.SingleObject.Unchecked += ((ISelectable)this).SingleObject_Unchecked;
 
-                ArcadViewPort.VisualSelected += ((ISelectable)this).ArcadViewPort_VisualSelected;
-                ArcadViewPort.AllDeselected += ((ISelectable)this).ArcadViewPort_AllDeselected;
+                GalronexViewPort.VisualSelected += ((ISelectable)this).GalronexViewPort_VisualSelected;
+                GalronexViewPort.AllDeselected += ((ISelectable)this).GalronexViewPort_AllDeselected;
             }
 
             if (this is IListable)
             {
-                ArcadViewPort.MainViewModel.VsiList.Add(this);
+                GalronexViewPort.MainViewModel.VsiList.Add(this);
             }
 
             // The IPaintable handlers are not removed in Dispose, so a disposed paintable visual
             // still repaints on hover and opacity changes.
             if (this is IPaintable)
             {
-                ArcadViewPort.VisualHover += ((IPaintable)this).ArcadViewPort_VisualHover;
-                ArcadViewPort.MainViewModel.OpacityChanged += ((IPaintable)this).MainViewModel_OpacityChanged;
+                GalronexViewPort.VisualHover += ((IPaintable)this).GalronexViewPort_VisualHover;
+                GalronexViewPort.MainViewModel.OpacityChanged += ((IPaintable)this).MainViewModel_OpacityChanged;
             }
         }
 
@@ -304,7 +304,7 @@ namespace DalreMex.Modeling
         /// Every paintable visual receives each hover event. Only the hovered one turns its hover
         /// state on, and all the others clear theirs, so only one part stays highlighted.
         /// </summary>
-        public void ArcadViewPort_VisualHover(object sender, VisualSelectedEventArgs e)
+        public void GalronexViewPort_VisualHover(object sender, VisualSelectedEventArgs e)
         {
             var visual = (this as IPaintable);
             if (Equals(this, e.SelectedVisual))
@@ -351,18 +351,18 @@ namespace DalreMex.Modeling
 
             if (this is ISelectable)
             {
-                ArcadViewPort.SingleObject.Checked -= ((ISelectable)this).SingleObject_Checked;
-                ArcadViewPort.SingleObject.Unchecked -= ((ISelectable)this).SingleObject_Unchecked;
+                GalronexViewPort.SingleObject.Checked -= ((ISelectable)this).SingleObject_Checked;
+                GalronexViewPort.SingleObject.Unchecked -= ((ISelectable)this).SingleObject_Unchecked;
 
-                ArcadViewPort.VisualSelected -= ((ISelectable)this).ArcadViewPort_VisualSelected;
-                ArcadViewPort.AllDeselected -= ((ISelectable)this).ArcadViewPort_AllDeselected;
+                GalronexViewPort.VisualSelected -= ((ISelectable)this).GalronexViewPort_VisualSelected;
+                GalronexViewPort.AllDeselected -= ((ISelectable)this).GalronexViewPort_AllDeselected;
             }
 
 
 
             if (this is IListable)
             {
-                ArcadViewPort.MainViewModel.VsiList.Remove(this);
+                GalronexViewPort.MainViewModel.VsiList.Remove(this);
             }
 
             // Children are copied first because a collection cannot be changed while it is being
@@ -396,23 +396,23 @@ namespace DalreMex.Modeling
         public void ShowOptions()
         {
 
-            if (ArcadViewPort.MainWindow.CanMakeMovements && ArcadViewPort.MainWindow.Expert)
+            if (GalronexViewPort.MainWindow.CanMakeMovements && GalronexViewPort.MainWindow.Expert)
             {
 
                 if (this is AttachmentVsiVisual)
                 {
-                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Visible;
-                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Visible;
+                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                     if ((this as AttachmentVsiVisual).FreeMode)
                     {
-                        ArcadViewPort.MainWindow.FreeModeBn.IsChecked = true;
+                        GalronexViewPort.MainWindow.FreeModeBn.IsChecked = true;
                     }
                     else
                     {
-                        ArcadViewPort.MainWindow.FreeModeBn.IsChecked = false;
+                        GalronexViewPort.MainWindow.FreeModeBn.IsChecked = false;
                     }
                 }
                 if (this is PonticVsiVisual)
@@ -423,39 +423,39 @@ namespace DalreMex.Modeling
                     {
                         return;
                     }
-                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
-                    ArcadViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
-                    ArcadViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
-                    ArcadViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
-                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
+                    GalronexViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
+                    GalronexViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
+                    GalronexViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
+                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                 }
                 if (this is PonticVsiVisual)
                 {
-                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
-                    ArcadViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
-                    ArcadViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
-                    ArcadViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
-                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
+                    GalronexViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
+                    GalronexViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
+                    GalronexViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
+                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                 }
 
                 if (this is SmileBarVsiVisual)
                 {
-                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Visible;
-                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Visible;
+                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
                 }
-                ArcadViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Visible;
+                GalronexViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Visible;
             }
             // This line runs whatever the permissions are and wherever the method returned from.
-            ArcadViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Visible;
+            GalronexViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Visible;
         }
     }
 }

@@ -17,7 +17,7 @@ namespace DalreMex.Modeling
     /// Wire visual for one arch, built from paired left and right control points. The points live
     /// in the plane's local space, and the plane's transform places them in the scene.
     /// </summary>
-    public sealed class WireArcadVisual3D : ArcadVisual3D, ICloudSaveable
+    public sealed class WireGalronexVisual3D : GalronexVisual3D, ICloudSaveable
     {
         public override void Show()
         {
@@ -31,18 +31,18 @@ namespace DalreMex.Modeling
         /// </summary>
         public void ShowHideElements()
         {
-            if (ArcadViewPort.WirePlaneEditMode.IsChecked && ShouldBeOnScreen)
-                ArcadViewPort.AddIfNotExist(Manipulator);
+            if (GalronexViewPort.WirePlaneEditMode.IsChecked && ShouldBeOnScreen)
+                GalronexViewPort.AddIfNotExist(Manipulator);
             else
-                ArcadViewPort.RemoveIfExist(Manipulator);
-            if (ArcadViewPort.ArchWireEditMode.IsChecked && ShouldBeOnScreen)
+                GalronexViewPort.RemoveIfExist(Manipulator);
+            if (GalronexViewPort.ArchWireEditMode.IsChecked && ShouldBeOnScreen)
                 AddManipulators();
             else
                 RemoveManipulators();
-            if (ArcadViewPort.ShowWire.IsChecked && ShouldBeOnScreen)
-                ArcadViewPort.AddIfNotExist(Tube);
+            if (GalronexViewPort.ShowWire.IsChecked && ShouldBeOnScreen)
+                GalronexViewPort.AddIfNotExist(Tube);
             else
-                ArcadViewPort.RemoveIfExist(Tube);
+                GalronexViewPort.RemoveIfExist(Tube);
         }
 
         private void AddManipulators()
@@ -57,11 +57,11 @@ namespace DalreMex.Modeling
                 manipulator.Hide();
         }
 
-        public WirePlaneArcadVisual3D Plane { get; set; }
+        public WirePlaneGalronexVisual3D Plane { get; set; }
         public CombinedManipulator Manipulator { get; set; }
 
-        public WireArcadVisual3D(int index, TheModel parentTheModel, ArcadViewPort arcadViewPort, Model3D content, Arches arch) :
-            base(index, parentTheModel, arcadViewPort, content)
+        public WireGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content, Arches arch) :
+            base(index, parentTheModel, galronexViewPort, content)
         {
             LeftManipulators = new List<WireManipulatorVisual3D>();
             RightManipulators = new List<WireManipulatorVisual3D>();
@@ -69,16 +69,16 @@ namespace DalreMex.Modeling
             Arch = arch;
             // These handlers are attached to viewport toggles, so Dispose must detach them, or the
             // viewport keeps this visual alive.
-            ArcadViewPort.WirePlaneEditMode.Checked += WirePlaneEditMode_Checked;
-            ArcadViewPort.WirePlaneEditMode.Unchecked += WirePlaneEditMode_Unchecked;
-            ArcadViewPort.ShowWire.Checked += ShowWireOnChecked;
-            ArcadViewPort.ShowWire.Unchecked += ShowWire_Unchecked;
+            GalronexViewPort.WirePlaneEditMode.Checked += WirePlaneEditMode_Checked;
+            GalronexViewPort.WirePlaneEditMode.Unchecked += WirePlaneEditMode_Unchecked;
+            GalronexViewPort.ShowWire.Checked += ShowWireOnChecked;
+            GalronexViewPort.ShowWire.Unchecked += ShowWire_Unchecked;
             Paint();
         }
 
         private void ShowWire_Unchecked(object sender, RoutedEventArgs e)
         {
-            ArcadViewPort.RemoveIfExist(Tube);
+            GalronexViewPort.RemoveIfExist(Tube);
         }
 
         private void ShowWireOnChecked(object sender, RoutedEventArgs routedEventArgs)
@@ -90,16 +90,16 @@ namespace DalreMex.Modeling
         {
             // Point editing needs the plane gizmo, so turning off plane edit mode also turns off
             // arch wire edit mode.
-            if (ArcadViewPort.ArchWireEditMode.IsChecked)
-                ArcadViewPort.ArchWireEditMode.IsChecked = false;
-            ArcadViewPort.RemoveIfExist(Manipulator);
+            if (GalronexViewPort.ArchWireEditMode.IsChecked)
+                GalronexViewPort.ArchWireEditMode.IsChecked = false;
+            GalronexViewPort.RemoveIfExist(Manipulator);
         }
 
         private void WirePlaneEditMode_Checked(object sender, RoutedEventArgs e)
         {
             // Hiding the tube only needs it removed. Showing it goes through Show so that the
             // ShouldBeOnScreen check still applies.
-            ArcadViewPort.AddIfNotExist(Manipulator);
+            GalronexViewPort.AddIfNotExist(Manipulator);
         }
 
         public void LoadStl(string path)
@@ -163,16 +163,16 @@ namespace DalreMex.Modeling
             // it is sized around the control points.
             if (Manipulators.Count == 0)//Intial State You dont have a plane
             {
-                foreach (var tooth in MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == Arch))
+                foreach (var tooth in MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == Arch))
                 {
                     group.Children.Add(tooth.Content.ToGeometryModel3D());
                 }
             }
             else
             {
-                foreach (var manipulator in Manipulators)
+                foreach (var wireManipulator in Manipulators)
                 {
-                    group.Children.Add(manipulator.Content.ToGeometryModel3D());
+                    group.Children.Add(wireManipulator.Content.ToGeometryModel3D());
                 }
             }
 
@@ -186,8 +186,8 @@ namespace DalreMex.Modeling
             mesh.AddBox(new Rect3D(location,size));
             var meshVisual3D = mesh.ToModelVisual3D(material);
             meshVisual3D.GetGeometryModel3D().BackMaterial = material;
-            var builder = new TheModelBuilder(name, Arch, ModelTypes.Is);
-            var planeVisual = new WirePlaneArcadVisual3D(0, builder.TheModel, ArcadViewPort, Model3DHelper.VisualToModel3DGroup(meshVisual3D))
+            var builder = new TheModelBuilder(name, Arch, ModelTypes.WirePlane);
+            var planeVisual = new WirePlaneGalronexVisual3D(0, builder.TheModel, GalronexViewPort, Model3DHelper.VisualToModel3DGroup(meshVisual3D))
             {
                 Content = meshVisual3D.Content,
                 Location = location,
@@ -221,7 +221,7 @@ namespace DalreMex.Modeling
             manipulator.Pivot = planeVisual.OriginalCenter;
             MyContainer.Children.Add(manipulator);
             SetManipulator(manipulator);
-            MainViewModel.AddArcadVisual(builder.AddVisualGetFinalTheModel(planeVisual));
+            MainViewModel.AddGalronexVisual(builder.AddVisualGetFinalTheModel(planeVisual));
             Plane = planeVisual;
         }
 
@@ -231,9 +231,9 @@ namespace DalreMex.Modeling
         /// Clicking the selected wire adds a mirrored pair of control points at the picked
         /// position.
         /// </summary>
-        public override void ArcadViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
+        public override void GalronexViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
         {
-            base.ArcadViewPort_VisualSelected(sender, e);
+            base.GalronexViewPort_VisualSelected(sender, e);
             if (IsSelected)
             {
                 if (e.Point != null)
@@ -269,7 +269,7 @@ namespace DalreMex.Modeling
             // existing tube stays.
             if(LeftManipulators.Count < 3)
                 return;
-            Drawer = new CurveDrawer(ArcadViewPort, Plane, MainWindow);
+            Drawer = new CurveDrawer(GalronexViewPort, Plane, MainWindow);
             var points = new List<Point>();
             // Only X and Z are used, because the curve is drawn in the plane and Y is dropped.
             points.AddRange(LeftManipulators.Select(p => new Point(p.OriginalTransformCenter.X,p.OriginalTransformCenter.Z)));
@@ -286,7 +286,7 @@ namespace DalreMex.Modeling
             points.AddRange(mChangeable);
             // The old tube is removed before replacing it. Otherwise the viewport keeps a stale
             // copy.
-            ArcadViewPort.RemoveIfExist(Tube);
+            GalronexViewPort.RemoveIfExist(Tube);
             Tube = Drawer.Draw(points);
             Tube.Wire = this;
         }
@@ -314,7 +314,7 @@ namespace DalreMex.Modeling
                 // the plane.
                 manipulator.Transform = Transform3DHelper.CombineTransform(Plane.Transform.Clone(), manipulator.OriginalTransform3D.Clone());
             }
-            if (ArcadViewPort.MovePlaneWithTooths)
+            if (GalronexViewPort.MovePlaneWithTooths)
             {
                 foreach (var bracket in ArchBrackets.Where(p => p.FixedToWire))
                 {
@@ -347,11 +347,11 @@ namespace DalreMex.Modeling
         public override void Dispose()
         {
             base.Dispose();
-            ArcadViewPort.WirePlaneEditMode.Checked -= WirePlaneEditMode_Checked;
-            ArcadViewPort.WirePlaneEditMode.Unchecked -= WirePlaneEditMode_Unchecked;
-            ArcadViewPort.ShowWire.Checked -= ShowWireOnChecked;
-            ArcadViewPort.ShowWire.Unchecked -= ShowWire_Unchecked;
-            ArcadViewPort.RemoveIfExist(Tube);
+            GalronexViewPort.WirePlaneEditMode.Checked -= WirePlaneEditMode_Checked;
+            GalronexViewPort.WirePlaneEditMode.Unchecked -= WirePlaneEditMode_Unchecked;
+            GalronexViewPort.ShowWire.Checked -= ShowWireOnChecked;
+            GalronexViewPort.ShowWire.Unchecked -= ShowWire_Unchecked;
+            GalronexViewPort.RemoveIfExist(Tube);
         }
 
         /// <summary>

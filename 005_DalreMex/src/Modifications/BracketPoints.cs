@@ -17,7 +17,7 @@ namespace DalreMex.Modifications
         /// Needs at least 11 markers in fixed order; with fewer, every property keeps its default
         /// (origin points, zero vectors).
         /// </summary>
-        public BracketPoints(List<MarkerPoint> item, Point3DCollection bracket, MeshGeometry3D mesh)
+        public BracketPoints(List<GarroLix.Revision.MarkerPoint> item, Point3DCollection bracket, MeshGeometry3D mesh)
         {
             if (item.Count >= 11)
             {
@@ -66,11 +66,10 @@ namespace DalreMex.Modifications
                 AxisVector = axisVector;
                 
                 BaseAxisVector = BasePoint1 - BasePoint2;
-                // Normalized through RP.Math rather than Vector3D.Normalize, but yields the same
-                // unit vector from BasePoint2 to BasePoint1.
-                RP.Math.Vector3 vec = new RP.Math.Vector3(BaseAxisVector.X, BaseAxisVector.Y, BaseAxisVector.Z);
-                RP.Math.Vector3 v1 = vec.Normalize();
-                BaseAxisVector = new Vector3D(v1.X, v1.Y, v1.Z);
+                // The unit vector from BasePoint2 to BasePoint1.
+                var v1 = BaseAxisVector;
+                v1.Normalize();
+                BaseAxisVector = v1;
                 // Default centre is the midpoint of BasePoint1 and BasePoint3, e.g. (0,0,0) and
                 // (2,4,0) give (1,2,0).
                 BasePointCenter = Point3D.Subtract(BasePoint1, (BasePoint1 - BasePoint3) / 2);

@@ -51,7 +51,7 @@ namespace DalreMex.Modifications
             // on the slider.
             if (Revisions.Instance.MenuVisual3D != null && !Revisions.Instance.Contains(Revisions.Instance.MenuVisual3D))
             {
-                var manipulator = RevisionHelper.AddRotateManipulatortoVisual(Revisions.Instance.Viewport3D.Viewport, Revisions.Instance.MenuVisual3D, null);
+                var manipulator = RevisionHelper.AddRotateManipulatortoVisual(Revisions.Instance.Viewport3D.Viewport, (ModelVisual3D)Revisions.Instance.MenuVisual3D, null, false);
 
                 var revision = Revisions.Instance.CreateRevision();
                 revision.IsEditable = true;
@@ -64,7 +64,7 @@ namespace DalreMex.Modifications
             {
                 // A visual that already has a revision gets a fresh rotate manipulator on that
                 // revision and it becomes the selected note.
-                Revisions.Instance[Revisions.Instance.MenuVisual3D].Manipulator = RevisionHelper.AddRotateManipulatortoVisual(Revisions.Instance.Viewport3D.Viewport, Revisions.Instance.MenuVisual3D, null);
+                Revisions.Instance[Revisions.Instance.MenuVisual3D].Manipulator = RevisionHelper.AddRotateManipulatortoVisual(Revisions.Instance.Viewport3D.Viewport, (ModelVisual3D)Revisions.Instance.MenuVisual3D, null, false);
                 Revisions.Instance.SelectedRevisionNote = Revisions.Instance[Revisions.Instance.MenuVisual3D];
             }
 

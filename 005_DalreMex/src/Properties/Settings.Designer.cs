@@ -90,6 +90,39 @@ namespace DalreMex.Properties {
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        public string VaultBaseAddress {
+            get {
+                return ((string)(this["VaultBaseAddress"]));
+            }
+            set {
+                this["VaultBaseAddress"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/")]
+        public string PortalAddress {
+            get {
+                return ((string)(this["PortalAddress"]));
+            }
+            set {
+                this["PortalAddress"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("UseDevelopmentStorage=true")]
+        public string StorageConnectionString {
+            get {
+                return ((string)(this["StorageConnectionString"]));
+            }
+            set {
+                this["StorageConnectionString"] = value;
+            }
+        }
+
+        [global::System.Configuration.UserScopedSettingAttribute()]
         [global::System.Configuration.DefaultSettingValueAttribute("http://127.0.0.1:5080/updates/versions.txt")]
         public string UpdatesURL {
             get {

@@ -321,3 +321,52 @@ namespace DalreMex.Tools
         public Point ControlPoint2;
     }
 }
+
+namespace DalreMex.Tools
+{
+    /// <summary>
+    /// The 3-D form of BezierMath: a chain of cubic Bezier segments through the points (control points solved per axis
+    /// by BezierMath.computeControlPoints), sampled about every max_increment along each segment (the trimline).
+    /// </summary>
+    public class Bezier3DMath
+    {
+        private readonly List<Point3D> _points;
+
+        public Bezier3DMath(List<Point3D> points)
+        {
+            _points = points;
+        }
+
+        public List<Point3D> InterpolatedPoints { get; private set; } = new List<Point3D>();
+
+        public void calculateBezier3DCurve(double max_increment)
+        {
+            InterpolatedPoints = new List<Point3D>();
+            if (_points.Count < 2)
+            {
+                InterpolatedPoints.AddRange(_points);
+                return;
+            }
+            var solver = new BezierMath();
+            var x = solver.computeControlPoints(_points.Select(p => p.X).ToList());
+            var y = solver.computeControlPoints(_points.Select(p => p.Y).ToList());
+            var z = solver.computeControlPoints(_points.Select(p => p.Z).ToList());
+            for (var i = 0; i < _points.Count - 1; i++)
+            {
+                Point3D p0 = _points[i], p3 = _points[i + 1];
+                var p1 = new Point3D(x.P1[i], y.P1[i], z.P1[i]);
+                var p2 = new Point3D(x.P2[i], y.P2[i], z.P2[i]);
+                // As BezierMath: the end of each segment is the start of the next, so b = 1 is not sampled.
+                var n = Math.Max(1, (int)((p3 - p0).Length / max_increment));
+                for (var k = 0; k < n; k++)
+                {
+                    double t = (double)k / n, u = 1 - t;
+                    InterpolatedPoints.Add(new Point3D(
+                        u * u * u * p0.X + 3 * u * u * t * p1.X + 3 * u * t * t * p2.X + t * t * t * p3.X,
+                        u * u * u * p0.Y + 3 * u * u * t * p1.Y + 3 * u * t * t * p2.Y + t * t * t * p3.Y,
+                        u * u * u * p0.Z + 3 * u * u * t * p1.Z + 3 * u * t * t * p2.Z + t * t * t * p3.Z));
+                }
+            }
+        }
+    }
+}

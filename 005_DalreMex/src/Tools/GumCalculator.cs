@@ -29,6 +29,16 @@ namespace DalreMex.Tools
         {
             _mainWindow = mainWindow;
             CloseWhenFinished = true;
+            // The job reports on the same queue as the 3Shape import it follows.
+            _queueMessage = new TorviLio.QueueMessageRequest
+            {
+                ComputerName = Environment.MachineName,
+                OrderNumber = mainWindow.caseid,
+                PatientName = mainWindow.PatientName,
+                PrintJobNumber = -1,
+                QueueName = "threeshape",
+                Status = "calcgums"
+            };
         }
 
         /// <summary>
@@ -62,7 +72,7 @@ namespace DalreMex.Tools
             {
                 var queueUpdate = await _mainWindow.UpdateQueueMessageAsync(_queueMessage);
                 _logger.Log(queueUpdate ? "QueueViewer Updated" : "QueueViewer Update Failed",
-                    queueUpdate ? LoggingLevel.Verbose : LoggingLevel.Warning);
+                    queueUpdate ? LoggingLevel.DEBUG : LoggingLevel.WARNING);
 
                 _logger.Log("Calculating Gums");
                 // This one start time serves every timing below, so each logged duration is
@@ -70,8 +80,8 @@ namespace DalreMex.Tools
                 var start = DateTime.Now;
                 Tools.DoEvents(); //process messages before process
                 _mainWindow.CalculateGum(null, null);
-                _logger.Log("Calculating Gums took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.Verbose, true);
-                _logger.Log("Generating Textures on Bases", LoggingLevel.Verbose, true);
+                _logger.Log("Calculating Gums took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.DEBUG, true);
+                _logger.Log("Generating Textures on Bases", LoggingLevel.DEBUG, true);
                 _mainWindow.GenerateTextures = true;
                 // Each base's texture coordinates are emptied now that GenerateTextures is set.
                 foreach (var visual in _mainWindow.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
@@ -80,7 +90,7 @@ namespace DalreMex.Tools
                     var material = visual.Material;
                 }
 
-                _logger.Log("Drawing Textures on Teeth", LoggingLevel.Verbose, true);
+                _logger.Log("Drawing Textures on Teeth", LoggingLevel.DEBUG, true);
                 foreach (var tooth in _mainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>())
                 {
                     // Coordinates are emptied before DrawTexture redraws the tooth's texture.
@@ -88,21 +98,21 @@ namespace DalreMex.Tools
                     tooth.DrawTexture();
                 }
                 Tools.DoEvents();
-                _logger.Log("Generating Textures took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.Verbose, true);
+                _logger.Log("Generating Textures took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.DEBUG, true);
                 // A failed save is only logged: processing continues and still reports
                 // "calcgumsfinished".
                 var saveAlb = await _mainWindow.MainViewModel.SaveAlbFile();
                 _logger.Log(saveAlb ? "Finish Saving ALB" : "Save ALB Failed",
-                    saveAlb ? LoggingLevel.Verbose : LoggingLevel.Warning);
+                    saveAlb ? LoggingLevel.DEBUG : LoggingLevel.WARNING);
                 _logger.Log("Finish Saving ALB");
                 _queueMessage.Status = "calcgumsfinished";
                 queueUpdate = await _mainWindow.UpdateQueueMessageAsync(_queueMessage);
                 _logger.Log(queueUpdate ? "QueueViewer Updated" : "QueueViewer Update Failed",
-                    queueUpdate ? LoggingLevel.Verbose : LoggingLevel.Warning);
+                    queueUpdate ? LoggingLevel.DEBUG : LoggingLevel.WARNING);
                 _logger.Log("CalcGums just finished.");
                 Tools.DoEvents();
                 Tools.DoEvents();
-                _logger.Log("Calculating Gums Process Took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.Verbose, true);
+                _logger.Log("Calculating Gums Process Took " + (DateTime.Now - start).ToString("G") + ".", LoggingLevel.DEBUG, true);
                 return true;
             }
             catch (Exception ex)

@@ -93,7 +93,7 @@ namespace DalreMex.Tools
             catch (Exception e)
             {
                 _logger.LogException("ThreeShapeImport=>ReadAxisConfig", e);
-                _logger.Log("Reading angles from config file failed. Using default values", LoggingLevel.Warning);
+                _logger.Log("Reading angles from config file failed. Using default values", LoggingLevel.WARNING);
             }
             return new[] {0, 20, 23, 25, 28, 48, 54, 87, -73, -48, -37, -24, -28, -5, -14, 0, 0, 26, 20, 19, 17, 43, 68, 80, -87, -68, -43, -27, -16, -27, -26, 0};
         }
@@ -121,7 +121,7 @@ namespace DalreMex.Tools
             _downloader = new AzureCloudHelper(_conString);
             _mainWindow.StatusTb.Text = "Downloading 3Shape Files.";
             var downloadResult = await _downloader.DownloadFromContainerFolder(_caseNumber, "3Shape");
-            _logger.Log(downloadResult ? "Downloading Files finished OK" : "Downloading Files Failed", LoggingLevel.ImportantDetail);
+            _logger.Log(downloadResult ? "Downloading Files finished OK" : "Downloading Files Failed", LoggingLevel.INFO);
 
             try
             {
@@ -144,27 +144,27 @@ namespace DalreMex.Tools
                     // file.
                     _verticesIndexesHashSet.Clear();
                     Import3ShapeFiles(file);
-                    _logger.Log($"Importing file \"{file}\" took {(DateTime.Now - fileStart):G}.", LoggingLevel.ImportantDetail, true);
+                    _logger.Log($"Importing file \"{file}\" took {(DateTime.Now - fileStart):G}.", LoggingLevel.INFO, true);
                 }
-                _logger.Log($"Importing 3Shape files took {(DateTime.Now - dtStart):G}.", LoggingLevel.ImportantDetail, true);
-                Utils.DoEvents();
+                _logger.Log($"Importing 3Shape files took {(DateTime.Now - dtStart):G}.", LoggingLevel.INFO, true);
+                Tools.DoEvents();
 
 
                 #region CalcGums
                 dtStart = DateTime.Now;
-                _logger.Log("Calculating Gums", LoggingLevel.ImportantDetail);
+                _logger.Log("Calculating Gums", LoggingLevel.INFO);
                 var dtInit = DateTime.Now;
                 _mainWindow.StatusTb.Text = "Calculating Gums.";
-                Utils.DoEvents();
+                Tools.DoEvents();
                 _mainWindow.CalculateGum(null, null);
-                _logger.Log($"Calculating Gums took {(DateTime.Now - dtInit):G}.", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Calculating Gums took {(DateTime.Now - dtInit):G}.", LoggingLevel.INFO, true);
                 #endregion
 
                 #region GenerateTeethTextures
                 dtInit = DateTime.Now;
-                _logger.Log("Generating Textures on Bases", LoggingLevel.ImportantDetail, true);
+                _logger.Log("Generating Textures on Bases", LoggingLevel.INFO, true);
                 _mainWindow.GenerateTextures = true;
-                _logger.Log($"Drawing Textures on Teeth", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Drawing Textures on Teeth", LoggingLevel.INFO, true);
                 var toothsList = _mainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>();
 
                 foreach (var item in toothsList)
@@ -174,8 +174,8 @@ namespace DalreMex.Tools
                     item.Geometry.TextureCoordinates = new PointCollection();
                     item.DrawTexture();
                 }
-                _logger.Log($"Importing Models and Generating Teeth Textures took {(DateTime.Now - dtStart):G}.", LoggingLevel.ImportantDetail, true);
-                Utils.DoEvents();
+                _logger.Log($"Importing Models and Generating Teeth Textures took {(DateTime.Now - dtStart):G}.", LoggingLevel.INFO, true);
+                Tools.DoEvents();
                 #endregion
 
                 HttpResponseMessage response = null;
@@ -195,8 +195,8 @@ namespace DalreMex.Tools
                 if (response == null)
                 {
                     var saveResult = await _mainWindow.MainViewModel.SaveRevisions(false);
-                    Utils.DoEvents();
-                    _logger.Log(saveResult ? "Finish Saving Revisions" : "Save Revisions Failed", LoggingLevel.ImportantDetail);
+                    Tools.DoEvents();
+                    _logger.Log(saveResult ? "Finish Saving Revisions" : "Save Revisions Failed", LoggingLevel.INFO);
                 }
                 else
                 {
@@ -297,13 +297,13 @@ namespace DalreMex.Tools
                             }
                         }
                         #endregion
-                        _logger.Log($"Not saving revision. Order {_caseNumber} already has it", LoggingLevel.ImportantDetail);
+                        _logger.Log($"Not saving revision. Order {_caseNumber} already has it", LoggingLevel.INFO);
                     }
                     catch (Exception)
                     {
                         var saveResult = await _mainWindow.MainViewModel.SaveRevisions(false);
-                        Utils.DoEvents();
-                        _logger.Log(saveResult ? "Finish Saving Revisions" : "Save Revisions Failed", LoggingLevel.ImportantDetail);
+                        Tools.DoEvents();
+                        _logger.Log(saveResult ? "Finish Saving Revisions" : "Save Revisions Failed", LoggingLevel.INFO);
                     }
                 }
 
@@ -314,14 +314,14 @@ namespace DalreMex.Tools
                 // below. Each upload is followed by its own queue status update: "3shapeimported"
                 // first, then "calcgumsfinished".
                 var albFileResult = await _mainWindow.MainViewModel.SaveAlbFile();
-                _logger.Log(albFileResult ? "Finish Saving ALB" : "Save ALB Failed", LoggingLevel.ImportantDetail);
+                _logger.Log(albFileResult ? "Finish Saving ALB" : "Save ALB Failed", LoggingLevel.INFO);
 
                 _mainWindow.StatusTb.Text = "Ready";
-                _logger.Log($"Notify API of the status change on order {_caseNumber}", LoggingLevel.ImportantDetail);
+                _logger.Log($"Notify API of the status change on order {_caseNumber}", LoggingLevel.INFO);
                 _queueMessage.Status = "3shapeimported";
                 var sendbackResult = await _mainWindow.UpdateQueueMessageAsync(_queueMessage).ConfigureAwait(true);
-                _logger.Log(sendbackResult ? $"Update Queue Status to {_queueMessage.Status} succeded" : $"Update Queue Status to {_queueMessage.Status} failed", LoggingLevel.ImportantDetail);
-                Utils.DoEvents();
+                _logger.Log(sendbackResult ? $"Update Queue Status to {_queueMessage.Status} succeded" : $"Update Queue Status to {_queueMessage.Status} failed", LoggingLevel.INFO);
+                Tools.DoEvents();
 
                 // This call blocks on .Result while on the UI thread. The SetupPrep status change
                 // is sent only when the portal's reply text contains "AutoPrep".
@@ -341,36 +341,36 @@ namespace DalreMex.Tools
                     var tex = item.Material;
                 }
 
-                Utils.DoEvents();
+                Tools.DoEvents();
 
                 // dtInit was last set before the tooth textures, so this time also covers the
                 // revision and upload steps.
-                _logger.Log($"Generating Textures took {(DateTime.Now - dtInit):G}.", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Generating Textures took {(DateTime.Now - dtInit):G}.", LoggingLevel.INFO, true);
 
-                _logger.Log($"Importing Models and Generating Textures took {(DateTime.Now - dtStart):G}.", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Importing Models and Generating Textures took {(DateTime.Now - dtStart):G}.", LoggingLevel.INFO, true);
                 _mainWindow.StatusTb.Text = "Saving Models to Cloud.";
-                Utils.DoEvents();
+                Tools.DoEvents();
 
                 albFileResult = await _mainWindow.MainViewModel.SaveAlbFile();
-                _logger.Log(albFileResult ? "Finish Saving ALB" : "Save ALB Failed", LoggingLevel.ImportantDetail);
+                _logger.Log(albFileResult ? "Finish Saving ALB" : "Save ALB Failed", LoggingLevel.INFO);
 
                 _mainWindow.StatusTb.Text = "Ready";
-                _logger.Log($"Notify API of the status change on order {_caseNumber}", LoggingLevel.ImportantDetail);
+                _logger.Log($"Notify API of the status change on order {_caseNumber}", LoggingLevel.INFO);
                 _queueMessage.Status = "calcgumsfinished";
                 sendbackResult = await _mainWindow.UpdateQueueMessageAsync(_queueMessage).ConfigureAwait(true);
-                _logger.Log(sendbackResult ? $"Update Queue Status to {_queueMessage.Status} succeded" : $"Update Queue Status to {_queueMessage.Status} failed", LoggingLevel.ImportantDetail);
-                Utils.DoEvents();
+                _logger.Log(sendbackResult ? $"Update Queue Status to {_queueMessage.Status} succeded" : $"Update Queue Status to {_queueMessage.Status} failed", LoggingLevel.INFO);
+                Tools.DoEvents();
 
                 _valritixNotify.ValritixStoreStatus = "Autoprep Completed";
 
                 var sendbackvalritix = await _mainWindow.UpdateValritixStoreStatus(_valritixNotify);
 
-                _logger.Log($"NotifyStatusToAPI {(result ? "succeded" : "failed")}", result ? LoggingLevel.ImportantDetail : LoggingLevel.Warning);
-                _logger.Log($"UpdateValritixStoreStatus {(sendbackvalritix ? "succeded" : "failed")}", sendbackvalritix ? LoggingLevel.ImportantDetail : LoggingLevel.Warning);
+                _logger.Log($"NotifyStatusToAPI {(result ? "succeded" : "failed")}", result ? LoggingLevel.INFO : LoggingLevel.WARNING);
+                _logger.Log($"UpdateValritixStoreStatus {(sendbackvalritix ? "succeded" : "failed")}", sendbackvalritix ? LoggingLevel.INFO : LoggingLevel.WARNING);
             }
             catch (Exception e)
             {
-                _logger.Log($"3shape Import failed. Updating status.", LoggingLevel.Warning);
+                _logger.Log($"3shape Import failed. Updating status.", LoggingLevel.WARNING);
                 _logger.LogException("ThreeShapeImport => Process", e);
                 NotifyImportFailed();
                 return false;
@@ -378,7 +378,7 @@ namespace DalreMex.Tools
 
             // dtStart was reset when gum calculation began, so the download and file import time
             // is not included here.
-            _logger.Log($"Processing stl files from 3Shape took {(DateTime.Now - dtStart):G}.", LoggingLevel.ImportantDetail, true);
+            _logger.Log($"Processing stl files from 3Shape took {(DateTime.Now - dtStart):G}.", LoggingLevel.INFO, true);
 
             return true;
         }
@@ -433,7 +433,7 @@ namespace DalreMex.Tools
         /// </summary>
         public void NotifyImportFailed(bool nofiles = false)
         {
-            _logger.Log($"Updating status of  " + (_queueMessage.OrderNumber > 0 ? $"order {_queueMessage.OrderNumber}": $"print job {_queueMessage.PrintJobNumber}") + " to 3shapefailed", LoggingLevel.Warning);
+            _logger.Log($"Updating status of  " + (_queueMessage.OrderNumber > 0 ? $"order {_queueMessage.OrderNumber}": $"print job {_queueMessage.PrintJobNumber}") + " to 3shapefailed", LoggingLevel.WARNING);
             _queueMessage = new QueueMessageRequest
             {
                 ComputerName = Environment.MachineName,
@@ -459,7 +459,7 @@ namespace DalreMex.Tools
 
             try
             {
-                if (reader.Read(path, ReadOptions.Defaults).code == IOCode.Ok)
+                if (reader.Read(path, g3.ReadOptions.Defaults).code == IOCode.Ok)
                 {
                     model = builder.Meshes[0];
                 }
@@ -467,13 +467,13 @@ namespace DalreMex.Tools
                 // the catch logs it and returns.
                 if (!model.CheckValidity(true, FailMode.ReturnOnly))
                 {
-                    _logger.Log("Loading Model failed. Model " + path + " is not valid", LoggingLevel.Warning, true);
+                    _logger.Log("Loading Model failed. Model " + path + " is not valid", LoggingLevel.WARNING, true);
                     model = null;
                 }
             }
             catch (Exception e)
             {
-                _logger.Log("Loading Model failed", LoggingLevel.Warning, true);
+                _logger.Log("Loading Model failed", LoggingLevel.WARNING, true);
                 _logger.LogException("AlignerProcessor => LoadModel", e);
                 model = null;
                 return;
@@ -483,15 +483,15 @@ namespace DalreMex.Tools
             {
                 if (model.TriangleCount > maxTrianglesPerTooth)
                 {
-                    _logger.Log($"Model has {model.TriangleCount} triangles. Reducing to {maxTrianglesPerTooth}. ", LoggingLevel.ImportantDetail, true);
-                    _logger.Log("Reducing number of triangles", LoggingLevel.ImportantDetail, true);
+                    _logger.Log($"Model has {model.TriangleCount} triangles. Reducing to {maxTrianglesPerTooth}. ", LoggingLevel.INFO, true);
+                    _logger.Log("Reducing number of triangles", LoggingLevel.INFO, true);
                     Reducer r = new Reducer(model);
                     r.SetExternalConstraints(new MeshConstraints());
                     // Keeping the open borders fixed stops the reduction from shrinking or moving
                     // the edge of a jaw scan.
                     MeshConstraintUtil.FixAllBoundaryEdges(r.Constraints, model);
                     r.ReduceToTriangleCount(maxTrianglesPerTooth);
-                    _logger.Log("Write model back to disk. Overwriting original.", LoggingLevel.ImportantDetail, true);
+                    _logger.Log("Write model back to disk. Overwriting original.", LoggingLevel.INFO, true);
                     if (File.Exists(path))
                         File.Delete(path);
                     // Compacting the mesh before writing removes the gaps in the vertex and
@@ -514,7 +514,7 @@ namespace DalreMex.Tools
 
             if (string.IsNullOrEmpty(modelId))
             {
-                _logger.Log($"3shape import failed on {file}. {modelId} is empty.", LoggingLevel.Warning);
+                _logger.Log($"3shape import failed on {file}. {modelId} is empty.", LoggingLevel.WARNING);
                 return;
             }
 
@@ -526,7 +526,7 @@ namespace DalreMex.Tools
             // file is handled as a base with tooth number -1.
             if (!int.TryParse(modelId.Split('_')[1], out toothNumber))
             {
-                _logger.Log($"Importing Base from 3Shape file. {file}", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Importing Base from 3Shape file. {file}", LoggingLevel.INFO, true);
                 toothNumber = -1; // For Base Models
                 var maxTrianglesPerTooth = 60000;
                 // This one case uses a 30000-triangle limit instead of 60000.
@@ -535,11 +535,11 @@ namespace DalreMex.Tools
                     maxTrianglesPerTooth = 30000;
                 }
                 ReduceModel(file, maxTrianglesPerTooth);
-                _logger.Log($"Reduce Model took: " + (DateTime.Now - dtInit).ToString("g"), LoggingLevel.ImportantDetail);
+                _logger.Log($"Reduce Model took: " + (DateTime.Now - dtInit).ToString("g"), LoggingLevel.INFO);
             }
             else
             {
-                _logger.Log($"Importing Tooth from 3Shape file. {file}", LoggingLevel.ImportantDetail, true);
+                _logger.Log($"Importing Tooth from 3Shape file. {file}", LoggingLevel.INFO, true);
 
             }
 
@@ -583,7 +583,7 @@ namespace DalreMex.Tools
 
             _logger.Log(
                 $"Processing file: {modelId} took {(DateTime.Now - dtStart):G}. {dMesh3.TriangleCount} triangles added.",
-                LoggingLevel.ImportantDetail, true);
+                LoggingLevel.INFO, true);
         }
 
         /// <summary>
@@ -626,15 +626,15 @@ namespace DalreMex.Tools
                 HttpClient client = new HttpClient();
                 var url = Properties.Settings.Default.ApiRootURL;
                 var uri = $"{url}/api/Verify/ChangeOrderStatus?id={caseNumber}&status=SetupPrep";
-                _logger.Log("NotifyStatusToApi: " + uri, LoggingLevel.ImportantDetail);
+                _logger.Log("NotifyStatusToApi: " + uri, LoggingLevel.INFO);
                 var response = await client.GetAsync(new Uri(uri));
                 response.EnsureSuccessStatusCode();
-                _logger.Log("Response: " + response.ToString(), LoggingLevel.ImportantDetail);
+                _logger.Log("Response: " + response.ToString(), LoggingLevel.INFO);
                 return true;
             }
             catch (Exception e)
             {
-                _logger.Log("NotifyStatusToApi failed", LoggingLevel.Warning);
+                _logger.Log("NotifyStatusToApi failed", LoggingLevel.WARNING);
                 _logger.LogException("ThreShapeImport => NotifyStatusToApi", e);
                 return false;
             }

@@ -14,7 +14,11 @@ namespace DalreMex.Tools
     public static class Tools
     {
         //Azure connection
+        /// <summary>The tool's temp folder, %TEMP%\AViewer, under which each case has its folder.</summary>
+        public static string PathTemp => System.IO.Path.Combine(System.IO.Path.GetTempPath(), "AViewer");
+
         public static string GalronexStorageConnectionString => ReadStorageConnectionString();
+        public static string ArcadStorageConnectionString => ReadStorageConnectionString();
 
         //Mail Connection
         public static string GalronexMailUserName => ReadEmailServerUser();
@@ -25,6 +29,10 @@ namespace DalreMex.Tools
         /// </summary>
         private static string ReadStorageConnectionString()
         {
+            // The program's settings may name the storage account (the local Azurite by default).
+            var configured = Properties.Settings.Default.StorageConnectionString;
+            if (!string.IsNullOrWhiteSpace(configured))
+                return configured;
             return
                 "DefaultEndpointsProtocol=https;AccountName=<storage-account-name>;" +
                 "AccountKey=<storage-account-key>;" +
@@ -133,5 +141,16 @@ namespace DalreMex.Tools
             new Tuple<string, bool>("L1", false),
             new Tuple<string, bool>("R1", false)
         };
+    }
+
+    /// <summary>Orders colours by red, then green, then blue.</summary>
+    public static class ColorFormulas
+    {
+        public static int DoFullCompare(byte r1, byte g1, byte b1, byte r2, byte g2, byte b2)
+        {
+            if (r1 != r2) return r1.CompareTo(r2);
+            if (g1 != g2) return g1.CompareTo(g2);
+            return b1.CompareTo(b2);
+        }
     }
 }

@@ -1,0 +1,131 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net.Http;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using Newtonsoft.Json;
+using TorviLio;
+
+namespace DalreMex
+{
+    /// <summary>
+    /// The doctor's approval of a case (MainWindow.28): the approval request, the e-mail to the patient,
+    /// the saves before signing and the automation status.
+    /// </summary>
+    public partial class MainWindow
+    {
+        private readonly AutomationStatus _automatic = new AutomationStatus();
+
+        private static bool allApproved(bool approvedByAll) => approvedByAll;
+
+        /// <summary>
+        /// Approves the order with the signed-in doctor's account; the aligners of the appointment are the ones approved.
+        /// </summary>
+        private void ApproveCase(object orderId, object aligners, object treatmentPlan, bool closeCase)
+        {
+            var order = Convert.ToString(orderId);
+            var approved = PortalCoreApproveSetup(int.TryParse(order, out var id) ? id : caseid, App.UserId, null,
+                Convert.ToString(treatmentPlan ?? MainViewModel.CurrentSetup));
+            _logger.Log($"Order {order} approved: {approved} (close case: {closeCase}, aligners: {JsonConvert.SerializeObject(aligners)})", LoggingLevel.INFO);
+        }
+
+        /// <summary>
+        /// Asks for the patient's e-mail and queues the approval mail (the e-mail is sent by the backend's queue consumer).
+        /// </summary>
+        private void SendEmailToApprove()
+        {
+            if (AutomaticProces)
+                return;
+            var window = new EmailWindow { CaseNumber = caseid, PatientName = PatientName, Owner = this };
+            window.ShowDialog();
+        }
+
+        /// <summary>
+        /// Saves the case's ALB file, as the save button does.
+        /// </summary>
+        private void ExecuteSave()
+        {
+            SaveAlb_OnClick(this, new RoutedEventArgs());
+        }
+
+        /// <summary>
+        /// Saves the setups (the revisions) before the signature is added to them.
+        /// </summary>
+        private async void Button_SaveAdvanced_Click_10(object sender, RoutedEventArgs e)
+        {
+            await MainViewModel.SaveRevisions(false);
+        }
+
+        /// <summary>
+        /// The automatic approval ends the run.
+        /// </summary>
+        private void MergeUpperAndLowerCasesWindow_Closed(object sender, EventArgs e)
+        {
+            RemoveLockFile();
+            Close();
+        }
+
+        /// <summary>
+        /// Where an automatic run stands; written next to the case files for the job that started it.
+        /// </summary>
+        private class AutomationStatus
+        {
+            public ScanStatus ScansStatus { get; } = new ScanStatus();
+
+            public class ScanStatus
+            {
+                public bool GalronexApproveDone { get; set; }
+            }
+
+            public void UpdateStatus()
+            {
+                var window = Application.Current?.MainWindow as MainWindow;
+                var folder = Path.Combine(Path.GetTempPath(), "AViewer", Convert.ToString(window?.caseid ?? -1));
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "automation.status"), JsonConvert.SerializeObject(ScansStatus));
+            }
+        }
+    }
+
+    public enum ViewerType { Upper, Lower }
+
+    public enum MessageTypes { APPROVED }
+
+    /// <summary>
+    /// The message that closes an approved case on the BigData API.
+    /// </summary>
+    public class CaseApprovedMessage
+    {
+        public DateTime CloseInfoTimestamp { get; set; }
+    }
+
+    /// <summary>
+    /// The approval log of a case: one line per approved arch, in the case folder.
+    /// </summary>
+    public class ApprovalMessages
+    {
+        private readonly string _file;
+
+        public ApprovalMessages(int caseId)
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "AViewer", caseId.ToString());
+            Directory.CreateDirectory(folder);
+            _file = Path.Combine(folder, "approvals.log");
+        }
+
+        public void WriteLine(MessageTypes type, object order, string arch)
+        {
+            File.AppendAllText(_file, $"{DateTime.UtcNow:o} {type} {JsonConvert.SerializeObject(order)} {arch}{Environment.NewLine}");
+        }
+    }
+
+    internal static class HttpClientJsonExtensions
+    {
+        public static Task<HttpResponseMessage> PostAsJsonAsync<T>(this HttpClient client, string requestUri, T value)
+        {
+            return client.PostAsync(requestUri, new StringContent(JsonConvert.SerializeObject(value), Encoding.UTF8, "application/json"));
+        }
+    }
+}

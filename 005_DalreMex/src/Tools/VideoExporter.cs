@@ -1,0 +1,106 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Media.Imaging;
+using TorviLio;
+
+namespace DalreMex.Tools
+{
+    /// <summary>
+    /// The treatment video of the "exportvideo" batch job: one frame of the main viewport per stage, front view,
+    /// in %TEMP%\AViewer\&lt;case&gt;\FrameExport, then the frames joined into Treatment.gif (WPF's GIF encoder)
+    /// in the case folder.
+    /// </summary>
+    public class VideoExporter
+    {
+        private readonly MainWindow _mainWindow;
+        private readonly GalronexLog _logger = GalronexLog.Instance;
+
+        public bool CloseWhenFinished { get; set; } = true;
+
+        public VideoExporter(MainWindow mainWindow)
+        {
+            _mainWindow = mainWindow;
+        }
+
+        private string CaseFolder => Path.Combine(Path.GetTempPath(), "AViewer", _mainWindow.caseid.ToString());
+        private string FramesFolder => Path.Combine(CaseFolder, "FrameExport");
+
+        public void CreateFrames()
+        {
+            Directory.CreateDirectory(FramesFolder);
+            foreach (var old in Directory.GetFiles(FramesFolder, "*.png"))
+                File.Delete(old);
+
+            var stages = _mainWindow.SectionsSlider.Ticks.Select(t => (int)t).Distinct().OrderBy(t => t).ToList();
+            _mainWindow.FrontView(_mainWindow.ViewPort1, 0);
+            var index = 0;
+            foreach (var stage in stages)
+            {
+                _mainWindow.MainViewModel.MoveTo(stage);
+                Tools.DoEvents();
+                var image = PrintView.GetImage(_mainWindow.ViewPort1);
+                using (var stream = File.Create(Path.Combine(FramesFolder, $"frame_{index++:D4}.png")))
+                    PrintView.SaveAsPng(image, stream);
+            }
+            _logger.Log($"Video frames created: {index}", LoggingLevel.INFO);
+            GenerateVideo();
+        }
+
+        public void GenerateVideo()
+        {
+            var frames = Directory.GetFiles(FramesFolder, "*.png").OrderBy(f => f).ToList();
+            var encoder = new GifBitmapEncoder();
+            foreach (var frame in frames)
+            {
+                using (var stream = File.OpenRead(frame))
+                    encoder.Frames.Add(BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad));
+            }
+            var video = Path.Combine(CaseFolder, "Treatment.gif");
+            using (var output = File.Create(video))
+                encoder.Save(output);
+            _logger.Log($"Video written: {video} ({frames.Count} frames)", LoggingLevel.INFO);
+        }
+    }
+
+    /// <summary>
+    /// Still pictures of the case in the five standard views, at the first and the last stage, in
+    /// %TEMP%\AViewer\&lt;case&gt;\StillImages. Runs on the window's thread (its caller waits for it there).
+    /// </summary>
+    public class StillImages
+    {
+        private readonly MainWindow _mainWindow;
+
+        public StillImages(MainWindow mainWindow)
+        {
+            _mainWindow = mainWindow;
+        }
+
+        public Task ProcessAsync()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "AViewer", _mainWindow.caseid.ToString(), "StillImages");
+            Directory.CreateDirectory(folder);
+            var ticks = _mainWindow.SectionsSlider.Ticks;
+            foreach (var (stageName, stage) in new[] { ("Pre", (int)ticks.Min()), ("Post", (int)ticks.Max()) })
+            {
+                _mainWindow.MainViewModel.MoveTo(stage);
+                foreach (var view in new[] { "Front", "Left", "Right", "Upper", "Lower" })
+                {
+                    _mainWindow.ShowStillView(view);
+                    var until = DateTime.Now.AddSeconds(1);
+                    while (DateTime.Now < until)
+                    {
+                        Tools.DoEvents();
+                        Thread.Sleep(50);
+                    }
+                    using (var stream = File.Create(Path.Combine(folder, $"{stageName}_{view}.png")))
+                        PrintView.SaveAsPng(PrintView.GetImage(_mainWindow.ViewPort1), stream);
+                }
+            }
+            return Task.CompletedTask;
+        }
+    }
+}

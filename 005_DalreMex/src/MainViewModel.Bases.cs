@@ -70,7 +70,8 @@ namespace DalreMex
         /// <summary>A case without bases: its files are loaded as plain models (STL or viewer files) and shown.</summary>
         public async System.Threading.Tasks.Task ModelSTL()
         {
-            await mainWindow.Dispatcher.InvokeAsync(() =>
+            // Invoke runs at once on the window's thread, where LoadFromCloudAsync waits for this task.
+            mainWindow.Dispatcher.Invoke(() =>
             {
                 LoadAllModels();
                 Update();

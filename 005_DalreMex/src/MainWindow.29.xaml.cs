@@ -120,6 +120,7 @@ namespace DalreMex
                     var directoryPath = Path.GetTempPath() + @"AViewer\" + caseid + @"\";
                     // Every .arc file in the case folder becomes an entry in the list behind
                     // ModelStatus, named by its file name without the extension.
+                    Directory.CreateDirectory(directoryPath);
                     var paths = Directory.GetFiles(directoryPath, "*.arc");
                     var list = new FileList();
                     foreach (var filePath in paths)
@@ -220,18 +221,6 @@ namespace DalreMex
                         var newModels = MainViewModel.LoadAlbModels(arcadCase, ViewPort1);
                         MainViewModel.FileList.Models.AddRange(newModels);
 
-                        if (_threeShapeImport == null)
-                        {
-                            TaskEx.Run(new Action(() =>
-                            {
-                                BuildMainModelManager(filePath2);
-                            }));
-                            // The timings logged here and below measure from the timer set before
-                            // LoadAlbModels.
-                            _logger.Log($@"Task2 {(DateTime.Now - timer):g}", LoggingLevel.INFO);
-                            Console.WriteLine($@"Visuals Created in {(DateTime.Now - timer):g}");
-                        }
-
                         MainViewModel.TagGenerationTimer.Start();
                         _logger.Log($@"Task3 {(DateTime.Now - timer):g}", LoggingLevel.INFO);
                         Console.WriteLine($@"Visuals Added in {(DateTime.Now - timer):g}");
@@ -257,13 +246,27 @@ namespace DalreMex
                             }
                             else
                             {
-                                CloudRevisions = await MainViewModel.LoadRevisionsFromCloud();
+                                CloudRevisions = App.IsGuest ? await MainViewModel.LoadRevisionsFromCloud() : await MainViewModel.LoadFromCloudAsync();
                             }
                         }
                         else
                         {
-                            CloudRevisions = await MainViewModel.LoadRevisionsFromCloud();
+                            CloudRevisions = App.IsGuest ? await MainViewModel.LoadRevisionsFromCloud() : await MainViewModel.LoadFromCloudAsync();
                         }
+                        // The geometry model copies the aligners of the tooth visuals, so it is built once the
+                        // revision has given them.
+                        if (_threeShapeImport == null)
+                        {
+                            TaskEx.Run(new Action(() =>
+                            {
+                                BuildMainModelManager(filePath2);
+                            }));
+                            // The timings logged here and below measure from the timer set before
+                            // LoadAlbModels.
+                            _logger.Log($@"Task2 {(DateTime.Now - timer):g}", LoggingLevel.INFO);
+                            Console.WriteLine($@"Visuals Created in {(DateTime.Now - timer):g}");
+                        }
+
                         // Teeth are aligned to the wire only when both brackets and a wire are
                         // present.
                         if (MainViewModel.AllVisuals.OfType<BracketArcadVisual3D>().Any()
@@ -402,6 +405,12 @@ namespace DalreMex
                         BackupMorph();
                         // A batch job starts once the case is loaded and (see RunAutomationAsync)
                         // its model data is computed.
+                        _caseLoaded = true;
+                        RunAutomationAsync();
+                    }
+                    else if (_threeShapeImport != null)
+                    {
+                        // The 3Shape import builds the case itself.
                         _caseLoaded = true;
                         RunAutomationAsync();
                     }

@@ -87,7 +87,7 @@ namespace DalreMex
                 this.LoadingBar.Visibility = Visibility.Visible;
                 this.LoadingBar.IsIndeterminate = true;
 
-                foreach( var file in FilesToDownload)
+                foreach( var file in FilesToDownload.Where(p => !p.Unzipped))
                 {
                     FileAccessWatcher.RegisterWaitForFileAccess(file.LocalTempFile);
                 }

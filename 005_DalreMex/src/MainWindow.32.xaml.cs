@@ -27,7 +27,7 @@ namespace DalreMex
         /// the working directory at the end, unless the folder dialog is cancelled first, which
         /// returns before anything is changed.
         /// </summary>
-        public async void FinalExportTrimed(bool printVertical)
+        public void FinalExportTrimed(bool printVertical)
         {
             var CutBase = _modelExport.CutBase;
 

@@ -288,6 +288,9 @@ namespace DalreMex
                     FilesToDownload.Add(cloud);
                     cloudHelper2.DownloadFile(cloud);
                 }
+                // With nothing to download (a new case: a 3Shape import) no download progress ever loads the case.
+                if (FilesToDownload.Count == 0)
+                    Dispatcher.Invoke(LoadAllFilesDelayed);
             });
         }
 

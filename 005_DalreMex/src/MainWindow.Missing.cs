@@ -110,7 +110,8 @@ namespace DalreMex
 
         private bool AreAllFilesCompleted()
         {
-            return FilesToDownload.All(p => p.Downloaded && !FileAccessWatcher.IsLocked(p.LocalTempFile));
+            // A file taken from the cache (Unzipped) has no temp file to wait for.
+            return FilesToDownload.All(p => p.Downloaded && (p.Unzipped || !FileAccessWatcher.IsLocked(p.LocalTempFile)));
         }
 
         private async Task WaitForAllFilesToDownload()

@@ -83,6 +83,7 @@ namespace DalreMex
                        // The dialog's signature text is JSON for a list of coordinates;
                        // App.Signature is replaced on every signed approval.
                        App.Signature = JsonConvert.DeserializeObject<List<Coordinate>>(so.Signature.ToString());
+                       _signPassword = so.PasswordTB.Password;
 
                        // Automatic cases skip the approval manager and always count as fully
                        // approved.
@@ -151,6 +152,7 @@ namespace DalreMex
             // The overlay stays visible while the modal dialog blocks this method.
             GrayedOutBorder.Visibility = Visibility.Visible;
             so.ShowDialog();
+            GrayedOutBorder.Visibility = Visibility.Collapsed;
 
         }
 
@@ -180,6 +182,7 @@ namespace DalreMex
                                return;
                            }
                            App.Signature = JsonConvert.DeserializeObject<List<Coordinate>>(so.Signature.ToString());
+                           _signPassword = so.PasswordTB.Password;
 
                            var allapproved = App.CaseInfo.IsAutomatic ? true : ApprovePanel1.SendToApproveManager();
                            var o = new { Order_id = MainViewModel.ModelStatus.Order };
@@ -263,6 +266,7 @@ namespace DalreMex
                     };
                     GrayedOutBorder.Visibility = Visibility.Visible;
                     so.ShowDialog();
+                    GrayedOutBorder.Visibility = Visibility.Collapsed;
                 }
                 catch (Exception ex)
                 {

@@ -20,14 +20,18 @@ namespace DalreMex
 
         private static bool allApproved(bool approvedByAll) => approvedByAll;
 
+        // The password the doctor signed with (SignOrder), for the approval request.
+        private string _signPassword;
+
         /// <summary>
         /// Approves the order with the signed-in doctor's account; the aligners of the appointment are the ones approved.
         /// </summary>
         private void ApproveCase(object orderId, object aligners, object treatmentPlan, bool closeCase)
         {
             var order = Convert.ToString(orderId);
-            var approved = PortalCoreApproveSetup(int.TryParse(order, out var id) ? id : caseid, App.UserId, null,
-                Convert.ToString(treatmentPlan ?? MainViewModel.CurrentSetup));
+            // The callers pass the order as the treatment plan; the setup approved is the one shown.
+            var approved = PortalCoreApproveSetup(int.TryParse(order, out var id) ? id : caseid, App.UserId, _signPassword,
+                MainViewModel.CurrentSetup);
             _logger.Log($"Order {order} approved: {approved} (close case: {closeCase}, aligners: {JsonConvert.SerializeObject(aligners)})", LoggingLevel.INFO);
         }
 
@@ -39,6 +43,7 @@ namespace DalreMex
             if (AutomaticProces)
                 return;
             var window = new EmailWindow { CaseNumber = caseid, PatientName = PatientName, Owner = this };
+            window.NameTb.Text = PatientName;
             window.ShowDialog();
         }
 

@@ -41,8 +41,31 @@ namespace DalreMex
 
         internal bool CrossView { get => _crossView; set => _crossView = value; }
         internal bool ShowObOjMeasure { get => _ob_oj; set => _ob_oj = value; }
-        internal bool ShowMeasures { get => _showMeasures; set => _showMeasures = value; }
-        internal bool ShowCurves { get => _showCurves; set => _showCurves = value; }
+        // The report tabs switch the jaw views between measuring tooth widths and dragging the space curves.
+        internal bool ShowMeasures
+        {
+            get => _showMeasures;
+            set
+            {
+                _showMeasures = value;
+                foreach (var vp in new[] { CustomUpperVP, CustomLowerVP }.Where(p => p != null))
+                {
+                    vp.DrawTeethMessures(value);
+                    vp.Measuring = value;
+                }
+            }
+        }
+
+        internal bool ShowCurves
+        {
+            get => _showCurves;
+            set
+            {
+                _showCurves = value;
+                CustomUpperVP?.DrawCurve(value);
+                CustomLowerVP?.DrawCurve(value);
+            }
+        }
         internal bool MooveTeeth { get => _moveTeeth; set => _moveTeeth = value; }
 
         /// <summary>

@@ -584,7 +584,20 @@ namespace DalreMex
         internal int PageUpKeyPressed;
 
         internal bool MidaDex;
-        internal string ToothName;
+        /// <summary>The tooth picked in the report (e.g. "UR1"): its width is measured next in its jaw's view.</summary>
+        internal string ToothName
+        {
+            get => _toothName;
+            set
+            {
+                _toothName = value;
+                var vp = value.StartsWith("U") ? CustomUpperVP : CustomLowerVP;
+                if (vp == null)
+                    return;
+                vp.Measuring = true;
+                vp.FindTooth(value);
+            }
+        }
 
         internal void SystemMessage(string message)
         {

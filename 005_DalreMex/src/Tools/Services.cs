@@ -144,7 +144,8 @@ namespace DalreMex
                 using (var client = new HttpClient())
                 {
                     var response = client.PostAsync(url, new StringContent("")).Result;
-                    return response.IsSuccessStatusCode;
+                    // The service answers false (with 200) for a wrong password or an order not under review.
+                    return response.IsSuccessStatusCode && response.Content.ReadAsStringAsync().Result.ToLower().Contains("true");
                 }
             }
             catch (Exception ex)

@@ -1,4 +1,4 @@
-// Stand-in for FontAwesome.WPF, written from the project's calls. Plain stand-in: the four icons the project shows are
+// Stand-in for FontAwesome.WPF, written from the project's calls. Plain stand-in: the icons the project shows are
 // drawn as simple vector shapes, not as the icon font's glyphs.
 using System.Windows;
 using System.Windows.Controls;
@@ -18,6 +18,11 @@ namespace FontAwesome.WPF
         Pause,
         ChevronCircleUp,
         ChevronCircleDown,
+        ChevronDown,
+        FastBackward,
+        StepBackward,
+        StepForward,
+        FastForward,
     }
 
     /// <summary>An image showing one icon, painted with <see cref="Foreground"/>.</summary>
@@ -72,6 +77,16 @@ namespace FontAwesome.WPF
                     return ChevronInCircle("M 0.25,0.6 L 0.5,0.35 L 0.75,0.6 L 0.65,0.7 L 0.5,0.55 L 0.35,0.7 Z");
                 case FontAwesomeIcon.ChevronCircleDown:
                     return ChevronInCircle("M 0.25,0.4 L 0.5,0.65 L 0.75,0.4 L 0.65,0.3 L 0.5,0.45 L 0.35,0.3 Z");
+                case FontAwesomeIcon.ChevronDown:
+                    return Geometry.Parse("M 0.1,0.35 L 0.5,0.75 L 0.9,0.35 L 0.78,0.23 L 0.5,0.51 L 0.22,0.23 Z");
+                case FontAwesomeIcon.FastBackward:
+                    return Geometry.Parse("M 0.1,0.1 H 0.2 V 0.9 H 0.1 Z M 0.2,0.5 L 0.55,0.1 V 0.9 Z M 0.55,0.5 L 0.9,0.1 V 0.9 Z");
+                case FontAwesomeIcon.StepBackward:
+                    return Geometry.Parse("M 0.15,0.1 H 0.3 V 0.9 H 0.15 Z M 0.3,0.5 L 0.85,0.1 V 0.9 Z");
+                case FontAwesomeIcon.StepForward:
+                    return Geometry.Parse("M 0.7,0.1 H 0.85 V 0.9 H 0.7 Z M 0.7,0.5 L 0.15,0.1 V 0.9 Z");
+                case FontAwesomeIcon.FastForward:
+                    return Geometry.Parse("M 0.8,0.1 H 0.9 V 0.9 H 0.8 Z M 0.8,0.5 L 0.45,0.1 V 0.9 Z M 0.45,0.5 L 0.1,0.1 V 0.9 Z");
                 default:
                     return null;
             }

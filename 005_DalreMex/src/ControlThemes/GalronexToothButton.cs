@@ -50,7 +50,7 @@ namespace DalreMex.ControlThemes
             set { SetValue(PressedCanvasProperty, value); }
         }
 
-        public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register("IsActive", typeof(bool), typeof(ToothButton), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty IsActiveProperty = DependencyProperty.Register("IsActive", typeof(bool), typeof(ToothButton), new UIPropertyMetadata(false));
 
         public bool IsActive
         {

@@ -210,6 +210,7 @@ namespace DalreMex
 
             mainWindow.SelectedVersionTB.Text = $"Setup: {CloudRevisions[setupName].SetupName}\n" + $"User: {CloudRevisions[setupName].UserName}\n"
                         + $"Date: {CloudRevisions[setupName].SavedDate.ToLocalTime()}";
+            mainWindow.ShowRevisionNotes(CloudRevisions[setupName].Notes);
 
             // Returns to the section the user was on before loading; the stage chosen below then
             // replaces it.

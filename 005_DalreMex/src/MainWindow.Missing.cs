@@ -737,15 +737,27 @@ namespace DalreMex
         #region Notes
 
         /// <summary>
-        /// The revision and lab notes go into the current setup, which is then saved.
+        /// The setup's own notes, revision and doctor notes, go into the current setup, which is then saved (the lab notes
+        /// come from the portal at each start).
         /// </summary>
         private async Task handleSave(object sender, RoutedEventArgs e)
         {
             var setup = MainViewModel.CurrentSetup;
             if (setup == null || !MainViewModel.CloudRevisions.TryGetValue(setup, out var revision))
                 return;
-            revision.Notes = new Note { upperarch = RevisionNotesWn.Notes, lowerarch = LabNotesWn.Notes };
+            revision.Notes = new Note { upperarch = RevisionNotesWn.Notes, lowerarch = DoctorNotesWn.Notes };
             await MainViewModel.SaveRevisions(true);
+        }
+
+        /// <summary>
+        /// The notes of the setup that opens into their windows, as text and as the saved text the windows compare it
+        /// with; the revision notes window, collapsed at start, shows when they are not empty, as the lab notes do.
+        /// </summary>
+        internal void ShowRevisionNotes(Note notes)
+        {
+            RevisionNotesWn.Notes = RevisionNotesWn.notes = notes?.upperarch ?? "";
+            DoctorNotesWn.Notes = DoctorNotesWn.notes = notes?.lowerarch ?? "";
+            RevisionNotesWn.Visibility = RevisionNotesWn.Notes == "" ? Visibility.Collapsed : Visibility.Visible;
         }
 
         #endregion

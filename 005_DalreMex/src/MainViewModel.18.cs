@@ -498,6 +498,8 @@ namespace DalreMex
             // Any running penetration calculation is cancelled before its timer restarts, so stale
             // results do not show.
             PenetrationCancellationTokenSource.Cancel();
+            PenetrationCancellationTokenSource = new CancellationTokenSource();
+            PenetrationCancellationToken = PenetrationCancellationTokenSource.Token;
             GumTimer.Stop();
             GumTimer.Start();
 

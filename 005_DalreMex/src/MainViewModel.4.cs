@@ -469,13 +469,93 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
 
             var tooth = mainWindow.ViewPort1.SelectedTooth;
 
-
-
+            // Each tooth marks its contact with the next one; the indicators are drawn with the selected tooth's spacing.
+            foreach (var toothVisual in AllVisuals.OfType<ToothGalronexVisual3D>().ToList())
+                toothVisual.addPenetrationIndicator();
+            if (tooth != null)
+                mainWindow.NewUpdateDistalMesialValues(tooth, ModelStatus.Section);
+            ShowPenetrationIndicators();
         }
 
+        /// <summary>
+        /// Measures each tooth against the next one at every aligner whose two poses changed since they were measured
+        /// (CurrentDistances keeps the two matrices of each measure, a loaded revision's among them), off the UI thread,
+        /// then gives each tooth its penetration per aligner, the deepest one and the aligner where it starts, and redraws
+        /// the indicators. A restart of the timers cancels a run; the next tick measures what is left.
+        /// </summary>
         private async Task CalculatePenetrationDistances(CancellationToken cancellationToken)
         {
-            
+            if (CalculatingPenetration || MainModelManager?.Teeth == null)
+                return;
+            var teeth = AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.Aligners != null).ToList();
+            var jobs = new List<Tuple<IDictionary<Tuple<int, int>, Tuple<_distanceInformation, Matrix3D, Matrix3D>>, Tuple<int, int>, GarroLix.Modeling.Tooth, Matrix3D, GarroLix.Modeling.Tooth, Matrix3D>>();
+            foreach (var tooth in teeth)
+            {
+                var next = tooth.NextTooth;
+                if (next?.Aligners == null || !MainModelManager.Teeth.TryGetValue(tooth.ObjectId, out var model) || !MainModelManager.Teeth.TryGetValue(next.ObjectId, out var nextModel))
+                    continue;
+                if (!CurrentDistances.TryGetValue(tooth.ParentTheModel.Arch, out var archDistances))
+                    CurrentDistances[tooth.ParentTheModel.Arch] = archDistances = new Dictionary<int, IDictionary<Tuple<int, int>, Tuple<_distanceInformation, Matrix3D, Matrix3D>>>();
+                var key = Tuple.Create(tooth.ADAToothIdIndex, next.ADAToothIdIndex);
+                // An aligner's key is its place in the tooth's list times 100.
+                var aligners = tooth.Aligners.ToList();
+                var nextAligners = next.Aligners.ToList();
+                for (int i = 0; i < Math.Min(aligners.Count, nextAligners.Count); i++)
+                {
+                    if (!archDistances.TryGetValue(i * 100, out var sectionDistances))
+                        archDistances[i * 100] = sectionDistances = new Dictionary<Tuple<int, int>, Tuple<_distanceInformation, Matrix3D, Matrix3D>>();
+                    var matrix = aligners[i].Transformation.Value;
+                    var nextMatrix = nextAligners[i].Transformation.Value;
+                    if (!sectionDistances.TryGetValue(key, out var known) || known.Item2 != matrix || known.Item3 != nextMatrix)
+                        jobs.Add(Tuple.Create(sectionDistances, key, model, matrix, nextModel, nextMatrix));
+                }
+            }
+            CalculatingPenetration = true;
+            try
+            {
+                if (jobs.Count > 0)
+                {
+                    var measured = await Task.Run(() => jobs.TakeWhile(p => !cancellationToken.IsCancellationRequested).Select(p =>
+                    {
+                        var d = GarroTor.GarroTors.GetTeethDistance(new DMesh3(p.Item3.ReducedModel ?? p.Item3.Model, false, true, true, true), new MatrixTransform3D(p.Item4),
+                            new DMesh3(p.Item5.ReducedModel ?? p.Item5.Model, false, true, true, true), new MatrixTransform3D(p.Item6));
+                        return Tuple.Create(p, new _distanceInformation(d.Item1, new Point3D(d.Item2.x, d.Item2.y, d.Item2.z), new Point3D(d.Item3.x, d.Item3.y, d.Item3.z)));
+                    }).ToList());
+                    foreach (var m in measured)
+                        m.Item1.Item1[m.Item1.Item2] = Tuple.Create(m.Item2, m.Item1.Item4, m.Item1.Item6);
+                    if (cancellationToken.IsCancellationRequested)
+                        return;
+                }
+                foreach (var tooth in teeth)
+                {
+                    var next = tooth.NextTooth;
+                    var key = next == null ? null : Tuple.Create(tooth.ADAToothIdIndex, next.ADAToothIdIndex);
+                    tooth.PenetrationData = !CurrentDistances.TryGetValue(tooth.ParentTheModel.Arch, out var archDistances) || key == null
+                        ? new List<ToothPenetrationData>()
+                        : archDistances.Where(p => p.Key < tooth.Aligners.Count * 100 && p.Value.ContainsKey(key) && p.Value[key].Item1.Distance < 0).OrderBy(p => p.Key)
+                            .Select(p => new ToothPenetrationData
+                            {
+                                Mesial = true,
+                                Section = p.Key,
+                                Penetration = -p.Value[key].Item1.Distance,
+                                Transformation = p.Value[key].Item2,
+                                SideTransformation = p.Value[key].Item3,
+                                SelfCalculated = true,
+                                MiddlePoint = p.Value[key].Item1.Contact0Closest + (p.Value[key].Item1.Contact1Closest - p.Value[key].Item1.Contact0Closest) / 2
+                            }).ToList();
+                    tooth.RealMaxPenetration = tooth.PenetrationData.Count == 0 ? null : tooth.PenetrationData.Max(p => p.Penetration).ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
+                    tooth.RealPenetrationStartAt = tooth.PenetrationData.Count == 0 ? null : tooth.GetAlignerNumber(tooth.PenetrationData[0].Section, true);
+                }
+                await BuildToothPenetrationIndicator();
+            }
+            catch (Exception ex)
+            {
+                _logger.LogException("MainViewModel => CalculatePenetrationDistances", ex);
+            }
+            finally
+            {
+                CalculatingPenetration = false;
+            }
         }
 
         internal void UncheckCheckPoint()

@@ -80,7 +80,7 @@ namespace DalreMex.Aligners
 
     /// <summary>
     /// Marks the contact between a tooth and the next one in the arch while penetration is being shown: an arrow between
-    /// the two, red with the depth written when the tooth's penetration data for the current stage is above zero.
+    /// the two, red with the IPR written from the aligner it starts at, green where there is none.
     /// </summary>
     public sealed class PenetrationIndicatorVsiVisual : VsiVisual, IListable, IPaintable, IShowable
     {
@@ -94,9 +94,25 @@ namespace DalreMex.Aligners
 
         public override Arches Arch => Tooth.ParentTheModel.Arch;
 
-        public double Penetration =>
-            Tooth.PenetrationData?.Where(p => p.Mesial && p.Section == GalronexViewPort.MainViewModel.ModelStatus.Section)
-                .Select(p => p.Penetration).DefaultIfEmpty(0).Max() ?? 0;
+        /// <summary>The amount set in ModifyIPR holds while it was made against the penetration computed now (as the revision keeps it).</summary>
+        private bool Overridden =>
+            Tooth.OverridenIpr != null && (Tooth.OverridenIprOriginalValue == null || Tooth.OverridenIprOriginalValue == Tooth.RealMaxPenetration);
+
+        /// <summary>
+        /// The IPR of the contact in mm: the amount set in ModifyIPR, else the deepest penetration computed over the
+        /// aligners; 0 before the aligner it starts at (the one set with it, else the first that penetrates).
+        /// </summary>
+        public double Penetration
+        {
+            get
+            {
+                var start = Overridden && !string.IsNullOrEmpty(Tooth.OverridenIprStartAt) ? Tooth.OverridenIprStartAt : Tooth.RealPenetrationStartAt;
+                if (!string.IsNullOrEmpty(start) && GalronexViewPort.MainViewModel.ModelStatus.Section < Tooth.GetAlignerKey(start))
+                    return 0;
+                return Overridden ? Tooth.OverridenIpr.Value
+                    : Tooth.PenetrationData?.Where(p => p.Mesial).Select(p => p.Penetration).DefaultIfEmpty(0).Max() ?? 0;
+            }
+        }
 
         public bool IsHover { get; set; }
         public Color Color => Penetration > 0 ? Colors.Red : Colors.LimeGreen;

@@ -18,6 +18,8 @@ namespace DalreMex
         public string MyObject { get; set; }
         public string ObjectId { get; set; }
         public string ObjectName { get; set; }
+        /// <summary>The arch of the file's model, written for the geometry model (GarroLix reads each tooth's arch here).</summary>
+        public Arches Arch => ParentTheModel.Arch;
     }
 
     /// <summary>A case as the window loads it (geometry in WPF collections).</summary>

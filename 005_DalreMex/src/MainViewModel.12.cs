@@ -255,7 +255,7 @@ namespace DalreMex
 
         /// <summary>
         /// Writes the case's models back as the case file the load reads ("1 A U 0.ver1.arc": the GalronexCase JSON,
-        /// one AlbFile per visual with its mesh, texture coordinates, ids and links), zipped as the entry
+        /// one AlbFile per visual with its mesh, texture coordinates, ids, name, arch and links), zipped as the entry
         /// "1 A U 0.alb" into the case blob at the root of the case container; the case listing downloads and
         /// unpacks it back to that file. Returns false (logged) on failure.
         /// </summary>
@@ -267,9 +267,10 @@ namespace DalreMex
                 // Only the model types LoadChilds builds visuals for, so the file loads back.
                 var types = new[] { ModelTypes.Base, ModelTypes.Bracket, ModelTypes.Tooth, ModelTypes.Jig, ModelTypes.Root,
                     ModelTypes.TemporaryRoot, ModelTypes.Print, ModelTypes.PostTreatmentSetup };
-                foreach (var visual in FileList.Models.Where(m => m.Models != null && types.Contains(m.ModelType))
-                             .SelectMany(m => m.Models.Childrens).Select(c => c.Visual3D).Where(v => v != null).Distinct())
+                foreach (var child in FileList.Models.Where(m => m.Models != null && types.Contains(m.ModelType))
+                             .SelectMany(m => m.Models.Childrens).Where(c => c.Visual3D != null).GroupBy(c => c.Visual3D).Select(g => g.First()))
                 {
+                    var visual = child.Visual3D;
                     var mesh = FirstMesh(visual.Content);
                     if (mesh == null)
                         continue;
@@ -279,7 +280,10 @@ namespace DalreMex
                         ParentTheModel = visual.ParentTheModel,
                         Index = visual.Index,
                         ObjectId = visual.ObjectId,
-                        ObjectName = saved?.ObjectName ?? visual.ObjectName,
+                        // An imported model is named as the readers need it: a tooth by its file ("<prefix>_<number>",
+                        // TheModelBuilder), a jaw by its arch, as the load names unnamed jaws.
+                        ObjectName = saved?.ObjectName ?? visual.ObjectName ?? (visual is BaseGalronexVisual3D
+                            ? $"Tooth_{visual.ParentTheModel.Arch}Jaw" : visual is ToothGalronexVisual3D ? child.Name : null),
                         CatalogId = (visual as BracketGalronexVisual3D)?.CatalogId ?? saved?.CatalogId,
                         // Tooth -> its bracket, bracket -> its tooth, jig -> its bracket, as UpdateMyObject links them back.
                         MyObject = ((visual as ToothGalronexVisual3D)?._myBracket ?? (visual as BracketGalronexVisual3D)?._myTooth

@@ -72,10 +72,15 @@ namespace DalreMex
 
         /// <summary>
         /// Stores all setups as the case's CloudRevisions record of the BigData API (read back through
-        /// FindLastActiveRevision). Returns false when the post fails.
+        /// FindLastActiveRevision), with the setup on screen when the case has no record of it yet (a new 3Shape
+        /// import). Returns false when the post fails.
         /// </summary>
         public async Task<bool> SaveRevisions(bool showSuccessMessage)
         {
+            CloudRevisions = GetRevisions();
+            var setupName = CurrentSetup ?? GetNewSetupName();
+            if (!CloudRevisions.ContainsKey(setupName))
+                CloudRevisions[setupName] = GetCurrentRevision(setupName, true);
             var packet = new DynamicObject<IDictionary<string, CloudRevision>>
             {
                 tablename = "CloudRevisions",

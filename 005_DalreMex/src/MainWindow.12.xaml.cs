@@ -358,6 +358,9 @@ namespace DalreMex
 			catch (Exception ex)
 			{
                 Console.WriteLine(ex.Message);
+				// An automatic run waits for this data: it ends as when the model cannot be built.
+				if (AutomaticProces)
+					ReportToQueue(ex.Message);
 			}
 		}
 

@@ -134,6 +134,10 @@ namespace DalreMex
                         list.Models.Add(m);
                     }
 
+                    // A case holding only its 3Shape folder gets its case file from the import below
+                    // (SaveAlbFile writes it here), so the scene is set up for that file.
+                    if (list.Models.Count == 0 && _threeShapeImport != null)
+                        list.Models.Add(new TheModel { Path = Path.Combine(directoryPath, "1 A U 0.ver1.arc"), Name = "1 A U 0.ver1" });
                     MainViewModel.ModelStatus = new ModelStatus(list);
                     // ModelStatus was assigned just above, so this check can only fail when
                     // MainViewModel is null, and the assignment would already have thrown in that
@@ -259,7 +263,7 @@ namespace DalreMex
                         {
                             TaskEx.Run(new Action(() =>
                             {
-                                BuildMainModelManager(filePath2);
+                                BuildMainModelManager(filePath2, arcadCase);
                             }));
                             // The timings logged here and below measure from the timer set before
                             // LoadAlbModels.

@@ -488,16 +488,24 @@ namespace DalreMex
         #region Case loading and automation
 
         /// <summary>
-        /// Builds the geometry model of the case (GarroLix) from its ALB file, off the window's thread, and
-        /// computes its gum data; when that is done the batch job of the command line, if any, starts.
+        /// Builds the geometry model of the case (GarroLix) from its ALB file as the window loaded it (loadedCase: the
+        /// same files in the same order) and the revision the window opened, off the window's thread, and computes its
+        /// gum data; when that is done the batch job of the command line, if any, starts. An automatic run that
+        /// fails here ends.
         /// </summary>
-        private void BuildMainModelManager(string albPath)
+        private void BuildMainModelManager(string albPath, GalronexCase loadedCase)
         {
             try
             {
                 var galronexCase = JsonConvert.DeserializeObject<GarroLix.Tools.GalronexCase>(File.ReadAllText(albPath));
                 galronexCase.CaseId = caseid;
-                var model = new GarroLix.MainModel(galronexCase, new CaseMetaData { CaseNumber = caseid, PatientName = PatientName }, null);
+                // The names the window gave unnamed teeth and jaws, and each file's arch (GarroLix skips unnamed files).
+                for (var i = 0; i < galronexCase.Files.Count; i++)
+                {
+                    galronexCase.Files[i].ObjectName = loadedCase.Files[i].ObjectName;
+                    galronexCase.Files[i].Arch = loadedCase.Files[i].Arch;
+                }
+                var model = new GarroLix.MainModel(galronexCase, new CaseMetaData { CaseNumber = caseid, PatientName = PatientName }, Revision);
                 Dispatcher.Invoke(() =>
                 {
                     MainViewModel.MainModelManager = model;
@@ -517,6 +525,8 @@ namespace DalreMex
             catch (Exception ex)
             {
                 _logger.LogException("MainWindow => BuildMainModelManager", ex);
+                if (AutomaticProces)
+                    ReportToQueue(ex.Message);
             }
         }
 

@@ -369,9 +369,9 @@ namespace DalreMex
                                 else
                                     _modelExport.ModelRetain = null;
                                 _modelExport.TrimLinePath = GarroTors.FromPoint3DvectorListTo(MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == archToExport).TrimlinePath);
-                                // Int32.Parse throws when the aligner label is not numeric, while
-                                // the TryParse below tolerates it.
-                                _modelExport.Export(Int32.Parse(zAligmentNumber), archToExport);
+                                // The number parsed above: a stage without a numeric label ("*" or
+                                // "", as stage 0 may be) is exported as -1.
+                                _modelExport.Export(alignerNumber, archToExport);
                                 #endregion
                             }
 
@@ -562,7 +562,7 @@ namespace DalreMex
                                 else
                                     _modelExport.ModelRetain = null;
                                 _modelExport.TrimLinePath = GarroTors.FromPoint3DvectorListTo(MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == archToExport).TrimlinePath);
-                                _modelExport.Export(Int32.Parse(z1AligmentNumber), archToExport);
+                                _modelExport.Export(alignerNumber, archToExport);
                             }
 
                             if (this.AutomaticProces == true)

@@ -40,7 +40,9 @@ namespace DalreMex.Tools
             var index = 0;
             foreach (var stage in stages)
             {
-                _mainWindow.MainViewModel.MoveTo(stage);
+                // Moves as playback does, so each frame shows its stage's gums.
+                _mainWindow.MainViewModel.something_change = true;
+                _mainWindow.MainViewModel.MoveTo(stage, null, null, null, true);
                 Tools.DoEvents();
                 var image = PrintView.GetImage(_mainWindow.ViewPort1);
                 using (var stream = File.Create(Path.Combine(FramesFolder, $"frame_{index++:D4}.png")))

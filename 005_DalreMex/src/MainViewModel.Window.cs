@@ -11,13 +11,16 @@ namespace DalreMex
         /// <summary>The name the doctor sees for the case: the patient's name, or the case id without one.</summary>
         public string CaseName => string.IsNullOrWhiteSpace(mainWindow.PatientName) ? mainWindow.caseid.ToString() : mainWindow.PatientName;
 
-        /// <summary>The order service's proxy for approvals (OrderDto.ApproveOrder), from the settings.</summary>
-        public string ProxyServerEncrypted => DtoHelper.SmileProductionProxy;
+        /// <summary>
+        /// The order service's proxy for approvals (OrderDto.ApproveOrder), kept encrypted. The cipher text is hidden
+        /// from this source, so a placeholder stands in it, which StringCipher refuses.
+        /// </summary>
+        public string ProxyServerEncrypted => "<PROXY_SERVER_ENCRYPTED>";
 
         /// <summary>The portal host whose API finalizes an approved order.</summary>
         public string PortalHost => Properties.Settings.Default.ApiBaseAddress;
 
-        /// <summary>The vault session's tokens; no sign-in sets them here, so the vault refuses.</summary>
+        /// <summary>The vault session's tokens; no sign-in service is rebuilt, so nothing sets them.</summary>
         public string ApiAuth { get; set; }
         public string ApiRefresh { get; set; }
 

@@ -68,13 +68,14 @@ namespace DalreMex
     }
 
     /// <summary>
-    /// The cipher of the custom-UI file and of the proxy address. Its passphrase is hidden in this source (a
-    /// placeholder stands in it), so no decoder is written: the text is taken as it is, which is what a file
-    /// written in plain text needs.
+    /// Plain stand-in for the cipher of the custom-UI file and of the proxy address. Its passphrases are hidden in
+    /// this source (placeholders stand in them), so no decoder is written: it refuses every text, as a wrong
+    /// passphrase would, and the callers' own error handling takes over.
     /// </summary>
     public static class StringCipher
     {
-        public static string Decrypt(string cipherText, string passPhrase) => cipherText;
+        public static string Decrypt(string cipherText, string passPhrase) =>
+            throw new System.Security.Cryptography.CryptographicException("StringCipher: the passphrase is hidden, no text can be decrypted.");
     }
 
     /// <summary>
@@ -126,7 +127,16 @@ namespace DalreMex
     {
         public static bool ApproveOrder(string proxyServerEncrypted, string order, string userName, string password, string approvedSetup)
         {
-            var proxy = StringCipher.Decrypt(proxyServerEncrypted, "<PROXY_PASSPHRASE>").TrimEnd('/');
+            string proxy;
+            try
+            {
+                proxy = StringCipher.Decrypt(proxyServerEncrypted, "<PROXY_PASSPHRASE>").TrimEnd('/');
+            }
+            catch (Exception ex)
+            {
+                GalronexLog.Instance.LogException("OrderDto", ex);
+                return false;
+            }
             return Post($"{proxy}/api/Verify/ApproveOrder?order={Uri.EscapeDataString(order ?? "")}&username={Uri.EscapeDataString(userName ?? "")}" +
                         $"&password={Uri.EscapeDataString(password ?? "")}&approvedSetup={Uri.EscapeDataString(approvedSetup ?? "")}");
         }

@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -185,25 +184,8 @@ namespace DalreMex
         public T Data { get; set; }
     }
 
-    public class BracketPositionItem
-    {
-        public string Arch { get; set; }
-        public double LowerLeftX { get; set; }
-        public double LowerLeftY { get; set; }
-        public double LowerLeftZ { get; set; }
-        public double LowerRightX { get; set; }
-        public double LowerRightY { get; set; }
-        public double LowerRightZ { get; set; }
-        public double UpperLeftX { get; set; }
-        public double UpperLeftY { get; set; }
-        public double UpperLeftZ { get; set; }
-        public double UpperRightX { get; set; }
-        public double UpperRightY { get; set; }
-        public double UpperRightZ { get; set; }
-    }
-
     /// <summary>
-    /// The case service of the API (revisions and model positions of a case).
+    /// The case service of the API (the revisions of a case).
     /// </summary>
     public class HttpCaseService
     {
@@ -217,15 +199,6 @@ namespace DalreMex
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                 var response = await client.PostAsync(BaseAddress + "/api/case/revisions", content).ConfigureAwait(false);
                 return await Read<string>(response).ConfigureAwait(false);
-            }
-        }
-
-        public async Task<ServiceResponse<Dictionary<string, BracketPositionItem>>> ClearModelPositionAsync(object caseId)
-        {
-            using (var client = new HttpClient())
-            {
-                var response = await client.DeleteAsync($"{BaseAddress}/api/case/{caseId}/modelpositions").ConfigureAwait(false);
-                return await Read<Dictionary<string, BracketPositionItem>>(response).ConfigureAwait(false);
             }
         }
 

@@ -1,7 +1,8 @@
 // Part of a stand-in for the outside library HelixToolkit.Wpf, written from the project's calls.
 // Plain stand-in for the 3-D viewport control: it hosts a real Viewport3D (children, camera, lights, head light,
-// hit tests, zoom to extents) but has no mouse/touch camera control, view cube, coordinate system or camera target
-// display; the properties for those are kept as settings only.
+// hit tests, zoom to extents) with the plainest mouse camera: a drag with RotateGesture's button turns the camera
+// about its target, a middle-button drag pans, the wheel zooms (while IsZoomEnabled). It has no touch control,
+// inertia, view cube, coordinate system or camera target display; the properties for those are settings only.
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -48,6 +49,8 @@ namespace HelixToolkit.Wpf
         private InputGesture zoomExtentsGesture;
         private KeyBinding zoomExtentsKeyBinding;
         private MouseBinding zoomExtentsMouseBinding;
+        private MouseButton? dragButton;
+        private Point dragLast;
 
         public HelixViewport3D()
         {
@@ -95,9 +98,10 @@ namespace HelixToolkit.Wpf
             remove => RemoveHandler(CameraChangedEvent, value);
         }
 
-        // Settings of the interactive camera control, kept for the callers (this stand-in has no such control).
+        /// <summary>The button whose drag turns the camera (left or right click; null: none).</summary>
         public MouseGesture RotateGesture { get; set; } = new MouseGesture(MouseAction.RightClick);
         public bool IsZoomEnabled { get; set; } = true;
+        // Settings of the camera control that this stand-in does not have, kept for the callers.
         public double CameraInertiaFactor { get; set; } = 0.93;
         public CameraRotationMode CameraRotationMode { get; set; } = CameraRotationMode.Turntable;
         public bool ShowViewCube { get; set; } = true;
@@ -161,6 +165,64 @@ namespace HelixToolkit.Wpf
                 if (h.Visual is T)
                     return h.Position;
             return null;
+        }
+
+        protected override void OnMouseDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseDown(e);
+            dragButton = e.ChangedButton;
+            dragLast = e.GetPosition(this);
+        }
+
+        protected override void OnMouseUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseUp(e);
+            dragButton = null;
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            var c = Camera;
+            if (dragButton == null || c == null || c.IsFrozen) return;
+            var b = dragButton.Value;
+            if ((b == MouseButton.Left ? e.LeftButton : b == MouseButton.Right ? e.RightButton : e.MiddleButton) != MouseButtonState.Pressed)
+            {
+                dragButton = null;
+                return;
+            }
+            var p = e.GetPosition(this);
+            var move = p - dragLast;
+            dragLast = p;
+            var right = Vector3D.CrossProduct(c.LookDirection, c.UpDirection);
+            if (right.LengthSquared == 0) return;
+            right.Normalize();
+            var action = RotateGesture?.MouseAction;
+            if (b == MouseButton.Left && action == MouseAction.LeftClick || b == MouseButton.Right && action == MouseAction.RightClick)
+            {
+                // Half a degree a pixel: across about the camera's up direction, up and down about its right.
+                var turn = Matrix3D.Identity;
+                turn.Rotate(new Quaternion(c.UpDirection, -move.X / 2));
+                turn.Rotate(new Quaternion(right, -move.Y / 2));
+                var target = c.Position + c.LookDirection;
+                c.UpDirection = turn.Transform(c.UpDirection);
+                c.LookDirection = turn.Transform(c.LookDirection);
+                c.Position = target - c.LookDirection;
+            }
+            else if (b == MouseButton.Middle)
+            {
+                // The scene follows the mouse in the plane of the camera target.
+                var width = c is OrthographicCamera oc ? oc.Width : 2 * c.LookDirection.Length * Math.Tan(((c as PerspectiveCamera)?.FieldOfView ?? 45) * Math.PI / 360);
+                var up = Vector3D.CrossProduct(right, c.LookDirection);
+                up.Normalize();
+                c.Position += (move.Y * up - move.X * right) * width / Math.Max(1, ActualWidth);
+            }
+        }
+
+        protected override void OnMouseWheel(MouseWheelEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            if (IsZoomEnabled) Zoom(-e.Delta / 2400.0);
         }
 
         protected override int VisualChildrenCount => 1;

@@ -1,10 +1,14 @@
 // Part of a stand-in for the outside library HelixToolkit.Wpf, written from the project's calls.
 // Plain stand-in for the manipulators: they build their handle geometry, keep Position/Transform/TargetTransform,
-// and when their Value is set (by code) they move or turn the target and raise their events. There is no mouse
-// dragging; the WPF mouse events of the handles (MouseEnter, MouseLeave, MouseUp, ...) work as for any UIElement3D.
+// and when their Value is set they move or turn the target and raise their events. A left-button drag on a handle
+// sets Value: along an arrow by the mouse's move along the arrow as drawn on the screen, about a ring by the angle
+// the mouse turns round the ring's centre on the screen. The other WPF mouse events of the handles (MouseEnter,
+// MouseLeave, MouseUp, ...) work as for any UIElement3D.
 using System;
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Data;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 
@@ -41,6 +45,10 @@ namespace HelixToolkit.Wpf
             nameof(Value), typeof(double), typeof(Manipulator), new UIPropertyMetadata(0.0, (d, e) => ((Manipulator)d).OnValueChanged((double)e.OldValue, (double)e.NewValue)));
 
         protected readonly GeometryModel3D Model = new GeometryModel3D();
+        private Viewport3D viewport;
+        private Point dragStart;
+        private double dragStartValue;
+        private Func<Point, Point, double> drag;
 
         protected Manipulator()
         {
@@ -69,6 +77,41 @@ namespace HelixToolkit.Wpf
 
         /// <summary>The change of TargetTransform for a change of Value.</summary>
         protected abstract Transform3D GetDelta(double change);
+
+        /// <summary>
+        /// The change of Value for a mouse move from a drag's start to a point (viewport coordinates), the handle
+        /// seen through <paramref name="toScreen"/>; null when the handle cannot be dragged in this view.
+        /// </summary>
+        protected abstract Func<Point, Point, double> BeginDrag(GeneralTransform3DTo2D toScreen);
+
+        protected override void OnMouseLeftButtonDown(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonDown(e);
+            DependencyObject parent = this;
+            while (parent != null && !(parent is Viewport3D)) parent = VisualTreeHelper.GetParent(parent);
+            viewport = parent as Viewport3D;
+            var toScreen = viewport == null ? null : TransformToAncestor(viewport);
+            drag = toScreen == null ? null : BeginDrag(toScreen);
+            if (drag == null) return;
+            dragStart = e.GetPosition(viewport);
+            dragStartValue = Value;
+            CaptureMouse();
+            e.Handled = true;
+        }
+
+        protected override void OnMouseMove(MouseEventArgs e)
+        {
+            base.OnMouseMove(e);
+            if (drag != null && IsMouseCaptured)
+                Value = dragStartValue + drag(dragStart, e.GetPosition(viewport));
+        }
+
+        protected override void OnMouseLeftButtonUp(MouseButtonEventArgs e)
+        {
+            base.OnMouseLeftButtonUp(e);
+            drag = null;
+            if (IsMouseCaptured) ReleaseMouseCapture();
+        }
 
         protected virtual void OnTargetTransformed(Transform3DTransformedEventArgs e) => TargetTransformed?.Invoke(this, e);
 
@@ -143,6 +186,19 @@ namespace HelixToolkit.Wpf
             return new TranslateTransform3D(d);
         }
 
+        protected override Func<Point, Point, double> BeginDrag(GeneralTransform3DTo2D toScreen)
+        {
+            var d = Direction;
+            if (d.LengthSquared == 0) return null;
+            d.Normalize();
+            var start = new Point3D() + Offset;
+            if (!toScreen.TryTransform(start, out var s0) || !toScreen.TryTransform(start + d, out var s1)) return null;
+            // One unit along Direction moves this far on the screen.
+            var unit = s1 - s0;
+            if (unit.LengthSquared < 1e-6) return null;
+            return (from, to) => (to - from) * unit / unit.LengthSquared;
+        }
+
         protected override void OnTargetTransformed(Transform3DTransformedEventArgs e)
         {
             base.OnTargetTransformed(e);
@@ -189,6 +245,29 @@ namespace HelixToolkit.Wpf
         {
             if (Axis.LengthSquared == 0) return null;
             return new RotateTransform3D(new AxisAngleRotation3D(Axis, change), Pivot);
+        }
+
+        protected override Func<Point, Point, double> BeginDrag(GeneralTransform3DTo2D toScreen)
+        {
+            var a = Axis;
+            if (a.LengthSquared == 0) return null;
+            a.Normalize();
+            var c = new Point3D() + Offset;
+            var r = Vector3D.CrossProduct(a, Math.Abs(a.X) < 0.9 ? new Vector3D(1, 0, 0) : new Vector3D(0, 1, 0));
+            r *= Diameter / 2 / r.Length;
+            var turned = new RotateTransform3D(new AxisAngleRotation3D(a, 10)).Transform(r);
+            if (!toScreen.TryTransform(c, out var sc) || !toScreen.TryTransform(c + r, out var sr) || !toScreen.TryTransform(c + turned, out var st))
+                return null;
+            // A positive turn about Axis goes this way round on the screen.
+            var sign = Vector.CrossProduct(sr - sc, st - sc) >= 0 ? 1 : -1;
+            var last = (Vector?)null;
+            var total = 0.0;
+            return (from, to) =>
+            {
+                total += Vector.AngleBetween(last ?? from - sc, to - sc);
+                last = to - sc;
+                return sign * total;
+            };
         }
     }
 

@@ -17,7 +17,5 @@ namespace HelixToolkit.Wpf
     /// <summary>Target of the project's alias <c>Vector3 = HelixToolkit.Wpf.Vector3</c> (the alias is not used further).</summary>
     public struct Vector3
     {
-        public float X, Y, Z;
-        public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 }

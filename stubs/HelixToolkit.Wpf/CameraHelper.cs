@@ -29,26 +29,6 @@ namespace HelixToolkit.Wpf
             AnimateTo(camera, center - look, look, newUpDirection, animationTime, width, viewport);
         }
 
-        /// <summary>Turns the camera to look at <paramref name="target"/> from the new direction.</summary>
-        /// <param name="clock">A clock the caller drives; when given, the move ends when the clock completes.</param>
-        /// <param name="setWidth">When true and <paramref name="width"/> has a value, an orthographic camera gets that width.</param>
-        public static void ChangeDirection(this ProjectionCamera camera, Vector3D newLookDirection, Vector3D newUpDirection, double animationTime,
-            Point3D target, Clock clock = null, bool setWidth = false, int? width = null)
-        {
-            if (camera == null) return;
-            var look = newLookDirection;
-            if (look.LengthSquared == 0) return;
-            look.Normalize();
-            look *= camera.LookDirection.Length;
-            var w = setWidth && width.HasValue ? width.Value : 0;
-            if (clock != null && clock.CurrentState == ClockState.Active && clock.NaturalDuration.HasTimeSpan)
-            {
-                var remaining = clock.NaturalDuration.TimeSpan - (clock.CurrentTime ?? TimeSpan.Zero);
-                animationTime = Math.Max(animationTime, remaining.TotalMilliseconds);
-            }
-            AnimateTo(camera, target - look, look, newUpDirection, animationTime, w);
-        }
-
         /// <summary>Moves the camera to a new position and direction over <paramref name="animationTime"/> milliseconds.</summary>
         /// <param name="width">New width of an orthographic camera; 0 keeps it.</param>
         /// <param name="viewport">The viewport showing the camera (accepted for the call shape).</param>

@@ -21,7 +21,7 @@ namespace HelixToolkit.Wpf
         private bool listening;
 
         /// <summary>The planes; there is one plane (through the origin, normal +X) until the caller changes the list.</summary>
-        public List<Plane3D> CuttingPlanes { get; set; } = new List<Plane3D> { new Plane3D(new Point3D(), new Vector3D(1, 0, 0)) };
+        public List<Plane3D> CuttingPlanes { get; } = new List<Plane3D> { new Plane3D(new Point3D(), new Vector3D(1, 0, 0)) };
 
         public bool IsEnabled { get => (bool)GetValue(IsEnabledProperty); set => SetValue(IsEnabledProperty, value); }
 

@@ -21,12 +21,6 @@ namespace HelixToolkit.Wpf
             return g;
         }
 
-        /// <summary>The same for two matrices (<paramref name="m1"/> first).</summary>
-        public static Transform3D CombineTransform(Matrix3D m1, Matrix3D m2)
-        {
-            return new MatrixTransform3D(m1 * m2);
-        }
-
         /// <summary>A Transform3D for any affine general transform (a Transform3D is returned as it is).</summary>
         internal static Transform3D ToTransform3D(GeneralTransform3D t)
         {
@@ -183,8 +177,6 @@ namespace HelixToolkit.Wpf
     /// <summary>A plane through a point with a normal.</summary>
     public class Plane3D
     {
-        public Plane3D() { Normal = new Vector3D(0, 0, 1); }
-
         public Plane3D(Point3D position, Vector3D normal)
         {
             Position = position;

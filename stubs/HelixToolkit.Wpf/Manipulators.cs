@@ -408,14 +408,6 @@ namespace HelixToolkit.Wpf
             Visual = source;
         }
 
-        /// <summary>Removes the bindings made by <see cref="Bind"/>.</summary>
-        public void UnBind()
-        {
-            BindingOperations.ClearBinding(this, TargetTransformProperty);
-            BindingOperations.SetBinding(this, TransformProperty, new Binding(nameof(TargetTransform)) { Source = this });
-            Visual = null;
-        }
-
         private Manipulator[] All => new Manipulator[] { translateXManipulator, translateYManipulator, translateZManipulator, rotateXManipulator, rotateYManipulator, rotateZManipulator };
 
         private void ForEach(Action<Manipulator> action)

@@ -30,10 +30,6 @@ namespace HelixToolkit.Wpf
             if (generateTexCoords) textureCoordinates = new PointCollection();
         }
 
-        public Point3DCollection Positions => positions;
-        public Int32Collection TriangleIndices => triangleIndices;
-        public PointCollection TextureCoordinates => textureCoordinates;
-
         /// <summary>Vertex normals; null when the builder was made without normals.</summary>
         public Vector3DCollection Normals { get; set; }
 

@@ -30,7 +30,6 @@ namespace g3
         public float this[int i, int j, int k]
         {
             get { return Buffer[i + ni * (j + nj * k)]; }
-            set { Buffer[i + ni * (j + nj * k)] = value; }
         }
     }
 

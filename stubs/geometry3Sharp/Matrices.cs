@@ -23,7 +23,6 @@ namespace g3
         public double this[int r, int c]
         {
             get { return r == 0 ? Row0[c] : r == 1 ? Row1[c] : Row2[c]; }
-            set { if (r == 0) Row0[c] = value; else if (r == 1) Row1[c] = value; else Row2[c] = value; }
         }
 
         public static Vector3d operator *(Matrix3d m, Vector3d v) => new Vector3d(m.Row0.Dot(v), m.Row1.Dot(v), m.Row2.Dot(v));
@@ -88,7 +87,6 @@ namespace g3
         public Vector4f this[int r]
         {
             get { return r == 0 ? Row0 : r == 1 ? Row1 : r == 2 ? Row2 : Row3; }
-            set { if (r == 0) Row0 = value; else if (r == 1) Row1 = value; else if (r == 2) Row2 = value; else Row3 = value; }
         }
 
         public float this[int r, int c]

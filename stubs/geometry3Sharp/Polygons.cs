@@ -13,7 +13,7 @@ namespace g3
         public Polygon2d() { }
         public Polygon2d(IEnumerable<Vector2d> v) { vertices.AddRange(v); }
 
-        public Vector2d this[int key] { get { return vertices[key]; } set { vertices[key] = value; } }
+        public Vector2d this[int key] => vertices[key];
         public int VertexCount => vertices.Count;
         public IReadOnlyList<Vector2d> Vertices => vertices;
         public void AppendVertex(Vector2d v) => vertices.Add(v);
@@ -123,7 +123,7 @@ namespace g3
             IsClosed = closed;
         }
 
-        public Vector3d this[int i] { get { return vertices[i]; } set { vertices[i] = value; } }
+        public Vector3d this[int i] => vertices[i];
         public int VertexCount => vertices.Count;
         public List<Vector3d> Vertices => vertices;
         public void AddVertex(Vector3d v) => vertices.Add(v);

@@ -10,9 +10,7 @@ namespace g3
         public Vector2d(double x, double y) { this.x = x; this.y = y; }
         public Vector2d(float x, float y) { this.x = x; this.y = y; }
         public double Distance(Vector2d v2) { double dx = v2.x - x, dy = v2.y - y; return Math.Sqrt(dx * dx + dy * dy); }
-        public static Vector2d operator +(Vector2d a, Vector2d b) => new Vector2d(a.x + b.x, a.y + b.y);
         public static Vector2d operator -(Vector2d a, Vector2d b) => new Vector2d(a.x - b.x, a.y - b.y);
-        public static Vector2d operator *(double f, Vector2d v) => new Vector2d(f * v.x, f * v.y);
         public static bool operator ==(Vector2d a, Vector2d b) => a.x == b.x && a.y == b.y;
         public static bool operator !=(Vector2d a, Vector2d b) => !(a == b);
         public bool Equals(Vector2d o) => this == o;

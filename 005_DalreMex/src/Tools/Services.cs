@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -68,13 +67,14 @@ namespace DalreMex
     }
 
     /// <summary>
-    /// The cipher of the custom-UI file and of the proxy address. Its passphrase is hidden in this source (a
-    /// placeholder stands in it), so no decoder is written: the text is taken as it is, which is what a file
-    /// written in plain text needs.
+    /// Plain stand-in for the cipher of the custom-UI file and of the proxy address. Its passphrases are hidden in
+    /// this source (placeholders stand in them), so no decoder is written: it refuses every text, as a wrong
+    /// passphrase would, and the callers' own error handling takes over.
     /// </summary>
     public static class StringCipher
     {
-        public static string Decrypt(string cipherText, string passPhrase) => cipherText;
+        public static string Decrypt(string cipherText, string passPhrase) =>
+            throw new System.Security.Cryptography.CryptographicException("StringCipher: the passphrase is hidden, no text can be decrypted.");
     }
 
     /// <summary>
@@ -126,7 +126,16 @@ namespace DalreMex
     {
         public static bool ApproveOrder(string proxyServerEncrypted, string order, string userName, string password, string approvedSetup)
         {
-            var proxy = StringCipher.Decrypt(proxyServerEncrypted, "<PROXY_PASSPHRASE>").TrimEnd('/');
+            string proxy;
+            try
+            {
+                proxy = StringCipher.Decrypt(proxyServerEncrypted, "<PROXY_PASSPHRASE>").TrimEnd('/');
+            }
+            catch (Exception ex)
+            {
+                GalronexLog.Instance.LogException("OrderDto", ex);
+                return false;
+            }
             return Post($"{proxy}/api/Verify/ApproveOrder?order={Uri.EscapeDataString(order ?? "")}&username={Uri.EscapeDataString(userName ?? "")}" +
                         $"&password={Uri.EscapeDataString(password ?? "")}&approvedSetup={Uri.EscapeDataString(approvedSetup ?? "")}");
         }
@@ -175,25 +184,8 @@ namespace DalreMex
         public T Data { get; set; }
     }
 
-    public class BracketPositionItem
-    {
-        public string Arch { get; set; }
-        public double LowerLeftX { get; set; }
-        public double LowerLeftY { get; set; }
-        public double LowerLeftZ { get; set; }
-        public double LowerRightX { get; set; }
-        public double LowerRightY { get; set; }
-        public double LowerRightZ { get; set; }
-        public double UpperLeftX { get; set; }
-        public double UpperLeftY { get; set; }
-        public double UpperLeftZ { get; set; }
-        public double UpperRightX { get; set; }
-        public double UpperRightY { get; set; }
-        public double UpperRightZ { get; set; }
-    }
-
     /// <summary>
-    /// The case service of the API (revisions and model positions of a case).
+    /// The case service of the API (the revisions of a case).
     /// </summary>
     public class HttpCaseService
     {
@@ -207,15 +199,6 @@ namespace DalreMex
                 content.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/json");
                 var response = await client.PostAsync(BaseAddress + "/api/case/revisions", content).ConfigureAwait(false);
                 return await Read<string>(response).ConfigureAwait(false);
-            }
-        }
-
-        public async Task<ServiceResponse<Dictionary<string, BracketPositionItem>>> ClearModelPositionAsync(object caseId)
-        {
-            using (var client = new HttpClient())
-            {
-                var response = await client.DeleteAsync($"{BaseAddress}/api/case/{caseId}/modelpositions").ConfigureAwait(false);
-                return await Read<Dictionary<string, BracketPositionItem>>(response).ConfigureAwait(false);
             }
         }
 

@@ -47,22 +47,22 @@ namespace DalreMex.Modeling
             // clipping groups, one per view.
             foreach (var model in MainViewModel.AllVisuals)
             {
-                var galronexModel = model.ParentTheModel.Clone(false);
-                var galronexVisual = model.CloneThisModel(galronexModel);
+                var arcadModel = model.ParentTheModel.Clone(false);
+                var arcadVisual = model.CloneThisModel(arcadModel);
 
                 CuttingPlaneGroup currentWindow = new CuttingPlaneGroup();
-                currentWindow.Children.Add(galronexVisual);
+                currentWindow.Children.Add(arcadVisual);
                 currentWindow.Clipping = true;
                 this.MainWindow.FrontViewViewPort.Children.Add(currentWindow);
 
                 CuttingPlaneGroup currentWindowSide = new CuttingPlaneGroup();
-                currentWindowSide.Children.Add(galronexVisual);
+                currentWindowSide.Children.Add(arcadVisual);
 
                 currentWindowSide.Clipping = true;
                 this.MainWindow.SideViewViewPort.Children.Add(currentWindowSide);
 
                 CuttingPlaneGroup currentWindowOclusso = new CuttingPlaneGroup();
-                currentWindowOclusso.Children.Add(galronexVisual);
+                currentWindowOclusso.Children.Add(arcadVisual);
                 currentWindowOclusso.Clipping = true;
 
                 this.MainWindow.OclussalViewViewPort.Children.Add(currentWindowOclusso);
@@ -84,7 +84,7 @@ namespace DalreMex.Modeling
             // dental model's axis.
             if(App.WorkType == WorkType.Drts)
             {
-                CameraHelper.ChangeDirection(this.MainWindow.ModelView.Camera, this.GetInAxis(this.DentalModelGalronexVisual3D.Transform), new Vector3D(0, 1, 0), 200, NotTransformedCenter, myClock, true, maxTestimonyWidth);
+                CameraHelper.ChangeDirection(this.MainWindow.ModelView.Camera, this.GetInAxis(this.DentalModelArcadVisual3D.Transform), new Vector3D(0, 1, 0), 200, NotTransformedCenter, myClock, true, maxTestimonyWidth);
             }
 
             IsSelected = false;
@@ -116,14 +116,14 @@ namespace DalreMex.Modeling
                 // projected positions. This is skipped for an empty mesh.
                 if (Geometry.Positions.Count > 0)
                 {
-                    var frontProjectedPosition = MeasureAllTooth ? this.FrontProjectedPosition(this.DentalModelGalronexVisual3D, this.MainWindow.FrontViewViewPort, this.Geometry.Positions) : this.FrontProjectedPosition(this, this.MainWindow.FrontViewViewPort, this.Geometry.Positions);
-                    var sideProjectedPosition = MeasureAllTooth ? this.SideProjectedPosition(this.DentalModelGalronexVisual3D, this.MainWindow.SideViewViewPort, this.Geometry.Positions) : this.SideProjectedPosition(this, this.MainWindow.SideViewViewPort, this.Geometry.Positions);
+                    var frontProjectedPosition = MeasureAllTooth ? this.FrontProjectedPosition(this.DentalModelArcadVisual3D, this.MainWindow.FrontViewViewPort, this.Geometry.Positions) : this.FrontProjectedPosition(this, this.MainWindow.FrontViewViewPort, this.Geometry.Positions);
+                    var sideProjectedPosition = MeasureAllTooth ? this.SideProjectedPosition(this.DentalModelArcadVisual3D, this.MainWindow.SideViewViewPort, this.Geometry.Positions) : this.SideProjectedPosition(this, this.MainWindow.SideViewViewPort, this.Geometry.Positions);
 
-                    ((OrthographicCamera)this.MainWindow.FrontViewViewPort.Camera).Width = frontProjectedPosition.Item2.MaxHorizontalOffset - frontProjectedPosition.Item2.MinHorizontalOffset;
-                    ((OrthographicCamera)this.MainWindow.SideViewViewPort.Camera).Width = sideProjectedPosition.Item2.MaxHorizontalOffset - sideProjectedPosition.Item2.MinHorizontalOffset;
+                    ((PerspectiveCamera)this.MainWindow.FrontViewViewPort.Camera).Width = frontProjectedPosition.Item2.MaxHorizontalOffset - frontProjectedPosition.Item2.MinHorizontalOffset;
+                    ((PerspectiveCamera)this.MainWindow.SideViewViewPort.Camera).Width = sideProjectedPosition.Item2.MaxHorizontalOffset - sideProjectedPosition.Item2.MinHorizontalOffset;
                 }
 
-                if (this.GalronexViewPort.ShowNormals && (App.GlobalSettings.Email.Contains("nova") || App.GlobalSettings.Email.Contains("dental") || App.GlobalSettings.Email.Contains("gmail")))
+                if (this.ArcadViewPort.ShowNormals && (App.GlobalSettings.Email.Contains("nova") || App.GlobalSettings.Email.Contains("dental") || App.GlobalSettings.Email.Contains("gmail")))
                 {
                     MainViewModel.TheModel.DrawNormalVectors(this.MainWindow.FrontViewViewPort);
                     MainViewModel.TheModel.DrawNormalVectors(this.MainWindow.SideViewViewPort);

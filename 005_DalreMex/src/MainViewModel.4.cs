@@ -371,8 +371,8 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
             foreach (var w in windowedvisualcollection)
             {
                 var transform3d = Transform3D.Identity;
-                var arcadvisual = w.GalronexVisual3D as ToothGalronexVisual3D;
-                var attachmentvisual = w.GalronexVisual3D as AttachmentVsiVisual;
+                var arcadvisual = w.ArcadVisual3D as ToothGalronexVisual3D;
+                var attachmentvisual = w.ArcadVisual3D as AttachmentVsiVisual;
                 if (arcadvisual != null)
                 {
                     

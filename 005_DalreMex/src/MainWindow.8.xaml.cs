@@ -176,7 +176,7 @@ namespace DalreMex
                 foreach (var item in SideBySideVP.Children.OfType<ReplicatedModelVisual3D>())
                 {
                     item.Section = section;
-                    item.Transform = item.GalronexVisual3D.SimulatedPreTreatmenTransform3D(section);
+                    item.Transform = item.ArcadVisual3D.SimulatedPreTreatmenTransform3D(section);
                 }
             }
         }

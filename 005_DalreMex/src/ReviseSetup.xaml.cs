@@ -240,25 +240,25 @@ namespace DalreMex
 
 		public void ReferenceToothBn_Click(object sender, RoutedEventArgs e)
 		{
-			var bv = MainWindow.ViewPort1.SelectedVisual2 as ToothGalronexVisual3D;
+			var bv = MainWindow.ViewPort1.SelectedVisual2 as ToothArcadVisual3D;
 			if (bv != null) bv.ReferenceTooth_Click(sender, e);
 		}
 
 		public void AlignToWireBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			BracketGalronexVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
+			BracketArcadVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
 			bv?.AlignToWire();
 		}
 
 		public void AlignToothAndBracketToWireBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			BracketGalronexVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
+			BracketArcadVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
 			bv?.AlignToWire();
 		}
 
 		public void ResetBracketTorqueBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			BracketGalronexVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
+			BracketArcadVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
 			if (bv == null) return;
 			// Torque is raised by one before it is applied.
 			bv.Torque = bv.Torque + 1;
@@ -278,7 +278,7 @@ namespace DalreMex
 				MainWindow.MainViewModel.UpperModel.Children.Remove(bs);
 			}
 
-			foreach (var at in MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>())
+			foreach (var at in MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>())
 			{
 				at.SimulatePost();
 				at.ReapplyTooth();
@@ -359,14 +359,14 @@ namespace DalreMex
 
 		public void AlignBracketToWireBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			BracketGalronexVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
+			BracketArcadVisual3D bv = MainWindow.ViewPort1.SelectedBracket;
 			bv?.AlignToWire(true, false, true);
 		}
 
 		private void CoupleBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			var tooth = MainWindow.ViewPort1.SelectedVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault();
-			var bracket = MainWindow.ViewPort1.SelectedVisuals.OfType<BracketGalronexVisual3D>().FirstOrDefault();
+			var tooth = MainWindow.ViewPort1.SelectedVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault();
+			var bracket = MainWindow.ViewPort1.SelectedVisuals.OfType<BracketArcadVisual3D>().FirstOrDefault();
 
 			if (tooth != null && bracket != null)
 				MainWindow.MainViewModel.CoupleToothAndBracket(tooth, bracket);
@@ -467,7 +467,7 @@ namespace DalreMex
 
 		private void MergeBases(Arches arch)
 		{
-			var bases = MainWindow.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == arch).ToList();
+			var bases = MainWindow.MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == arch).ToList();
 			// Merging happens only when an arch has exactly two bases. The second base's vertices
 			// and normals are appended to the first base's mesh, and the second base is then
 			// removed from its model.
@@ -546,7 +546,7 @@ namespace DalreMex
 		private void AddStripperBn_Click(object sender, RoutedEventArgs e)
 		{
 			// Only the first two selected teeth are used, and fewer than two does nothing.
-			var selectedVis = MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).Take(2).ToList();
+			var selectedVis = MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).Take(2).ToList();
 			if (selectedVis.Count() < 2)
 			{
 				return;
@@ -654,7 +654,7 @@ namespace DalreMex
 		/// transformation and reports whether they touch. The aligner key must exist for both
 		/// teeth, or the indexer throws.
 		/// </summary>
-		private bool HaveCollission(ToothGalronexVisual3D tooth1, ToothGalronexVisual3D tooth2, int aligner)
+		private bool HaveCollission(ToothArcadVisual3D tooth1, ToothArcadVisual3D tooth2, int aligner)
 		{
 			// Contact positions are computed lazily the first time they are needed, so teeth that
 			// were never measured are prepared before they are triangulated.
@@ -830,7 +830,7 @@ namespace DalreMex
 					&& translationMesialMaxParsed && translationDistalMaxParsed && rotationMesialMaxParsed && rotationDistalMaxParsed
 					&& angulationMesialMaxParsed && angulationDistalMaxParsed && inclinationBuccalMaxParsed && inclinationLingualMaxParsed)
 				{
-					foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected))
+					foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected))
 					{
 						Aligner aligner = tV.CurrentAligner;
 						// Stage 0 holds no speed settings. The first setup aligner after it is
@@ -897,7 +897,7 @@ namespace DalreMex
 
 		public void SameAsNextBn_Click(object sender, RoutedEventArgs e)
 		{
-			foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).ToList())
+			foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).ToList())
 			{
 				var currSection = MainWindow.MainViewModel.ModelStatus.Section;
 				var selectedAligner = tV.Aligners[currSection];
@@ -917,7 +917,7 @@ namespace DalreMex
 					tV.AddBox();
 					tV.UpdateManipulator();
 
-					foreach (var baseVisual in MainWindow.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
+					foreach (var baseVisual in MainWindow.MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>())
 					{
 						// Stored gum transformations from the current section onward are discarded
 						// because the tooth poses they were computed for have just changed.
@@ -942,7 +942,7 @@ namespace DalreMex
 			{
 				hasChanged = true;
 			}
-			foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().ToList().Where(p => p.IsSelected))
+			foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().ToList().Where(p => p.IsSelected))
 			{
 				var selectedAligner = tV.Aligners[MainWindow.MainViewModel.ModelStatus.Section];
 				var prevAligner = tV.Aligners.Where(p => p.Key < selectedAligner.Key && p.IsSetup).OrderByDescending(p => p.Key).FirstOrDefault();
@@ -974,7 +974,7 @@ namespace DalreMex
 
 			if (hasChanged)
 			{
-				foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected))
+				foreach (var tV in MainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected))
 				{
 					MainWindow.MainViewModel.MoveToothAndSectionTo(tV, 0, false);
 					tV.AxisToothVisual.UpdateTransform();

@@ -33,7 +33,7 @@ namespace DalreMex
         /// Links the visual both ways and adds the Model as a child; calling this twice adds the
         /// same Model twice.
         /// </summary>
-        public TheModel AddVisualGetFinalTheModel(GalronexVisual3D visual)
+        public TheModel AddVisualGetFinalTheModel(ArcadVisual3D visual)
         {
             visual.ParentTheModel = TheModel;
             Model.Visual3D = visual;

@@ -31,7 +31,7 @@ namespace DalreMex.Aligners
         [DoNotNotify]
         public override Arches Arch => MyTooth.ParentTheModel.Arch;
 
-        public ToothGalronexVisual3D MyTooth { get; set; }
+        public ToothArcadVisual3D MyTooth { get; set; }
 
         public CombinedManipulator RotateManipulator { get; set; }
 
@@ -992,7 +992,7 @@ namespace DalreMex.Aligners
         /// </summary>
         public bool ApplyTransformToVisual(DependencyObject _visual, Point3D _point)
         {
-            var toothVisual = _visual as ToothGalronexVisual3D;
+            var toothVisual = _visual as ToothArcadVisual3D;
 
             if (toothVisual != null && Equals(toothVisual, MyTooth))
             {

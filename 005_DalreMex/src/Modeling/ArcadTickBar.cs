@@ -204,8 +204,8 @@ namespace DalreMex.Modeling
             bool above59 = false;
 
             //is this a BJ case?
-            List<ToothGalronexVisual3D> visuals = 
-                mainWindow.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>()
+            List<ToothArcadVisual3D> visuals = 
+                mainWindow.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>()
                 .ToList();
 
             var firstModel = visuals.FirstOrDefault();

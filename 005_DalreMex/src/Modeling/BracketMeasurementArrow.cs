@@ -17,7 +17,7 @@ namespace DalreMex.Modeling
         public event EventHandler<BoxBarUpdatedEventArgs> BarUpdated;
         private const double Diameter = 0.2;
 
-        public GalronexViewPort Viewport { get; set; }
+        public ArcadViewPort Viewport { get; set; }
         public Point3D StartPoint3D { get; set; }
         public Point3D FinishPoint3D { get; set; }
         public double MaxMovement { get; set; }
@@ -25,7 +25,7 @@ namespace DalreMex.Modeling
 
         bool CancelMovement;
 
-        public BracketMeasurementArrow(GalronexViewPort viewport, Point3D startPoint3D, Point3D finishPoint3D, Direction direction, double maxMovement, 
+        public BracketMeasurementArrow(ArcadViewPort viewport, Point3D startPoint3D, Point3D finishPoint3D, Direction direction, double maxMovement, 
             bool doubleHead = false, bool invertMovement = false)
         {
             Viewport = viewport;

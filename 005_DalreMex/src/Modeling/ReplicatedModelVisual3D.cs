@@ -11,42 +11,42 @@ namespace DalreMex.Modeling {
     class ReplicatedModelVisual3D : ModelVisual3D, IClickable {
         public int Section { get; set; }
         public Boolean Inverted { get; }
-        public GalronexVisual3D GalronexVisual3D { get; set; }
+        public ArcadVisual3D ArcadVisual3D { get; set; }
 
-        public ReplicatedModelVisual3D(GalronexVisual3D galronexVisual3D, int section, Boolean inverted) {
-            GalronexVisual3D = galronexVisual3D;
+        public ReplicatedModelVisual3D(ArcadVisual3D arcadVisual3D, int section, Boolean inverted) {
+            ArcadVisual3D = arcadVisual3D;
             Section = section;
             Inverted = inverted;
 
-            GalronexVisual3D.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
-            GalronexVisual3D.TransformationsResseted += GalronexVisual3D_TransformationsResseted;
+            ArcadVisual3D.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
+            ArcadVisual3D.TransformationsResseted += ArcadVisual3D_TransformationsResseted;
 
-            GalronexVisual3D.GalronexViewPort.VisualHover += GalronexViewPort_VisualHover;
-            GalronexVisual3D.GalronexViewPort.VisualSelected += GalronexViewPort_VisualSelected;
-            GalronexVisual3D.TransformUpdated += GalronexVisual3D_TransformUpdated;
+            ArcadVisual3D.GalronexViewPort.VisualHover += ArcadViewPort_VisualHover;
+            ArcadVisual3D.GalronexViewPort.VisualSelected += ArcadViewPort_VisualSelected;
+            ArcadVisual3D.TransformUpdated += ArcadVisual3D_TransformUpdated;
         }
 
-        private void GalronexVisual3D_TransformUpdated(object sender, EventArgs e) {
+        private void ArcadVisual3D_TransformUpdated(object sender, EventArgs e) {
             // Inverted copies do not follow the source transform; they change only through the
             // section's simulated transform.
             if ( !Inverted )
-                Transform = GalronexVisual3D.Transform;
+                Transform = ArcadVisual3D.Transform;
         }
-        void GalronexViewPort_VisualSelected(object sender, VisualSelectedEventArgs e) {
+        void ArcadViewPort_VisualSelected(object sender, VisualSelectedEventArgs e) {
             // Only events aimed at this copy are forwarded. The source visual is passed on so
             // handlers see the source, not the copy.
             if ( Object.Equals(e.SelectedVisual, this) )
-                GalronexVisual3D.GalronexViewPort.OnVisualSelected(GalronexVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
+                ArcadVisual3D.GalronexViewPort.OnVisualSelected(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
 
         }
 
-        void GalronexViewPort_VisualHover(object sender, VisualSelectedEventArgs e) {
+        void ArcadViewPort_VisualHover(object sender, VisualSelectedEventArgs e) {
             if ( Object.Equals(e.SelectedVisual, this) )
-                GalronexVisual3D.GalronexViewPort.OnVisualHover(GalronexVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
+                ArcadVisual3D.GalronexViewPort.OnVisualHover(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
         }
 
-        void GalronexVisual3D_TransformationsResseted(object sender, EventArgs e) {
-            GalronexVisual3D.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
+        void ArcadVisual3D_TransformationsResseted(object sender, EventArgs e) {
+            ArcadVisual3D.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
             // Null args are fine because the handler ignores them; this call recomputes the
             // transform right after a reset.
             this.RevisedTransformationList_CollectionChanged(sender, null);
@@ -55,7 +55,7 @@ namespace DalreMex.Modeling {
         void RevisedTransformationList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
             // Any change to the list rebuilds the whole simulated transform for this section,
             // whatever items changed.
-            Transform = GalronexVisual3D.SimulatedPreTreatmenTransform3D(Section);
+            Transform = ArcadVisual3D.SimulatedPreTreatmenTransform3D(Section);
         }
 
         public GalronexContextMenu GalronexContextMenu { get; private set; }

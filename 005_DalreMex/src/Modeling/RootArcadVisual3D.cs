@@ -54,7 +54,7 @@ namespace DalreMex.Modeling {
             }
         }
 
-        public ToothGalronexVisual3D MyTooth {
+        public ToothArcadVisual3D MyTooth {
             get;
             set;
         }

@@ -123,7 +123,7 @@ namespace DalreMex.Modeling
 
             foreach (WindowedVisual child in window.Children)
             {
-                var visual = child.GalronexVisual3D as ToothGalronexVisual3D;
+                var visual = child.ArcadVisual3D as ToothArcadVisual3D;
                 if (visual != null)
                 {
                     visual.DrawOcclussogram(null);
@@ -166,8 +166,8 @@ namespace DalreMex.Modeling
         private void CalculateOverbiteOverjet(bool updateMeasurementPoints)
         {
             // Selected tooth
-            ToothGalronexVisual3D upperTooth = (ToothId == "UR1" || ToothId == "UL1") ? this : (ToothId == "LR1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "UR1") : (ToothId == "LL1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "UL1") : null;
-            ToothGalronexVisual3D lowerTooth = (ToothId == "LR1" || ToothId == "LL1") ? this : (ToothId == "UR1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "LR1") : (ToothId == "UL1") ? this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ToothId == "LL1") : null;
+            ToothArcadVisual3D upperTooth = (ToothId == "UR1" || ToothId == "UL1") ? this : (ToothId == "LR1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "UR1") : (ToothId == "LL1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "UL1") : null;
+            ToothArcadVisual3D lowerTooth = (ToothId == "LR1" || ToothId == "LL1") ? this : (ToothId == "UR1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "LR1") : (ToothId == "UL1") ? this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().FirstOrDefault(p => p.ToothId == "LL1") : null;
 
             // Without both incisors loaded no measurement is possible, so the text boxes keep
             // their previous contents.
@@ -217,7 +217,7 @@ namespace DalreMex.Modeling
         /// order decides, and its direction is reversed between the right and left quadrants.
         /// Across quadrants, only a left-quadrant tooth counts as right of the other tooth.
         /// </summary>
-        public bool IsRightSideOf(ToothGalronexVisual3D tooth)
+        public bool IsRightSideOf(ToothArcadVisual3D tooth)
         {
             if (this.ParentTheModel.Arch != tooth.ParentTheModel.Arch)
                 return false;
@@ -287,11 +287,11 @@ namespace DalreMex.Modeling
             {
                 // The plane is centred on the base of this tooth's arch, at tooth height. A second
                 // plane is drawn at gingival height only when that height is finite.
-                var center = this.AllVisuals.OfType<BaseGalronexVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper).Center;
+                var center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper).Center;
 
                 if (ParentTheModel.Arch == Arches.Lower)
                 {
-                    center = this.AllVisuals.OfType<BaseGalronexVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Lower).Center;
+                    center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Lower).Center;
                 }
 
                 var builder = new MeshBuilder();

@@ -262,7 +262,7 @@ namespace DalreMex.Modeling
         }
 
 
-        private void MoveToothByMovement(ToothGalronexVisual3D tooth, TransformationOption option, double value)
+        private void MoveToothByMovement(ToothArcadVisual3D tooth, TransformationOption option, double value)
         {
             // The aligner transformation for the section is updated first. The tooth transform is
             // then built from that updated value combined with trans, so the order of these two
@@ -430,7 +430,7 @@ namespace DalreMex.Modeling
                 MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
                 MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch, false);
 
-                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
                 {
                     bvisual.Content.ToGeometryModel3D().Geometry = ((DMesh3)MainViewModel.MainModelManager.GetBase(bvisual.ParentTheModel.Arch).CuttedModel).DMesh3ToGeometry3D();
                     var textures = new PointCollection();
@@ -442,7 +442,7 @@ namespace DalreMex.Modeling
             {
                 MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
                 MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch, false);
-                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+                foreach (var bvisual in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
                 {
                     bvisual.Content.ToGeometryModel3D().Geometry = ((DMesh3)MainViewModel.MainModelManager.GetBase(bvisual.ParentTheModel.Arch).ModifiedModel).DMesh3ToGeometry3D();
                     var textures = new PointCollection();
@@ -451,7 +451,7 @@ namespace DalreMex.Modeling
                 }
             }
 
-            foreach (var teeth in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+            foreach (var teeth in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
             {
 
                 // Setting the refresh index to -1 and clearing the cached gum data forces every

@@ -234,7 +234,7 @@ namespace DalreMex.Modeling
 
         #endregion
 
-        public ToothBoxGalronexVisual AxisVisualBox { get; set; }
+        public ToothBoxArcadVisual AxisVisualBox { get; set; }
 
         private void AddBoxBk()
         {
@@ -457,12 +457,12 @@ namespace DalreMex.Modeling
         /// The neighbour is the nearest non-extracted tooth on the same arch with a higher ADA
         /// index. It returns null at the end of the arch.
         /// </summary>
-        public ToothGalronexVisual3D NextTooth => ((IEnumerable)AllVisuals).OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex > ADAToothIdIndex && !p.Extracted).OrderBy(p => p.ADAToothIdIndex).FirstOrDefault();
+        public ToothArcadVisual3D NextTooth => ((IEnumerable)AllVisuals).OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex > ADAToothIdIndex && !p.Extracted).OrderBy(p => p.ADAToothIdIndex).FirstOrDefault();
 
         /// <summary>
         /// This mirrors NextTooth: the nearest non-extracted tooth with a lower ADA index, or null.
         /// </summary>
-        public ToothGalronexVisual3D PreviousTooth => ((IEnumerable)AllVisuals).OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex < ADAToothIdIndex && !p.Extracted).OrderByDescending(p => p.ADAToothIdIndex).FirstOrDefault();
+        public ToothArcadVisual3D PreviousTooth => ((IEnumerable)AllVisuals).OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch && p.ADAToothIdIndex < ADAToothIdIndex && !p.Extracted).OrderByDescending(p => p.ADAToothIdIndex).FirstOrDefault();
     }
 
 }

@@ -19,7 +19,7 @@ namespace DalreMex.Modeling
     {
         public HelixToolkit.Wpf.Viewport3DHelper.HitResult GetPenetrationValue(int section, bool mesial, bool spacing)
         {
-            ToothGalronexVisual3D neighbourTooth = mesial ? GetMesialTooth() : GetDistalTooth();
+            ToothArcadVisual3D neighbourTooth = mesial ? GetMesialTooth() : GetDistalTooth();
             var transform = System.Windows.Media.Media3D.Matrix3D.Identity;
             // Transforms and geometry are read through the Dispatcher, so this method can be
             // called from a worker thread.
@@ -106,12 +106,12 @@ namespace DalreMex.Modeling
         }
 
 
-        public ToothGalronexVisual3D GetDistalTooth()
+        public ToothArcadVisual3D GetDistalTooth()
         {
-            ToothGalronexVisual3D result = null;
+            ToothArcadVisual3D result = null;
             // The distal neighbour is the next higher tooth index in the same quadrant and arch,
             // skipping extracted teeth. It is null at the end of the quadrant.
-            var d = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && !p.Extracted)
+            var d = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && !p.Extracted)
                 .Where(p => p.ToothQuadrant == this.ToothQuadrant && p.ToothIdIndex > this.ToothIdIndex).OrderBy(p => p.ToothIdIndex).FirstOrDefault();
             if (d != null)
             {
@@ -119,10 +119,10 @@ namespace DalreMex.Modeling
             }
             return result;
         }
-        public ToothGalronexVisual3D GetMesialTooth()
+        public ToothArcadVisual3D GetMesialTooth()
         {
-            ToothGalronexVisual3D result = null;
-            var all = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && !p.Extracted);
+            ToothArcadVisual3D result = null;
+            var all = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && !p.Extracted);
             var i = all.Where(p => p.ToothQuadrant == this.ToothQuadrant && p.ToothIdIndex < this.ToothIdIndex).OrderByDescending(p => p.ToothIdIndex).FirstOrDefault();
             if (i == null)
             {
@@ -315,9 +315,9 @@ namespace DalreMex.Modeling
             // tooth.
             if (this.MainViewModel.ModelStatus.Section == 0)
             {
-                if (this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).FirstOrDefault() != null)
+                if (this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).FirstOrDefault() != null)
                 {
-                    if (this.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).FirstOrDefault().ToothId == ToothId && !this.MyContainer.Children.Contains(TagManipulator) && this.MainWindow.edit_mode == true)
+                    if (this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).FirstOrDefault().ToothId == ToothId && !this.MyContainer.Children.Contains(TagManipulator) && this.MainWindow.edit_mode == true)
                     {
                         TagManipulator = new CombinedManipulator(this.Content, true, true, true, true, true, true, 1.15);
                         TagManipulator.Position = TagVisual.Content.Bounds.GetCenter();
@@ -341,7 +341,7 @@ namespace DalreMex.Modeling
             {
                 return;
             }
-            var previousTransformed = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && p.TagTransform != null && p.TagTransform != Transform3D.Identity && p.ObjectId != this.ObjectId);
+            var previousTransformed = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == this.ParentTheModel.Arch && p.TagTransform != null && p.TagTransform != Transform3D.Identity && p.ObjectId != this.ObjectId);
             // This branch cannot run, because the method has already returned when TagVisual is
             // null.
             if (TagVisual == null && previousTransformed.Any())

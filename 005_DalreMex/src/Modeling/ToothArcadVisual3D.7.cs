@@ -40,7 +40,7 @@ namespace DalreMex.Modeling
                 var box = CalculateBox(null, position);
                 // Picks other teeth of the same arch that still carry a placed tag; an identity or
                 // null TagTransform counts as no tag.
-                var tag = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch
+                var tag = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch
                                                                                             && p.TagTransform != null
                                                                                             && p.TagTransform != Transform3D.Identity
                                                                                             && p.ObjectId != ObjectId);
@@ -175,7 +175,7 @@ namespace DalreMex.Modeling
 
             // The tag is added to the container of the visual whose ToothId matches the model
             // tooth. First() throws if no such visual exists.
-            MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagVisual);
+            MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagVisual);
 
             // The displayed transform adds the tooth's final transform on top of the stored local
             // placement.
@@ -184,7 +184,7 @@ namespace DalreMex.Modeling
             // is the selected one.
             if (TagVisual != null && MainViewModel.ModelStatus.Section == 0 && MainWindow.edit_mode)
             {
-                var selected = MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.IsSelected).FirstOrDefault();
+                var selected = MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.IsSelected).FirstOrDefault();
                 if (selected != null && selected.ToothId == ToothId)
                 {
                     // The manipulator is bound to the tag and started at the tag's bounds center,
@@ -195,7 +195,7 @@ namespace DalreMex.Modeling
                     TagManipulator.TargetTransform = TagVisual.Transform;
                     TagManipulator.Bind(TagVisual);
                     TagManipulator.Transform3DTransformed += TagManipulator_Transform3DTransformed;
-                    MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagManipulator);
+                    MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ToothId == tooth.Value.ToothId).First().MyContainer.Children.Add(TagManipulator);
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace DalreMex.Modeling
 {
     public partial class ToothGalronexVisual3D : GalronexVisual3D, IWireScrollable, ISuperImposable, ICloudSaveable
     {
-        public BracketGalronexVisual3D _myBracket;
+        public BracketArcadVisual3D _myBracket;
         public System.Windows.Media.Media3D.Transform3D _previousTransform;
 
         private IDictionary<Matrix3D, Transform3D> CalculatedTransformations { get; set; } = new Dictionary<Matrix3D, Transform3D>();
@@ -109,7 +109,7 @@ namespace DalreMex.Modeling
 
         public override object SimpleClone()
         {
-            var result = new ToothGalronexVisual3D
+            var result = new ToothArcadVisual3D
             {
                 ParentTheModel = (TheModel)ParentTheModel.Clone(),
                 ObjectId = ObjectId,
@@ -434,7 +434,7 @@ namespace DalreMex.Modeling
             var ray = MyContainer.GetNearestHitPoint(this, bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter), bracket.Transform.Transform(bracket.BracketPoints.AxisPoint), bracket.Transform.Transform(bracket.BracketPoints.BasePoint1));
             if (ray != null)
             {
-                LastRevision.Children.Add(new TranslateTransform3D(bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - ((GalronexVisual3D)ray.Visual).GetFinalTransform3D().Transform(ray.Position)));
+                LastRevision.Children.Add(new TranslateTransform3D(bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - ((ArcadVisual3D)ray.Visual).GetFinalTransform3D().Transform(ray.Position)));
                 Transform = this.GetFinalTransform3D();
             }
 
@@ -459,18 +459,18 @@ namespace DalreMex.Modeling
                     // though earlier rotations stay applied.
                     break;
                 }
-                double dist = p.DistanceTo(((GalronexVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
+                double dist = p.DistanceTo(((ArcadVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
                 // Angle between the ray from the base centre to the probe and the ray from the
                 // base centre to the hit surface point. This is the tilt needed to bring them into
                 // line.
-                double rotationangle = Vector3D.AngleBetween(bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - p, bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - ((GalronexVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
+                double rotationangle = Vector3D.AngleBetween(bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - p, bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter) - ((ArcadVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
                 LastRevision.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(point.RotationAxis, (point.Half ? rotationangle / 2 : rotationangle) * (-1)), bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter)));
                 Transform = this.GetFinalTransform3D();
                 // The rotation sign is unknown in advance. The negative angle is tried first, and
                 // if it moved the surface further from the probe it is replaced by the positive
                 // angle. The gap is measured again after re-applying Transform, because the hit
                 // point moves with the tooth.
-                if (dist < p.DistanceTo(((GalronexVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position)))
+                if (dist < p.DistanceTo(((ArcadVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position)))
                 {
                     LastRevision.Children.RemoveAt(LastRevision.Children.Count - 1);
                     LastRevision.Children.Add(new RotateTransform3D(new AxisAngleRotation3D(point.RotationAxis, (point.Half ? rotationangle / 2 : rotationangle) * (1)), bracket.Transform.Transform(bracket.BracketPoints.BasePointCenter)));
@@ -498,7 +498,7 @@ namespace DalreMex.Modeling
                     var ray2 = MyContainer.GetNearestHitPoint(this, point, bracket.Transform.Transform(bracket.BracketPoints.AxisPoint), bracket.Transform.Transform(bracket.BracketPoints.BasePoint1));
                     if (ray2 != null)
                     {
-                        double dist = point.DistanceTo(((GalronexVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
+                        double dist = point.DistanceTo(((ArcadVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
                         // A hit that is not inverse is treated as the tooth lying in front of the
                         // pad, so its distance turns negative. The minimum is then the deepest
                         // point that needs to come forward. For example, distances of -0.3 and 0.1
@@ -536,7 +536,7 @@ namespace DalreMex.Modeling
         }
         public Transform3D PostTreatmentTransform { get; set; }
         public Transform3D OriginalPostTreatmentTransform { get; set; }
-        public override void UpdateMyObject(List<GalronexVisual3D> visuals = null)
+        public override void UpdateMyObject(List<ArcadVisual3D> visuals = null)
         {
             base.UpdateMyObject();
             var myvisuals = visuals ?? MainViewModel.AllVisuals;
@@ -547,11 +547,11 @@ namespace DalreMex.Modeling
                 var _myBracket = myvisuals.FirstOrDefault(p => p.ObjectId == ParentTheModel.ALBFile.MyObject);
                 if (_myBracket != null)
                 {
-                    this._myBracket = _myBracket as BracketGalronexVisual3D;
+                    this._myBracket = _myBracket as BracketArcadVisual3D;
                 }
             }
         }
-        public BracketGalronexVisual3D MyBracket
+        public BracketArcadVisual3D MyBracket
         {
             get
             {
@@ -564,7 +564,7 @@ namespace DalreMex.Modeling
                     {
                         var dist = brackettemp.Center.DistanceTo(this.Center);
                         var best = ArchBrackets.First();
-                        foreach (BracketGalronexVisual3D bracket in ArchBrackets)
+                        foreach (BracketArcadVisual3D bracket in ArchBrackets)
                         {
                             if (bracket.Center.DistanceTo(this.Center) < dist)
                             {
@@ -639,7 +639,7 @@ namespace DalreMex.Modeling
             GalronexViewPort.Children.Add(builder.ToModelVisual3D(Materials.Blue));
         }
 
-        public IEnumerable<ToothGalronexVisual3D> GetIntersectingOpositArchVisual3Ds()
+        public IEnumerable<ToothArcadVisual3D> GetIntersectingOpositArchVisual3Ds()
         {
             var visuals = GetOpositArchVisual3Ds();
             var myBounds = this.FindBounds(MyContainer.Transform);
@@ -648,10 +648,10 @@ namespace DalreMex.Modeling
             return visuals.Where(visual => myBounds.IntersectsWith(visual.FindBounds(visual.MyContainer.Transform)));
         }
 
-        public IEnumerable<ToothGalronexVisual3D> GetOpositArchVisual3Ds()
+        public IEnumerable<ToothArcadVisual3D> GetOpositArchVisual3Ds()
         {
             // Same concrete type, different arch, so subclasses are not mixed with plain teeth.
-            return MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.GetType() == GetType()).Where(p => p.ParentTheModel.Arch != ParentTheModel.Arch);
+            return MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.GetType() == GetType()).Where(p => p.ParentTheModel.Arch != ParentTheModel.Arch);
         }
 
         public Vector3D GetOpositArchRayVector()

@@ -18,7 +18,7 @@ namespace DalreMex.Modeling
     /// </summary>
     public class WindowedVisual : ClonedVisual3D, IDisposable
     {
-        public IMirrorable GalronexVisual3D { get; set; }
+        public IMirrorable ArcadVisual3D { get; set; }
 
         private List<string> _ignoredNames;
 
@@ -34,52 +34,52 @@ namespace DalreMex.Modeling
             }
         }
 
-        public WindowedVisual(IMirrorable galronexVisual3D)
+        public WindowedVisual(IMirrorable arcadVisual3D)
         {
             // The wrapped Model is kept, not the argument itself. Subscriptions go on that model,
             // except the generic RevisionTransformed, which goes on the argument.
-            GalronexVisual3D = (IMirrorable)galronexVisual3D.Model;
-            Source = GalronexVisual3D.Model;
-            if (GalronexVisual3D is BracketGalronexVisual3D)
+            ArcadVisual3D = (IMirrorable)arcadVisual3D.Model;
+            Source = ArcadVisual3D.Model;
+            if (ArcadVisual3D is BracketArcadVisual3D)
             {
-                var bracket = GalronexVisual3D as BracketGalronexVisual3D;
+                var bracket = ArcadVisual3D as BracketArcadVisual3D;
                 bracket.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
                 bracket.RevisionReset += bracket_RevisionReset;
             }
-            if (GalronexVisual3D is ToothBoxGalronexVisual)
+            if (ArcadVisual3D is ToothBoxArcadVisual)
             {
-                var axis = GalronexVisual3D as ToothBoxGalronexVisual;
+                var axis = ArcadVisual3D as ToothBoxArcadVisual;
                 axis.BoxUpdated += axis_BoxUpdated;
             }
 
-            if (GalronexVisual3D is AttachmentVsiVisual)
+            if (ArcadVisual3D is AttachmentVsiVisual)
             {
-                var attach = GalronexVisual3D as AttachmentVsiVisual;
+                var attach = ArcadVisual3D as AttachmentVsiVisual;
                 attach.RevisionTransformed += Attachment_RevisionTransformed;
             }
 
             // Only parts that are not brackets, tooth boxes or attachments use the generic
             // handler, and that handler assumes the part is a ToothArcadVisual3D.
-            if (GalronexVisual3D is ToothBoxGalronexVisual == false && GalronexVisual3D is BracketGalronexVisual3D == false && GalronexVisual3D is AttachmentVsiVisual == false)
+            if (ArcadVisual3D is ToothBoxArcadVisual == false && ArcadVisual3D is BracketArcadVisual3D == false && ArcadVisual3D is AttachmentVsiVisual == false)
             {
-                galronexVisual3D.RevisionTransformed += galronexVisual3D_RevisionTransformed;
+                arcadVisual3D.RevisionTransformed += arcadVisual3D_RevisionTransformed;
             }
         }
 
         private void Manipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
-            Transform = GalronexVisual3D.GetFinalTransform();
+            Transform = ArcadVisual3D.GetFinalTransform();
         }
 
         private void Attachment_RevisionTransformed(object sender, EventArgs e)
         {
-            var attach = GalronexVisual3D as AttachmentVsiVisual;
+            var attach = ArcadVisual3D as AttachmentVsiVisual;
             Transform = attach.Transform;
         }
 
-        private void galronexVisual3D_RevisionTransformed(object sender, EventArgs e)
+        private void arcadVisual3D_RevisionTransformed(object sender, EventArgs e)
         {
-            var tooth = GalronexVisual3D as ToothGalronexVisual3D;
+            var tooth = ArcadVisual3D as ToothArcadVisual3D;
             Transform = tooth.Transform;
 
             // transform attachments of this tooth
@@ -104,10 +104,10 @@ namespace DalreMex.Modeling
                 // Attachments in the same group are synced to their own transforms after the tooth
                 // moves, so they stay attached to it in this view.
                 var attachments =
-                cGroup.Children.OfType<WindowedVisual>().Where(p => p.GalronexVisual3D is AttachmentVsiVisual);
+                cGroup.Children.OfType<WindowedVisual>().Where(p => p.ArcadVisual3D is AttachmentVsiVisual);
                 foreach (var windowedVisual in attachments)
                 {
-                    var attach = windowedVisual.GalronexVisual3D as AttachmentVsiVisual;
+                    var attach = windowedVisual.ArcadVisual3D as AttachmentVsiVisual;
                     windowedVisual.Transform = attach.Transform;
                 }
             }
@@ -117,7 +117,7 @@ namespace DalreMex.Modeling
 
         private void bracket_RevisionReset(object sender, EventArgs e)
         {
-            var bracket = GalronexVisual3D as BracketGalronexVisual3D;
+            var bracket = ArcadVisual3D as BracketArcadVisual3D;
             if (bracket != null)
             {
                 Transform = bracket.GetFinalTransform3D();
@@ -129,7 +129,7 @@ namespace DalreMex.Modeling
 
         private void axis_BoxUpdated(object sender, EventArgs e)
         {
-            var axis = GalronexVisual3D as ToothBoxGalronexVisual;
+            var axis = ArcadVisual3D as ToothBoxArcadVisual;
             if (axis != null)
             {
                 Transform = axis.GetFinalTransform3D();
@@ -138,7 +138,7 @@ namespace DalreMex.Modeling
 
         private void RevisedTransformationList_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            var bracket = GalronexVisual3D as BracketGalronexVisual3D;
+            var bracket = ArcadVisual3D as BracketArcadVisual3D;
             if (bracket != null)
             {
                 Transform = bracket.GetFinalTransform3D();
@@ -151,12 +151,12 @@ namespace DalreMex.Modeling
         /// </summary>
         public void Dispose()
         {
-            var bracket = GalronexVisual3D as BracketGalronexVisual3D;
+            var bracket = ArcadVisual3D as BracketArcadVisual3D;
             if (bracket != null)
             {
                 bracket.RevisedTransformationList.CollectionChanged -= RevisedTransformationList_CollectionChanged;
             }
-            var axis = GalronexVisual3D as ToothBoxGalronexVisual;
+            var axis = ArcadVisual3D as ToothBoxArcadVisual;
             if (axis != null)
             {
                 axis.BoxUpdated -= axis_BoxUpdated;

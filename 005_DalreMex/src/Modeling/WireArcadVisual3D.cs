@@ -57,7 +57,7 @@ namespace DalreMex.Modeling
                 manipulator.Hide();
         }
 
-        public WirePlaneGalronexVisual3D Plane { get; set; }
+        public WirePlaneArcadVisual3D Plane { get; set; }
         public CombinedManipulator Manipulator { get; set; }
 
         public WireGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content, Arches arch) :
@@ -163,7 +163,7 @@ namespace DalreMex.Modeling
             // it is sized around the control points.
             if (Manipulators.Count == 0)//Intial State You dont have a plane
             {
-                foreach (var tooth in MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ParentTheModel.Arch == Arch))
+                foreach (var tooth in MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == Arch))
                 {
                     group.Children.Add(tooth.Content.ToGeometryModel3D());
                 }

@@ -258,7 +258,7 @@ namespace GarroTor
             var combinedSegments = HelixToolkit.Wpf.MeshGeometryHelper.CombineSegments(result, 1e-6).ToList();
 
             // Only the longest contour is capped, so any other islands of the cut are left open.
-            var polygon2 = combinedSegments.OrderByDescending(x => x.Count()).FirstOrDefault();
+            var polygon2 = combinedSegments.OrderByDescending(Enumerable.Count).FirstOrDefault();
 
             if (polygon2 == null) return null;
 

@@ -325,7 +325,7 @@ namespace GarroLix
                 var pos = f.Geometries.Positions;
                 // Normals are used only when there is one per position. Otherwise the mesh is
                 // built without them.
-                var normals = (f.Geometries?.Normals?.Count > 0 && f.Geometries.Normals.Count == pos.Count) ? f.Geometries.Normals : null;
+                var normals = (f.Geometries?.Normals.Count > 0 && f.Geometries.Normals.Count == pos.Count) ? f.Geometries.Normals : null;
                 var tris = f.Geometries.Triangles;
                 var text_coord = f.Geometries.TextureCoordinates;
                 Util.EnableDebugBreak = false;

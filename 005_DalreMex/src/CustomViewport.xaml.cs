@@ -22,7 +22,7 @@ namespace DalreMex
         public List<ToothWidth> Teeth { get; set; }
         public bool DrawingMessure { get => _drawingMessure; set => _drawingMessure = value; }
         public double CurveLenght { get => _curve != null ? _curve.Length : 0; }
-        // Set when a dragged curve point is committed; the window clears it once a case has loaded.
+        // The window clears it once a case has loaded (MainWindow.5); nothing else in this version sets or reads it.
         public bool CurveChanged { get; set; }
 
         public MainWindow Window { get; set; }
@@ -85,7 +85,6 @@ namespace DalreMex
                     if (!move)
                     {
                         _curve.StopPointMove();
-                        CurveChanged = true;
                         // The jaw is taken from the control's Name, which must contain "Upper" or
                         // "Lower". Otherwise the drag is not saved.
                         if (Name.Contains("Upper"))

@@ -681,7 +681,7 @@ namespace DalreMex
                         this.MainViewModel.ActualSplitAligners(tooth, false);
                     }
 
-                    this.MainViewModel.AddUndoAction(SeqMode.none);
+                    this.MainViewModel.AddUndoAction(arch == Arches.Upper ? ActionType.UpperSplitToothAligner : ActionType.LowerSplitToothAligner);
 
                     this.MainViewModel.mainWindow.CheckPointBn.Source = new BitmapImage(new Uri(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Images/flat20r.png"), UriKind.Absolute));
                     this.MainViewModel.mainWindow.CheckPointActive = true;

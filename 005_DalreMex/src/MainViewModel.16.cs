@@ -442,7 +442,7 @@ namespace DalreMex
                         Visual3D trimLine = bt.MyContainer.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == bt.ParentTheModel.Arch.ToString() + "TrimLine");
                         if (trimLine != null)
                         {
-                            result.Children.Add(new ModelVisual3D() { Content = trimLine.ToModelVisual3D().Content, Transform = trimLine.Transform });
+                            result.Children.Add(new ModelVisual3D() { Content = trimLine.ToModelVisual3D().Content, Transform = item.Transform });
                         }
                     }
                 }
@@ -479,16 +479,16 @@ namespace DalreMex
                     result.Children.Add(new ModelVisual3D() { Content = item.Content, Transform = item.Transform });
                 }
             }
-            Visual3D archTag = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
-            if (archTag != null)
+            Visual3D upperGum = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
+            if (upperGum != null)
             {
-                // The arch tag is rebuilt for this section's aligner number and looked up again,
-                // because UpdateTags replaces the tag visual in the viewport.
+                // The gum is looked up again after UpdateTags, because the tag refresh may replace
+                // the gum visual in the viewport.
                 UpdateTags(true);
-                archTag = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
-                if (archTag != null)
+                upperGum = mainWindow.ViewPort1.Children.FirstOrDefault(p => AttachedProperties.GetName(p) == "TAG " + arch.ToString().ToUpper());
+                if (upperGum != null)
                 {
-                    result.Children.Add(new ModelVisual3D() { Content = archTag.ToModelVisual3D().Content, Transform = archTag.Transform });
+                    result.Children.Add(new ModelVisual3D() { Content = upperGum.ToModelVisual3D().Content, Transform = upperGum.Transform });
                 }
 
             }

@@ -169,7 +169,7 @@ namespace DalreMex
                 ModelingRevisions = new LinkedList<UndoCloudRevision>();
                 // The undo history starts with a single active entry holding the revision just
                 // opened.
-                ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = SeqMode.none, CloudRevision = GetCurrentRevision(null, block: true) });
+                ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = ModelingSeqMode.EVERYTHING_CHANGED, CloudRevision = GetCurrentRevision(null, block: true) });
                 var show = ShowBaseControls();
                 // Blocks until the base controls are shown before penetration is enabled.
                 Task.WaitAll(show);

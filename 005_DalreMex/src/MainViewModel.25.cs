@@ -343,7 +343,7 @@ namespace DalreMex
                         {
                             // FirstOrDefault yields null when no aligner has this stage's
                             // internal_key, and reading Matrix3D then throws.
-                            if (!tooth_visual.Aligners.FirstOrDefault(p => p.internal_key == x).Matrix3D.MatrixEquals(this.CurrentTeeth[visual.ParentTheModel.Arch][x][tooth_visual.ADAToothIdIndex].Item2, 0.01))
+                            if (!tooth_visual.Aligners.FirstOrDefault(p => p.internal_key == x).Matrix3D.MatrixEquals(this.CurrentTeeth[visual.ParentTheModel.Arch][x][tooth_visual.ADAToothIdIndex].Item2))
                             {
                                 var model = this.MainModelManager.Teeth.FirstOrDefault(p => p.Key == tooth_visual.ObjectId);
                                 var src_model = model.Value;

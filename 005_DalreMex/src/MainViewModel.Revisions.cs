@@ -25,6 +25,23 @@ namespace DalreMex
         public const int UndoTypeCheckPoint = SeqMode.none;
     }
 
+    // Undo steps of the scene alone (an aligner split, a tooth dragged, a revision opened): like SeqMode.none, they undo
+    // no sequencing protocol (MainWindow.undoSequencingProtocol takes every other value for one).
+    public static class ActionType
+    {
+        public const int UpperSplitToothAligner = SeqMode.none, LowerSplitToothAligner = SeqMode.none;
+    }
+
+    public static class AddUndoActionTypesEnum
+    {
+        public const int Add = SeqMode.none;
+    }
+
+    public static class ModelingSeqMode
+    {
+        public const int EVERYTHING_CHANGED = SeqMode.none;
+    }
+
     public partial class MainViewModel
     {
         /// <summary>The case's setups by name ("Setup N"), as loaded from and saved to the CloudRevisions record.</summary>

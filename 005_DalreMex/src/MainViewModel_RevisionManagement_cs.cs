@@ -127,7 +127,7 @@ namespace DalreMex
                 CloudPonticRevisionData cloudPonticRevisionData = itm.Revision as CloudPonticRevisionData ?? JsonConvert.DeserializeObject<CloudPonticRevisionData>(itm.Revision.ToString());
                 var ponticVsiVisual = AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.ObjectId == cloudPonticRevisionData.MyTooth).First().CreatePontic(false);
                 ponticVsiVisual.Id = new Guid(itm.UniqueId);
-                // The default tooth shape needs no change, so ChangeShape is only called for other shapes.
+                // Tooth needs no change, so ChangeShape is only called for other shapes.
                 if (cloudPonticRevisionData.Shape != PonticShape.Tooth)
                     ponticVsiVisual.ChangeShape(cloudPonticRevisionData.Shape);
                 ponticVsiVisual.IsStatic = cloudPonticRevisionData.IsStatic;

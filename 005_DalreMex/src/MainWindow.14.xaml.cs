@@ -216,7 +216,7 @@ namespace DalreMex
             //get all positionigs points
             var allPoints = new List<OrientationPoint>();
 
-            var arch = Arches.None;
+            var arch = Arches.Lower;
 
             foreach (var visual in MainViewModel.AllVisuals2.OfType<CbctRootVsiVisual>())
             {

@@ -151,11 +151,11 @@ namespace DalreMex
 
         internal async void SaveAlb_OnClick(object sender, RoutedEventArgs e)
         {
-            // A case number there (the 3Shape import puts it) selects the case; revision comments or empty text
-            // leave caseid at its previous value.
-            if (Int32.TryParse(ApprovePanel1.RevisionCommentsTb.Text, out var typedCaseId))
+            if (ApprovePanel1.RevisionCommentsTb.Text.Length > 0)
             {
-                caseid = typedCaseId;
+                // Revision comments are no case number: TryParse keeps them from throwing outside the
+                // try below. Empty text leaves caseid at its previous value.
+                caseid = Int32.TryParse(ApprovePanel1.RevisionCommentsTb.Text, out var typedCaseId) ? typedCaseId : caseid;
             }
 
             try

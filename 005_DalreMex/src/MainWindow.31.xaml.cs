@@ -87,7 +87,7 @@ namespace DalreMex
                 this.LoadingBar.Visibility = Visibility.Visible;
                 this.LoadingBar.IsIndeterminate = true;
 
-                foreach( var file in FilesToDownload.Where(p => !p.Unzipped))
+                foreach( var file in FilesToDownload)
                 {
                     FileAccessWatcher.RegisterWaitForFileAccess(file.LocalTempFile);
                 }

@@ -57,7 +57,7 @@ namespace GarroLix.Models
 			{
 				List<Vector3f> positions = obj.Geometries.Positions;
 				// Input normals are used only when there is one normal per position.
-				List<Vector3f> normals = (obj.Geometries?.Normals?.Count > 0 && obj.Geometries.Normals.Count == positions.Count) ? obj.Geometries.Normals : null;
+				List<Vector3f> normals = (obj.Geometries?.Normals.Count > 0 && obj.Geometries.Normals.Count == positions.Count) ? obj.Geometries.Normals : null;
 				List<int> triangles = obj.Geometries.Triangles;
 
 

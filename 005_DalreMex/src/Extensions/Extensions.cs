@@ -270,7 +270,7 @@ namespace DalreMex.Extensions
         /// strict &lt;. A tolerance of 0 or less therefore accepts only exactly equal matrices.
         /// This is not an extension method.
         /// </summary>
-        public static bool MatrixEquals(this System.Windows.Media.Media3D.Matrix3D matrix3D, System.Windows.Media.Media3D.Matrix3D compareToMatrix3D, double tolerance)
+        public static bool MatrixEquals(this System.Windows.Media.Media3D.Matrix3D matrix3D, System.Windows.Media.Media3D.Matrix3D compareToMatrix3D, double tolerance = 0)
         {
             if (matrix3D.Equals(compareToMatrix3D))
             {

@@ -191,7 +191,7 @@ namespace DalreMex.Modeling
             // collection.
             var transform = MyContainer.Transform.CombineTransform(Transform);
             //Find exact intersection
-            foreach (var intersection in Intersections.Where(p => p.Transform3D.Value == transform.Value))
+            foreach (var intersection in Intersections.Where(p => p.Transform3D == transform))
             {
                 if (CompareIntersectionsGroup(intersection.OpositVisualTransformation, intersections))
                 {
@@ -341,7 +341,7 @@ namespace DalreMex.Modeling
         private void Manipulator_Transform3DFinished(object sender, Transform3DTransformedEventArgs e)
         {
             // A single undo entry is recorded when a drag ends, not on each transform step.
-            MainViewModel.AddUndoAction(SeqMode.none);
+            MainViewModel.AddUndoAction(AddUndoActionTypesEnum.Add);
         }
 
         private void BuildTranslateXManipulator()

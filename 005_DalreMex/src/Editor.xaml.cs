@@ -193,7 +193,7 @@ namespace DalreMex
             }
             catch (Exception exception)
             {
-                // Any failure, including the rethrown post error, ends here and is only written to
+                // Any failure, including a rethrown error in starting the post, ends here and is only written to
                 // the console.
                 Console.WriteLine(exception);
             }

@@ -33,8 +33,8 @@ namespace GarroLix.Modeling
             using (QRCodeData qrCodeData = qrGenerator.CreateQrCode(_text, QRCodeGenerator.ECCLevel.L))
             using (QRCode qrCode = new QRCode(qrCodeData))
             {
-                // GetMesh is not part of QRCoder's own QRCode; it is an extension in
-                // GarroLix.Common, called with a module size of 1 and the current Depth.
+                // GetMesh is not part of QRCoder's own QRCode; it is an extension defined
+                // elsewhere, called with a module size of 1 and the current Depth.
                 QrMesh = qrCode.GetMesh(1, GarroLix.Common.Colors.Black, Depth);
             }
         }

@@ -303,6 +303,8 @@ namespace DalreMex
 
         public void ShowHideAlignerControls()
         {
+            // The callers set Aligner for the case first; the aligner controls follow it.
+            ShowAlignerControls = Aligner;
             if (!ShowAlignerControls)//hides controls
             {
                 AddSectionBn.Visibility = Visibility.Collapsed;

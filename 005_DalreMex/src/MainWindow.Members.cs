@@ -37,7 +37,8 @@ namespace DalreMex
         internal bool Arcad;
         internal bool MoreThanTwoAligners;
         internal bool ShowAlignerControls;
-        internal bool ShowAttachments;
+        // The attachments panel is open, so its galleries follow the selected tooth.
+        internal bool ShowAttachments => AttachmentsButton.IsChecked;
 
         internal bool CrossView { get => _crossView; set => _crossView = value; }
         internal bool ShowObOjMeasure { get => _ob_oj; set => _ob_oj = value; }

@@ -22,12 +22,14 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Hands the approval on; true when every technician's approval is in, so the case may
-        /// close.
+        /// Hands the signed-in user's approval to the case's approval log; true when the log holds
+        /// the approvals the case needs (the ApprovalLevel argument, 1 by default).
         /// </summary>
         public bool SendToApproveManager()
         {
-            return AllApprovedCb.IsChecked == true;
+            var log = new ApprovalMessages(MainWindow.caseid);
+            log.WriteLine(MessageTypes.APPROVED, App.UserId, "case");
+            return log.Approvals() >= MainWindow.approvalLevel;
         }
 
         public async void ApproveBn_Click(object sender, RoutedEventArgs e)

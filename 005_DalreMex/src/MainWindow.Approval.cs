@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net.Http;
 using System.Text;
 using System.Threading.Tasks;
@@ -18,7 +19,9 @@ namespace DalreMex
     {
         private readonly AutomationStatus _automatic = new AutomationStatus();
 
-        private static bool allApproved(bool approvedByAll) => approvedByAll;
+        // The case closes once every approval is in and the doctor gives the last one; a
+        // technician's last approval approves the order without closing the case.
+        private static bool allApproved(bool approvedByAll) => approvedByAll && App.CurrentRole.Name == "Doctor";
 
         // The password the doctor signed with (SignOrder), for the approval request.
         private string _signPassword;
@@ -123,6 +126,17 @@ namespace DalreMex
         public void WriteLine(MessageTypes type, object order, string arch)
         {
             File.AppendAllText(_file, $"{DateTime.UtcNow:o} {type} {JsonConvert.SerializeObject(order)} {arch}{Environment.NewLine}");
+        }
+
+        /// <summary>
+        /// The distinct approvals in the log (who or what was approved, and for which arch).
+        /// </summary>
+        public int Approvals()
+        {
+            return File.Exists(_file)
+                ? File.ReadAllLines(_file).Select(l => l.Split(new[] { ' ' }, 3))
+                    .Where(p => p.Length == 3 && p[1] == nameof(MessageTypes.APPROVED)).Select(p => p[2]).Distinct().Count()
+                : 0;
         }
     }
 

@@ -352,6 +352,8 @@ namespace DalreMex
                 ApprovePanel1.SetupMovementsExpander.Visibility = Visibility.Collapsed;
                 ReviseSetupControl.MovementsConstraintsSp.Visibility = Visibility.Collapsed;
             }
+            // The side-by-side button of the new layout follows the old one.
+            SideBySideButton.Visibility = SideBySideBn.Visibility;
         }
 
         public void RotationBn_Click(object sender, RoutedEventArgs e)

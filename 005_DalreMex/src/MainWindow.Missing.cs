@@ -14,6 +14,7 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using System.Windows.Threading;
+using DalreMex.Aligners;
 using DalreMex.CustomUIs;
 using DalreMex.Modeling;
 using GarroLix.Modeling;
@@ -245,11 +246,16 @@ namespace DalreMex
             SelectedToothViewsTb.Text = "Torque";
         }
 
+        /// <summary>
+        /// The trim line is shown with its editing panel (arch buttons and sliders).
+        /// </summary>
         private void ShowTrimline()
         {
             MainViewModel.ShowTrimLine = true;
             foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                 baseVisual.RefreshTrimLine();
+            trimLineEdition = true;
+            TrimlineBorder.Visibility = Visibility.Visible;
         }
 
         private void HideTrimline()
@@ -257,7 +263,63 @@ namespace DalreMex
             MainViewModel.ShowTrimLine = false;
             foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                 baseVisual.RemoveTrimLine();
+            trimLineEdition = false;
+            TrimlineBorder.Visibility = Visibility.Collapsed;
         }
+
+        /// <summary>
+        /// The transparency panel (arch, attachment, CBCT, light and photo sliders); its arch sliders
+        /// start where the options panel's stand.
+        /// </summary>
+        private void TransparencyButton_Click(object sender, RoutedEventArgs e)
+        {
+            var wasOpen = TransparencyButton.IsChecked;
+            HideAllShowHideWindows();
+            if (!wasOpen)
+                TransparencyBorder.Visibility = Visibility.Visible;
+            TransparencyButton.IsChecked = !wasOpen;
+            UpperOpacitySlider.Value = control.UpperOpacitySlider.Value;
+            LowerOpacitySlider.Value = control.LowerOpacitySlider.Value;
+        }
+
+        // The transparency panel's arch sliders drive the options panel's, which set the arch opacity.
+        private void UpperOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => control.UpperOpacitySlider.Value = e.NewValue;
+
+        private void LowerOpacitySlider_ValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e) => control.LowerOpacitySlider.Value = e.NewValue;
+
+        /// <summary>
+        /// The left-toolbar twins of the options panel's check boxes (gums and base, wire,
+        /// superimposition, tooth symmetry, automatic aligner generation), as ShowGridButton is of CbShowGrid.
+        /// </summary>
+        private void OptionsToggle_Click(object sender, RoutedEventArgs e)
+        {
+            var button = (GalronexToolBarCanvasButton)sender;
+            var option = button == ShowGumsButton ? control.ShowBaseCb : button == ShowWireButton ? control.ShowWireCb
+                : button == SuperimposeButton ? control.ShowSuperImposeCb
+                : button == ToothSymmetryButton ? control.ToothSymmetryModeCb : control.AutoAlignerGeneration;
+            option.IsChecked = button.IsChecked = option.IsChecked != true;
+        }
+
+        /// <summary>
+        /// The other half of PenetrateLessBn_OnClick: the selected attachment sinks 0.1 mm deeper.
+        /// </summary>
+        private void PenetrateMoreBn_OnClick(object sender, RoutedEventArgs e)
+        {
+            if (ViewPort1.SelectedVisual3 is AttachmentVsiVisual attachment)
+            {
+                attachment.Penetration += 0.1;
+                attachment.OnRevisionTransformed(new EventArgs());
+                attachment.UpdateTransform();
+                attachment.ApplySurface();
+            }
+        }
+
+        private void BackToOld_Click(object sender, RoutedEventArgs e) => DisplayOldUI();
+
+        /// <summary>
+        /// Exports the trimmed aligners of every stage for the portal, into a folder the user picks.
+        /// </summary>
+        private void ExportAlignersBn_Click(object sender, RoutedEventArgs e) => FinalExportTrimed(false);
 
         #endregion
 
@@ -792,6 +854,7 @@ namespace DalreMex
             HideAllShowHideWindows();
             if (!wasOpen)
                 PatientImagesBorder.Visibility = Visibility.Visible;
+            PatientImagesButton.IsChecked = !wasOpen;
         }
 
         /// <summary>

@@ -303,6 +303,8 @@ namespace DalreMex
 
         public void ShowHideAlignerControls()
         {
+            // The callers set Aligner for the case first; the aligner controls follow it.
+            ShowAlignerControls = Aligner;
             if (!ShowAlignerControls)//hides controls
             {
                 AddSectionBn.Visibility = Visibility.Collapsed;
@@ -350,6 +352,8 @@ namespace DalreMex
                 ApprovePanel1.SetupMovementsExpander.Visibility = Visibility.Collapsed;
                 ReviseSetupControl.MovementsConstraintsSp.Visibility = Visibility.Collapsed;
             }
+            // The side-by-side button of the new layout follows the old one.
+            SideBySideButton.Visibility = SideBySideBn.Visibility;
         }
 
         public void RotationBn_Click(object sender, RoutedEventArgs e)

@@ -1,10 +1,9 @@
 // A stand-in for the product's backend services, for local runs and tests. One local HTTP server answers the
-// calls the program makes to the portal-core API (api/Verify, api/public, api/SetupRevision), the case service
-// (api/case/revisions), the "BigData" API (api/BigData, cases/{id}/approve), the queue-message and patient API
-// (api/message, api/patient), the order status call, the partner store-status call (api/OpenApi), the logs API and
-// the update list. It keeps what it is sent in memory, seeded at start from the seed/*.json files beside it, and
-// answers from that state; ListContainer lists the blobs really stored in the case's container on the local Azure
-// storage emulator (Azurite).
+// calls the program makes to the portal-core API (api/Verify, api/public, api/SetupRevision), the "BigData" API
+// (api/BigData, cases/{id}/approve), the queue-message and patient API (api/message, api/patient), the order
+// status call, the partner store-status call (api/OpenApi), the logs API and the update list. It keeps what it is
+// sent in memory, seeded at start from the seed/*.json files beside it, and answers from that state; ListContainer
+// lists the blobs really stored in the case's container on the local Azure storage emulator (Azurite).
 // An unknown id or a missing record gives an empty 404, a malformed request an empty 400.
 // GET /state returns the whole state as JSON, so a run or a test can see what the server was sent.
 //
@@ -13,7 +12,6 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Text;
@@ -221,13 +219,6 @@ namespace BackendApi
                         Active = true
                     });
 
-                // case service: the case's CloudRevisions record, packed as the program unpacks it
-                case "POST api/case/revisions":
-                    var caseId = (string)Body(req)["CaseInfo"]?["CaseId"];
-                    var caseRevisions = FindRow("CloudRevisions", caseId);
-                    if (caseRevisions == null) return Error(404, "no CloudRevisions for case " + caseId);
-                    return Json(new { Code = 0, Message = "", Data = Pack(caseRevisions.data.ToString(Formatting.None)) });
-
                 // BigData
                 case "GET api/bigdata/dynamicbigdata":
                     var row = FindRow(q["tablename"], q["uniqueid"]);
@@ -420,17 +411,6 @@ namespace BackendApi
                 if (j == part.Length) return i;
             }
             return -1;
-        }
-
-        /// <summary>Base64 of the text's UTF-8 length (4 bytes) followed by its gzip stream.</summary>
-        private static string Pack(string text)
-        {
-            var bytes = Encoding.UTF8.GetBytes(text);
-            var packed = new MemoryStream();
-            packed.Write(BitConverter.GetBytes(bytes.Length), 0, 4);
-            using (var gzip = new GZipStream(packed, CompressionMode.Compress, true))
-                gzip.Write(bytes, 0, bytes.Length);
-            return Convert.ToBase64String(packed.ToArray());
         }
 
         private static Reply Json(object value) =>

@@ -167,21 +167,21 @@ namespace DalreMex.Aligners
             }
         }
 
-        public AttachmentVsiVisual(string file, ToothGalronexVisual3D myTooth, GalronexViewPort galronexViewPort, ModelVisual3D parentVisual3D, Model3D content) :
-            base(galronexViewPort, parentVisual3D, content)
+        public AttachmentVsiVisual(string file, ToothArcadVisual3D myTooth, ArcadViewPort arcadViewPort, ModelVisual3D parentVisual3D, Model3D content) :
+            base(arcadViewPort, parentVisual3D, content)
         {
             File = file;
             MyTooth = myTooth;
 
             BuildManipulator();
 
-            StartStage = galronexViewPort.MainWindow.DefaultStartStage;
-            EndStage = galronexViewPort.MainWindow.DefaultEndStage;
+            StartStage = arcadViewPort.MainWindow.DefaultStartStage;
+            EndStage = arcadViewPort.MainWindow.DefaultEndStage;
             Penetration = 0.2;
             PreTreatmentTransform3D = Transform3D.Identity;
         }
 
-        public DalreMex.Modifications.GalronexContextMenu GalronexContextMenu { get; set; }
+        public DalreMex.Modifications.GalronexContextMenu ArcadContextMenu { get; set; }
 
         public void BuildManipulator()
         {
@@ -1227,21 +1227,21 @@ namespace DalreMex.Aligners
             RemoveManipulatorFromScreen();
             RemoveFromScreen();
 
-            HelixViewport3D optionGalronexView = null;
+            HelixViewport3D optionArcadView = null;
             GalronexToolBarCanvasButton acceptOptionBn = null;
 
             switch (Option)
             {
                 case AttachmentOptions.A:
-                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsAViewport;
+                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsAViewport;
                     acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionABn;
                     break;
                 case AttachmentOptions.B:
-                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsBViewport;
+                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsBViewport;
                     acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionBBn;
                     break;
                 case AttachmentOptions.C:
-                    optionGalronexView = this.GalronexViewPort.MainWindow.AttachmentOptionsCViewport;
+                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsCViewport;
                     acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionCBn;
                     break;
                 default:
@@ -1250,24 +1250,24 @@ namespace DalreMex.Aligners
 
             // Dispose runs after this visual is added to the options viewport's cutting plane
             // group, so it unhooks the manipulators but stays visible there.
-            optionGalronexView.Children.OfType<CuttingPlaneGroup>().First().Children.Add(this);
+            optionArcadView.Children.OfType<CuttingPlaneGroup>().First().Children.Add(this);
 
             Dispose();
 
-            optionGalronexView.Visibility = Visibility.Visible;
+            optionArcadView.Visibility = Visibility.Visible;
             acceptOptionBn.Visibility = Visibility.Visible;
 
             // Camera looks along the tooth's -X axis for Left and +X for Right, from distance 190.
             // Any other quadrant keeps the current camera.
             if(MyTooth.ToothQuadrant == Quadrant.Left)
             {
-                CameraHelper.ChangeDirection(optionGalronexView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(-1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionGalronexView.Viewport, MyTooth.Center, 190);
+                CameraHelper.ChangeDirection(optionArcadView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(-1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionArcadView.Viewport, MyTooth.Center, 190);
             }
 
             if (MyTooth.ToothQuadrant == Quadrant.Right)
             {
                 
-                CameraHelper.ChangeDirection(optionGalronexView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionGalronexView.Viewport, MyTooth.Center, 190);
+                CameraHelper.ChangeDirection(optionArcadView.Camera, MyTooth.AxisToothVisual.Transform.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 0, 0, optionArcadView.Viewport, MyTooth.Center, 190);
             }
         }
 

@@ -58,6 +58,6 @@ namespace DalreMex.Modeling {
             Transform = ArcadVisual3D.SimulatedPreTreatmenTransform3D(Section);
         }
 
-        public GalronexContextMenu GalronexContextMenu { get; private set; }
+        public GalronexContextMenu ArcadContextMenu { get; private set; }
     }
 }

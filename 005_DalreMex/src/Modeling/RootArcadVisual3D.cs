@@ -12,8 +12,8 @@ namespace DalreMex.Modeling {
     public sealed class TemporaryRootGalronexVisual3D : GalronexVisual3D {
         public bool Visible = true;
 
-        public TemporaryRootGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content)
-            : base(index, parentTheModel, galronexViewPort, content) {
+        public TemporaryRootGalronexVisual3D(int index, TheModel parentTheModel, ArcadViewPort arcadViewPort, Model3D content)
+            : base(index, parentTheModel, arcadViewPort, content) {
             // Paints at construction so the visual has its look before it is first shown.
             Paint();
         }
@@ -28,9 +28,9 @@ namespace DalreMex.Modeling {
 
         public RootGalronexVisual3D(int             index
                                 , TheModel       parentTheModel
-                                , GalronexViewPort galronexViewPort
+                                , ArcadViewPort arcadViewPort
                                 , Model3D        content)
-            : base(index, parentTheModel, galronexViewPort, content) {
+            : base(index, parentTheModel, arcadViewPort, content) {
             Paint();
         }
 

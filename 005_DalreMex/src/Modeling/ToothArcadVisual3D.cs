@@ -44,8 +44,8 @@ namespace DalreMex.Modeling
         {
         }
         
-        public ToothGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content) 
-            : base(index, parentTheModel, galronexViewPort, content)
+        public ToothGalronexVisual3D(int index, TheModel parentTheModel, ArcadViewPort arcadViewPort, Model3D content) 
+            : base(index, parentTheModel, arcadViewPort, content)
         {
             PenetrationData = new List<ToothPenetrationData>();
             Strippers = new List<Stripper>();
@@ -58,7 +58,7 @@ namespace DalreMex.Modeling
             StoredOcclussionPoint = new List<StoredOcclussionPoint>();
             Intersections = new List<Intersection>();
             GumPoints = new List<int>();
-            Transformed += (sender, args) => ToothGalronexVisual3D_Transformed(sender, args);
+            Transformed += (sender, args) => ToothArcadVisual3D_Transformed(sender, args);
             PostTreatmentTransform = new MatrixTransform3D();
 
             // Subscribes to the shared revise-setup control, and each handler acts only when this
@@ -585,7 +585,7 @@ namespace DalreMex.Modeling
                 return null;
             }
         }
-        private void ToothGalronexVisual3D_Transformed(object sender, TransformEventArgs e)
+        private void ToothArcadVisual3D_Transformed(object sender, TransformEventArgs e)
         {
             TranslateTransform3D track;
             if (e.TransformType == TransformType.Translate)

@@ -81,10 +81,10 @@ namespace DalreMex.Modeling
         /// Content and the viewport must be set before RunBehaviours, because the subscriptions it
         /// makes read ArcadViewPort.
         /// </summary>
-        protected VsiVisual(GalronexViewPort galronexViewPort, ModelVisual3D parentVisual, Model3D content)
+        protected VsiVisual(ArcadViewPort arcadViewPort, ModelVisual3D parentVisual, Model3D content)
         {
             Content = content;
-            GalronexViewPort = galronexViewPort;
+            GalronexViewPort = arcadViewPort;
             ParentVisual = parentVisual;
             RunBehaviours();
         }

@@ -60,8 +60,8 @@ namespace DalreMex.Modeling
         public WirePlaneArcadVisual3D Plane { get; set; }
         public CombinedManipulator Manipulator { get; set; }
 
-        public WireGalronexVisual3D(int index, TheModel parentTheModel, GalronexViewPort galronexViewPort, Model3D content, Arches arch) :
-            base(index, parentTheModel, galronexViewPort, content)
+        public WireGalronexVisual3D(int index, TheModel parentTheModel, ArcadViewPort arcadViewPort, Model3D content, Arches arch) :
+            base(index, parentTheModel, arcadViewPort, content)
         {
             LeftManipulators = new List<WireManipulatorVisual3D>();
             RightManipulators = new List<WireManipulatorVisual3D>();
@@ -187,7 +187,7 @@ namespace DalreMex.Modeling
             var meshVisual3D = mesh.ToModelVisual3D(material);
             meshVisual3D.GetGeometryModel3D().BackMaterial = material;
             var builder = new TheModelBuilder(name, Arch, ModelTypes.WirePlane);
-            var planeVisual = new WirePlaneGalronexVisual3D(0, builder.TheModel, GalronexViewPort, Model3DHelper.VisualToModel3DGroup(meshVisual3D))
+            var planeVisual = new WirePlaneArcadVisual3D(0, builder.TheModel, GalronexViewPort, Model3DHelper.VisualToModel3DGroup(meshVisual3D))
             {
                 Content = meshVisual3D.Content,
                 Location = location,

@@ -17,7 +17,7 @@ namespace DalreMex.Modeling
         private readonly Point3D _centerPoint3D;
         private readonly ManipulatorType _manipulatorType;
 
-        private readonly WireGalronexVisual3D _wireGalronexVisual3D;
+        private readonly WireArcadVisual3D _wireArcadVisual3D;
 
         public event EventHandler<EventArgs> Transformed;
         protected virtual void OnTransformed()
@@ -27,17 +27,17 @@ namespace DalreMex.Modeling
         }
 
         public WireManipulatorVisual3D(Point3D centerPoint3D,
-       ManipulatorType manipulatorType, WireGalronexVisual3D wireGalronexVisual3D)
+       ManipulatorType manipulatorType, WireArcadVisual3D wireArcadVisual3D)
         {
             OriginalTransform3D = new MatrixTransform3D();
             _centerPoint3D = centerPoint3D;
             _manipulatorType = manipulatorType;
-            _wireGalronexVisual3D = wireGalronexVisual3D;
-            MainWindow = _wireGalronexVisual3D.MainWindow;
-            GalronexViewPort = _wireGalronexVisual3D.GalronexViewPort;
+            _wireArcadVisual3D = wireArcadVisual3D;
+            MainWindow = _wireArcadVisual3D.MainWindow;
+            ArcadViewPort = _wireArcadVisual3D.GalronexViewPort;
             // These viewport subscriptions are never removed in the code shown.
-            GalronexViewPort.VisualSelected += GalronexViewPort_VisualSelected;
-            GalronexViewPort.MouseMove += GalronexViewPort_MouseMove;
+            ArcadViewPort.VisualSelected += ArcadViewPort_VisualSelected;
+            ArcadViewPort.MouseMove += ArcadViewPort_MouseMove;
 
 
             var meshBuilder = new MeshBuilder();
@@ -54,9 +54,9 @@ namespace DalreMex.Modeling
 
         public void Hide()
         {
-            if (_wireGalronexVisual3D.MyContainer.Children.Contains(this))
+            if (_wireArcadVisual3D.MyContainer.Children.Contains(this))
             {
-                _wireGalronexVisual3D.MyContainer.Children.Remove(this);
+                _wireArcadVisual3D.MyContainer.Children.Remove(this);
             }
         }
 
@@ -67,12 +67,12 @@ namespace DalreMex.Modeling
         public Point3D OriginalTransformCenter => OriginalTransform3D.Transform(Content.Bounds.GetCenter());
 
 
-        private void GalronexViewPort_MouseMove(object sender, MouseEventArgs e)
+        private void ArcadViewPort_MouseMove(object sender, MouseEventArgs e)
         {
             // Dragging happens only while this manipulator is the visual the mouse went down on.
-            if (Equals(GalronexViewPort.DownVisual, this))
+            if (Equals(ArcadViewPort.DownVisual, this))
             {
-                var pos = GalronexViewPort.FindNearestPoint<WirePlaneGalronexVisual3D>(e.GetPosition(GalronexViewPort));
+                var pos = ArcadViewPort.FindNearestPoint<WirePlaneArcadVisual3D>(e.GetPosition(ArcadViewPort));
                 if (pos != null)
                 {
                     var nearestPoint = pos.Value;
@@ -80,11 +80,11 @@ namespace DalreMex.Modeling
                     // The offset is measured from the centre after the plane transform, so the
                     // marker lands on the hit point. The partner gets X and Y negated but the same
                     // Z, which mirrors the move.
-                    OriginalTransform3D = new TranslateTransform3D(nearestPoint.X - _wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).X, nearestPoint.Y - _wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).Y, nearestPoint.Z - _wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).Z);//NOT WORKING WITH ROTATION
-                    Transform = Transform3DHelper.CombineTransform(_wireGalronexVisual3D.Plane.Transform.Clone(), OriginalTransform3D);
+                    OriginalTransform3D = new TranslateTransform3D(nearestPoint.X - _wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).X, nearestPoint.Y - _wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).Y, nearestPoint.Z - _wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).Z);//NOT WORKING WITH ROTATION
+                    Transform = Transform3DHelper.CombineTransform(_wireArcadVisual3D.Plane.Transform.Clone(), OriginalTransform3D);
 
-                    PartnerManipulator.OriginalTransform3D = new TranslateTransform3D(_wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).X - nearestPoint.X, _wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).Y - nearestPoint.Y, nearestPoint.Z - _wireGalronexVisual3D.Plane.Transform.Transform(_centerPoint3D).Z);//NOT WORKING WITH ROTATION
-                    PartnerManipulator.Transform = Transform3DHelper.CombineTransform(_wireGalronexVisual3D.Plane.Transform, PartnerManipulator.OriginalTransform3D);
+                    PartnerManipulator.OriginalTransform3D = new TranslateTransform3D(_wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).X - nearestPoint.X, _wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).Y - nearestPoint.Y, nearestPoint.Z - _wireArcadVisual3D.Plane.Transform.Transform(_centerPoint3D).Z);//NOT WORKING WITH ROTATION
+                    PartnerManipulator.Transform = Transform3DHelper.CombineTransform(_wireArcadVisual3D.Plane.Transform, PartnerManipulator.OriginalTransform3D);
                     // Both manipulators raise Transformed, so listeners update for both ends.
                     OnTransformed();
                     PartnerManipulator.OnTransformed();
@@ -94,7 +94,7 @@ namespace DalreMex.Modeling
 
         public Transform3D OriginalTransform3D { get; set; }
 
-        private void GalronexViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
+        private void ArcadViewPort_VisualSelected(object sender, VisualSelectedEventArgs e)
         {
             if (Equals(e.SelectedVisual, this))
             {
@@ -103,7 +103,7 @@ namespace DalreMex.Modeling
         }
 
 
-        public GalronexViewPort GalronexViewPort { get; set; }
+        public ArcadViewPort ArcadViewPort { get; set; }
         public WireManipulatorVisual3D PartnerManipulator { get; set; }
 
         /// <summary>
@@ -111,12 +111,12 @@ namespace DalreMex.Modeling
         /// </summary>
         public void Paint()
         {
-            if (!_wireGalronexVisual3D.MyContainer.Children.Contains(this))
+            if (!_wireArcadVisual3D.MyContainer.Children.Contains(this))
             {
-                _wireGalronexVisual3D.MyContainer.Children.Add(this);
+                _wireArcadVisual3D.MyContainer.Children.Add(this);
             }
         }
 
-        public GalronexContextMenu GalronexContextMenu { get; private set; }
+        public GalronexContextMenu ArcadContextMenu { get; private set; }
     }
 }

@@ -305,7 +305,7 @@ namespace DalreMex.Modeling
             AddBox(false, true, false, false, false, true);
             if (MyBracket != null)
             {
-                MyBracket.AlignToWire(onlyBrackets: true);
+                MyBracket.AlignToWire();
             }
         }
 

@@ -56,7 +56,7 @@ namespace DalreMex
             // The old checked state is read before HideAllShowHideWindows runs, because that call
             // may clear this button as well. Clicking an open panel therefore closes it, and
             // clicking a closed one opens it alone.
-            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
 
             HideAllShowHideWindows();
 
@@ -71,13 +71,13 @@ namespace DalreMex
         }
         private void ShowGridButton_Click(object sender, RoutedEventArgs e)
         {
-            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
             ShowGridButton.IsChecked = !oldState;
             control.CbShowGrid.IsChecked = ShowGridButton.IsChecked;
         }
         private void ShowBoltonButton_Click(object sender, RoutedEventArgs e)
         {
-            var oldState = ((GalronexToolBarCanvasButton)sender).IsChecked;
+            var oldState = ((ArcadToolBarCanvasButton)sender).IsChecked;
 
             // Only one show/hide panel is open at a time, so every panel is hidden first.
             HideAllShowHideWindows();

@@ -246,9 +246,9 @@ namespace DalreMex
         {
             // IsChecked is toggled by hand here. Hiding happens only on uncheck, then every tooth
             // is reshown with the new state.
-            bool status = (sender as GalronexToolBarCanvasButton).IsChecked;
-            (sender as GalronexToolBarCanvasButton).IsChecked = !status;
-            if (!(sender as GalronexToolBarCanvasButton).IsChecked)
+            bool status = (sender as ArcadToolBarCanvasButton).IsChecked;
+            (sender as ArcadToolBarCanvasButton).IsChecked = !status;
+            if (!(sender as ArcadToolBarCanvasButton).IsChecked)
             {
                 AttachmentOptionsBorder.Visibility = System.Windows.Visibility.Collapsed;
             }
@@ -496,7 +496,7 @@ namespace DalreMex
 
         private void RotationsBarTableOfMovementsBn_Click(object sender, RoutedEventArgs e)
         {
-            var actualSender = sender as GalronexToolBarCanvasButton;
+            var actualSender = sender as ArcadToolBarCanvasButton;
             // Read before the reset below, so clicking the already active button turns it off
             // instead of leaving it on.
             bool previousStatus = actualSender.IsActive;
@@ -578,7 +578,7 @@ namespace DalreMex
 
             // Tags must match these exact strings. Any other tag changes no flag but still
             // redraws.
-            string tag = (sender as GalronexToolBarCanvasButton).Tag.ToString();
+            string tag = (sender as ArcadToolBarCanvasButton).Tag.ToString();
             switch (tag)
             {
                 case "Translations":
@@ -616,7 +616,7 @@ namespace DalreMex
         {
             // Clearing does not depend on edit mode, so a flag set before leaving edit mode is
             // still reset.
-            string tag = (sender as GalronexToolBarCanvasButton).Tag.ToString();
+            string tag = (sender as ArcadToolBarCanvasButton).Tag.ToString();
             switch (tag)
             {
                 case "Translations":

@@ -1228,7 +1228,7 @@ namespace DalreMex.Aligners
             RemoveFromScreen();
 
             HelixViewport3D optionArcadView = null;
-            GalronexToolBarCanvasButton acceptOptionBn = null;
+            ArcadToolBarCanvasButton acceptOptionBn = null;
 
             switch (Option)
             {

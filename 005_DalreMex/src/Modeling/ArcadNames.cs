@@ -10,3 +10,5 @@ global using WirePlaneArcadVisual3D = DalreMex.Modeling.WirePlaneGalronexVisual3
 global using JigArcadVisual3D = DalreMex.Modeling.JigGalronexVisual3D;
 global using ToothBoxArcadVisual = DalreMex.Modeling.ToothBoxGalronexVisual;
 global using ArcadViewPort = DalreMex.GalronexViewPort;
+global using ArcadToolBarCanvasButton = DalreMex.CustomUIs.GalronexToolBarCanvasButton;
+global using ArcadBillboardTextVisual3D = DalreMex.Modeling.GalronexBillboardTextVisual3D;

@@ -208,9 +208,9 @@ namespace DalreMex.Modeling
             }
             return 0;
         }
-        public GalronexBillboardTextVisual3D GetText(object parent, Material material, int fontSize, FontFamily fontFamily, string text, Brush foreground, Brush background, double depthOffset, Point3D position)
+        public ArcadBillboardTextVisual3D GetText(object parent, Material material, int fontSize, FontFamily fontFamily, string text, Brush foreground, Brush background, double depthOffset, Point3D position)
         {
-            var bill = new GalronexBillboardTextVisual3D(parent);
+            var bill = new ArcadBillboardTextVisual3D(parent);
             bill.Material = material;
             bill.FontSize = fontSize;
             bill.FontFamily = fontFamily;

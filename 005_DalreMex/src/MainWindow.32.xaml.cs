@@ -75,6 +75,9 @@ namespace DalreMex
                 pathToSave = path;
                 // Automatic runs always export every section, whatever the user selected.
                 BaseAllSections = true;
+                // The stages below move by Section; a case with aligners opens view-only, where bases and trim lines
+                // would follow the view-only slider instead.
+                ViewOnlySectionsSlider.Visibility = Visibility.Collapsed;
 
             }
 

@@ -628,15 +628,15 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// The stages of each arch on the view-only slider: the setups of its first tooth, numbered from 0.
+        /// The aligner numbers of each arch on the view-only slider, from 0 (the start) to its last aligner, as the
+        /// sections slider labels them (GetSection reads the slider against those labels).
         /// </summary>
         internal ViewOnlyAligners GetViewOnlyBar()
         {
-            List<int> Stages(Arches arch) =>
-                MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == arch)?
-                    .Aligners.Where(a => a.IsSetup).Select((a, index) => index).ToList() ?? new List<int> { 0 };
-            var upper = Stages(Arches.Upper);
-            var lower = Stages(Arches.Lower);
+            List<int> Stages(IDictionary<int, AlignerSection> arch) =>
+                Enumerable.Range(0, (arch?.Count(p => p.Key > 0 && p.Value.Speed > 0) ?? 0) + 1).ToList();
+            var upper = Stages(MainViewModel.Aligners?.UpperArch);
+            var lower = Stages(MainViewModel.Aligners?.LowerArch);
             return new ViewOnlyAligners
             {
                 UpperAligners = upper,

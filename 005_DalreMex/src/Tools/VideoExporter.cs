@@ -35,14 +35,23 @@ namespace DalreMex.Tools
             foreach (var old in Directory.GetFiles(FramesFolder, "*.png"))
                 File.Delete(old);
 
-            var stages = _mainWindow.SectionsSlider.Ticks.Select(t => (int)t).Distinct().OrderBy(t => t).ToList();
+            // A case with aligners opens view-only, where the visuals follow the view-only slider: one frame per aligner.
+            var viewOnly = _mainWindow.ViewOnlySectionsSlider.Visibility == Visibility.Visible;
+            var stages = viewOnly
+                ? Enumerable.Range(0, (int)_mainWindow.ViewOnlySectionsSlider.Maximum + 1).ToList()
+                : _mainWindow.SectionsSlider.Ticks.Select(t => (int)t).Distinct().OrderBy(t => t).ToList();
             _mainWindow.FrontView(_mainWindow.ViewPort1, 0);
             var index = 0;
             foreach (var stage in stages)
             {
                 // Moves as playback does, so each frame shows its stage's gums.
-                _mainWindow.MainViewModel.something_change = true;
-                _mainWindow.MainViewModel.MoveTo(stage, null, null, null, true);
+                if (viewOnly)
+                    _mainWindow.MoveSlider(stage);
+                else
+                {
+                    _mainWindow.MainViewModel.something_change = true;
+                    _mainWindow.MainViewModel.MoveTo(stage, null, null, null, true);
+                }
                 Tools.DoEvents();
                 var image = PrintView.GetImage(_mainWindow.ViewPort1);
                 using (var stream = File.Create(Path.Combine(FramesFolder, $"frame_{index++:D4}.png")))

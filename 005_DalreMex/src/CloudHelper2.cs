@@ -139,6 +139,9 @@ namespace DalreMex
             {
                 _logger.Log("Failed to download case files", LoggingLevel.ERROR);
                 _logger.LogException("CloudHelper2 => DownloadFile", e);
+                // The case never finishes downloading, so an automatic run ends here.
+                if (MainWindow.AutomaticProces)
+                    MainWindow.ReportToQueue("Failed to download case files");
                 return false;
             }
             return true;

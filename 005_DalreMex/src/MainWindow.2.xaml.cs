@@ -421,6 +421,8 @@ namespace DalreMex
                         VideoExporter = new VideoExporter(this);
                     }
                 }
+                // Set once the batch jobs are known, so a later failure in a batch run ends without the dialog below.
+                AutomaticProces = _alignExporter != null || VideoExporter != null || _gumCalculator != null || _threeShapeImport!=null;
 
                 if (File.Exists(Path.Combine(Utils.GetWorkingPath, "Test")) ||
                     Properties.Settings.Default.Testing)
@@ -1123,11 +1125,6 @@ namespace DalreMex
                 {
                     VideoExportbn.Visibility = Visibility.Collapsed;
                 }
-
-                // This is assigned as the last step of the try block. An exception thrown earlier
-                // sees it still false, so the catch below shows a dialog even when a batch flag
-                // was given.
-                AutomaticProces = _alignExporter != null || VideoExporter != null || _gumCalculator != null || _threeShapeImport!=null;
 
             }
             catch (Exception ex)

@@ -138,6 +138,9 @@ namespace DalreMex
                     // (SaveAlbFile writes it here), so the scene is set up for that file.
                     if (list.Models.Count == 0 && _threeShapeImport != null)
                         list.Models.Add(new TheModel { Path = Path.Combine(directoryPath, "1 A U 0.ver1.arc"), Name = "1 A U 0.ver1" });
+                    // Without its case file (read below) an automatic run other than the import has nothing to load and ends.
+                    if (AutomaticProces && _threeShapeImport == null && !File.Exists(Path.Combine(directoryPath, "1 A U 0.ver1.arc")))
+                        ReportToQueue("No Files Found.");
                     MainViewModel.ModelStatus = new ModelStatus(list);
                     // ModelStatus was assigned just above, so this check can only fail when
                     // MainViewModel is null, and the assignment would already have thrown in that

@@ -254,6 +254,8 @@ namespace DalreMex
                 // Dispatcher.Invoke. A null file list ends the process with exit code 1.
                 if (data.Result == null)
                 {
+                    if (AutomaticProces)
+                        ReportToQueue("Error Loading Files");
                     MessageBox.Show("Error Loading Files");
                     Environment.Exit(1);
                 }

@@ -235,6 +235,8 @@ namespace DalreMex
 
             if (MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Any(p => p.ToothIdIndex == -1 || p.AxisToothVisual == null))
             {
+                if (AutomaticProces)
+                    ReportToQueue("Please finish tooth numbering");
                 MessageBox.Show("Please finish tooth numbering");
                 return;
             }

@@ -75,7 +75,7 @@ namespace DalreMex
                 SavedDate = stored?.SavedDate ?? DateTime.UtcNow,
                 UpdatedDate = save ? DateTime.UtcNow : stored?.UpdatedDate ?? DateTime.UtcNow,
                 CloudItemRevisions = items,
-                CaseType = stored?.CaseType ?? (mainWindow.Aligner ? "Aligner" : "IDB"),
+                CaseType = stored?.CaseType ?? (mainWindow.Aligner || !HasBrackets() ? "Aligner" : "IDB"),
                 Alias = stored?.Alias,
                 IsSetupPrep = stored?.IsSetupPrep ?? false,
                 Active = true,

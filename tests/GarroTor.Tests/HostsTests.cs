@@ -13,6 +13,9 @@ public class HostsTests
         Assert.Equal(("AL-2002", "Paul Reyes", 2), (portal.OrderReferenceNumber, portal.DoctorName, portal.PortalId));
         Assert.Equal("ALV-77031", portal.AlrovanId);
         Assert.True(portal.SplitByMovement);
+        // The company's gum-tag pattern is in the name parser's own syntax, so the engraved tag holds no placeholder.
+        Assert.Equal("OHaddad", GarroTor.GarroTors.ParseAlignerNamePattern(2012346, portal.OrderReferenceNumber, portal.GumTagPatern,
+            "Aligner", "00", GarroLix.Tools.Arches.Upper, "stl", portal.DoctorName, "Omar Haddad").FileName);
 
         // An order the server does not know: the configuration is empty and the portal keeps its defaults.
         var unknown = PortalsTools.GetGalronexClientPortal(PortalName.Alrovan, 2099999, "labtech");

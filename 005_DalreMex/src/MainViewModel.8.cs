@@ -258,7 +258,10 @@ namespace DalreMex
         #region Update
         public async void Update(bool updatePenetrationIndicators = false)
         {
-
+            // Nothing is drawn until the case's file list has set the status (the view model's
+            // constructor already sets the opacities and brackets that call this).
+            if (this.ModelStatus == null)
+                return;
             // Section 0 or 100 and above is treated as no section view and is drawn by opacity;
             // values in between use transparency ordering.
             if (this.ModelStatus.Section == 0 || this.ModelStatus.Section >= 100)

@@ -176,8 +176,8 @@ namespace DalreMex
                 this._upperOpacity = value / 100;
                 this.OnOpacityChanged(new OpacityEventArgs { Arch = Arches.Upper, NewValue = this._upperOpacity });
 
-                // Any exception from Update is swallowed here, so the stored opacity and the
-                // raised event stand even when the redraw fails.
+                // Update is async void: an exception in it reaches the dispatcher, not this
+                // catch, so Update itself returns while there is nothing to draw.
                 try {
                     this.Update(newComputeSection);
                 } catch (Exception exc) {

@@ -264,7 +264,7 @@ namespace DalreMex
             }
         }
 
-        public ModelVisual3D _upperModel;
+        public ModelVisual3D _upperModel = new ModelVisual3D();
         public ModelVisual3D UpperModel
         {
             get
@@ -273,7 +273,7 @@ namespace DalreMex
             }
         }
 
-        public ModelVisual3D _lowerModel;
+        public ModelVisual3D _lowerModel = new ModelVisual3D();
         public ModelVisual3D LowerModel
         {
             get

@@ -12,8 +12,8 @@ using TorviLio;
 namespace DalreMex
 {
     /// <summary>
-    /// The doctor's approval of a case (MainWindow.28): the approval request, the e-mail to the patient,
-    /// the saves before signing and the automation status.
+    /// The doctor's approval of a case (MainWindow.28): the approval request, the revision request, the e-mail to the
+    /// patient, the saves before signing and the automation status.
     /// </summary>
     public partial class MainWindow
     {
@@ -36,6 +36,36 @@ namespace DalreMex
             var approved = PortalCoreApproveSetup(int.TryParse(order, out var id) ? id : caseid, App.UserId, _signPassword,
                 MainViewModel.CurrentSetup);
             _logger.Log($"Order {order} approved: {approved} (close case: {closeCase}, aligners: {JsonConvert.SerializeObject(aligners)})", LoggingLevel.INFO);
+        }
+
+        /// <summary>
+        /// Sends the revision comments as a revision request of the order, signed as the approval is (the signed-in
+        /// user and the password typed in SignOrder), and tells the user whether portal-core took it.
+        /// </summary>
+        private void SendRevisionComments_Click(object sender, RoutedEventArgs e)
+        {
+            if (RevisionCommentsTextBox.Text.Length <= 1)
+            {
+                MessageBox.Show("Please enter some revision comments");
+                return;
+            }
+            var so = new SignOrder { UserTB = { Text = App.UserId, IsEnabled = false }, MainWindow = this };
+            GrayedOutBorder.Visibility = Visibility.Visible;
+            so.ShowDialog();
+            GrayedOutBorder.Visibility = Visibility.Collapsed;
+            if (!so.Result)
+                return;
+            var sent = false;
+            try
+            {
+                sent = PortalCoreReviseSetup(int.TryParse(MainViewModel.ModelStatus.Order, out var id) ? id : caseid,
+                    RevisionCommentsTextBox.Text, App.UserId, so.PasswordTB.Password);
+            }
+            catch (Exception ex)
+            {
+                _logger.LogException("MainWindow => SendRevisionComments_Click", ex);
+            }
+            MessageBox.Show(this, sent ? "The revision request was sent." : "The revision request was not sent. Please try again.", "Revision request");
         }
 
         /// <summary>

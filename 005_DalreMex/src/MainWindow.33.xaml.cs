@@ -241,6 +241,23 @@ namespace DalreMex
                 Teeth.Count == 0)
                 LoadData();
         }
+
+        /// <summary>
+        /// The models of an arch visual of the view model, each with its visual's transform, as one group for the
+        /// five and four views.
+        /// </summary>
+        private static Model3DGroup ModelsOf(Visual3D arch)
+        {
+            var group = new Model3DGroup { Transform = arch?.Transform ?? Transform3D.Identity };
+            if (arch is ModelVisual3D visual)
+            {
+                if (visual.Content != null)
+                    group.Children.Add(visual.Content);
+                foreach (var child in visual.Children)
+                    group.Children.Add(ModelsOf(child));
+            }
+            return group;
+        }
         #endregion 4 Views
 
 

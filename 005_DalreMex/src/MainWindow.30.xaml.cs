@@ -175,6 +175,10 @@ namespace DalreMex
             _cbctFineTunning = true;
             await MainViewModel.SaveCBCTModels();
         }
+        private void SaveCbct_Click(object sender, RoutedEventArgs e)
+        {
+            SaveCBCTModels();
+        }
         private async void EditModeToggle_OnClick(object sender, RoutedEventArgs e)
         {
 

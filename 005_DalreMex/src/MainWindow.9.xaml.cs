@@ -195,7 +195,7 @@ namespace DalreMex
                     var arrayString = JsonConvert.SerializeObject(dataPlane);
                     string fakeId = "125";
                     string fail;
-                    http.DefaultRequestHeaders.Add("Authorization",
+                    http.DefaultRequestHeaders.TryAddWithoutValidation("Authorization",
                         $"application/json: {{refreshtoken = \"{MainViewModel.ApiRefresh}\", accesstoken = \"{MainViewModel.ApiAuth}\", id=\"{fakeId}\", \"piece\": \"dataplane\"}}");
                     var res = await http.PostAsync(new Uri(new Uri(DalreMex.Properties.Settings.Default.VaultBaseAddress), "Data/v1/galronex/piece/vault"), new StringContent(arrayString));
                     // Any non-success status ends with the connectivity message. Exceptions thrown

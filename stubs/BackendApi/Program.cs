@@ -1,9 +1,10 @@
 // A stand-in for the product's backend services, for local runs and tests. One local HTTP server answers the
 // calls the program makes to the portal-core API (api/Verify, api/public, api/SetupRevision), the "BigData" API
 // (api/BigData, cases/{id}/approve), the queue-message and patient API (api/message, api/patient), the order
-// status call, the partner store-status call (api/OpenApi), the logs API and the update list. It keeps what it is
-// sent in memory, seeded at start from the seed/*.json files beside it, and answers from that state; ListContainer
-// lists the blobs really stored in the case's container on the local Azure storage emulator (Azurite).
+// status call, the partner store-status call (api/OpenApi), the logs API, the update list and the vault's piece
+// store (Data/v1/galronex/piece/vault). It keeps what it is sent in memory, seeded at start from the seed/*.json
+// files beside it, and answers from that state; ListContainer lists the blobs really stored in the case's container
+// on the local Azure storage emulator (Azurite).
 // An unknown id or a missing record gives an empty 404, a malformed request an empty 400.
 // GET /state returns the whole state as JSON, so a run or a test can see what the server was sent.
 //
@@ -81,6 +82,8 @@ namespace BackendApi
         public List<JObject> Brackets { get; set; } = new List<JObject>();
         public List<JObject> Messages { get; set; } = new List<JObject>();
         public List<JObject> Logs { get; set; } = new List<JObject>();
+        /// <summary>The pieces posted to the vault, each with the Authorization text that names it.</summary>
+        public List<JObject> Vault { get; set; } = new List<JObject>();
         /// <summary>Program version -> download address of its update ("" for none), served as updates/versions.txt.</summary>
         public Dictionary<string, string> Updates { get; set; } = new Dictionary<string, string>();
     }
@@ -269,6 +272,13 @@ namespace BackendApi
                     return Json(true);
                 case "GET updates/versions.txt":
                     return Text(string.Join("\n", S.Updates.Select(u => u.Key + "=" + u.Value)));
+
+                // vault
+                case "POST data/v1/galronex/piece/vault":
+                    var piece = Body(req);
+                    piece["Authorization"] = req.Headers["Authorization"];
+                    S.Vault.Add(piece);
+                    return Json(true);
             }
 
             if (req.HttpMethod == "GET" && seg.Length == 5 && route.StartsWith("GET api/patient/r/n/"))

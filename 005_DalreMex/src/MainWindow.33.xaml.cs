@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Windows;
@@ -243,19 +244,15 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// The models of an arch visual of the view model, each with its visual's transform, as one group for the
-        /// five and four views.
+        /// The models of the case's visuals of one arch, each with its visual's transform, as one group for the
+        /// five and four views (a model can stand in several views; a visual only in the main one).
         /// </summary>
-        private static Model3DGroup ModelsOf(Visual3D arch)
+        private Model3DGroup ModelsOf(GarroLix.Tools.Arches arch)
         {
-            var group = new Model3DGroup { Transform = arch?.Transform ?? Transform3D.Identity };
-            if (arch is ModelVisual3D visual)
-            {
-                if (visual.Content != null)
-                    group.Children.Add(visual.Content);
-                foreach (var child in visual.Children)
-                    group.Children.Add(ModelsOf(child));
-            }
+            var group = new Model3DGroup();
+            if (MainViewModel != null)
+                foreach (var visual in MainViewModel.AllVisuals.Where(p => p.ParentTheModel?.Arch == arch && !p.IsHidden && p.Content != null))
+                    group.Children.Add(new Model3DGroup { Children = { visual.Content }, Transform = visual.Transform });
             return group;
         }
         #endregion 4 Views

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 using System.Windows;
@@ -240,6 +241,19 @@ namespace DalreMex
             if (System.IO.File.Exists(System.IO.Path.GetTempPath() + "\\AViewer\\" + caseid + "\\" + "StartPointsData" + ".txt") && _startPoints.Count <= 0 &&
                 Teeth.Count == 0)
                 LoadData();
+        }
+
+        /// <summary>
+        /// The models of the case's visuals of one arch, each with its visual's transform, as one group for the
+        /// five and four views (a model can stand in several views; a visual only in the main one).
+        /// </summary>
+        private Model3DGroup ModelsOf(GarroLix.Tools.Arches arch)
+        {
+            var group = new Model3DGroup();
+            if (MainViewModel != null)
+                foreach (var visual in MainViewModel.AllVisuals.Where(p => p.ParentTheModel?.Arch == arch && !p.IsHidden && p.Content != null))
+                    group.Children.Add(new Model3DGroup { Children = { visual.Content }, Transform = visual.Transform });
+            return group;
         }
         #endregion 4 Views
 

@@ -651,6 +651,12 @@ namespace DalreMex
             ViewOnlySectionsSlider.Minimum = 0;
             ViewOnlySectionsSlider.Maximum = bar.MaxAligners;
             ViewOnlySectionsSlider.InvalidateVisual();
+            // The sections slider's tick bars label the stages that GetSection reads while the view-only slider
+            // shows; they are drawn again from the current aligners before that slider is hidden.
+            SectionsSlider.ApplyTemplate();
+            foreach (var name in new[] { "UpperTickBar", "LowerTickBar" })
+                (SectionsSlider.Template?.FindName(name, SectionsSlider) as UIElement)?.InvalidateVisual();
+            SectionsSlider.UpdateLayout();
         }
 
         internal int PageUpKeyPressed;

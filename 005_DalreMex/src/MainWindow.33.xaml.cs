@@ -22,6 +22,7 @@ namespace DalreMex
         {
             // Moves to section 0 before the layout switch.
             MainViewModel.MoveTo(0);
+            FillArchModels();
 
             Show5Views();
 
@@ -168,6 +169,7 @@ namespace DalreMex
 
         private async void Show4ViewsButton_Checked(object sender, RoutedEventArgs e)
         {
+            FillArchModels();
             Show3Views();
         // The two-view layout drops the extra row the five-view handler added.
         if (Galronex5ViewsGrid.RowDefinitions.Count > 1)
@@ -244,16 +246,17 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// The models of the case's visuals of one arch, each with its visual's transform, as one group for the
-        /// five and four views (a model can stand in several views; a visual only in the main one).
+        /// Fills the arch groups that the five, four and tooth views show with the models of the case's visuals on
+        /// screen, each with its visual's transform (a model can stand in several views; a visual only in the main one).
         /// </summary>
-        private Model3DGroup ModelsOf(GarroLix.Tools.Arches arch)
+        private void FillArchModels()
         {
-            var group = new Model3DGroup();
-            if (MainViewModel != null)
-                foreach (var visual in MainViewModel.AllVisuals.Where(p => p.ParentTheModel?.Arch == arch && !p.IsHidden && p.Content != null))
+            foreach (var (group, arch) in new[] { (UpperModel, GarroLix.Tools.Arches.Upper), (LowerModel, GarroLix.Tools.Arches.Lower) })
+            {
+                group.Children.Clear();
+                foreach (var visual in MainViewModel.AllVisuals.Where(p => p.ParentTheModel?.Arch == arch && p.Content != null && p.ShouldBeOnScreen))
                     group.Children.Add(new Model3DGroup { Children = { visual.Content }, Transform = visual.Transform });
-            return group;
+            }
         }
         #endregion 4 Views
 

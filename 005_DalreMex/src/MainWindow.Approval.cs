@@ -55,6 +55,8 @@ namespace DalreMex
             GrayedOutBorder.Visibility = Visibility.Collapsed;
             if (!so.Result)
                 return;
+            // The doctor's changes are saved with the request, as the signing dialog tells the user.
+            Button_SaveAdvanced_Click_10(null, null);
             var sent = false;
             try
             {

@@ -120,8 +120,8 @@ namespace DalreMex
         public CustomViewPort CustomLowerLeftVP;
         public CustomViewPort CustomLowerRightVP;
         public HelixViewport3D SideBySideVP;
-        private Model3DGroup UpperModel => ModelsOf(GarroLix.Tools.Arches.Upper);
-        private Model3DGroup LowerModel => ModelsOf(GarroLix.Tools.Arches.Lower);
+        private Model3DGroup UpperModel = new Model3DGroup();
+        private Model3DGroup LowerModel = new Model3DGroup();
         private SectioningMeasures OverJet;
         private bool _showCurves;
         private bool _moveTeeth;

@@ -287,7 +287,8 @@ namespace DalreMex
                         continue;
                     }
 
-                    FilesToDownload.Add(cloud);
+                    // Added on the window's thread, where Progress sums the list while earlier files report.
+                    Dispatcher.Invoke(() => FilesToDownload.Add(cloud));
                     cloudHelper2.DownloadFile(cloud);
                 }
                 // With nothing to download (a new case: a 3Shape import) no download progress ever loads the case.

@@ -401,7 +401,10 @@ namespace DalreMex
                     using (JsonReader reader = new JsonTextReader(sr))
                     {
                         JsonSerializer serializer = new JsonSerializer();
-                        return serializer.Deserialize<GalronexCase2>(reader);
+                        var alb = serializer.Deserialize<GalronexCase2>(reader);
+                        // The geometry collections are frozen on this thread, so the window's thread can read them.
+                        alb.Files.ForEach(f => f.Geometry?.Freeze());
+                        return alb;
                     }
                 }
             });
@@ -415,7 +418,9 @@ namespace DalreMex
                     using (JsonReader reader = new JsonTextReader(sr))
                     {
                         JsonSerializer serializer = new JsonSerializer();
-                        return serializer.Deserialize<GalronexCbctCase2>(reader);
+                        var alb = serializer.Deserialize<GalronexCbctCase2>(reader);
+                        alb.Files.ForEach(f => f.Geometry?.Freeze());
+                        return alb;
                     }
                 }
             });

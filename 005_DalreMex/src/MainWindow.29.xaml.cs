@@ -99,6 +99,7 @@ namespace DalreMex
                         var cb = await MainViewModel.ReadCBCTAlbAsync(file);
                         CbctALBCase = cb;
                         MainViewModel.LoadCBCTAlbModels(ViewPort1, CbctALBCase);
+                        FillArchModels();
                     }
 
                     LoadingBar.Visibility = Visibility.Collapsed;
@@ -410,6 +411,8 @@ namespace DalreMex
                         // The morph state is backed up only after the final stage has been
                         // applied.
                         BackupMorph();
+                        // The five, four and tooth views show the case as it opens.
+                        FillArchModels();
                         // A batch job starts once the case is loaded and (see RunAutomationAsync)
                         // its model data is computed.
                         _caseLoaded = true;

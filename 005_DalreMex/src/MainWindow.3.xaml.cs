@@ -305,6 +305,9 @@ namespace DalreMex
             //move SectionsSlider from SectionSliderGrid grid to SectionPanel
             this.SectionSliderGrid.Children.Remove(this.SectionsSlider);
             this.SectionPanel.Children.Add(this.SectionsSlider);
+            // The view-only slider takes the sections slider's place when a case opens view-only.
+            this.SectionSliderGrid.Children.Remove(this.ViewOnlySectionsSlider);
+            this.SectionPanel.Children.Add(this.ViewOnlySectionsSlider);
 
 
             this.PatientImagesGrid.Children.Remove(this.PatientImagesPanelPanel);

@@ -246,17 +246,30 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Fills the arch groups that the five, four and tooth views show with the models of the case's visuals on
-        /// screen, each with its visual's transform (a model can stand in several views; a visual only in the main one).
+        /// Fills the arch groups that the five, four and tooth views show with what each arch holder of the main view
+        /// shows (the case's visuals with attachments, pontics, bars and CBCT), in the holder's and each visual's
+        /// transform (a model can stand in several views; a visual only in the main one).
         /// </summary>
         private void FillArchModels()
         {
-            foreach (var (group, arch) in new[] { (UpperModel, GarroLix.Tools.Arches.Upper), (LowerModel, GarroLix.Tools.Arches.Lower) })
+            foreach (var (group, holder) in new[] { (UpperModel, MainViewModel.UpperModel), (LowerModel, MainViewModel.LowerModel) })
             {
                 group.Children.Clear();
-                foreach (var visual in MainViewModel.AllVisuals.Where(p => p.ParentTheModel?.Arch == arch && p.Content != null && p.ShouldBeOnScreen))
-                    group.Children.Add(new Model3DGroup { Children = { visual.Content }, Transform = visual.Transform });
+                group.Transform = holder.Transform;
+                foreach (var visual in holder.Children.OfType<ModelVisual3D>())
+                    group.Children.Add(ArchModel(visual));
             }
+        }
+
+        /// <summary>A visual's model and those of the visuals inside it, in the visual's transform.</summary>
+        private static Model3DGroup ArchModel(ModelVisual3D visual)
+        {
+            var model = new Model3DGroup { Transform = visual.Transform };
+            if (visual.Content != null)
+                model.Children.Add(visual.Content);
+            foreach (var child in visual.Children.OfType<ModelVisual3D>())
+                model.Children.Add(ArchModel(child));
+            return model;
         }
         #endregion 4 Views
 

@@ -125,6 +125,15 @@ namespace DalreMex
             public Vector3DCollection Normals { get; set; }
             public PointCollection TextureCoordinates { get; set; }
             public Int32Collection Triangles { get; set; }
+
+            /// <summary>Freezes the collections (a reader on a pool thread does this before the window reads them).</summary>
+            public void Freeze()
+            {
+                Positions?.Freeze();
+                Normals?.Freeze();
+                TextureCoordinates?.Freeze();
+                Triangles?.Freeze();
+            }
         }
 
         private MainWindowControls _controlsVisibility;

@@ -272,7 +272,8 @@ namespace DalreMex
             this.ShowHideToothSymmetry();
             this.ShowControls();
             this.DrawOcclussogram();
-
+            // The five, four and tooth views show the arches as they are drawn here.
+            this.mainWindow.FillArchModels();
         }
         private void ShowByTransparency(bool updatePenetrationIndicators)
         {

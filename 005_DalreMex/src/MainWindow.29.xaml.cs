@@ -99,7 +99,6 @@ namespace DalreMex
                         var cb = await MainViewModel.ReadCBCTAlbAsync(file);
                         CbctALBCase = cb;
                         MainViewModel.LoadCBCTAlbModels(ViewPort1, CbctALBCase);
-                        FillArchModels();
                     }
 
                     LoadingBar.Visibility = Visibility.Collapsed;

@@ -250,7 +250,7 @@ namespace DalreMex
         /// shows (the case's visuals with attachments, pontics, bars and CBCT), in the holder's and each visual's
         /// transform (a model can stand in several views; a visual only in the main one).
         /// </summary>
-        private void FillArchModels()
+        internal void FillArchModels()
         {
             foreach (var (group, holder) in new[] { (UpperModel, MainViewModel.UpperModel), (LowerModel, MainViewModel.LowerModel) })
             {

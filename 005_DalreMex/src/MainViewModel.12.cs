@@ -70,8 +70,8 @@ namespace DalreMex
             // Both edit modes are turned off after the visual is added, so the new wire opens in
             // view mode.
             AddArcadVisual(tm.AddVisualGetFinalTheModel(wire));
-            wire.GalronexViewPort.WirePlaneEditMode.IsChecked = false;
-            wire.GalronexViewPort.ArchWireEditMode.IsChecked = false;
+            wire.ArcadViewPort.WirePlaneEditMode.IsChecked = false;
+            wire.ArcadViewPort.ArchWireEditMode.IsChecked = false;
             mainWindow.ViewPort1.ShowWire.IsChecked = true;
             mainWindow.ViewPort1.ShowWire_Checked(null, null);
         }

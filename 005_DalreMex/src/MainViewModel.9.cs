@@ -400,8 +400,8 @@ namespace DalreMex
 
             AddArcadVisual(generator.AddVisualGetFinalTheModel(wireVisual));
 
-            wireVisual.GalronexViewPort.WirePlaneEditMode.IsChecked = false;
-            wireVisual.GalronexViewPort.ArchWireEditMode.IsChecked = false;
+            wireVisual.ArcadViewPort.WirePlaneEditMode.IsChecked = false;
+            wireVisual.ArcadViewPort.ArchWireEditMode.IsChecked = false;
         }
     }
 }

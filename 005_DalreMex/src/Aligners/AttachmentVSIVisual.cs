@@ -49,7 +49,7 @@ namespace DalreMex.Aligners
         public bool FreeMode { get; set; }
 
         [DoNotNotify]
-        private bool ManipulatorShouldBeOnScreen => IsSelected && GalronexViewPort.MainWindow.CanMakeMovements;
+        private bool ManipulatorShouldBeOnScreen => IsSelected && ArcadViewPort.MainWindow.CanMakeMovements;
 
         /// <summary>
         /// Hides this attachment while single-object view is on, unless it or its tooth is
@@ -132,13 +132,13 @@ namespace DalreMex.Aligners
         {
             IsSelected = false;
             HideOptions();
-            GalronexViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Hidden;
+            ArcadViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Hidden;
             Show();
         }
 
         public void HideOptions()
         {
-            GalronexViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Hidden;
+            ArcadViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Hidden;
         }
 
         /// <summary>
@@ -229,7 +229,7 @@ namespace DalreMex.Aligners
         private void ScaleZManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var zDifference = ScaleZManipulator.translateZManipulator.Value - OriginalScaleZ;
-            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(zDifference/4), "Z");
+            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(zDifference/4), "Z");
             OriginalScaleZ = ScaleZManipulator.translateZManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -265,7 +265,7 @@ namespace DalreMex.Aligners
         private void ScaleYManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var yDifference = ScaleYManipulator.translateYManipulator.Value - OriginalScaleY;
-            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(yDifference/4), "Y");
+            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(yDifference/4), "Y");
             OriginalScaleY = ScaleYManipulator.translateYManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -312,7 +312,7 @@ namespace DalreMex.Aligners
         private void ScaleXManipulator_Transform3DTransformed(object sender, Transform3DTransformedEventArgs e)
         {
             var xDifference = ScaleXManipulator.translateXManipulator.Value - OriginalScaleX;
-            GalronexViewPort.MainWindow.ScaleAttachment(this, 1+(xDifference/4), "X");
+            ArcadViewPort.MainWindow.ScaleAttachment(this, 1+(xDifference/4), "X");
             OriginalScaleX = ScaleXManipulator.translateXManipulator.Value;
             OnRevisionTransformed(new EventArgs());
         }
@@ -439,7 +439,7 @@ namespace DalreMex.Aligners
         {
             get
             {
-                if(GalronexViewPort.MainWindow.Test && BracketPoints == null)
+                if(ArcadViewPort.MainWindow.Test && BracketPoints == null)
                 {
                     return Colors.Gray;
                 }
@@ -454,7 +454,7 @@ namespace DalreMex.Aligners
                 if (IsHover && MyTooth.MainWindow.edit_mode)
                     return ToothHover;
 
-                if(GalronexViewPort.MainWindow.Title.Contains("EvdaNo Smile Studio")) {
+                if(ArcadViewPort.MainWindow.Title.Contains("EvdaNo Smile Studio")) {
                     if(File == "A30.stl") {
                         return Color.FromRgb(194, 195, 198);
                     }
@@ -466,7 +466,7 @@ namespace DalreMex.Aligners
                     return Color.FromRgb(19, 209, 220);
                 }
 
-                if(GalronexViewPort.MainWindow.Title.Contains("Weltera Smile Studio")) {
+                if(ArcadViewPort.MainWindow.Title.Contains("Weltera Smile Studio")) {
                     
                     if(PrecisionCut) {
                         return Colors.IndianRed;
@@ -479,7 +479,7 @@ namespace DalreMex.Aligners
                     return Color.FromRgb(20, 210, 208);
                 
                 }
-                if(GalronexViewPort.MainWindow.Title.Contains("Ixnenex by Pridedor")) {
+                if(ArcadViewPort.MainWindow.Title.Contains("Ixnenex by Pridedor")) {
                     return Color.FromRgb(13, 86, 94);
                 }
 
@@ -510,7 +510,7 @@ namespace DalreMex.Aligners
             {
                 double newValue = ShouldPrint ? MyTooth.Opacity -  0.2: MyTooth.Opacity -  0.8;
 
-                newValue -= 0.8 - (this.GalronexViewPort.MainViewModel.AttachmentsOpacity / 100.0);
+                newValue -= 0.8 - (this.ArcadViewPort.MainViewModel.AttachmentsOpacity / 100.0);
 
                 if (newValue < 0)
                     return 0;
@@ -542,11 +542,11 @@ namespace DalreMex.Aligners
         {
             get
             {
-                if (GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Visibility == Visibility.Visible)
+                if (ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Visibility == Visibility.Visible)
                 {
-                    return GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value >= StartStage && (!EndStage.HasValue || GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value <= EndStage.Value);
+                    return ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Value >= StartStage && (!EndStage.HasValue || ArcadViewPort.MainWindow.ViewOnlySectionsSlider.Value <= EndStage.Value);
                 }
-                string serie = MyTooth.GetAlignerNumber(GalronexViewPort.MainViewModel.ModelStatus.Section, true);
+                string serie = MyTooth.GetAlignerNumber(ArcadViewPort.MainViewModel.ModelStatus.Section, true);
                 int integerSerie = 0;
                 int.TryParse(serie, out integerSerie);
 
@@ -612,12 +612,12 @@ namespace DalreMex.Aligners
         /// </summary>
         public Transform3D SimulatedPreTreatmenTransform3D(int section)
         {
-            int curSection = this.GalronexViewPort.MainViewModel.ModelStatus.Section;
-            this.GalronexViewPort.MainViewModel.ModelStatus.Section = section;
+            int curSection = this.ArcadViewPort.MainViewModel.ModelStatus.Section;
+            this.ArcadViewPort.MainViewModel.ModelStatus.Section = section;
             
             Transform3D t = GetFinalTransform();
             
-            this.GalronexViewPort.MainViewModel.ModelStatus.Section = curSection;
+            this.ArcadViewPort.MainViewModel.ModelStatus.Section = curSection;
             return t;
         }
 
@@ -833,7 +833,7 @@ namespace DalreMex.Aligners
             ScaleXManipulator.Transform3DTransformed -= ScaleXManipulator_Transform3DTransformed;
             ScaleYManipulator.Transform3DTransformed -= ScaleYManipulator_Transform3DTransformed;
             ScaleZManipulator.Transform3DTransformed -= ScaleZManipulator_Transform3DTransformed;
-            this.GalronexViewPort.MainViewModel.UncheckCheckPoint();
+            this.ArcadViewPort.MainViewModel.UncheckCheckPoint();
         }
         
         /// <summary>
@@ -1051,10 +1051,10 @@ namespace DalreMex.Aligners
 
             // Snapping is done with the tooth at section 0. The current section is restored at the
             // end, so the caller's view is unchanged.
-            int section = GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section;
+            int section = ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section;
             if(section != 0)
             {
-                GalronexViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, 0, false);
+                ArcadViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, 0, false);
                 UpdateTransform();
             }
 
@@ -1062,7 +1062,7 @@ namespace DalreMex.Aligners
             // MoveToBracket. That way the snap changes only this attachment's pre-treatment
             // placement, not the tooth's staging.
             Transform3D myAligner =
-                MyTooth.Aligners[GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation.Clone();
+                MyTooth.Aligners[ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation.Clone();
             // SimulatePost, MoveToBracket, AddBracketRevision, SimulatePre must stay in this
             // order. The bracket is placed in post-treatment coordinates, converted back to a
             // pre-treatment transform, and only then is the tooth returned to pre mode.
@@ -1071,18 +1071,18 @@ namespace DalreMex.Aligners
             AddBracketRevision();
             SimulatePre();
 
-            MyTooth.Aligners[GalronexViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation = myAligner;
+            MyTooth.Aligners[ArcadViewPort.MainWindow.MainViewModel.ModelStatus.Section].Transformation = myAligner;
             MyTooth.Transform = MyTooth.GetFinalTransform3D();
             UpdateTransform();
 
             if (section != 0)
             {
-                GalronexViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, section, false);
+                ArcadViewPort.MainViewModel.MoveToothAndSectionTo(MyTooth, section, false);
                 UpdateTransform();
                 
             }
             UpdateScaleManipulatos();
-            this.GalronexViewPort.MainViewModel.UncheckCheckPoint();
+            this.ArcadViewPort.MainViewModel.UncheckCheckPoint();
         }
 
         public double Penetration { get; set; }
@@ -1233,16 +1233,16 @@ namespace DalreMex.Aligners
             switch (Option)
             {
                 case AttachmentOptions.A:
-                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsAViewport;
-                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionABn;
+                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsAViewport;
+                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionABn;
                     break;
                 case AttachmentOptions.B:
-                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsBViewport;
-                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionBBn;
+                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsBViewport;
+                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionBBn;
                     break;
                 case AttachmentOptions.C:
-                    optionArcadView = this.GalronexViewPort.MainWindow.AttachmentOptionsCViewport;
-                    acceptOptionBn = this.GalronexViewPort.MainWindow.AcceptOptionCBn;
+                    optionArcadView = this.ArcadViewPort.MainWindow.AttachmentOptionsCViewport;
+                    acceptOptionBn = this.ArcadViewPort.MainWindow.AcceptOptionCBn;
                     break;
                 default:
                     break;

@@ -50,6 +50,9 @@ namespace DalreMex.Modeling
         {
         }
 
+        /// <summary>The pre-treatment transform at the section on screen.</summary>
+        public Transform3D SimulatedPreTreatmenTransform3D() => SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section);
+
         /// <summary>
         /// Retorna a transform como ela esta vendo em pre follow-up
         /// </summary>
@@ -141,6 +144,9 @@ namespace DalreMex.Modeling
 
         public TheModel ParentTheModel { get; set; }
         public GalronexViewPort GalronexViewPort { get; set; }
+
+        /// <summary>The viewport under the name the older pieces use.</summary>
+        public GalronexViewPort ArcadViewPort => GalronexViewPort;
 
         public event EventHandler<EventArgs> RevisionTransformed;
 

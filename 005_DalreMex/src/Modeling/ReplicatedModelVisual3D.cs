@@ -21,8 +21,8 @@ namespace DalreMex.Modeling {
             ArcadVisual3D.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
             ArcadVisual3D.TransformationsResseted += ArcadVisual3D_TransformationsResseted;
 
-            ArcadVisual3D.GalronexViewPort.VisualHover += ArcadViewPort_VisualHover;
-            ArcadVisual3D.GalronexViewPort.VisualSelected += ArcadViewPort_VisualSelected;
+            ArcadVisual3D.ArcadViewPort.VisualHover += ArcadViewPort_VisualHover;
+            ArcadVisual3D.ArcadViewPort.VisualSelected += ArcadViewPort_VisualSelected;
             ArcadVisual3D.TransformUpdated += ArcadVisual3D_TransformUpdated;
         }
 
@@ -36,13 +36,13 @@ namespace DalreMex.Modeling {
             // Only events aimed at this copy are forwarded. The source visual is passed on so
             // handlers see the source, not the copy.
             if ( Object.Equals(e.SelectedVisual, this) )
-                ArcadVisual3D.GalronexViewPort.OnVisualSelected(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
+                ArcadVisual3D.ArcadViewPort.OnVisualSelected(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
 
         }
 
         void ArcadViewPort_VisualHover(object sender, VisualSelectedEventArgs e) {
             if ( Object.Equals(e.SelectedVisual, this) )
-                ArcadVisual3D.GalronexViewPort.OnVisualHover(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
+                ArcadVisual3D.ArcadViewPort.OnVisualHover(ArcadVisual3D, e.MouseButtonEventArgs, e.Vector, e.Point, e.PositionIndex, e.Hit);
         }
 
         void ArcadVisual3D_TransformationsResseted(object sender, EventArgs e) {

@@ -122,7 +122,7 @@ namespace DalreMex.Modeling
             // The movement values before the change are read only when other teeth are selected.
             // The block that takes the differences below runs under the same condition, so
             // movementDataBefore is never null there.
-            if (GalronexViewPort.SelectedTeeth.Any(p => p != this))
+            if (ArcadViewPort.SelectedTeeth.Any(p => p != this))
             {
                 movementDataBefore = this.GetToothMovements();
             }
@@ -134,7 +134,7 @@ namespace DalreMex.Modeling
             // transform. What is left is the tooth's own movement, which is stored in the aligner
             // of the current section.
             Aligners[MainViewModel.ModelStatus.Section].Transformation = rootTransform;
-            if (GalronexViewPort.SelectedTeeth.Any(p => p != this))
+            if (ArcadViewPort.SelectedTeeth.Any(p => p != this))
             {
                 ToothMovementData movementData = this.GetToothMovements();
                 // Each difference is the change caused by this delta alone. For example, in/out
@@ -144,7 +144,7 @@ namespace DalreMex.Modeling
                 double translationMesialDistal = movementData.TranslationMesialDistalValue - movementDataBefore.TranslationMesialDistalValue;
                 double intrudeExtrud = movementData.IntrudeExtrudeValue - movementDataBefore.IntrudeExtrudeValue;
                 double torque = movementData.TorqueValue - movementDataBefore.TorqueValue;
-                foreach (var item in GalronexViewPort.SelectedTeeth.Where(p => p != this))
+                foreach (var item in ArcadViewPort.SelectedTeeth.Where(p => p != this))
                 {
                     if (translationInOut != 0)
                     {
@@ -422,11 +422,11 @@ namespace DalreMex.Modeling
             {
                 // This line assumes a smile bar exists for the arch. If there is none, reading
                 // OffSetBarTransform throws.
-                var lowerDepthSmilebar = GalronexViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
-                var depth = ParentTheModel.Arch != Arches.Upper ? GalronexViewPort.MainWindow._portalConfig.CutLowerBaseThickness - lowerDepthSmilebar.OffSetBarTransform.Y :
-                    GalronexViewPort.MainWindow._portalConfig.CutUpperBaseThickness + lowerDepthSmilebar.OffSetBarTransform.Y;
+                var lowerDepthSmilebar = ArcadViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
+                var depth = ParentTheModel.Arch != Arches.Upper ? ArcadViewPort.MainWindow._portalConfig.CutLowerBaseThickness - lowerDepthSmilebar.OffSetBarTransform.Y :
+                    ArcadViewPort.MainWindow._portalConfig.CutUpperBaseThickness + lowerDepthSmilebar.OffSetBarTransform.Y;
 
-                GalronexViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(ParentTheModel.Arch, depth);
+                ArcadViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(ParentTheModel.Arch, depth);
                 MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
                 MainViewModel.MainModelManager.CalcTexturesCoords(ParentTheModel.Arch, false);
 

@@ -35,7 +35,7 @@ namespace DalreMex.Modeling
             // transform, so it works in the tooth's own frame.
             Transform3D manualTransform = new TranslateTransform3D(centerPoint - MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
 
-            Transform3D FinalTransform = new TranslateTransform3D(MyBracket.MyTooth.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(centerPoint) - MyBracket.MyTooth.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter)));
+            Transform3D FinalTransform = new TranslateTransform3D(MyBracket.MyTooth.SimulatedPreTreatmenTransform3D().Transform(centerPoint) - MyBracket.MyTooth.SimulatedPreTreatmenTransform3D().Transform(MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter)));
 
             MyBracket.Transform = Transform3DHelper.CombineTransform(MyBracket.GetFinalTransform3D(), manualTransform);
 
@@ -77,16 +77,16 @@ namespace DalreMex.Modeling
             // view. RotateAxisFinal is the matching rotation about the pre-treatment long axis,
             // which is applied inverted to the tooth.
             RotateTransform3D RotateAngleFinal = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIntrude(), AngleFinal + MyBracket.ExtraAngulation), MyBracket.Transform.Transform(MyBracket.BracketPoints.BasePointCenter));
-            Transform3DHelper.CombineTransform(SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section), AxisToothVisual.OriginalTransform3D);
-            Vector3D newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(0, 1, 0));
+            Transform3DHelper.CombineTransform(SimulatedPreTreatmenTransform3D(), AxisToothVisual.OriginalTransform3D);
+            Vector3D newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(0, 1, 0));
             // On the lower arch the long-axis reference points down, (0, -1, 0), instead of up.
             if (ParentTheModel.Arch == Arches.Lower)
             {
-                newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(0, -1, 0));
+                newAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(0, -1, 0));
             }
             newAxis.Normalize();
 
-            RotateTransform3D RotateAxisFinal = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisFinal = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleFinal);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -98,7 +98,7 @@ namespace DalreMex.Modeling
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
             RotateTransform3D RotateAngleFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIntrude(), AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
-            RotateTransform3D RotateAxisFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisFinalMinus = new RotateTransform3D(new AxisAngleRotation3D(newAxis, AngleFinal * -1 + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleFinalMinus);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -144,9 +144,9 @@ namespace DalreMex.Modeling
             RotateTransform3D RotateAngle = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIn(), Angle + MyBracket.ExtraAngulation), MyBracket.Transform.Transform(MyBracket.BracketPoints.BasePointCenter));
             // The pre-treatment X axis is normalized before use as a rotation axis, since the
             // transform may scale it.
-            Vector3D FinalAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(new Vector3D(1, 0, 0));
+            Vector3D FinalAxis = AxisToothVisual.SimulatedPreTreatmenTransform3D().Transform(new Vector3D(1, 0, 0));
             FinalAxis.Normalize();
-            RotateTransform3D RotateFinalAxis = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateFinalAxis = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle + MyBracket.ExtraAngulation), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngle);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -156,7 +156,7 @@ namespace DalreMex.Modeling
 
             // Unlike the plus trial, this minus rotation leaves out ExtraAngulation.
             RotateTransform3D RotateAngleMinus = new RotateTransform3D(new AxisAngleRotation3D(AxisToothVisual.GetIn(), Angle * -1), MyBracket.GetFinalTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
-            RotateTransform3D RotateAxisMinus = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle * -1), MyBracket.SimulatedPreTreatmenTransform3D(MainViewModel.ModelStatus.Section).Transform(MyBracket.BracketPoints.BasePointCenter));
+            RotateTransform3D RotateAxisMinus = new RotateTransform3D(new AxisAngleRotation3D(FinalAxis, Angle * -1), MyBracket.SimulatedPreTreatmenTransform3D().Transform(MyBracket.BracketPoints.BasePointCenter));
             MyBracket.AddRevision(RotateAngleMinus);
             MyBracket.Transform = MyBracket.GetFinalTransform3D();
 
@@ -277,7 +277,7 @@ namespace DalreMex.Modeling
             builder3.AddBoundingBox(tempRect, 0.05);
             look = builder3.ToModelVisual3D(Materials.Red);
             look.Transform = AxisToothVisual.OriginalTransform3D;
-            GalronexViewPort.Children.Add(look);
+            ArcadViewPort.Children.Add(look);
         }
 
 

@@ -520,7 +520,7 @@ namespace DalreMex.Modeling
                 MainWindow.CamerasPanelGrid.Height = new GridLength(1, GridUnitType.Star);
                 // The bracket movement grid is shown outside aligner mode, or whenever a bracket
                 // is selected.
-                if (!MainWindow.Aligner || (object)GalronexViewPort.SelectedBracket != null)
+                if (!MainWindow.Aligner || (object)ArcadViewPort.SelectedBracket != null)
                 {
                     MainWindow.BracketMovementsGrid.Visibility = Visibility.Visible;
                 }

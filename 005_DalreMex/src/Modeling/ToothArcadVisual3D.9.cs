@@ -130,7 +130,7 @@ namespace DalreMex.Modeling
                             {
                                 MainWindow.CamerasPanel.Visibility = Visibility.Visible;
                                 MainWindow.CamerasPanelGrid.Height = new GridLength(1, GridUnitType.Star);
-                                if (!MainWindow.Aligner || GalronexViewPort.SelectedBracket != null)
+                                if (!MainWindow.Aligner || ArcadViewPort.SelectedBracket != null)
                                     MainWindow.BracketMovementsGrid.Visibility = Visibility.Visible;
                             }));
                         });

@@ -292,7 +292,7 @@ namespace DalreMex.Modeling
                 var section = SimulatePostMode ? 100 : MainViewModel.ModelStatus.Section;
                 var postTreatmentTransform = GarroTors.GetDividedTransform3DGroup(OriginalTransform3D,
                     Transform3DHelper.CombineTransform(PostTreatmentTransform,
-                    GalronexViewPort.ShowDoctorsTransformation ? LastRevision : PrevoiusTransform), 100, section);
+                    ArcadViewPort.ShowDoctorsTransformation ? LastRevision : PrevoiusTransform), 100, section);
                 // Intermediate sections are simulated, and the result is cached by the matrix of
                 // the interpolated post-treatment transform. Sections 0 and 100 return the
                 // interpolation directly, and identical interpolated matrices reuse one
@@ -600,7 +600,7 @@ namespace DalreMex.Modeling
             var axis = e.TranslateVector3D;
             if (e.Direction == Direction.Right || e.Direction == Direction.Left)
             {
-                if (GalronexViewPort.Camera is OrthographicCamera camera)
+                if (ArcadViewPort.Camera is OrthographicCamera camera)
                 {
                     axis = camera.LookDirection;
                 }
@@ -636,7 +636,7 @@ namespace DalreMex.Modeling
 
             builder.AddBoundingBox(Content.Bounds, 1);
 
-            GalronexViewPort.Children.Add(builder.ToModelVisual3D(Materials.Blue));
+            ArcadViewPort.Children.Add(builder.ToModelVisual3D(Materials.Blue));
         }
 
         public IEnumerable<ToothArcadVisual3D> GetIntersectingOpositArchVisual3Ds()

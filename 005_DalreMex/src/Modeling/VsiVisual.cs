@@ -28,6 +28,9 @@ namespace DalreMex.Modeling
 
         public GalronexViewPort GalronexViewPort { get; set; }
 
+        /// <summary>The viewport under the name the older pieces use.</summary>
+        public GalronexViewPort ArcadViewPort => GalronexViewPort;
+
         /// <summary>
         /// Throws if ParentVisual is null. Being on screen means being a direct child of
         /// ParentVisual.
@@ -97,8 +100,8 @@ namespace DalreMex.Modeling
         {
             if (this is ISelectable)
             {
-                GalronexViewPort.SingleObject.Checked += ((ISelectable)this).SingleObject_Checked;
-                GalronexViewPort.SingleObject.Unchecked += ((ISelectable)this).SingleObject_Unchecked;
+                ArcadViewPort.SingleObject.Checked += ((ISelectable)this).SingleObject_Checked;
+                ArcadViewPort.SingleObject.Unchecked += ((ISelectable)this).SingleObject_Unchecked;
 
                 GalronexViewPort.VisualSelected += ((ISelectable)this).GalronexViewPort_VisualSelected;
                 GalronexViewPort.AllDeselected += ((ISelectable)this).GalronexViewPort_AllDeselected;
@@ -106,7 +109,7 @@ namespace DalreMex.Modeling
 
             if (this is IListable)
             {
-                GalronexViewPort.MainViewModel.VsiList.Add(this);
+                ArcadViewPort.MainViewModel.VsiList.Add(this);
             }
 
             // The IPaintable handlers are not removed in Dispose, so a disposed paintable visual
@@ -114,7 +117,7 @@ namespace DalreMex.Modeling
             if (this is IPaintable)
             {
                 GalronexViewPort.VisualHover += ((IPaintable)this).GalronexViewPort_VisualHover;
-                GalronexViewPort.MainViewModel.OpacityChanged += ((IPaintable)this).MainViewModel_OpacityChanged;
+                ArcadViewPort.MainViewModel.OpacityChanged += ((IPaintable)this).MainViewModel_OpacityChanged;
             }
         }
 
@@ -351,8 +354,8 @@ namespace DalreMex.Modeling
 
             if (this is ISelectable)
             {
-                GalronexViewPort.SingleObject.Checked -= ((ISelectable)this).SingleObject_Checked;
-                GalronexViewPort.SingleObject.Unchecked -= ((ISelectable)this).SingleObject_Unchecked;
+                ArcadViewPort.SingleObject.Checked -= ((ISelectable)this).SingleObject_Checked;
+                ArcadViewPort.SingleObject.Unchecked -= ((ISelectable)this).SingleObject_Unchecked;
 
                 GalronexViewPort.VisualSelected -= ((ISelectable)this).GalronexViewPort_VisualSelected;
                 GalronexViewPort.AllDeselected -= ((ISelectable)this).GalronexViewPort_AllDeselected;
@@ -362,7 +365,7 @@ namespace DalreMex.Modeling
 
             if (this is IListable)
             {
-                GalronexViewPort.MainViewModel.VsiList.Remove(this);
+                ArcadViewPort.MainViewModel.VsiList.Remove(this);
             }
 
             // Children are copied first because a collection cannot be changed while it is being
@@ -396,23 +399,23 @@ namespace DalreMex.Modeling
         public void ShowOptions()
         {
 
-            if (GalronexViewPort.MainWindow.CanMakeMovements && GalronexViewPort.MainWindow.Expert)
+            if (ArcadViewPort.MainWindow.CanMakeMovements && ArcadViewPort.MainWindow.Expert)
             {
 
                 if (this is AttachmentVsiVisual)
                 {
-                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Visible;
-                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Visible;
+                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                     if ((this as AttachmentVsiVisual).FreeMode)
                     {
-                        GalronexViewPort.MainWindow.FreeModeBn.IsChecked = true;
+                        ArcadViewPort.MainWindow.FreeModeBn.IsChecked = true;
                     }
                     else
                     {
-                        GalronexViewPort.MainWindow.FreeModeBn.IsChecked = false;
+                        ArcadViewPort.MainWindow.FreeModeBn.IsChecked = false;
                     }
                 }
                 if (this is PonticVsiVisual)
@@ -423,39 +426,39 @@ namespace DalreMex.Modeling
                     {
                         return;
                     }
-                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
-                    GalronexViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
-                    GalronexViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
-                    GalronexViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
-                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
+                    ArcadViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
+                    ArcadViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
+                    ArcadViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
+                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                 }
                 if (this is PonticVsiVisual)
                 {
-                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
-                    GalronexViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
-                    GalronexViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
-                    GalronexViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
-                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Visible;
+                    ArcadViewPort.MainWindow.PonticScaleModeBn.IsChecked = (this as PonticVsiVisual).ScaleMode;
+                    ArcadViewPort.MainWindow.PonticStaticBn.IsChecked = (this as PonticVsiVisual).IsStatic;
+                    ArcadViewPort.MainWindow.PonticPrintOnlyBn.IsChecked = (this as PonticVsiVisual).IsPrintOnly;
+                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Hidden;
                 }
 
                 if (this is SmileBarVsiVisual)
                 {
-                    GalronexViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Visible;
-                    GalronexViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
-                    GalronexViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Visible;
+                    ArcadViewPort.MainWindow.SelectedPonticBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedToothBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedAttachmentBorder.Visibility = Visibility.Hidden;
+                    ArcadViewPort.MainWindow.SelectedGumBorder.Visibility = Visibility.Hidden;
                 }
-                GalronexViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Visible;
+                ArcadViewPort.MainWindow.ReviseSetupControl.Visibility = Visibility.Visible;
             }
             // This line runs whatever the permissions are and wherever the method returned from.
-            GalronexViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Visible;
+            ArcadViewPort.MainWindow.ReviseSetupControl.DeleteAttachmentBn.Visibility = Visibility.Visible;
         }
     }
 }

@@ -31,18 +31,18 @@ namespace DalreMex.Modeling
         /// </summary>
         public void ShowHideElements()
         {
-            if (GalronexViewPort.WirePlaneEditMode.IsChecked && ShouldBeOnScreen)
-                GalronexViewPort.AddIfNotExist(Manipulator);
+            if (ArcadViewPort.WirePlaneEditMode.IsChecked && ShouldBeOnScreen)
+                ArcadViewPort.AddIfNotExist(Manipulator);
             else
-                GalronexViewPort.RemoveIfExist(Manipulator);
-            if (GalronexViewPort.ArchWireEditMode.IsChecked && ShouldBeOnScreen)
+                ArcadViewPort.RemoveIfExist(Manipulator);
+            if (ArcadViewPort.ArchWireEditMode.IsChecked && ShouldBeOnScreen)
                 AddManipulators();
             else
                 RemoveManipulators();
-            if (GalronexViewPort.ShowWire.IsChecked && ShouldBeOnScreen)
-                GalronexViewPort.AddIfNotExist(Tube);
+            if (ArcadViewPort.ShowWire.IsChecked && ShouldBeOnScreen)
+                ArcadViewPort.AddIfNotExist(Tube);
             else
-                GalronexViewPort.RemoveIfExist(Tube);
+                ArcadViewPort.RemoveIfExist(Tube);
         }
 
         private void AddManipulators()
@@ -69,16 +69,16 @@ namespace DalreMex.Modeling
             Arch = arch;
             // These handlers are attached to viewport toggles, so Dispose must detach them, or the
             // viewport keeps this visual alive.
-            GalronexViewPort.WirePlaneEditMode.Checked += WirePlaneEditMode_Checked;
-            GalronexViewPort.WirePlaneEditMode.Unchecked += WirePlaneEditMode_Unchecked;
-            GalronexViewPort.ShowWire.Checked += ShowWireOnChecked;
-            GalronexViewPort.ShowWire.Unchecked += ShowWire_Unchecked;
+            ArcadViewPort.WirePlaneEditMode.Checked += WirePlaneEditMode_Checked;
+            ArcadViewPort.WirePlaneEditMode.Unchecked += WirePlaneEditMode_Unchecked;
+            ArcadViewPort.ShowWire.Checked += ShowWireOnChecked;
+            ArcadViewPort.ShowWire.Unchecked += ShowWire_Unchecked;
             Paint();
         }
 
         private void ShowWire_Unchecked(object sender, RoutedEventArgs e)
         {
-            GalronexViewPort.RemoveIfExist(Tube);
+            ArcadViewPort.RemoveIfExist(Tube);
         }
 
         private void ShowWireOnChecked(object sender, RoutedEventArgs routedEventArgs)
@@ -90,16 +90,16 @@ namespace DalreMex.Modeling
         {
             // Point editing needs the plane gizmo, so turning off plane edit mode also turns off
             // arch wire edit mode.
-            if (GalronexViewPort.ArchWireEditMode.IsChecked)
-                GalronexViewPort.ArchWireEditMode.IsChecked = false;
-            GalronexViewPort.RemoveIfExist(Manipulator);
+            if (ArcadViewPort.ArchWireEditMode.IsChecked)
+                ArcadViewPort.ArchWireEditMode.IsChecked = false;
+            ArcadViewPort.RemoveIfExist(Manipulator);
         }
 
         private void WirePlaneEditMode_Checked(object sender, RoutedEventArgs e)
         {
             // Hiding the tube only needs it removed. Showing it goes through Show so that the
             // ShouldBeOnScreen check still applies.
-            GalronexViewPort.AddIfNotExist(Manipulator);
+            ArcadViewPort.AddIfNotExist(Manipulator);
         }
 
         public void LoadStl(string path)
@@ -286,7 +286,7 @@ namespace DalreMex.Modeling
             points.AddRange(mChangeable);
             // The old tube is removed before replacing it. Otherwise the viewport keeps a stale
             // copy.
-            GalronexViewPort.RemoveIfExist(Tube);
+            ArcadViewPort.RemoveIfExist(Tube);
             Tube = Drawer.Draw(points);
             Tube.Wire = this;
         }
@@ -314,7 +314,7 @@ namespace DalreMex.Modeling
                 // the plane.
                 manipulator.Transform = Transform3DHelper.CombineTransform(Plane.Transform.Clone(), manipulator.OriginalTransform3D.Clone());
             }
-            if (GalronexViewPort.MovePlaneWithTooths)
+            if (ArcadViewPort.MovePlaneWithTooths)
             {
                 foreach (var bracket in ArchBrackets.Where(p => p.FixedToWire))
                 {
@@ -347,11 +347,11 @@ namespace DalreMex.Modeling
         public override void Dispose()
         {
             base.Dispose();
-            GalronexViewPort.WirePlaneEditMode.Checked -= WirePlaneEditMode_Checked;
-            GalronexViewPort.WirePlaneEditMode.Unchecked -= WirePlaneEditMode_Unchecked;
-            GalronexViewPort.ShowWire.Checked -= ShowWireOnChecked;
-            GalronexViewPort.ShowWire.Unchecked -= ShowWire_Unchecked;
-            GalronexViewPort.RemoveIfExist(Tube);
+            ArcadViewPort.WirePlaneEditMode.Checked -= WirePlaneEditMode_Checked;
+            ArcadViewPort.WirePlaneEditMode.Unchecked -= WirePlaneEditMode_Unchecked;
+            ArcadViewPort.ShowWire.Checked -= ShowWireOnChecked;
+            ArcadViewPort.ShowWire.Unchecked -= ShowWire_Unchecked;
+            ArcadViewPort.RemoveIfExist(Tube);
         }
 
         /// <summary>

@@ -35,7 +35,7 @@ namespace DalreMex
         private string ContainerName => _mainWindow.caseid.ToString().ToLower();
 
         private static string LocalFolder(string containerName) =>
-            Path.Combine(Path.GetTempPath(), "AViewer", containerName);
+            Path.Combine(Tools.Tools.PathTemp, containerName);
 
         /// <summary>
         /// Lists the models of the container (the blobs of its root), raises the list event, then downloads
@@ -151,7 +151,7 @@ namespace DalreMex
         private static void Dispatch(Action action)
         {
             var dispatcher = Application.Current?.Dispatcher;
-            if (dispatcher == null || dispatcher.CheckAccess())
+            if (dispatcher == null)
                 action();
             else
                 dispatcher.Invoke(action);

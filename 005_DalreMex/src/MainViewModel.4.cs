@@ -472,8 +472,6 @@ public partial class MainViewModel : Observable, INotifyPropertyChanged
             // Each tooth marks its contact with the next one; the indicators are drawn with the selected tooth's spacing.
             foreach (var toothVisual in AllVisuals.OfType<ToothGalronexVisual3D>().ToList())
                 toothVisual.addPenetrationIndicator();
-            if (tooth != null)
-                mainWindow.NewUpdateDistalMesialValues(tooth, ModelStatus.Section);
             ShowPenetrationIndicators();
         }
 

@@ -63,11 +63,8 @@ namespace DalreMex
             List<CloudItemRevision> items = null;
             Action collect = () => items = AllVisuals.OfType<ICloudSaveable>().Concat(AllVisuals2.OfType<ICloudSaveable>())
                 .Select(p => p.GetCloudRevision()).Where(p => p != null).ToList();
-            // Visuals belong to the UI thread; a blocking call from elsewhere waits for it.
-            if (block || !mainWindow.Dispatcher.CheckAccess())
-                mainWindow.Dispatcher.Invoke(collect);
-            else
-                collect();
+            // Visuals belong to the UI thread; a call from elsewhere waits for it (on it, Invoke runs at once).
+            mainWindow.Dispatcher.Invoke(collect);
             return new CloudRevision
             {
                 SetupName = name,
@@ -102,7 +99,7 @@ namespace DalreMex
             {
                 tablename = "CloudRevisions",
                 uniqueid = mainWindow.caseid.ToString(),
-                data = GetRevisions()
+                data = CloudRevisions
             };
             try
             {

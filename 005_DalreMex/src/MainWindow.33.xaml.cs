@@ -20,9 +20,8 @@ namespace DalreMex
         #region 4 Views
         private async void Show5ViewsButton_Checked(object sender, RoutedEventArgs e)
         {
-            // Moves to section 0 before the layout switch.
+            // Moves to section 0 before the layout switch (its Update fills the arch groups the views show).
             MainViewModel.MoveTo(0);
-            FillArchModels();
 
             Show5Views();
 

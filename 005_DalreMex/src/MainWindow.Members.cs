@@ -100,8 +100,6 @@ namespace DalreMex
         // The measured teeth of both custom viewports.
         internal List<ToothWidth> Teeth => CustomUpperVP.Teeth.Concat(CustomLowerVP.Teeth).ToList();
 
-        internal GalronexViewPort ModelView => ViewPort1;
-
         internal static double TickFontSize = 10;
         internal static Brush TickNormalForeground = Brushes.White;
         internal static Brush TickAccentForeground = Brushes.Yellow;

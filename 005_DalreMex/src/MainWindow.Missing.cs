@@ -35,23 +35,18 @@ namespace DalreMex
         #region Start-up
 
         /// <summary>
-        /// Merges the string and brush dictionary, the one of the user's language when it exists.
+        /// Merges the string dictionary of the user's language when it exists (App.xaml merges the default one).
         /// </summary>
         private void SetLanguageDictionary()
         {
-            var language = Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName;
-            foreach (var source in new[] { $"Resources/StringResources.{language}.xaml", "Resources/StringResources.xaml" })
+            var source = $"Resources/StringResources.{Thread.CurrentThread.CurrentCulture.TwoLetterISOLanguageName}.xaml";
+            try
             {
-                try
-                {
-                    var dictionary = new ResourceDictionary { Source = new Uri("pack://application:,,,/" + source, UriKind.Absolute) };
-                    Resources.MergedDictionaries.Add(dictionary);
-                    return;
-                }
-                catch (IOException)
-                {
-                    _logger.Log("No language dictionary " + source, LoggingLevel.DEBUG);
-                }
+                Resources.MergedDictionaries.Add(new ResourceDictionary { Source = new Uri("pack://application:,,,/" + source, UriKind.Absolute) });
+            }
+            catch (IOException)
+            {
+                _logger.Log("No language dictionary " + source, LoggingLevel.DEBUG);
             }
         }
 
@@ -77,14 +72,13 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Opens the case of the loading screenshot: from the files already in the case folder, or downloaded first.
+        /// Opens the case of the loading screenshot from the files already in the case folder; otherwise the download
+        /// that the window started on loading opens it.
         /// </summary>
         private void Load3DModel(string path)
         {
             if (Directory.Exists(path) && Directory.GetFiles(path, "*.arc").Any())
                 LoadAllFilesDelayed();
-            else
-                DownloadFiles();
         }
 
         private double _progress =>
@@ -675,12 +669,6 @@ namespace DalreMex
                 vp.Measuring = true;
                 vp.FindTooth(value);
             }
-        }
-
-        internal void SystemMessage(string message)
-        {
-            _logger.Log(message, LoggingLevel.INFO);
-            StatusTb.Text = message;
         }
 
         /// <summary>

@@ -159,13 +159,8 @@ namespace HelixToolkit.Wpf
             return hits.Count > 0 ? hits[0].Position : (Point3D?)null;
         }
 
-        public Point3D? FindNearestPoint<T>(Point pt) where T : Visual3D
-        {
-            foreach (var h in Viewport3DHelper.FindHits(Viewport, pt))
-                if (h.Visual is T)
-                    return h.Position;
-            return null;
-        }
+        public Point3D? FindNearestPoint<T>(Point pt) where T : Visual3D =>
+            Viewport.FindNearest<T>(pt, out var point, out _, out _, out int _, out RayMeshGeometry3DHitTestResult _) ? point : (Point3D?)null;
 
         protected override void OnMouseDown(MouseButtonEventArgs e)
         {

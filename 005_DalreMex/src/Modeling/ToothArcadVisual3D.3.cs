@@ -53,10 +53,10 @@ namespace DalreMex.Modeling
             // Otherwise they would stay on screen with no remaining reference.
             foreach (var pVisual in OrientationPointVisuals)
             {
-                var childVisual = GalronexViewPort.CuttingPlaneChildrens.FirstOrDefault(p => p.Equals(pVisual));
+                var childVisual = ArcadViewPort.CuttingPlaneChildrens.FirstOrDefault(p => p.Equals(pVisual));
                 if (childVisual != null)
                 {
-                    this.GalronexViewPort.CuttingPlaneChildrens.Remove(childVisual);
+                    this.ArcadViewPort.CuttingPlaneChildrens.Remove(childVisual);
                 }
             }
 
@@ -74,7 +74,7 @@ namespace DalreMex.Modeling
 
             foreach (var pVisual in OrientationPointVisuals)
             {
-                this.GalronexViewPort.CuttingPlaneChildrens.Add(pVisual);
+                this.ArcadViewPort.CuttingPlaneChildrens.Add(pVisual);
             }
         }
 
@@ -88,16 +88,10 @@ namespace DalreMex.Modeling
 
         /// <summary>
         /// Shows this tooth (selected itself, or through its bracket, attachment or pontic) in the front, side and
-        /// occlusal views. Each view holds the one clipping group FaceToothMovement fills.
+        /// occlusal views. Each view holds the one clipping group (MainWindow.xaml) FaceToothMovement fills.
         /// </summary>
         public void Show3Views()
         {
-            foreach (var view in new[] { this.MainWindow.FrontViewViewPort, this.MainWindow.SideViewViewPort, this.MainWindow.OclussalViewViewPort })
-            {
-                if (!view.Children.OfType<CuttingPlaneGroup>().Any())
-                    view.Children.Add(new CuttingPlaneGroup { Clipping = true });
-            }
-
             FaceToothMovement();
         }
 
@@ -283,7 +277,7 @@ namespace DalreMex.Modeling
                 MyContainer.Children.Remove(this.SimetryPlane);
             }
 
-            if (this.GalronexViewPort.ShowToothSymmetry && this.IsSelected)
+            if (this.ArcadViewPort.ShowToothSymmetry && this.IsSelected)
             {
                 // The plane is centred on the base of this tooth's arch, at tooth height. A second
                 // plane is drawn at gingival height only when that height is finite.
@@ -332,7 +326,7 @@ namespace DalreMex.Modeling
 
         private void SetAxis(Vector3D vector)
         {
-            if (this.GalronexViewPort.ToothAxisMode && AxisToothVisual == null)
+            if (this.ArcadViewPort.ToothAxisMode && AxisToothVisual == null)
             {
                 ShowToothAxis();
             }
@@ -349,7 +343,7 @@ namespace DalreMex.Modeling
             // The normal material path is used when occlusogram mode is off, when the tooth is
             // selected, or while a section between 0 and 100 is active. Otherwise the occlusion
             // texture is drawn instead.
-            if (!this.GalronexViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > 0 && MainViewModel.ModelStatus.Section < 100))
+            if (!this.ArcadViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > 0 && MainViewModel.ModelStatus.Section < 100))
             {
                 DrawTexture();
 

@@ -26,7 +26,7 @@ namespace DalreMex.Tools
             _mainWindow = mainWindow;
         }
 
-        private string CaseFolder => Path.Combine(Path.GetTempPath(), "AViewer", _mainWindow.caseid.ToString());
+        private string CaseFolder => _mainWindow.MainViewModel.CaseFolder;
         private string FramesFolder => Path.Combine(CaseFolder, "FrameExport");
 
         public void CreateFrames()
@@ -92,7 +92,7 @@ namespace DalreMex.Tools
 
         public Task ProcessAsync()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "AViewer", _mainWindow.caseid.ToString(), "StillImages");
+            var folder = Path.Combine(_mainWindow.MainViewModel.CaseFolder, "StillImages");
             Directory.CreateDirectory(folder);
             var ticks = _mainWindow.SectionsSlider.Ticks;
             foreach (var (stageName, stage) in new[] { ("Pre", (int)ticks.Min()), ("Post", (int)ticks.Max()) })

@@ -695,8 +695,10 @@ namespace DalreMex
                                 CloudRevisions = allRevisions;
                             }
                         }
-                        // Guest mode returns true only when the profiles folder exists, even if it
-                        // held no setup files. A missing folder falls through to false.
+                        // A setup opens as on the cloud path. Guest mode returns true only
+                        // when the profiles folder exists and gave a setup that opened. A missing
+                        // folder falls through to false.
+                        OpenActiveRevision();
                         return true;
                     }
                 }

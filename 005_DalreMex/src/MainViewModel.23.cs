@@ -153,29 +153,7 @@ namespace DalreMex
                 // Stays null when the download failed; the ShowOnly lookup below then throws and
                 // ends in the failure path.
                 CloudRevisions = cloudRevisions;
-                string revKey = null;
-                if (App.ShowOnly != null)
-                {
-                    // An alias match, compared case-insensitively, takes priority; the revision
-                    // key itself is tried only when no alias matches. FirstOrDefault on a
-                    // dictionary yields a default pair whose Key is null.
-                    revKey = CloudRevisions.Where(p => p.Value.Alias != null && p.Value.Alias.ToLower() == App.ShowOnly.ToLower()).FirstOrDefault().Key;
-                    if (revKey == null)
-                        revKey = CloudRevisions.Where(p => p.Key.ToLower() == App.ShowOnly.ToLower()).FirstOrDefault().Key;
-                }
-
-                // revKey is null unless App.ShowOnly is set and matched.
-                OpenRevision(revKey);
-                ModelingRevisions = new LinkedList<UndoCloudRevision>();
-                // The undo history starts with a single active entry holding the revision just
-                // opened.
-                ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = ModelingSeqMode.EVERYTHING_CHANGED, CloudRevision = GetCurrentRevision(null, block: true) });
-                var show = ShowBaseControls();
-                // Blocks until the base controls are shown before penetration is enabled.
-                Task.WaitAll(show);
-
-                //Enable penetration
-                IsPenetrationActive = true;
+                OpenActiveRevision();
 
                 return true;
             }
@@ -208,6 +186,37 @@ namespace DalreMex
             return false;
         }
 
+
+        /// <summary>
+        /// Opens the setup App.ShowOnly names (else the default pick) once the setups are read, from the cloud or from a
+        /// guest's profiles, and starts the undo history, the base controls and penetration with it.
+        /// </summary>
+        internal void OpenActiveRevision()
+        {
+            string revKey = null;
+            if (App.ShowOnly != null)
+            {
+                // An alias match, compared case-insensitively, takes priority; the revision
+                // key itself is tried only when no alias matches. FirstOrDefault on a
+                // dictionary yields a default pair whose Key is null.
+                revKey = CloudRevisions.Where(p => p.Value.Alias != null && p.Value.Alias.ToLower() == App.ShowOnly.ToLower()).FirstOrDefault().Key;
+                if (revKey == null)
+                    revKey = CloudRevisions.Where(p => p.Key.ToLower() == App.ShowOnly.ToLower()).FirstOrDefault().Key;
+            }
+
+            // revKey is null unless App.ShowOnly is set and matched.
+            OpenRevision(revKey);
+            ModelingRevisions = new LinkedList<UndoCloudRevision>();
+            // The undo history starts with a single active entry holding the revision just
+            // opened.
+            ModelingRevisions.AddLast(new UndoCloudRevision { Active = true, SeqMode = ModelingSeqMode.EVERYTHING_CHANGED, CloudRevision = GetCurrentRevision(null, block: true) });
+            var show = ShowBaseControls();
+            // Blocks until the base controls are shown before penetration is enabled.
+            Task.WaitAll(show);
+
+            //Enable penetration
+            IsPenetrationActive = true;
+        }
 
         /// <summary>
         /// Returns null on any HTTP or parse failure; BracketPositions is set only on success.

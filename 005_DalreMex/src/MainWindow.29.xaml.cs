@@ -407,6 +407,11 @@ namespace DalreMex
                         // The morph state is backed up only after the final stage has been
                         // applied.
                         BackupMorph();
+                        // The controls the constructor disabled work once the case has loaded, and the first
+                        // view is framed on the case, as cloudHelper_CloudBlockBlobDownloaded does for the
+                        // older download.
+                        EnableControls();
+                        CameraHelper.ZoomExtents(ViewPort1.Camera, ViewPort1.Viewport, 800);
                     }
                     // Without its case file an automatic run other than the 3Shape import (which builds the case
                     // itself) has nothing to load and ends.

@@ -85,12 +85,23 @@ namespace HelixToolkit.Wpf
         }
 
         /// <summary>
-        /// Hit test for visuals of type T under a screen position (nearest hit first). Gives the world point and normal,
-        /// the hit visual, the index of the nearest vertex of the hit triangle and the raw hit.
+        /// Hit test under a screen position (nearest hit first). Gives the world point and normal, the hit visual, the index
+        /// of the nearest vertex of the hit triangle and the raw hit.
         /// </summary>
-        /// <param name="matchParents">When true a hit on a nested visual counts for its nearest enclosing visual of type T.</param>
+        /// <param name="exceptType">False: the nearest hit on a visual of type T. True: the nearest hit on any visual that is
+        /// not a T nor inside one (the ray passes through a T, such as the smile photo plane); a hit on a handle of a
+        /// CombinedManipulator then gives the manipulator.</param>
         public static bool FindNearest<T>(this Viewport3D viewport, Point position, out Point3D point, out Vector3D normal, out DependencyObject visual,
-            out int index, out RayMeshGeometry3DHitTestResult hit, bool matchParents = false) where T : class
+            out int index, out RayMeshGeometry3DHitTestResult hit, bool exceptType = false) where T : class
+        {
+            return FindNearest(viewport, position, out point, out normal, out visual, out index, out hit,
+                v => !exceptType ? v as T as DependencyObject
+                    : FindSelfOrAncestor<T>(v) != null ? null
+                    : (DependencyObject)FindSelfOrAncestor<CombinedManipulator>(v) ?? v);
+        }
+
+        private static bool FindNearest(Viewport3D viewport, Point position, out Point3D point, out Vector3D normal, out DependencyObject visual,
+            out int index, out RayMeshGeometry3DHitTestResult hit, Func<Visual3D, DependencyObject> match)
         {
             point = new Point3D();
             normal = new Vector3D();
@@ -99,11 +110,11 @@ namespace HelixToolkit.Wpf
             hit = null;
             foreach (var h in FindHits(viewport, position))
             {
-                var owner = matchParents ? FindSelfOrAncestor<T>(h.Visual) : h.Visual as T;
+                var owner = match(h.Visual);
                 if (owner == null) continue;
                 point = h.Position;
                 normal = h.Normal;
-                visual = owner as DependencyObject;
+                visual = owner;
                 hit = h.RayHit;
                 index = NearestVertex(h.RayHit);
                 return true;
@@ -121,7 +132,7 @@ namespace HelixToolkit.Wpf
         /// <summary>The index of the mesh vertex nearest to the hit on a visual of type T, or null when nothing is hit.</summary>
         public static int? FindNearestIndex<T>(this Viewport3D viewport, Point position, out Point3D point, out RayMeshGeometry3DHitTestResult hit) where T : class
         {
-            if (FindNearest<T>(viewport, position, out point, out _, out _, out int index, out hit, true) && index >= 0) return index;
+            if (FindNearest(viewport, position, out point, out _, out _, out int index, out hit, v => FindSelfOrAncestor<T>(v) as DependencyObject) && index >= 0) return index;
             return null;
         }
 

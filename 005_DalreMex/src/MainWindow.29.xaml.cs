@@ -138,6 +138,10 @@ namespace DalreMex
                     // (SaveAlbFile writes it here), so the scene is set up for that file.
                     if (list.Models.Count == 0 && _threeShapeImport != null)
                         list.Models.Add(new TheModel { Path = Path.Combine(directoryPath, "1 A U 0.ver1.arc"), Name = "1 A U 0.ver1" });
+                    // Without its case file (read below) an automatic run other than the 3Shape import (which builds
+                    // the case itself) has nothing to load and ends, before ModelStatus would stop on a dialog.
+                    if (AutomaticProces && _threeShapeImport == null && !File.Exists(Path.Combine(directoryPath, "1 A U 0.ver1.arc")))
+                        ReportToQueue("No Files Found.");
                     MainViewModel.ModelStatus = new ModelStatus(list);
                     // ModelStatus was assigned just above, so this check can only fail when
                     // MainViewModel is null, and the assignment would already have thrown in that
@@ -413,10 +417,6 @@ namespace DalreMex
                         EnableControls();
                         CameraHelper.ZoomExtents(ViewPort1.Camera, ViewPort1.Viewport, 800);
                     }
-                    // Without its case file an automatic run other than the 3Shape import (which builds the case
-                    // itself) has nothing to load and ends.
-                    else if (AutomaticProces && _threeShapeImport == null)
-                        ReportToQueue("No Files Found.");
                     // A batch job starts once the case is loaded and (see RunAutomationAsync) its model data is computed.
                     _caseLoaded = true;
                     RunAutomationAsync();

@@ -107,9 +107,10 @@ namespace DalreMex
         
         public async Task ShowBase()
         {
-            // Gum points are awaited before ShowBase is set, so the base is only turned on once
-            // its data is loaded.
+            // Gum points are awaited and the bases' gum files (the downloaded 1 G U/L 0.ver1.arc)
+            // loaded before ShowBase is set, so the base is only turned on once its data is loaded.
             await this.MainWindow.LoadGumPoints();
+            this.MainWindow.MainViewModel.LoadGum();
             this.MainWindow.MainViewModel.ShowBase = true;
             MainWindow.ViewPort1.GalronexContextMenu.GetMenuItem("Move Plane With Teeth").IsChecked = false;
             // Calls the side-by-side click handler when a side-by-side viewport exists, with null

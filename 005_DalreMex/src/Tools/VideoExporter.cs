@@ -41,6 +41,9 @@ namespace DalreMex.Tools
                 ? Enumerable.Range(0, (int)_mainWindow.ViewOnlySectionsSlider.Maximum + 1).ToList()
                 : _mainWindow.SectionsSlider.Ticks.Select(t => (int)t).Distinct().OrderBy(t => t).ToList();
             _mainWindow.FrontView(_mainWindow.ViewPort1, 0);
+            // FrontView's zoom animates the camera for 600 ms and holds its old direction meanwhile, so the first frame
+            // waits until the camera has reached the front view.
+            PumpFor(700);
             var index = 0;
             foreach (var stage in stages)
             {
@@ -59,6 +62,17 @@ namespace DalreMex.Tools
             }
             _logger.Log($"Video frames created: {index}", LoggingLevel.INFO);
             GenerateVideo();
+        }
+
+        /// <summary>Keeps the window's work and animations running for the given time.</summary>
+        internal static void PumpFor(int milliseconds)
+        {
+            var until = DateTime.Now.AddMilliseconds(milliseconds);
+            while (DateTime.Now < until)
+            {
+                Tools.DoEvents();
+                Thread.Sleep(50);
+            }
         }
 
         public void GenerateVideo()
@@ -101,12 +115,7 @@ namespace DalreMex.Tools
                 foreach (var view in new[] { "Front", "Left", "Right", "Upper", "Lower" })
                 {
                     _mainWindow.ShowStillView(view);
-                    var until = DateTime.Now.AddSeconds(1);
-                    while (DateTime.Now < until)
-                    {
-                        Tools.DoEvents();
-                        Thread.Sleep(50);
-                    }
+                    VideoExporter.PumpFor(1000);
                     using (var stream = File.Create(Path.Combine(folder, $"{stageName}_{view}.png")))
                         PrintView.SaveAsPng(PrintView.GetImage(_mainWindow.ViewPort1), stream);
                 }

@@ -695,9 +695,9 @@ namespace DalreMex
                                 CloudRevisions = allRevisions;
                             }
                         }
-                        // A setup opens as on the cloud path. Guest mode returns true only
-                        // when the profiles folder exists and gave a setup that opened. A missing
-                        // folder falls through to false.
+                        // A setup opens as on the cloud path. With no setup in the folder
+                        // OpenRevision throws and the catch below returns false; a missing folder
+                        // falls through to false.
                         OpenActiveRevision();
                         return true;
                     }

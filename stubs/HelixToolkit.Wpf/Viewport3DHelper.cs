@@ -89,15 +89,13 @@ namespace HelixToolkit.Wpf
         /// of the nearest vertex of the hit triangle and the raw hit.
         /// </summary>
         /// <param name="exceptType">False: the nearest hit on a visual of type T. True: the nearest hit on any visual that is
-        /// not a T nor inside one (the ray passes through a T, such as the smile photo plane); a hit on a handle of a
-        /// CombinedManipulator then gives the manipulator.</param>
+        /// not a T nor inside one (the ray passes through a T, such as the smile photo plane), as hit: a tooth, a bracket,
+        /// a named sphere, or a manipulator's handle (a Manipulator; dragging it tells the viewport its CombinedManipulator).</param>
         public static bool FindNearest<T>(this Viewport3D viewport, Point position, out Point3D point, out Vector3D normal, out DependencyObject visual,
             out int index, out RayMeshGeometry3DHitTestResult hit, bool exceptType = false) where T : class
         {
             return FindNearest(viewport, position, out point, out normal, out visual, out index, out hit,
-                v => !exceptType ? v as T as DependencyObject
-                    : FindSelfOrAncestor<T>(v) != null ? null
-                    : (DependencyObject)FindSelfOrAncestor<CombinedManipulator>(v) ?? v);
+                v => !exceptType ? v as T as DependencyObject : FindSelfOrAncestor<T>(v) != null ? null : v);
         }
 
         private static bool FindNearest(Viewport3D viewport, Point position, out Point3D point, out Vector3D normal, out DependencyObject visual,

@@ -315,6 +315,8 @@ namespace GarroLix
             WriteOptions o = new WriteOptions { bWriteBinary = true };
             if (!AlignersComputed)
                 CreateAligners();
+            CompletedAligners = new Dictionary<string, IDictionary<int, DMesh3>>();
+            DataSearchStruct = new Dictionary<string, IDictionary<int, StTrimLineToSearch>>();
             for (int i = 0; i < BaseAligners.Count; i++)
             {
                 // Even indices get arch value 1 and odd indices get arch value 0, so the list
@@ -384,8 +386,32 @@ namespace GarroLix
                 // The base is replaced by the base plus its teeth, so running this twice on the
                 // same list would append the teeth again.
                 BaseAligners[i] = new DMesh3Splitteable(final_mesh);
+                // Each completed aligner is kept by its arch's base and its stage's section (stage times 100, as an
+                // aligner's Key), with the search tree the trim line's normals are taken from.
+                var baseId = Bases.Values.First(b => b.Arch == arc).ObjectId;
+                if (!CompletedAligners.ContainsKey(baseId))
+                {
+                    CompletedAligners[baseId] = new Dictionary<int, DMesh3>();
+                    DataSearchStruct[baseId] = new Dictionary<int, StTrimLineToSearch>();
+                }
+                CompletedAligners[baseId][aligner * 100] = BaseAligners[i];
+                DataSearchStruct[baseId][aligner * 100] = new StTrimLineToSearch { alignerMesh = BaseAligners[i], spatialQAligner = new DMeshAABBTree3(BaseAligners[i], true) };
             }
             CompletedAlignersComputed = true;
+        }
+
+        /// <summary>
+        /// Builds the completed aligners and their search structures from the current stages, unless they are ready
+        /// (DataStReady; an edit marks them stale). The stages' meshes are made again, so no tooth is appended twice.
+        /// </summary>
+        public void BuildDataSearchStruct()
+        {
+            if (DataStReady)
+                return;
+            BaseAligners.Clear();
+            AlignersComputed = false;
+            RecordCompleteAligners();
+            DataStReady = true;
         }
 
         /// <summary>

@@ -94,6 +94,8 @@ namespace DalreMex
             // Gum transformations are copied before any stage is moved, so the per-tick RefreshGum
             // calls below start from the data model's state.
             MainViewModel.CopyGumTransformationsFromDataModel(null);
+            // The trim lines refreshed below snap to the stages' completed aligners.
+            MainViewModel.MainModelManager.BuildDataSearchStruct();
 
             var AlignersForSections = MainViewModel.GetAlignersForSections();
             string ext = "";

@@ -246,6 +246,8 @@ namespace DalreMex
         private void ShowTrimline()
         {
             MainViewModel.ShowTrimLine = true;
+            // Its points snap to the completed aligners, which an edit makes stale.
+            MainViewModel.MainModelManager?.BuildDataSearchStruct();
             foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                 baseVisual.RefreshTrimLine();
             trimLineEdition = true;
@@ -256,7 +258,7 @@ namespace DalreMex
         {
             MainViewModel.ShowTrimLine = false;
             foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
-                baseVisual.RemoveTrimLine();
+                baseVisual.RefreshTrimLine();
             trimLineEdition = false;
             TrimlineBorder.Visibility = Visibility.Collapsed;
         }
@@ -575,7 +577,7 @@ namespace DalreMex
                 else
                 {
                     model.AllDataComputed = true;
-                    Dispatcher.Invoke(RunAutomationAsync);
+                    Dispatcher.Invoke(() => { MainViewModel.RestartTimers(); RunAutomationAsync(); });
                 }
             }
             catch (Exception ex)

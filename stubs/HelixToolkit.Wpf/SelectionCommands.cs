@@ -95,6 +95,8 @@ namespace HelixToolkit.Wpf
             var toScreen = Viewport3DHelper.GetTotalTransform(Viewport);
             foreach (var visual in Viewport.Children) Collect(visual, rect, toScreen, models, visuals);
             OnSelected(models, visuals);
+            // The selection's mouse-up ends here, so the viewport's own button-up does not act on it.
+            e.Handled = true;
         }
 
         private static void Collect(Visual3D visual, Rect rect, Matrix3D toScreen, List<Model3D> models, List<Visual3D> visuals)

@@ -1196,11 +1196,11 @@ namespace DalreMex.Aligners
             MyShape = shape;
             var center = oldCenter;
             IsMirror = false;
-            if (shape == PonticShape.Bridge)
+            if (shape == PonticShape.Bridge || shape == PonticShape.Tooth)
             {
                 var modelGroup = new Model3DGroup();
-                // A bridge reuses the tooth's own geometry and material; MyTooth.Content must be a
-                // GeometryModel3D.
+                // A bridge and the tooth shape reuse the tooth's own geometry and material;
+                // MyTooth.Content must be a GeometryModel3D.
                 var model3D = new GeometryModel3D
                 {
                     Geometry = ((GeometryModel3D)MyTooth.Content).Geometry,
@@ -1235,8 +1235,7 @@ namespace DalreMex.Aligners
                 }
 
 
-                // Only Bar, Cylinder and RetainerWire have a file; any other non-bridge shape
-                // leaves file null for the reader.
+                // Only Bar, Cylinder and RetainerWire come here, each from its file.
                 var model = new StLReader(null).Read(file);
                 var group = new Model3DGroup();
                 foreach (var child in model.Children)

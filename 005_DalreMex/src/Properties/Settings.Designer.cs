@@ -178,7 +178,7 @@ namespace DalreMex.Properties {
         }
 
         [global::System.Configuration.UserScopedSettingAttribute()]
-        [global::System.Configuration.DefaultSettingValueAttribute("True")]
+        [global::System.Configuration.DefaultSettingValueAttribute("False")]
         public bool ShowTrimLine {
             get {
                 return ((bool)(this["ShowTrimLine"]));

@@ -91,10 +91,13 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Saves the setups (the revisions) before the signature is added to them.
+        /// Saves the setups (the revisions) before the signature is added to them, the setup on screen stored under
+        /// its name first, as SaveRevision does.
         /// </summary>
         private async void Button_SaveAdvanced_Click_10(object sender, RoutedEventArgs e)
         {
+            if (MainViewModel.CurrentSetup != null)
+                MainViewModel.CloudRevisions[MainViewModel.CurrentSetup] = MainViewModel.GetCurrentRevision(MainViewModel.CurrentSetup, true);
             await MainViewModel.SaveRevisions(false);
         }
 

@@ -1112,6 +1112,13 @@ namespace DalreMex.Aligners
                 return;
             }
 
+            // The record is found by the measures of the attachment's mesh, computed as the Attachment Editor
+            // stores them with its marker points (the last segment is left out of the distance).
+            var positions = Positions;
+            TotalPositions = positions.Count;
+            DistinctPositions = positions.Distinct().Count();
+            TotalDistance = (int)Enumerable.Range(0, Math.Max(0, positions.Count - 2)).Sum(i => Math.Round(positions[i + 1].DistanceTo(positions[i]), 4));
+
             var client = new ArcadApiHttpClient(Settings.Default.ArcadApiBaseAddress);
             // The query is built only from TotalPositions, DistinctPositions and TotalDistance.
             // File is not part of it, yet the result is cached under File.

@@ -315,15 +315,15 @@ namespace GarroLix
             WriteOptions o = new WriteOptions { bWriteBinary = true };
             if (!AlignersComputed)
                 CreateAligners();
-            CompletedAligners = new Dictionary<string, IDictionary<int, DMesh3>>();
-            DataSearchStruct = new Dictionary<string, IDictionary<int, StTrimLineToSearch>>();
+            CompletedAligners = Bases.Values.ToDictionary(b => b.ObjectId, b => (IDictionary<int, DMesh3>)new Dictionary<int, DMesh3>());
+            DataSearchStruct = Bases.Values.ToDictionary(b => b.ObjectId, b => (IDictionary<int, StTrimLineToSearch>)new Dictionary<int, StTrimLineToSearch>());
             for (int i = 0; i < BaseAligners.Count; i++)
             {
-                // Even indices get arch value 1 and odd indices get arch value 0, so the list
-                // alternates between arches. Two entries share one stage: i = 5 gives stage 2 and
-                // arch value 0.
-                Arches arc = (Arches)(i % 2 == 0 ? 1 : 0);
-                int aligner = i / 2;
+                // Each stage holds one mesh per base, in the order of GumPoints (CreateAligners):
+                // with the lower base first of two, i = 5 gives stage 2 and the upper arch.
+                var gumBase = GumPoints.Keys.ElementAt(i % GumPoints.Count);
+                Arches arc = gumBase.Arch;
+                int aligner = i / GumPoints.Count;
 
                 DMesh3 final_mesh = new DMesh3(true);
                 MeshEditor ed = new MeshEditor(final_mesh);
@@ -388,14 +388,8 @@ namespace GarroLix
                 BaseAligners[i] = new DMesh3Splitteable(final_mesh);
                 // Each completed aligner is kept by its arch's base and its stage's section (stage times 100, as an
                 // aligner's Key), with the search tree the trim line's normals are taken from.
-                var baseId = Bases.Values.First(b => b.Arch == arc).ObjectId;
-                if (!CompletedAligners.ContainsKey(baseId))
-                {
-                    CompletedAligners[baseId] = new Dictionary<int, DMesh3>();
-                    DataSearchStruct[baseId] = new Dictionary<int, StTrimLineToSearch>();
-                }
-                CompletedAligners[baseId][aligner * 100] = BaseAligners[i];
-                DataSearchStruct[baseId][aligner * 100] = new StTrimLineToSearch { alignerMesh = BaseAligners[i], spatialQAligner = new DMeshAABBTree3(BaseAligners[i], true) };
+                CompletedAligners[gumBase.ObjectId][aligner * 100] = BaseAligners[i];
+                DataSearchStruct[gumBase.ObjectId][aligner * 100] = new StTrimLineToSearch { alignerMesh = BaseAligners[i], spatialQAligner = new DMeshAABBTree3(BaseAligners[i], true) };
             }
             CompletedAlignersComputed = true;
         }

@@ -347,8 +347,6 @@ namespace DalreMex
 					Dispatcher.Invoke(new Action(() =>
 					{
 						this.MainViewModel.CopyGumTransformationsFromDataModel(null, true, false);
-						// The timers wait for the computed data (RestartTimers), so they start here.
-						this.MainViewModel.RestartTimers();
 						RunAutomationAsync();
 						GrayedOutBorder.Visibility = Visibility.Collapsed;
 						LoadingBar.Visibility = Visibility.Collapsed;

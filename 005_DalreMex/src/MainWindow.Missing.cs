@@ -577,8 +577,10 @@ namespace DalreMex
                 else
                 {
                     model.AllDataComputed = true;
-                    Dispatcher.Invoke(() => { MainViewModel.RestartTimers(); RunAutomationAsync(); });
+                    Dispatcher.Invoke(RunAutomationAsync);
                 }
+                // The timers wait for the computed data (RestartTimers), so they start once it is.
+                Dispatcher.Invoke(MainViewModel.RestartTimers);
             }
             catch (Exception ex)
             {

@@ -96,6 +96,7 @@ namespace DalreMex
         /// </summary>
         private async void Button_SaveAdvanced_Click_10(object sender, RoutedEventArgs e)
         {
+            MainViewModel.CloudRevisions = MainViewModel.GetRevisions();
             if (MainViewModel.CurrentSetup != null)
                 MainViewModel.CloudRevisions[MainViewModel.CurrentSetup] = MainViewModel.GetCurrentRevision(MainViewModel.CurrentSetup, true);
             await MainViewModel.SaveRevisions(false);

@@ -75,11 +75,13 @@ namespace DalreMex
                 pathToSave = path;
                 // Automatic runs always export every section, whatever the user selected.
                 BaseAllSections = true;
-                // The stages below move by Section; a case with aligners opens view-only, where bases and trim lines
-                // would follow the view-only slider instead.
-                ViewOnlySectionsSlider.Visibility = Visibility.Collapsed;
 
             }
+
+            // The stages below move by Section; a case with aligners opens view-only, where bases and trim lines
+            // would follow the view-only slider instead. The button's export gives the slider back at the end.
+            var viewOnlySliderVisibility = ViewOnlySectionsSlider.Visibility;
+            ViewOnlySectionsSlider.Visibility = Visibility.Collapsed;
 
             ViewPort1.DisableIPR = true;
             MainViewModel.Update(false);
@@ -596,6 +598,9 @@ namespace DalreMex
                 // Opens the output folder in the shell so the user sees the files.
                 System.Diagnostics.Process.Start(pathToSave);
                 ViewPort1.DisableIPR = false;
+                ViewOnlySectionsSlider.Visibility = viewOnlySliderVisibility;
+                // The bases take the slider's stage again, as on the preview before the export.
+                MainViewModel.RefreshGum();
                 MainViewModel.Update(false);
             }
 

@@ -495,7 +495,7 @@ namespace DalreMex
 
             foreach (Modeling.GalronexVisual3D rbv in originalShowItems)
             {
-                rbv.SectionSimulationMode = true;
+                rbv.SectionSimulationMode = false;
             }
             something_change = false;
             return result;

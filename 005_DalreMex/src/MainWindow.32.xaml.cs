@@ -81,6 +81,7 @@ namespace DalreMex
             // The stages below move by Section; a case with aligners opens view-only, where bases and trim lines
             // would follow the view-only slider instead. The button's export gives the slider back at the end.
             var viewOnlySliderVisibility = ViewOnlySectionsSlider.Visibility;
+            var showTrimLine = MainViewModel.ShowTrimLine;
             ViewOnlySectionsSlider.Visibility = Visibility.Collapsed;
 
             ViewPort1.DisableIPR = true;
@@ -599,8 +600,11 @@ namespace DalreMex
                 System.Diagnostics.Process.Start(pathToSave);
                 ViewPort1.DisableIPR = false;
                 ViewOnlySectionsSlider.Visibility = viewOnlySliderVisibility;
-                // The bases take the slider's stage again, as on the preview before the export.
-                MainViewModel.RefreshGum();
+                // The bases and their trim lines take the slider's stage again, as the preview's own buttons pose them.
+                MainViewModel.RefreshGum(true);
+                MainViewModel.ShowTrimLine = showTrimLine;
+                foreach (var b in MainViewModel.Bases)
+                    b.RefreshTrimLine();
                 MainViewModel.Update(false);
             }
 

@@ -600,8 +600,9 @@ namespace DalreMex
                 System.Diagnostics.Process.Start(pathToSave);
                 ViewPort1.DisableIPR = false;
                 ViewOnlySectionsSlider.Visibility = viewOnlySliderVisibility;
-                // The bases and their trim lines take the slider's stage again, as the preview's own buttons pose them.
-                MainViewModel.RefreshGum(true);
+                // On the preview the bases and their trim lines take the slider's stage again, as its own buttons pose them.
+                if (viewOnlySliderVisibility == Visibility.Visible)
+                    MainViewModel.RefreshGum(true);
                 MainViewModel.ShowTrimLine = showTrimLine;
                 foreach (var b in MainViewModel.Bases)
                     b.RefreshTrimLine();

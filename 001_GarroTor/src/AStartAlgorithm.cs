@@ -163,6 +163,7 @@ namespace GarroTor
                             internal_list[id].EstimateCost = EuclideanHeuristic(internal_list[id], goalPath);
                             internal_list[id].Path = new List<Tuple<int, int, Vector3d>>(startPath.Path);
                             internal_list[id].Path.Add(new Tuple<int, int, Vector3d>(id, eId, Mesh1.GetVertex(id)));
+                            _reorder_open_set();
                         }
                     }
                 }
@@ -287,7 +288,11 @@ namespace GarroTor
             foreach (var point in open_set_edges_search[eId])
             {
                 PathPoint newPathPoint = new PathPoint();
-                if (_close_set_search.ContainsKey(point)) return;
+                if (_close_set_search.ContainsKey(point))
+                {
+                    n++;
+                    continue;
+                }
 
                 if (!_open_set_points_search.ContainsKey(point))
                 {
@@ -329,6 +334,7 @@ namespace GarroTor
                         _internal_list[point].EstimateCost = EuclideanHeuristic(_internal_list[point], end);
                         _internal_list[point].Path = new List<Tuple<int, int, Vector3d>>(current.Path);
                         _internal_list[point].Path.Add(new Tuple<int, int, Vector3d>(-1, eId, point));
+                        _reorder_open_set();
                     }
                 }
                 n++;
@@ -397,11 +403,20 @@ namespace GarroTor
                             _internal_list[point].EstimateCost = EuclideanHeuristic(_internal_list[point], end);
                             _internal_list[point].Path = new List<Tuple<int, int, Vector3d>>(current.Path);
                             _internal_list[point].Path.Add(new Tuple<int, int, Vector3d>(-1, eId, point));
+                            _reorder_open_set();
                         }
                     }
                     n++;
                 }
             }
+        }
+
+        private void _reorder_open_set()
+        {
+            C5IntervalHeap<PathPoint> rebuilt = new C5IntervalHeap<PathPoint>(new PathPointComparer());
+            foreach (PathPoint p in open_set)
+                rebuilt.Insert(p);
+            open_set = rebuilt;
         }
 
         private double ManhattanHeuristic(PathPoint start, PathPoint goal)

@@ -1,11 +1,12 @@
 // Stand-in for C5's IntervalHeap<T>, written from the project's calls: a binary min-heap behind the called members.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 
 namespace C5
 {
     /// <summary>A priority queue ordered by the comparer; equal items are all kept.</summary>
-    public class IntervalHeap<T>
+    public class IntervalHeap<T> : IEnumerable<T>
     {
         private readonly IComparer<T> _comparer;
         private readonly List<T> _items = new List<T>();
@@ -59,6 +60,11 @@ namespace C5
             }
             return min;
         }
+
+        /// <summary>The items in no set order.</summary>
+        public IEnumerator<T> GetEnumerator() => _items.GetEnumerator();
+
+        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
         private void Swap(int a, int b)
         {

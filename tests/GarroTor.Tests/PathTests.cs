@@ -42,6 +42,19 @@ public class PathTests
         foreach (var (prev, step) in path.Zip(path.Skip(1), (p, q) => (p.Item1, q)))
             Assert.Equal(new[] { prev, step.Item1 }.OrderBy(v => v), new[] { mesh.GetEdgeV(step.Item2).a, mesh.GetEdgeV(step.Item2).b }.OrderBy(v => v));
         Assert.Equal(2 * System.Math.Sqrt(2) + 1, Length(path), 9);
+        // On a 3 x 3 grid with raised vertices a cheaper route reaches nodes already queued; the shortest walk still wins.
+        var z = new double[] { 2, 0, 3, 0, 2, 0, 0, 0, 0 };
+        var hilly = new DMesh3();
+        for (int v = 0; v < 9; v++)
+            hilly.AppendVertex(new Vector3d(v % 3, v / 3, z[v]));
+        foreach (int a in new[] { 0, 1, 3, 4 })
+        {
+            hilly.AppendTriangle(a, a + 1, a + 4);
+            hilly.AppendTriangle(a, a + 4, a + 3);
+        }
+        path = GeodesicTools.GetPath(hilly, 3, 2);
+        Assert.Equal(new[] { 3, 7, 8, 5, 2 }, path.Select(p => p.Item1));
+        Assert.Equal(6.576491, Length(path), 6);
     }
 
     [Fact]

@@ -274,9 +274,8 @@ namespace GarroTor
             var count1 = 0;
             foreach (Point3D point in polygon2)
             {
-                // The last segment points to index Count, one past the last point, instead of
-                // wrapping back to 0.
-                geometry.AddSegment(count1, ++count1);
+                // The last segment wraps back to index 0, closing the contour.
+                geometry.AddSegment(count1, ++count1 % polygon2.Count());
             }
 
             HelixToolkit.Wpf.MeshBuilder builder = new HelixToolkit.Wpf.MeshBuilder(false, false);

@@ -255,22 +255,27 @@ namespace GarroTor
         #region Geometrical operation
         public static MeshGeometry3D DMesh3ToGeometry3D(DMesh3 mesh)
         {
-            // The points are filled in the order the vertices are enumerated, while triangle
-            // indices are vertex ids. The two match only when the mesh ids are compact, with no
-            // removed vertices leaving gaps.
+            // The points are filled in the order the vertices are enumerated, and triangle
+            // vertex ids are mapped to those point positions, so gaps left by removed vertices
+            // are skipped.
             Point3DCollection points = new Point3DCollection();
             Int32Collection indices = new Int32Collection();
+            int[] vertexMap = new int[mesh.MaxVertexID];
 
-            foreach (var point in mesh.Vertices())
+            foreach (int vid in mesh.VertexIndices())
+            {
+                vertexMap[vid] = points.Count;
+                Vector3d point = mesh.GetVertex(vid);
                 points.Add(new Point3D(point.x, point.y, point.z));
+            }
 
             foreach (var triangleIndex in mesh.TriangleIndices())
             {
                 var triangleVertex = mesh.GetTriangle(triangleIndex);
 
-                indices.Add(triangleVertex[0]);
-                indices.Add(triangleVertex[1]);
-                indices.Add(triangleVertex[2]);
+                indices.Add(vertexMap[triangleVertex[0]]);
+                indices.Add(vertexMap[triangleVertex[1]]);
+                indices.Add(vertexMap[triangleVertex[2]]);
             }
 
             // Make the mesh
@@ -388,18 +393,18 @@ namespace GarroTor
                 transform[2, 0], transform[2, 1], transform[2, 2], transform[2, 3],
                 transform[3, 0], transform[3, 1], transform[3, 2], transform[3, 3]);
 
-            // Vertex ids are taken as 0 to VertexCount - 1, which matches the source only when its
-            // ids are compact.
-            for (int i = 0; i < mesh.VertexCount; i++)
+            // Only live source vertex ids are visited, and each is mapped to its new id in the
+            // result.
+            int[] vertexMap = new int[mesh.MaxVertexID];
+            foreach (int i in mesh.VertexIndices())
             {
                 Vector3d vertexPos = mesh.GetVertex(i);
                 vertexPos = TransformVertex(vertexPos, t);
-                result.AppendVertex(new NewVertexInfo(vertexPos));
+                vertexMap[i] = result.AppendVertex(new NewVertexInfo(vertexPos));
             }
 
-            // Triangles are copied with their original vertex ids, which stay valid only because
-            // the vertices above were appended in the same id order.
-            foreach (Index3i triangle in mesh.Triangles()) result.AppendTriangle(triangle);
+            // Triangles are copied through the same id map, so they refer to the new vertices.
+            foreach (Index3i triangle in mesh.Triangles()) result.AppendTriangle(new Index3i(vertexMap[triangle.a], vertexMap[triangle.b], vertexMap[triangle.c]));
             return result;
         }
 

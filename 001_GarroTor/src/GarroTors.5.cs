@@ -68,7 +68,6 @@ namespace GarroTor
                                 angle = Math.PI;
                                 rotation = new Quaterniond(Vector3d.AxisX, angle * 180 / Math.PI);
                                 translate = new Vector3d(position.x, position.y - box.Height, position.z);
-                                MeshTransforms.Rotate(slot, box.Center, rotation);
                             }
                             else
                             {

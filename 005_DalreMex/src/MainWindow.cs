@@ -442,7 +442,7 @@ namespace DalreMex
                     // After normalising, the .pts line holds the position, the unit direction and
                     // the section, all rounded to 6 decimals.
                     v.Normalize();
-                    sw.WriteLine($"{Math.Round(pt.X, 6)},{Math.Round(pt.Y, 6)},{Math.Round(pt.Z, 6)},{Math.Round(v.X, 6)},{Math.Round(v.Y, 6)},{Math.Round(v.Z, 6)},{point.Section}");
+                    sw.WriteLine(FormattableString.Invariant($"{Math.Round(pt.X, 6)},{Math.Round(pt.Y, 6)},{Math.Round(pt.Z, 6)},{Math.Round(v.X, 6)},{Math.Round(v.Y, 6)},{Math.Round(v.Z, 6)},{point.Section}"));
                     sw2.WriteLine($"{Math.Round(pt.X, 6)} {Math.Round(pt.Y, 6)} {Math.Round(pt.Z, 6)}");
                     // This writes each point moved one unit along the exported direction.
                     sw3.WriteLine($"{Math.Round(pt.X + v.X, 6)} {Math.Round(pt.Y + v.Y, 6)} {Math.Round(pt.Z + v.Z, 6)}");

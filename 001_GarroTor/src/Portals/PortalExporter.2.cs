@@ -248,7 +248,7 @@ namespace GarroTor.Portals
 
         /// <summary>
         /// Writes one line per point: x, y, z, then the unit normal, then the section, rounded to 6
-        /// decimals. The current culture may change the decimal separator.
+        /// decimals. Numbers are written with the invariant culture.
         /// </summary>
         internal void ExportTrimLine(string fileName)
         {
@@ -270,7 +270,7 @@ namespace GarroTor.Portals
                     var v_normF = new Vector3D(pOF.X - pVF.X, pOF.Y - pVF.Y, pOF.Z - pVF.Z);
                     // Normalize on a zero vector yields NaN components, which are written as-is.
                     v_normF.Normalize();
-                    file.WriteLine(string.Format("{0},{1},{2},{3},{4},{5},{6}", Math.Round(pVF.X, 6), Math.Round(pVF.Y, 6), Math.Round(pVF.Z, 6), Math.Round(v_normF.X, 6), Math.Round(v_normF.Y, 6), Math.Round(v_normF.Z, 6), point.Section));
+                    file.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", Math.Round(pVF.X, 6), Math.Round(pVF.Y, 6), Math.Round(pVF.Z, 6), Math.Round(v_normF.X, 6), Math.Round(v_normF.Y, 6), Math.Round(v_normF.Z, 6), point.Section));
                 }
             }
             // _exportXYZPoints is only ever set to false here, so this branch never runs.

@@ -12,6 +12,8 @@ public class HelperTests
     {
         var file = new CaseFileData { CaseId = 2070529, Arch = "L", AlignerNumber = 3, PatientName = "Dana Fielding" };
         Assert.Equal(("Lower_Aligner_3.stl", "D.FIEL-L-70529-3"), (file.FileName, file.Tag));
+        file.PatientName = " Dana Fielding";
+        Assert.Equal("D.FIEL-L-70529-3", file.Tag);
         file = new CaseFileData { CaseId = 6012, Arch = "U", AlignerNumber = 12, PatientName = "Cherilyn" };
         Assert.Equal(("Upper_Aligner_12.stl", "Cheril-U-6012-12"), (file.FileName, file.Tag));
         Assert.Equal("N/A-U-6012-12", new CaseFileData { CaseId = 6012, Arch = "U", AlignerNumber = 12 }.Tag);

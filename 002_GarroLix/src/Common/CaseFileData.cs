@@ -45,7 +45,7 @@ namespace GarroLix.Common
             {
                 name = "N/A";
             }
-            var nameSplit = name.Split(' ');
+            var nameSplit = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             string tag;
             var caseIdStr = CaseId.ToString(CultureInfo.InvariantCulture);
             // A leading "20" is dropped from the case number, so 20116141 becomes 116141.
@@ -53,8 +53,8 @@ namespace GarroLix.Common
             {
                 caseIdStr = caseIdStr.Substring(2);
             }
-            // Uses only the first two words of the name; an empty first word, as with a leading
-            // space, throws at Substring.
+            // Uses only the first two words of the name; empty words, as from a leading
+            // space, are skipped.
             if (nameSplit.Length >= 2)
             {
                 var lastName = nameSplit[1].ToUpperInvariant();

@@ -36,6 +36,13 @@ public class JawTests
         // Rays from inside the horseshoe meet both arms and the front but not the open back (+z).
         Assert.True(jaw.position_founded);
         Assert.Equal((1, 0, 1, -1, 0), (jaw.axis, jaw.x_pos, jaw.y_pos, jaw.z_pos, jaw.Position));
+        // The same slab turned to be thinnest along x is found on that axis.
+        var turned = Meshes.Arch(0, 10);
+        foreach (int v in turned.VertexIndices().ToList())
+            turned.SetVertex(v, new Vector3d(turned.GetVertex(v).y, turned.GetVertex(v).x, turned.GetVertex(v).z));
+        var side = new JawModel(turned);
+        Assert.True(side.position_founded);
+        Assert.Equal((0, 1, 0, -1), (side.axis, side.x_pos, side.y_pos, side.z_pos));
         var shell = jaw.Hollow(2);
         var inner = Enumerable.Range(jaw.Model.MaxVertexID, shell.MaxVertexID - jaw.Model.MaxVertexID).Select(shell.GetVertex).ToList();
         Assert.Equal(jaw.Model.Vertices(), shell.Vertices().Take(jaw.Model.VertexCount));

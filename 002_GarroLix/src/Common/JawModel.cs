@@ -222,9 +222,9 @@ namespace GarroLix.Common
     public JawModel(JawModel copy)
     {
       position = copy.position;
-      // The mesh object is shared with the source, not duplicated. fileName and toothPosition are
+      // The mesh object is duplicated from the source. fileName and toothPosition are
       // not copied and keep their defaults.
-      model = copy.model;
+      model = copy.model == null ? null : new DMesh3Splitteable(copy.model);
       wasCutted = copy.wasCutted;
       wasCuttedAutomaticaly = copy.wasCuttedAutomaticaly;
       x_pos = copy.x_pos;
@@ -566,8 +566,8 @@ namespace GarroLix.Common
           break;
         case 0: // (zy) plane
                 //y = -1 y = 1  z = -1 z = 1 respect to center
-          double a_width = box.Height / 2 - 0.25;
-          // This case takes its inset from the box height even though the probes move along x.
+          double a_width = box.Width / 2 - 0.25;
+          // This case takes its inset from the box width, since the probes move along x.
           Vector3d b1 = new Vector3d(g_center.x + a_width, g_center.y, g_center.z);
           Vector3d b2 = new Vector3d(g_center.x - a_width, g_center.y, g_center.z);
           //y+ zy maximum
@@ -921,7 +921,7 @@ namespace GarroLix.Common
           break;
         case 0: // (zy) plane
                 //y = -1 y = 1  z = -1 z = 1 respect to center
-          double a_width = box.Height / 2 - 0.25;
+          double a_width = box.Width / 2 - 0.25;
           Vector3d b1 = new Vector3d(g_center.x + a_width, g_center.y, g_center.z);
           Vector3d b2 = new Vector3d(g_center.x - a_width, g_center.y, g_center.z);
           //y+ zy maximum
@@ -1120,14 +1120,15 @@ namespace GarroLix.Common
 
         Vector3d max, move, move2;
         double thick = ComputeBaseThickness(x_pos, y_pos, z_pos, axis);
+        // Without a measured base thickness no plane is built and false is returned.
+        if (thick < 0) return false;
         switch (axis)
         {
           case 1: // (xy) plane
-            // The plane sits 0.5 below the measured base thickness, so the cut stays inside the
-            // base. If ComputeBaseThickness returned -1, thick becomes -1.5 and the plane falls
-            // below box.Min.
+            // The plane sits 0.5 below the measured base thickness, taken from the base face, so
+            // the cut stays inside the base.
             thick = thick - 0.5;
-            max = new Vector3d(box.Min.x, box.Min.y + thick, box.Min.z);
+            max = new Vector3d(box.Min.x, y_pos == -1 ? box.Min.y + thick : box.Max.y - thick, box.Min.z);
             move = new Vector3d(max.x + 0.5, max.y, max.z);
             move2 = new Vector3d(max.x, max.y, max.z + 0.5);
             // Three points spaced 0.5 apart in the two in-plane directions define a plane
@@ -1137,14 +1138,14 @@ namespace GarroLix.Common
             break;
           case 0: // (zy) plane
             thick = thick - 0.5;
-            max = new Vector3d(box.Min.x + thick, box.Min.y, box.Min.z);
+            max = new Vector3d(x_pos == -1 ? box.Min.x + thick : box.Max.x - thick, box.Min.y, box.Min.z);
             move = new Vector3d(max.x, max.y + 0.5, max.z);
             move2 = new Vector3d(max.x, max.y, max.z + 0.5);
             pl = new Plane3d(max, move, move2);
             break;
           default: // (xz) plane
             thick = thick - 0.5;
-            max = new Vector3d(box.Min.x, box.Min.y, box.Min.z + thick);
+            max = new Vector3d(box.Min.x, box.Min.y, z_pos == -1 ? box.Min.z + thick : box.Max.z - thick);
             move = new Vector3d(max.x + 0.5, max.y, max.z);
             move2 = new Vector3d(max.x, max.y + 0.5, max.z);
             pl = new Plane3d(max, move, move2);
@@ -1246,9 +1247,8 @@ namespace GarroLix.Common
           division = y == 0 ? box.Center.y : box.Center.z;
           double b = x == -1 ? box.Min.x - 0.2 : box.Max.x + 0.2;
           double _x_min = x == -1 ? b + 1000 : b - 1000;
-          // Here the base face is chosen by the z sign while the ray runs along x. The projection
-          // below still uses x.
-          double _between_minmax = z == -1 ? box.Min.x : box.Max.x;
+          // Here the base face is chosen by the x sign, matching the ray that runs along x.
+          double _between_minmax = x == -1 ? box.Min.x : box.Max.x;
           @max = y == -1 ? box.Min.y + begin : box.Max.y - begin;
           @min = z == -1 ? box.Min.z + begin : box.Max.z - begin;
           start = y == 0 ? new Vector3d(b, division, @min) : new Vector3d(b, @max, division);
@@ -1643,7 +1643,7 @@ namespace GarroLix.Common
           }
           break;
         case 0: // (zy) plane
-          double a_width = box.Height / 2 - 0.25;
+          double a_width = box.Width / 2 - 0.25;
           Vector3d b1 = new Vector3d(g_center.x + a_width, g_center.y, g_center.z);
           Vector3d b2 = new Vector3d(g_center.x - a_width, g_center.y, g_center.z);
           Vector3d a_max = new Vector3d(b1.x, b1.y + 1000, b1.z);
@@ -3114,7 +3114,7 @@ namespace GarroLix.Common
               break;
           }
 
-          if (inters.Count > 0)
+          if (inters.Count > 0 && fileName != null)
           {
             foreach (Vector3d v in inters)
               if (centro_loop.Distance(v) > min_distance)

@@ -96,9 +96,9 @@ namespace GarroLix
                         }
                     }
                 }
-                // ObjectId is read from the first tooth whose index equals result, so a tooth with
-                // that index has to be present.
-                objectId = Teeth.Values.FirstOrDefault(p => p.Index == result).ObjectId;
+                // ObjectId is read from the first tooth whose index equals result, and stays null
+                // when no tooth has that index.
+                objectId = Teeth.Values.FirstOrDefault(p => p.Index == result)?.ObjectId;
                 return result;
             }
             else
@@ -129,9 +129,9 @@ namespace GarroLix
                         }
                     }
                 }
-                // The same requirement holds on the lower arch: a tooth with the chosen index has
-                // to be present before ObjectId is read.
-                objectId = Teeth.Values.FirstOrDefault(p => p.Index == result).ObjectId;
+                // The same reading applies on the lower arch, with a null ObjectId when no tooth
+                // has the chosen index.
+                objectId = Teeth.Values.FirstOrDefault(p => p.Index == result)?.ObjectId;
                 return result;
             }
         }
@@ -285,12 +285,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x, box.Center.y + box.Depth / 4, box.Center.z);
                                     if (xl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, -1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, -1000);
                                         else direction = new Vector3d(origin.x, origin.y, 1000);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, 1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, 1000);
                                         else direction = new Vector3d(origin.x, origin.y, -1000);
                                     }
                                 }
@@ -299,12 +299,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x, box.Center.y - box.Depth / 4, box.Center.z);
                                     if (xl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, 1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, 1000);
                                         else direction = new Vector3d(origin.x, origin.y, -1000);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, -1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, -1000);
                                         else direction = new Vector3d(origin.x, origin.y, 1000);
                                     }
                                 }
@@ -421,12 +421,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x + box.Depth / 4, box.Center.y, box.Center.z);
                                     if (yl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, -1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, -1000);
                                         else direction = new Vector3d(origin.x, origin.y, 1000);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, 1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, 1000);
                                         else direction = new Vector3d(origin.x, origin.y, -1000);
                                     }
                                 }
@@ -435,12 +435,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x - box.Depth / 4, box.Center.y, box.Center.z);
                                     if (yl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, 1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, 1000);
                                         else direction = new Vector3d(origin.x, origin.y, -1000);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, origin.y, -1000);
+                                        if (index <= 24) direction = new Vector3d(origin.x, origin.y, -1000);
                                         else direction = new Vector3d(origin.x, origin.y, 1000);
                                     }
                                 }
@@ -557,12 +557,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x + box.Depth / 4, box.Center.y, box.Center.z);
                                     if (zl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, -1000, origin.z);
+                                        if (index <= 24) direction = new Vector3d(origin.x, -1000, origin.z);
                                         else direction = new Vector3d(origin.x, 1000, origin.z);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, 1000, origin.z);
+                                        if (index <= 24) direction = new Vector3d(origin.x, 1000, origin.z);
                                         else direction = new Vector3d(origin.x, -1000, origin.z);
                                     }
                                 }
@@ -571,12 +571,12 @@ namespace GarroLix
                                     origin = new Vector3d(box.Center.x - box.Depth / 4, box.Center.y, box.Center.z);
                                     if (zl_pos > 0)
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, 1000, origin.z);
+                                        if (index <= 24) direction = new Vector3d(origin.x, 1000, origin.z);
                                         else direction = new Vector3d(origin.x, -1000, origin.z);
                                     }
                                     else
                                     {
-                                        if (index <= 8) direction = new Vector3d(origin.x, -1000, origin.z);
+                                        if (index <= 24) direction = new Vector3d(origin.x, -1000, origin.z);
                                         else direction = new Vector3d(origin.x, 1000, origin.z);
                                     }
                                 }

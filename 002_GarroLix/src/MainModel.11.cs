@@ -336,9 +336,9 @@ namespace GarroLix
                                     }
                                     else
                                     {
-                                        // This start point is identical to the one in the yl_pos >
-                                        // 0 branch above, including the -Height/12 on y.
-                                        rayStart = new Vector3d(bounds.Center.x - bounds.Depth / 6, bounds.Center.y - bounds.Height / 12, bounds.Center.z);
+                                        // This start point differs from the one in the yl_pos >
+                                        // 0 branch above only in the +Height/12 on y.
+                                        rayStart = new Vector3d(bounds.Center.x - bounds.Depth / 6, bounds.Center.y + bounds.Height / 12, bounds.Center.z);
                                         if (getToothPosition(objectId) == 1) rayEnd = new Vector3d(rayStart.x, rayStart.y, -1000);
                                         else rayEnd = new Vector3d(rayStart.x, rayStart.y, 1000);
                                     }

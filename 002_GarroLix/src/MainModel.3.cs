@@ -206,20 +206,20 @@ namespace GarroLix
             }
 
             // Contours are assigned only when the closed polygon count equals the number of teeth
-            // that are not extracted; otherwise this base is recorded as false and
+            // of this base's arch that are not extracted; otherwise this base is recorded as false and
             // LoopTeethPairsInGum is left untouched.
-            if (polygons.Count == Teeth.Where(p => !p.Value.Extracted).Count())
+            if (polygons.Count == Teeth.Where(p => !p.Value.Extracted && p.Value.Arch == b.Value.Arch).Count())
             {
-                foreach (var tooth in Teeth.Where(p => !p.Value.Extracted))
+                foreach (var tooth in Teeth.Where(p => !p.Value.Extracted && p.Value.Arch == b.Value.Arch))
                 {
-                    // Every non-extracted tooth is matched against this base, whatever its arch,
+                    // Every non-extracted tooth of this base's arch is matched against this base
                     // and writes its own ToothEdge and ReChargedToothEdge.
                     Task task = TaskEx.Run(() => assignContoursByTooth(b, tooth, polygons, auxD));
                     tasks.Add(task);
                 }
                 Task.WaitAll(tasks.ToArray());
 
-                foreach (var tooth in Teeth.Where(p => !p.Value.Extracted))
+                foreach (var tooth in Teeth.Where(p => !p.Value.Extracted && p.Value.Arch == b.Value.Arch))
                 {
                     List<int> contour = tooth.Value.ReChargedToothEdge.Select(p => p.Key).ToList();
                     // Dictionary.Add throws if the tooth already has a loop, so running this twice
@@ -229,7 +229,7 @@ namespace GarroLix
             }
 
             lock (keyValues)
-                keyValues.Add(b.Key, polygons.Count == Teeth.Where(p => !p.Value.Extracted).Count());
+                keyValues.Add(b.Key, polygons.Count == Teeth.Where(p => !p.Value.Extracted && p.Value.Arch == b.Value.Arch).Count());
         }
 
         private void assignContoursByTooth(KeyValuePair<string, Base> b, KeyValuePair<string, Tooth> tooth, List<PolyLine3d> polygons, IDictionary<Vector3d, int> auxD)

@@ -153,9 +153,9 @@ namespace GarroLix
             else
                 tooth.GumPoints = new Dictionary<int, GumPoint>();
 
-            // An extracted tooth is left with an empty dictionary so that the merge sees no points
-            // for it.
-            if (tooth.Extracted)
+            // In the modified model an extracted tooth is left with an empty dictionary so that the
+            // merge sees no points for it.
+            if (tooth.Extracted && !original_model)
                 return;
 
 
@@ -337,9 +337,9 @@ namespace GarroLix
             // Uses the first base of the arch. The return value reports whether that base had a
             // transformation entry.
             string objectId = Bases.Where(p => p.Value.Arch == arch).FirstOrDefault().Key;
-            if (GumDataTransformations.ContainsKey(objectId))
+            if (objectId != null && GumDataTransformations.ContainsKey(objectId))
                 GumDataTransformations[objectId].Clear();
-            return GumDataTransformations.ContainsKey(objectId);
+            return objectId != null && GumDataTransformations.ContainsKey(objectId);
         }
         
         /// <summary>

@@ -57,17 +57,17 @@ namespace GarroLix
             {
                 foreach (var alignerToPrint in AlignersToPrint)
                 {
-                    // The patient name must hold at least two space-separated words, with a
-                    // non-empty first word, because both [0] and [1] are indexed. A single word
-                    // throws.
-                    string[] nameSplitted = CaseInfo.PatientName.Split(' ');
+                    // The patient name must have a first word, because [0] is indexed; empty words,
+                    // as from a leading space, are skipped. When there is no second word, that
+                    // part of the label is left empty.
+                    string[] nameSplitted = CaseInfo.PatientName.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     // This is the human-readable label: the first letter of the first word, a
                     // space, up to 4 letters of the second word, the public order id, and the
                     // index padded to two digits. For example, a second word of 7 letters and
                     // index 3 give "X Abcd-<id>-03". Indices of 100 and above print 3 digits.
                     string caseCode =
                                         nameSplitted[0].Substring(0, 1) + " " +
-                                        ((nameSplitted[1].Length > 4) ? nameSplitted[1].Substring(0, 4) : nameSplitted[1]) +
+                                        ((nameSplitted.Length < 2) ? "" : (nameSplitted[1].Length > 4) ? nameSplitted[1].Substring(0, 4) : nameSplitted[1]) +
                                         "-" + TorviLio.Utils.GetOrderPublicId(CaseInfo.CaseNumber) +
                         "-" + String.Format("{0:00}", alignerToPrint.AlignerIndex);
                     // This compact code feeds the QR path: "U" or "L", then the order id, then the
@@ -309,9 +309,9 @@ namespace GarroLix
                     }
                     break;
                 case 0: /* On rayonne suivant l'axe z */
-                    // This reuses half the Height minus 2 as the offset along x, even though this
-                    // branch is selected by the width.
-                    double h = (uBaseBox.Height / 2 - 2);
+                    // This uses half the Width minus 2 as the offset along x, the side that
+                    // selects this branch.
+                    double h = (uBaseBox.Width / 2 - 2);
                     Vector3d x_d = new Vector3d(o.x + h, o.y, o.z);
                     Vector3d xb = new Vector3d(o.x - h, o.y, o.z);
                     Vector3d yd_xd = new Vector3d(x_d.x, x_d.y + 1000, x_d.z);

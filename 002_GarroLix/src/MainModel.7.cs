@@ -452,7 +452,7 @@ namespace GarroLix
             {
                 // When reduce is set, the mesh is brought to an edge length of about 0.1 before
                 // hollowing, and the reduced copy replaces the plain copy.
-                Reducer reducer = new Reducer(model);
+                Reducer reducer = new Reducer(new_model);
                 reducer.ReduceToEdgeLength(0.1);
 
                 new_model = new DMesh3Splitteable(reducer.Mesh, true);
@@ -719,6 +719,7 @@ namespace GarroLix
                 if (decomp)
                 {
                     Vector3d point = Teeth.Values.FirstOrDefault(p => p.Index == positions[arc].a).Model.GetVertex(positions[arc].b);
+                    dir = Vector3d.Zero;
                     Vector3d vert1 = new Vector3d();
                     Vector3d vert2 = new Vector3d();
                     Vector3d vert3 = new Vector3d();
@@ -767,6 +768,10 @@ namespace GarroLix
 
 
                     transformDMesh3(mesh, t, Vector3d.Zero);
+                    if (!Marks.ContainsKey(aligner))
+                        Marks[aligner] = new List<DMesh3>();
+                    Marks[aligner].Add(mesh);
+                    result = true;
                 }
             }
             return result;

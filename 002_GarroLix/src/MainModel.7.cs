@@ -681,6 +681,8 @@ namespace GarroLix
             foreach (var i in Bases.Values)
             {
                 a = lookingForToothToMark(i.Arch, out end_tooth);
+                // An arch without a tooth of the chosen index gets no mark.
+                if (end_tooth == null) continue;
                 b = getIndexForMarkInTooth(Teeth[end_tooth].Index);
                 positions.Add(i.Arch, new Index2i(a, b));
             }
@@ -706,6 +708,7 @@ namespace GarroLix
                 // RecordCompleteAligners.
                 Arches arc = (Arches)(i % 2 == 0 ? 1 : 0);
                 int aligner = i / 2;
+                if (!positions.ContainsKey(arc)) continue;
 
                 Vector3d t;
                 Vector3d r;

@@ -16,8 +16,8 @@ namespace GarroLix {
         /// <summary>
         /// Stamps the aligner's sequence number as solid text on the tooth chosen by
         /// lookingForToothToMark. The aligner is copied into a new mesh and the text is appended to
-        /// that copy. If the tooth's aligner transform cannot be decomposed, the input mesh is
-        /// returned unchanged and without a mark.
+        /// that copy. If no tooth has the chosen index, or the tooth's aligner transform cannot be
+        /// decomposed, the input mesh is returned unchanged and without a mark.
         /// </summary>
         public DMesh3 AddingMarkToAligner(DMesh3 aligner, int aligner_index, Arches arc) {
             WriteOptions wo = new WriteOptions() { bWriteBinary = true };
@@ -39,6 +39,7 @@ namespace GarroLix {
             int i;
             string tooth;
             i = lookingForToothToMark(arc, out tooth);
+            if (tooth == null) return aligner;
             // This is a vertex index into Teeth[tooth].Model, and the vertex lookup below relies
             // on that.
             int IndexForToothInAligner = getIndexForMarkInTooth(Teeth[tooth].Index);
@@ -361,10 +362,10 @@ namespace GarroLix {
                             angleY = yu_pos == 1 ? Math.PI / 2 : -Math.PI / 2;
                             angleZ = yu_pos == 1 ? Math.PI : 0;
                         } else {
-                            trans.y = (yl_pos == -1) ? box_mesh.Min.y + box.Depth / 2 : box_mesh.Max.y - box.Depth / 2;
+                            trans.x = (xl_pos == -1) ? box_mesh.Min.x + box.Depth / 2 : box_mesh.Max.x - box.Depth / 2;
                             angleY = yl_pos == -1 ? Math.PI / 2 : -Math.PI / 2;
                             angleZ = (xl_pos == 1) ? Math.PI / 2 : (xl_pos == 0) ? 0 : -Math.PI / 2;
-                            angleZ = (zl_pos == 1) ? angleY : Math.PI;
+                            angleZ = (zl_pos == 1) ? angleZ : Math.PI;
                         }
                         
                         // Angles are kept in radians and converted to degrees for Quaterniond. For
@@ -467,7 +468,7 @@ namespace GarroLix {
                                 markWidth = actual_width(mesh, p1, 0, ref firstCorner, ref secondCorner);
                             } else {
                                 pos.x = xl_pos == -1 ? pos.x + box_mesh.Width * 0.25 : pos.x - box_mesh.Width * 0.25;
-                                Vector3d p1 = yl_pos == -1 ? new Vector3d(pos.x, pos.y, box_mesh.Min.z + 0.2) : new Vector3d(pos.x, pos.y, box_mesh.Max.z - 0.2);
+                                Vector3d p1 = yl_pos == -1 ? new Vector3d(pos.x, box_mesh.Min.y + 0.2, pos.z) : new Vector3d(pos.x, box_mesh.Max.y - 0.2, pos.z);
                                 markWidth = actual_width(mesh, p1, 2, ref firstCorner, ref secondCorner);
                             }
                         }
@@ -581,11 +582,11 @@ namespace GarroLix {
                         } else {
                             if (xl_pos == 0) {
                                 pos.y = yl_pos == -1 ? pos.y + box_mesh.Height * 0.25 : pos.y - box_mesh.Height * 0.25;
-                                Vector3d p1 = yl_pos == -1 ? new Vector3d(pos.x, pos.y, box_mesh.Min.z + 0.2) : new Vector3d(pos.x, pos.y, box_mesh.Max.y - 0.2);
+                                Vector3d p1 = zl_pos == -1 ? new Vector3d(pos.x, pos.y, box_mesh.Min.z + 0.2) : new Vector3d(pos.x, pos.y, box_mesh.Max.z - 0.2);
                                 markWidth = actual_width(mesh, p1, 0, ref firstCorner, ref secondCorner);
                             } else {
                                 pos.x = xl_pos == -1 ? pos.x + box_mesh.Width * 0.25 : pos.x - box_mesh.Width * 0.25;
-                                Vector3d p1 = yl_pos == -1 ? new Vector3d(pos.x, pos.y, box_mesh.Min.z + 0.2) : new Vector3d(pos.x, pos.y, box_mesh.Max.y - 0.2);
+                                Vector3d p1 = zl_pos == -1 ? new Vector3d(pos.x, pos.y, box_mesh.Min.z + 0.2) : new Vector3d(pos.x, pos.y, box_mesh.Max.z - 0.2);
                                 markWidth = actual_width(mesh, p1, 1, ref firstCorner, ref secondCorner);
                             }
                         }
@@ -602,7 +603,7 @@ namespace GarroLix {
                         // This value is replaced by the side-specific calculation further down.
                         planeTextAlignment = 30 - (box.Height - 8.4 /* aligner gebiss height */);
                         if (arc == Arches.Upper) {
-                            trans.z = (yu_pos == -1) ? box_mesh.Min.z + box.Depth / 2 : box_mesh.Max.z - box.Depth / 2;
+                            trans.z = (zu_pos == -1) ? box_mesh.Min.z + box.Depth / 2 : box_mesh.Max.z - box.Depth / 2;
                             angleX = yu_pos == 1 ? Math.PI / 2 : -Math.PI / 2;
                             angleY = yu_pos == 1 ? Math.PI : 0;
                         } else {

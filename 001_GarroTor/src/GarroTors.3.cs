@@ -615,9 +615,8 @@ namespace GarroTor
             // Models saved with an older version have their text shifted by its depth along Z, so
             // that older tags keep their placement.
             var current_version = data.Version();
-            // The current version string is parsed with the machine's culture, so a comma-decimal
-            // locale can misread it.
-            if(current_version < double.Parse(TorviLio.Values.CurrentVersion))
+            // The current version string is parsed with the invariant culture, as the stored one is.
+            if(current_version < double.Parse(TorviLio.Values.CurrentVersion, System.Globalization.CultureInfo.InvariantCulture))
             {
                 Vector3d move = new Vector3d(0, 0, generatorx.Depth);
                 MeshTransforms.Translate(mesh, move);

@@ -9,6 +9,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Windows;
@@ -140,8 +141,8 @@ namespace GarroLix
         /// <summary>
         /// Picks the revision with the newest SavedDate, stores its key in LastSetupName, and
         /// returns its version number. It returns 0 when there are no revisions or the version
-        /// string is blank. double.Parse uses the current culture, so "1.5" parses differently on a
-        /// machine that uses a comma as the decimal separator.
+        /// string is blank. The version is parsed with the invariant culture, so "1.5" parses the
+        /// same on every machine.
         /// </summary>
         public double Version()
         {
@@ -158,7 +159,7 @@ namespace GarroLix
             }
             else
             {
-                return double.Parse(CloudRevisions[LastSetupName].Version);
+                return double.Parse(CloudRevisions[LastSetupName].Version, CultureInfo.InvariantCulture);
             }
         }
 

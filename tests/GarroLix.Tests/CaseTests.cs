@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
@@ -24,6 +25,11 @@ public class CaseTests
         Assert.Equal(Meshes.UpperTeeth.Concat(Meshes.LowerTeeth).OrderBy(i => i), mm.Teeth.Values.Select(t => t.Index).OrderBy(i => i));
         Assert.Equal("Setup 3", mm.LastSetupName);
         Assert.Equal(1.5, mm.Version());
+        // The stored version reads the same on a machine with a decimal comma.
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { Assert.Equal(1.5, mm.Version()); }
+        finally { CultureInfo.CurrentCulture = culture; }
         Assert.True(mm.HasAligners && mm.Teeth.Values.All(t => t.Aligners.Count == 3));
         Assert.Equal(new[] { 0f, 0.5f, 1f }, Enumerable.Range(0, 3).Select(i => mm.Teeth["l2"].GetAlignerTransform(i).Row3.x));
         // An attachment whose mesh is not in the library is dropped.

@@ -76,12 +76,12 @@ namespace GarroLix.Modeling
 				{
 					alignerIndex = Aligners.Count - 1;
 				}
+				if (alignerIndex == 0) return Matrix4f.Identity;
 
 				var currentAlignerTransform = Aligners.ElementAt(alignerIndex).Transformation;
 				if (currentAlignerTransform.Equals(Matrix4f.Zero)) currentAlignerTransform = Matrix4f.Identity;
 
-				// Reads stage alignerIndex - 1, so the list must hold at least two aligners when
-				// the index is clamped or positive.
+				// Reads stage alignerIndex - 1, which exists because alignerIndex is at least 1 here.
 				var prevAlignerTransform = Aligners.ElementAt(alignerIndex - 1).Transformation;
 				if (prevAlignerTransform.Equals(Matrix4f.Zero)) prevAlignerTransform = Matrix4f.Identity;
 

@@ -4,6 +4,7 @@ using Ionic.Zip;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -86,8 +87,8 @@ namespace GarroLix.Models
 				normals = mesh.Normals().Select(v => new Vector3f(v.x, v.y, v.z)).ToList();
 				triangles = mesh.Triangles().Select(f => new int[] { f.a, f.b, f.c }).SelectMany(x => x).ToList();
 
-				obj.Geometry.Positions = positions.Select(p => string.Join(",", string.Format("{0},{1},{2}", p.x, p.y, p.z))).ToList();
-				obj.Geometry.Normals = normals.Select(p => string.Join(",", string.Format("{0},{1},{2}", p.x, p.y, p.z))).ToList();
+				obj.Geometry.Positions = positions.Select(p => string.Join(",", string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", p.x, p.y, p.z))).ToList();
+				obj.Geometry.Normals = normals.Select(p => string.Join(",", string.Format(CultureInfo.InvariantCulture, "{0},{1},{2}", p.x, p.y, p.z))).ToList();
 				obj.Geometry.Triangles = triangles;
 			}
 

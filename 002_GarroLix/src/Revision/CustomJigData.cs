@@ -1,6 +1,7 @@
 using g3;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 
 namespace GarroLix.Revision
 {
@@ -14,7 +15,7 @@ namespace GarroLix.Revision
         public dynamic OriginalTransform { get; set; }
 
         /// <summary>
-        /// Expects a string of at least 16 comma-separated numbers, parsed with the current
+        /// Expects a string of at least 16 comma-separated numbers, parsed with the invariant
         /// culture; a non-string value fails at the cast.
         /// </summary>
         [JsonIgnore]
@@ -24,10 +25,11 @@ namespace GarroLix.Revision
             {
                 var stringSplit = (string)OriginalTransform;
                 var transArr = stringSplit.Split(',');
-                return new Matrix4f(float.Parse(transArr[0]), float.Parse(transArr[1]), float.Parse(transArr[2]), float.Parse(transArr[3]),
-                                    float.Parse(transArr[4]), float.Parse(transArr[5]), float.Parse(transArr[6]), float.Parse(transArr[7]),
-                                    float.Parse(transArr[8]), float.Parse(transArr[9]), float.Parse(transArr[10]), float.Parse(transArr[11]),
-                                    float.Parse(transArr[12]), float.Parse(transArr[13]), float.Parse(transArr[14]), float.Parse(transArr[15]));
+                var ci = CultureInfo.InvariantCulture;
+                return new Matrix4f(float.Parse(transArr[0], ci), float.Parse(transArr[1], ci), float.Parse(transArr[2], ci), float.Parse(transArr[3], ci),
+                                    float.Parse(transArr[4], ci), float.Parse(transArr[5], ci), float.Parse(transArr[6], ci), float.Parse(transArr[7], ci),
+                                    float.Parse(transArr[8], ci), float.Parse(transArr[9], ci), float.Parse(transArr[10], ci), float.Parse(transArr[11], ci),
+                                    float.Parse(transArr[12], ci), float.Parse(transArr[13], ci), float.Parse(transArr[14], ci), float.Parse(transArr[15], ci));
             }
         }
     }

@@ -62,6 +62,7 @@ namespace SyviNor.Models.Camera
             MovementSpeed = SPEED;
             MouseSensitivity = SENSITIVITY;
             Zoom = ZOOM;
+            UpdateCameraVectors();
             UpdateCameraVectorsQ();
         }
 
@@ -87,6 +88,9 @@ namespace SyviNor.Models.Camera
             Yaw = YAW;
             Pitch = PITCH;
             Front = new Vector3f(0, 0, -1);
+            MovementSpeed = SPEED;
+            MouseSensitivity = SENSITIVITY;
+            Zoom = ZOOM;
             UpdateCameraVectors();
         }
 
@@ -146,7 +150,7 @@ namespace SyviNor.Models.Camera
 
             // The sandwich q * p * q⁻¹ rotates p by Orientation. Only the vector part of the
             // result is used as the forward step.
-            Quaterniond q = Orientation * new Quaterniond(0, 1, 0, -1) * Orientation.Conjugate();
+            Quaterniond q = Orientation * new Quaterniond(0, 0, -1, 0) * Orientation.Conjugate();
             Vector3f qf = new Vector3f(q.x, q.y, q.z);
             // Strafing uses Front and a fixed world Y axis, not Orientation.
             Vector3f rightf = Front.UnitCross(new Vector3f(0, 1, 0));
@@ -186,7 +190,7 @@ namespace SyviNor.Models.Camera
                     Pitch = -89.0f;
             }
 
-            UpdateCameraVectorsQ();
+            UpdateCameraVectors();
         }
 
         // processes input received from a mouse input system.Expects the offset value in both the x and y direction.

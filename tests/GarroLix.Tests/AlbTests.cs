@@ -93,11 +93,13 @@ public class AlbTests
         const int caseId = 930002;
         var helper = new AzureHelpers(caseId);
         var temp = Path.Combine(Meshes.NewDir(), "1 G U 0.zipTemp");
-        using (var zip = new ZipFile()) { zip.AddEntry("1 G U 0.json", "{}"); zip.Save(temp); }
+        using (var zip = new ZipFile()) { zip.AddEntry("1 G U 0.json", "{}"); zip.AddEntry("parts/1 G L 0.json", "[]"); zip.Save(temp); }
         var file = new CloudData { Name = "1 G U 0.zip", LocalTempFile = temp, MD5 = Encoding.ASCII.GetBytes("0123abcd") };
         Assert.True(helper.UnZipTempFiles(new List<CloudData> { file }));
         var folder = Path.Combine(Path.GetTempPath(), "AViewer", caseId.ToString());
         Assert.Equal("{}", File.ReadAllText(Path.Combine(folder, "1 G U 0.ver1.arc")));
+        // An entry stored in a folder is unpacked beside the others.
+        Assert.Equal("[]", File.ReadAllText(Path.Combine(folder, "1 G L 0.ver1.arc")));
         Assert.Equal("0123abcd", File.ReadAllText(Path.Combine(folder, "1 G U 0.ver1.MD5")));
         Assert.False(File.Exists(temp));
     }

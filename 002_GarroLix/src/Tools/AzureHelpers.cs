@@ -254,10 +254,9 @@ namespace GarroLix.Tools
                                 var md5 = Encoding.ASCII.GetString(file.MD5);
                                 stream.Write(md5);
                             }
-                            // Directory.Delete without recursion only succeeds if the entry left
-                            // nothing else behind. An entry inside subfolders would leave those
-                            // folders and throw.
-                            Directory.Delete(tempFolder);
+                            // The temp folder is deleted recursively, so subfolders left by an
+                            // entry stored inside folders are removed as well.
+                            Directory.Delete(tempFolder, true);
                         }
                     }
                     fs.Close();

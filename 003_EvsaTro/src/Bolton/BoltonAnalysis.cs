@@ -86,10 +86,10 @@ namespace EvsaTro.Bolton
         {
             double discrepancy= 0;
             // 91.3 is the overall target ratio. Below it, the discrepancy is the maxillary excess
-            // over mandibular*0.913; otherwise it is computed the other way round.
+            // over mandibular/0.913; otherwise it is computed the other way round.
             if (GetOverallRatio() < 91.3)
             {
-                discrepancy = GetMaxillaryFullArch() - ((GetMandibullarFullArch() * 91.3) / 100);
+                discrepancy = GetMaxillaryFullArch() - ((GetMandibullarFullArch() * 100) / 91.3);
             }
             else
             {
@@ -101,10 +101,10 @@ namespace EvsaTro.Bolton
         {
             double discrepancy = 0;
             // 77.2 is the anterior target ratio. For example, with maxillary 52 and mandibular 40
-            // the ratio is 76.9 < 77.2, giving 52 - 40*0.772 = 21.12.
+            // the ratio is 76.9 < 77.2, giving 52 - 40/0.772 ≈ 0.19.
             if(GetAnteriorToothRatio()<77.2)
             {
-                  discrepancy = GetAnteriorMaxillary()-((GetAnteriorMandibular() * 77.2) / 100);
+                  discrepancy = GetAnteriorMaxillary()-((GetAnteriorMandibular() * 100) / 77.2);
             }
             else { discrepancy = GetAnteriorMandibular() - ((GetAnteriorMaxillary() * 77.2) / 100); }
             return discrepancy;

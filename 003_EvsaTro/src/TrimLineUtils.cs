@@ -121,6 +121,7 @@ namespace EvsaTro
                                                                          bool alignerExists, DMeshAABBTree3 spatialQAligner, DMesh3 alignerMesh, Arches arch)
         {
             List<Point3DVector> res = new List<Point3DVector>();
+            if (!dataStReady || !alignerExists) return res;
             // First() throws if TrimLinePoints is empty.
             PointData last_point = TrimLinePoints.First();
 

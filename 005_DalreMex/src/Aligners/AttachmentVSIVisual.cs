@@ -1155,7 +1155,7 @@ namespace DalreMex.Aligners
                                 LoadBracketPoints(b);
                             }));
                         }
-                    });
+                    }).Wait();
                 }
                 catch (Exception ex)
                 {

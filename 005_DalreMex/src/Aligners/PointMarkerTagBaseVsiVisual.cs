@@ -496,7 +496,7 @@ namespace DalreMex.Aligners
                         // Advance along segments until at least one letter size plus one gap has
                         // been covered. temptempdist keeps the length walked before the last
                         // segment.
-                        while ((tempdist < text_size + spacing) && vertexLinkIndex < line.Count)
+                        while ((tempdist < text_size + spacing) && vertexLinkIndex < line.Count - 1)
                         {
                             vertex0 = polygon.Vertices[line[vertexLinkIndex]]; vertex1 = polygon.Vertices[line[vertexLinkIndex + 1]];
                             double linedist = vertex0.Distance(vertex1);
@@ -505,11 +505,11 @@ namespace DalreMex.Aligners
                             vertexLinkIndex++;
                         }
                         // valueBetween is the part of one letter step still missing at the start
-                        // of the last segment; it is passed to Lerp between that segment's ends.
+                        // of the last segment; divided by that segment's length it is the Lerp fraction.
                         double valueBetween = text_size + spacing - temptempdist;//value to put the vertex left so the letter has a correct beginning
                         var winner = polygon.Vertices[line[vertexLinkIndex - 1]];
                         Vector3d loser = polygon.Vertices[line[vertexLinkIndex]];
-                        vertex0 = Vector3d.Lerp(winner, loser, valueBetween);
+                        vertex0 = Vector3d.Lerp(winner, loser, valueBetween / winner.Distance(loser));
                         textPoints.Add(vertex0);
                         // Carry the leftover length of the current segment into the next letter.
                         tempdist = loser.Distance(vertex0);
@@ -518,6 +518,7 @@ namespace DalreMex.Aligners
                     catch (Exception ex)
                     {
                         Console.WriteLine(ex.Message);
+                        break;
                     }
 
                 }

@@ -102,9 +102,9 @@ namespace DalreMex
             // arch is long.
             if (GetOverallRatio() < 91.3)
             {
-                // Upper 100 and lower 90 give a ratio of 90, so the result is 100 - 90 * 91.3 /
-                // 100 = 17.83.
-                totalDiscrepancy = GetMaxillaryFullArch() - (GetMandibullarFullArch() * 91.3) / 100;
+                // Upper 100 and lower 90 give a ratio of 90, so the result is 100 - 90 * 100 /
+                // 91.3 = 1.42.
+                totalDiscrepancy = GetMaxillaryFullArch() - (GetMandibullarFullArch() * 100) / 91.3;
             }
             else
             {
@@ -119,7 +119,7 @@ namespace DalreMex
             // Same split as the overall ratio, with 77.2 as the anterior threshold.
             if (GetAnteriorToothRatio() < 77.2)
             {
-                anteriorDiscrepancy = GetAnteriorMaxillary() - (GetAnteriorMandibular() * 77.2) / 100;
+                anteriorDiscrepancy = GetAnteriorMaxillary() - (GetAnteriorMandibular() * 100) / 77.2;
             }
             else
             {

@@ -74,7 +74,7 @@ namespace DalreMex
             // captured by the last PopulateTeethMeasures.
             if (GetOverallRatio() < 91.3)
             {
-                totalDiscrepancy = GetMaxillaryFullArch() - (GetMandibullarFullArch() * 91.3) / 100;
+                totalDiscrepancy = GetMaxillaryFullArch() - (GetMandibullarFullArch() * 100) / 91.3;
             }
             else
             {
@@ -87,10 +87,10 @@ namespace DalreMex
         {
             double anteriorDiscrepancy;
             // At or above 77.2 the result is lower minus 77.2% of upper; otherwise upper minus
-            // 77.2% of lower.
+            // lower divided by 0.772.
             if (GetAnteriorToothRatio() < 77.2)
             {
-                anteriorDiscrepancy = GetAnteriorMaxillary() - (GetAnteriorMandibular() * 77.2) / 100;
+                anteriorDiscrepancy = GetAnteriorMaxillary() - (GetAnteriorMandibular() * 100) / 77.2;
             }
             else
             {

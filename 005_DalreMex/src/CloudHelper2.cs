@@ -200,9 +200,9 @@ namespace DalreMex
                                 nmd.Write(temp.MD5);
                             }
 
-                            // Directory.Delete without recursion throws if the entry extracted
-                            // into subfolders that remain.
-                            Directory.Delete(name);
+                            // Deletes recursively so subfolders the entry extracted into are
+                            // removed too.
+                            Directory.Delete(name, true);
 
                         }
                     }

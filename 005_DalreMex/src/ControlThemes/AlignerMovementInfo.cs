@@ -302,6 +302,7 @@ namespace DalreMex.ControlThemes
 
 			// Passive is tested before the lite band, so near-zero speeds never count as Lite.
 			// With DefaultSpeed 0.25: 0.2 is Lite, 0.245 is Standard, 0.3 is Hard.
+			Hard = Standard = Lite = Passive = false;
 			if (Math.Abs(_speed) < 0.01)
 			{
 				Color = (SolidColorBrush)Application.Current.FindResource("GalronexFillBrush2");

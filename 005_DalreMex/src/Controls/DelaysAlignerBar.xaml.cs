@@ -610,7 +610,7 @@ namespace DalreMex.Controls
             var lastAligner = Tooth.SequencingDelay;
             // The next delay row starts at the tooth's sequencing delay plus the value in the last
             // DelayValue_ text box, or at the sequencing delay alone when there is none.
-            lastAligner += texts.Any() ? int.Parse(texts.LastOrDefault().Text) : 0;
+            lastAligner += texts.Any() && int.TryParse(texts.LastOrDefault().Text, out var lastDelay) ? lastDelay : 0;
 
             var spdMd = 0f;
             var spdBl = 0f;

@@ -58,9 +58,9 @@ namespace DalreMex
             for (int x = 0; x < puntos.Count - 3; x++) {
                 interpolated.AddRange(calculateBezierQuad(puntos.ElementAt(x), puntos.ElementAt(x + 1), puntos.ElementAt(x + 2), puntos.ElementAt(x + 3), step));
             }
-            // Indices 5 to 7 are fixed, so this closing segment is the last one only for exactly
-            // eight points. It also needs at least eight points.
-            interpolated.AddRange(calculateBezierQuad(puntos.ElementAt(5), puntos.ElementAt(6), puntos.ElementAt(7), puntos.ElementAt(7), step));
+            // The closing segment, from the second-to-last point to the last, repeats the last
+            // point as its own successor.
+            interpolated.AddRange(calculateBezierQuad(puntos.ElementAt(puntos.Count - 3), puntos.ElementAt(puntos.Count - 2), puntos.ElementAt(puntos.Count - 1), puntos.ElementAt(puntos.Count - 1), step));
         }
 
 		public List<Point> calculateBezierQuad(Point s1, Point s2, Point s3, Point s4, double step)

@@ -53,6 +53,7 @@ namespace DalreMex
             _window = mainWindow;
 
             ViewPort = _window.ViewPort1;
+            _bounds = Visual3DHelper.FindBounds(ViewPort.Viewport.Children);
 
             // Only teeth with OnScreen set take part, and Min throws if there are none.
             _teeth = _window.MainViewModel.AllVisuals.OfType<ToothGalronexVisual3D>().Where(p => p.OnScreen == true);
@@ -377,14 +378,16 @@ namespace DalreMex
             var tube = (TubeVisual3D)ViewPort.Children.Where(p => AttachedProperties.GetName(p) != null).FirstOrDefault(p => AttachedProperties.GetName(p).Contains("Tube"));
             if (tube != null)
             {
-                // Unlike the first drawing, no closing point is appended here, so Length can
-                // differ after a move.
+                // As in the first drawing, the closing point is appended so Length stays
+                // consistent after a move.
                 var pp = bezierMath.interpolated.Distinct().ToList();
                 Point3DCollection plot = new Point3DCollection();
                 foreach (var ppp in pp)
                 {
                     plot.Add(new Point3D(ppp.X, _coordinateY, ppp.Y));
                 }
+
+                plot.Add(new Point3D(_capturedPoints[7].X, _coordinateY, _capturedPoints[7].Y));
 
                 tube.Path = plot;
                 CurveLength(tube.Path.ToList());

@@ -408,7 +408,8 @@ namespace GarroLix
                 // Existing "_ready" files with the same name are overwritten.
                 string file = Path.Combine(directory, filename + "_ready.stl");
                 DMesh3 mesh = aligner.Model;
-                StandardMeshWriter.WriteMesh(file, mesh, writeOptions);
+                var writeResult = StandardMeshWriter.WriteMesh(file, mesh, writeOptions);
+                if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
             }
         }
 
@@ -431,7 +432,8 @@ namespace GarroLix
                 // do not overwrite each other.
                 string file = Path.Combine(directory, string.Format("{0}_ready{1}.stl", filename, textPosition));
                 DMesh3 mesh = aligner.Model;
-                StandardMeshWriter.WriteMesh(file, mesh, writeOptions);
+                var writeResult = StandardMeshWriter.WriteMesh(file, mesh, writeOptions);
+                if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
                 var timeTaken = DateTime.Now - dateTimeStart;
                 Console.WriteLine(string.Format("Processing {0} took: {1:c}", aligner.FileName, timeTaken));
             }

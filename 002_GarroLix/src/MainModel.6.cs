@@ -110,7 +110,8 @@ namespace GarroLix
                         }
                     }
                     string aligneroutPath = Path.Combine(this._exportPath, (alignerToPrint.Arch).ToString() + "Aligner_" + alignerToPrint.AlignerIndex + ".stl");
-                    StandardMeshWriter.WriteMesh(aligneroutPath, mesh, wo);
+                    var writeResult = StandardMeshWriter.WriteMesh(aligneroutPath, mesh, wo);
+                    if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
                 }
                 return true;
             }

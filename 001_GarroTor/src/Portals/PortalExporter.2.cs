@@ -228,11 +228,15 @@ namespace GarroTor.Portals
             var format = exportObj ? "obj" : "stl";
             var fileName = Path.Combine(_exportPath, AlignerFileName + "." + format);
             var fileBarName = Path.Combine(_exportBarPath, BarFileName + "." + format);
-            StandardMeshWriter.WriteMesh(fileName, Model, writeOptions);
+            var writeResult = StandardMeshWriter.WriteMesh(fileName, Model, writeOptions);
+            if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
             // The bar goes to the Repaired folder, while the aligner and retainer go to
             // AlignExport.
             if (ModelBar != null)
-                StandardMeshWriter.WriteMesh(fileBarName, ModelBar, writeOptions);
+            {
+                writeResult = StandardMeshWriter.WriteMesh(fileBarName, ModelBar, writeOptions);
+                if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
+            }
             if (TrimLinePath != null)
             {
                 // The trim-line file reuses the aligner file name, for example
@@ -242,7 +246,8 @@ namespace GarroTor.Portals
             if (ExportRetainer && ModelRetain != null && ModelRetain.VertexCount > 0)
             {
                 var fileRetainName = Path.Combine(_exportPath, RetainerFileName + "." + format);
-                StandardMeshWriter.WriteMesh(fileRetainName, ModelRetain, writeOptions);
+                writeResult = StandardMeshWriter.WriteMesh(fileRetainName, ModelRetain, writeOptions);
+                if (writeResult.code != IOCode.Ok) throw new IOException(writeResult.message);
             }
         }
 

@@ -151,6 +151,10 @@ namespace DalreMex.Extensions
             };
 
             var errorOut = g3.StandardMeshWriter.WriteMesh(name, mesh, stdparams);
+            if (errorOut.code != g3.IOCode.Ok)
+            {
+                throw new System.IO.IOException(errorOut.message);
+            }
 
         }
         public static System.Windows.Media.Media3D.Vector3D ToVector3D(this g3.Vector3d n)

@@ -1197,7 +1197,7 @@ namespace DalreMex
                                 }
                             }
                         }
-                        DownTrimLineBase.RefreshReferencePoints();
+                        (DownTrimLineBase ?? this.MainViewModel.Bases.FirstOrDefault(p => p.ParentTheModel.Arch == selectedVisualAI.ParentTheModel.Arch))?.RefreshReferencePoints();
 
 
 

@@ -30,7 +30,7 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 ComputeLowerGebissRequirementBase(arch2, "0", true, 0);
 
                 // This can be null when no visual belongs to the lower arch. The bar constructor
-                // then gets null, and the BarTagBaseID read below would throw.
+                // then gets null, and the exclusion area below is left hidden.
                 x3_del = AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                 this.mainWindow.lowerBar = new SmileBarVsiVisual(x3_del, this.mainWindow.ViewPort1, this.LowerModel, CreateContent(this.LowerBarRequirement));
                 this.mainWindow.lowerBar.LoadBestSmileFromCloud(revision);
@@ -50,8 +50,8 @@ public partial class MainViewModel : Observable, System.ComponentModel.INotifyPr
                 // The exclusion area copies the bar's final transform, taken after the cloud load,
                 // so both sit in the same place. It must run after LoadBestSmileFromCloud.
                 this.mainWindow.lowerExclusionArea.FinalTransform3D = this.mainWindow.lowerBar.FinalTransform3D;
-                // A BarTagBaseID of 1 or -1 hides the exclusion area. Any other value shows it.
-                if (x3_del.BarTagBaseID == 1 || x3_del.BarTagBaseID == -1)
+                // A missing visual or a BarTagBaseID of 1 or -1 hides the exclusion area. Any other value shows it.
+                if (x3_del == null || x3_del.BarTagBaseID == 1 || x3_del.BarTagBaseID == -1)
                 {
 
                     this.mainWindow.lowerExclusionArea.IsHidden = true;

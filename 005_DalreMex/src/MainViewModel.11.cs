@@ -58,9 +58,9 @@ namespace DalreMex
                     // LoadBestSmileFromCloud, so the bar must be loaded first or the area keeps
                     // the old placement.
                     mainWindow.upperExclusionArea.FinalTransform3D = mainWindow.upperBar.FinalTransform3D;
-                    // When BarTagBaseID is 1 or -1 the exclusion area is still built and shown,
-                    // but as a hidden visual.
-                    mainWindow.upperExclusionArea.IsHidden = refmodel.BarTagBaseID == 1 || refmodel.BarTagBaseID == -1;
+                    // When BarTagBaseID is 1 or -1, or no upper model is loaded, the exclusion
+                    // area is still built and shown, but as a hidden visual.
+                    mainWindow.upperExclusionArea.IsHidden = refmodel == null || refmodel.BarTagBaseID == 1 || refmodel.BarTagBaseID == -1;
                     mainWindow.upperExclusionArea.Show();
                     mainWindow.upperBar.IsHidden = true;
                     mainWindow.upperBar.Show();

@@ -278,7 +278,7 @@ namespace DalreMex
                 filearch = filesplit[1].StartsWith("1") || filesplit[1].StartsWith("2") ? Arches.Upper : Arches.Lower;
             }
             // With the default Arches.Both this never equals a file arch, so the warning always
-            // shows. Choosing Yes makes the button's arch win, which can also be Both.
+            // shows. Choosing Yes makes the button's arch win, unless it is Both.
             if (filearch != arches)
             {
                 var message = "File name " + s + " does not match arch type " + ((arches == Arches.Upper) ? "\"Upper\"" : "\"Lower\"") + " from import button.";
@@ -289,7 +289,8 @@ namespace DalreMex
                     _logger.Log("Skipping import of file " + s + ". Arch from name does not match Import button Arch.", LoggingLevel.INFO);
                     return;
                 }
-                filearch = arches;
+                if (arches != Arches.Both)
+                    filearch = arches;
             }
             // The cached tooth is reused while it is on the right arch. First throws if that arch
             // has no tooth loaded.
@@ -373,7 +374,7 @@ namespace DalreMex
             // as read is kept.
             if (r.Apply())
             {
-                mesh = r.Mesh;
+                mesh = new DMesh3(r.Mesh, true);
             }
 
             var vertice = mesh.Vertices().Select(v => new Point3D(v.x, v.y, v.z));

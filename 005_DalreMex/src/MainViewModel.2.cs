@@ -156,18 +156,18 @@ namespace DalreMex
                 default:
                     AuxLowerBarRequirement = new List<DMesh3>();
                     AuxUpperBarRequirement = new List<DMesh3>();
-                    LowerBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(upperText, textType);
-                    UpperBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(lowerText, textType);
+                    LowerBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(lowerText, textType);
+                    UpperBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(upperText, textType);
                     break;
 
                 case 1:
                     AuxLowerBarRequirement = new List<DMesh3>();
-                    LowerBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(upperText, textType);
+                    LowerBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(lowerText, textType);
                     break;
 
                 case 2:
                     AuxUpperBarRequirement = new List<DMesh3>();
-                    UpperBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(lowerText, textType);
+                    UpperBarRequirement = GarroTors.ComputeOrthoAutomationForAligners(upperText, textType);
                     break;
             }
         }

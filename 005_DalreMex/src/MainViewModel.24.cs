@@ -100,6 +100,13 @@ namespace DalreMex
                     wire.SetupList[setupName] = wire.WireDataValues;
                 }
             }
+            else
+            {
+                foreach (var wire in wireDatas.data)
+                {
+                    wire.SetupList[setupName] = wire.WireDataValues;
+                }
+            }
 
             // The JSON is encoded as UTF-16 (Encoding.Unicode), not UTF-8, so the service has to
             // read it in that encoding.

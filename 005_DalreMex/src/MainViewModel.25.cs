@@ -69,7 +69,7 @@ namespace DalreMex
             mainWindow.ControlsVisibility.ShowFrontViewControls(Visibility.Visible);
 
             // Cutting is switched off while transforms change and restored to its earlier state
-            // near the end. The early returns when an arch visual is missing skip that restore.
+            // near the end, and also before the early returns when an arch visual is missing.
             bool cutting_was_enabled = this.mainWindow.cuttingGroup.IsEnabled;
 
             if (cutting_was_enabled)
@@ -82,7 +82,10 @@ namespace DalreMex
 
             var upper_visual = this.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
             if (upper_visual == null)
+            {
+                this.mainWindow.cuttingGroup.IsEnabled = cutting_was_enabled;
                 return;
+            }
 
             // Stage keys advance in steps of 100, as the "* 100" scaling below and the backup
             // loop's step assume.
@@ -106,11 +109,16 @@ namespace DalreMex
                 {
                     int final_section = last.Key;
                     // Outside edit mode the end stage comes from the largest numbered aligner
-                    // label, skipping "*" labels. For example, labels "12" and "15" give 1500. A
-                    // non-numeric label other than "*" makes int.Parse throw, and an all-"*" set
-                    // makes Max throw on an empty sequence.
+                    // label, skipping "*" labels. For example, labels "12" and "15" give 1500.
+                    // Non-numeric labels are skipped, and with no numeric label the setup key is
+                    // kept.
                     if (!this.mainWindow.edit_mode && this.UpperAligners.Count > 0)
-                        final_section = this.UpperAligners.Where(p => p.Value.FormattedText.Text != "*").Max(p => int.Parse(p.Value.FormattedText.Text)) * 100;
+                    {
+                        int label_number;
+                        var numbered = this.UpperAligners.Where(p => int.TryParse(p.Value.FormattedText.Text, out label_number)).ToList();
+                        if (numbered.Count > 0)
+                            final_section = numbered.Max(p => int.Parse(p.Value.FormattedText.Text)) * 100;
+                    }
 
                     if (first == last)
                     {
@@ -190,7 +198,10 @@ namespace DalreMex
             // Lower Model
             var lower_visual = this.AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
             if (lower_visual == null)
+            {
+                this.mainWindow.cuttingGroup.IsEnabled = cutting_was_enabled;
                 return;
+            }
 
             // The lower arch follows the same rules as the upper, with its own section and aligner
             // labels. It shares lastAligner from the upper slider check.
@@ -204,7 +215,12 @@ namespace DalreMex
                 {
                     int final_section = last.Key;
                     if (!this.mainWindow.edit_mode && this.LowerAligners.Count > 0)
-                        final_section = this.LowerAligners.Where(p => p.Value.FormattedText.Text != "*").Max(p => int.Parse(p.Value.FormattedText.Text)) * 100;
+                    {
+                        int label_number;
+                        var numbered = this.LowerAligners.Where(p => int.TryParse(p.Value.FormattedText.Text, out label_number)).ToList();
+                        if (numbered.Count > 0)
+                            final_section = numbered.Max(p => int.Parse(p.Value.FormattedText.Text)) * 100;
+                    }
 
                     if (first == last)
                     {
@@ -410,12 +426,14 @@ namespace DalreMex
                 }
                 try
                 {
-                    // Failures to reach the portal are swallowed, and the response status is not
-                    // checked, so the caller cannot tell whether the upload succeeded.
-                    await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                    // Failures to reach the portal and non-success replies are passed on to the
+                    // caller.
+                    var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                    response.EnsureSuccessStatusCode();
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
         }
@@ -443,10 +461,12 @@ namespace DalreMex
                 }
                 try
                 {
-                    await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                    var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                    response.EnsureSuccessStatusCode();
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
         }

@@ -109,12 +109,14 @@ namespace DalreMex
 
                 try
                 {
-                    // Any exception from the post is swallowed, so a failed upload leaves the
-                    // caller with no error and the temporary files stay on disk.
+                    // Any exception from the post, and a non-success reply, is passed on to the
+                    // caller; the temporary files stay on disk.
                     var stringContent = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                    stringContent.EnsureSuccessStatusCode();
                 }
                 catch (Exception)
                 {
+                    throw;
                 }
             }
         }

@@ -115,11 +115,11 @@ namespace DalreMex
                     {
 
 
-                        // First() throws if AllVisuals holds no ToothGalronexVisual3D. The first
-                        // tooth's aligner keys are used to represent every tooth's setup steps,
-                        // and key 0 is excluded.
-                        var lastSetupasAligner = AllVisuals.OfType<ToothGalronexVisual3D>().First().Aligners.Where(p => p.IsSetup && p.Key > 0).ToList();
-                        if (lastSetupasAligner.Count > 0)
+                        // The list is null and the block is skipped if AllVisuals holds no
+                        // ToothGalronexVisual3D. The first tooth's aligner keys are used to
+                        // represent every tooth's setup steps, and key 0 is excluded.
+                        var lastSetupasAligner = AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault()?.Aligners.Where(p => p.IsSetup && p.Key > 0).ToList();
+                        if (lastSetupasAligner?.Count > 0)
                         {
 
                             var lastSetup = lastSetupasAligner.OrderByDescending(p => p.Key).First();

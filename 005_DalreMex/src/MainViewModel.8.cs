@@ -234,9 +234,8 @@ namespace DalreMex
 
 
             var center = Visual3DHelper.FindBounds(wireFrame, new MatrixTransform3D()).GetCenter();
-            // X and Y are moved so the wire centre lands on the plane centre, but Z adds the
-            // centre rather than subtracting it.
-            wireFrame.Transform = new TranslateTransform3D(center.X * -1 + wireFrame.Plane.Center.X, center.Y * -1 + wireFrame.Plane.Center.Y, center.Z + wireFrame.Plane.Center.Z);
+            // X, Y and Z are moved so the wire centre lands on the plane centre.
+            wireFrame.Transform = new TranslateTransform3D(center.X * -1 + wireFrame.Plane.Center.X, center.Y * -1 + wireFrame.Plane.Center.Y, center.Z * -1 + wireFrame.Plane.Center.Z);
             wireFrame.Transform = wireFrame.GetFinalTransform3D();
             // The centre is measured again after the translation so the -90 degree turn about X
             // pivots on the wire's new position.

@@ -22,13 +22,15 @@ namespace DalreMex
         public void ReplaceWithRoots(double upper = 2, double lower = 2)
         {
             // Teeth and temporary roots are paired only by equal vertex count, so two meshes with
-            // the same count pair with the first match. In the upper loop a missing match throws
-            // out of the whole method.
+            // the same count pair with the first match. In the upper loop a tooth with no match
+            // is skipped.
             foreach (var tooth in AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == Arches.Upper))
             {
                 var numberOfPoints = tooth.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Count;
-                var root = AllVisuals.OfType<TemporaryRootArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper
+                var root = AllVisuals.OfType<TemporaryRootArcadVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper
                     && p.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Count == numberOfPoints);
+                if (root == null)
+                    continue;
                 var theRealRoot = GetMyRoot(root);
                 if (theRealRoot != null)
                 {

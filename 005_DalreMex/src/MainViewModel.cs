@@ -513,8 +513,8 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// The arch value itself is passed through, so in the both arch branch each helper call
-        /// gets Arches.Both rather than its own arch.
+        /// The arch value itself is passed through for a single arch; in the both arch branch each
+        /// helper call gets its own arch.
         /// </summary>
         public void ComputeCandidAlignersRequirementBase(Arches arch, int caseid, int textType, double textSize, double spacing, bool centered = false)
         {
@@ -528,13 +528,14 @@ namespace DalreMex
             }
             else
             {
-                UpperBarRequirement = GarroTors.ComputeCandidAlignersBaseForAligners(arch, caseid, textType, textSize, spacing, centered);
-                LowerBarRequirement = GarroTors.ComputeCandidAlignersBaseForAligners(arch, caseid, textType, textSize, spacing, centered);
+                UpperBarRequirement = GarroTors.ComputeCandidAlignersBaseForAligners(Arches.Upper, caseid, textType, textSize, spacing, centered);
+                LowerBarRequirement = GarroTors.ComputeCandidAlignersBaseForAligners(Arches.Lower, caseid, textType, textSize, spacing, centered);
             }
         }
 
         /// <summary>
-        /// As with the format above, the both arch branch hands the same arch value to both calls.
+        /// The both arch branch hands the same arch value to both calls; the bar does not depend on
+        /// it.
         /// </summary>
         public void ComputeJalvoLorRequirementBase(Arches arch, bool centered = true)
         {

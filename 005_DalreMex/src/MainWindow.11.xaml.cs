@@ -318,9 +318,10 @@ namespace DalreMex
 
         private void DistalBorder_MouseDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            // Unlike the other movement handlers, this one does not set
+            // Like the other movement handlers, this one sets
             // MainViewModel.something2update.
             ReviseSetupControl.ToothDistalBn_Click(sender, e);
+            MainViewModel.something2update = true;
             if (BarTableOfMovementsBorder.Visibility == Visibility.Visible)
             {
                 Arches arch = BarTableOfMovementsUpperBn.IsDefault ? Arches.Upper : Arches.Lower;

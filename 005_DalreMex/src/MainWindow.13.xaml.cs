@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -35,6 +36,8 @@ namespace DalreMex
         {
             var filePath = "";
             var filePath2 = "";
+            if (ViewPort1.SelectedTooth == null)
+                return;
 
             var dialog = new System.Windows.Forms.OpenFileDialog
             {
@@ -78,7 +81,7 @@ namespace DalreMex
             // The file name without its extension becomes the catalog id, so a file named
             // "ABC123.stl" gives "ABC123".
             galronexVisual3DBracket.CatalogId = Path.GetFileNameWithoutExtension(filePath);
-            // This needs a selected tooth; with none selected it throws. The bracket takes that
+            // This needs a selected tooth, which was checked on entry. The bracket takes that
             // tooth's arch before coupling.
             galronexVisual3DBracket.ParentTheModel.Arch = ViewPort1.SelectedTooth.ParentTheModel.Arch;
             MainViewModel.CoupleToothAndBracket(ViewPort1.SelectedTooth, galronexVisual3DBracket);
@@ -190,9 +193,9 @@ namespace DalreMex
                         var myVector = myMatrix.Transform(point3DVector.Vector3D.Value);
                         myVector.Normalize();
                         // Each line has seven comma-separated fields: x,y,z,nx,ny,nz,section,
-                        // rounded to 6 decimals. The formatting uses the current culture, so on a
-                        // decimal-comma locale the separators become ambiguous.
-                        writer.WriteLine(string.Format("{0},{1},{2},{3},{4},{5},{6}", Math.Round(v.X, 6), Math.Round(v.Y, 6), Math.Round(v.Z, 6), Math.Round(myVector.X, 6), Math.Round(myVector.Y, 6), Math.Round(myVector.Z, 6), point3DVector.Section));
+                        // rounded to 6 decimals. The formatting uses the invariant culture, so
+                        // the decimal separator is always a point.
+                        writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", Math.Round(v.X, 6), Math.Round(v.Y, 6), Math.Round(v.Z, 6), Math.Round(myVector.X, 6), Math.Round(myVector.Y, 6), Math.Round(myVector.Z, 6), point3DVector.Section));
                         // Stored points are overwritten with the transformed ones. Running the
                         // export again therefore transforms them a second time.
                         point3DVector.Point3D = v;

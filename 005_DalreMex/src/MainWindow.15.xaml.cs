@@ -82,7 +82,7 @@ namespace DalreMex
 			int index = 1;
 			// The header takes its cells from the first bar. This is valid because all bars share
 			// the same column layout.
-			var steps = BarTableOfMovementsInternalGrid.Children.OfType<DelaysAlignerBar>().First().AlignerSteps.Content;
+			var steps = BarTableOfMovementsInternalGrid.Children.OfType<DelaysAlignerBar>().FirstOrDefault()?.AlignerSteps.Content ?? new AlignerMovementContainer();
 
 			var totalAligners = arch != Arches.Upper ? MainViewModel.Aligners.LowerArch : MainViewModel.Aligners.UpperArch;
 			foreach (AlignerMovementInfo movement in steps)
@@ -164,7 +164,7 @@ namespace DalreMex
 					if (i == aligners_count || tooth.Aligners.ContainsKey(i * 100) && tooth.Aligners[i * 100].IsSetup && tooth.Aligners.Any(p => p.Key > i * 100 && p.IsSetup))
 						hasContinuedMovement = true;
 
-					if (tooth.Aligners[i * 100].SequenceData != null)
+					if (tooth.Aligners.ContainsKey(i * 100) && tooth.Aligners[i * 100].SequenceData != null)
 					{
 						// For this portal, sequence data is flagged only for users with a role
 						// other than Doctor. Other portals always show it.

@@ -605,7 +605,7 @@ namespace DalreMex
                 {
                     // update is false because these movements already exist in the protocol and
                     // are only being redrawn.
-                    AddMov2Protocol(index_mov, tId, mov.Value, tav3d.ParentTheModel.Arch, j, i, false);
+                    AddMov2Protocol(index_mov, tId, mov.Value, tav3d?.ParentTheModel.Arch ?? arch, j, i, false);
                 }
             }
         }

@@ -73,9 +73,9 @@ namespace DalreMex
                                 !filteredVisuals.Any(p => p.ObjectId == item.DualLaserMarkers.First(q => q.Value.MarkerType == PointMarker.Type.Left).Key))
                             {
                                 // The fallback for the left marker is the third tooth by
-                                // ADAToothIdIndex. With fewer than three teeth this list is empty,
-                                // and the First() call below throws.
-                                topLeftTeeth = filteredVisuals.OrderBy(p => p.ADAToothIdIndex).Skip(2).Take(1).ToList();
+                                // ADAToothIdIndex. With fewer than three teeth the last one
+                                // available by that order is used instead.
+                                topLeftTeeth = filteredVisuals.OrderBy(p => p.ADAToothIdIndex).Take(3).Reverse().Take(1).ToList();
                             }
                             else
                             {

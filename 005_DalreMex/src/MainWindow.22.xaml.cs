@@ -76,7 +76,7 @@ namespace DalreMex
 
         lowerBar.Content = (visualId == 1 || visualId == -1)
         ? blueBall.Content
-        : MainViewModel.CreateContent(lowerReq);
+        : MainViewModel.CreateContent(lbr);
         if (update) lowerBar.BarId = barId;
 
         // The tag base follows visualId, so the base and the bar show the same visual mode.
@@ -165,7 +165,7 @@ namespace DalreMex
         UpdateTagBase(upperBaseVisual);
         upperBar.Content = (visualId == 1 || visualId == -1)
         ? blueBall.Content
-        : MainViewModel.CreateContent(upperReq);
+        : MainViewModel.CreateContent(ubr);
         // Same placement rule as for the lower bar: compute from the mesh first, then only re-seat
         // the height.
         if (!MainViewModel.PositionedBar)

@@ -388,9 +388,9 @@ namespace DalreMex
                                                                                     upperBar.FinalTransform3D.Value.OffsetZ, upperBar.FinalTransform3D.Value.M44));
                         upperBar.FinalTransform3D = matrix_Transform;
 
-                        // Unlike the lower branch, which always shows its bar, the upper bar is
-                        // hidden in marker mode (visualId 1 or -1) on this path.
-                        upperBar.IsHidden = visualId == 1 || visualId == -1;
+                        // As in the lower branch, the upper bar is always shown on this path,
+                        // with the marker sphere as its content in marker mode (visualId 1 or -1).
+                        upperBar.IsHidden = false;
                         upperBar.Show();
 
                     }

@@ -218,7 +218,7 @@ namespace DalreMex
                                {
                                    MainViewModel.GalronexDoctorClosedTheCase = true;
                                    var msg = new CaseApprovedMessage { CloseInfoTimestamp = DateTime.Now.ToUniversalTime() };
-                                   client.PostAsJsonAsync(DalreMex.Properties.Settings.Default.ApiBaseAddress + "cases/" + Caseid + "/approve", msg);
+                                   client.PostAsJsonAsync(DalreMex.Properties.Settings.Default.GalronexApiBaseAddress + "cases/" + Caseid + "/approve", msg);
                                }
 
                                if (App.CaseInfo.TreatmentPlanApprove == true)
@@ -290,10 +290,10 @@ namespace DalreMex
                 // The JSON body is encoded as UTF-16 (Encoding.Unicode) and the content type is
                 // set to match.
                 var strcontents = new StringContent(JsonConvert.SerializeObject(revisionpacket), Encoding.Unicode, "application/json");
-                var response = client.PostAsync("/api/BigData/DynamicBigData", strcontents);
-                var result = await response;
                 try
                 {
+                    var response = client.PostAsync("/api/BigData/DynamicBigData", strcontents);
+                    var result = await response;
                     // Throws on a non-success status, so "Finished Saving" appears only after the
                     // server accepted the post.
                     result.EnsureSuccessStatusCode();

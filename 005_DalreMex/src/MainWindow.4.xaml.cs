@@ -388,7 +388,7 @@ namespace DalreMex
                             // An entry whose file already exists in the case folder is skipped.
                             // Opening the same case again reuses earlier extractions and never
                             // overwrites them.
-                            if (!File.Exists(Path.Combine(Path.GetDirectoryName(extractPath), entry.FileName)))
+                            if (!entry.IsDirectory && !File.Exists(Path.Combine(Path.GetDirectoryName(extractPath), Path.GetFileName(entry.FileName))))
                             {
                                 // Each entry gets a new GUID-named folder under the temp path, so
                                 // two entries never extract into the same place.
@@ -402,9 +402,9 @@ namespace DalreMex
                                 // subfolder in the archive therefore lands directly in the case
                                 // folder, with its folder part dropped.
                                 File.Move(Path.Combine(temporalPath, entry.FileName), Path.Combine(Path.GetDirectoryName(extractPath), Path.GetFileName(entry.FileName)));
-                                // The non-recursive delete removes only the scratch folder itself,
-                                // once the extracted file has been moved out of it.
-                                Directory.Delete(temporalPath);
+                                // The recursive delete removes the scratch folder and any emptied
+                                // subfolders, once the extracted file has been moved out of it.
+                                Directory.Delete(temporalPath, true);
                             }
 
                         }

@@ -829,7 +829,7 @@ namespace DalreMex
                 }
                 if (mousePressed == false)
                 {
-                    OverJet.HighLightPoint(e.GetPosition(ViewPort1));
+                    OverJet?.HighLightPoint(e.GetPosition(ViewPort1));
                 }
 
             }

@@ -511,9 +511,9 @@ namespace DalreMex
             sec0_1.DeleteIfExists(DeleteSnapshotsOption.IncludeSnapshots);
             sec0_2.DeleteIfExists(DeleteSnapshotsOption.IncludeSnapshots);
 
-            // Directory.Delete throws DirectoryNotFoundException if this cache folder does not
-            // exist.
-            Directory.Delete(Path.GetTempPath() + "\\AViewer\\" + caseid.ToString() + "\\", true);
+            // The local viewer cache folder is deleted only when it exists.
+            if (Directory.Exists(Path.GetTempPath() + "\\AViewer\\" + caseid.ToString() + "\\"))
+                Directory.Delete(Path.GetTempPath() + "\\AViewer\\" + caseid.ToString() + "\\", true);
         }
     }
 }

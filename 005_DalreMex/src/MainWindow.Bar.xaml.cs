@@ -58,13 +58,15 @@ namespace DalreMex
                     var lengthLower = _portalConfig.CutUpperBaseThickness + (upperArchBar != null ? upperArchBar.OffSetBarTransform.Y : 0);
                     var lengthUpper = _portalConfig.CutLowerBaseThickness - (lowerArchBar != null ? lowerArchBar.OffSetBarTransform.Y : 0);
 
-                    // The flag is only set when the cut succeeds, but the base meshes below are
-                    // still reloaded from CuttedModel either way.
+                    // The flag is only set when the cut succeeds; otherwise the toggle is restored
+                    // and the base meshes are left as they were.
                     var cutComputed = MainViewModel.MainModelManager.CutBases(lengthLower, lengthUpper);
-                    if (cutComputed)
+                    if (!cutComputed)
                     {
-                        MainViewModel.MainModelManager.CuttedBasesComputed = cutComputed;
+                        AddBarBtn.IsChecked = !AddBarBtn.IsChecked;
+                        return;
                     }
+                    MainViewModel.MainModelManager.CuttedBasesComputed = cutComputed;
 
                     // Texture coordinates must be recalculated before they are read back for each
                     // arch, since getTextures returns the coordinates from the last calculation.
@@ -413,12 +415,15 @@ namespace DalreMex
                     MainViewModel.MainModelManager.CalcTexturesCoords(arch, false);
 
                     baseVisual.Content.ToGeometryModel3D().Geometry = MainViewModel.MainModelManager.GetBase(arch).CuttedModel.DMesh3ToGeometry3D();
-                    // Every base, upper included, gets the lower cut point here, unlike the bar
-                    // flow, which picks the cut point per arch.
-                    baseVisual.CutPoint = new System.Windows.Media.Media3D.Point3D(
+                    // Each arch keeps its own cut point, as in the bar flow.
+                    baseVisual.CutPoint = arch == Arches.Lower ? new System.Windows.Media.Media3D.Point3D(
                         MainViewModel.MainModelManager.LowerCuttedPoint.x,
                         MainViewModel.MainModelManager.LowerCuttedPoint.y,
-                        MainViewModel.MainModelManager.LowerCuttedPoint.z);
+                        MainViewModel.MainModelManager.LowerCuttedPoint.z) :
+                        new System.Windows.Media.Media3D.Point3D(
+                        MainViewModel.MainModelManager.UpperCuttedPoint.x,
+                        MainViewModel.MainModelManager.UpperCuttedPoint.y,
+                        MainViewModel.MainModelManager.UpperCuttedPoint.z);
 
                     var textures = new PointCollection();
                     MainViewModel.MainModelManager.getTextures(arch)
@@ -522,9 +527,10 @@ namespace DalreMex
                 e.Handled = true;
                 return;
             }
-            // The regex checks the text before this input is added, not the text that will result
-            // from it.
-            e.Handled = !(regex.IsMatch((sender as TextBox).Text));
+            // The regex checks the text that will result from this input.
+            var textBox = sender as TextBox;
+            var newText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text);
+            e.Handled = !(regex.IsMatch(newText));
         }
 
         private void ShowBarTableOfMovementsButton_Click(object sender, RoutedEventArgs e)

@@ -45,7 +45,11 @@ namespace DalreMex
                 ViewOnlySectionsSlider.Value = 0;
 
                 this.MainViewModel.CutBase = true;
-                this.MainViewModel.MainModelManager.CutBases(_portalConfig.CutUpperBaseThickness, _portalConfig.CutLowerBaseThickness);
+                if (!this.MainViewModel.MainModelManager.CutBases(_portalConfig.CutUpperBaseThickness, _portalConfig.CutLowerBaseThickness))
+                {
+                    this.MainViewModel.CutBase = false;
+                    return;
+                }
 
                 foreach (var baseGalronexVisual3D in this.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>())
                 {

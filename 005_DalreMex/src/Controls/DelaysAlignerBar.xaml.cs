@@ -687,8 +687,10 @@ namespace DalreMex.Controls
                 e.Handled = true;
                 return;
             }
-            // The regex is tested against the text before the new input is inserted, not after it.
-            e.Handled = !regex.IsMatch((sender as TextBox).Text);
+            // The regex is tested against the text that will result from this input.
+            var textBox = sender as TextBox;
+            var newText = textBox.Text.Remove(textBox.SelectionStart, textBox.SelectionLength).Insert(textBox.SelectionStart, e.Text);
+            e.Handled = !regex.IsMatch(newText);
         }
 
         protected void textBox_TextChanged(object sender, EventArgs e)

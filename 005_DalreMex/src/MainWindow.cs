@@ -343,7 +343,7 @@ namespace DalreMex
         {
             // Upper models are turned 90° about X and lower models 270°.
             int angle90 = arch == Arches.Upper ? 90 : 270;
-            var flipPoint = arch == Arches.Upper ? _flipByPointLower : _flipByPointUpper;
+            var flipPoint = arch == Arches.Upper ? _flipByPointUpper : _flipByPointLower;
             model.Transform = Transform3DHelper.CombineTransform(model.Transform,
                         new RotateTransform3D(
                             new AxisAngleRotation3D(new Vector3D(1, 0, 0), angle90), flipPoint)

@@ -72,13 +72,14 @@ namespace DalreMex
 
         private void OcclusalViewViewPortButton_Click(object sender, RoutedEventArgs e)
         {
-            HideAllSideViewPorts();
             if (OclussalViewViewPort.Visibility == Visibility.Visible)
             {
+                HideAllSideViewPorts();
                 OcclusalViewViewPortButton.IsChecked = false;
             }
             else
             {
+                HideAllSideViewPorts();
                 OcclusalViewViewPortButton.IsChecked = true;
                 OclussalViewViewPort.Visibility = Visibility.Visible;
                 if (Aligner)
@@ -160,6 +161,8 @@ namespace DalreMex
         {
             if (Aligner)
             {
+                if (ViewPort1.SelectedTooth == null)
+                    return;
                 // The first aligner goes back to identity before the current section takes the
                 // previous aligner's values.
                 ViewPort1.SelectedTooth.Aligners[0].Transformation = Transform3D.Identity;

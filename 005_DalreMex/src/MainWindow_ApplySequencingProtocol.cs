@@ -188,7 +188,7 @@ namespace DalreMex
                 if (this.sequencingProtocol[other_arch].TeethApplied)
                 {
                     // Avança a visualisação para um novo aligner que possa aplicar essa configuração visual
-                    var nextAligners = this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().First().Aligners.Where(p => p.IsSetup && p.Key > this.sequencingProtocol[arch].InitialAligner).OrderBy(p => p.Key);
+                    var nextAligners = this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().First().Aligners.Where(p => p.IsSetup && p.Key > this.sequencingProtocol[arch].InitialAligner * 100).OrderBy(p => p.Key);
 
                     // Valida se um aligner foi selecionado corretamente para a aplicação da sequencialização
                     if (nextAligners.FirstOrDefault() != null)
@@ -360,9 +360,9 @@ namespace DalreMex
                         this.sequencingProtocol[other_arch].MaxNumberOfAligners = maxNumberOfAligners;
 
 
-                        // Only teeth outside this arch's order are reorganised, because ordered
-                        // teeth have just received their sequencing delays above.
-                        foreach (ToothArcadVisual3D visual in this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == other_arch && !this.sequencingProtocol[arch].OrderTeeth.ContainsValue(p.ToothId)))
+                        // Only teeth outside each arch's order are reorganised, because ordered
+                        // teeth keep their sequencing delays.
+                        foreach (ToothArcadVisual3D visual in this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == other_arch && !this.sequencingProtocol[other_arch].OrderTeeth.ContainsValue(p.ToothId)))
                             visual.organize_delay_steps(diferenceToAdd + 1);
 
                         foreach (ToothArcadVisual3D visual in this.MainViewModel.AllVisuals.OfType<ToothArcadVisual3D>().Where(p => p.ParentTheModel.Arch == arch && !this.sequencingProtocol[arch].OrderTeeth.ContainsValue(p.ToothId)))

@@ -159,14 +159,20 @@ namespace DalreMex.Modeling
 
         public void CalculateSpeed(SpeedType speedType = SpeedType.Combined)
         {
-            var result = CalculateSpeed(this.PreviousAligner, speedType);
+            var previous = this.PreviousAligner;
+            if (previous == null)
+            {
+                this.Speed = 0;
+                return;
+            }
+            var result = CalculateSpeed(previous, speedType);
             // NaN from the calculator is stored as zero speed.
             this.Speed = Double.IsNaN(result) ? 0 : result;
         }
 
         /// <summary>
-        /// fromAligner must be non-null; the parameterless overload passes PreviousAligner, which
-        /// is null for the first aligner.
+        /// fromAligner must be non-null; the parameterless overload stores zero speed for the
+        /// first aligner, which has no PreviousAligner.
         /// </summary>
         public double CalculateSpeed(Aligner fromAligner, SpeedType speedType = SpeedType.Combined)
         {

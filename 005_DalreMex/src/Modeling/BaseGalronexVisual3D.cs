@@ -311,7 +311,7 @@ namespace DalreMex.Modeling
 
                             // For a vertex tied to several teeth, the smallest distance decides
                             // its color.
-                            var gum = GumData.Where(p => p.Value.Any(x => x.Index == i))
+                            var gum = GumData?.Where(p => p.Value.Any(x => x.Index == i))
                                 .SelectMany(p => p.Value).OrderBy(p => p.Distance).FirstOrDefault();
 
 
@@ -732,7 +732,7 @@ namespace DalreMex.Modeling
                 {
                     this.MainViewModel.TeethGumPoints.Add(tooth.ObjectId, new Dictionary<int, GumPoint>());
                 }
-                if(this.MainViewModel.MainModelManager.Teeth.TryGetValue(tooth.ObjectId, out t))
+                if(this.MainViewModel.MainModelManager.Teeth.TryGetValue(tooth.ObjectId, out t) && t.GumPoints != null)
                     foreach (var kv in t.GumPoints)
                     {
                         this.MainViewModel.TeethGumPoints[tooth.ObjectId].Add(kv.Key, new GumPoint()
@@ -1120,7 +1120,7 @@ namespace DalreMex.Modeling
                                     Vector3d angles = new Vector3d();
 
 
-                                    this.columnMatrixToAngles(angles, baseTr);
+                                    angles = ColumnMatrixToRadians(baseTr);
 
                                     var originalCenter = tg2.OriginalCenter;
                                     var dCenter = baseTr.Transform(originalCenter) - originalCenter;
@@ -1143,11 +1143,14 @@ namespace DalreMex.Modeling
                                                                                   0, 0, 1, 0,
                                                                         dCenter.X, dCenter.Y, dCenter.Z, 1));
 
-                                    // Rotations about X and Z are applied first and the center
-                                    // offset last. Rotation about Y is left out, so the vertex
-                                    // does not swing around the vertical axis.
-                                    tg.Children.Add(transx);
+                                    // Rotations about X and Z, about the tooth's original center,
+                                    // are applied first and the center offset last. Rotation about
+                                    // Y is left out, so the vertex does not swing around the
+                                    // vertical axis.
+                                    tg.Children.Add(new TranslateTransform3D(-(Vector3D)originalCenter));
                                     tg.Children.Add(transz);
+                                    tg.Children.Add(transx);
+                                    tg.Children.Add(new TranslateTransform3D((Vector3D)originalCenter));
                                     tg.Children.Add(dCTF);
                                     // now we have final transform that aligns the normal of Point Before
                                     // applying transform.
@@ -1346,6 +1349,22 @@ namespace DalreMex.Modeling
 
         }
 
+        /// <summary>
+        /// Same Z·Y·X decomposition as columnMatrixToAngles, returned in radians. A WPF matrix
+        /// acts on row vectors, so its entries are read transposed.
+        /// </summary>
+        private Vector3d ColumnMatrixToRadians(Matrix3D colMatrix)
+        {
+            var stheta = -colMatrix.M13;
+            var ctheta = Math.Sqrt(1.0 - stheta * stheta);
+            var regular = Math.Abs(ctheta) > 0.00001;
+            var sphi = regular ? colMatrix.M23 / ctheta : -colMatrix.M32;
+            var cphi = regular ? colMatrix.M33 / ctheta : colMatrix.M22;
+            var spsi = regular ? colMatrix.M12 / ctheta : 0.0;
+            var cpsi = regular ? colMatrix.M11 / ctheta : 1.0;
+            return new Vector3d(Math.Atan2(sphi, cphi), Math.Atan2(stheta, ctheta), Math.Atan2(spsi, cpsi));
+        }
+
         public double? MaxPoint { get; set; }
 
         /// <summary>
@@ -1381,7 +1400,7 @@ namespace DalreMex.Modeling
             // Without aligner controls only section 100 is stored. An intermediate section gets
             // that percentage of it: section 50 moves each vertex half way.
             if (MainViewModel.ModelStatus.ShowBase &&
-                base.ShouldBeOnScreen && LastGumSectionRefreshed != section)
+                base.ShouldBeOnScreen && LastGumSectionRefreshed != section && GumDataTransformations.ContainsKey(100))
             {
                 foreach (var transformation in GumDataTransformations[100])
                 {
@@ -1410,7 +1429,7 @@ namespace DalreMex.Modeling
             if (!ShouldBeOnScreen || LastGumSectionRefreshed == section)
                 return;
 
-            if (section == 0)
+            if (section == 0 && GumDataTransformations.Count > 0)
             {
                 // Section 0 resets every vertex listed in the highest section back to its original
                 // position.
@@ -2538,7 +2557,7 @@ namespace DalreMex.Modeling
         {
             GalronexLog.Instance.Log($"Saving Cut Point of {GumFileName} with Y value of Y:{CutPoint?.Y ?? -999999}");
             // A non-identity tag visual transform overrides the stored tag matrix. The matrix is
-            // only logged.
+            // saved with the revision and logged.
             Matrix3D meshMatrix = TagMatrixTransform?.Value ?? Matrix3D.Identity;
             Matrix3D toothMatrix = TagVisual?.Transform.Value ?? Matrix3D.Identity;
             if (toothMatrix != Matrix3D.Identity)
@@ -2550,6 +2569,7 @@ namespace DalreMex.Modeling
                 Revision = new BaseRevision()
                 {
                     CutPoint = CutPoint.GetValueOrDefault(),
+                    BaseTagTransform = meshMatrix,
                     TagBaseIndex = TagBaseIndex,
                     BarTagBaseID = BarTagBaseID,
                     TrimLineData = TrimLinePoints,

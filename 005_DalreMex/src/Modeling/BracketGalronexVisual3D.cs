@@ -842,7 +842,7 @@ namespace DalreMex.Modeling
             // a pure translation.
             if (pathIndexOffset > 0 && pathIndexOffset < UpperWireTube3D.Path.Count)
             {
-                var pointOffset = MyWire.Transform.Transform(UpperWireTube3D.Path[pathIndexOffset - 1]);
+                var pointOffset = MyWire.Transform.Transform(UpperWireTube3D.Path[pathIndexOffset + (MyTooth.BracketQuadrant == Quadrant.Right ? -1 : 1)]);
                 var angleDiff = Vector3D.AngleBetween(wingMesialPoint - wingDistalPoint, pointOffset - pow);
                 r1 = new RotateTransform3D(
                     new AxisAngleRotation3D(
@@ -987,7 +987,11 @@ namespace DalreMex.Modeling
                 // delta / 100 uses integer division, so any delta below 100 in magnitude moves
                 // zero points. Moves that would leave the path are ignored.
                 if ((UpperWireTube3D.Path.Count - 1) < WireIndex + (delta / 100) || WireIndex + (delta / 100) < 0)
+                {
+                    if (section != 100)
+                        MainViewModel.MoveTo(section);
                     return;
+                }
 
                 var wish = AlignToWirePointIndex(WireIndex + (delta / 100));
                 
@@ -1171,7 +1175,7 @@ namespace DalreMex.Modeling
             var movementBase = new TranslateTransform3D(NotTransformedCenter - caat.NotTransformedCenter);
             caat.OriginalTransform3D = movementBase.Clone() as Transform3D;
 
-            if(BracketPointsFromApi.CustomJig != null)
+            if(BracketPointsFromApi?.CustomJig != null)
                 caat.OriginalTransform3D = GarroTors.matrix4fToTransform3D(BracketPointsFromApi.CustomJig.OriginalTransformMatrix);
 
             CustomJig = caat;

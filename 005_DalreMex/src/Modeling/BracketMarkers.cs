@@ -35,6 +35,7 @@ namespace DalreMex.Modeling
             {
                 MarkerPoints = new List<MarkerPoint>();
                 MeshGeometry3D = meshGeometry3D;
+                LoadMarkerPoints2(filePath);
                  FindCenterPoints();
             }
             else

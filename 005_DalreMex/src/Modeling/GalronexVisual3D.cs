@@ -431,7 +431,7 @@ namespace DalreMex.Modeling
 
             var visual = this as BracketGalronexVisual3D;
 
-            if (visual != null && visual.MyTooth.IsSelected)
+            if (visual != null && visual.MyTooth != null && visual.MyTooth.IsSelected)
                 return;
 
             // In single-object mode every object except the selection is removed from the scene.
@@ -1022,9 +1022,9 @@ namespace DalreMex.Modeling
                             MainWindow.SelectedPrintbarBorder.Visibility = Visibility.Collapsed;
                         }
 
-                        // First() throws when no tooth is loaded. Selecting a base in aligner mode
-                        // also assumes the first tooth has a CurrentAligner.
-                        if (MainWindow.Aligner && this is BaseGalronexVisual3D && AllVisuals.OfType<ToothGalronexVisual3D>().First().CurrentAligner.IsSetup)
+                        // Applies only when a tooth is loaded and the first tooth has a
+                        // CurrentAligner.
+                        if (MainWindow.Aligner && this is BaseGalronexVisual3D && AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault() != null && AllVisuals.OfType<ToothGalronexVisual3D>().First().CurrentAligner != null && AllVisuals.OfType<ToothGalronexVisual3D>().First().CurrentAligner.IsSetup)
                         {
                             MainWindow.SelectedToothBorder.Visibility = Visibility.Collapsed;
                             MainWindow.AttachmentsSelectToothTb.Visibility = Visibility.Collapsed;

@@ -94,20 +94,20 @@ namespace DalreMex.Modeling
             }
             if (A == default(Point3D)) { return 0; }
 
-            var readTransform = MyTooth.GetAxisTransform3D();
+            var readTransform = MyTooth.GetAxisTransform3D() ?? Transform3D.Identity;
 
-            var a = preTransform.Transform(A);
-            var b = preTransform.Transform(B);
-            var c = preTransform.Transform(C);
-            var a1 = preTransform.Transform(A1);
-            var b1 = preTransform.Transform(B1);
-            var c1 = preTransform.Transform(C1);
-            var d = postTransform.Transform(A);
-            var e = postTransform.Transform(B);
-            var f = postTransform.Transform(C);
-            var d1 = postTransform.Transform(A1);
-            var e1 = postTransform.Transform(B1);
-            var f1 = postTransform.Transform(C1);
+            var a = preTransform.Transform(readTransform.Transform(A));
+            var b = preTransform.Transform(readTransform.Transform(B));
+            var c = preTransform.Transform(readTransform.Transform(C));
+            var a1 = preTransform.Transform(readTransform.Transform(A1));
+            var b1 = preTransform.Transform(readTransform.Transform(B1));
+            var c1 = preTransform.Transform(readTransform.Transform(C1));
+            var d = postTransform.Transform(readTransform.Transform(A));
+            var e = postTransform.Transform(readTransform.Transform(B));
+            var f = postTransform.Transform(readTransform.Transform(C));
+            var d1 = postTransform.Transform(readTransform.Transform(A1));
+            var e1 = postTransform.Transform(readTransform.Transform(B1));
+            var f1 = postTransform.Transform(readTransform.Transform(C1));
 
             // The result is the max displacement times Overcompensation, rounded to 2 decimals.
             // For example, a max of 0.3 with a factor of 1.1 gives 0.33.

@@ -467,7 +467,7 @@ namespace DalreMex.Modeling
                         {
                             MainViewModel.MoveTo(100, null, null, null, false);
                         }
-                        MyBracket.TransformBracket(e);
+                        MyBracket?.TransformBracket(e);
 
                         if (previousSection == 0)
                         {

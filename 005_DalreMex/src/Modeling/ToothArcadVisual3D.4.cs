@@ -265,11 +265,11 @@ namespace DalreMex.Modeling
         private void MoveToothByMovement(ToothArcadVisual3D tooth, TransformationOption option, double value)
         {
             // The aligner transformation for the section is updated first. The tooth transform is
-            // then built from that updated value combined with trans, so the order of these two
+            // then taken from that updated value, so the order of these two
             // lines matters.
             var trans = tooth.GetAlignerTransform(option, value, tooth.Aligners[MainViewModel.ModelStatus.Section].Transformation);
             tooth.Aligners[MainViewModel.ModelStatus.Section].Transformation = Transform3DHelper.CombineTransform(tooth.Aligners[MainViewModel.ModelStatus.Section].Transformation, trans);
-            tooth.Transform = Transform3DHelper.CombineTransform(tooth.Aligners[MainViewModel.ModelStatus.Section].Transformation, trans);
+            tooth.Transform = tooth.Aligners[MainViewModel.ModelStatus.Section].Transformation;
             tooth.UpdateTableOfMovements();
             tooth.UpdateManipulator();
             tooth.Paint();
@@ -344,9 +344,9 @@ namespace DalreMex.Modeling
             {
                 if (MyBracket == null)
                     return Quadrant.Right;
-                if (ToothQuadrant == Quadrant.Left && MyBracket.BracketPointsFromApi.InvertOnLeftQuadrant == false)
+                if (ToothQuadrant == Quadrant.Left && MyBracket.BracketPointsFromApi?.InvertOnLeftQuadrant != true)
                     return Quadrant.Left;
-                if (ToothQuadrant == Quadrant.Right && MyBracket.BracketPointsFromApi.InvertOnRightQuadrant == false)
+                if (ToothQuadrant == Quadrant.Right && MyBracket.BracketPointsFromApi?.InvertOnRightQuadrant != true)
                     return Quadrant.Right;
                 if (ToothQuadrant == Quadrant.Left)
                     return Quadrant.Right;

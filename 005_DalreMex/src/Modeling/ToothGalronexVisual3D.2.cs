@@ -106,11 +106,11 @@ namespace DalreMex.Modeling
 
                 // Only the inversion flag for this tooth's own side is written. It is true exactly
                 // when the forced side differs from the real one.
-                if (this.ToothQuadrant == Quadrant.Left)
+                if (this.ToothQuadrant == Quadrant.Left && this.MyBracket?.BracketPointsFromApi != null)
                 {
                     this.MyBracket.BracketPointsFromApi.InvertOnLeftQuadrant = this.ToothQuadrant == Quadrant.Left && ForcedBracketQuadrant != this.ToothQuadrant;
                 }
-                if (this.ToothQuadrant == Quadrant.Right)
+                if (this.ToothQuadrant == Quadrant.Right && this.MyBracket?.BracketPointsFromApi != null)
                 {
                     this.MyBracket.BracketPointsFromApi.InvertOnRightQuadrant = this.ToothQuadrant == Quadrant.Right && ForcedBracketQuadrant != this.ToothQuadrant;
                 }

@@ -234,7 +234,7 @@ namespace DalreMex.Modeling
         public string RealPenetrationStartAt { get; set; }
         /// <summary>
         /// Rebuilds DelaySteps from the grid. Fields are named Kind_N with N starting at 1, and
-        /// every three text boxes count as one step. Empty integer fields read as 0, and empty or
+        /// every row after the header is one step. Empty integer fields read as 0, and empty or
         /// "-" speeds read as 0.
         /// </summary>
         public void UpdateDelaySteps(System.Windows.Controls.Grid grid, bool status = true)
@@ -242,8 +242,8 @@ namespace DalreMex.Modeling
             DelaySteps.Clear();
 
             var d = grid.Children.OfType<TextBox>();
-            // For example, 9 text boxes produce 3 steps, indexed 1 to 3 by field name.
-            for (int i = 0; i < d.Count() / 3; i++)
+            // For example, 3 step rows produce 3 steps, indexed 1 to 3 by field name.
+            for (int i = 0; i < grid.RowDefinitions.Count - 1; i++)
                 DelaySteps.Add(new DelayStep(this));
 
 
@@ -311,13 +311,13 @@ namespace DalreMex.Modeling
             }
         }
         /// <summary>
-        /// Appends one step and fills it only from fields whose index equals the text box count
-        /// divided by three, minus one. Empty aligner fields default to 1 here rather than 0.
+        /// Appends one step and fills it only from the fields of the last grid row (N =
+        /// RowDefinitions.Count - 1). Empty aligner fields default to 1 here rather than 0.
         /// </summary>
         public void AddDelayStep(System.Windows.Controls.Grid grid, bool status = true)
         {
             var d = grid.Children.OfType<TextBox>();
-            var count = d.Count() / 3 - 1;
+            var count = grid.RowDefinitions.Count - 1;
             DelaySteps.Add(new DelayStep(this));
 
             if (grid.RowDefinitions.Count > 1)
@@ -328,8 +328,8 @@ namespace DalreMex.Modeling
                     if (split.Length == 0)
                         continue;
                     int delay_index = (int.Parse(split[1]));
-                    // For example, 9 text boxes give count 2, so only the _2 fields are read into
-                    // DelaySteps[1].
+                    // For example, three step rows give count 3, so only the _3 fields are read
+                    // into DelaySteps[2].
                     if (delay_index != count)
                         continue;
                     switch (split[0])

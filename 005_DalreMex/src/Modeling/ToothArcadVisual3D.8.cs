@@ -115,9 +115,13 @@ namespace DalreMex.Modeling
         public List<SequenceMovementData> GetSequenceData(int key, DelaysAlignerBar bar, SequenceDataType seqDataType)
         {
 
-            // The nearest setup strictly before key. A key with no earlier setup gives null here,
-            // and the next use of prevSetup then throws.
+            // The nearest setup strictly before key. A key with no earlier setup has no span, so
+            // an empty list is returned.
             var prevSetup = Aligners.OrderByDescending(p => p.Key).Where(p => p.IsSetup && p.Key < key).FirstOrDefault();
+            if (prevSetup == null)
+            {
+                return new List<SequenceMovementData>();
+            }
 
             var currentAligner = Aligners[key];
 

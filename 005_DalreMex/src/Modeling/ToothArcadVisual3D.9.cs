@@ -251,9 +251,11 @@ namespace DalreMex.Modeling
                             winB2.Transform = MyBracket.GetFinalTransform3D();
                             winB3.Transform = MyBracket.GetFinalTransform3D();
 
-                            // The axis-box copies get their final transform only when a bracket is
-                            // present. Without a bracket, they keep whatever transform
-                            // WindowedVisual gave them.
+                            // The axis-box copies are shown only when a bracket is present, as in
+                            // the main view.
+                            f.Children.Add(winA);
+                            s.Children.Add(winA2);
+                            o.Children.Add(winA3);
                             winA.Transform = AxisVisualBox.GetFinalTransform3D();
                             winA2.Transform = AxisVisualBox.GetFinalTransform3D();
                             winA3.Transform = AxisVisualBox.GetFinalTransform3D();

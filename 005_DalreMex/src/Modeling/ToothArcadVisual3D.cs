@@ -489,15 +489,17 @@ namespace DalreMex.Modeling
                 bracketBox.Add(bracket.BracketPoints.BasePoint3);
                 bracketBox.Add(bracket.BracketPoints.BasePoint4);
 
-                // Starts at 1000 so any real hit replaces it. If no box point hits, the tooth is
-                // pushed 1000 units along the axis.
+                // Starts at 1000 so any real hit replaces it. If no box point hits, no shift
+                // along the axis is applied.
                 double minDistance = 1000;
+                bool anyHit = false;
                 foreach (Point3D p in bracketBox)
                 {
                     Point3D point = bracket.Transform.Transform(p);
                     var ray2 = MyContainer.GetNearestHitPoint(this, point, bracket.Transform.Transform(bracket.BracketPoints.AxisPoint), bracket.Transform.Transform(bracket.BracketPoints.BasePoint1));
                     if (ray2 != null)
                     {
+                        anyHit = true;
                         double dist = point.DistanceTo(((ArcadVisual3D)ray2.Visual).GetFinalTransform3D().Transform(ray2.Position));
                         // A hit that is not inverse is treated as the tooth lying in front of the
                         // pad, so its distance turns negative. The minimum is then the deepest
@@ -520,7 +522,8 @@ namespace DalreMex.Modeling
                 // tooth embedded by that amount. For example, -0.3 + 0.1 gives a shift of -0.2
                 // along the axis.
                 minDistance += penetration;
-                LastRevision.Children.Add(new TranslateTransform3D(Axis * minDistance));
+                if (anyHit)
+                    LastRevision.Children.Add(new TranslateTransform3D(Axis * minDistance));
                 // Writes the seated revision back into the current aligner, so aligner mode shows
                 // the seated position.
                 if (Aligners.ContainsKey(MainViewModel.ModelStatus.Section))

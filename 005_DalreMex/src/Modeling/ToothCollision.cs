@@ -198,7 +198,7 @@ namespace DalreMex.Modeling
             builder.AddEllipsoid(final, 0.1, 0.1, 0.1, 20, 10);
             MyTooth.GalronexViewPort.Children.Add(builder.ToModelVisual3D(Materials.Blue));
 
-            return 0;
+            return result;
         }
 
 

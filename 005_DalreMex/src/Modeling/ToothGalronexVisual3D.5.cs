@@ -103,10 +103,9 @@ namespace DalreMex.Modeling
         }
 
         /// <summary>
-        /// Rebuilds this tooth's plan from the saved setup named lastSetupName. Only the initial
-        /// ContainsKey check guards the setup lookup; the later Ticks check indexes
-        /// SetupList[lastSetupName] directly and throws KeyNotFoundException when the name is
-        /// absent.
+        /// Rebuilds this tooth's plan from the saved setup named lastSetupName. Each lookup of
+        /// SetupList[lastSetupName] is guarded by a ContainsKey check, so a missing setup is
+        /// skipped rather than throwing.
         /// </summary>
         public void LoadRevision(string lastSetupName)
         {
@@ -154,7 +153,7 @@ namespace DalreMex.Modeling
 
             // Clearing the ticks here lets the loop below add one section per aligner stage
             // instead of keeping the existing tick set.
-            if (MainWindow.Aligner && MainWindow.SectionsSlider.Ticks.Contains(10) && ToothApiData.SetupList[lastSetupName].Aligners != null && ToothApiData.SetupList[lastSetupName].Aligners.Count > 2)
+            if (MainWindow.Aligner && MainWindow.SectionsSlider.Ticks.Contains(10) && ToothApiData.SetupList.ContainsKey(lastSetupName) && ToothApiData.SetupList[lastSetupName].Aligners != null && ToothApiData.SetupList[lastSetupName].Aligners.Count > 2)
             {
                 MainWindow.SectionsSlider.Ticks = new DoubleCollection();
                 MainWindow.SectionsSlider.TickPlacement = System.Windows.Controls.Primitives.TickPlacement.Both;

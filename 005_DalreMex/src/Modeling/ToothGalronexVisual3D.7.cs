@@ -101,7 +101,7 @@ namespace DalreMex.Modeling
 
 
             var alignerTransform = new Dictionary<int, Transform3D>();
-            foreach (var sequenceMovementData in seq2.Where(p => p.Value.Any(q => q.Key == SequenceDataType.IntrudeExtrude)).OrderBy(p=>p.Key))
+            foreach (var sequenceMovementData in seq2.OrderBy(p=>p.Key))
             {
                 // Each new aligner starts from the setup aligner's transform. The movements of
                 // that aligner are composed onto it one type at a time.
@@ -330,9 +330,8 @@ namespace DalreMex.Modeling
                 else
                     seq[sequenceMovementData.StartAligner].Add(dataType, 0);
 
-                seq[sequenceMovementData.StartAligner + sequenceMovementData.TotalAligners].Add(
-                    dataType,
-                    sequenceMovementData.TotalAmount * (sequenceMovementData.RunningPercentage ?? 1));
+                seq[sequenceMovementData.StartAligner + sequenceMovementData.TotalAligners][dataType] =
+                    sequenceMovementData.TotalAmount * (sequenceMovementData.RunningPercentage ?? 1);
             }
         }
 
@@ -362,37 +361,37 @@ namespace DalreMex.Modeling
                 // The count is the ceiling of the rounded change from the setup divided by the
                 // speed. Translations are compared to two decimals. For example, (1.25 - 0.30) /
                 // 0.25 = 3.8, which gives 4 aligners. Abs makes the count independent of sign.
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.IntrudeExtrudeValue, 2) - Math.Round(setupMovementData.IntrudeExtrudeValue, 2), 2) / maxSpeed.Intrude));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.IntrudeExtrudeValue, 2) - Math.Round(setupMovementData.IntrudeExtrudeValue, 2), 2)) / maxSpeed.Intrude);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.Extrude > 0 && currentMovementData.IntrudeExtrude.EndsWith("E"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.IntrudeExtrudeValue, 2) - Math.Round(setupMovementData.IntrudeExtrudeValue, 2), 2) / maxSpeed.Extrude));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.IntrudeExtrudeValue, 2) - Math.Round(setupMovementData.IntrudeExtrudeValue, 2), 2)) / maxSpeed.Extrude);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.TranslationBuccal > 0 && currentMovementData.TranslationInOut.EndsWith("B"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TranslationInOutValue, 2) - Math.Round(setupMovementData.TranslationInOutValue, 2), 2) / maxSpeed.TranslationBuccal));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TranslationInOutValue, 2) - Math.Round(setupMovementData.TranslationInOutValue, 2), 2)) / maxSpeed.TranslationBuccal);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.TranslationLingual > 0 && currentMovementData.TranslationInOut.EndsWith("L"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TranslationInOutValue, 2) - Math.Round(setupMovementData.TranslationInOutValue, 2), 2) / maxSpeed.TranslationLingual));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TranslationInOutValue, 2) - Math.Round(setupMovementData.TranslationInOutValue, 2), 2)) / maxSpeed.TranslationLingual);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.TranslationMesial > 0 && currentMovementData.TranslationMesialDistal.EndsWith("M"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TranslationMesialDistalValue, 2) - Math.Round(setupMovementData.TranslationMesialDistalValue, 2), 2) / maxSpeed.TranslationMesial));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TranslationMesialDistalValue, 2) - Math.Round(setupMovementData.TranslationMesialDistalValue, 2), 2)) / maxSpeed.TranslationMesial);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.TranslationDistal > 0 && currentMovementData.TranslationMesialDistal.EndsWith("D"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TranslationMesialDistalValue, 2) - Math.Round(setupMovementData.TranslationMesialDistalValue, 2), 2) / maxSpeed.TranslationDistal));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TranslationMesialDistalValue, 2) - Math.Round(setupMovementData.TranslationMesialDistalValue, 2), 2)) / maxSpeed.TranslationDistal);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
@@ -400,37 +399,37 @@ namespace DalreMex.Modeling
             {
                 // Angular movements are rounded to whole units before dividing. For example, (12 -
                 // 3) / 2 = 4.5, which gives 5 aligners.
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.RotationValue, 0) - Math.Round(setupMovementData.RotationValue, 0), 0) / maxSpeed.RotationMesial));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.RotationValue, 0) - Math.Round(setupMovementData.RotationValue, 0), 0)) / maxSpeed.RotationMesial);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.RotationDistal > 0 && currentMovementData.Rotation.EndsWith("D"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.RotationValue, 0) - Math.Round(setupMovementData.RotationValue, 0), 0) / maxSpeed.RotationDistal));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.RotationValue, 0) - Math.Round(setupMovementData.RotationValue, 0), 0)) / maxSpeed.RotationDistal);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.AngulationMesial > 0 && currentMovementData.Angulation.EndsWith("M"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.AngulationValue, 0) - Math.Round(setupMovementData.AngulationValue, 0), 0) / maxSpeed.AngulationMesial));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.AngulationValue, 0) - Math.Round(setupMovementData.AngulationValue, 0), 0)) / maxSpeed.AngulationMesial);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.AngulationDistal > 0 && currentMovementData.Angulation.EndsWith("D"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.AngulationValue, 0) - Math.Round(setupMovementData.AngulationValue, 0), 0) / maxSpeed.AngulationDistal));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.AngulationValue, 0) - Math.Round(setupMovementData.AngulationValue, 0), 0)) / maxSpeed.AngulationDistal);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.InclinationBuccal > 0 && currentMovementData.Torque.EndsWith("B"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TorqueValue, 0) - Math.Round(setupMovementData.TorqueValue, 0), 0) / maxSpeed.InclinationBuccal));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TorqueValue, 0) - Math.Round(setupMovementData.TorqueValue, 0), 0)) / maxSpeed.InclinationBuccal);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }
             if (maxSpeed.InclinationLingual > 0 && currentMovementData.Torque.EndsWith("L"))
             {
-                var tmp = Math.Abs((int)Math.Ceiling(Math.Round(Math.Round(currentMovementData.TorqueValue, 0) - Math.Round(setupMovementData.TorqueValue, 0), 0) / maxSpeed.InclinationLingual));
+                var tmp = (int)Math.Ceiling(Math.Abs(Math.Round(Math.Round(currentMovementData.TorqueValue, 0) - Math.Round(setupMovementData.TorqueValue, 0), 0)) / maxSpeed.InclinationLingual);
                 if (tmp > numberOfAligners)
                     numberOfAligners = tmp;
             }

@@ -516,16 +516,18 @@ namespace DalreMex.Modeling
             var zmax = axisPositions.OrderByDescending(p => p.Z).First().Z;
             var eps = 1;
             var c = 0;
-            // Vertex i is read as the i-th position, not through TriangleIndices. This only
-            // matches when the indices number the positions in order.
+            // Each vertex is read through TriangleIndices, so shared vertices are found correctly.
             for (int i = 0; i < Geometry.TriangleIndices.Count; i = i + 3)
             {
-                if ((axisModel.Geometry.ToMeshGeometry3D().Positions[i].Z - zmin) <= eps ||
-                    (axisModel.Geometry.ToMeshGeometry3D().Positions[i + 1].Z - zmin) <= eps ||
-                    (axisModel.Geometry.ToMeshGeometry3D().Positions[i + 2].Z - zmin) <= eps ||
-                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i].Z) <= eps ||
-                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i + 1].Z) <= eps ||
-                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i + 2].Z) <= eps)
+                int i0 = Geometry.TriangleIndices[i];
+                int i1 = Geometry.TriangleIndices[i + 1];
+                int i2 = Geometry.TriangleIndices[i + 2];
+                if ((axisModel.Geometry.ToMeshGeometry3D().Positions[i0].Z - zmin) <= eps ||
+                    (axisModel.Geometry.ToMeshGeometry3D().Positions[i1].Z - zmin) <= eps ||
+                    (axisModel.Geometry.ToMeshGeometry3D().Positions[i2].Z - zmin) <= eps ||
+                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i0].Z) <= eps ||
+                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i1].Z) <= eps ||
+                    zmax - (axisModel.Geometry.ToMeshGeometry3D().Positions[i2].Z) <= eps)
                 {
                     // Each triangle that is kept gets three new vertices of its own, so the
                     // indices are just c, c+1, c+2.
@@ -534,9 +536,9 @@ namespace DalreMex.Modeling
                     ContactPositions.TriangleIndices.Add(c + 2);
                     // The positions are copied from the untransformed geometry, so the contacts
                     // stay in model space.
-                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i]);
-                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i + 1]);
-                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i + 2]);
+                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i0]);
+                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i1]);
+                    ContactPositions.Positions.Add(Geometry.ToMeshGeometry3D().Positions[i2]);
                     c = c + 3;
                 }
             }

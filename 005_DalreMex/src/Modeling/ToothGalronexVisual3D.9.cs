@@ -285,12 +285,12 @@ namespace DalreMex.Modeling
                 tercero = 0;
                 if (t.Value.M31 == -1)
                 {
-                    value = Math.PI;
+                    value = Math.PI / 2;
                     primero = tercero + Math.Atan2(t.Value.M12, t.Value.M13);
                 }
                 else
                 {
-                    value = -Math.PI;
+                    value = -Math.PI / 2;
                     primero = -tercero + Math.Atan2(-t.Value.M12, -t.Value.M13);
                 }
             }

@@ -112,8 +112,7 @@ namespace DalreMex.Modeling
                 ArcadViewPort.MainViewModel.VsiList.Add(this);
             }
 
-            // The IPaintable handlers are not removed in Dispose, so a disposed paintable visual
-            // still repaints on hover and opacity changes.
+            // The IPaintable handlers are removed again in Dispose.
             if (this is IPaintable)
             {
                 GalronexViewPort.VisualHover += ((IPaintable)this).GalronexViewPort_VisualHover;
@@ -261,8 +260,10 @@ namespace DalreMex.Modeling
                                     Model3DGroup model = Content as Model3DGroup;
                                     foreach (Model3D m in model.Children)
                                     {
-                                        m.ToGeometryModel3D().Material = material;
-                                        m.ToGeometryModel3D().BackMaterial = material;
+                                        var geoModel = m.ToGeometryModel3D();
+                                        if (geoModel == null) continue;
+                                        geoModel.Material = material;
+                                        geoModel.BackMaterial = material;
                                     }
                                 }
                                 break;
@@ -366,6 +367,12 @@ namespace DalreMex.Modeling
             if (this is IListable)
             {
                 ArcadViewPort.MainViewModel.VsiList.Remove(this);
+            }
+
+            if (this is IPaintable)
+            {
+                GalronexViewPort.VisualHover -= ((IPaintable)this).GalronexViewPort_VisualHover;
+                ArcadViewPort.MainViewModel.OpacityChanged -= ((IPaintable)this).MainViewModel_OpacityChanged;
             }
 
             // Children are copied first because a collection cannot be changed while it is being

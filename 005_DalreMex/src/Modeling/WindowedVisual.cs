@@ -121,8 +121,8 @@ namespace DalreMex.Modeling
             if (bracket != null)
             {
                 Transform = bracket.GetFinalTransform3D();
-                // After a reset the handler is added again. If it was still attached it now runs
-                // twice per change.
+                // After a reset the handler is attached again, once.
+                bracket.RevisedTransformationList.CollectionChanged -= RevisedTransformationList_CollectionChanged;
                 bracket.RevisedTransformationList.CollectionChanged += RevisedTransformationList_CollectionChanged;
             }
         }
@@ -147,7 +147,7 @@ namespace DalreMex.Modeling
 
 
         /// <summary>
-        /// Only bracket and tooth-box subscriptions are removed here.
+        /// All subscriptions made in the constructor are removed here.
         /// </summary>
         public void Dispose()
         {
@@ -155,11 +155,21 @@ namespace DalreMex.Modeling
             if (bracket != null)
             {
                 bracket.RevisedTransformationList.CollectionChanged -= RevisedTransformationList_CollectionChanged;
+                bracket.RevisionReset -= bracket_RevisionReset;
             }
             var axis = ArcadVisual3D as ToothBoxArcadVisual;
             if (axis != null)
             {
                 axis.BoxUpdated -= axis_BoxUpdated;
+            }
+            var attach = ArcadVisual3D as AttachmentVsiVisual;
+            if (attach != null)
+            {
+                attach.RevisionTransformed -= Attachment_RevisionTransformed;
+            }
+            if (ArcadVisual3D != null)
+            {
+                ArcadVisual3D.RevisionTransformed -= arcadVisual3D_RevisionTransformed;
             }
         }
 

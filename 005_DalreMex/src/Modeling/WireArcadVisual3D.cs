@@ -105,7 +105,7 @@ namespace DalreMex.Modeling
         public void LoadStl(string path)
         {
             var stlReader = new StLReader();
-            var content = stlReader.Read(@"C:\ArchWire.STL");
+            var content = stlReader.Read(path);
             Content = content.Children[0];
         }
 
@@ -121,7 +121,7 @@ namespace DalreMex.Modeling
             for (int i = 0; i < leftPoints.Count; i++)
             {
                 var leftManipulator = new WireManipulatorVisual3D(leftPoints[i], ManipulatorType.Left, this);
-                var rightManipulator = new WireManipulatorVisual3D(rightPoints[i], ManipulatorType.Left, this);
+                var rightManipulator = new WireManipulatorVisual3D(rightPoints[i], ManipulatorType.Right, this);
                 leftManipulator.PartnerManipulator = rightManipulator;
                 leftManipulator.Transform = new MatrixTransform3D(data.PlaneTransform);
                 rightManipulator.PartnerManipulator = leftManipulator;
@@ -434,7 +434,7 @@ namespace DalreMex.Modeling
             for (int i = 0; i < leftPoints.Count; i++)
             {
                 var leftManipulator = new WireManipulatorVisual3D(leftPoints[i], ManipulatorType.Left, this);
-                var rightManipulator = new WireManipulatorVisual3D(rightPoints[i], ManipulatorType.Left, this);
+                var rightManipulator = new WireManipulatorVisual3D(rightPoints[i], ManipulatorType.Right, this);
                 leftManipulator.PartnerManipulator = rightManipulator;
                 leftManipulator.Transform = new MatrixTransform3D(revisionObject.PlaneTransform3D);
                 rightManipulator.PartnerManipulator = leftManipulator;

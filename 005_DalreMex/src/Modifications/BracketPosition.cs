@@ -81,9 +81,11 @@ namespace DalreMex.Modifications
 
         public void TranslateBracket(Vector3D dir)
         {
-            // The transform is replaced, not composed, so the bracket sits at one step from its
-            // original place, while the captured points accumulate every step.
-            _bracket.Content.Transform = new TranslateTransform3D(dir);
+            // The step is composed onto the current transform, so the bracket accumulates every
+            // step just like the captured points.
+            var matrix = _bracket.Content.Transform != null ? _bracket.Content.Transform.Value : Matrix3D.Identity;
+            matrix.Translate(dir);
+            _bracket.Content.Transform = new MatrixTransform3D(matrix);
             for (var i = 0; i < _pointsCaptured.Count; i++)
             {
                 _pointsCaptured[i] = Point3D.Add(_pointsCaptured[i], dir);

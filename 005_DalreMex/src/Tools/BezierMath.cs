@@ -58,8 +58,10 @@ namespace DalreMex.Tools
 
         public void calculateBezierQuadCurve(List<Point> puntos, int t)
         {            
-            // capturedPoints is the caller's list, so the next line appends to that list too.
+            // capturedPoints is the caller's list, so the Add below appends to that list too.
             this.capturedPoints = puntos;
+            this.numPoint = capturedPoints.Count;
+            _path.Clear();
             // Smoother to use the same point twice as the control point
             capturedPoints.Add(capturedPoints[capturedPoints.Count - 1]);
             this.interpolated = GetPlotPoint(t);    
@@ -68,6 +70,8 @@ namespace DalreMex.Tools
         public void calculateBezierQuadCurveByIncrement(List<Point> puntos, double t)
         {
             this.capturedPoints = puntos;
+            this.numPoint = capturedPoints.Count;
+            _path.Clear();
             // Smoother to use the same point twice as the control point
             capturedPoints.Add(capturedPoints[capturedPoints.Count - 1]);
             this.interpolated = GetPlotPointByIncrement(t);
@@ -77,6 +81,8 @@ namespace DalreMex.Tools
         {
             int t = 50; // times per each control (Change it to increase or decrease the precision of resulting points)
             this.capturedPoints = puntos;
+            this.numPoint = capturedPoints.Count;
+            _path.Clear();
             // Distinct drops samples with exactly equal coordinates.
             this.interpolated =  GetPlotPoint(t).Distinct().ToList();
         }
@@ -184,7 +190,7 @@ namespace DalreMex.Tools
             t2 = t * t;
 
             Point A = new Point(3 * (p1.X - p0.X), 3 * (p1.Y - p0.Y));
-            Point B = new Point(3 * (p2.X - p0.X), 3 * (p2.Y - p0.Y));
+            Point B = new Point(3 * (p2.X - 2 * p1.X + p0.X), 3 * (p2.Y - 2 * p1.Y + p0.Y));
             Point C = new Point(p3.X - p0.X - A.X - B.X,
                                 p3.Y - p0.Y - A.Y - B.Y);
 

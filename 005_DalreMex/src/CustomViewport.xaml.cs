@@ -22,7 +22,7 @@ namespace DalreMex
         public List<ToothWidth> Teeth { get; set; }
         public bool DrawingMessure { get => _drawingMessure; set => _drawingMessure = value; }
         public double CurveLenght { get => _curve != null ? _curve.Length : 0; }
-        // The window clears it once a case has loaded (MainWindow.5); nothing else in this version sets or reads it.
+        // The window clears it once a case has loaded (MainWindow.AttachmentsAndPrint); nothing else in this version sets or reads it.
         public bool CurveChanged { get; set; }
 
         public MainWindow Window { get; set; }

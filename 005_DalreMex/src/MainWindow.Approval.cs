@@ -12,7 +12,7 @@ using TorviLio;
 namespace DalreMex
 {
     /// <summary>
-    /// The doctor's approval of a case (MainWindow.28): the approval request, the revision request, the e-mail to the
+    /// The doctor's approval of a case (MainWindow.ApprovalSigning): the approval request, the revision request, the e-mail to the
     /// patient, the saves before signing and the automation status.
     /// </summary>
     public partial class MainWindow

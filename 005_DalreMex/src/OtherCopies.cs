@@ -1,8 +1,8 @@
 // MainWindow and MainViewModel members of the first commit that stay out of the build, kept as they were, each block
 // with the usings of the file it came from (README, "Left out of the build"). The project file leaves this file out.
 // - Second copies of members that the build holds in another file: SaveRevision(string, string, string, bool, bool,
-//   int) (built in MainWindow.30.xaml.cs), ProcessGumCalculator (MainWindow.30.xaml.cs), SendToLuis with SmartChatKey
-//   (MainWindow.31.xaml.cs), SaveAlb_OnClick (MainWindow.30.xaml.cs), and LoadAlbModels(MainWindow, GalronexViewPort,
+//   int) (built in MainWindow.SaveOperations.xaml.cs), ProcessGumCalculator (MainWindow.SaveOperations.xaml.cs), SendToLuis with SmartChatKey
+//   (MainWindow.AsyncTasks.xaml.cs), SaveAlb_OnClick (MainWindow.SaveOperations.xaml.cs), and LoadAlbModels(MainWindow, GalronexViewPort,
 //   GalronexCase), whose callers load the ALB models through LoadAlbModels(GalronexCase, GalronexViewPort).
 // - Methods of another version of the program, built on types that exist nowhere: a 3Shape import through a TAX
 //   library, a file pipeline (SaveWires, SaveAlbFile, SaveCBCTModels, SaveAlbFileBk, SaveBracketPositions,
@@ -708,7 +708,7 @@ namespace DalreMex
     }
 }
 
-// From MainWindow.3.xaml.cs: the second ProcessGumCalculator, and the 3Shape import of another version.
+// From MainWindow.UiSetup.xaml.cs: the second ProcessGumCalculator, and the 3Shape import of another version.
 namespace DalreMex
 {
     using System;
@@ -883,7 +883,7 @@ namespace DalreMex
     }
 }
 
-// From MainWindow.14.xaml.cs: the second SendToLuis with its SmartChatKey.
+// From MainWindow.CbctAndSmartChat.xaml.cs: the second SendToLuis with its SmartChatKey.
 namespace DalreMex
 {
     using System;
@@ -958,7 +958,7 @@ namespace DalreMex
     }
 }
 
-// From MainWindow.10.xaml.cs: the second SaveAlb_OnClick.
+// From MainWindow.SectionControls.xaml.cs: the second SaveAlb_OnClick.
 namespace DalreMex
 {
     using HelixToolkit.Wpf;
@@ -998,7 +998,7 @@ namespace DalreMex
     }
 }
 
-// From MainViewModel.5.cs: LoadAlbModels(MainWindow, GalronexViewPort, GalronexCase).
+// From MainViewModel.ImagesAndModels.cs: LoadAlbModels(MainWindow, GalronexViewPort, GalronexCase).
 namespace DalreMex
 {
     using System;
@@ -1117,7 +1117,7 @@ namespace DalreMex
     }
 }
 
-// From MainViewModel.12.cs: the file pipeline of another version.
+// From MainViewModel.WiresStripping.cs: the file pipeline of another version.
 namespace DalreMex
 {
     using System;
@@ -1465,7 +1465,7 @@ namespace DalreMex
     }
 }
 
-// From MainViewModel.14.cs: bracket positions of another version.
+// From MainViewModel.SetupRevisions.cs: bracket positions of another version.
 namespace DalreMex
 {
     using System;
@@ -1708,7 +1708,7 @@ namespace DalreMex
     }
 }
 
-// From MainViewModel.21.cs: the viewport helper of another version.
+// From MainViewModel.PropertyChanged.cs: the viewport helper of another version.
 namespace DalreMex
 {
     using DalreMex.ALB;
@@ -1818,7 +1818,7 @@ namespace DalreMex
     }
 }
 
-// From MainViewModel.23.cs: the tooth axis of another version.
+// From MainViewModel.CloudLoading.cs: the tooth axis of another version.
 namespace DalreMex
 {
     using Galronex.Geometry;

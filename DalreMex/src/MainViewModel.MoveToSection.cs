@@ -118,16 +118,16 @@ namespace DalreMex
                         // The list is null and the block is skipped if AllVisuals holds no
                         // ToothGalronexVisual3D. The first tooth's aligner keys are used to
                         // represent every tooth's setup steps, and key 0 is excluded.
-                        var lastSetupasAligner = AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault()?.Aligners.Where(p => p.IsSetup && p.Key > 0).ToList();
-                        if (lastSetupasAligner?.Count > 0)
+                        var setupAligners = AllVisuals.OfType<ToothGalronexVisual3D>().FirstOrDefault()?.Aligners.Where(p => p.IsSetup && p.Key > 0).ToList();
+                        if (setupAligners?.Count > 0)
                         {
 
-                            var lastSetup = lastSetupasAligner.OrderByDescending(p => p.Key).First();
+                            var lastSetup = setupAligners.OrderByDescending(p => p.Key).First();
 
                             // The override checkbox and the "same as next" button appear only when
                             // there is more than one setup after step 0 and the current section is
                             // not the last of them.
-                            if (lastSetupasAligner.Count > 1 && ModelStatus.Section != lastSetup.Key)
+                            if (setupAligners.Count > 1 && ModelStatus.Section != lastSetup.Key)
                             {
                                 mainWindow.OverrideAfterAlignersCb.Visibility = Visibility.Visible;
                                 mainWindow.SameAsNextAlignerBn.Visibility = Visibility.Visible;

@@ -51,16 +51,16 @@ namespace DalreMex
 
                     var lowerArchBar = MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == Arches.Lower);
                     var upperArchBar = MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == Arches.Upper);
-                    // The lower cut length uses the upper bar's Y offset and the upper cut length
+                    // The upper cut length adds the upper bar's Y offset and the lower cut length
                     // subtracts the lower bar's Y offset; with no bar on an arch the configured
                     // thickness is used as is. Example: upper thickness 3 and upper bar offset 1.5
-                    // gives a lower length of 4.5.
-                    var lengthLower = _portalConfig.CutUpperBaseThickness + (upperArchBar != null ? upperArchBar.OffSetBarTransform.Y : 0);
-                    var lengthUpper = _portalConfig.CutLowerBaseThickness - (lowerArchBar != null ? lowerArchBar.OffSetBarTransform.Y : 0);
+                    // gives an upper length of 4.5.
+                    var upperLength = _portalConfig.CutUpperBaseThickness + (upperArchBar != null ? upperArchBar.OffSetBarTransform.Y : 0);
+                    var lowerLength = _portalConfig.CutLowerBaseThickness - (lowerArchBar != null ? lowerArchBar.OffSetBarTransform.Y : 0);
 
                     // The flag is only set when the cut succeeds; otherwise the toggle is restored
                     // and the base meshes are left as they were.
-                    var cutComputed = MainViewModel.MainModelManager.CutBases(lengthLower, lengthUpper);
+                    var cutComputed = MainViewModel.MainModelManager.CutBases(upperLength, lowerLength);
                     if (!cutComputed)
                     {
                         AddBarBtn.IsChecked = !AddBarBtn.IsChecked;

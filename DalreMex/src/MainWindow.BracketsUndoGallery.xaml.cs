@@ -296,9 +296,9 @@ namespace DalreMex
         {
             // IsChecked is read before anything changes. A false value means the gallery is
             // currently closed and should be opened.
-            var asd = (sender as GalronexToolBarCanvasButton).IsChecked;
+            var galleryShown = (sender as GalronexToolBarCanvasButton).IsChecked;
             HideAllShowHideWindows();
-            if (!asd)
+            if (!galleryShown)
             {
                 if (SideBySideButton.IsChecked)
                 {
@@ -313,21 +313,21 @@ namespace DalreMex
                 var upperVp = GetReplicatedModel(p => p.ParentTheModel.Arch == Arches.Upper);
                 upperVp.Camera.ChangeDirection(new Vector3D(0, 1, 0), new Vector3D(0, 0, 1), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
                 GalleryViewUpperRow.Children.Add(upperVp);
-                var upperVpl = GetReplicatedModel(p => p.ParentTheModel.Arch == Arches.Lower);
-                upperVpl.Camera.ChangeDirection(new Vector3D(0, -1, 0), new Vector3D(0, 0, -1), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
+                var lowerVp = GetReplicatedModel(p => p.ParentTheModel.Arch == Arches.Lower);
+                lowerVp.Camera.ChangeDirection(new Vector3D(0, -1, 0), new Vector3D(0, 0, -1), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
                 // Grid.SetColumn must be called before the view is added so layout places it in
                 // that column. The upper row uses columns 0 and 1, and the lower row uses columns
                 // 0 to 2.
-                Grid.SetColumn(upperVpl, 1);
-                GalleryViewUpperRow.Children.Add(upperVpl);
+                Grid.SetColumn(lowerVp, 1);
+                GalleryViewUpperRow.Children.Add(lowerVp);
                 var rightView = GetReplicatedModel(p => true);
                 rightView.Camera.ChangeDirection(new Vector3D(-1, 0, 0), new Vector3D(0, 1, 0), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
                 Grid.SetColumn(rightView, 2);
                 GalleryViewLowerRow.Children.Add(rightView);
-                var lowerView = GetReplicatedModel(p => true);
-                lowerView.Camera.ChangeDirection(new Vector3D(0, 0, -1), new Vector3D(0, 1, 0), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
-                Grid.SetColumn(lowerView, 1);
-                GalleryViewLowerRow.Children.Add(lowerView);
+                var frontView = GetReplicatedModel(p => true);
+                frontView.Camera.ChangeDirection(new Vector3D(0, 0, -1), new Vector3D(0, 1, 0), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
+                Grid.SetColumn(frontView, 1);
+                GalleryViewLowerRow.Children.Add(frontView);
                 var leftView = GetReplicatedModel(p => true);
                 leftView.Camera.ChangeDirection(new Vector3D(1, 0, 0), new Vector3D(0, 1, 0), 0, 0, ViewPort1.Viewport, cb.GetCenter(), 190);
                 Grid.SetColumn(leftView, 0);
@@ -335,11 +335,11 @@ namespace DalreMex
 
                 // The handler zooms every view except the sender, so each wheel step moves all
                 // five together. The sender zooms itself.
-                upperVp.PreviewMouseWheel += UpperView_MouseWheel;
-                upperVpl.PreviewMouseWheel += UpperView_MouseWheel;
-                rightView.PreviewMouseWheel += UpperView_MouseWheel;
-                lowerView.PreviewMouseWheel += UpperView_MouseWheel;
-                leftView.PreviewMouseWheel += UpperView_MouseWheel;
+                upperVp.PreviewMouseWheel += GalleryView_MouseWheel;
+                lowerVp.PreviewMouseWheel += GalleryView_MouseWheel;
+                rightView.PreviewMouseWheel += GalleryView_MouseWheel;
+                frontView.PreviewMouseWheel += GalleryView_MouseWheel;
+                leftView.PreviewMouseWheel += GalleryView_MouseWheel;
             }
             else
             {
@@ -352,10 +352,10 @@ namespace DalreMex
                     SideBySideButton.Visibility = Visibility.Visible;
                 }
             }
-            GalleryViewBn.IsChecked = !asd;
+            GalleryViewBn.IsChecked = !galleryShown;
         }
 
-        private void UpperView_MouseWheel(object sender, MouseWheelEventArgs e)
+        private void GalleryView_MouseWheel(object sender, MouseWheelEventArgs e)
         {
             foreach (var x in GalleryViewUpperRow.Children.OfType<ReplicatedViewport3D>())
             {

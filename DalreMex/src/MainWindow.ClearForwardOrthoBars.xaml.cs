@@ -274,23 +274,23 @@ namespace DalreMex
                 // Requirements for both arches must be computed first, because the bar meshes and
                 // bounds below are read from them.
                 MainViewModel.ComputeClearForwardRequirementBase(Arches.Both, true);
-                var upper = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
-                var lower = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
-                lowerBar = new SmileBarVsiVisual(upper, ViewPort1, MainViewModel.LowerModel, MainViewModel.CreateContent(MainViewModel.LowerBarRequirement));
-                upperBar = new SmileBarVsiVisual(lower, ViewPort1, MainViewModel.UpperModel, MainViewModel.CreateContent(MainViewModel.UpperBarRequirement));
+                var lowerBase = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                var upperBase = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
+                lowerBar = new SmileBarVsiVisual(lowerBase, ViewPort1, MainViewModel.LowerModel, MainViewModel.CreateContent(MainViewModel.LowerBarRequirement));
+                upperBar = new SmileBarVsiVisual(upperBase, ViewPort1, MainViewModel.UpperModel, MainViewModel.CreateContent(MainViewModel.UpperBarRequirement));
                 lowerBar.Transform = Transform3D.Identity;
                 lowerBar.ObjectId = "LowerBestSmileBar";
                 // Positions the bar from the base bounds, the requirement bounds and the cut
                 // height, adding 10 mm of margin. The computed center is returned through the out
                 // argument.
-                lowerBar.FinalTransform3D = GarroTors.ComputeMovementBarToTransform3D(1, upper.Content.Bounds, BoundsUtil.Bounds(MainViewModel.LowerBarRequirement), upper.CutPoint.Value.Y, new g3.Vector3d(lowerBar.OffSetBarTransform.X, lowerBar.OffSetBarTransform.Y, lowerBar.OffSetBarTransform.Z), extraMm, out boltonPlaneCenter);
+                lowerBar.FinalTransform3D = GarroTors.ComputeMovementBarToTransform3D(1, lowerBase.Content.Bounds, BoundsUtil.Bounds(MainViewModel.LowerBarRequirement), lowerBase.CutPoint.Value.Y, new g3.Vector3d(lowerBar.OffSetBarTransform.X, lowerBar.OffSetBarTransform.Y, lowerBar.OffSetBarTransform.Z), extraMm, out boltonPlaneCenter);
                 // The manipulator targets the inverse of the final transform, so dragging starts
                 // from the bar's placed pose.
                 lowerBar.Manipulator.TargetTransform = (Transform3D)lowerBar.FinalTransform3D.Inverse;
 
                 upperBar.Transform = Transform3D.Identity;
                 upperBar.ObjectId = "UpperBestSmileBar";
-                upperBar.FinalTransform3D = GarroTors.ComputeMovementBarToTransform3D(0, lower.Content.Bounds, BoundsUtil.Bounds(MainViewModel.UpperBarRequirement), lower.CutPoint.Value.Y, new g3.Vector3d(lowerBar.OffSetBarTransform.X, lowerBar.OffSetBarTransform.Y, lowerBar.OffSetBarTransform.Z), extraMm, out cvvCenter);
+                upperBar.FinalTransform3D = GarroTors.ComputeMovementBarToTransform3D(0, upperBase.Content.Bounds, BoundsUtil.Bounds(MainViewModel.UpperBarRequirement), upperBase.CutPoint.Value.Y, new g3.Vector3d(lowerBar.OffSetBarTransform.X, lowerBar.OffSetBarTransform.Y, lowerBar.OffSetBarTransform.Z), extraMm, out cvvCenter);
                 upperBar.Manipulator.TargetTransform = (Transform3D)upperBar.FinalTransform3D.Inverse;
 
                 // In sphere mode (visualId 1 or -1), newly created bars start hidden.

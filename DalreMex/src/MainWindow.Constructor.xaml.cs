@@ -1062,17 +1062,17 @@ namespace DalreMex
                 SaveButton.Visibility = Visibility.Collapsed;
                 PrintButton.Visibility = Visibility.Collapsed;
                 Sep1.Visibility = Visibility.Collapsed;
-                MouseGesture rotatingGesture = new MouseGesture { MouseAction = MouseAction.LeftClick };
-                MouseGesture rotatingLeftGesture = new MouseGesture { MouseAction = MouseAction.RightClick };
+                MouseGesture leftClickRotateGesture = new MouseGesture { MouseAction = MouseAction.LeftClick };
+                MouseGesture rightClickRotateGesture = new MouseGesture { MouseAction = MouseAction.RightClick };
                 // The IgnorePortal marker forces left-click rotation whatever the portal config
                 // says. A non-empty MouseGesture setting below overrides both.
                 if (!_portalConfig.MouseButtonsInverted||File.Exists(Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location),"IgnorePortal")))
                 {
-                    ViewPort1.RotateGesture = rotatingGesture;
+                    ViewPort1.RotateGesture = leftClickRotateGesture;
                 }
                 else
                 {
-                    ViewPort1.RotateGesture = rotatingLeftGesture;
+                    ViewPort1.RotateGesture = rightClickRotateGesture;
 
                 }
                 RectangleSelectionCommand = new RectangleSelectionCommand(ViewPort1.Viewport, HandleSelectionModelsEvent, HandleSelectionVisualsEvent);
@@ -1082,11 +1082,11 @@ namespace DalreMex
                     // Any non-empty value other than "Right" selects left-click rotation.
                     if (Properties.Settings.Default.MouseGesture == "Right")
                     {
-                        ViewPort1.RotateGesture = rotatingLeftGesture;
+                        ViewPort1.RotateGesture = rightClickRotateGesture;
                     }
                     else
                     {
-                        ViewPort1.RotateGesture = rotatingGesture;
+                        ViewPort1.RotateGesture = leftClickRotateGesture;
                     }
                 }
                 ViewPort1.AttachEvents();

@@ -78,7 +78,7 @@ namespace DalreMex
                 {
                     int sectionNumber = 0;
                     //Get aligner sections
-                    var upper = visual.MainViewModel.UpperAligners.Where(p =>
+                    var numberedAligners = visual.MainViewModel.UpperAligners.Where(p =>
                     {
                         // Aligners whose label text is not an integer are skipped, so the
                         // int.Parse calls below only see numeric labels.
@@ -88,7 +88,7 @@ namespace DalreMex
                     // Lower arch visuals read the lower aligner list instead of the upper one.
                     if (visual.ParentTheModel.Arch == Arches.Lower)
                     {
-                        upper = visual.MainViewModel.LowerAligners.Where(p =>
+                        numberedAligners = visual.MainViewModel.LowerAligners.Where(p =>
                         {
                             return (int.TryParse(p.Value.FormattedText.Text, out sectionNumber));
                         });
@@ -97,7 +97,7 @@ namespace DalreMex
                     // Picks the highest aligner number that is not above the slider value. When
                     // none qualifies, FirstOrDefault returns a default pair and its Key is
                     // returned.
-                    var section = upper.Where(p => int.Parse(p.Value.FormattedText.Text) <= visual.MainWindow.ViewOnlySectionsSlider.Value).OrderByDescending(p => int.Parse(p.Value.FormattedText.Text)).FirstOrDefault();
+                    var section = numberedAligners.Where(p => int.Parse(p.Value.FormattedText.Text) <= visual.MainWindow.ViewOnlySectionsSlider.Value).OrderByDescending(p => int.Parse(p.Value.FormattedText.Text)).FirstOrDefault();
 
                     return section.Key;
                 }
@@ -114,20 +114,20 @@ namespace DalreMex
                 {
                     int sectionNumber = 0;
                     //Get aligner sections
-                    var upper = vsiVisual.GalronexViewPort.MainViewModel.UpperAligners.Where(p =>
+                    var numberedAligners = vsiVisual.GalronexViewPort.MainViewModel.UpperAligners.Where(p =>
                     {
                         return (int.TryParse(p.Value.FormattedText.Text, out sectionNumber));
                     });
 
                     if (vsiVisual.Arch == Arches.Lower)
                     {
-                        upper = vsiVisual.GalronexViewPort.MainViewModel.LowerAligners.Where(p =>
+                        numberedAligners = vsiVisual.GalronexViewPort.MainViewModel.LowerAligners.Where(p =>
                         {
                             return (int.TryParse(p.Value.FormattedText.Text, out sectionNumber));
                         });
                     }
 
-                    var section = upper.Where(p => int.Parse(p.Value.FormattedText.Text) <= vsiVisual.GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value)
+                    var section = numberedAligners.Where(p => int.Parse(p.Value.FormattedText.Text) <= vsiVisual.GalronexViewPort.MainWindow.ViewOnlySectionsSlider.Value)
                         .OrderByDescending(p => int.Parse(p.Value.FormattedText.Text)).FirstOrDefault();
 
 

@@ -45,27 +45,27 @@ namespace GarroLix
                         // Each base is cut on a copy and then restored, so ModifiedModel stays
                         // uncut and only CuttedModel holds the trimmed result. Repeated cuts then
                         // always start from the full mesh.
-                        foreach (var tooth in Bases.Values)
+                        foreach (var archBase in Bases.Values)
                         {
                             //reset the be sure
-                            tooth.ModifiedModel.ResetInternalData();
+                            archBase.ModifiedModel.ResetInternalData();
                             //keep the mesh
-                            var modifiedModel = new DMesh3Splitteable(tooth.ModifiedModel);
+                            var modifiedModel = new DMesh3Splitteable(archBase.ModifiedModel);
 
                             // Bases of any arch other than Lower or Upper keep their previous
                             // CuttedModel.
-                            if (tooth.Arch == Arches.Lower)
+                            if (archBase.Arch == Arches.Lower)
                             {
-                                tooth.ModifiedModel.CutByPlane(lowerPlane, axis);
-                                tooth.CuttedModel = tooth.ModifiedModel.ExtractMeshKeepingIndexs(LowerToothPosition);
+                                archBase.ModifiedModel.CutByPlane(lowerPlane, axis);
+                                archBase.CuttedModel = archBase.ModifiedModel.ExtractMeshKeepingIndexs(LowerToothPosition);
                             }
-                            else if (tooth.Arch == Arches.Upper)
+                            else if (archBase.Arch == Arches.Upper)
                             {
-                                tooth.ModifiedModel.CutByPlane(upperPlane, axis);
-                                tooth.CuttedModel = tooth.ModifiedModel.ExtractMeshKeepingIndexs(UpperToothPosition);
+                                archBase.ModifiedModel.CutByPlane(upperPlane, axis);
+                                archBase.CuttedModel = archBase.ModifiedModel.ExtractMeshKeepingIndexs(UpperToothPosition);
                             }
                             //restore the mesh for a future actions
-                            tooth.ModifiedModel = new DMesh3Splitteable(modifiedModel);
+                            archBase.ModifiedModel = new DMesh3Splitteable(modifiedModel);
                         }
                         CuttedBasesComputed = true;
                         return true;
@@ -93,35 +93,35 @@ namespace GarroLix
             if (PositionFounded || axis != -1)
             {
                 //search the plane to cut
-                var upperPlane = new Plane3d();
+                var cutPlane = new Plane3d();
 
                 // Only the plane of the requested arch is computed. The other arch's cut point and
                 // cut models are left as they were.
-                var result = GetCutterPlane(ref upperPlane, arch, thickness);
+                var result = GetCutterPlane(ref cutPlane, arch, thickness);
                 if (result)
                 {
                     if (arch == Arches.Lower)
-                        LowerCuttedPoint = upperPlane.Point;
+                        LowerCuttedPoint = cutPlane.Point;
                     else
-                        UpperCuttedPoint = upperPlane.Point;
-                    foreach (var tooth in Bases.Values.Where(p => p.Arch == arch))
+                        UpperCuttedPoint = cutPlane.Point;
+                    foreach (var archBase in Bases.Values.Where(p => p.Arch == arch))
                     {
                         //reset the be sure
-                        tooth.ModifiedModel.ResetInternalData();
+                        archBase.ModifiedModel.ResetInternalData();
                         //keep the mesh
-                        var modifiedModel = new DMesh3Splitteable(tooth.ModifiedModel);
-                        tooth.ModifiedModel.CutByPlane(upperPlane, axis);
+                        var modifiedModel = new DMesh3Splitteable(archBase.ModifiedModel);
+                        archBase.ModifiedModel.CutByPlane(cutPlane, axis);
 
                         if (arch == Arches.Lower)
                         {
-                            tooth.CuttedModel = tooth.ModifiedModel.ExtractMeshKeepingIndexs(LowerToothPosition);
+                            archBase.CuttedModel = archBase.ModifiedModel.ExtractMeshKeepingIndexs(LowerToothPosition);
                         }
                         else if (arch == Arches.Upper)
                         {
-                            tooth.CuttedModel = tooth.ModifiedModel.ExtractMeshKeepingIndexs(UpperToothPosition);
+                            archBase.CuttedModel = archBase.ModifiedModel.ExtractMeshKeepingIndexs(UpperToothPosition);
                         }
                         //restore the mesh for a future actions
-                        tooth.ModifiedModel = new DMesh3Splitteable(modifiedModel);
+                        archBase.ModifiedModel = new DMesh3Splitteable(modifiedModel);
                     }
                     // This sets the shared flag even though only one arch was cut.
                     CuttedBasesComputed = true;

@@ -287,8 +287,8 @@ namespace GarroLix
         {
             // Both start at MaxValue and each takes a single distance, so the comparison below is
             // simply d(m_v1) < d(m_v2). A tie returns 0.
-            double max_value = double.MaxValue;
-            double min_value = double.MaxValue;
+            double distToV2 = double.MaxValue;
+            double distToV1 = double.MaxValue;
 
             if (!PositionFounded)
                 PositionFounded = GetMeshPosition();
@@ -365,18 +365,18 @@ namespace GarroLix
                             }
                         }
                         distance = m_v1.Distance(x_aabox.Center);
-                        if (distance < min_value)
+                        if (distance < distToV1)
                         {
-                            min_value = distance;
+                            distToV1 = distance;
                         }
 
                         distance = m_v2.Distance(x_aabox.Center);
-                        if (distance < max_value)
+                        if (distance < distToV2)
                         {
-                            max_value = distance;
+                            distToV2 = distance;
                         }
 
-                        if (min_value < max_value)
+                        if (distToV1 < distToV2)
                             return 1;
                         else
                             return 0;
@@ -442,18 +442,18 @@ namespace GarroLix
                             }
                         }
                         distance = m_v1.Distance(y_aabox.Center);
-                        if (distance < min_value)
+                        if (distance < distToV1)
                         {
-                            min_value = distance;
+                            distToV1 = distance;
                         }
 
                         distance = m_v2.Distance(y_aabox.Center);
-                        if (distance < max_value)
+                        if (distance < distToV2)
                         {
-                            max_value = distance;
+                            distToV2 = distance;
                         }
 
-                        if (min_value < max_value)
+                        if (distToV1 < distToV2)
                             return 1;
                         else
                             return 0;
@@ -518,17 +518,17 @@ namespace GarroLix
                             }
                         }
                         distance = m_v1.Distance(z_aabox.Center);
-                        if (distance < min_value)
+                        if (distance < distToV1)
                         {
-                            min_value = distance;
+                            distToV1 = distance;
                         }
 
                         distance = m_v2.Distance(z_aabox.Center);
-                        if (distance < max_value)
+                        if (distance < distToV2)
                         {
-                            max_value = distance;
+                            distToV2 = distance;
                         }
-                        if (min_value < max_value)
+                        if (distToV1 < distToV2)
                             return 1;
                         else
                             return 0;

@@ -194,18 +194,18 @@ namespace Text3D
 
                 // In the GDI+ PathPointType layout, the low three bits give the point kind (0 =
                 // start, 1 = line), and bit 0x80 marks the last point of a closed subpath.
-                int point = gp.PathTypes[i] & 0x07;
-                int closed = gp.PathTypes[i] & 0xF8;
+                int pointType = gp.PathTypes[i] & 0x07;
+                int typeFlags = gp.PathTypes[i] & 0xF8;
 
-                if (point == 0) // start
+                if (pointType == 0) // start
                 {
                     loop = new Polygon2d();
                     loop.AppendVertex(p2);
                 }
-                else if (point == 1) // append
+                else if (pointType == 1) // append
                 {
                     loop.AppendVertex(p2);
-                    if ((closed & 0x80) != 0) // close
+                    if ((typeFlags & 0x80) != 0) // close
                     {
                         int lastid = loop.VertexCount - 1;
                         // Drops the closing point when it repeats the start within 0.001, so the

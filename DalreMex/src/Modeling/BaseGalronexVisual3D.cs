@@ -1135,8 +1135,8 @@ namespace DalreMex.Modeling
 
                                     var angleTf2 = new Matrix3D(t02[0, 0], t02[0, 1], t02[0, 2], t02[0, 3],t02[1, 0], t02[1, 1], t02[1, 2], t02[1, 3], t02[2, 0], t02[2, 1], t02[2, 2],t02[2, 3],t02[3, 0], t02[3, 1], t02[3, 2], t02[3, 3]);
 
-                                    var transz = new MatrixTransform3D(angleTf1);
-                                    var transx = new MatrixTransform3D(angleTf2);
+                                    var rotateX = new MatrixTransform3D(angleTf1);
+                                    var rotateZ = new MatrixTransform3D(angleTf2);
 
                                     var dCTF = new MatrixTransform3D(new Matrix3D(1, 0, 0, 0,
                                                                                   0, 1, 0, 0,
@@ -1148,8 +1148,8 @@ namespace DalreMex.Modeling
                                     // Y is left out, so the vertex does not swing around the
                                     // vertical axis.
                                     tg.Children.Add(new TranslateTransform3D(-(Vector3D)originalCenter));
-                                    tg.Children.Add(transz);
-                                    tg.Children.Add(transx);
+                                    tg.Children.Add(rotateX);
+                                    tg.Children.Add(rotateZ);
                                     tg.Children.Add(new TranslateTransform3D((Vector3D)originalCenter));
                                     tg.Children.Add(dCTF);
                                     // now we have final transform that aligns the normal of Point Before

@@ -422,9 +422,9 @@ namespace DalreMex.Modeling
             {
                 // This line assumes a smile bar exists for the arch. If there is none, reading
                 // OffSetBarTransform throws.
-                var lowerDepthSmilebar = ArcadViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
-                var depth = ParentTheModel.Arch != Arches.Upper ? ArcadViewPort.MainWindow._portalConfig.CutLowerBaseThickness - lowerDepthSmilebar.OffSetBarTransform.Y :
-                    ArcadViewPort.MainWindow._portalConfig.CutUpperBaseThickness + lowerDepthSmilebar.OffSetBarTransform.Y;
+                var archSmileBar = ArcadViewPort.MainWindow.MainViewModel.AllVisuals2.OfType<SmileBarVsiVisual>().FirstOrDefault(p => p.Arch == this.ParentTheModel.Arch);
+                var depth = ParentTheModel.Arch != Arches.Upper ? ArcadViewPort.MainWindow._portalConfig.CutLowerBaseThickness - archSmileBar.OffSetBarTransform.Y :
+                    ArcadViewPort.MainWindow._portalConfig.CutUpperBaseThickness + archSmileBar.OffSetBarTransform.Y;
 
                 ArcadViewPort.MainWindow.MainViewModel.MainModelManager.CutBase(ParentTheModel.Arch, depth);
                 MainViewModel.MainModelManager.ReComputeGumPoints(ParentTheModel.Arch, false);
@@ -451,16 +451,16 @@ namespace DalreMex.Modeling
                 }
             }
 
-            foreach (var teeth in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
+            foreach (var baseVisual in MainViewModel.AllVisuals.OfType<BaseArcadVisual3D>().Where(p => p.ParentTheModel.Arch == ParentTheModel.Arch))
             {
 
                 // Setting the refresh index to -1 and clearing the cached gum data forces every
                 // base of the arch to rebuild its gum on the next update.
-                teeth.LastGumSectionRefreshed = -1;
-                teeth.UpdateCurrentPositions();
-                teeth.UpdateGumData(teeth.ParentTheModel.Arch);
-                teeth.GumLastRefreshDatas.Clear();
-                teeth.GumDataTransformations.Clear();
+                baseVisual.LastGumSectionRefreshed = -1;
+                baseVisual.UpdateCurrentPositions();
+                baseVisual.UpdateGumData(baseVisual.ParentTheModel.Arch);
+                baseVisual.GumLastRefreshDatas.Clear();
+                baseVisual.GumDataTransformations.Clear();
             }
             MainViewModel.MainModelManager.RemoveContourfromGumPoints(ParentTheModel.Arch);
             MainViewModel.something_change = true;

@@ -36,7 +36,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using DalreMex.Split;
 using Path = System.IO.Path;
-using Vector3 = RP.MathSlim.Math3.Vector3;
 using Point3D = System.Windows.Media.Media3D.Point3D;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 using DalreMex.Cephalometry;
@@ -47,7 +46,6 @@ using Microsoft.Threading.Tasks;
 using System.Runtime.CompilerServices;
 using System.Xml.Linq;
 using Point = System.Windows.Point;
-using Transform = HelixToolkit.Wpf.Transform3DHelper;
 
 namespace DalreMex
 {
@@ -457,7 +455,7 @@ namespace DalreMex
                         // The rotation is combined onto the existing pre-treatment transform, so
                         // repeated calls build up. Four 90 degree turns on one axis bring a scan
                         // back to where it was.
-                        i.PreTreatmentTransform3D = Transform.CombineTransform(i.PreTreatmentTransform3D, new RotateTransform3D(new AxisAngleRotation3D(ax, axisval)));
+                        i.PreTreatmentTransform3D = Transform3DHelper.CombineTransform(i.PreTreatmentTransform3D, new RotateTransform3D(new AxisAngleRotation3D(ax, axisval)));
                         i.UpdateTransform();
                     }
                 }

@@ -47,7 +47,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Media3D;
 using System.Windows.Media.TextFormatting;
 using System.Windows.Threading;
-using Vector3 = System.Windows.Media.Media3D.Vector3D;
 using WinForms = System.Windows.Forms;
 using FileIO = System.IO.File;
 using DalreMex.Editors;

@@ -28,7 +28,6 @@ using System.Windows.Ink;
 using MatrixTransform3D = System.Windows.Media.Media3D.MatrixTransform3D;
 using Transform3D = System.Windows.Media.Media3D.Transform3D;
 using Point3D = System.Windows.Media.Media3D.Point3D;
-using Vector3 = System.Windows.Media.Media3D.Vector3D;
 using Image = System.Windows.Controls.Image;
 using System.Windows.Media.Animation;
 using System.Windows.Shapes;

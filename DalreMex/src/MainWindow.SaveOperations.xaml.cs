@@ -12,7 +12,6 @@ using System.Drawing;
 using DalreMex.Aligners;
 using DalreMex.Modeling;
 using Newtonsoft.Json;
-using JsonException = System.ArgumentException;
 using System.Threading;
 using DalreMex.Extensions;
 using System.IO;
@@ -45,7 +44,6 @@ using DalreMex.Interfaces;
 using Microsoft.Win32.SafeHandles;
 using Microsoft.Threading.Tasks;
 using System.Windows.Threading;
-using Vector3 = System.Windows.Media.Media3D.Vector3D;
 
 namespace DalreMex
 {

@@ -19,7 +19,6 @@ using Newtonsoft.Json;
 using DalreMex.Tools;
 using GarroLix.Data;
 using Point = System.Windows.Point;
-using Vector3 = System.Windows.Media.Media3D.Vector3D;
 using System.Dynamic;
 using System.Diagnostics;
 using System.Windows.Forms;

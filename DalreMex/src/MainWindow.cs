@@ -35,7 +35,6 @@ using Microsoft.Windows.Shell;
 using Mindscape.Raygun4Net;
 using Newtonsoft.Json.Linq;
 using SmileStudio.Models;
-using Vector3 = HelixToolkit.Wpf.Vector3;
 
 namespace DalreMex
 {

@@ -95,12 +95,10 @@ using MenuItem = System.Windows.Controls.MenuItem;
 using MessageBox = System.Windows.Forms.MessageBox;
 using RadioButton = System.Windows.Controls.RadioButton;
 using UserControl = System.Windows.Controls.UserControl;
-using Vector = St.Common.Vector;
 using Window = System.Windows.Window;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using FTP_Client;
-using PumpProps = FTP_Client.PumpProps;
 
 using SmileStudio.Common.Models.DataContext.ReferencePoints;
 using SmileStudio.Common.SmartChat;

@@ -11,11 +11,3 @@ namespace HelixToolkit.Geometry { internal static class NamespaceMarker { } }
 namespace HelixToolkit.Wpf.Conversions { internal static class NamespaceMarker { } }
 namespace HelixToolkit.Wpf.Text { internal static class NamespaceMarker { } }
 namespace HelixToolkit.Wpf.SharpDX { internal static class NamespaceMarker { } }
-
-namespace HelixToolkit.Wpf
-{
-    /// <summary>Target of the project's alias <c>Vector3 = HelixToolkit.Wpf.Vector3</c> (the alias is not used further).</summary>
-    public struct Vector3
-    {
-    }
-}

@@ -1,7 +1,5 @@
 // Stand-in for namespaces of unknown origin (no known package), written from the project's calls: each is only
-// imported. FTP_Client.PumpProps and St.Common.Vector are the targets of two unused aliases
-// (`using PumpProps = FTP_Client.PumpProps;`, `using Vector = St.Common.Vector;`); an alias may name a namespace,
-// so no type is invented for them.
+// imported.
 // Each namespace holds only an internal marker class: a namespace without types does not exist for the projects
 // that reference this assembly, and an internal class adds no name they can use.
 namespace ArcadCore.Services { internal static class NamespaceMarker { } }
@@ -10,7 +8,7 @@ namespace Converter.Tools { internal static class NamespaceMarker { } }
 namespace Dynamic { internal static class NamespaceMarker { } }
 namespace ExcelCSV { internal static class NamespaceMarker { } }
 namespace FonctionMesh { internal static class NamespaceMarker { } }
-namespace FTP_Client.PumpProps { internal static class NamespaceMarker { } }
+namespace FTP_Client { internal static class NamespaceMarker { } }
 namespace GCode { internal static class NamespaceMarker { } }
 namespace GCore { internal static class NamespaceMarker { } }
 namespace Geo_3DStudio.SFileIO.Exceptions { internal static class NamespaceMarker { } }
@@ -36,7 +34,6 @@ namespace ReachFramework_patched { internal static class NamespaceMarker { } }
 namespace SDKs.SoftLib { internal static class NamespaceMarker { } }
 namespace SimpleVM.Dental { internal static class NamespaceMarker { } }
 namespace SmileSharp.Treatments { internal static class NamespaceMarker { } }
-namespace St.Common.Vector { internal static class NamespaceMarker { } }
 namespace StlVisualizer { internal static class NamespaceMarker { } }
 namespace ThemeManager { internal static class NamespaceMarker { } }
 namespace TooltipAssist { internal static class NamespaceMarker { } }

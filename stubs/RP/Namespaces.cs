@@ -7,6 +7,7 @@ namespace RP.Math { internal static class NamespaceMarker { } }
 namespace RP.Math.Vector3 { internal static class NamespaceMarker { } }
 namespace RP.Math.G3Extensions { internal static class NamespaceMarker { } }
 namespace RP.MathSlim { internal static class NamespaceMarker { } }
+namespace RP.MathSlim.Math3 { internal static class NamespaceMarker { } }
 namespace RP.MathSlim.ArrayFunctions { internal static class NamespaceMarker { } }
 namespace RP.SmileLink.Processing { internal static class NamespaceMarker { } }
 namespace RP.UI { internal static class NamespaceMarker { } }

@@ -204,10 +204,3 @@ namespace g3
         public static implicit operator Vector3f(Colorf c) => new Vector3f(c.r, c.g, c.b);
     }
 }
-
-// Only the target of the unused `using Vector3d = geometry3Sharp.Vector3d;` alias. It is a namespace, not a type: a
-// type of that name would make Vector3d ambiguous in the files that import both g3 and geometry3Sharp.
-namespace geometry3Sharp.Vector3d
-{
-    internal static class AliasTarget { }
-}

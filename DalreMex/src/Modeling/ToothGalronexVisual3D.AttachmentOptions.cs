@@ -13,7 +13,6 @@ using GarroLix.Models.GalronexObjects;
 using TorviLio.Modelling;
 using geometry3Sharp;
 using Point = System.Windows.Point;
-using Vector3d = geometry3Sharp.Vector3d;
 using DalreMex.Controls;
 using Transform3D = System.Windows.Media.Media3D.Transform3D;
 

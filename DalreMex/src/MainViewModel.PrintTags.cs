@@ -432,9 +432,9 @@ namespace DalreMex
         /// </summary>
         public ModelVisual3D GetVisualIntoThread(ToothGalronexVisual3D item, int section)
         {
-            var te = (List<Point3D>)mainWindow.Dispatcher.Invoke(new Func<List<Point3D>>(() => item.Geometry.Positions.ToList()));
-            var te2 = (List<int>)mainWindow.Dispatcher.Invoke(new Func<List<int>>(() => item.Geometry.TriangleIndices.ToList()));
-            var te3 = (Matrix3D)mainWindow.Dispatcher.Invoke(new Func<Matrix3D>(() => item.SimulatedPreTreatmenTransform3D(section).Value));
+            var te = mainWindow.Dispatcher.Invoke(new Func<List<Point3D>>(() => item.Geometry.Positions.ToList()));
+            var te2 = mainWindow.Dispatcher.Invoke(new Func<List<int>>(() => item.Geometry.TriangleIndices.ToList()));
+            var te3 = mainWindow.Dispatcher.Invoke(new Func<Matrix3D>(() => item.SimulatedPreTreatmenTransform3D(section).Value));
             ModelVisual3D newvisual = new ModelVisual3D
             {
                 Transform = new MatrixTransform3D(te3),

@@ -77,20 +77,20 @@ namespace DalreMex
                     var centerContent = centerMesh.ToModelVisual3D(HelixToolkit.Wpf.Materials.Blue);
     
                     
-                    if (item.Arch == (Arches)Arches.Lower )
+                    if (item.Arch == Arches.Lower )
                     {
                               
                         // FirstOrDefault returns null when no lower-arch model is loaded. The
                         // lines below dereference the result without checking, so a lower arch
                         // model must exist before calling this method.
-                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower );
+                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower );
                         lowerBar.Content = visualId == 1 || visualId == -1 ? centerContent.Content : MainViewModel.CreateContent(modelLow);
                         visLow.BarTagBaseID = visualId;
                         UpdateTagBase(visLow);
                         // The refresh keeps the bar's stored X and Z offsets and takes Y only from
                         // the current cut point, so moving the cut height moves the bar vertically
                         // without losing the user's horizontal placement.
-                        GarroTors.moveCandidBarToAlignerPosition(MainViewModel.MainModelManager.Bases[visLow.ParentTheModel.ALBFile.ObjectId].Model, modelLow, (Arches)(visLow.ParentTheModel.Arch), lowerBar.OffSetBarTransform.X, visLow.CutPoint.Value.Y, lowerBar.OffSetBarTransform.Z, out newSmilebarFinalTransform);
+                        GarroTors.moveCandidBarToAlignerPosition(MainViewModel.MainModelManager.Bases[visLow.ParentTheModel.ALBFile.ObjectId].Model, modelLow, visLow.ParentTheModel.Arch, lowerBar.OffSetBarTransform.X, visLow.CutPoint.Value.Y, lowerBar.OffSetBarTransform.Z, out newSmilebarFinalTransform);
 
                         // Matrix4f is copied element by element into the WPF Matrix3D in the same
                         // row and column order, so the translation the helper writes into row 3
@@ -107,12 +107,12 @@ namespace DalreMex
                     }
                     else
                     {
-                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
                         upperBar.Content = visualId == 1 || visualId == -1  ? centerContent.Content : MainViewModel.CreateContent(modelUp);
 
                         visUp.BarTagBaseID = visualId;
                         UpdateTagBase(visUp);
-                        GarroTors.moveCandidBarToAlignerPosition(MainViewModel.MainModelManager.Bases[visUp.ParentTheModel.ALBFile.ObjectId].Model, modelUp, (Arches)(visUp.ParentTheModel.Arch), upperBar.OffSetBarTransform.X, visUp.CutPoint.Value.Y, upperBar.OffSetBarTransform.Z, out newSmilebarFinalTransform);
+                        GarroTors.moveCandidBarToAlignerPosition(MainViewModel.MainModelManager.Bases[visUp.ParentTheModel.ALBFile.ObjectId].Model, modelUp, visUp.ParentTheModel.Arch, upperBar.OffSetBarTransform.X, visUp.CutPoint.Value.Y, upperBar.OffSetBarTransform.Z, out newSmilebarFinalTransform);
 
                         var matrix_Transform = new Matrix3D(newSmilebarFinalTransform[0, 0], newSmilebarFinalTransform[0, 1], newSmilebarFinalTransform[0, 2], newSmilebarFinalTransform[0, 3],
                                                                     newSmilebarFinalTransform[1, 0], newSmilebarFinalTransform[1, 1], newSmilebarFinalTransform[1, 2], newSmilebarFinalTransform[1, 3],
@@ -138,8 +138,8 @@ namespace DalreMex
                 var modelLow = this.MainViewModel.LowerBarRequirement;
                 var modelUp = this.MainViewModel.UpperBarRequirement;
 
-                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower);
-                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
 
                 
                 // Both bars are created unconditionally here, so both arches, their visuals and
@@ -164,7 +164,7 @@ namespace DalreMex
                Matrix4f newSmilebarFinalTransform = Matrix4f.Identity;
                   // On first creation the X and Z offsets are 0, so the starting position comes
                   // entirely from the helper and the cut height.
-                  GarroTors.moveCandidBarToAlignerPosition((DMesh3)modelBaseLow, modelLow, (Arches)visLow.ParentTheModel.Arch, 0,  visLow.CutPoint.Value.Y, 0, out newSmilebarFinalTransform);
+                  GarroTors.moveCandidBarToAlignerPosition((DMesh3)modelBaseLow, modelLow, visLow.ParentTheModel.Arch, 0,  visLow.CutPoint.Value.Y, 0, out newSmilebarFinalTransform);
 
 
                 var matrix_Transform = new Matrix3D(newSmilebarFinalTransform[0, 0], newSmilebarFinalTransform[0, 1], newSmilebarFinalTransform[0, 2], newSmilebarFinalTransform[0, 3],
@@ -181,7 +181,7 @@ namespace DalreMex
 
                  newSmilebarFinalTransform = Matrix4f.Identity;
 
-                   GarroTors.moveCandidBarToAlignerPosition(modelBaseUp, modelUp, (Arches)visUp.ParentTheModel.Arch, 0, visUp.CutPoint.Value.Y, 0, out newSmilebarFinalTransform);
+                   GarroTors.moveCandidBarToAlignerPosition(modelBaseUp, modelUp, visUp.ParentTheModel.Arch, 0, visUp.CutPoint.Value.Y, 0, out newSmilebarFinalTransform);
 
 
                 matrix_Transform = new Matrix3D(newSmilebarFinalTransform[0, 0], newSmilebarFinalTransform[0, 1], newSmilebarFinalTransform[0, 2], newSmilebarFinalTransform[0, 3],
@@ -230,10 +230,10 @@ namespace DalreMex
                     var centerContent = centerMesh.ToModelVisual3D(HelixToolkit.Wpf.Materials.Blue);
     
                     
-                    if (item.Arch == (Arches)Arches.Lower )
+                    if (item.Arch == Arches.Lower )
                     {
                               
-                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower );
+                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower );
                         lowerBar.Content = visualId == 1 || visualId == -1 ? centerContent.Content : MainViewModel.CreateContent(modelLow);
                         visLow.BarTagBaseID = visualId;
                         UpdateTagBase(visLow);
@@ -254,7 +254,7 @@ namespace DalreMex
                     }
                     else
                     {
-                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
                         upperBar.Content = visualId == 1 || visualId == -1  ? centerContent.Content : MainViewModel.CreateContent(modelUp);
                                                 
                         visUp.BarTagBaseID = visualId;
@@ -283,8 +283,8 @@ namespace DalreMex
                 // read, so it must run before the visuals are constructed.
                 this.MainViewModel.ComputeStandardRequirementBase(0, true, alignerIndex, 0);
 
-                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower);
-                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
 
 
                 lowerBar = new SmileBarVsiVisual(visLow, this.ViewPort1, this.MainViewModel.LowerModel, MainViewModel.CreateContent(this.MainViewModel.LowerBarRequirement));
@@ -354,10 +354,10 @@ namespace DalreMex
                     var centerContent = centerMesh.ToModelVisual3D(HelixToolkit.Wpf.Materials.Blue);
 
 
-                    if (item.Arch == (Arches)Arches.Lower)
+                    if (item.Arch == Arches.Lower)
                     {
 
-                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower);
+                        BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
                         lowerBar.Content = visualId == 1 || visualId == -1 ? centerContent.Content : MainViewModel.CreateContent(modelLow);
                         visLow.BarTagBaseID = visualId;
                         UpdateTagBase(visLow);
@@ -375,7 +375,7 @@ namespace DalreMex
                     }
                     else
                     {
-                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                        BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
                         upperBar.Content = visualId == 1 || visualId == -1 ? centerContent.Content : MainViewModel.CreateContent(modelUp);
 
                         visUp.BarTagBaseID = visualId;
@@ -405,8 +405,8 @@ namespace DalreMex
                 // Must run before the visuals below, which read the requirement meshes it fills.
                 this.MainViewModel.ComputeParaSolidAsGalronexRequirementBase(0, true, alignerIndex, 0);
 
-                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Lower);
-                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == (Arches)Arches.Upper);
+                BaseGalronexVisual3D visLow = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Lower);
+                BaseGalronexVisual3D visUp = MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(p => p.ParentTheModel.Arch == Arches.Upper);
 
 
                 lowerBar = new SmileBarVsiVisual(visLow, this.ViewPort1, this.MainViewModel.LowerModel, MainViewModel.CreateContent(this.MainViewModel.LowerBarRequirement));

@@ -483,37 +483,37 @@ namespace DalreMex
                     // Rotation, angulation and torque use a tenth of the given amount, while
                     // translations use it as given. For example, a speed of 5 becomes 0.5 here,
                     // but stays 5 for Mesial.
-                    MovementsSpeed = (double)(speed / 10);
+                    MovementsSpeed = speed / 10;
                     RotateDistalBorder_MouseDown(RotateDistalBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
                 case Directions.Rot_Mesial:
-                    MovementsSpeed = (double)speed / 10;
+                    MovementsSpeed = speed / 10;
                     RotateMesialBorder_MouseDown(RotateMesialBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
                 case Directions.Tip_Distal:
-                    MovementsSpeed = (double)speed / 10;
+                    MovementsSpeed = speed / 10;
                     AngulationRightBorder_MouseDown(AngulationRightBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
                 case Directions.Tip_Mesial:
-                    MovementsSpeed = (double)speed / 10;
+                    MovementsSpeed = speed / 10;
                     AngulationLeftBorder_MouseDown(AngulationLeftBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
                 case Directions.Torque_Out:
-                    MovementsSpeed = (double)speed / 10;
+                    MovementsSpeed = speed / 10;
                     TorqueOutBorder_MouseDown(TorqueOutBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);
                     break;
                 case Directions.Torque_In:
-                    MovementsSpeed = (double)speed / 10;
+                    MovementsSpeed = speed / 10;
                     TorqueInBorder_MouseDown(TorqueInBorder, null);
                     if (aux_dir != Directions.None)
                         _apply_movement(aux_dir, aux_speed);

@@ -28,8 +28,7 @@ namespace EvsaTro
         {
             // Rect3D.X/Y/Z is the minimum corner, so the center is that corner plus half of each
             // size.
-            Point3D abc = new Point3D(bounds.X + bounds.SizeX / 2, bounds.Y + bounds.SizeY / 2, bounds.Z + bounds.SizeZ / 2);
-            return abc;
+            return new Point3D(bounds.X + bounds.SizeX / 2, bounds.Y + bounds.SizeY / 2, bounds.Z + bounds.SizeZ / 2);
         }
 
         /// <summary>
@@ -37,8 +36,7 @@ namespace EvsaTro
         /// </summary>
         public static Point3D Shorten(this Point3D longPoint3D) 
         { 
-            Point3D shortPoint3D = longPoint3D;
-            return shortPoint3D;
+            return longPoint3D;
         }
     }
 }

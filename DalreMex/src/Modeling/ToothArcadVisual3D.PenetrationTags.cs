@@ -24,13 +24,13 @@ namespace DalreMex.Modeling
             // Transforms and geometry are read through the Dispatcher, so this method can be
             // called from a worker thread.
             this.Dispatcher.Invoke(new Action(() => transform = this.FinalTransform3DBySection(section).Clone().Value));
-            List<System.Windows.Media.Media3D.Point3D>? gInit = (List<System.Windows.Media.Media3D.Point3D>)this.Dispatcher.Invoke(new Func<List<System.Windows.Media.Media3D.Point3D>>(() => Geometry.Positions.ToList()));
+            List<System.Windows.Media.Media3D.Point3D>? gInit = this.Dispatcher.Invoke(new Func<List<System.Windows.Media.Media3D.Point3D>>(() => Geometry.Positions.ToList()));
             // A tooth without vertices has no contact face, so there is no measurement.
             if(gInit == null || gInit.Count == 0)
             {
                 return null;
             }
-            var mesh = new System.Windows.Media.Media3D.MatrixTransform3D((System.Windows.Media.Media3D.Matrix3D)this.Dispatcher.Invoke(new Func<System.Windows.Media.Media3D.Matrix3D>(() =>
+            var mesh = new System.Windows.Media.Media3D.MatrixTransform3D(this.Dispatcher.Invoke(new Func<System.Windows.Media.Media3D.Matrix3D>(() =>
                                                                                             GetAxisTransform3D(section).Value)))
 ;
             // Positions are taken into the tooth's axis frame so that Z runs along the arch,

@@ -182,30 +182,30 @@ namespace DalreMex.Modeling
                         {
                             aligner.MaxSpeed = _toothMaxSpeed.Speed;
                             aligner.TranslationMultiplyer = _toothMaxSpeed.SpeedRatio;
-                            aligner.MaxTranslationSpeed = (double)_toothMaxSpeed.TranslationSpeed;
-                            aligner.MaxRotationAngulationSpeed = (double)_toothMaxSpeed.RotationSpeed;
+                            aligner.MaxTranslationSpeed = _toothMaxSpeed.TranslationSpeed;
+                            aligner.MaxRotationAngulationSpeed = _toothMaxSpeed.RotationSpeed;
 
                             aligner.MaximumSpeedData.Speed = _toothMaxSpeed.Speed;
                             aligner.MaximumSpeedData.SpeedRatio = _toothMaxSpeed.SpeedRatio;
-                            aligner.MaximumSpeedData.TranslationSpeed = (double)_toothMaxSpeed.TranslationSpeed;
-                            aligner.MaximumSpeedData.RotationSpeed = (double)_toothMaxSpeed.RotationSpeed;
+                            aligner.MaximumSpeedData.TranslationSpeed = _toothMaxSpeed.TranslationSpeed;
+                            aligner.MaximumSpeedData.RotationSpeed = _toothMaxSpeed.RotationSpeed;
                             //ANGULATION
-                            aligner.MaximumSpeedData.AngulationDistal = (double)_toothMaxSpeed.ADistal;
-                            aligner.MaximumSpeedData.AngulationMesial = (double)_toothMaxSpeed.AMesial;
-                            aligner.MaximumSpeedData.Extrude = (double)_toothMaxSpeed.Extrude;
-                            aligner.MaximumSpeedData.Intrude = (double)_toothMaxSpeed.Intrude;
+                            aligner.MaximumSpeedData.AngulationDistal = _toothMaxSpeed.ADistal;
+                            aligner.MaximumSpeedData.AngulationMesial = _toothMaxSpeed.AMesial;
+                            aligner.MaximumSpeedData.Extrude = _toothMaxSpeed.Extrude;
+                            aligner.MaximumSpeedData.Intrude = _toothMaxSpeed.Intrude;
                             //BuccoLingula InclinationBuccalLingual
-                            aligner.MaximumSpeedData.InclinationBuccal = (double)_toothMaxSpeed.IBuccal;
-                            aligner.MaximumSpeedData.InclinationLingual = (double)_toothMaxSpeed.ILingual;
+                            aligner.MaximumSpeedData.InclinationBuccal = _toothMaxSpeed.IBuccal;
+                            aligner.MaximumSpeedData.InclinationLingual = _toothMaxSpeed.ILingual;
                             //Distomesial RotationDistalMesial
-                            aligner.MaximumSpeedData.RotationDistal = (double)_toothMaxSpeed.RDistal;
-                            aligner.MaximumSpeedData.RotationMesial = (double)_toothMaxSpeed.RMesial;
+                            aligner.MaximumSpeedData.RotationDistal = _toothMaxSpeed.RDistal;
+                            aligner.MaximumSpeedData.RotationMesial = _toothMaxSpeed.RMesial;
                             // buccalingula TranslationBuccalLingual
-                            aligner.MaximumSpeedData.TranslationBuccal = (double)_toothMaxSpeed.TBuccal;
-                            aligner.MaximumSpeedData.TranslationLingual = (double)_toothMaxSpeed.TLingual;
+                            aligner.MaximumSpeedData.TranslationBuccal = _toothMaxSpeed.TBuccal;
+                            aligner.MaximumSpeedData.TranslationLingual = _toothMaxSpeed.TLingual;
                             //distomesial MaxTranslationDistalMesial
-                            aligner.MaximumSpeedData.TranslationDistal = (double)_toothMaxSpeed.TDistal;
-                            aligner.MaximumSpeedData.TranslationMesial = (double)_toothMaxSpeed.TMesial;
+                            aligner.MaximumSpeedData.TranslationDistal = _toothMaxSpeed.TDistal;
+                            aligner.MaximumSpeedData.TranslationMesial = _toothMaxSpeed.TMesial;
                         }
                     }
                 }

@@ -485,13 +485,11 @@ namespace DalreMex.Modeling
                     // For upper teeth the root pivot moves to twice the box height above the box's
                     // lower edge while the box top is above Center; otherwise Center itself is the
                     // pivot.
-                    double x = Center.Y, y = box.GetCenter().Y;
                     if (ParentTheModel.Arch == Arches.Upper)
                     {
                         if (box.Y + box.SizeY > Center.Y)
                         {
-                            var pivot = new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY * 2, box.Z + box.SizeZ / 2);
-                            return pivot;
+                            return new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY * 2, box.Z + box.SizeZ / 2);
                         }
                         return Center;
                     }
@@ -499,8 +497,7 @@ namespace DalreMex.Modeling
                     // while the box starts below Center.
                     if (box.Y < Center.Y)
                     {
-                        var pivot = new Point3D(box.X + box.SizeX / 2, box.Y - box.SizeY / 2, box.Z + box.SizeZ / 2);
-                        return pivot;
+                        return new Point3D(box.X + box.SizeX / 2, box.Y - box.SizeY / 2, box.Z + box.SizeZ / 2);
                     }
                     return Center;
                 case RotationCenterOptions.Incisal:
@@ -510,39 +507,33 @@ namespace DalreMex.Modeling
                     if (ParentTheModel.Arch == Arches.Upper) {
                         if (ToothQuadrant == Quadrant.Right)
                         {
-                            var pivot = new Point3D(box.X, box.Y, box.Z + box.SizeZ / 2);
-                            return pivot;
+                            return new Point3D(box.X, box.Y, box.Z + box.SizeZ / 2);
 
                         }
                         else
                         {
-                            var pivot = new Point3D(box.X + box.SizeX, box.Y, box.Z + box.SizeZ / 2);
-                            return pivot;
+                            return new Point3D(box.X + box.SizeX, box.Y, box.Z + box.SizeZ / 2);
                         }
                     }
                     if (ToothQuadrant == Quadrant.Right)
                     {
-                        var pivot = new Point3D(box.X, box.Y + box.SizeY, box.Z + box.SizeZ / 2);
-                        return pivot;
+                        return new Point3D(box.X, box.Y + box.SizeY, box.Z + box.SizeZ / 2);
 
                     }
                     else
                     {
-                        var pivot = new Point3D(box.X + box.SizeX, box.Y + box.SizeY, box.Z + box.SizeZ / 2);
-                        return pivot;
+                        return new Point3D(box.X + box.SizeX, box.Y + box.SizeY, box.Z + box.SizeZ / 2);
                     }
                     
                 case RotationCenterOptions.Mesial:
                     {
                         // Mesial and distal pivots are the box's Z faces, centred in X and Y.
                         // Mesial is maximum Z and distal is minimum Z.
-                        var pivot = new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY / 2, box.Z + box.SizeZ);
-                        return pivot;
+                        return new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY / 2, box.Z + box.SizeZ);
                     }
                 case RotationCenterOptions.Distal:
                     {
-                        var pivot = new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY / 2, box.Z);
-                        return pivot;
+                        return new Point3D(box.X + box.SizeX / 2, box.Y + box.SizeY / 2, box.Z);
                     }
             }
             // Any other option falls back to the box centre.

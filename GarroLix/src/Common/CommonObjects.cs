@@ -19,8 +19,7 @@ namespace GarroLix.Common
             // Expand changes the generator's box in place. It must run before Generate, or the
             // mesh keeps the default dimensions.
             cube.Box.Expand(size);
-            DMesh3 m = cube.Generate().MakeDMesh();
-            return m;
+            return cube.Generate().MakeDMesh();
         }
 
         /// <summary>
@@ -31,8 +30,7 @@ namespace GarroLix.Common
         public static DMesh3 Sphere(double sphereRadius, int edgVertices = 5)
         {
             Sphere3Generator_NormalizedCube sphereGen = new Sphere3Generator_NormalizedCube { Radius = sphereRadius, EdgeVertices = edgVertices };
-            DMesh3 m = sphereGen.Generate().MakeDMesh();
-            return m;
+            return sphereGen.Generate().MakeDMesh();
         }
     }
 }

@@ -19,8 +19,7 @@ namespace GarroLix.Modeling
             get
             {
                 // First throws InvalidOperationException when no aligner has that key.
-                Aligner retVal = this.First(p => p.Key == key);
-                return retVal;
+                return this.First(p => p.Key == key);
             }
         }
 

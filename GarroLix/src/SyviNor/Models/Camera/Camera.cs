@@ -368,8 +368,8 @@ namespace SyviNor.Models.Camera
         /// </summary>
         public Vector3f MapToSphere(float x, float y)
         {
-            float nx = ((float)x * adjustWidth) - 1f;
-            float ny = ((float)y * adjustHeight) - 1f;
+            float nx = (x * adjustWidth) - 1f;
+            float ny = (y * adjustHeight) - 1f;
             Vector3f pos = new Vector3f(nx, -ny, 0);
 
             float d = pos.x * pos.x + pos.y * pos.y;

@@ -380,12 +380,12 @@ namespace DalreMex
             // exactly 100.
             mainWindow.ReviseSetupControl.BracketsMovementsBox.IsEnabled = ModelStatus.Section == 0 || mainWindow.SideBySideVP != null ? true : false;
             mainWindow.ReviseSetupControl.BracketsMovementsExpander.IsExpanded = ModelStatus.Section == 0 || mainWindow.SideBySideVP != null ? true : false;
-            mainWindow.ReviseSetupControl.ToothMovementsBox.IsEnabled = ModelStatus.Section >= 100 || mainWindow.SideBySideVP != null ? true : false;
-            mainWindow.ToothMovementsGrid.IsEnabled = ModelStatus.Section >= 100 || mainWindow.SideBySideVP != null ? true : false;
+            mainWindow.ReviseSetupControl.ToothMovementsBox.IsEnabled = ModelStatus.Section >= ModelSections.PlannedTreatment || mainWindow.SideBySideVP != null ? true : false;
+            mainWindow.ToothMovementsGrid.IsEnabled = ModelStatus.Section >= ModelSections.PlannedTreatment || mainWindow.SideBySideVP != null ? true : false;
             mainWindow.ToothMovementsMoveToPostTb.Visibility = mainWindow.ToothMovementsGrid.IsEnabled ? Visibility.Collapsed : Visibility.Visible;
-            mainWindow.ReviseSetupControl.ToothMovementsExpander.IsExpanded = ModelStatus.Section >= 100 || mainWindow.SideBySideVP != null ? true : false;
-            mainWindow.ReviseSetupControl.MovementsOnWirePanel.IsEnabled = ModelStatus.Section == 100 || mainWindow.SideBySideVP != null ? true : false;
-            mainWindow.ReviseSetupControl.MovementsOnWirExpander.IsExpanded = ModelStatus.Section == 100 || mainWindow.SideBySideVP != null ? true : false;
+            mainWindow.ReviseSetupControl.ToothMovementsExpander.IsExpanded = ModelStatus.Section >= ModelSections.PlannedTreatment || mainWindow.SideBySideVP != null ? true : false;
+            mainWindow.ReviseSetupControl.MovementsOnWirePanel.IsEnabled = ModelStatus.Section == ModelSections.PlannedTreatment || mainWindow.SideBySideVP != null ? true : false;
+            mainWindow.ReviseSetupControl.MovementsOnWirExpander.IsExpanded = ModelStatus.Section == ModelSections.PlannedTreatment || mainWindow.SideBySideVP != null ? true : false;
 
             // The tooltip explains why a box is disabled and is cleared when the box is enabled.
             mainWindow.ReviseSetupControl.BracketsMovementsBox.ToolTip = mainWindow.ReviseSetupControl.BracketsMovementsBox.IsEnabled ? null : new ToolTip() { Content = "Please move to Pre Treatment to move Brackets" };

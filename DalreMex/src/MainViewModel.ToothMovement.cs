@@ -263,7 +263,7 @@ namespace DalreMex
                 return;
             // Section 0 or 100 and above is treated as no section view and is drawn by opacity;
             // values in between use transparency ordering.
-            if (this.ModelStatus.Section == 0 || this.ModelStatus.Section >= 100)
+            if (this.ModelStatus.Section == ModelSections.PreTreatment || this.ModelStatus.Section >= ModelSections.PlannedTreatment)
                 ShowByOpacity(updatePenetrationIndicators);
             else
                 ShowByTransparency(updatePenetrationIndicators);
@@ -375,7 +375,7 @@ namespace DalreMex
                 // Contact maps are drawn only with no section view. Intersections for every tooth
                 // are gathered first and drawn in a second pass, so drawing does not change the
                 // contacts seen by later teeth.
-                if (this.ModelStatus.Section == 0 || this.ModelStatus.Section >= 100)
+                if (this.ModelStatus.Section == ModelSections.PreTreatment || this.ModelStatus.Section >= ModelSections.PlannedTreatment)
                     foreach (var tooth in this.mainWindow.ViewPort1.GalronexScreenVisuals().OfType<ToothArcadVisual3D>())
                     {
                         var lst = tooth.GetIntersectingOpositArchVisual3Ds().ToList();

@@ -455,7 +455,7 @@ namespace DalreMex
                 var end = System.DateTime.Now;
                 _logger.Log("Exporting Aligners took: " + (end - start).ToString("g"), LoggingLevel.INFO);
 
-                //Bug 5125
+                // The case lock is released before the finished marker is written.
                 RemoveLockFile();
 
                 var directory = Path.Combine(Path.GetTempPath(), "AViewer");

@@ -705,7 +705,7 @@ namespace DalreMex
 			var btc1 = Viewport3DHelper.Point3DtoPoint2D(Viewport, tooth.Center);
 			var htc1 = Viewport3DHelper.Point3DtoPoint2D(Viewport, pointB);
 			var b12h2 = btc1 - htc1;
-			MainWindow.MainViewModel.MoveTo(100);
+			MainWindow.MainViewModel.MoveTo(ModelSections.PlannedTreatment);
 			HelixToolkit.Wpf.CameraHelper.ChangeDirection(MainWindow.ViewPort1.Camera, MainWindow.ViewPort1.SelectedTooth.AxisToothVisual.Transform.Transform(new Vector3D(1, 0, 0)), new Vector3D(0, 1, 0), 0, 600, MainWindow.ViewPort1.Viewport, MainWindow.ViewPort1.SelectedTooth.Center);
 			var pointB2 = tooth.GetFinalTransform3D().Transform(pointB);
 			var btc2 = Viewport3DHelper.Point3DtoPoint2D(Viewport, tooth.Center);

@@ -499,7 +499,7 @@ namespace DalreMex.Modeling
                     // When the tooth moves with the bracket, the step is applied in section 100
                     // and the previous section is restored afterwards.
                     if (section == 0)
-                        MainViewModel.MoveTo(100, null, null, null, false);
+                        MainViewModel.MoveTo(ModelSections.PlannedTreatment, null, null, null, false);
 
                     TransformBracket(e);
 
@@ -703,7 +703,7 @@ namespace DalreMex.Modeling
 
             if ((bool)!MainWindow.ReviseSetupControl.MoveToothWithBracketCb.IsChecked)
             {
-                if (MainViewModel.ModelStatus.Section == 100)
+                if (MainViewModel.ModelStatus.Section == ModelSections.PlannedTreatment)
                     ReapplyBracket();
 
                 else if (MainViewModel.ModelStatus.Section == 0)
@@ -980,7 +980,7 @@ namespace DalreMex.Modeling
             DelayGum();
             var section = MainViewModel.ModelStatus.Section;
             if (section != 100)
-                MainViewModel.MoveTo(100);
+                MainViewModel.MoveTo(ModelSections.PlannedTreatment);
 
             if (FixedToWire)
             {

@@ -465,7 +465,7 @@ namespace DalreMex.Modeling
                         // applied at section 100, and the view then returns to section 0.
                         if (previousSection == 0)
                         {
-                            MainViewModel.MoveTo(100, null, null, null, false);
+                            MainViewModel.MoveTo(ModelSections.PlannedTreatment, null, null, null, false);
                         }
                         MyBracket?.TransformBracket(e);
 
@@ -501,7 +501,7 @@ namespace DalreMex.Modeling
                 {
                     return false;
                 }
-                if (MainViewModel.ModelStatus.Section < 100)
+                if (MainViewModel.ModelStatus.Section < ModelSections.PlannedTreatment)
                 {
                     if (IsPontic)
                     {

@@ -343,7 +343,7 @@ namespace DalreMex.Modeling
             // The normal material path is used when occlusogram mode is off, when the tooth is
             // selected, or while a section between 0 and 100 is active. Otherwise the occlusion
             // texture is drawn instead.
-            if (!this.ArcadViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > 0 && MainViewModel.ModelStatus.Section < 100))
+            if (!this.ArcadViewPort.Occlussogram || this.IsSelected || (MainViewModel.ModelStatus.Section > ModelSections.PreTreatment && MainViewModel.ModelStatus.Section < ModelSections.PlannedTreatment))
             {
                 DrawTexture();
 

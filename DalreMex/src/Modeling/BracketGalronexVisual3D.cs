@@ -83,20 +83,20 @@ namespace DalreMex.Modeling
             var section = MainViewModel.ModelStatus.Section;
             // Section 100 appears to be the post-treatment state. In any other section the
             // post-simulation is switched on around the move and switched off afterwards.
-            if (section != 100)
+            if (section != ModelSections.PlannedTreatment)
                 SimulatePost();
 
             MyTooth.MoveToBracket();
             AddBracketRevision();
 
-            if (section != 100)
+            if (section != ModelSections.PlannedTreatment)
                 SimulatePre();
         }
         public void ReapplyBracket()
         {
             var section = MainViewModel.ModelStatus.Section;
 
-            if (section == 0)
+            if (section == ModelSections.PreTreatment)
             {
                 ReapplyTooth();
                 return;
@@ -116,7 +116,7 @@ namespace DalreMex.Modeling
             MyTooth.LastRevision = newTooth;
             MyTooth.Transform = MyTooth.GetFinalTransform3D();
 
-            if (section != 100)
+            if (section != ModelSections.PlannedTreatment)
                 MainViewModel.MoveTo(section);
 
             Transform = GetFinalTransform3D();
@@ -498,12 +498,12 @@ namespace DalreMex.Modeling
 
                     // When the tooth moves with the bracket, the step is applied in section 100
                     // and the previous section is restored afterwards.
-                    if (section == 0)
+                    if (section == ModelSections.PreTreatment)
                         MainViewModel.MoveTo(ModelSections.PlannedTreatment, null, null, null, false);
 
                     TransformBracket(e);
 
-                    if (section == 0)
+                    if (section == ModelSections.PreTreatment)
                         MainViewModel.MoveTo(section, null, null, null, false);
                 }
                 
@@ -979,7 +979,7 @@ namespace DalreMex.Modeling
         {
             DelayGum();
             var section = MainViewModel.ModelStatus.Section;
-            if (section != 100)
+            if (section != ModelSections.PlannedTreatment)
                 MainViewModel.MoveTo(ModelSections.PlannedTreatment);
 
             if (FixedToWire)
@@ -988,7 +988,7 @@ namespace DalreMex.Modeling
                 // zero points. Moves that would leave the path are ignored.
                 if ((UpperWireTube3D.Path.Count - 1) < WireIndex + (delta / 100) || WireIndex + (delta / 100) < 0)
                 {
-                    if (section != 100)
+                    if (section != ModelSections.PlannedTreatment)
                         MainViewModel.MoveTo(section);
                     return;
                 }
@@ -1023,7 +1023,7 @@ namespace DalreMex.Modeling
                 }
             }
 
-            if (section != 100)
+            if (section != ModelSections.PlannedTreatment)
                 MainViewModel.MoveTo(section);
             else
                 MainViewModel.Update(false);

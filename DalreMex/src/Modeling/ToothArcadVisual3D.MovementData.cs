@@ -463,13 +463,13 @@ namespace DalreMex.Modeling
                         var previousSection = MainViewModel.ModelStatus.Section;
                         // With "move tooth with bracket" on, a bracket move made at section 0 is
                         // applied at section 100, and the view then returns to section 0.
-                        if (previousSection == 0)
+                        if (previousSection == ModelSections.PreTreatment)
                         {
                             MainViewModel.MoveTo(ModelSections.PlannedTreatment, null, null, null, false);
                         }
                         MyBracket?.TransformBracket(e);
 
-                        if (previousSection == 0)
+                        if (previousSection == ModelSections.PreTreatment)
                         {
                             MainViewModel.MoveTo(previousSection, null, null, null, false);
                         }

@@ -107,17 +107,10 @@ namespace DalreMex
                 HttpContent content = new StreamContent(new FileStream(zippath, FileMode.Open));
                 form.Add(content, "file", fileName);
 
-                try
-                {
-                    // Any exception from the post, and a non-success reply, is passed on to the
-                    // caller; the temporary files stay on disk.
-                    var stringContent = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
-                    stringContent.EnsureSuccessStatusCode();
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                // Any exception from the post, and a non-success reply, is passed on to the
+                // caller; the temporary files stay on disk.
+                var stringContent = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                stringContent.EnsureSuccessStatusCode();
             }
         }
     }

@@ -424,17 +424,10 @@ namespace DalreMex
                     StreamContent content = new StreamContent(new FileStream(tempName, FileMode.Open));
                     form.Add(content, "file", fileName);
                 }
-                try
-                {
-                    // Failures to reach the portal and non-success replies are passed on to the
-                    // caller.
-                    var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
-                    response.EnsureSuccessStatusCode();
-                }
-                catch (Exception ex)
-                {
-                    throw;
-                }
+                // Failures to reach the portal and non-success replies are passed on to the
+                // caller.
+                var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                response.EnsureSuccessStatusCode();
             }
         }
 
@@ -459,15 +452,8 @@ namespace DalreMex
                     StreamContent content = new StreamContent(new FileStream(tempName, FileMode.Open));
                     form.Add(content, "file", fileName);
                 }
-                try
-                {
-                    var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
-                    response.EnsureSuccessStatusCode();
-                }
-                catch (Exception ex)
-                {
-                    throw;
-                }
+                var response = await httpClient.PostAsync("/api/public/UploadFile?caseId=" + CaseID, form);
+                response.EnsureSuccessStatusCode();
             }
         }
     }

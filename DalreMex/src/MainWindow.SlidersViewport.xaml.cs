@@ -147,9 +147,8 @@ namespace DalreMex
 
 
                 return client.PostAsync("/api/Verify/ApproveOrder?order=" + caseId +
-                "&username=" + Uri.EscapeDataString(username ?? string.Empty) +
-                "&password=" + Uri.EscapeDataString(password ?? string.Empty) +
-                "&approvedSetup=" + Uri.EscapeDataString(approvedSetup ?? string.Empty), null).Result.Content.ReadAsStringAsync().Result.ToLower().Contains(@"true");
+                "&approvedSetup=" + Uri.EscapeDataString(approvedSetup ?? string.Empty),
+                new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string> { { "username", username ?? string.Empty }, { "password", password ?? string.Empty } })).Result.Content.ReadAsStringAsync().Result.ToLower().Contains(@"true");
 
             }
         }
@@ -166,9 +165,8 @@ namespace DalreMex
 
 
                 return client.PostAsync("/api/Verify/ReviseOrder?order=" + caseId +
-               "&username=" + Uri.EscapeDataString(username ?? string.Empty) +
-               "&password=" + Uri.EscapeDataString(password ?? string.Empty) +
-               "&comment=" + safeComment, null).Result.Content.ReadAsStringAsync().Result.ToLower().Contains(@"true");
+               "&comment=" + safeComment,
+               new System.Net.Http.FormUrlEncodedContent(new Dictionary<string, string> { { "username", username ?? string.Empty }, { "password", password ?? string.Empty } })).Result.Content.ReadAsStringAsync().Result.ToLower().Contains(@"true");
 
             }
 

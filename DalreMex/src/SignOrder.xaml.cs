@@ -54,8 +54,9 @@ namespace DalreMex
         {
             using (var httpClient = new PortalCoreHttpClient())
             {
-                string weltera = App.Portal == "weltera" ? "&weltera=true" : "";
-                var response = httpClient.GetAsync("/api/Verify/ValidatePassword?username=" + Uri.EscapeDataString(username ?? "") + "&password=" + Uri.EscapeDataString(password ?? "") + weltera).Result;
+                string weltera = App.Portal == "weltera" ? "?weltera=true" : "";
+                var response = httpClient.PostAsync("/api/Verify/ValidatePassword" + weltera,
+                    new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string> { { "username", username ?? "" }, { "password", password ?? "" } })).Result;
                 if (response.Content.ReadAsStringAsync().Result.ToLower().Contains("true"))
                 {
                     return true;

@@ -183,22 +183,25 @@ namespace BackendApi
                     return (o = FindOrder(q["order"])) == null ? NoOrder(q["order"]) : Json(o.LabNotes);
                 case "POST api/verify/approveorder":
                     if ((o = FindOrder(q["order"])) == null) return NoOrder(q["order"]);
-                    if (!ValidUser(q["username"], q["password"]) || !CanBeApproved(o)) return Json(false);
+                    var signer = Form(req);
+                    if (!ValidUser(signer["username"], signer["password"]) || !CanBeApproved(o)) return Json(false);
                     o.Status = "Approved";
                     o.ApprovedSetup = q["approvedSetup"];
-                    o.ApprovedBy = q["username"];
+                    o.ApprovedBy = signer["username"];
                     return Json(true);
                 case "POST api/verify/reviseorder":
                     if ((o = FindOrder(q["order"])) == null) return NoOrder(q["order"]);
-                    if (!ValidUser(q["username"], q["password"]) || !CanBeApproved(o)) return Json(false);
+                    var reviser = Form(req);
+                    if (!ValidUser(reviser["username"], reviser["password"]) || !CanBeApproved(o)) return Json(false);
                     o.Status = "Revision";
-                    o.RevisedBy = q["username"];
+                    o.RevisedBy = reviser["username"];
                     if (!string.IsNullOrWhiteSpace(q["comment"])) o.LabNotes.Add(q["comment"]);
                     return Json(true);
                 case "GET api/verify/userexists":
                     return Json(S.Users.Any(u => Same(u.Username, q["username"])));
-                case "GET api/verify/validatepassword":
-                    return Json(ValidUser(q["username"], q["password"]));
+                case "POST api/verify/validatepassword":
+                    var user = Form(req);
+                    return Json(ValidUser(user["username"], user["password"]));
                 case "GET api/verify/getpatientimages":
                     if ((o = FindOrder(q["id"])) == null) return NoOrder(q["id"]);
                     return Json(o.Files.Where(f => Regex.IsMatch(f.Name, @"\.(png|jpe?g|bmp|gif)$", RegexOptions.IgnoreCase))
@@ -375,6 +378,10 @@ namespace BackendApi
 
         private static JObject Body(HttpListenerRequest req) =>
             JsonConvert.DeserializeObject<JObject>(BodyText(req), Settings) ?? throw new JsonException("empty body");
+
+        /// <summary>The fields of a form-urlencoded body (the sign-in credentials are sent this way, not in the address).</summary>
+        private static System.Collections.Specialized.NameValueCollection Form(HttpListenerRequest req) =>
+            System.Web.HttpUtility.ParseQueryString(BodyText(req));
 
         /// <summary>The files of a multipart/form-data body (the boundary may be quoted and hold spaces).</summary>
         private static List<StoredFile> ReadFiles(HttpListenerRequest req)

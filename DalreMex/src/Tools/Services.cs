@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
 using System.Text;
@@ -136,23 +137,25 @@ namespace DalreMex
                 GalronexLog.Instance.LogException("OrderDto", ex);
                 return false;
             }
-            return Post($"{proxy}/api/Verify/ApproveOrder?order={Uri.EscapeDataString(order ?? "")}&username={Uri.EscapeDataString(userName ?? "")}" +
-                        $"&password={Uri.EscapeDataString(password ?? "")}&approvedSetup={Uri.EscapeDataString(approvedSetup ?? "")}");
+            return Post($"{proxy}/api/Verify/ApproveOrder?order={Uri.EscapeDataString(order ?? "")}&approvedSetup={Uri.EscapeDataString(approvedSetup ?? "")}",
+                        userName, password);
         }
 
         public static bool RevisionOrder(string apiUri, string order, string comment, string userName, string password)
         {
-            return Post($"{apiUri}Verify/ReviseOrder?order={Uri.EscapeDataString(order ?? "")}&username={Uri.EscapeDataString(userName ?? "")}" +
-                        $"&password={Uri.EscapeDataString(password ?? "")}&comment={Uri.EscapeDataString(comment ?? "")}");
+            return Post($"{apiUri}Verify/ReviseOrder?order={Uri.EscapeDataString(order ?? "")}&comment={Uri.EscapeDataString(comment ?? "")}",
+                        userName, password);
         }
 
-        private static bool Post(string url)
+        /// <summary>The user name and password go in the form body, not the address.</summary>
+        private static bool Post(string url, string userName, string password)
         {
             try
             {
                 using (var client = new HttpClient())
                 {
-                    var response = client.PostAsync(url, new StringContent("")).Result;
+                    var credentials = new Dictionary<string, string> { { "username", userName ?? "" }, { "password", password ?? "" } };
+                    var response = client.PostAsync(url, new FormUrlEncodedContent(credentials)).Result;
                     // The service answers false (with 200) for a wrong password or an order not under review.
                     return response.IsSuccessStatusCode && response.Content.ReadAsStringAsync().Result.ToLower().Contains("true");
                 }

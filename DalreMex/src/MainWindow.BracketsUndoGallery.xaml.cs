@@ -172,16 +172,17 @@ namespace DalreMex
                         // frame. Content must be a Model3DGroup with at least one child.
                         myMatrix = Transform3DHelper.CombineTransform(new MatrixTransform3D(trimlineLocatorKeyVsiVisual.FinalTransform3D.Value.Inverse()), new MatrixTransform3D(((Model3DGroup)trimlineLocatorKeyVsiVisual.Content).Children[0].Transform.Value.Inverse()));
                         // The trim line's transform is replaced rather than combined. The teeth,
-                        // attachments and locator get the same matrix appended, so the whole arch
-                        // moves together on screen.
+                        // attachments and locator get the same matrix appended to their own pose,
+                        // so the whole arch moves together on screen, and only once however often
+                        // it is exported.
                         myTrimline.Transform = myMatrix;
-                        trimlineLocatorKeyVsiVisual.Transform = Transform3DHelper.CombineTransform(trimlineLocatorKeyVsiVisual.Transform, myMatrix);
+                        trimlineLocatorKeyVsiVisual.Transform = Transform3DHelper.CombineTransform(trimlineLocatorKeyVsiVisual.GetFinalTransform(), myMatrix);
                         foreach (var toothGalronexVisual3D in myTeeths)
                         {
-                            toothGalronexVisual3D.Transform = Transform3DHelper.CombineTransform(toothGalronexVisual3D.Transform, myMatrix);
+                            toothGalronexVisual3D.Transform = Transform3DHelper.CombineTransform(toothGalronexVisual3D.GetFinalTransform3D(), myMatrix);
                             if (toothGalronexVisual3D.MyAttachments != null)
                                 foreach (var attachmentVsiVisual in toothGalronexVisual3D.MyAttachments)
-                                    attachmentVsiVisual.Transform = Transform3DHelper.CombineTransform(attachmentVsiVisual.Transform, myMatrix);
+                                    attachmentVsiVisual.Transform = Transform3DHelper.CombineTransform(attachmentVsiVisual.GetFinalTransform(), myMatrix);
                         }
                     }
 
@@ -196,9 +197,6 @@ namespace DalreMex
                         // rounded to 6 decimals. The formatting uses the invariant culture, so
                         // the decimal separator is always a point.
                         writer.WriteLine(string.Format(CultureInfo.InvariantCulture, "{0},{1},{2},{3},{4},{5},{6}", Math.Round(v.X, 6), Math.Round(v.Y, 6), Math.Round(v.Z, 6), Math.Round(myVector.X, 6), Math.Round(myVector.Y, 6), Math.Round(myVector.Z, 6), point3DVector.Section));
-                        // Stored points are overwritten with the transformed ones. Running the
-                        // export again therefore transforms them a second time.
-                        point3DVector.Point3D = v;
                     }
 
                     writer.Close();

@@ -601,22 +601,14 @@ namespace GarroLix
                             {
                                 continue;
                             }
-                            // Teeth are visited in dictionary order. A tooth that lacks stage i
-                            // resets its arch's section to not-setup with speed 0, but a later
-                            // tooth that has stage i can set it again. The outcome therefore
-                            // depends on iteration order.
+                            // A tooth that lacks stage i leaves its arch's section as the other
+                            // teeth set it.
                             if (item.Aligners.ContainsKey(i))
                             {
                                 Aligner a = item.Aligners[i];
                                 AlignerSection section = item.Arch == Arches.Upper ? section_up : section_lower;
                                 if (a.IsSetup) section.IsSetup = true;
                                 if (section.Speed < a.Speed) section.Speed = a.Speed;
-                            }
-                            else
-                            {
-                                AlignerSection section = item.Arch == Arches.Upper ? section_up : section_lower;
-                                section.IsSetup = false;
-                                section.Speed = 0;
                             }
                         }
                         catch (Exception)

@@ -32,6 +32,8 @@ public class CaseTests
         finally { CultureInfo.CurrentCulture = culture; }
         Assert.True(mm.HasAligners && mm.Teeth.Values.All(t => t.Aligners.Count == 3));
         Assert.Equal(new[] { 0f, 0.5f, 1f }, Enumerable.Range(0, 3).Select(i => mm.Teeth["l2"].GetAlignerTransform(i).Row3.x));
+        // The step from the previous stage: each stage moves the tooth 0.5 further.
+        Assert.Equal(new[] { 0f, 0.5f, 0.5f }, Enumerable.Range(0, 3).Select(i => mm.Teeth["l2"].GetDeltaAlignerTransform(i).Row3.x));
         // An attachment whose mesh is not in the library is dropped.
         Assert.Equal("OCR Locator.stl", mm.Teeth["u0"].Attachments.Single().AttachmentFileName);
         // The upper gum is thinnest along y, so the bite axis is y; the teeth boxes and jaw boxes follow the meshes.
@@ -70,6 +72,9 @@ public class CaseTests
         Assert.Equal(6, mm.AlignersToPrint.Count);
         Assert.Equal(new[] { 0, 0, 1, 1, 2, 2 }, mm.AlignersToPrint.Select(a => a.AlignerIndex));
         Assert.Equal(mm.Bases.Values.Select(b => b.Arch), mm.AlignersToPrint.Take(2).Select(a => a.Arch));
+        // A tooth that lacks a stage leaves it as the arch's other teeth set it.
+        mm.Teeth["u3"].Aligners.RemoveLast();
+        Assert.Equal(2, mm.GetAlignersForSections().UpperArch[200].Speed);
     }
 
     [Fact]

@@ -175,18 +175,19 @@ namespace DalreMex
                 }
                 oArch.Children.Remove(visual3D);
             }
-            // This second pass covers wire visuals that are not children of the arch group. It
-            // disposes wire visuals of both arches, but only drops the model of the requested
-            // arch.
+            // This second pass covers wire visuals that are not children of the arch group. Only
+            // the requested arch's wires are dropped and disposed; the other arch keeps its wire.
             var removalList = AllVisuals.Where(p => p is ArcadVisual3D && p.ParentTheModel.ModelType == ModelTypes.Wire).ToList();
             foreach (var t in removalList)
             {
                 if (t is WireArcadVisual3D && oldPlaneTransform == null)
                     oldPlaneTransform = (t as WireArcadVisual3D).Plane.Transform;
                 if (t.ParentTheModel.Arch == arch)
+                {
                     FileList.Models.Remove(t.ParentTheModel);
-                var disposable = t as IDisposable;
-                disposable?.Dispose();
+                    var disposable = t as IDisposable;
+                    disposable?.Dispose();
+                }
             }
         }
 

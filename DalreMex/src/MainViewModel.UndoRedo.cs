@@ -291,8 +291,7 @@ namespace DalreMex
         }
 
         /// <summary>
-        /// Returns false and leaves the state unchanged, apart from the sequencing redo, when there
-        /// is no newer revision.
+        /// Returns false and leaves the state unchanged when there is no newer revision.
         /// </summary>
         internal bool Redo()
         {
@@ -301,11 +300,11 @@ namespace DalreMex
             var nextRevNode = currRevNode.Next;
             var currTeethList = AllVisuals.OfType<ToothGalronexVisual3D>().Where(t => t.Extracted).Select(t => t.ToothId).ToList();
 
-            // Runs before the check for a next node, so the sequencing redo happens even when Redo
-            // then returns false.
-            if (currRevision.SeqMode != SeqMode.none)
+            // The sequencing step recorded on the revision being entered is redone, as Undo undoes
+            // the one on the revision being left.
+            if (nextRevNode != null && nextRevNode.Value.SeqMode != SeqMode.none)
             {
-                mainWindow.redoSequencingProtocol(currRevision.SeqMode);
+                mainWindow.redoSequencingProtocol(nextRevNode.Value.SeqMode);
             }
             if (nextRevNode == null)
                 return false;
@@ -542,10 +541,11 @@ namespace DalreMex
                 {
                     var currResult = GetToothMovementAmount(movement.Item1, movement.Item2.Split('-')[1]);
                     var dist = currResult.Item2;
-                    // Angular movements, marked with a degree sign, are scaled by 10 before
-                    // MoveTooth. TransferToPrevious divides by 10 instead.
+                    // Angular movements, marked with a degree sign, are divided by 10 before
+                    // MoveTooth, as in TransferToPrevious: a rotation step turns ten times the
+                    // speed in degrees.
                     if (currResult.Item1.Contains("\u00B0"))
-                        dist *= 10;
+                        dist /= 10;
                     MoveTooth(tooth.Key, movement.Item2.Split('-')[1], dist, true);
                 }
                 toothVisual.IsSelected = false;

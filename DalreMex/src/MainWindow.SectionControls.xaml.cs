@@ -217,10 +217,10 @@ namespace DalreMex {
             foreach (var ponticVsiVisual3D in MainViewModel.AllVisuals2.OfType<PonticVsiVisual>())
                 {
                     var ponticAligner = ponticVsiVisual3D.MyTooth.Aligners[destSection + 90];
-                    // Takes the first set-up aligner with a key at or below the current section,
-                    // then the pontic with the same Id. First() throws if either is absent, so
-                    // every pontic visual must already have data in an earlier set-up aligner.
-                    var prevPonticTransformation = ponticVsiVisual3D.MyTooth.Aligners.Where(p => p.Key <= MainViewModel.ModelStatus.Section && p.IsSetup ).First().Pontics.Where(p => p.Id == ponticVsiVisual3D.Id).First();
+                    // Takes the last set-up aligner with a key at or below the current section (the
+                    // list runs in key order), then the pontic with the same Id. Both throw if absent,
+                    // so every pontic visual must already have data in an earlier set-up aligner.
+                    var prevPonticTransformation = ponticVsiVisual3D.MyTooth.Aligners.Where(p => p.Key <= MainViewModel.ModelStatus.Section && p.IsSetup ).Last().Pontics.Where(p => p.Id == ponticVsiVisual3D.Id).First();
                     // The new aligner may have no pontic list yet; it is created on first use
                     // before the copy is added.
                     if (ponticAligner.Pontics == null)

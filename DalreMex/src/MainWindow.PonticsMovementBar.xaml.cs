@@ -437,7 +437,7 @@ namespace DalreMex
                 tooth = ViewPort1.SelectedTooth.MesialTooth;
             }
 
-            if ((ViewPort1.SelectedTooth.ParentTheModel.Arch == Arches.Lower) && (ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.Left))
+            if ((ViewPort1.SelectedTooth.ParentTheModel.Arch == Arches.Upper) && (ViewPort1.SelectedTooth.ToothQuadrant == Quadrant.Left))
                 tooth = ViewPort1.SelectedTooth.DistalTooth;
 
             var penetration = tooth.MesialPenetrationIndicator;

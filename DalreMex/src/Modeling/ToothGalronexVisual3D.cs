@@ -279,7 +279,7 @@ namespace DalreMex.Modeling
             Transform = GetFinalTransform3D();
             if (MyBracket != null)
             {
-                MyBracket.SimulatePostMode = true;
+                MyBracket.SimulatePostMode = false;
                 MyBracket.Transform = MyBracket.GetFinalTransform3D();
             }
         }

@@ -118,6 +118,32 @@ namespace g3
             return m;
         }
 
+        // Gauss-Jordan elimination with partial pivoting; a singular matrix gives non-finite entries.
+        public Matrix4f Inverse()
+        {
+            var a = this;
+            var inv = Identity;
+            for (int c = 0; c < 4; c++)
+            {
+                int pivot = c;
+                for (int r = c + 1; r < 4; r++) if (Math.Abs(a[r, c]) > Math.Abs(a[pivot, c])) pivot = r;
+                for (int j = 0; j < 4; j++)
+                {
+                    float t = a[c, j]; a[c, j] = a[pivot, j]; a[pivot, j] = t;
+                    t = inv[c, j]; inv[c, j] = inv[pivot, j]; inv[pivot, j] = t;
+                }
+                float d = a[c, c];
+                for (int j = 0; j < 4; j++) { a[c, j] /= d; inv[c, j] /= d; }
+                for (int r = 0; r < 4; r++)
+                {
+                    if (r == c) continue;
+                    float f = a[r, c];
+                    for (int j = 0; j < 4; j++) { a[r, j] -= f * a[c, j]; inv[r, j] -= f * inv[c, j]; }
+                }
+            }
+            return inv;
+        }
+
         // Row vector times matrix; the vector is replaced by the result, which is also returned.
         public Vector4f Multiply(ref Vector4f v)
         {

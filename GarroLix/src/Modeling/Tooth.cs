@@ -85,9 +85,8 @@ namespace GarroLix.Modeling
 				var prevAlignerTransform = Aligners.ElementAt(alignerIndex - 1).Transformation;
 				if (prevAlignerTransform.Equals(Matrix4f.Zero)) prevAlignerTransform = Matrix4f.Identity;
 
-				// Returns the current stage's transform as it stands; the previous-stage value is
-				// read but does not feed into the result.
-				return currentAlignerTransform;
+				// Row vectors: a point at the previous stage times the result lands at this stage.
+				return prevAlignerTransform.Inverse() * currentAlignerTransform;
 			}
 			else return Matrix4f.Identity;
 		}

@@ -57,9 +57,6 @@ namespace GarroTor {
                 cosB = Math.PI;
                 quaternion = new Quaterniond(new Vector3d(1, 0, 0), 180d * cosB / Math.PI);
                 translationFinish = new Vector3d(position.x, position.y - normalBoxOverRef.Height, position.z);
-                // This branch rotates twice, here and again after the switch, so the two half
-                // turns cancel each other out.
-                MeshTransforms.Rotate(slot, normalBoxOverRef.Center, quaternion);
               }
               else {
                 position = new Vector3d(position.x, position.y - dx, position.z);

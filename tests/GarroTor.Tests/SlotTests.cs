@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using g3;
 using GarroLix.Tools;
 using Xunit;
@@ -58,5 +59,17 @@ public class SlotTests
         Assert.Equal(y, qr.Center.y, 6);
         Assert.Equal(1.9, qr.Min.z, 6);
         Assert.Equal(method == "SelsaNo", File.Exists("QR.stl"));
+    }
+
+    // On a jaw whose bite axis is y, off centre in x and above it in y, the slot is turned half a turn about x through
+    // its centre, then moved to the point less its height: its corner (-1, 0, 0) lands at (4, 10.25, 4).
+    [Fact]
+    public void SlotIsTurnedOnceOnTheJawsUpperSide()
+    {
+        var slot = Meshes.Box(new Vector3d(-1, 0, 0), new Vector3d(1, 2, 4));
+        int corner = slot.VertexIndices().First(v => slot.GetVertex(v).Distance(new Vector3d(-1, 0, 0)) < 1e-9);
+        var jaw = new GarroLix.Common.JawModel { position_founded = true, axis = 1, x_pos = 1, y_pos = 1 };
+        G.MoveSTLSlot2IntersectionPosition(jaw, slot, new Vector3d(5, 10, 0));
+        Assert.True(slot.GetVertex(corner).Distance(new Vector3d(4, 10.25, 4)) < 1e-6, slot.GetVertex(corner).ToString());
     }
 }

@@ -41,6 +41,7 @@ public class ParserTests
     [InlineData("{Unknown}_{DoctorName}[3]", "{Unknown}_{DoctorName}[3]")]
     [InlineData("{Arch{Number}[ab", "{Arch07[ab")]
     [InlineData("x}{}]", "x}{}]")]
+    [InlineData("{Number}[ab]_{Arch}[-]", "07[ab]_Upper[-]")]
     public void InvalidProgramIsCopiedLiterally(string program, string expected)
     {
         CompilerResponse r = new SyntacticAnalizer(program).Compiler(Data);

@@ -239,8 +239,7 @@ namespace GarroTor.Parser.Interpret
 				return result;
 			}
 			
-			// Skips one token so the main loop keeps moving forward on bad input.
-			this.Next();
+			// Nothing is consumed, so the main loop copies the bracket's tokens through as written.
 			return new TokenLexico(this.HEAD().Value, "END");
 		}
 	}

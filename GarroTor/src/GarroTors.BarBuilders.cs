@@ -181,9 +181,9 @@ namespace GarroTor
         {
             Vector3d center;
             double slanted_angle;
-            GetSTLSlotPosition(new GarroLix.Common.JawModel(model), 0.25, out center, out slanted_angle);
+            bool slot = GetSTLSlotPosition(new GarroLix.Common.JawModel(model), 0.25, out center, out slanted_angle);
             transform = BarTransform(arch, new Vector3d(center.x + off_x, cut_point_y, center.z + off_z));
-            return true;
+            return slot;
         }
 
         /// <summary>
@@ -204,9 +204,9 @@ namespace GarroTor
         {
             Vector3d center;
             double slanted_angle;
-            GetSTLSlotPosition(new GarroLix.Common.JawModel(model), 0.25, out center, out slanted_angle);
+            bool slot = GetSTLSlotPosition(new GarroLix.Common.JawModel(model), 0.25, out center, out slanted_angle);
             transform = BarTransform(arch, new Vector3d(center.x + off_x, cut_point_y, center.z + off_z - BoundsUtil.Bounds(bar).Max.y));
-            return true;
+            return slot;
         }
 
         /// <summary>

@@ -223,8 +223,8 @@ namespace GarroTor
 
         /// <summary>
         /// Builds the placement transform for this bar make. The rotations and translation depend
-        /// only on the arch, the offsets and the slot center; the bar mesh itself is not changed
-        /// and the method always returns true.
+        /// only on the arch, the offsets and the slot center; the bar mesh itself is not changed.
+        /// It returns false when no slot position is found on the jaw.
         /// </summary>
         public static bool moveStarBarToAlignerPosition(DMesh3 model, ref DMesh3 bar, Arches arch, double off_x, double cut_point_y, double off_z, out Matrix4f transform)
         {
@@ -276,7 +276,7 @@ namespace GarroTor
             // pose; reordering them moves or turns the bar differently.
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
 
-            return true;
+            return slot;
         }
 
 
@@ -327,7 +327,7 @@ namespace GarroTor
 
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
 
-            return true;
+            return slot;
         }
         
         public static bool moveSelsaNoBarToAlignerPosition(DMesh3 model, DMesh3 bar, Arches arch, double off_x, double cut_point_y, double off_z, out Matrix4f transform)
@@ -459,7 +459,7 @@ namespace GarroTor
             
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
 
-            return true;
+            return slot;
         }
         
         public static bool moveNewPridedorBarToAlignerPosition(DMesh3 model, DMesh3 bar, Arches arch, double off_x, double cut_point_y, double off_z, out Matrix4f transform)
@@ -503,7 +503,7 @@ namespace GarroTor
             
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
             
-            return true;
+            return slot;
         }
 
         public static bool moveLanreNorBarToAlignerPosition(DMesh3 model, DMesh3 bar, Arches arch, double off_x, double cut_point_y, double off_z, out Matrix4f transform)
@@ -550,7 +550,7 @@ namespace GarroTor
 
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
 
-            return true;
+            return slot;
         }
 
         public static bool moveCandidBarToAlignerPosition(DMesh3 model, DMesh3 bar, Arches arch, double off_x, double cut_point_y, double off_z, out Matrix4f transform)
@@ -596,7 +596,7 @@ namespace GarroTor
 
             transform = rotation_matrix_superiorinferior * rotation_matrix_frontback * rotation_matrix_flatsurface * table_matrix;
 
-            return true;
+            return slot;
         }
 
         /// <summary>

@@ -108,6 +108,9 @@ public class BarTests
                 for (int j = 0; j < 4; j++)
                     Assert.Equal(s[i, j], m[i, j], 5);
         }
+        // On a jaw where no slot is found, the placements say so.
+        Assert.False(Moves[make](new DMesh3(), Bar5, Arches.Upper, 2, -3, 0.5, out _));
+        Assert.False(Moves[sibling](new DMesh3(), Bar5, Arches.Upper, 2, -3, 0.5, out _));
     }
 
     class VectorComparer : IEqualityComparer<Vector3d>

@@ -308,7 +308,8 @@ namespace DalreMex
 
 		/// <summary>
 		/// Called on a background thread. It does a quick gum pass first so the viewer refreshes
-		/// early, then a full pass. Nothing runs when the model has no aligners.
+		/// early, then a full pass. When the model has no aligners there is nothing to compute, and
+		/// only the edit toggle and loading bar are given back.
 		/// </summary>
 		public void UpdateMainData()
 		{
@@ -352,6 +353,14 @@ namespace DalreMex
 						LoadingBar.Visibility = Visibility.Collapsed;
 						EditModeToggle.IsEnabled = true;
 						this.MainViewModel.Update(false);
+					}));
+				}
+				else
+				{
+					Dispatcher.Invoke(new Action(() =>
+					{
+						LoadingBar.Visibility = Visibility.Collapsed;
+						EditModeToggle.IsEnabled = true;
 					}));
 				}
 			}

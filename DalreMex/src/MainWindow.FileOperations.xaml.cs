@@ -55,9 +55,9 @@ namespace DalreMex
                 
                 var j = 0;
                 // Files are sorted by name and matched in that order to upper occlusal, upper
-                // final, lower occlusal and lower final. A fifth file would index past the end of
-                // modelList.
-                foreach (var i in fileNames.OrderBy(p => p))
+                // final, lower occlusal and lower final. Files past the fourth have no model to
+                // fill and are left out.
+                foreach (var i in fileNames.OrderBy(p => p).Take(modelList.Count))
                 {
                     using (var zip = new Ionic.Zip.ZipFile(i))
                     {

@@ -24,8 +24,8 @@ namespace DalreMex
     {
         public List<PointData> PointsList = new List<PointData>();
         /// <summary>
-        /// Materials are picked by marker order, so the n-th point always gets the n-th entry; a
-        /// fifteenth point would index past the end of this array.
+        /// Materials are picked by marker order, so the n-th point always gets the n-th entry; from
+        /// the fifteenth point on they start again from the first.
         /// </summary>
         private readonly Material[] _materials = new Material[]
         {
@@ -94,7 +94,7 @@ namespace DalreMex
                 var sphere = new SphereVisual3D
                 {
                     Center = i.Point3D,
-                    Material = _materials[n],
+                    Material = _materials[n % _materials.Length],
                     Radius = 0.1,
                 };
                 AttachedProperties.SetName(sphere, "point");

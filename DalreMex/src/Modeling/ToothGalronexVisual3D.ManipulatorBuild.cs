@@ -186,12 +186,12 @@ namespace DalreMex.Modeling
         }
         public PointCollection GetExistingOcclussogram(IEnumerable<ToothGalronexVisual3D> intersections)
         {
-            // Stored intersections are matched by exact transform equality, so any difference in
+            // Stored intersections are matched by exact matrix equality, so any difference in
             // container or tooth transform, however small, misses the cache and returns an empty
             // collection.
             var transform = MyContainer.Transform.CombineTransform(Transform);
             //Find exact intersection
-            foreach (var intersection in Intersections.Where(p => p.Transform3D == transform))
+            foreach (var intersection in Intersections.Where(p => p.Transform3D.Value == transform.Value))
             {
                 if (CompareIntersectionsGroup(intersection.OpositVisualTransformation, intersections))
                 {

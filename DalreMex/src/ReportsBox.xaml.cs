@@ -184,10 +184,8 @@ namespace DalreMex
             {
                 mainWindow.ShowCurves = true;
                 mainWindow.ShowMeasures = false;
+                mainWindow.UpdateMeasureData();
             }
-			// This call sits outside the null check, unlike the ShowCurves and ShowMeasures
-			// assignments above it.
-			mainWindow.UpdateMeasureData();
 		}
 
         /// <summary>

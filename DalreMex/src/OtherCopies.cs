@@ -1803,7 +1803,7 @@ namespace DalreMex
 
             // There is one record per child, upper before lower. A tooth links to its bracket, a
             // bracket to its tooth and a jig to its bracket. Anything else gets null.
-            var t = UpperModel.Models.Childrens.Concat(LowerModel.Models.Childrens).Select(p => new AlbFile
+            ALBs.AddRange(UpperModel.Models.Childrens.Concat(LowerModel.Models.Childrens).Select(p => new AlbFile
             {
                 ParentTheModel = p.ParentTheModel,
                 Index = p.Index,
@@ -1813,7 +1813,7 @@ namespace DalreMex
                 CatalogId = p is BracketArcadVisual3D arcad3DVisual ? arcad3DVisual.CatalogId : null,
                 MyObject = p is ToothArcadVisual3D tooth && tooth.MyBracket != null ? tooth.MyBracket.ObjectId : p is BracketArcadVisual3D bracket && bracket.MyTooth != null ? bracket.MyTooth.ObjectId : p is JigArcadVisual3D jig && jig.MyBracket != null ? jig.MyBracket.ObjectId : null,
                 Geometry = new MainWindow.ArcadGeometry { Normals = p.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().Normals, Positions = p.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions, Triangles = p.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().TriangleIndices, TextureCoordinates = p.Content.ToGeometryModel3D().Geometry.ToMeshGeometry3D().TextureCoordinates },
-            }).ToList();
+            }));
         }
     }
 }

@@ -69,7 +69,7 @@ namespace DalreMex.Modeling
             // The opposite teeth are gathered under one visual that carries the opposite arch's
             // transform, so every ray is cast in a single coordinate space.
             var rayVisual = new ModelVisual3D();
-            var opositTransform = ParentTheModel.Arch == Arches.Lower ? MainViewModel.LowerModel.Transform : MainViewModel.UpperModel.Transform;
+            var opositTransform = ParentTheModel.Arch == Arches.Lower ? MainViewModel.UpperModel.Transform : MainViewModel.LowerModel.Transform;
             rayVisual.Transform = opositTransform;
             var itemsToSwap = new List<Visual3D>();
             // A WPF visual can have only one parent. Teeth still inside their container are
@@ -526,12 +526,12 @@ namespace DalreMex.Modeling
                 case Directions.Extrude:
                     // Parsing uses the current culture, which is the same culture that formatted
                     // the number in GetToothMovementsSimple.
-                    if (ii.Last() == 'I')
+                    if (ii.Last() == 'E')
                         return double.Parse(ii.Remove(ii.Length - 4));
                     else
                         return 0.0;
                 case Directions.Intrude:
-                    if (ii.Last() == 'E')
+                    if (ii.Last() == 'I')
                         return double.Parse(ii.Remove(ii.Length - 4));
                     else
                         return 0.0;

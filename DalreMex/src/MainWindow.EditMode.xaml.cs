@@ -370,6 +370,14 @@ namespace DalreMex
 				// An automatic run waits for this data: it ends as when the model cannot be built.
 				if (AutomaticProces)
 					ReportToQueue(ex.Message);
+				// Otherwise the toggle and loading bar are given back, and the user is told that
+				// the data was not computed.
+				Dispatcher.Invoke(new Action(() =>
+				{
+					LoadingBar.Visibility = Visibility.Collapsed;
+					EditModeToggle.IsEnabled = true;
+					MessageBox.Show(ex.Message);
+				}));
 			}
 		}
 
@@ -469,44 +477,48 @@ namespace DalreMex
 
 			// The first visual that belongs to the lower arch.
 			var lower_visual = this.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(new Func<BaseGalronexVisual3D, bool>(p => p.ParentTheModel.Arch == Arches.Lower));
-			var lower = new Aligners.TrimlineLocatorKeyVsiVisual(lower_visual, this.ViewPort1, this.MainViewModel.LowerModel, paperModel);
-			// A saved locator transform is reused as is. The placement steps below apply only when
-			// none has been saved.
-			if (lower_visual.TrimlineLocatorKeyTransform.HasValue)
+			// A case without a lower arch gets no lower locator.
+			if (lower_visual != null)
 			{
-				lower.FinalTransform3D = new MatrixTransform3D(lower_visual.TrimlineLocatorKeyTransform.Value);
-			}
-			else
-			{
-				// Default lower orientation: 90 degrees about X, then 180 degrees about Z, both
-				// around the tab's centre.
-				lower.FinalTransform3D = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), 90), lower.Center);
-				lower.FinalTransform3D = Transform3DHelper.CombineTransform(lower.FinalTransform3D, new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), 180), lower.Center));
-				// The target defaults to the visual's centre X and Z at its cutting height. An
-				// explicit CutPoint replaces it.
-				Point3D lower_cut = new Point3D(lower_visual.Center.X, lower_visual.GetCuttingHeight(), lower_visual.Center.Z);
-
-				if (lower_visual.CutPoint != null)
+				var lower = new Aligners.TrimlineLocatorKeyVsiVisual(lower_visual, this.ViewPort1, this.MainViewModel.LowerModel, paperModel);
+				// A saved locator transform is reused as is. The placement steps below apply only when
+				// none has been saved.
+				if (lower_visual.TrimlineLocatorKeyTransform.HasValue)
 				{
-					lower_cut = (Point3D)lower_visual.CutPoint;
+					lower.FinalTransform3D = new MatrixTransform3D(lower_visual.TrimlineLocatorKeyTransform.Value);
 				}
-				// Chains the tab's tilt with the final orientation so the vertices are measured
-				// where they will end up.
-				Transform3D transformHelper = Transform3DHelper.CombineTransform(
-						new MatrixTransform3D(((paperModel as Model3DGroup).Children[0]).Transform.Value),
-						new MatrixTransform3D(lower.FinalTransform3D.Value));
+				else
+				{
+					// Default lower orientation: 90 degrees about X, then 180 degrees about Z, both
+					// around the tab's centre.
+					lower.FinalTransform3D = new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(1, 0, 0), 90), lower.Center);
+					lower.FinalTransform3D = Transform3DHelper.CombineTransform(lower.FinalTransform3D, new RotateTransform3D(new AxisAngleRotation3D(new Vector3D(0, 0, 1), 180), lower.Center));
+					// The target defaults to the visual's centre X and Z at its cutting height. An
+					// explicit CutPoint replaces it.
+					Point3D lower_cut = new Point3D(lower_visual.Center.X, lower_visual.GetCuttingHeight(), lower_visual.Center.Z);
+
+					if (lower_visual.CutPoint != null)
+					{
+						lower_cut = (Point3D)lower_visual.CutPoint;
+					}
+					// Chains the tab's tilt with the final orientation so the vertices are measured
+					// where they will end up.
+					Transform3D transformHelper = Transform3DHelper.CombineTransform(
+							new MatrixTransform3D(((paperModel as Model3DGroup).Children[0]).Transform.Value),
+							new MatrixTransform3D(lower.FinalTransform3D.Value));
 
 
-				// The lowest vertex in Y and the lowest in Z are used as the tab's contact points.
-				var aux_point_y = (lower.Content as Model3DGroup).Children[0].ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Select(p => transformHelper.Transform(p)).OrderBy(p => p.Y).First();
+					// The lowest vertex in Y and the lowest in Z are used as the tab's contact points.
+					var aux_point_y = (lower.Content as Model3DGroup).Children[0].ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Select(p => transformHelper.Transform(p)).OrderBy(p => p.Y).First();
 
-				var aux_point_z = (lower.Content as Model3DGroup).Children[0].ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Select(p => transformHelper.Transform(p)).OrderBy(p => p.Z).First();
+					var aux_point_z = (lower.Content as Model3DGroup).Children[0].ToGeometryModel3D().Geometry.ToMeshGeometry3D().Positions.Select(p => transformHelper.Transform(p)).OrderBy(p => p.Z).First();
 
-				// Moves the tab so those contact points meet the cut point. For example, a cut Y
-				// of 10 and a lowest Y of 4 give a shift of +6. X stays unchanged.
-				lower.FinalTransform3D = Transform3DHelper.CombineTransform(lower.FinalTransform3D, new TranslateTransform3D(0, lower_cut.Y - aux_point_y.Y, lower_cut.Z - aux_point_z.Z));
+					// Moves the tab so those contact points meet the cut point. For example, a cut Y
+					// of 10 and a lowest Y of 4 give a shift of +6. X stays unchanged.
+					lower.FinalTransform3D = Transform3DHelper.CombineTransform(lower.FinalTransform3D, new TranslateTransform3D(0, lower_cut.Y - aux_point_y.Y, lower_cut.Z - aux_point_z.Z));
+				}
+				lower.Show();
 			}
-			lower.Show();
 			#endregion
 			#region Upper TrimLine
 			FilePath = Path.Combine(this.AssemblyLocation, "TrimlineKey", "LocationTab.stl");
@@ -525,6 +537,9 @@ namespace DalreMex
 			}
 
 			var upper_visual = this.MainViewModel.AllVisuals.OfType<BaseGalronexVisual3D>().FirstOrDefault(new Func<BaseGalronexVisual3D, bool>(p => p.ParentTheModel.Arch == Arches.Upper));
+			// A case without an upper arch gets no upper locator.
+			if (upper_visual == null)
+				return;
 			var upper = new Aligners.TrimlineLocatorKeyVsiVisual(upper_visual, this.ViewPort1, this.MainViewModel.UpperModel, paperModel);
 			if (upper_visual.TrimlineLocatorKeyTransform.HasValue)
 			{

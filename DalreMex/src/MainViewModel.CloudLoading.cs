@@ -30,27 +30,27 @@ namespace DalreMex
     public partial class MainViewModel : Observable
     {
         /// <summary>
-        /// Lazily yields each file's parent model as it is built; the mesh is created on the
-        /// calling thread while child loading is marshalled to the UI dispatcher.
+        /// Lazily yields each file's parent model as it is built; the mesh and its visuals are
+        /// created and updated on the UI dispatcher, so the caller may enumerate from any thread.
         /// </summary>
         public static IEnumerable<TheModel> LoadAlbModelsOnUiThread(MainWindow mainWindow, GalronexViewPort viewPort, GalronexCase alb)
         {
             var visuals = new List<GalronexVisual3D>();
             foreach (var file in alb.Files)
             {
-                var visual = new Model3DGroup();
-                var model = new GeometryModel3D(new MeshGeometry3D
-                {
-                    Positions = file.Geometry.Positions,
-                    TriangleIndices = file.Geometry.Triangles,
-                    TextureCoordinates = file.Geometry.TextureCoordinates ?? new PointCollection()
-                }, Materials.ToothNormal);
-                visual.Children.Add(model);
-
                 // Invoke blocks until the UI thread has loaded the children, so the parent model
                 // is fully set up before it is yielded.
                 mainWindow.Dispatcher.Invoke(new Action(() =>
                 {
+                    var visual = new Model3DGroup();
+                    var model = new GeometryModel3D(new MeshGeometry3D
+                    {
+                        Positions = file.Geometry.Positions,
+                        TriangleIndices = file.Geometry.Triangles,
+                        TextureCoordinates = file.Geometry.TextureCoordinates ?? new PointCollection()
+                    }, Materials.ToothNormal);
+                    visual.Children.Add(model);
+
                     List<GalronexVisual3D> childs = file.ParentTheModel.Models.LoadChilds(visual, file.ParentTheModel, viewPort, file.Index);
                     file.ParentTheModel.ALBFile = file;
                     visuals.AddRange(childs);
@@ -61,16 +61,19 @@ namespace DalreMex
 
             // Runs only once the caller has enumerated every file; each visual is passed the
             // complete list so it can link to the models loaded after it.
-            foreach (var item in visuals)
+            mainWindow.Dispatcher.Invoke(new Action(() =>
             {
-                item.UpdateMyObject(visuals);
-                item.Show();
-            }
-            foreach (var item in visuals)
-            {
-                item.UpdateMyObject(visuals);
-                item.Show();
-            }
+                foreach (var item in visuals)
+                {
+                    item.UpdateMyObject(visuals);
+                    item.Show();
+                }
+                foreach (var item in visuals)
+                {
+                    item.UpdateMyObject(visuals);
+                    item.Show();
+                }
+            }));
         }
 
         /// <summary>
@@ -175,7 +178,7 @@ namespace DalreMex
                         Status = "exportfailed"
                     };
 
-                    mainWindow.UpdateQueueMessageAsync(messageRequest);
+                    await mainWindow.UpdateQueueMessageAsync(messageRequest);
                 }
                 else
                 {

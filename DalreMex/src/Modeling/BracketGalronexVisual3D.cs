@@ -63,11 +63,11 @@ namespace DalreMex.Modeling
         readonly MainWindow _mainWindow;
 
         /// <summary>
-        /// Throws when MarkerPoints has no entry marked as center. It is null only when the marker
-        /// list itself is null.
+        /// Throws when MarkerPoints has no entry marked as center. It is null when no markers were
+        /// loaded.
         /// </summary>
         public Vector3D? CenterVector3D =>
-            _markers.MarkerPoints == null ? (Vector3D?)null : _markers.MarkerPoints.First(p => p.IsCenter).Vector3D;
+            _markers?.MarkerPoints == null ? (Vector3D?)null : _markers.MarkerPoints.First(p => p.IsCenter).Vector3D;
         private void ReviseSetupControl_ReapplyBracket(object sender, EventArgs e)
         {
             if (!IsSelected)

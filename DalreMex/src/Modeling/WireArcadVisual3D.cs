@@ -240,8 +240,8 @@ namespace DalreMex.Modeling
                 {
                     var newPoint = e.Point.Value;
                     // Mirrors X through the center. For example, with Center.X 2 and a pick at X
-                    // -5: |−5| − |2| = 3, then 3 + 2 = 5. With Center.X 0, X simply becomes |X|.
-                    newPoint.X = Math.Abs(e.Point.Value.X) - Math.Abs(Center.X);
+                    // -5: 2 − (−5) = 7, then 7 + 2 = 9. With Center.X 0, X simply becomes −X.
+                    newPoint.X = Center.X - e.Point.Value.X;
                     newPoint.X = newPoint.X + Center.X;
                     var leftManipulator =
                     new WireManipulatorVisual3D(e.Point.Value, ManipulatorType.Left, this);

@@ -415,7 +415,7 @@ namespace DalreMex
 
 		private void ImportArcadJigBn_OnClick(object sender, RoutedEventArgs e)
 		{
-			// Throws when no bracket is selected, because SelectedBracket is not checked for null.
+			if (MainWindow.ViewPort1.SelectedBracket == null) return;
 			MainWindow.ViewPort1.SelectedBracket.ImportGalronexJig();
 			MainWindow.ViewPort1.GalronexContextMenu.GetMenuItem("Show Jigs").IsChecked = true;
 			MainWindow.MainViewModel.MoveTo(0);
@@ -731,23 +731,23 @@ namespace DalreMex
 				SpeedTb =
 					{
 						Text =
-							MainWindow.ViewPort1.SelectedTooth.CurrentAligner.MaxSpeed.ToString(
+							MainWindow.ViewPort1.SelectedTooth?.CurrentAligner.MaxSpeed.ToString(
 								CultureInfo.InvariantCulture)
 					},
 				TranslationSpeedTb =
 					{
-						Text = MainWindow.ViewPort1.SelectedTooth.CurrentAligner.MaxTranslationSpeed.ToString(
+						Text = MainWindow.ViewPort1.SelectedTooth?.CurrentAligner.MaxTranslationSpeed.ToString(
 								CultureInfo.InvariantCulture)
 					},
 				AngulationRotationSpeedTb =
 					{
 						Text =
-							MainWindow.ViewPort1.SelectedTooth.CurrentAligner.MaxRotationAngulationSpeed.ToString(
+							MainWindow.ViewPort1.SelectedTooth?.CurrentAligner.MaxRotationAngulationSpeed.ToString(
 								CultureInfo.InvariantCulture)
 					},
 				TranslationMultiplyerTb =
 					{
-						Text = MainWindow.ViewPort1.SelectedTooth.CurrentAligner.TranslationMultiplyer.ToString(CultureInfo.InvariantCulture)
+						Text = MainWindow.ViewPort1.SelectedTooth?.CurrentAligner.TranslationMultiplyer.ToString(CultureInfo.InvariantCulture)
 					}
 			};
 			bool? dialogResult = true;

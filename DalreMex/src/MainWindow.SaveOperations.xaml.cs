@@ -206,9 +206,9 @@ namespace DalreMex
                 {
                     nSw.EditCurrentSetupBn.IsEnabled = false;
                     // The next number is one above the highest non-prep revision, so revisions 1
-                    // and 2 give 3. Max throws if no non-prep revision exists.
+                    // and 2 give 3. With no non-prep revision it is 1.
                     var revisionNumber = MainViewModel
-                        .CloudRevisions.Where(p => p.Value.IsSetupPrep == false).Max(p => p.Value.RevisionNumber) +
+                        .CloudRevisions.Where(p => p.Value.IsSetupPrep == false).Select(p => p.Value.RevisionNumber).DefaultIfEmpty(0).Max() +
                                          1;
                     var setupName = MainViewModel
                                 .CloudRevisions[currentSetup].Alias ?? currentSetup;

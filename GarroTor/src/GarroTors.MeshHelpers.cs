@@ -345,19 +345,11 @@ namespace GarroTor
 
             var resulX1 = edges.Values.ToList();
 
-            // Only edges that touch vertex indices 0, 12, 13, 14 or 15 are reported, as pairs of
-            // endpoint positions.
-            for (var i = 0; i < 16; i++)
+            // Every boundary edge is reported, as a pair of endpoint positions.
+            foreach (var edge in resulX1)
             {
-                if (i == 0 || i == 12 || i == 13 || i == 14 || i == 15)
-                {
-                    var result = resulX1.Where(p => p.PointID0 == i || p.PointID1 == i).ToList();
-                    foreach (var edge in result)
-                    {
-                        yield return openMeshGeometry3D.Positions[edge.PointID0];
-                        yield return openMeshGeometry3D.Positions[edge.PointID1];
-                    }
-                }
+                yield return openMeshGeometry3D.Positions[edge.PointID0];
+                yield return openMeshGeometry3D.Positions[edge.PointID1];
             }
         }
 

@@ -35,6 +35,8 @@ namespace DalreMex
             // as is.
             if (mainWindow.caseid.ToString().StartsWith("20"))
                 id = id.Remove(0, 2);
+            // The aligner number the naming patterns get, padded to two digits as the default texts.
+            string alignerNumber = (alignerIndex < 10) ? "0" + alignerIndex.ToString() : alignerIndex.ToString();
 
             // Arch 1 rebuilds only the lower bar and arch 2 only the upper bar. Any other value,
             // including the default 0, rebuilds both.
@@ -56,10 +58,10 @@ namespace DalreMex
                     // either one is blank, both lines fall back to the default texts.
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern))
                     {
-                        // The fixed arguments "Aligner", "00" and "stl" are passed straight to the
-                        // pattern parser, and only its FileName is kept as the engraved text.
-                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        // The fixed arguments "Aligner" and "stl" and the aligner number are passed
+                        // to the pattern parser, and only its FileName is kept as the engraved text.
+                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     // The main bar is built first. Each aux bar and then the main bar get the same
                     // two text lines, so every piece of one arch carries an identical label.
@@ -78,8 +80,8 @@ namespace DalreMex
                     lowerText = id ?? "";
                     if(!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern))
                     {
-                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     LowerBarRequirement = GarroTors.ComputeNewAliwellAlignersBaseForAligners(AuxLowerBarRequirement);
                     for(int m = 0; m < AuxLowerBarRequirement.Count; m++)
@@ -98,8 +100,8 @@ namespace DalreMex
                     lowerText = id ?? "";
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern))
                     {
-                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     LowerBarRequirement = GarroTors.ComputeNewAliwellAlignersBaseForAligners(AuxLowerBarRequirement);
                     for(int l = 0; l < AuxLowerBarRequirement.Count; l++)
@@ -118,8 +120,8 @@ namespace DalreMex
                     lowerText = id ?? "";
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern))
                     {
-                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        upperText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        lowerText = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     UpperBarRequirement = GarroTors.ComputeNewAliwellAlignersBaseForAligners(AuxUpperBarRequirement);
                     for (int n = 0; n < AuxUpperBarRequirement.Count; n++)
@@ -182,6 +184,7 @@ namespace DalreMex
             string id = mainWindow.caseid.ToString();
             if (mainWindow.caseid.ToString().StartsWith("20"))
                 id = id.Remove(0, 2);
+            string alignerNumber = (alignerIndex < 10) ? "0" + alignerIndex.ToString() : alignerIndex.ToString();
             string text1 = string.Empty;
             string text2 = string.Empty;
             string text3 = string.Empty;
@@ -198,9 +201,9 @@ namespace DalreMex
                     // any of them is used. Otherwise all three defaults are kept together.
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureAuxiliaryLinePattern))
                     {
-                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     UpperBarRequirement = GarroTors.ComputeMaxFlexForAligners(text1, text2, text3, sizeText, spacing, textType);
                     // The texts are rebuilt in full for the lower arch, so nothing from the upper
@@ -210,9 +213,9 @@ namespace DalreMex
                     text3 = ((alignerIndex < 10) ? "0" + alignerIndex.ToString() : alignerIndex.ToString()) + "L";
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureAuxiliaryLinePattern))
                     {
-                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     LowerBarRequirement = GarroTors.ComputeMaxFlexForAligners(text1, text2, text3, sizeText, spacing, textType);
                     break;
@@ -224,9 +227,9 @@ namespace DalreMex
                     text3 = ((alignerIndex < 10) ? "0" + alignerIndex.ToString() : alignerIndex.ToString()) + "L";
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureAuxiliaryLinePattern))
                     {
-                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", "00", Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", alignerNumber, Arches.Lower, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     LowerBarRequirement = GarroTors.ComputeMaxFlexForAligners(text1, text2, text3, sizeText, spacing, textType);
                     break;
@@ -239,9 +242,9 @@ namespace DalreMex
                     text3 = ((alignerIndex < 10) ? "0" + alignerIndex.ToString() : alignerIndex.ToString()) + "R";
                     if (!string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineOnePattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureLineTwoPattern) && !string.IsNullOrWhiteSpace(mainWindow._modelExport.FixtureAuxiliaryLinePattern))
                     {
-                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
-                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", "00", Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text1 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineOnePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text2 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureLineTwoPattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
+                        text3 = GarroTors.ParseAlignerNamePattern(Utils.GetOrderPublicId(mainWindow.caseid), mainWindow._portalConfig.OrderReferenceNumber, mainWindow._modelExport.FixtureAuxiliaryLinePattern, "Aligner", alignerNumber, Arches.Upper, "stl", mainWindow._portalConfig.DoctorName, mainWindow.PatientName).FileName;
                     }
                     UpperBarRequirement = GarroTors.ComputeMaxFlexForAligners(text1, text2, text3, sizeText, spacing, textType);
                     break;

@@ -281,7 +281,7 @@ namespace DalreMex.Modeling
             {
                 // The plane is centred on the base of this tooth's arch, at tooth height. A second
                 // plane is drawn at gingival height only when that height is finite.
-                var center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == Arches.Upper).Center;
+                var center = this.AllVisuals.OfType<BaseArcadVisual3D>().First(p => p.ParentTheModel.Arch == ParentTheModel.Arch).Center;
 
                 if (ParentTheModel.Arch == Arches.Lower)
                 {

@@ -217,14 +217,17 @@ namespace DalreMex
                             if (_modelExport.Portal == PortalName.Candid)
                             {
                                 // The Candid portal skips trimming and bars. The positioned visual
-                                // is written straight to OBJ, even when STL is selected.
+                                // is written straight out in the selected format.
                                 CandidRequestedPosition(dt);
                                 var viewport = new HelixViewport3D();
                                 viewport.Children.Add(dt);
 
                                 using (var fs = File.Create(p2))
                                 {
-                                    new ObjExporter().Export(viewport.Viewport, fs);
+                                    if (_modelExport.IsStlFormat)
+                                        new StlExporter().Export(viewport.Viewport, fs);
+                                    else
+                                        new ObjExporter().Export(viewport.Viewport, fs);
                                 }
                             }
                             else
@@ -432,7 +435,10 @@ namespace DalreMex
 
                                 using (var fs = File.Create(p2))
                                 {
-                                    new ObjExporter().Export(viewport.Viewport, fs);
+                                    if (_modelExport.IsStlFormat)
+                                        new StlExporter().Export(viewport.Viewport, fs);
+                                    else
+                                        new ObjExporter().Export(viewport.Viewport, fs);
                                 }
                             }
                             else

@@ -1,5 +1,7 @@
 using System.IO;
+using System;
 using System.Linq;
+using System.Threading.Tasks;
 using g3;
 using GarroLix;
 using GarroLix.Common;
@@ -118,5 +120,21 @@ public class JawTests
         mm.LoadAligners(dir);
         mm.ExportAligners(dir);
         Assert.Equal(0, StandardMeshReader.ReadMesh(Path.Combine(dir, "AlignExportToPrint", "Aligner_Lower_1_ready.stl")).TriangleCount);
+    }
+
+    [Fact]
+    public void OldCutterPlaneSearchEndsWhenNoRayCrossesTheBaseTwice()
+    {
+        // The slab's walls without its caps: the rays down the bite axis meet no surface.
+        var walls = Meshes.Arch(0, 10);
+        foreach (int t in walls.TriangleIndices().ToList())
+            if (Math.Abs(walls.GetTriNormal(t).y) > 0.5) walls.RemoveTriangle(t);
+        var jaw = new JawModel(walls);
+#pragma warning disable CS0618
+        var search = Task.Run(() => { var plane = new Plane3d(); int axis = 0; return (jaw.GetCutterPlane(ref plane, ref axis), plane.Normal.y * plane.Constant, axis); });
+#pragma warning restore CS0618
+        Assert.True(search.Wait(60000));
+        // With no thickness found, the plane lies 0.5 below the base face.
+        Assert.Equal((true, -0.5, 1), search.Result);
     }
 }

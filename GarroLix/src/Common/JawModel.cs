@@ -1405,9 +1405,9 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width + begin, box.Max.y + 0.2, box.Max.z - box.Depth / 2);
                   end = new Vector3d(start.x, start.y - 1000, start.z);
-                  // This loop has no step limit. It ends only when a ray meets the mesh at least
-                  // twice.
-                  while (!finished)
+                  // Each loop ends when a ray meets the mesh at least twice, or, as in
+                  // _GetCutterPlane, once the step exceeds 10.
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1432,7 +1432,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - begin, box.Max.y + 0.2, box.Max.z - box.Depth / 2);
                   end = new Vector3d(start.x, start.y - 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1460,7 +1460,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width / 2, box.Max.y + 0.2, box.Max.z - box.Depth + begin);
                   end = new Vector3d(start.x, start.y - 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1485,7 +1485,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width / 2, box.Max.y + 0.2, box.Max.z - begin);
                   end = new Vector3d(start.x, start.y - 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1517,7 +1517,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + begin, box.Min.y - 0.2, box.Min.z + box.Depth / 2);
                   end = new Vector3d(start.x, start.y + 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1542,7 +1542,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width - begin, box.Min.y - 0.2, box.Min.z + box.Depth / 2);
                   end = new Vector3d(start.x, start.y + 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1570,7 +1570,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width / 2, box.Min.y - 0.2, box.Min.z + begin);
                   end = new Vector3d(start.x, start.y + 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1595,7 +1595,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width / 2, box.Min.y - 0.2, box.Min.z + box.Depth - begin);
                   end = new Vector3d(start.x, start.y + 1000, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1673,7 +1673,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x + 0.2, box.Max.y - box.Height + begin, box.Max.z - box.Depth / 2);
                   end = new Vector3d(start.x - 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1698,7 +1698,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x + 0.2, box.Max.y - begin, box.Max.z - box.Depth / 2);
                   end = new Vector3d(start.x - 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1726,7 +1726,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x + 0.2, box.Max.y - box.Height / 2, box.Max.z - box.Depth + begin);
                   end = new Vector3d(start.x - 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1751,7 +1751,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x + 0.2, box.Max.y - box.Height / 2, box.Max.z - begin);
                   end = new Vector3d(start.x - 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1783,7 +1783,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x - 0.2, box.Min.y + begin, box.Min.z + box.Depth / 2);
                   end = new Vector3d(start.x + 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1808,7 +1808,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x - 0.2, box.Min.y + box.Height - begin, box.Min.z + box.Depth / 2);
                   end = new Vector3d(start.x + 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1836,7 +1836,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x - 0.2, box.Min.y + box.Height / 2, box.Min.z + begin);
                   end = new Vector3d(start.x + 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1861,7 +1861,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x - 0.2, box.Min.y + box.Height / 2, box.Min.z + box.Depth - begin);
                   end = new Vector3d(start.x + 1000, start.y, start.z);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1937,7 +1937,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width + begin, box.Max.y - box.Height / 2, box.Max.z + 0.2);
                   end = new Vector3d(start.x, start.y, start.z - 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1962,7 +1962,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - begin, box.Max.y - box.Height / 2, box.Max.z + 0.2);
                   end = new Vector3d(start.x, start.y, start.z - 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -1990,7 +1990,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width / 2, box.Max.y - box.Height + begin, box.Max.z + 0.2);
                   end = new Vector3d(start.x, start.y, start.z - 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -2015,7 +2015,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Max.x - box.Width / 2, box.Max.y - begin, box.Max.z + 0.2);
                   end = new Vector3d(start.x, start.y, start.z - 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -2047,7 +2047,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + begin, box.Min.y + box.Height / 2, box.Min.z - 0.2);
                   end = new Vector3d(start.x, start.y, start.z + 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -2072,7 +2072,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width - begin, box.Min.y + box.Height / 2, box.Min.z - 0.2);
                   end = new Vector3d(start.x, start.y, start.z + 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -2100,7 +2100,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width / 2, box.Min.y + begin, box.Min.z - 0.1);
                   end = new Vector3d(start.x, start.y, start.z + 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);
@@ -2125,7 +2125,7 @@ namespace GarroLix.Common
                 {
                   start = new Vector3d(box.Min.x + box.Width / 2, box.Min.y + box.Height - begin, box.Min.z - 0.2);
                   end = new Vector3d(start.x, start.y, start.z + 1000);
-                  while (!finished)
+                  while (!finished && begin <= 10)
                   {
                     p.Clear();
                     int pinters = MeshUtil.FindAllIntersections(model, start, end, ref p);

@@ -342,6 +342,7 @@ namespace DalreMex
 
         private void ResetToothAxisBn_Click(object sender, RoutedEventArgs e)
         {
+            if (ViewPort1.SelectedTooth == null) return;
             ViewPort1.SelectedTooth.AxisToothVisual.OriginalTransform3D = Transform3D.Identity;
             this.MainViewModel.Update(false);
         }
